@@ -1,0 +1,705 @@
+using Microsoft.AspNetCore.Mvc;
+using NorsaRo.Web.Models.DTOs;
+using NorsaRo.Web.Models.ViewModels;
+using System.Net.Http.Headers;
+using System.Net;
+using System.Text.Json;
+using System.IO;
+using System.Text;
+using NorsaRo.API.Services;
+
+namespace NorsaRo.Web.Controllers
+{
+    public partial class MovimentacoesController : Controller
+    {
+        [HttpGet]
+        public IActionResult Extrato2()
+        {
+            // The cookie lasts one year and is marked essential, so it is written even without
+            // cookie consent. Lax keeps it on top-level navigation back to Index.
+            Response.Cookies.Append("mz_ui", "v2", new CookieOptions
+            {
+                Expires = DateTimeOffset.UtcNow.AddYears(1),
+                IsEssential = true,
+                SameSite = SameSiteMode.Lax
+            });
+            return RedirectToAction(nameof(Index));
+        }
+
+        [HttpGet]
+        public async Task<IActionResult> ExportCsv(
+            string dataInicio,
+            string dataFim,
+            string descricao,
+            short? categoriaId,
+            short? contaId,
+            short? ownerUsuarioId = null,
+            bool? status = null,
+            bool? excluirTransferencias = null,
+            bool? mostrarDetalhesCartao = null,
+            bool? somenteTransferencias = null,
+            string? sortColumn = null,
+            string? sortDirection = null)
+        {
+            var client = _httpClientFactory.CreateClient("API");
+            var accessToken = User.Claims.FirstOrDefault(c => c.Type == "AccessToken");
+            if (accessToken != null)
+            {
+                client.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", accessToken.Value);
+            }
+
+            var usuarioIdValue = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId");
+            // A missing UsuarioId claim becomes 0. A claim that is not numeric throws here.
+            var usuarioId = short.Parse(usuarioIdValue?.Value ?? "0");
+
+            Request.Cookies.TryGetValue("mz_selected_year", out var selectedYearRaw);
+            // The year cookie can narrow the requested dates, so the export follows the year the
+            // user currently has selected.
+            var selectedYear = ResolveSelectedYearOrDefault(selectedYearRaw, DateTime.Now.Year);
+            var (filterDataInicio, filterDataFim) = NormalizePeriodoFiltro(selectedYear, dataInicio, dataFim);
+
+            var queryParams = new List<string>
+            {
+                $"usuarioId={usuarioId}"
+            };
+
+            if (!string.IsNullOrEmpty(filterDataInicio))
+                queryParams.Add($"dataInicio={filterDataInicio}");
+            if (!string.IsNullOrEmpty(filterDataFim))
+                queryParams.Add($"dataFim={filterDataFim}");
+            if (!string.IsNullOrEmpty(descricao))
+                queryParams.Add($"descricao={Uri.EscapeDataString(descricao)}");
+            if (categoriaId.HasValue)
+                queryParams.Add($"categoriaId={categoriaId}");
+            if (contaId.HasValue)
+                queryParams.Add($"contaId={contaId}");
+            // Zero or a negative owner means no owner filter.
+            if (ownerUsuarioId.HasValue && ownerUsuarioId.Value > 0)
+                queryParams.Add($"ownerUsuarioId={ownerUsuarioId.Value}");
+            if (status.HasValue)
+                queryParams.Add($"status={(status.Value ? 1 : 0)}");
+            if (excluirTransferencias.HasValue)
+                queryParams.Add($"excluirTransferencias={(excluirTransferencias.Value ? "true" : "false")}");
+            if (mostrarDetalhesCartao.HasValue)
+                queryParams.Add($"mostrarDetalhesCartao={(mostrarDetalhesCartao.Value ? "true" : "false")}");
+            if (somenteTransferencias.HasValue)
+                queryParams.Add($"somenteTransferencias={(somenteTransferencias.Value ? "true" : "false")}");
+
+            var apiUrl = $"api/Movimentacoes";
+            if (queryParams.Count > 0)
+                apiUrl += "?" + string.Join("&", queryParams);
+
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.GetAsync(apiUrl);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error requesting movimentacoes for CSV export");
+                return BadRequest("Failed to retrieve data for export.");
+            }
+
+            if (!response.IsSuccessStatusCode)
+            {
+                var errorContent = await response.Content.ReadAsStringAsync();
+                _logger.LogError("API error during CSV export: {Status} - {Error}", response.StatusCode, errorContent);
+                return BadRequest("Failed to retrieve data for export.");
+            }
+
+            // An empty JSON null body gives an empty CSV that still has its header row.
+            var movimentacoes = await response.Content.ReadFromJsonAsync<List<MovimentacaoDTO>>()
+                ?? new List<MovimentacaoDTO>();
+
+            // Apply sorting if specified
+            if (!string.IsNullOrEmpty(sortColumn))
+            {
+                movimentacoes = MovimentacoesSortingHelper.Apply(movimentacoes, sortColumn, sortDirection);
+            }
+
+            // Card details are shown unless the caller explicitly passes false. A missing value
+            // counts as true.
+            var showCardDetails = mostrarDetalhesCartao == null || mostrarDetalhesCartao.Value;
+
+            // This accepts only exactly six characters in the form YYYYMM, with a month from 1 to
+            // 12. For example "202413" and "2024-1" are both rejected.
+            bool TryParseYearMonth(string value, out int year, out int month)
+            {
+                year = 0;
+                month = 0;
+                if (string.IsNullOrWhiteSpace(value) || value.Length != 6) return false;
+                if (!int.TryParse(value[..4], out year)) return false;
+                if (!int.TryParse(value[4..], out month)) return false;
+                return month is >= 1 and <= 12;
+            }
+
+            bool ShouldShowInvoiceDetails(MovimentacaoDTO mov)
+            {
+                if (showCardDetails) return true;
+                // Only the month part of the period bounds is compared, and the year is ignored.
+                // An unparsable start gives 0, which hides the card details.
+                if (!TryParseYearMonth(filterDataInicio, out _, out var startMonth)) startMonth = 0;
+                // A missing or invalid end falls back to the start month, so a single-month filter
+                // such as dataInicio=202405 matches only invoice month 5.
+                if (!TryParseYearMonth(filterDataFim, out _, out var endMonth))
+                {
+                    endMonth = startMonth;
+                }
+                if (startMonth <= 0 || endMonth <= 0) return false;
+
+                // The invoice month computed here is compared against plain month numbers from 1
+                // to 12. If the result is YYYYMM or outside that range, the comparison never
+                // passes.
+                var invoiceMonth = FaturaRules.CalcularFaturaMesAno(mov.ContaTipo, null, mov.MovimentacaoData);
+                if (!invoiceMonth.HasValue) return false;
+
+                return invoiceMonth.Value >= startMonth && invoiceMonth.Value <= endMonth;
+            }
+
+            string NormalizeTipo(MovimentacaoDTO mov)
+            {
+                // A transfer link takes precedence over the plan type, so a linked "E" or "S" row
+                // is still exported as "T".
+                if (mov.MovimnetacaoTipoPlan == "T" || mov.TransferenciaId.HasValue)
+                    return "T";
+
+                return mov.MovimnetacaoTipoPlan switch
+                {
+                    "E" => "RECEITA",
+                    "S" => "DESPESA",
+                    _ => mov.MovimnetacaoTipoPlan ?? ""
+                };
+            }
+
+            static string InvoiceMonthLabel(int? faturaMonth)
+            {
+                // Values below 100001 give an empty label, so null, zero and malformed invoice
+                // months leave the column blank. Otherwise the YYYYMM value is split into
+                // "MM-YYYY", for example 202403 becomes "03-2024".
+                if (!faturaMonth.HasValue || faturaMonth.Value < 100001) return "";
+                var text = faturaMonth.Value.ToString();
+                var year = text[..4];
+                var month = text.Substring(4, 2);
+                return $"{month}-{year}";
+            }
+
+            var builder = new StringBuilder();
+            builder.AppendLine("Data,Descricao,Conta,OwnerUsuario,Fatura,Categoria,Subcategoria,Tipo,Valor,Status,Observacoes");
+
+            foreach (var mov in movimentacoes)
+            {
+                // These filters are also sent to the API. Applying them again here keeps the file
+                // consistent even if the API returns more rows than requested.
+                if (excluirTransferencias == true && mov.TransferenciaId.HasValue)
+                    continue;
+                if (somenteTransferencias == true && !mov.TransferenciaId.HasValue)
+                    continue;
+
+                var data = mov.MovimentacaoData.ToString("yyyy-MM-dd");
+
+                var descricaoBase = mov.MovimentacaoDesc;
+                if (mov.MovimentacaoParcTot > 1)
+                {
+                    // This turns "Compra (Parcela 2 de 10)" into "Compra (2/10)". It only runs
+                    // when the total is above 1, and any description that does not match keeps its
+                    // text unchanged.
+                    var match = System.Text.RegularExpressions.Regex.Match(
+                        mov.MovimentacaoDesc,
+                        @"^(.*)\s*\(Parcela\s+(\d+)\s+de\s+(\d+)\)$",
+                        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    if (match.Success)
+                    {
+                        descricaoBase = $"{match.Groups[1].Value} ({match.Groups[2].Value}/{match.Groups[3].Value})";
+                    }
+                }
+
+                var descricaoCsv = descricaoBase;
+                // For card accounts, markers in the raw description take precedence in this order:
+                // DEBITO, PARCELA_CARTAO, PARCELADO. A card row with more than one installment and
+                // no marker gets PARCELA_CARTAO.
+                if (mov.ContaTipo == "C")
+                {
+                    var tipoCartao = "";
+                    var desc = mov.MovimentacaoDesc;
+                    if (desc.Contains("[DEBITO]")) tipoCartao = "[DEBITO]";
+                    else if (desc.Contains("[PARCELA_CARTAO]")) tipoCartao = "[PARCELA_CARTAO]";
+                    else if (desc.Contains("[PARCELADO]")) tipoCartao = "[PARCELADO]";
+                    else if (mov.MovimentacaoParcTot > 1) tipoCartao = "[PARCELA_CARTAO]";
+
+                    if (!string.IsNullOrEmpty(tipoCartao) && ShouldShowInvoiceDetails(mov))
+                    {
+                        descricaoCsv += $" {tipoCartao}";
+                    }
+                }
+
+                var conta = mov.ContaDes;
+                if (mov.ContaTipo == "C" && ShouldShowInvoiceDetails(mov))
+                {
+                    var faturaLabel = InvoiceMonthLabel(mov.FaturaMesAno);
+                    if (!string.IsNullOrEmpty(faturaLabel))
+                    {
+                        conta = $"{conta} ({faturaLabel})";
+                    }
+                }
+
+                var owner = mov.OwnerDescricao ?? "";
+                // The Fatura column is filled for every card row, whatever the detail setting.
+                // Only the suffix on the account name and the marker in the description depend on
+                // ShouldShowInvoiceDetails.
+                var fatura = mov.ContaTipo == "C"
+                    ? InvoiceMonthLabel(mov.FaturaMesAno)
+                    : "";
+                var categoria = mov.CategoriaDesc ?? "";
+                var subcategoria = mov.SubcategoriaDes ?? "";
+                var tipo = NormalizeTipo(mov);
+                var valor = mov.MovimentacaoValor.ToString("0.00");
+                var statusLabel = mov.MovimentacaoStatus == "C" ? "Confirmado" : "Pendente";
+                var observacoes = mov.MovimentacaoObs ?? "";
+
+                static string EscapeCsv(string value)
+                {
+                    if (string.IsNullOrEmpty(value)) return value;
+                    // A value is quoted only when it contains a comma, a quote or a line break.
+                    // Line breaks are flattened to spaces first, so each transaction always stays
+                    // on one CSV line.
+                    if (value.Contains(",") || value.Contains("\"") || value.Contains("\n") || value.Contains("\r"))
+                    {
+                        var sanitized = value.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
+                        return $"\"{sanitized.Replace("\"", "\"\"")}\"";
+                    }
+                    return value;
+                }
+
+                // Tipo, Valor and Status are written without escaping. Valor uses the
+                // culture-specific "0.00" format, so a decimal comma would split that column.
+                builder.AppendLine($"{data},{EscapeCsv(descricaoCsv)},{EscapeCsv(conta)},{EscapeCsv(owner)},{EscapeCsv(fatura)},{EscapeCsv(categoria)},{EscapeCsv(subcategoria)},{tipo},{valor},{statusLabel},{EscapeCsv(observacoes)}");
+            }
+
+            var fileName = $"movimentacoes_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.csv";
+            // The file is encoded as Latin-1 with no byte order mark. Characters outside Latin-1
+            // are replaced and cannot be recovered from the file.
+            var csvBytes = Encoding.Latin1.GetBytes(builder.ToString());
+
+            return File(csvBytes, "text/csv", fileName);
+        }
+
+        [HttpGet]
+        public async Task<IActionResult> Create(decimal? baseId, DateTime? data, short? contaId, string? returnUrl = null, string? tipo = null, string? tipoForca = null, bool fromFixedExpenses = false, bool isVirtual = false)
+        {
+            var vm = new MovimentacaoCreateViewModel();
+
+            // The lists are loaded before the fields are filled in. They are loaded again at the
+            // end, after TipoMovimentacao is set, so the categories get filtered by type.
+            await PopulateLists(vm);
+
+            // Set default status to true for new movimentacoes (checked by default)
+            vm.MovimentacaoStatus = true;
+
+            // Pre-fill data
+            if (data.HasValue)
+            {
+                vm.MovimentacaoData = data.Value;
+            }
+
+            if (contaId.HasValue)
+            {
+                vm.ContaId = contaId.Value;
+            }
+
+            // Pre-fill tipo from query string
+            if (!string.IsNullOrEmpty(tipo))
+            {
+                vm.TipoMovimentacao = tipo;
+            }
+            if (!string.IsNullOrEmpty(tipoForca))
+            {
+                vm.TipoForca = tipoForca;
+            }
+
+            // Populate fatura options if conta is selected
+            if (vm.ContaId > 0)
+            {
+                GenerateFaturaOptions(vm);
+            }
+
+            await PopulateLists(vm);
+            return View(vm);
+        }
+
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public async Task<IActionResult> Create(MovimentacaoCreateViewModel viewModel, string? returnUrl = null)
+        {
+            // Validation for Fixed Expense
+            // Validar data final obrigatória
+            if (viewModel.MovimentacaoDespfixa)
+            {
+                if (!viewModel.MovimentacaoDataFinalDespFixa.HasValue)
+                {
+                    ModelState.AddModelError(nameof(viewModel.MovimentacaoDataFinalDespFixa), "Favor informar a Data Final da recorrência.");
+                }
+                else
+                {
+                    // Validar diferença mínima de 1 mês entre Data inicial e Data final
+                    var dataInicial = viewModel.MovimentacaoData.Date;
+                    var dataFinal = viewModel.MovimentacaoDataFinalDespFixa.Value.Date;
+
+                    // minDate = Data inicial + 1 mês
+                    var minDate = dataInicial.AddMonths(1);
+
+                    // The final date must be at least one calendar month after the start date, for
+                    // example 31 Jan needs an end date on or after 28/29 Feb.
+                    if (dataFinal < minDate)
+                    {
+                        ModelState.AddModelError(nameof(viewModel.MovimentacaoDataFinalDespFixa), "A Data Final deve ser pelo menos 1 mês após a data da movimentação para despesas fixas.");
+                    }
+                }
+            }
+
+            // Validate CategoriaId manually since it comes from a select
+            if (viewModel.CategoriaId <= 0 && viewModel.TipoMovimentacao != "T")
+            {
+                ModelState.AddModelError(nameof(viewModel.CategoriaId), "A categoria é obrigatória.");
+            }
+
+            // Validar regra de Despesa Fixa vs Parcelada (Recurrence & Installments)
+            if (viewModel.MovimentacaoDespfixa && viewModel.MovimentacaoParcTot > 1)
+            {
+                ModelState.AddModelError(string.Empty, "Inconsistência: Uma despesa não pode ser Fixa e Parcelada ao mesmo tempo. Escolha apenas uma opção.");
+            }
+
+            if (ModelState.IsValid)
+            {
+                try
+                {
+                    var client = _httpClientFactory.CreateClient("API");
+                    var accessToken = User.Claims.FirstOrDefault(c => c.Type == "AccessToken");
+                    if (accessToken != null)
+                    {
+                        client.DefaultRequestHeaders.Authorization =
+                            new AuthenticationHeaderValue("Bearer", accessToken.Value);
+
+                    }
+
+                    var usuarioIdValue = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId");
+                    var usuarioId = short.Parse(usuarioIdValue?.Value ?? "0");
+
+                    var contasResponse = await client.GetAsync("api/Contas?activeOnly=true");
+                    var categoriasResponse = await client.GetAsync("api/Categorias?activeOnly=true");
+                    var subcategoriasResponse = await client.GetAsync("api/Subcategorias?activeOnly=true");
+
+                    var contas = await contasResponse.Content.ReadFromJsonAsync<List<ContaDTO>>() ?? new();
+                    var categorias = await categoriasResponse.Content.ReadFromJsonAsync<List<CategoriaDTO>>() ?? new();
+                    var subcategorias = await subcategoriasResponse.Content.ReadFromJsonAsync<List<SubcategoriaDTO>>() ?? new();
+
+                    var conta = contas.FirstOrDefault(c => c.ContaId == viewModel.ContaId);
+                    var categoria = categorias.FirstOrDefault(c => c.CategoriaId == viewModel.CategoriaId);
+                    var subcategoria = subcategorias.FirstOrDefault(c => c.SubcategoriaId == viewModel.SubcategoriaId);
+
+                    var isStatusConfirmed = viewModel.MovimentacaoStatus;
+                    var statusStr = isStatusConfirmed ? "C" : "A";
+                    // An unconfirmed transaction gets 1753-01-01 as its effective date, which is
+                    // the minimum SQL datetime and works as the "not yet effective" value.
+                    var dataEfetiva = isStatusConfirmed
+                        ? viewModel.MovimentacaoData
+                        : new DateTime(1753, 1, 1);
+
+                    var descBase = viewModel.MovimentacaoDesc ?? "";
+
+                    var descParcela = descBase;
+                    // Only the first installment is posted in this request. The API response must
+                    // contain its id, which is then used as the origin for installments 2..N.
+                    if (viewModel.MovimentacaoParcTot > 1)
+                    {
+                        descParcela = $"{descBase} (Parcela 1 de {viewModel.MovimentacaoParcTot})";
+                    }
+                    var movimentacao = new
+                    {
+                        usuarioId = usuarioId,
+                        ownerUsuarioId = viewModel.OwnerUsuarioId,
+                        movimentacaoData = viewModel.MovimentacaoData,
+                        movimentacaoDesc = descParcela,
+                        movimentacaoValor = viewModel.TipoMovimentacao == "S" ? -Math.Abs(viewModel.MovimentacaoValor) : Math.Abs(viewModel.MovimentacaoValor),
+                        contaId = viewModel.ContaId,
+                        contaDesc = conta?.ContaDes ?? "",
+                        categoriaId = viewModel.CategoriaId,
+                        categoriaDesc = categoria?.CategoriaDes ?? "",
+                        subcategoriaId = viewModel.SubcategoriaId == 0 ? null : viewModel.SubcategoriaId,
+                        subcategoriaDes = subcategoria?.SubcategoriaDes ?? "",
+                        faturaMesAno = viewModel.FaturaMesAno.HasValue && viewModel.FaturaMesAno > 0 ? viewModel.FaturaMesAno : null,
+                        movimentacaoObs = viewModel.MovimentacaoObs ?? "",
+                        movimentacaoParcTot = viewModel.MovimentacaoParcTot,
+                        movimentacaoParcelaNumeroAtual = 1,
+                        movimentacaoAtiva = true,
+                        movimentacaoDespfixa = viewModel.MovimentacaoDespfixa,
+                        despesaFixaDataFinal = viewModel.MovimentacaoDataFinalDespFixa,
+                        avulso = "",
+                        movimentacaoStatus = statusStr,
+                        movimentacaoFechada = 0,
+                        movimentacaoFatura = 0,
+                        statusDataEfetiva = 0,
+                        movimentacaoOrigemId = viewModel.MovimentacaoOrigemId,
+                        movimentacaoOrigemTemplateId = viewModel.MovimentacaoOrigemTemplateId,
+                        movimentacaoOrigemtemplateDes = "",
+                        movimentacaoDescBase = viewModel.MovimentacaoDesc ?? "",
+                        movimentacaoDataFatura = viewModel.MovimentacaoData,
+                        movimentacaoDataEfetiva = dataEfetiva,
+                        movimentacaoDataRealizacao = viewModel.MovimentacaoData,
+                        forceCreate = viewModel.ForceCreate
+                    };
+
+                    // This check runs after the three lookup calls, so an invalid session still
+                    // costs those requests but never posts anything.
+                    if (usuarioId == 0)
+                    {
+                        ModelState.AddModelError(string.Empty, "Sessão inválida (UsuarioId=0). Faça Logout e Login novamente.");
+                        await PopulateLists(viewModel);
+                        return View(viewModel);
+                    }
+
+                    var response = await client.PostAsJsonAsync("api/Movimentacoes", movimentacao);
+
+                    if (response.IsSuccessStatusCode)
+                    {
+                        // AUTO-LEARN: Populate dictionary from this transaction (non-blocking)
+                        try
+                        {
+                            // The learning step runs before the installments are created, and its
+                            // failures are only logged, so they never block the save.
+                            await LearnFromTransaction(client, movimentacao.movimentacaoDesc, movimentacao.categoriaId, movimentacao.subcategoriaId);
+                        }
+                        catch (Exception learnEx)
+                        {
+                            _logger.LogWarning(learnEx, "[AUTO-LEARN] Failed to learn from transaction, but movimentação was created successfully");
+                        }
+                        decimal? createdId = null;
+                        if (viewModel.MovimentacaoParcTot > 1)
+                        {
+                            var createdMov = await response.Content.ReadFromJsonAsync<MovimentacaoDTO>();
+                            if (createdMov != null)
+                            {
+                                createdId = createdMov.MovimentacaoId;
+                                decimal origemId = createdMov.MovimentacaoId;
+
+                                bool isCreditCard = FaturaRules.EhCartaoCredito(conta?.ContaTipo);
+                                // Installment i is dated i-1 months after the first one. AddMonths
+                                // clamps the day, so 31 Jan gives 28/29 Feb.
+                                for (int i = 2; i <= viewModel.MovimentacaoParcTot; i++)
+                                {
+                                    var parcDate = viewModel.MovimentacaoData.AddMonths(i - 1);
+
+                                    // Debit card / cash account: preserve manually selected fatura
+                                    int? parcFatura;
+                                    if (isCreditCard)
+                                    {
+                                        // For credit cards, each installment's invoice month is
+                                        // worked out again from its own date and the card's
+                                        // closing day, and the invoice picked manually is ignored.
+                                        parcFatura = FaturaRules.CalcularFaturaMesAno(conta?.ContaTipo, conta?.ContaFechamentoFatura, parcDate);
+                                    }
+                                    else
+                                    {
+                                        // Non-credit account: increment the manually selected fatura per parcela
+                                        if (viewModel.FaturaMesAno.HasValue && viewModel.FaturaMesAno > 0)
+                                        {
+                                            // Parse YYYYMM and add (i-1) months
+                                            var baseFatura = DateTime.ParseExact(((int)viewModel.FaturaMesAno).ToString(), "yyyyMM", null);
+                                            var parcFaturaDate = baseFatura.AddMonths(i - 1);
+                                            parcFatura = parcFaturaDate.Year * 100 + parcFaturaDate.Month;
+                                        }
+                                        else
+                                        {
+                                            parcFatura = FaturaRules.CalcularFaturaMesAno(conta?.ContaTipo, conta?.ContaFechamentoFatura, parcDate);
+                                        }
+                                    }
+
+                                    var parcDesc = $"{descBase} (Parcela {i} de {viewModel.MovimentacaoParcTot})";
+
+
+                                    var subMov = new
+                                    {
+                                        usuarioId = usuarioId,
+                                        movimentacaoData = parcDate,
+                                        movimentacaoDesc = parcDesc,
+                                        movimentacaoValor = viewModel.TipoMovimentacao == "S" ? -Math.Abs(viewModel.MovimentacaoValor) : Math.Abs(viewModel.MovimentacaoValor),
+                                        contaId = viewModel.ContaId,
+                                        contaDesc = conta?.ContaDes ?? "",
+                                        categoriaId = viewModel.CategoriaId,
+                                        categoriaDesc = categoria?.CategoriaDes ?? "",
+                                        subcategoriaId = viewModel.SubcategoriaId == 0 ? null : viewModel.SubcategoriaId,
+                                        subcategoriaDes = subcategoria?.SubcategoriaDes ?? "",
+                                        faturaMesAno = parcFatura,
+                                        movimentacaoObs = viewModel.MovimentacaoObs ?? "",
+                                        movimentacaoParcTot = viewModel.MovimentacaoParcTot,
+                                        movimentacaoParcelaNumeroAtual = i,
+                                        movimentacaoAtiva = true,
+                                        movimentacaoDespfixa = viewModel.MovimentacaoDespfixa,
+                                        avulso = "",
+                                        movimentacaoStatus = "A",
+                                        movimentacaoFechada = 0,
+                                        movimentacaoFatura = 0,
+                                        statusDataEfetiva = 0,
+                                        movimentacaoOrigemId = origemId,
+                                        movimentacaoOrigemTemplateId = "",
+                                        movimentacaoDescBase = descBase,
+                                        movimentacaoDataFatura = parcDate,
+                                        movimentacaoDataEfetiva = new DateTime(1753, 1, 1),
+                                        movimentacaoDataRealizacao = parcDate
+                                    };
+                                    // The responses for installments 2..N are not checked, so a
+                                    // failure partway through leaves a partial series while the
+                                    // request still redirects as a success.
+                                    await client.PostAsJsonAsync("api/Movimentacoes", subMov);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Single or recurring transaction - capture ID for UI feedback
+                            try
+                            {
+                                // For non-installment creates the id is optional. A body that
+                                // cannot be parsed only skips the AJAX JSON reply.
+                                var createdMov = await response.Content.ReadFromJsonAsync<MovimentacaoDTO>();
+                                createdId = createdMov?.MovimentacaoId;
+                            }
+                            catch { }
+                        }
+
+                        // Check for AJAX request (X-Requested-With header) with a known created ID
+                        if (Request.Headers.ContainsKey("X-Requested-With") && createdId.HasValue)
+                        {
+                            return Json(new { success = true, id = createdId.Value, redirectUrl = !string.IsNullOrEmpty(returnUrl) && Url.IsLocalUrl(returnUrl) ? returnUrl : Url.Action("Index") });
+                        }
+
+                        if (!string.IsNullOrEmpty(returnUrl) && Url.IsLocalUrl(returnUrl))
+                        {
+                            return Redirect(returnUrl);
+                        }
+
+                        return RedirectToAction(nameof(Index));
+
+                    }
+                    else
+                    {
+                        if (response.StatusCode == HttpStatusCode.Conflict)
+                        {
+                            var body = await response.Content.ReadAsStringAsync();
+                            var msg = "Possível duplicata encontrada. Deseja criar mesmo assim?";
+                            try
+                            {
+                                var doc = JsonDocument.Parse(body);
+                                if (doc.RootElement.TryGetProperty("message", out var m)) msg = m.GetString() ?? msg;
+                            }
+                            catch { }
+
+                            ModelState.AddModelError(string.Empty, "ATENÇÃO: " + msg);
+                            ViewBag.ConfirmDuplicate = true; // Trigger Modal
+                            // The posted ForceCreate value is removed from ModelState so the view
+                            // shows the new true value. The next submit then sends forceCreate and
+                            // bypasses the duplicate check.
+                            ModelState.Remove(nameof(MovimentacaoCreateViewModel.ForceCreate));
+                            viewModel.ForceCreate = true;
+                            await PopulateLists(viewModel);
+                            // The fatura options are not posted back, so they must be rebuilt or
+                            // the invoice select comes back empty.
+                            GenerateFaturaOptions(viewModel); // Crucial for preserving UI state
+                            return View(viewModel);
+                        }
+                        else if (response.StatusCode == HttpStatusCode.PreconditionRequired)
+                        {
+                            var body = await response.Content.ReadAsStringAsync();
+                            var msg = "Informe o dia de fechamento do cartao para continuar.";
+                            try
+                            {
+                                using var doc = JsonDocument.Parse(body);
+                                if (doc.RootElement.TryGetProperty("message", out var m))
+                                    msg = m.GetString() ?? msg;
+                            }
+                            catch { }
+
+                            ModelState.AddModelError(string.Empty, msg);
+                            // The raw API body is passed to the view so that it can ask for the
+                            // card closing day.
+                            ViewBag.ExigeFechamentoJson = body;
+                            await PopulateLists(viewModel);
+                            GenerateFaturaOptions(viewModel);
+                            return View(viewModel);
+                        }
+                        else
+                        {
+                            var error = await response.Content.ReadAsStringAsync();
+                            _logger.LogError("Error creating movimentacao: {StatusCode} {Content}", response.StatusCode, error);
+                            ModelState.AddModelError(string.Empty, $"Erro API: {error}");
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Exception creating movimentacao");
+                    ModelState.AddModelError(string.Empty, "Erro de conexão ao salvar.");
+                }
+            }
+
+            // Regenerate options if failed
+            await PopulateLists(viewModel);
+            return View(viewModel);
+        }
+
+        private async Task PopulateLists(MovimentacaoCreateViewModel viewModel, bool includeInactive = false)
+        {
+            var client = _httpClientFactory.CreateClient("API");
+            var accessToken = User.Claims.FirstOrDefault(c => c.Type == "AccessToken");
+            if (accessToken != null)
+            {
+                client.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", accessToken.Value);
+
+            }
+
+            var usuarioIdValue = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId");
+            var usuarioId = short.Parse(usuarioIdValue?.Value ?? "0");
+
+            try
+            {
+                var contasUrl = includeInactive ? "api/Contas" : "api/Contas?activeOnly=true";
+                var contasResponse = await client.GetAsync(contasUrl);
+                if (contasResponse.IsSuccessStatusCode)
+                {
+                    var contas = await contasResponse.Content.ReadFromJsonAsync<List<ContaDTO>>() ?? new();
+                    // User Request: Do not show "Investimento" (Tipo "I") in manual movement list
+                    viewModel.Contas = contas.Where(c => (c.ContaTipo ?? "").Trim().ToUpper() != "I").ToList();
+                }
+
+                var categoriasResponse = await client.GetAsync("api/Categorias?activeOnly=true");
+                if (categoriasResponse.IsSuccessStatusCode)
+                {
+                    var categorias = await categoriasResponse.Content.ReadFromJsonAsync<List<CategoriaDTO>>() ?? new();
+                    if (!string.IsNullOrEmpty(viewModel.TipoMovimentacao))
+                    {
+                        // Any type other than "E", including "T", shows expense categories.
+                        bool isReceita = viewModel.TipoMovimentacao == "E";
+                        viewModel.Categorias = categorias
+                            .Where(c => isReceita ? c.CategoriaTipo == "E" : c.CategoriaTipo == "S")
+                            .ToList();
+                    }
+                    else
+                    {
+                        viewModel.Categorias = categorias;
+                    }
+                }
+
+                var subcategoriasResponse = await client.GetAsync("api/Subcategorias?activeOnly=true");
+                if (subcategoriasResponse.IsSuccessStatusCode)
+                {
+                    viewModel.Subcategorias = await subcategoriasResponse.Content.ReadFromJsonAsync<List<SubcategoriaDTO>>() ?? new();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error populating lists");
+            }
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using System.Security.Cryptography;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Models;
+using NorsaRo.API.Services;
+
+namespace NorsaRo.API.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    [Authorize(Roles = "Admin")]
+    public partial class AdminController : ControllerBase
+    {
+        /// <summary>
+        /// Linhas in resumo counts raw rows after the cap, not grouped installations.
+        /// </summary>
+        [HttpGet("vinculos-desktop")]
+        public async Task<IActionResult> GetDesktopVinculos(CancellationToken ct)
+        {
+            // Newest links come first by VinculoId, so when the cap cuts rows it drops the oldest
+            // ones.
+            var brutos = await _context.DesktopVinculos
+                .OrderByDescending(v => v.VinculoId)
+                .Take(DesktopVinculosTeto + 1)
+                .Select(v => new
+                {
+                    v.VinculoId, v.UsuarioId, v.InstalacaoPerfilId, v.Apelido,
+                    v.SistemaOperacional, v.AppVersao, v.MachineSeedHash, v.Geracao,
+                    v.Status, v.CriadoEm, v.UltimoUsoEm, v.RevogadoEm, v.RevogadoMotivo
+                })
+                .ToListAsync(ct);
+
+            // Fetching one row past DesktopVinculosTeto is what reveals more rows exist; the extra
+            // row is dropped so at most DesktopVinculosTeto rows feed the report, and "truncado"
+            // tells the caller the list is partial.
+            var truncado = brutos.Count > DesktopVinculosTeto;
+            if (truncado)
+                brutos = brutos.Take(DesktopVinculosTeto).ToList();
+
+            // Owners are looked up only for the user ids in the fetched rows; an id with no
+            // matching user marks its group as orphaned below.
+            var donos = await _context.Usuarios
+                .Where(u => brutos.Select(b => b.UsuarioId).Contains(u.UsuarioId))
+                .Select(u => new { u.UsuarioId, u.UsuarioNome, u.UsuarioSobrenome, u.UsuarioEmail })
+                .ToListAsync(ct);
+            var donoPorId = donos.ToDictionary(d => d.UsuarioId);
+
+            // Rows sharing machine, installation profile and user collapse into one installation;
+            // apelido, so and appVersao come from its first row, which is its newest since the
+            // input is ordered by VinculoId descending.
+            var vinculos = brutos
+                .GroupBy(v => new {
+                    id = IdentificarMaquina(v.MachineSeedHash, v.InstalacaoPerfilId),
+                    chave = v.InstalacaoPerfilId,
+                    usuario = v.UsuarioId
+                })
+                .Select(g => new
+                {
+                    maquina = g.Key.id,
+                    instalacaoPerfilId = g.Key.chave,
+                    usuarioId = g.Key.usuario,
+                    apelido = g.First().Apelido,
+                    so = g.First().SistemaOperacional,
+                    appVersao = g.First().AppVersao,
+                    orfao = !donoPorId.ContainsKey(g.Key.usuario),
+                    ultimaGeracao = g.Max(x => x.Geracao),
+                    operacoesAtivas = g.Count(x => x.Status == DesktopVinculoStatus.Ativo),
+                    instaladoEm = g.Min(x => x.CriadoEm),
+                    ultimoUsoEm = g.Max(x => x.UltimoUsoEm),
+                    vivo = g.Any(x => x.Status == DesktopVinculoStatus.Ativo),
+                    voltouAFalar = g.Any(x => x.UltimoUsoEm != null)
+                })
+                .OrderByDescending(x => x.instaladoEm)
+                .ToList();
+
+            // Every count in resumo, sistemas, versoes and geracoes uses owned installations only;
+            // orphans feed just orfaos and maquinasOrfas, while the vinculos list keeps both.
+            var validas = vinculos.Where(v => !v.orfao).ToList();
+            var orfaos_ = vinculos.Where(v => v.orfao).ToList();
+
+            return Ok(new
+            {
+                extraidoEm = DateTime.UtcNow,
+                truncado,
+                teto = DesktopVinculosTeto,
+                resumo = new
+                {
+                    usuarios      = validas.Select(v => v.usuarioId).Distinct().Count(),
+                    maquinas      = validas.Select(v => v.maquina).Distinct().Count(),
+                    instalacoes   = validas.Count,
+                    vivas         = validas.Count(v => v.vivo),
+                    mortas        = validas.Count(v => !v.vivo),
+                    voltaramAFalar= validas.Count(v => v.voltouAFalar),
+                    semRegistro   = validas.Count(v => !v.voltouAFalar),
+                    orfaos        = orfaos_.Count,
+                    maquinasOrfas = orfaos_.Select(v => v.maquina).Distinct().Count(),
+                    linhas        = brutos.Count
+                },
+                sistemas = Distribuicao(validas.Select(v => v.so)),
+                versoes  = Distribuicao(validas.Select(v => v.appVersao)),
+                geracoes = validas
+                    .GroupBy(v => v.instaladoEm.ToString("yyyy-MM"))
+                    .OrderBy(g => g.Key)
+                    .Select(g => new { mes = g.Key, instalacoes = g.Count() })
+                    .ToArray(),
+                vinculos = vinculos
+            });
+        }
+    }
+}

@@ -1,0 +1,674 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using NorsaRo.API.Contracts;
+using NorsaRo.API.Exceptions;
+using NorsaRo.API.Helpers;
+using NorsaRo.API.Models;
+using NorsaRo.API.Models.DTOs;
+using NorsaRo.API.Services;
+using NorsaRo.API.Services.Recurrence;
+using NorsaRo.API.Services.SharedAccount;
+
+namespace NorsaRo.API.Controllers
+{
+    public partial class MovimentacoesController : ControllerBase
+    {
+        // ============ DESPESAS FIXAS ============
+
+        /// <summary>
+        /// Dá baixa (Situacao = 2) em uma movimentação. Se o id for de uma despesa fixa
+        /// virtual, materializa a despesa antes e dispara reprojeção das ocorrências seguintes.
+        /// </summary>
+        [HttpPatch("Baixar/{movimentacaoId}")]
+        public async Task<IActionResult> BaixarMovimentacao(decimal movimentacaoId)
+        {
+            // The date is taken in Brasília time and truncated to midnight, because it is also the
+            // key of the preserve dictionary below and has to equal the occurrence date the
+            // reprojection produces for today.
+            var dataPag = NorsaRo.API.Helpers.TimeZoneHelper.GetBrasiliaTime().Date;
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var projSvc = new FixedExpenseProjectionService(_context);
+
+            try
+            {
+                Movimentacao movimentacao;
+                // A null result means the id is a real row key. A non-null result carries the
+                // template id and the occurrence date of a projected entry that has no row yet.
+                var virtualId = projSvc.TryDecodeVirtualId(movimentacaoId);
+
+                if (virtualId == null)
+                {
+                    // Pode ja estar materializada (ex.: instancia do dia, ou criacao de template fixa sem origem)
+                    movimentacao = await _context.Movimentacaos.FirstOrDefaultAsync(m =>
+                        m.MovimentacaoId == movimentacaoId && (!m.IsDeleted || m.IsDeleted == null));
+
+                    if (movimentacao == null)
+                        return NotFound($"Movimentacao {movimentacaoId} nao encontrada");
+                    if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                        return Forbid();
+
+                    // Verifica origem: se a Movimentacao tem MovimentacaoOrigemId, a regra
+                    // original deve pertencer ao mesmo usuario (defesa em profundidade).
+                    if (movimentacao.MovimentacaoOrigemId != null)
+                    {
+                        var regra = await _context.MovimentacaoFixas
+                            .Where(r => r.MovimentacaoFixaId == movimentacao.MovimentacaoOrigemId
+                                        && r.MovimentacaoFixaIsDeleted != true)
+                            .FirstOrDefaultAsync();
+                        if (regra == null) return NotFound("Despesa fixa de origem nao encontrada");
+                        if (!AccessScope.CanAccessUserData(usuarioId, regra.UsuarioId)) return Forbid();
+                    }
+
+                    movimentacao.Situacao = 2;
+                    movimentacao.MovimentacaoDataPagamento = dataPag;
+                    movimentacao.MovimentacaoBaixadoPor = (short)usuarioId;
+                    movimentacao.MovimentacaoBaixadoEm = NorsaRo.API.Helpers.TimeZoneHelper.GetBrasiliaTime();
+                    _context.Update(movimentacao);
+                    await _context.SaveChangesWithDuplicateCheckAsync(usuarioId);
+
+                    // With no origin rule, the entry's own id is used as the rule id. If no rule
+                    // matches it, the entry's owner is used as the destination user for the
+                    // reprojection.
+                    var principalId = movimentacao.MovimentacaoOrigemId ?? movimentacao.MovimentacaoId;
+                    var principalRule = await _context.MovimentacaoFixas
+                        .AsNoTracking()
+                        .Where(r => r.MovimentacaoFixaId == principalId)
+                        .Select(r => new { r.UsuarioId })
+                        .FirstOrDefaultAsync();
+                    var ownerForReproject = principalRule?.UsuarioId ?? movimentacao.UsuarioId;
+
+                    // Reprojection starts at the payment date. The preserve action reapplies the
+                    // paid state to the occurrence on that date, so regenerating the series keeps
+                    // it paid.
+                    await projSvc.ReProjectFromAsync(
+                        principalId,
+                        destinationRenderedUserId: ownerForReproject,
+                        executedByUserId: movimentacao.UsuarioId,
+                        fromDate: dataPag,
+                        preserve: new Dictionary<DateTime, Action<Movimentacao>>
+                        {
+                            [dataPag] = m =>
+                            {
+                                m.MovimentacaoSituacao = 2;
+                                m.MovimentacaoDataPagamento = dataPag;
+                                m.Situacao = 2;
+                            }
+                        });
+                }
+                else
+                {
+                    // Virtual root (originalId) ou virtual splice: materializa primeiro,
+                    // garantindo que SUA data de competência sobreviva na Movimentacao.
+                    var (originalId, materializedDate) = virtualId.Value;
+                    // allowUpdate lets an already materialized occurrence be returned and changed
+                    // instead of rejected.
+                    var mat = await projSvc.MaterializeVirtualAsync(
+                        originalId, materializedDate, (short)usuarioId, allowUpdate: true);
+
+                    // Only an occurrence that already existed before this call goes on to be paid.
+                    // A freshly created row or a null result ends the request with 400 after
+                    // materialization has run.
+                    if (mat.WasCreated || mat.Movimentacao == null)
+                        return BadRequest("Despesa virtual materializada nao pode ser marcada como virtual apos baixa");
+
+                    movimentacao = mat.Movimentacao;
+                    movimentacao.Situacao = 2;
+                    movimentacao.MovimentacaoDataPagamento = dataPag;
+                    movimentacao.MovimentacaoBaixadoPor = (short)usuarioId;
+                    movimentacao.MovimentacaoBaixadoEm = NorsaRo.API.Helpers.TimeZoneHelper.GetBrasiliaTime();
+                    // This save uses plain SaveChangesAsync, unlike the first branch, so the
+                    // duplicate check is not applied here.
+                    await _context.SaveChangesAsync();
+
+                    // Reprojection starts at the occurrence's own competence date, not the payment
+                    // date, and passes 0 as the destination user. The preserved entry keeps its
+                    // competence date and gets today as its payment date.
+                    await projSvc.ReProjectFromAsync(
+                        mat.TemplateId,
+                        destinationRenderedUserId: 0,
+                        executedByUserId: movimentacao.UsuarioId,
+                        fromDate: materializedDate,
+                        preserve: new Dictionary<DateTime, Action<Movimentacao>>
+                        {
+                            [materializedDate] = m =>
+                            {
+                                m.MovimentacaoSituacao = 2; // mantém competência e data de pagamento
+                                m.MovimentacaoDataPagamento = dataPag;
+                                m.Situacao = 2;
+                            }
+                        });
+                }
+
+                return Ok(projSvc.ToResponse(movimentacao));
+            }
+            catch (BusinessException ex)
+            {
+                // Business errors keep their own HTTP status, and the body is "Code: Message".
+                return StatusCode((int)ex.StatusCode, $"{ex.Code}: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Confirma uma movimentação que estava pendente, setando Situacao = 1 (confirmada).
+        /// Verifica o usuario dono da Movimentacao; se a Movimentacao pertence a outro usuario,
+        /// retorna 403. Situacao nula ou 0 passa a 1.
+        /// </summary>
+        [HttpPost("Confirmar/{id}")]
+        public async Task<IActionResult> ConfirmarMovimentacao(decimal id)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var movimentacao = await _context.Movimentacaos
+                .FirstOrDefaultAsync(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null));
+
+            if (movimentacao == null)
+                return NotFound();
+
+            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                return Forbid();
+
+            // A paid entry has to be reopened before it can be confirmed.
+            if (movimentacao.Situacao == 2)
+                return BadRequest("Movimentação já foi paga — reabra antes de editar");
+
+            // Normaliza Situacao nula ou 0 para 1 (confirmada) antes de salvar
+            var sirep = (byte)(movimentacao.Situacao ?? 0);
+            // Only null or 0 becomes 1. Any other non-paid value is left as it is and saved
+            // unchanged.
+            if (sirep == 0)
+                movimentacao.Situacao = 1;
+
+            await _context.SaveChangesAsync();
+
+            return Ok(new { movimentacao.MovimentacaoId, movimentacao.Situacao });
+        }
+
+        /// <summary>
+        /// Reabre uma movimentação que foi baixada (Situacao = 2).
+        /// Use isso quando o pagamento for desfeito.
+        /// </summary>
+        [HttpPost("Reabrir/{id}")]
+        public async Task<IActionResult> ReabrirMovimentacao(decimal id)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var movimentacao = await _context.Movimentacaos
+                .FirstOrDefaultAsync(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null));
+
+            if (movimentacao == null)
+                return NotFound();
+
+            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                return Forbid();
+
+            // Reopening always returns to 1 (confirmed), not 0, whatever the previous state. All
+            // payment stamps are cleared together, so no entry keeps a payment date without
+            // Situacao 2.
+            movimentacao.Situacao = 1;
+            movimentacao.MovimentacaoDataPagamento = null;
+            movimentacao.MovimentacaoBaixadoPor = null;
+            movimentacao.MovimentacaoBaixadoEm = null;
+
+            await _context.SaveChangesAsync();
+
+            return Ok(new { movimentacao.MovimentacaoId, movimentacao.Situacao });
+        }
+
+        /// <summary>
+        /// Matches on owner and id only. Soft-deleted rows still count as existing.
+        /// </summary>
+        private bool MovimentacaoExists(short usuarioId, decimal movimentacaoId)
+        {
+            return _context.Movimentacaos.Any(e => e.UsuarioId == usuarioId && e.MovimentacaoId == movimentacaoId);
+        }
+
+        /// <summary>
+        /// Normaliza descrição para criar um padrão genérico
+        /// </summary>
+        private string NormalizeDescription(string description)
+        {
+            // Null, empty or whitespace input comes back unchanged, so the result may be null.
+            if (string.IsNullOrWhiteSpace(description))
+                return description;
+
+            string normalized = description.ToUpper().Trim();
+
+            // 1. Remover prefixos comuns de instituições financeiras
+            var prefixes = new[]
+            {
+                "PAY ", "PIX TRANSF ", "PIX ", "PAG BOLETO ", "PAG ", 
+                "PAGAMENTO ", "SISPAG ", "TED ", "DOC ", "TRANSF ", "TRANSFERENCIA "
+            };
+
+            // Only the first matching prefix is removed. Longer prefixes come before their shorter
+            // starts ("PIX TRANSF " before "PIX ", "PAG BOLETO " before "PAG "). Otherwise "PIX
+            // TRANSF LOJA" would keep "TRANSF".
+            foreach (var prefix in prefixes)
+            {
+                if (normalized.StartsWith(prefix))
+                {
+                    normalized = normalized.Substring(prefix.Length);
+                    break;
+                }
+            }
+
+            // 2. Remover padrões de parcelas (EXPANDIDO: PARCELA 01/48, 1/48, PARC 01/48, etc)
+            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\b\d{1,2}\s*/?\s*\d{1,2}\b", "");
+            // The previous pattern has an optional slash, so it also removes "01/48", "1 48" and
+            // any standalone one- to four-digit number. Example: "PIX LOJA X 03/10" becomes "LOJA
+            // X".
+            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\bPARC\s*\d{1,2}\b", "");
+            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\bPARCELA\s*\d{1,2}\b", "");
+
+            // 3. Remover números de documentos no final (ex: "DAU 22 000/002" -> "DAU")
+            // Isso cobre casos como: "LOJAS AMERIC      000022 000/006"
+            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\s+\d+\s*$", "");
+
+            // 4. Limpar espaços múltiplos
+            normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\s+", " ");
+
+            // Worked example: "PAG BOLETO LOJAS AMERIC   000022 000/006" loses its prefix and
+            // "00/00", then the trailing "000022", giving "LOJAS AMERIC".
+            return normalized.Trim();
+        }
+
+        /// <summary>
+        /// Aprende de uma transação categorizada (apenas quando há edição manual)
+        /// </summary>
+        private async Task LearnFromTransactionAsync(short usuarioId, string? descricao, short? categoriaId, short? subcategoriaId)
+        {
+            // Learning needs both a description and a category. The subcategory may be null.
+            if (string.IsNullOrEmpty(descricao) || categoriaId == null)
+                return;
+
+            try
+            {
+                // Patterns are stored in normalized form, so rules match across installments and
+                // bank prefixes of the same merchant.
+                var normalized = NormalizeDescription(descricao);
+                
+                // Ignorar descrições muito curtas
+                if (normalized.Length < 4)
+                {
+                    _logger.LogInformation("Ignorando aprendizado - descrição muito curta");
+                    return;
+                }
+
+                // Verificar se já existe regra para esse padrão + categoria + subcategoria
+                var existingRule = await _context.CategorizacaoRegras
+                    .FirstOrDefaultAsync(r => r.UsuarioId == usuarioId && 
+                                             r.Padrao == normalized && 
+                                             r.CategoriaId == categoriaId.Value &&
+                                             r.SubcategoriaId == subcategoriaId);
+
+                if (existingRule != null)
+                {
+                    // Reforçar regra existente
+                    existingRule.Confianca = Math.Min(100m, existingRule.Confianca + 5);
+                    existingRule.TotalAplicacoes++;
+                    // Timestamps use a fixed UTC-3 offset, not the time zone helper used elsewhere
+                    // in this controller.
+                    existingRule.UltimaAplicacao = DateTime.UtcNow.AddHours(-3);
+                    existingRule.DataAtualizacao = DateTime.UtcNow.AddHours(-3);
+
+                    _logger.LogInformation("✅ Regra reforçada");
+                }
+                else
+                {
+                    // Criar nova regra
+                    var newRule = new CategorizacaoRegra
+                    {
+                        UsuarioId = usuarioId,
+                        Padrao = normalized,
+                        TipoPadrao = "KEYWORD",
+                        CategoriaId = categoriaId.Value,
+                        SubcategoriaId = subcategoriaId,
+                        Confianca = 50m,
+                        Ativo = true,
+                        Prioridade = 0,
+                        TotalAplicacoes = 1,
+                        UltimaAplicacao = DateTime.UtcNow.AddHours(-3)
+                    };
+
+                    _context.CategorizacaoRegras.Add(newRule);
+
+                    _logger.LogInformation("🆕 Nova regra criada");
+                }
+
+                // This save commits whatever else is pending in the shared context too.
+                await _context.SaveChangesAsync();
+            }
+            catch (Exception)
+            {
+                // Não falhar a edição por causa do aprendizado
+                _logger.LogError("❌ Erro ao aprender com transação");
+            }
+        }
+
+        // ============ RELATED ============
+
+        /// <summary>
+        /// Obtém movimentações relacionadas (mesmo agrupamento)
+        /// </summary>
+        /// <param name="id">ID da movimentação</param>
+        [HttpGet("Related/{id}")]
+        public async Task<ActionResult<List<MovimentacaoResponseDTO>>> GetRelated(decimal id)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var baseMovimentacao = await _context.Movimentacaos
+                .AsNoTracking()
+                .Where(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null))
+                .FirstOrDefaultAsync();
+
+            if (baseMovimentacao == null)
+            {
+                return NotFound($"Movimentação {id} não encontrada");
+            }
+
+            if (!baseMovimentacao.AgrupamentoId.HasValue)
+            {
+                return NotFound($"Movimentação {id} não possui agrupamento");
+            }
+
+            // Visibility is decided per (owner, account) pair from the user's shared accounts, not
+            // by ownership alone.
+            var accessibleSet = (await _context.GetSharedAccountsAsync(usuarioId))
+                .Select(s => (s.OwnerUsuarioId, s.ContaId))
+                .ToHashSet();
+            // Kept as a local function over the in-memory set. EF cannot translate it, so
+            // filtering happens after the query.
+            bool CanSee(short ownerId, short contaId) => accessibleSet.Contains((ownerId, contaId));
+
+            // Related entries must share both the account and the grouping id of the base entry.
+            // The base entry itself is included when visible.
+            var relatedMovimentacoes = await _context.Movimentacaos
+                .AsNoTracking()
+                .Where(m => m.ContaId == baseMovimentacao.ContaId && m.AgrupamentoId.HasValue && m.AgrupamentoId == baseMovimentacao.AgrupamentoId && (!m.IsDeleted || m.IsDeleted == null))
+                .Select(m => new
+                {
+                    m.MovimentacaoId,
+                    m.UsuarioId,
+                    m.ContaId,
+                    m.MovimentacaoData,
+                    m.MovimentacaoDesc,
+                    m.MovimentacaoValor,
+                    m.MovimentacaoStatus,
+                    m.MovimentacaoObservacao,
+                    m.MovimentacaoTrfContaOrigemId,
+                    m.MovimentacaoTrfContaDestinoId,
+                    m.MovimentacaoTotalParcelas,
+                    m.MovimentacaoParcatual,
+                    m.Situacao,
+                    m.MovimentacaoOrigemId,
+                    m.MovimentacaoOrigemTemplateId,
+                    Conta = new { m.Conta.ContaDes },
+                    Categoria = m.Categoria != null ? new { m.Categoria.CategoriaDes } : null,
+                    Subcategoria = m.Subcategoria != null ? new { m.Subcategoria.SubcategoriaDes } : null,
+                    Usuario = m.Usuario != null ? new { m.Usuario.UsuarioNome } : null,
+                    TrfContaOrigem = m.MovimentacaoTrfContaOrigem != null ? new { m.MovimentacaoTrfContaOrigem.ContaDes } : null,
+                    TrfContaDestino = m.MovimentacaoTrfContaDestino != null ? new { m.MovimentacaoTrfContaDestino.ContaDes } : null,
+                    m.MovimentacaoAnexo,
+                    m.MovimentacaoAnexoNome,
+                    m.MovimentacaoAnexoMimeType,
+                    m.MovimentacaoCriadoEm,
+                    m.MovimentacaoDataPagamento,
+                    m.MovimentacaoBaixadoPor,
+                    m.MovimentacaoBaixadoEm
+                })
+                .OrderBy(m => m.MovimentacaoData)
+                .ToListAsync();
+
+            // Aplicar filtro de compartilhamento em memória (CanSee não é traduzível pelo EF)
+            var visibleIds = relatedMovimentacoes
+                .Where(m => CanSee(m.UsuarioId, m.ContaId))
+                .Select(m => m.MovimentacaoId)
+                .ToList();
+
+            // When none of the group is visible, the result is an empty list, not 403.
+            if (visibleIds.Count == 0)
+            {
+                return new List<MovimentacaoResponseDTO>();
+            }
+
+            var filteredMovimentacoes = relatedMovimentacoes
+                .Where(m => visibleIds.Contains(m.MovimentacaoId))
+                .ToList();
+
+            // Attachments are sent inline as Base64, about 4/3 of the stored size per entry.
+            var responses = filteredMovimentacoes.Select(m => new MovimentacaoResponseDTO
+                {
+                    MovimentacaoId = m.MovimentacaoId,
+                    UsuarioId = m.UsuarioId,
+                    MovimentacaoData = m.MovimentacaoData,
+                    MovimentacaoDesc = m.MovimentacaoDesc,
+                    MovimentacaoValor = m.MovimentacaoValor,
+                    MovimentacaoStatus = m.MovimentacaoStatus,
+                    MovimentacaoObservacao = m.MovimentacaoObservacao,
+                    MovimentacaoConta = m.Conta.ContaDes,
+                    MovimentacaoCategoria = m.Categoria?.CategoriaDes,
+                    MovimentacaoSubcategoria = m.Subcategoria?.SubcategoriaDes,
+                    MovimentacaoUsuario = m.Usuario?.UsuarioNome,
+                    MovimentacaoTransferenciaOrigem = m.TrfContaOrigem?.ContaDes,
+                    MovimentacaoTransferenciaDestino = m.TrfContaDestino?.ContaDes,
+                    MovimentacaoTrfContaOrigemId = m.MovimentacaoTrfContaOrigemId,
+                    MovimentacaoTrfContaDestinoId = m.MovimentacaoTrfContaDestinoId,
+                    MovimentacaoTotalParcelas = m.MovimentacaoTotalParcelas,
+                    MovimentacaoParcatual = m.MovimentacaoParcatual,
+                    Situacao = m.Situacao,
+                    MovimentacaoOrigemId = m.MovimentacaoOrigemId,
+                    MovimentacaoOrigemTemplateId = m.MovimentacaoOrigemTemplateId,
+                    MovimentacaoCriadoEm = m.MovimentacaoCriadoEm,
+                    MovimentacaoDataPagamento = m.MovimentacaoDataPagamento,
+                    MovimentacaoAnexo = m.MovimentacaoAnexo != null ? Convert.ToBase64String(m.MovimentacaoAnexo) : null,
+                    MovimentacaoAnexoNome = m.MovimentacaoAnexoNome,
+                    MovimentacaoAnexoMimeType = m.MovimentacaoAnexoMimeType
+                })
+                .ToList();
+
+            return responses;
+        }
+
+        /// <summary>
+        /// Gera o hash de identificação de uma transação
+        /// </summary>
+        private string GenerateTransactionHash(DateTime date, decimal amount, string description, short accountId)
+            => TransactionHashHelper.Generate(date, amount, description, accountId);
+
+        /// <summary>
+        /// Delega ao helper puro FaturaRules.CalcularFaturaMesAno.
+        /// Mantido como método para não quebrar os demais pontos do controller.
+        /// </summary>
+        private int? CalculateFaturaIfCredit(Models.Conta conta, DateTime dataMovimentacao)
+            => NorsaRo.API.Services.FaturaRules.CalcularFaturaMesAno(conta, dataMovimentacao);
+
+        /// <summary>
+        /// Período da fatura (AAAAMM): do dia seguinte ao fechamento do mês anterior
+        /// até o dia de fechamento do mês informado.
+        /// </summary>
+        private (DateTime Inicio, DateTime Fim) GetPeriodoFatura(int mesAno, int diaFechamento)
+        {
+            // mesAno is YYYYMM. 202403 gives year 2024 and month 3.
+            int ano = mesAno / 100;
+            int mes = mesAno % 100;
+            // The closing day is clamped to the month length. Closing day 30 in 202302 gives Feb
+            // 28.
+            int diaFim = Math.Min(diaFechamento, DateTime.DaysInMonth(ano, mes));
+
+            var fim = new DateTime(ano, mes, diaFim, 23, 59, 59);
+            // The start is the day after the same closing day one month earlier. AddMonths clamps
+            // as well: for 202403 with closing 31, the end is Mar 31 23:59:59, minus one month is
+            // Feb 29, and the start is Mar 1. With closing 10, the period is Feb 11 to Mar 10.
+            var inicio = fim.AddMonths(-1).AddDays(1);
+            // The start is reset to midnight. The end keeps 23:59:59, so both boundary days are
+            // fully included.
+            inicio = new DateTime(inicio.Year, inicio.Month, inicio.Day, 0, 0, 0);
+
+            return (inicio, fim);
+        }
+
+        /// <summary>
+        /// Soma despesas fixas mensais VIRTUAIS (não materializadas na tabela Movimentacaos)
+        /// que caem dentro do período da fatura dada. Usado para exibir no campo "valor"
+        /// do resumo da fatura o que é projetado mensalmente, antes de a despesa virar Movimentacao real.
+        /// </summary>
+        private async Task<decimal> SumVirtualFixedExpensesForInvoice(short usuarioId, short contaId, int mesAno, int fechamento)
+        {
+            // The period comes from FaturaRules.GetPeriodo, not the local GetPeriodoFatura.
+            var (inicioPeriodo, fimPeriodo) = NorsaRo.API.Services.FaturaRules.GetPeriodo(mesAno, fechamento);
+            var projection = new FixedExpenseProjectionService(_context);
+            var templates = await projection.GetTemplatesForFaturaPeriodAsync(usuarioId, contaId, inicioPeriodo, fimPeriodo);
+            // Each returned template adds its default value once. An empty result sums to 0.
+            return templates.Sum(t => t.ValorDefault);
+        }
+
+        // ============ ANEXO ============
+
+        /// <summary>
+        /// Retorna o anexo de uma movimentação
+        /// </summary>
+        /// <param name="id">ID da movimentação</param>
+        [HttpGet("{id}/Anexo")]
+        public async Task<IActionResult> GetAnexo(decimal id)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var movimentacao = await _context.Movimentacaos
+                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
+
+            if (movimentacao == null)
+            {
+                return NotFound(new { message = $"Movimentação {id} não encontrada" });
+            }
+
+            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                return Forbid();
+
+            if (movimentacao.MovimentacaoAnexo == null || movimentacao.MovimentacaoAnexo.Length == 0)
+            {
+                return NotFound(new { message = $"Movimentação {id} não possui anexo" });
+            }
+
+            // Attachments saved without a type or name fall back to a generic binary type and
+            // "anexo_{id}".
+            var contentType = movimentacao.MovimentacaoAnexoMimeType ?? "application/octet-stream";
+            var fileName = movimentacao.MovimentacaoAnexoNome ?? $"anexo_{id}";
+
+            return File(movimentacao.MovimentacaoAnexo, contentType, fileName);
+        }
+
+        /// <summary>
+        /// Faz upload/atualiza o anexo de uma movimentação
+        /// </summary>
+        /// <param name="id">ID da movimentação</param>
+        /// <param name="file">Arquivo a ser anexado</param>
+        [HttpPost("{id}/Anexo")]
+        public async Task<IActionResult> UploadAnexo(decimal id, IFormFile file)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            if (file == null || file.Length == 0)
+            {
+                return BadRequest(new { message = "Arquivo é obrigatório" });
+            }
+
+            // Validar tipos de arquivo permitidos
+            var allowedContentTypes = new[]
+            {
+                "image/jpeg",
+                "image/png",
+                "application/pdf"
+            };
+
+            // The check uses the content type the client declared, compared in lower case. The
+            // file bytes are not inspected.
+            if (!allowedContentTypes.Contains(file.ContentType.ToLower()))
+            {
+                return BadRequest(new { message = "Apenas arquivos JPEG, PNG ou PDF são permitidos" });
+            }
+
+            // Validar tamanho (máximo 10MB)
+            if (file.Length > 10 * 1024 * 1024)
+            {
+                return BadRequest(new { message = "Arquivo não pode ser maior que 10MB" });
+            }
+
+            // The ownership check runs after the size and type checks, so an invalid file is
+            // rejected before the entry is looked up.
+            var movimentacao = await _context.Movimentacaos
+                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
+
+            if (movimentacao == null)
+            {
+                return NotFound(new { message = $"Movimentação {id} não encontrada" });
+            }
+
+            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                return Forbid();
+
+            // Salvar arquivo
+            using (var stream = new MemoryStream())
+            {
+                // The whole file is buffered in memory and replaces any earlier attachment on the
+                // entry.
+                await file.CopyToAsync(stream);
+                movimentacao.MovimentacaoAnexo = stream.ToArray();
+            }
+
+            movimentacao.MovimentacaoAnexoNome = file.FileName;
+            // The original declared type is stored, not the lower-cased one used for the check.
+            movimentacao.MovimentacaoAnexoMimeType = file.ContentType;
+
+            await _context.SaveChangesWithDuplicateCheckAsync(usuarioId);
+
+            return Ok(new
+            {
+                message = "Anexo salvo com sucesso",
+                fileName = file.FileName,
+                fileSize = file.Length,
+                mimeType = file.ContentType
+            });
+        }
+
+        /// <summary>
+        /// Remove o anexo de uma movimentação
+        /// </summary>
+        /// <param name="id">ID da movimentação</param>
+        [HttpDelete("{id}/Anexo")]
+        public async Task<IActionResult> DeleteAnexo(decimal id)
+        {
+            var usuarioId = User.GetUsuarioId();
+            if (usuarioId <= 0) return Unauthorized();
+
+            var movimentacao = await _context.Movimentacaos
+                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
+
+            if (movimentacao == null)
+            {
+                return NotFound(new { message = $"Movimentação {id} não encontrada" });
+            }
+
+            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
+                return Forbid();
+
+            // Content, name and type are cleared together so the entry never keeps a partial
+            // attachment. Deleting when no attachment exists still returns success.
+            movimentacao.MovimentacaoAnexo = null;
+            movimentacao.MovimentacaoAnexoNome = null;
+            movimentacao.MovimentacaoAnexoMimeType = null;
+
+            await _context.SaveChangesWithDuplicateCheckAsync(usuarioId);
+
+            return Ok(new { message = "Anexo removido com sucesso" });
+        }
+    }
+}

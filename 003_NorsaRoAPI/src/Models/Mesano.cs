@@ -1,0 +1,13 @@
+namespace NorsaRo.API.Models;
+
+/// <summary>
+/// Month-year lookup row; MesanoOrdem gives the sort order.
+/// </summary>
+public class Mesano
+{
+    public int MesanoId { get; set; }
+
+    public string? MesanoValor { get; set; }
+
+    public int MesanoOrdem { get; set; }
+}
