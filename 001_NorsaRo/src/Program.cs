@@ -42,7 +42,7 @@ public class Program
             var keysXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(dpKeysBase64));
             dpBuilder.AddKeyManagementOptions(options =>
             {
-                options.XmlRepository = new NorsaRo.Web.Services.InMemoryXmlRepository(keysXml);
+                options.XmlRepository = new NorsaRo.API.Services.Security.InMemoryXmlRepository(keysXml);
             });
         }
         else if (DesktopEnvironment.IsDesktop(builder.Environment))

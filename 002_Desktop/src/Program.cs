@@ -86,7 +86,7 @@ class Program
                 return 2;
             }
 
-            if (licenca.Verdict == NorsaRo.Licensing.LicenseVerdict.Trial)
+            if (licenca.Verdict == NorsaRo.Licensing.LicenseVerdict.TrialActive)
                 Console.WriteLine($"[LICENSE] trial ativo, {licenca.TrialDaysLeft} dia(s) restante(s)");
 
             try

@@ -26,8 +26,6 @@ using NorsaRo.Web.Models;
 #nullable disable
 #nullable restore
 #line 3 "dotnet\src\NorsaRo.Web\Views\_ViewImports.cshtml"
-using NorsaRo.Web.Models.DesktopModels;
-
 #line default
 #line hidden
 #nullable disable
@@ -54,29 +52,21 @@ using NorsaRo.API.Data;
 #nullable disable
 #nullable restore
 #line 7 "dotnet\src\NorsaRo.Web\Views\_ViewImports.cshtml"
-using NorsaRo.API.Data.Models.Identity;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 8 "dotnet\src\NorsaRo.Web\Views\_ViewImports.cshtml"
-using NorsaRo.API.Licensing;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 9 "dotnet\src\NorsaRo.Web\Views\_ViewImports.cshtml"
-using NorsaRo.API.Licensing.Models;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 10 "dotnet\src\NorsaRo.Web\Views\_ViewImports.cshtml"
-using NorsaRo.Web.Extensions;
-
 #line default
 #line hidden
 #nullable disable

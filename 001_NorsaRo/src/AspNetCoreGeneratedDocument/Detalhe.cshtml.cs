@@ -25,8 +25,6 @@ using NorsaRo.API.Helpers;
     #nullable disable
     #nullable restore
 #line 3 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Helpers.Desktop;
-
 #line default
 #line hidden
     #nullable disable
@@ -39,29 +37,21 @@ using NorsaRo.API.Models;
     #nullable disable
     #nullable restore
 #line 5 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Models.Desktop;
-
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 6 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Repositories;
-
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 7 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Repositories.Desktop;
-
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 8 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Services.AI;
-
 #line default
 #line hidden
     #nullable disable
@@ -102,29 +92,23 @@ using NorsaRo.Web.Models.ViewModels;
     #nullable disable
     #nullable restore
 #line 14 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Services.AI;
-
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 15 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Services.Desktop;
-
 #line default
 #line hidden
     #nullable disable
     #nullable restore
 #line 16 "/Users/devuser/Documents/GitHub/MZSol1_Refactor-v1.0.7-Local/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using Google.Analytics.Data.V1Beta;
-
 #line default
 #line hidden
     #nullable disable
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Investimentos/Detalhe.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Views_Investimentos_Detalhe : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.Web.Models.DTOs.InvestmentItemDTO>
+    internal sealed class Views_Investimentos_Detalhe : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.API.Models.InvestmentItemDTO>
     #nullable disable
     {
         #line hidden
@@ -1868,7 +1852,7 @@ WriteAttributeValue("", 20450, Model.IOF.ToString("F2", System.Globalization.Cul
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; } = default!;
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.Web.Models.DTOs.InvestmentItemDTO> Html { get; private set; } = default!;
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.API.Models.InvestmentItemDTO> Html { get; private set; } = default!;
         #nullable disable
     }
 }

@@ -45,7 +45,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.Extensions.Localization;
     using Microsoft.Extensions.Logging;
     using NorsaRo;
-    using NorsaRo.API.Extensions;
     using NorsaRo.API.Middleware;
     using NorsaRo.API.Services;
     using NorsaRo.API.Services.Desktop;
@@ -61,9 +60,6 @@ namespace AspNetCoreGeneratedDocument
     using System.Text.Encodings.Web;
     using System.Text.Json;
     using System.Text.Json.Serialization;
-    using NorsaRo.Web.Extensions;
-    using NorsaRo.Web.Options;
-    
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Alertas/V2/Index.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     internal sealed class Views_Alertas_V2_Index : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<System.Collections.Generic.List<NorsaRo.Web.Controllers.AlertaViewModel>>

@@ -40,22 +40,16 @@ using NorsaRo.Web.Models.DTOs;
 #nullable disable
 #nullable restore
 #line 5 "/home/developer/Projetos/BackEnd/NorsaRo/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Models.Entities;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 6 "/home/developer/Projetos/BackEnd/NorsaRo/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Services.Interfaces;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 7 "/home/developer/Projetos/BackEnd/NorsaRo/src/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Extensions;
-
 #line default
 #line hidden
 #nullable disable

@@ -41,15 +41,11 @@ using NorsaRo.Web.Models.DTOs;
 #nullable disable
 #nullable restore
 #line (16,2)-(17,2) "Web/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Models.ENUMs;
-
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line (17,2)-(46,77) "Web/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.Models.Validators;
-
 #line default
 #line hidden
 #nullable disable

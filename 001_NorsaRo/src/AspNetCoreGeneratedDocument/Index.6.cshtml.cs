@@ -11,8 +11,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
     using Microsoft.AspNetCore.Razor.Runtime.TagHelpers;
     using global::NorsaRo.API.Services.Desktop;
-    using global::NorsaRo.Web.Views.Shared.Components;
-    
     #line default
     #line hidden
     #nullable restore
@@ -52,8 +50,6 @@ using NorsaRo.Web.Services;
 #nullable disable
 #nullable restore
 #line (9,2)-(62,58) "/Views/_EditionOnlyViewImports.cshtml"
-using NorsaRo.Web.Views.Shared.Components;
-
 #line default
 #line hidden
 #nullable disable
@@ -93,7 +89,7 @@ using NorsaRo.API.Helpers;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Dashboard/V2/Index.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Views_Dashboard_V2_Index : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.Web.Models.DTOs.DashboardSummaryDTO>
+    internal sealed class Views_Dashboard_V2_Index : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.API.Models.DTOs.DashboardSummaryDTO>
     #nullable disable
     {
         #line hidden
@@ -3503,7 +3499,7 @@ function dvvDismissOnboarding(){
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; } = default!;
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.Web.Models.DTOs.DashboardSummaryDTO> Html { get; private set; } = default!;
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.API.Models.DTOs.DashboardSummaryDTO> Html { get; private set; } = default!;
     }
 }
 #pragma warning restore 1591

@@ -27,7 +27,7 @@ namespace AspNetCoreGeneratedDocument
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorSourceChecksumAttribute(@"SHA1", @"b6b3af0f75e7ef7390295238f12dbb46aead5839", @"/Views/Dashboard/Index.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Dashboard/Index.cshtml")]
-    internal sealed class Views_Dashboard_Index : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.Web.Models.DTOs.DashboardSummaryDTO>
+    internal sealed class Views_Dashboard_Index : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.API.Models.DTOs.DashboardSummaryDTO>
     {
         #line hidden
         #pragma warning disable 0649
@@ -1561,7 +1561,7 @@ Write(Html.AntiForgeryToken());
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; } = default!;
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.Web.Models.DTOs.DashboardSummaryDTO> Html { get; private set; } = default!;
+        public Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.API.Models.DTOs.DashboardSummaryDTO> Html { get; private set; } = default!;
         #nullable disable
         private static readonly global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute __tagHelperAttribute_0 = new global::Microsoft.AspNetCore.Razor.TagHelpers.TagHelperAttribute("name", "_ScreenHelp", global::Microsoft.AspNetCore.Razor.TagHelpers.HtmlAttributeValueStyle.DoubleQuotes);
         #pragma warning restore 1591

@@ -16,15 +16,10 @@ namespace AspNetCoreGeneratedDocument
     using NorsaRo.Web;
     using NorsaRo.Web.Controllers;
     using NorsaRo.Web.Services;
-    using NorsaRo.Web.Services.Desktop;
     using NorsaRo.API.Services.Desktop;
     using NorsaRo.Web.Models;
-    using NorsaRo.Web.ViewModels;
-    using NorsaRo.Web.Dto.Request;
-    using NorsaRo.Web.Models.Analytics;
     using Microsoft.AspNetCore.Authorization;
     using Microsoft.AspNetCore.Http.Features;
-    using NorsaRo.Web.TagHelpers;
     #line default
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Compartilhamentos/Index.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]

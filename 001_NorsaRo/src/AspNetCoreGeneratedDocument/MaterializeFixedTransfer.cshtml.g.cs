@@ -33,7 +33,7 @@ namespace AspNetCoreGeneratedDocument
         public async override global::System.Threading.Tasks.Task ExecuteAsync()
         {
     ViewData["Title"] = "Materializar Transferência Fixa";
-    var template    = ViewBag.Template as NorsaRo.Web.Models.DTOs.FixedExpenseTemplateDTO;
+    var template    = ViewBag.Template as NorsaRo.API.Models.DTOs.FixedExpenseTemplateDTO;
     var contasList  = ViewBag.Contas as System.Collections.Generic.List<NorsaRo.Web.Models.DTOs.ContaDTO> 
                       ?? new System.Collections.Generic.List<NorsaRo.Web.Models.DTOs.ContaDTO>();
     var defaultData = (DateTime)(ViewBag.TargetDate ?? DateTime.Now);

@@ -9,8 +9,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
 #nullable restore
 #line (1,2)-(2,37) "/Users/devuser/Desktop/MoneyDesktop/storeapp/NorsaRo.Web/Views/_ViewImports.cshtml"
-using NorsaRo.Web.ViewModels.Catalog;
-
 #line default
 #line hidden
 #nullable disable

@@ -10,17 +10,11 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
 #nullable restore
     using NorsaRo.Web;
-    using NorsaRo.Web.Configuration;
-    using NorsaRo.Web.Filters;
     using NorsaRo.Web.Models;
-    using NorsaRo.Web.Models.Entities;
     using NorsaRo.Web.Services;
-    using NorsaRo.Web.Services.Desktop;
-    using NorsaRo.Web.Settings;
     using Microsoft.AspNetCore.Localization;
     using System.Net.Http;
     using Microsoft.Extensions.Configuration;
-    using NorsaRo.Web.Authorization;
     using NorsaRo.Web.Middleware;
 #nullable disable
     #nullable restore

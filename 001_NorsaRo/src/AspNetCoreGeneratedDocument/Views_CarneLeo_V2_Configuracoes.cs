@@ -18,7 +18,7 @@ namespace AspNetCoreGeneratedDocument
     /// </summary>
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/CarneLeo/V2/Configuracoes.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
-    internal sealed class Views_CarneLeo_V2_Configuracoes : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<List<CarneLeoConfigDTO>>
+    internal sealed class Views_CarneLeo_V2_Configuracoes : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<List<NorsaRo.API.Services.CarneLeoConfigDTO>>
     #nullable disable
     {
         /// <summary>
@@ -48,7 +48,7 @@ namespace AspNetCoreGeneratedDocument
         #nullable disable
         #nullable restore
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<List<CarneLeoConfigDTO>> Html { get; private set; } = default!;
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<List<NorsaRo.API.Services.CarneLeoConfigDTO>> Html { get; private set; } = default!;
         #nullable disable
         global::Microsoft.AspNetCore.Razor.Runtime.TagHelpers.TagHelperExecutionContext __tagHelperExecutionContext;
         global::Microsoft.AspNetCore.Razor.Runtime.TagHelpers.TagHelperRunner __tagHelperRunner = new global::Microsoft.AspNetCore.Razor.Runtime.TagHelpers.TagHelperRunner();

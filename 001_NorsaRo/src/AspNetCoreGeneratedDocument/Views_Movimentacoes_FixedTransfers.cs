@@ -888,17 +888,17 @@ WriteAttributeValue("", 21667, trfYearOut, 21667, 13, false);
             );
         }
         #pragma warning restore 1998
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public NorsaRo.API.Services.Desktop.IEditionService Edition { get; private set; } = default!;
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.ViewFeatures.IModelExpressionProvider ModelExpressionProvider { get; private set; } = default!;
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.IUrlHelper Url { get; private set; } = default!;
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.IViewComponentHelper Component { get; private set; } = default!;
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; } = default!;
-        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttributeAttribute]
+        [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<dynamic> Html { get; private set; } = default!;
     }
 }

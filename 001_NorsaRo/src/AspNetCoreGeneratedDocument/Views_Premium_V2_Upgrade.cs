@@ -13,9 +13,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
     using Microsoft.AspNetCore.Razor;
     using Microsoft.AspNetCore.Razor.Runtime.TagHelpers;
-    using NorsaRo.API.Misc;
-    using NorsaRo.API.ServicesDesktop;
-    using Google.Analytics.Data.V1Beta;
     using Microsoft.AspNetCore.Antiforgery;
     using Microsoft.AspNetCore.Authentication;
     using Microsoft.AspNetCore.Builder;
@@ -29,16 +26,11 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.Extensions.Http;
     using Microsoft.Extensions.Hosting;
     using NorsaRo.API.Services.Desktop;
-    using NorsaRo.API.Services.Shared;
-    using NorsaRo.API.StartupTasks;
     using OpenTelemetry.Resources;
     using OpenTelemetry.Trace;
     using NorsaRo.Web;
-    using NorsaRo.Web.Filters;
     using NorsaRo.Web.Middleware;
     using NorsaRo.Web.Services;
-    using NorsaRo.Web.Services.Desktop;
-
 #line default
 #line hidden
 #nullable restore

@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Mvc.Razor;
 using Microsoft.AspNetCore.Mvc.Razor.Internal;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using NorsaRo.Web;
-using NorsaRo.Web.ViewComponents;
 using NorsaRo.Web.Models;
 using NorsaRo.Web.Models.ViewModels;
 using NorsaRo.API.Services.Desktop;

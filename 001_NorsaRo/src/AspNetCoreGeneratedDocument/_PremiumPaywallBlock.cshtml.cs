@@ -18,8 +18,6 @@ using NorsaRo.API.Services.Desktop;
 #nullable disable
 #nullable restore
 #line 2 "/home/sybelix/APP_WEB/Web/Views/_ViewImports.cshtml"
-using NorsaRo.API.Services.Utils;
-
 #line default
 #line hidden
 #nullable disable

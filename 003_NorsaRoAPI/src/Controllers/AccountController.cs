@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Services;
-using NorsaRo.Data.Enums;
-using NorsaRo.Data.Models;
 using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers

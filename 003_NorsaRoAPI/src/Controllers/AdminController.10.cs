@@ -6,10 +6,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Google.Apis.AndroidPublisher.v3;
-using Google.Apis.AndroidPublisher.v3.Data;
 using Google.Apis.Auth.OAuth2;
-using NorsaRo.API.Auth;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
@@ -20,7 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Options;
-using NorsaRo.API.Services.Audit;
 
 namespace NorsaRo.API.Controllers
 {

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.Helpers;
-using NorsaRo.API.Hubs;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;

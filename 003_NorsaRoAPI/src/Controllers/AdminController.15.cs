@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
-using NorsaRo.API.Services.Auth;
 
 namespace NorsaRo.API.Controllers;
 

@@ -9,9 +9,6 @@ using NorsaRo.API.Models;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize(Roles = "Admin")]
     public partial class AdminController : ControllerBase
     {
         /// <summary>

@@ -11,9 +11,6 @@ using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize(Roles = "Admin")]
     public partial class AdminController : ControllerBase
     {
         [HttpPost("users/{id}/purge-data")]

@@ -10,9 +10,6 @@ using NorsaRo.API.Utils;
 
 namespace NorsaRo.API.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-[Authorize(Roles = "Admin")]
 public partial class AdminController(
     AppDbContext context,
     FirebaseService firebaseService,

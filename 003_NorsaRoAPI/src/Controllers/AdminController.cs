@@ -16,7 +16,7 @@ namespace NorsaRo.API.Controllers
     [Route("api/[controller]")]
     [ApiController]
     [Authorize(Roles = "Admin")]
-    public class AdminController : ControllerBase
+    public partial class AdminController : ControllerBase
     {
         private readonly AlvaVanContext _context;
         private readonly IEmailService _emailService;

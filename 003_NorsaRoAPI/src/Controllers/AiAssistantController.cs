@@ -14,6 +14,7 @@ using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
 using NorsaRo.API.Services.Conversao;
 using NorsaRo.API.Services.Desktop;
+using NorsaRo.API.Filters;
 
 namespace NorsaRo.API.Controllers
 {

@@ -162,7 +162,7 @@ public class AuthController : ControllerBase
     /// <summary>Autentica o usuário e devolve o token JWT. Retorna <c>Requires2FA=true</c> se o 2FA estiver habilitado.</summary>
     [HttpPost("login")]
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
-    public async Task<IActionResult> Login([FromBody] NorsaRo.API.Models.DTOs.AuthLoginRequest model)
+    public async Task<IActionResult> Login([FromBody] LoginModel model)
     {
         var user = await _context.Usuarios
             .FirstOrDefaultAsync(u => u.UsuarioEmail.Trim() == model.Email.Trim());
@@ -298,7 +298,7 @@ public class AuthController : ControllerBase
     /// <summary>Reativa uma conta encerrada com email + senha e loga de uma vez, devolvendo o token como o login normal.</summary>
     [HttpPost("reactivate")]
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
-    public async Task<IActionResult> ReactivateAccount([FromBody] NorsaRo.API.Models.DTOs.AuthLoginRequest model)
+    public async Task<IActionResult> ReactivateAccount([FromBody] LoginModel model)
     {
         var user = await _context.Usuarios
             .FirstOrDefaultAsync(u => u.UsuarioEmail.Trim() == model.Email.Trim());

@@ -8,7 +8,6 @@ using Google.Apis.Auth;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Google.Apis.AndroidPublisher.v3;
 using Google.Apis.Services;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
@@ -19,7 +18,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Transactions;
 using Microsoft.Data.SqlClient;
-using NorsaRo.API.Models.Dto;
 using System.Data;
 
 namespace NorsaRo.API.Controllers
@@ -38,7 +36,7 @@ namespace NorsaRo.API.Controllers
             var usuarioId = GetUsuarioId();               // quem fez pagar/reverter
 
             // Verifica permissão (titular ou usuário vinculado)
-            var owner = await ResolveCardOwnerAsync(usuarioId, ownerUsuarioId, contaId, requireWrite: true);
+            var owner = await ResolveCardOwnerAsync(usuarioId, ownerUsuarioId, contaId, forWrite: true);
             // ResolveCardOwnerAsync returns null when the caller is neither the card holder nor a
             // linked user with write access. From here on every query is scoped by ownerId, never
             // by the caller's id.

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
-using NorsaRo.API.Models.Scheduler;
 using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers

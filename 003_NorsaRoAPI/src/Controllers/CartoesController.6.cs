@@ -8,7 +8,6 @@ using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
 using NorsaRo.API.Services.Conversao;
-using NorsaRo.API.Services.Pluggy;
 
 namespace NorsaRo.API.Controllers;
 
@@ -36,7 +35,7 @@ public partial class CartoesController : ControllerBase
     [HttpGet("{contaId}/pluggy-insight")]
     [EnableRateLimiting("Api")]
     public async Task<ActionResult<CartaoInsightDTO>> GetPluggyInsight(
-        int contaId, [FromQuery] short? ownerUsuarioId = null)
+        short contaId, [FromQuery] short? ownerUsuarioId = null)
     {
         // The caller's id comes from the token; ownerUsuarioId is only a request, and
         // ResolveCardOwnerAsync decides whose card may be read, answering 403 when it yields null.

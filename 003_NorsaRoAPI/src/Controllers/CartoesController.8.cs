@@ -17,6 +17,7 @@ namespace NorsaRo.API.Controllers
         /// cost grows with cards times months.
         /// </summary>
         [HttpGet("dashboard")]
+        [HttpGet("Resumo")]
         public async Task<ActionResult<List<CartaoResumoDTO>>> GetDashboard()
         {
             var userIdToken = GetUsuarioId();

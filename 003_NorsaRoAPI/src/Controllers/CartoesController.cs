@@ -6,7 +6,6 @@ using NorsaRo.API.Data;
 using NorsaRo.API.Models;
 
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.API.Extensions;
 
 namespace NorsaRo.API.Controllers;
 
@@ -160,6 +159,7 @@ public partial class CartoesController : ControllerBase
         return total;
     }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetAccessibleOwnersAsync, Conta.ContaFatAtual/IsSharedWith, CallerScope); a cópia do modelo atual é GetDashboard (CartoesController.8.cs), que também atende Resumo
     [HttpGet("Resumo")]
     public async Task<ActionResult<List<CartaoResumoDTO>>> GetResumo()
     {
@@ -251,6 +251,7 @@ public partial class CartoesController : ControllerBase
 
         return resultado;
     }
+#endif
 
     [HttpGet("{contaId}/Faturas")]
     public async Task<ActionResult<List<FaturaResumoDTO>>> GetFaturas(short contaId, [FromQuery] short? ownerUsuarioId = null)
@@ -307,7 +308,7 @@ public partial class CartoesController : ControllerBase
                 valorFatura = totalRaw * -1;
 
                 var virtuals = await GetVirtualFixedExpenses(usuarioId, contaId, mesAno, diaFechamento, dataInicio, dataFim);
-                valorFatura += virtuals.Sum(v => v.MovimentacaoValor);
+                valorFatura -= virtuals.Sum(v => v.MovimentacaoValor);
             }
 
             // Unpaid months totalling zero or less are left out; paid months are always listed.
@@ -319,7 +320,7 @@ public partial class CartoesController : ControllerBase
                     MesAno = mesAno,
                     ValorTotal = valorFatura,
                     VencimentoPrevisto = Services.FaturaRules.CalcularPrevisaoVencimento(
-                        mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaDiavencto)),
+                        mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaVencimentoFatura)),
                     Paga = mesStatus?.Ccstatus == true || totalRaw > 0
                 });
             }
@@ -327,77 +328,6 @@ public partial class CartoesController : ControllerBase
 
         // The HashSet order is not fixed, so the results are sorted with the newest month first.
         return resultado.OrderByDescending(f => f.MesAno).ToList();
-    }
-
-    [HttpGet("{contaId}/Faturas/{mesAno}")]
-    public async Task<ActionResult<FaturaDetalheDTO>> GetFaturaDetalhe(short contaId, int mesAno, [FromQuery] short? ownerUsuarioId = null)
-    {
-        var me = GetUsuarioId();
-        if (me == 0) return Unauthorized();
-
-        var ownerParam = await ResolveCardOwnerAsync(me, ownerUsuarioId, contaId, forWrite: false);
-        if (ownerParam == null) return Forbid();
-        var usuarioId = ownerParam.Value;
-
-        var conta = await _context.Conta.FindAsync(contaId, usuarioId);
-        if (conta == null) return NotFound();
-
-        var diaFechamento = Services.FaturaRules.NormalizarFechamento(conta.ContaFechamentofatura);
-        var (dataInicio, dataFim) = GetPeriodoFatura(mesAno, diaFechamento);
-
-        // Logic to fetch transactions:
-        var movimentacoes = await _context.Movimentacaos
-            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && m.ContaId == contaId)
-            .Where(Services.FaturaRules.PertenceAFatura(mesAno, dataInicio, dataFim))
-            .Where(Services.FaturaRules.ComporFatura)
-            .OrderByDescending(m => m.MovimentacaoData)
-            .ToListAsync();
-
-        movimentacoes.ForEach(m => m.TrataDescricao());
-
-        // Form 99 with the card as destination marks payments into this card; each description is
-        // then given the name of the source account.
-        var paymentMovs = await _context.Movimentacaos
-            .Where(m =>
-                m.UsuarioId == usuarioId && !m.IsDeleted && m.ContaIdDestino == contaId &&
-                m.FormaPagtoId == 99 &&
-                string.Compare(m.MovimentacaoData.Value.ToString("yyyyMM"), mesAno.ToString("D6")) >= 0
-            )
-            .Join(_context.Conta, mov => mov.ContaId, c => (short?)c.ContaId,
-                  (mov, c) => new { Movimentacao = mov, Conta = c.ContaNome })
-            .Where(k => k.Conta != null)
-            .OrderBy(k => k.Movimentacao.MovimentacaoData)
-            .ToListAsync();
-
-        foreach (var paymentMov in paymentMovs)
-        {
-            if (paymentMov.Conta != null)
-            {
-                paymentMov.Movimentacao.MovimentacaoDescricao = $"{paymentMov.Movimentacao.MovimentacaoDescricao} | ORIGEM: {paymentMov.Conta}";
-                paymentMov.Movimentacao.TrataDescricao();
-            }
-        }
-
-        // Virtual fixed expenses from shared bills
-        var diaBase = Services.FaturaRules.NormalizarFechamento(conta.ContaFechamentofatura);
-        var virtuals = await GetVirtualFixedExpenses(
-            usuarioId, contaId, mesAno, diaBase, dataInicio, dataFim);
-
-        var status = await _context.ContaCreditos.FirstOrDefaultAsync(x =>
-            x.CcusuarioId == usuarioId && x.CccontaId == contaId && x.Ccmesano == mesAno);
-
-        return new FaturaDetalheDTO
-        {
-            ContaCartaoId = contaId,
-            MesAno = mesAno,
-            DataInicio = dataInicio,
-            DataFim = dataFim,
-            Paga = status?.Ccstatus == true,
-            ValorPagoStatus = status?.CcValorPagValor,
-            Transacoes = movimentacoes,
-            MovimentacoesPagto = paymentMovs.Select(p => p.Movimentacao).ToList(),
-            VirtualTransacoes = virtuals
-        };
     }
 
     [HttpPost("{contaId}/Faturas/{mesAno}/Reconcile")]
@@ -416,7 +346,7 @@ public partial class CartoesController : ControllerBase
 
         // The detail call performs the owner and read-role checks itself, so Forbid and other
         // non-NotFound results fall through with a null Value and are answered as NotFound.
-        var detalheResult = await GetFaturaDetalhe(contaId, mesAno, ownerUsuarioId);
+        var detalheResult = await GetDetalheFatura(contaId, mesAno, ownerUsuarioId);
         if (detalheResult.Result is NotFoundResult) return NotFound();
 
         var detalhe = detalheResult.Value;
@@ -593,6 +523,7 @@ public partial class CartoesController : ControllerBase
         }
     }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoReferencia); a cópia do modelo atual é RevertPagamento (POST revertpagamento, CartoesController.10.cs)
     [HttpPost("{contaId}/Faturas/{mesAno}/Reverter")]
     public async Task<IActionResult> ReverterFatura(short contaId, int mesAno, [FromQuery] short? ownerUsuarioId = null)
     {
@@ -654,7 +585,9 @@ public partial class CartoesController : ControllerBase
             return StatusCode(500, "Erro ao reverter: " + ex.Message);
         }
     }
+#endif
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (TenuraContas, ExpenseBillItems, MovimentacaoReferencia); a versão do modelo atual está em CartoesController.Virtuais.cs
     private async Task<List<MovimentacaoResponseDTO>> GetVirtualFixedExpenses(
         short usuarioId, short contaId, int mesAno, int fechamento, DateTime dataIni, DateTime dataFim)
     {
@@ -702,4 +635,5 @@ public partial class CartoesController : ControllerBase
         }
         return virtuals;
     }
+#endif
 }

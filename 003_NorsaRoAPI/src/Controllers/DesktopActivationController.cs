@@ -83,7 +83,7 @@ public class DesktopActivationController : ControllerBase
         };
 
         switch (status.Verdict) {
-            case LicenseVerdict.Valid:
+            case LicenseVerdict.Ok:
                 dto.Situacao = "licenciado";
                 dto.Titulo = "Licença ativa";
                 dto.Explicacao = "Este computador está licenciado. O aplicativo é seu para sempre — a data abaixo é até quando as atualizações estão incluídas, não uma validade de uso.";
@@ -94,7 +94,7 @@ public class DesktopActivationController : ControllerBase
                 dto.AtualizacoesAte = status.License?.UpdatesUntil;
                 dto.MaxDispositivos = status.License?.MaxDevices;
                 break;
-            case LicenseVerdict.Trial:
+            case LicenseVerdict.TrialActive:
                 dto.Situacao = "trial";
                 // Exactly one day left gets its own wording; zero or more than one uses the count.
                 dto.Titulo = status.TrialDaysLeft == 1
@@ -102,12 +102,12 @@ public class DesktopActivationController : ControllerBase
                     : $"Avaliação: {status.TrialDaysLeft} dias restantes";
                 dto.Explicacao = "Você está usando a avaliação gratuita, com todos os recursos liberados. Nada é cobrado automaticamente e não há cartão cadastrado.";
                 break;
-            case LicenseVerdict.TrialEnded:
+            case LicenseVerdict.TrialExpired:
                 dto.Situacao = "expirado";
                 dto.Titulo = "A avaliação terminou";
                 dto.Explicacao = "Seus dados continuam aqui, intactos. Para voltar a usar, ative uma licença.";
                 break;
-            case LicenseVerdict.BuildTooNew:
+            case LicenseVerdict.BuildNewerThanEntitlement:
                 dto.Situacao = "build_nova";
                 dto.Titulo = "Esta versão é mais nova que a sua janela de atualizações";
                 dto.Explicacao = "Sua licença continua válida: instale a última versão elegível, ou renove as atualizações para usar esta.";
@@ -372,7 +372,7 @@ public class DesktopActivationController : ControllerBase
 
         // Licença válida e licença cuja janela de atualizações não cobre esta build: ambas
         // assinadas e íntegras, ambas são gravadas como a licença deste computador.
-        if (chave.Verdict is LicenseVerdict.Valid or LicenseVerdict.BuildTooNew) {
+        if (chave.Verdict is LicenseVerdict.Ok or LicenseVerdict.BuildNewerThanEntitlement) {
             // The trimmed text is what gets written, the same text that was validated.
             System.IO.File.WriteAllText(CaminhoLicenca, texto.Trim());
             _logger.LogInformation("[LICENSE] licença gravada ({Verdict})", chave.Verdict);

@@ -308,8 +308,8 @@ public class DesktopDiagnosticsController : ControllerBase
             // Writing and deleting a real file is the only check that covers ACLs and read-only
             // media; any exception means not writable.
             var probe = Path.Combine(dir, ".diag-write-test");
-            File.WriteAllText(probe, "1");
-            File.Delete(probe);
+            System.IO.File.WriteAllText(probe, "1");
+            System.IO.File.Delete(probe);
             return true;
         }
         catch { return false; }

@@ -254,7 +254,7 @@ public class ExportController : ControllerBase
     /// </summary>
     [HttpPost("request")]
     [EnableRateLimiting("export")]
-    public async Task<IActionResult> RequestFullExport([FromBody] NorsaRo.API.Models.DTOs.ExportRequestDTO request, CancellationToken ct)
+    public async Task<IActionResult> RequestFullExport([FromBody] ExportRequestDTO request, CancellationToken ct)
     {
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0)
@@ -269,8 +269,8 @@ public class ExportController : ControllerBase
             usuarioId: usuarioId,
             escopo: "COMPLETO",
             formato: "CSV",
-            dataInicio: request?.DataInicio,
-            dataFim: request?.DataFim,
+            periodoInicio: request?.DataInicio,
+            periodoFim: request?.DataFim,
             stepUpMetodo: resultado.Metodo,
             ip: IpDoCliente(),
             userAgent: UserAgentDoCliente(),
@@ -377,7 +377,7 @@ public class ExportController : ControllerBase
     }
 
     [HttpGet("monthly-report")]
-    public async Task<ActionResult<NorsaRo.API.Models.DTOs.MonthlyReportExportDTO>> ExportMonthlyReport(
+    public async Task<ActionResult<MonthlyReportExportDTO>> ExportMonthlyReport(
         [FromQuery] int? ano,
         [FromQuery] int? mes)
     {
@@ -424,7 +424,7 @@ public class ExportController : ControllerBase
         var categorias = movimentacoesMes
             .Where(m => m.MovimentacaoValor < 0)
             .GroupBy(m => new { m.CategoriaId, CategoriaDes = m.Categoria?.CategoriaDes })
-            .Select(g => new NorsaRo.API.Models.DTOs.ReportCategoryDTO
+            .Select(g => new ReportCategoryDTO
             {
                 CategoriaId = g.Key.CategoriaId ?? 0,
                 CategoriaNome = g.Key.CategoriaDes ?? "Sem Categoria",
@@ -437,7 +437,7 @@ public class ExportController : ControllerBase
 
         // Saldo de todas as contas do usuário (não só do mês)
         var contas = await _context.Conta.Where(c => c.UsuarioId == usuarioId).ToListAsync();
-        var saldos = new List<NorsaRo.API.Models.DTOs.ReportAccountBalanceDTO>();
+        var saldos = new List<ReportAccountBalanceDTO>();
         foreach (var conta in contas)
         {
             decimal saldo;
@@ -460,7 +460,7 @@ public class ExportController : ControllerBase
                 saldo = conta.ContaSaldoInicial + somaTransacoes;
             }
 
-            saldos.Add(new NorsaRo.API.Models.DTOs.ReportAccountBalanceDTO
+            saldos.Add(new ReportAccountBalanceDTO
             {
                 ContaId = conta.ContaId,
                 ContaNome = conta.ContaDes,
@@ -472,7 +472,7 @@ public class ExportController : ControllerBase
         // Timeline diária (exclui transferências e ajustes de saldo)
         var timeline = movimentacoesMes
             .GroupBy(m => m.MovimentacaoData.Date)
-            .Select(g => new NorsaRo.API.Models.DTOs.ReportDailyDTO
+            .Select(g => new ReportDailyDTO
             {
                 Data = g.Key,
                 Entradas = g.Where(m => m.MovimentacaoValor > 0).Sum(m => m.MovimentacaoValor),
@@ -483,7 +483,7 @@ public class ExportController : ControllerBase
             .ToList();
 
         // Transações (para gráfico de Income vs Expenses e resumo)
-        var transacoes = movimentacoesMes.Select(m => new NorsaRo.API.Models.DTOs.ReportTransactionDTO
+        var transacoes = movimentacoesMes.Select(m => new ReportTransactionDTO
         {
             Data = m.MovimentacaoData,
             Descricao = m.MovimentacaoDesc,
@@ -500,7 +500,7 @@ public class ExportController : ControllerBase
         // capitalised, for example "março 2024" becomes "Março 2024".
         mesNome = char.ToUpper(mesNome[0]) + mesNome[1..];
 
-        return new NorsaRo.API.Models.DTOs.MonthlyReportExportDTO
+        return new MonthlyReportExportDTO
         {
             Titulo = $"Relatório Mensal — {mesNome}",
             Ano = dataRef.Year,

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using NorsaRo.API.Attributes;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models;
 using NorsaRo.API.Services;

@@ -1,7 +1,5 @@
-using LibraryNorsaRo.Views.DTO;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using NorsaRo.API.Services.Interfaces;
 
 namespace NorsaRo.API.Controllers;
 

@@ -449,14 +449,14 @@ namespace NorsaRo.API.Controllers
                          ?? await _perfis.DetectarAsync(extensao, cabecalhos, ct);
 
             var formato = extensao.TrimStart('.');
-            var plano = _analyzer.Analisar(abas, formato, perfil);
+            var planoPlanilha = _analyzer.Analisar(abas, formato, perfil);
 
             // The refiner replaces the plan only when it says refinement is needed; otherwise the
             // analyzer's plan is returned as is.
-            if (_refiner.DeveRefinar(plano))
-                plano = await _refiner.RefinarAsync(plano, abas, ct);
+            if (_refiner.DeveRefinar(planoPlanilha))
+                planoPlanilha = await _refiner.RefinarAsync(planoPlanilha, abas, ct);
 
-            return plano;
+            return planoPlanilha;
         }
 
         // ============================================================

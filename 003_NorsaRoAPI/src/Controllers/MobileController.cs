@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Models;
-using NorsaRo.API.Middlewares;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 

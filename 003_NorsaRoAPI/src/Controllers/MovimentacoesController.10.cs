@@ -9,17 +9,11 @@ using Microsoft.Extensions.Logging;
 using NorsaRo.API.Helpers;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
-using NorsaRo.API.Models.Query;
-using NorsaRo.API.Models.Request;
 using NorsaRo.API.Services;
 using NorsaRo.API.Services.SharedAccount;
-using NorsaRo.API.Services.Processamento;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize]
     public partial class MovimentacoesController : ControllerBase
     {
         /// <summary>

@@ -9,9 +9,6 @@ using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize]
     public partial class MovimentacoesController : ControllerBase
     {
         /// <summary>

@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.API.Auth;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
@@ -58,7 +57,7 @@ namespace NorsaRo.API.Controllers
                         .ToListAsync();
 
                     // Filtra candidates por conta compartilhada (movConta = ContaId)
-                    movimentacao = allCandidates.FirstOrDefault(m => sharedKeys.Contains((long) m.UsuarioId * 100000L + (long) m.MovimentacaoConta));
+                    movimentacao = allCandidates.FirstOrDefault(m => sharedKeys.Contains((long) m.UsuarioId * 100000L + (long) (m.ContaId ?? 0)));
                 }
             }
 

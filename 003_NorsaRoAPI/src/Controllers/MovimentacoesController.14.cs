@@ -12,15 +12,13 @@ using NorsaRo.API.Services.SharedAccount;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize]
     public partial class MovimentacoesController : ControllerBase
     {
         // POST /api/movimentacoes/materialize-fixed
         // Cria uma instância real de um template de despesa fixa (MovimentacaoDespfixa=true)
         // em data alvo informada, ou devolve a existente se já fora materializada.
         [HttpPost("materialize-fixed")]
+        [HttpPost("MaterializeFixedExpense")]
         public async Task<ActionResult<Movimentacao>> MaterializeFixedExpense(MaterializeFixedExpenseDTO dto)
         {
             var usuarioId = GetUsuarioId();

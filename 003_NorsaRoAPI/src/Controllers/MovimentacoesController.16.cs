@@ -13,9 +13,6 @@ using System.IO.Compression;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize]
     public partial class MovimentacoesController : ControllerBase
     {
         /// <summary>
@@ -341,7 +338,7 @@ namespace NorsaRo.API.Controllers
             }
 
             // CICLO 5: autoria + atualização (audit trail PF/PJ).
-            try { await StampAutoriaAsync(usuarioId, movimentacaoId, callerUsuarioId, updated: true); }
+            try { await StampAutoriaAsync(usuarioId, movimentacaoId, callerUsuarioId, isUpdate: true); }
             catch (Exception ex) { _logger.LogWarning(ex, "StampAutoria (update) falhou (não-fatal)."); }
 
             return NoContent();

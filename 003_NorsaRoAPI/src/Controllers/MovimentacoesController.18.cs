@@ -12,6 +12,7 @@ namespace NorsaRo.API.Controllers
 {
     public partial class MovimentacoesController : ControllerBase
     {
+        [HttpPut("Transferencia/{id}")]
         public async Task<IActionResult> UpdateTransferencia(int id, [FromBody] UpdateTransferenciaDTO dto)
         {
             var userIdClaim = User.Claims.FirstOrDefault(c => new[] { "UsuarioId", "sub" }.Contains(c.Type));

@@ -2,13 +2,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using NorsaRo.API.Contracts;
-using NorsaRo.API.Exceptions;
 using NorsaRo.API.Helpers;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
-using NorsaRo.API.Services.Recurrence;
 using NorsaRo.API.Services.SharedAccount;
 
 namespace NorsaRo.API.Controllers
@@ -17,6 +14,7 @@ namespace NorsaRo.API.Controllers
     {
         // ============ DESPESAS FIXAS ============
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoFixas, MovimentacaoSituacao/BaixadoPor/BaixadoEm, AccessScope, User.GetUsuarioId); fica fora do build
         /// <summary>
         /// Dá baixa (Situacao = 2) em uma movimentação. Se o id for de uma despesa fixa
         /// virtual, materializa a despesa antes e dispara reprojeção das ocorrências seguintes.
@@ -219,6 +217,7 @@ namespace NorsaRo.API.Controllers
 
             return Ok(new { movimentacao.MovimentacaoId, movimentacao.Situacao });
         }
+#endif
 
         /// <summary>
         /// Matches on owner and id only. Soft-deleted rows still count as existing.
@@ -353,6 +352,7 @@ namespace NorsaRo.API.Controllers
 
         // ============ RELATED ============
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetSharedAccountsAsync, MovimentacaoTrfContaDestino/CriadoEm/BaixadoEm); fica fora do build
         /// <summary>
         /// Obtém movimentações relacionadas (mesmo agrupamento)
         /// </summary>
@@ -475,6 +475,7 @@ namespace NorsaRo.API.Controllers
 
             return responses;
         }
+#endif
 
         /// <summary>
         /// Gera o hash de identificação de uma transação
@@ -531,144 +532,5 @@ namespace NorsaRo.API.Controllers
 
         // ============ ANEXO ============
 
-        /// <summary>
-        /// Retorna o anexo de uma movimentação
-        /// </summary>
-        /// <param name="id">ID da movimentação</param>
-        [HttpGet("{id}/Anexo")]
-        public async Task<IActionResult> GetAnexo(decimal id)
-        {
-            var usuarioId = User.GetUsuarioId();
-            if (usuarioId <= 0) return Unauthorized();
-
-            var movimentacao = await _context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
-
-            if (movimentacao == null)
-            {
-                return NotFound(new { message = $"Movimentação {id} não encontrada" });
-            }
-
-            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
-                return Forbid();
-
-            if (movimentacao.MovimentacaoAnexo == null || movimentacao.MovimentacaoAnexo.Length == 0)
-            {
-                return NotFound(new { message = $"Movimentação {id} não possui anexo" });
-            }
-
-            // Attachments saved without a type or name fall back to a generic binary type and
-            // "anexo_{id}".
-            var contentType = movimentacao.MovimentacaoAnexoMimeType ?? "application/octet-stream";
-            var fileName = movimentacao.MovimentacaoAnexoNome ?? $"anexo_{id}";
-
-            return File(movimentacao.MovimentacaoAnexo, contentType, fileName);
-        }
-
-        /// <summary>
-        /// Faz upload/atualiza o anexo de uma movimentação
-        /// </summary>
-        /// <param name="id">ID da movimentação</param>
-        /// <param name="file">Arquivo a ser anexado</param>
-        [HttpPost("{id}/Anexo")]
-        public async Task<IActionResult> UploadAnexo(decimal id, IFormFile file)
-        {
-            var usuarioId = User.GetUsuarioId();
-            if (usuarioId <= 0) return Unauthorized();
-
-            if (file == null || file.Length == 0)
-            {
-                return BadRequest(new { message = "Arquivo é obrigatório" });
-            }
-
-            // Validar tipos de arquivo permitidos
-            var allowedContentTypes = new[]
-            {
-                "image/jpeg",
-                "image/png",
-                "application/pdf"
-            };
-
-            // The check uses the content type the client declared, compared in lower case. The
-            // file bytes are not inspected.
-            if (!allowedContentTypes.Contains(file.ContentType.ToLower()))
-            {
-                return BadRequest(new { message = "Apenas arquivos JPEG, PNG ou PDF são permitidos" });
-            }
-
-            // Validar tamanho (máximo 10MB)
-            if (file.Length > 10 * 1024 * 1024)
-            {
-                return BadRequest(new { message = "Arquivo não pode ser maior que 10MB" });
-            }
-
-            // The ownership check runs after the size and type checks, so an invalid file is
-            // rejected before the entry is looked up.
-            var movimentacao = await _context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
-
-            if (movimentacao == null)
-            {
-                return NotFound(new { message = $"Movimentação {id} não encontrada" });
-            }
-
-            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
-                return Forbid();
-
-            // Salvar arquivo
-            using (var stream = new MemoryStream())
-            {
-                // The whole file is buffered in memory and replaces any earlier attachment on the
-                // entry.
-                await file.CopyToAsync(stream);
-                movimentacao.MovimentacaoAnexo = stream.ToArray();
-            }
-
-            movimentacao.MovimentacaoAnexoNome = file.FileName;
-            // The original declared type is stored, not the lower-cased one used for the check.
-            movimentacao.MovimentacaoAnexoMimeType = file.ContentType;
-
-            await _context.SaveChangesWithDuplicateCheckAsync(usuarioId);
-
-            return Ok(new
-            {
-                message = "Anexo salvo com sucesso",
-                fileName = file.FileName,
-                fileSize = file.Length,
-                mimeType = file.ContentType
-            });
-        }
-
-        /// <summary>
-        /// Remove o anexo de uma movimentação
-        /// </summary>
-        /// <param name="id">ID da movimentação</param>
-        [HttpDelete("{id}/Anexo")]
-        public async Task<IActionResult> DeleteAnexo(decimal id)
-        {
-            var usuarioId = User.GetUsuarioId();
-            if (usuarioId <= 0) return Unauthorized();
-
-            var movimentacao = await _context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.MovimentacaoId == id);
-
-            if (movimentacao == null)
-            {
-                return NotFound(new { message = $"Movimentação {id} não encontrada" });
-            }
-
-            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
-                return Forbid();
-
-            // Content, name and type are cleared together so the entry never keeps a partial
-            // attachment. Deleting when no attachment exists still returns success.
-            movimentacao.MovimentacaoAnexo = null;
-            movimentacao.MovimentacaoAnexoNome = null;
-            movimentacao.MovimentacaoAnexoMimeType = null;
-
-            await _context.SaveChangesWithDuplicateCheckAsync(usuarioId);
-
-            return Ok(new { message = "Anexo removido com sucesso" });
-        }
     }
 }

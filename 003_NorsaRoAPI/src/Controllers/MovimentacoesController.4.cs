@@ -11,16 +11,11 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
-using NorsaRo.API.Models.DSO;
-using NorsaRo.API.Models.DSO.Materializa;
 using NorsaRo.API.Models.DTOs;
 using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers
 {
-    [Route("api/[controller]")]
-    [ApiController]
-    [Authorize]
     public partial class MovimentacoesController : ControllerBase
     {
         /// <summary>

@@ -7,11 +7,7 @@ using Microsoft.Extensions.Logging;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models;
 using NorsaRo.API.Services;
-using NorsaRo.API.Services.Import.CsvImport;
-using NorsaRo.API.Services.Import.OfxImport;
-using NorsaRo.API.Services.Pluggy;
 using NorsaRo.API.Services.SharedAccount;
-using static NorsaRo.API.Services.Import.ImportConstants;
 
 namespace NorsaRo.API.Controllers
 {

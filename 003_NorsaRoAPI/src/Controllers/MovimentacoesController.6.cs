@@ -4,13 +4,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models;
-using NorsaRo.API.Services.CategorizacaoOrigemEtapa;
-using NorsaRo.API.Services.Context;
-using NorsaRo.API.Services.Telemetry;
 using NorsaRo.API.Services.Telemetry.Attributes;
-using NorsaRo.API.Services.Transactions;
 using NorsaRo.API.Services.SharedAccount;
-using NorsaRo.API.Services.TenantAudit;
 
 namespace NorsaRo.API.Controllers;
 

@@ -1,10 +1,6 @@
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
-using NorsaRo.API.Swagger;
-using NorsaRo.API.Services.Minio;
 using NorsaRo.API.Services.SharedAccount;
-using NorsaRo.API.Security;
-using NorsaRo.API.Models.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -18,6 +14,7 @@ namespace NorsaRo.API.Controllers
 {
     public partial class MovimentacoesController : ControllerBase
     {
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (Carteiras, MovimentacaoDataVencimento, StatusLancamento, ProcessarLinha/DynamicCsvWriter ausentes); fica fora do build
         [HttpPost("exportar")]
         public async Task<IActionResult> Exportar([FromQuery] int ano)
         {
@@ -251,6 +248,7 @@ namespace NorsaRo.API.Controllers
                 erros = logErros
             });
         }
+#endif
 
         [HttpGet("{id}/anexo")]
         public async Task<IActionResult> ObterAnexo(decimal id)

@@ -11,9 +11,6 @@ using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers;
 
-[Authorize]
-[ApiController]
-[Route("api/[controller]")]
 public partial class PluggyController : ControllerBase
 {
     // Admin endpoint: fills PluggyConnectorId/BancoId on a connection that is missing them.
@@ -109,82 +106,5 @@ public partial class PluggyController : ControllerBase
         return Ok(new AdminActionResultDTO {
             Success = true, Detail = detail, Data = data
         });
-    }
-
-    [HttpPost("cleanup-expired")]
-    [Authorize]
-    public async Task<IActionResult> CleanupExpired(
-        [FromBody] PluggyCleanupExpiredDTO? request,
-        [FromServices] IPluggyConnectionCleaner cleaner,
-        CancellationToken ct)
-    {
-        var callerId = GetUsuarioId();
-        var roleClaims = User.Claims.Where(c => c.Type == "role").Select(c => c.Value).ToList();
-        Console.WriteLine($"🧹 [cleanup-expired] caller={callerId} email={User.FindFirst(ClaimTypes.Email)?.Value ?? "(no-email)"} userIdBody={request?.UserId} roles=[{string.Join(",", roleClaims)}] reason={request?.Reason ?? "(none)"}");
-
-        // The caller may purge connections only for itself, unless it is an admin.
-        if (request != null)
-        {
-            var isSelf = request.UserId == callerId;
-            var isAdmin = User.Claims.Any(c => c.Type == "role" && c.Value == "ADMIN");
-
-            if (!isSelf && !isAdmin)
-            {
-                Console.WriteLine($"❌ [cleanup-expired] BLOCKED caller={callerId} not admin and userIdBody={request.UserId} != callerId. roles=[{string.Join(",", roleClaims)}]");
-                return StatusCode(StatusCodes.Status403Forbidden, new { success = false, detail = "Not authorized to delete connections for this user" });
-            }
-        }
-
-        var result = await cleaner.CleanupExpiredAsync(request?.UserId, request?.Reason, ct);
-        Console.WriteLine($"✅ [cleanup-expired] OK userId={result.UserId} itemsDeleted={result.ItemsDeleted} transactionsDeleted={result.TransactionsDeleted} bills={result.TrialConnectionsBilled} detail={result.Detail}");
-
-        return Ok(new
-        {
-            success = result.Success,
-            userId = result.UserId,
-            itemsDeleted = result.ItemsDeleted,
-            transactionsDeleted = result.TransactionsDeleted,
-            trialConnectionsBilled = result.TrialConnectionsBilled,
-            detail = result.Detail,
-            errorAt = result.ErrorAt,
-            errorName = result.ErrorName,
-            errorMessage = result.ErrorMessage
-        });
-    }
-
-    private sealed partial class UsuarioResumoProjecao
-    {
-        internal le<short, string, bool, string, string, string, short?, string, bool?, DateTime?, int?, DateTime?, bool, int, bool, bool, int, DateTime?, int, int, int>
-            Projetar(kx<short, int, DateTime?> u)
-        {
-            Entitlements entitlements = ents[u.UsuarioId];
-            licencaPorUsuario.TryGetValue(u.UsuarioId, out var licenca);
-            string situacao = (entitlements.IsPremiumPago ? "PAGANTE" : (entitlements.IsTrial ? "TESTE" : "SEM DIREITO"));
-            return new le<short, string, bool, string, string, string, short?, string, bool?, DateTime?, int?, DateTime?, bool, int, bool, bool, int, DateTime?, int, int, int>(
-                u.UsuarioId,
-                userNames.GetValueOrDefault(u.UsuarioId, "?"),
-                entitlements.IsPremiumPago,
-                situacao,
-                entitlements.PlanoNome,
-                licenca?.BillNombre.Trim(),
-                licenca?.PeriodMonths,
-                licenca?.Provider,
-                licenca?.AutoRenew,
-                entitlements.AssinaturaExpiraEm,
-                entitlements.TrialDiasRestantes,
-                entitlements.TrialEndsAt,
-                entitlements.TrialExpirado,
-                entitlements.OpenFinanceMax,
-                entitlements.OpenFinanceMax > 0 && u.ConnectionCount >= entitlements.OpenFinanceMax,
-                u.ConnectionCount > entitlements.OpenFinanceMax,
-                u.ConnectionCount,
-                u.LastSync,
-                txCounts.Where(t => t.UsuarioId == u.UsuarioId && t.Status == "PENDING")
-                    .Sum(t => t.Count),
-                txCounts.Where(t => t.UsuarioId == u.UsuarioId && t.Status == "ACCEPTED")
-                    .Sum(t => t.Count),
-                txCounts.Where(t => t.UsuarioId == u.UsuarioId && t.Status == "DISCARDED")
-                    .Sum(t => t.Count));
-        }
     }
 }

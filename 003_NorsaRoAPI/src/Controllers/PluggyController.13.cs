@@ -1,9 +1,7 @@
 using NorsaRo.API.Data;
 using NorsaRo.API.DTOs;
 using NorsaRo.API.Models;
-using NorsaRo.API.Models.Subscription;
 using NorsaRo.API.Services.Conversao;
-using NorsaRo.API.Services.OpenFinance;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -14,9 +12,6 @@ namespace NorsaRo.API.Controllers;
 /// <summary>
 /// Pluggy Open Finance API integration for Brazilian bank data synchronization
 /// </summary>
-[ApiController]
-[Route("api/[controller]")]
-[Authorize]
 public partial class PluggyController : ControllerBase
 {
     /// <summary>

@@ -9,9 +9,6 @@ using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers
 {
-    [ApiController]
-    [Route("api/[controller]")]
-    [Authorize]
     public partial class PluggyController : ControllerBase
     {
         /// <summary>

@@ -16,14 +16,14 @@ namespace NorsaRo.API.Controllers
         /// (false, code) before anything is added or saved. On success it returns the new Conta and
         /// the count from the 90-day import.
         /// </summary>
-        private async Task<(bool power, string? errorCode, Conta? createdConta, int importada90Dias)> AutoCreateContaFromMappingAsync(
-            short usuarioId,
+        private async Task<(bool power, string? errorCode, Conta? createdConta, int importada90Dias)> AutoCreateAccountInternalAsync(
             NorsaRo.API.Models.PluggyAccountMapping mapping,
-            string accessType,
-            PluggyLimitsConfig limits,
-            bool isPremium,
+            short usuarioId,
             short bancoId,
-            string bancoNome)
+            string bancoNome,
+            bool isPremium,
+            string accessType,
+            PluggyLimitsConfig limits)
         {
             // 1️⃣ Map Pluggy account type → ContaTipo
             string contaTipo;

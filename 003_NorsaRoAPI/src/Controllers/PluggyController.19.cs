@@ -1,7 +1,6 @@
 using NorsaRo.API.DTOs;
 using NorsaRo.API.Helpers;
 using NorsaRo.API.Models;
-using NorsaRo.API.Services.Pluggy;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -15,6 +14,7 @@ public partial class PluggyController : ControllerBase
     /// Confirms a pending Pluggy transaction, creating a Movimentacao with all user-selected fields.
     /// </summary>
     [HttpPost("confirm-transaction")]
+    [HttpPost("confirm")]
     public async Task<IActionResult> ConfirmTransaction([FromBody] ConfirmPluggyTransactionDTO request)
     {
         var usuarioId = GetUsuarioId();

@@ -332,7 +332,7 @@ public partial class PluggyController : ControllerBase
                                          c.UsuarioId == usuarioId && c.Status == "ACTIVE");
             if (conn == null) return NotFound();
 
-            var imported = await SyncTransactionsForConnectionAsync(conn);
+            var imported = await SyncTransactionsInternalAsync(conn);
 
             // Auto-confirm default: forcar sync deve
             // terminar com categorias prontas, nao com nomes brutos esperando revisao.
@@ -370,12 +370,12 @@ public partial class PluggyController : ControllerBase
                 // The details JSON is built by interpolation; this works because every value
                 // inserted is numeric.
                 await _audit.LogBatchAsync(
-                    origem: "PLUGGY",
-                    acao: "FORCE_SYNC",
+                    source: "PLUGGY",
+                    operation: "FORCE_SYNC",
                     usuarioId: usuarioId,
-                    itensProcessados: imported,
+                    itemCount: imported,
                     status: "OK",
-                    detalhesJson: $"{{\"connId\":{request.PluggyConnectionId},\"imported\":{imported},\"autoConfirmed\":{autoConfirmed}}}");
+                    detailJson: $"{{\"connId\":{request.PluggyConnectionId},\"imported\":{imported},\"autoConfirmed\":{autoConfirmed}}}");
             }
 
             return Ok(new { success = true, imported, autoConfirmed });
@@ -386,13 +386,13 @@ public partial class PluggyController : ControllerBase
             if (_audit.IsEnabled)
             {
                 await _audit.LogErrorAsync(
-                    origem: "PLUGGY",
-                    acao: "FORCE_SYNC",
-                    exception: ex,
+                    source: "PLUGGY",
+                    operation: "FORCE_SYNC",
+                    ex: ex,
                     usuarioId: usuarioId,
-                    entidadeTipo: "PluggyConnection",
-                    entidadeId: request?.PluggyConnectionId,
-                    detalhesJson: $"{{\"connId\":{request?.PluggyConnectionId}}}");
+                    entityType: "PluggyConnection",
+                    entityId: request?.PluggyConnectionId,
+                    detailJson: $"{{\"connId\":{request?.PluggyConnectionId}}}");
             }
             return StatusCode(500, "Erro ao sincronizar");
         }
@@ -506,11 +506,11 @@ public partial class PluggyController : ControllerBase
                     clientUserAgent = Request.Headers.UserAgent.ToString(),
                 });
                 await _audit.LogWarnAsync(
-                    origem: "PLUGGY",
-                    acao: "CLIENT_SYNC_FALLBACK",
-                    mensagem: request?.Message ?? "client reported sync issue",
+                    source: "PLUGGY",
+                    operation: "CLIENT_SYNC_FALLBACK",
+                    message: request?.Message ?? "client reported sync issue",
                     usuarioId: usuarioId,
-                    detalhesJson: detalhes);
+                    detailJson: detalhes);
             }
         }
         catch (Exception ex)

@@ -16,9 +16,6 @@ using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers;
 
-[ApiController]
-[Authorize]
-[Route("api/[controller]")]
 public partial class PluggyController : ControllerBase
 {
     /// <summary>

@@ -9,9 +9,6 @@ using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers;
 
-[Authorize]
-[ApiController]
-[Route("api/[controller]")]
 public partial class PluggyController : ControllerBase
 {
     [HttpGet("find-match")]

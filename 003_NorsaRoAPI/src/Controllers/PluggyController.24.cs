@@ -116,8 +116,8 @@ namespace NorsaRo.API.Controllers
             // two counts always sum to contaTiposAll.Count.
             int connectedCC = contaTiposAll.Count(t => t?.Trim() == "R");
             int connectedBank = contaTiposAll.Count(t => t?.Trim() != "R");
-            int limitCC = TetoEfetivo(isFreePlan ? limits.CcFree : limits.CcPremium, defaultValue: 1, isFreePlan);
-            int limitBank = TetoEfetivo(isFreePlan ? limits.BankFree : limits.BankPremium, defaultValue: 2, isFreePlan);
+            int limitCC = TetoEfetivo(isFreePlan ? limits.CcFree : limits.CcPremium, tetoEstrutural: 1, isFreePlan);
+            int limitBank = TetoEfetivo(isFreePlan ? limits.BankFree : limits.BankPremium, tetoEstrutural: 2, isFreePlan);
 
             // Only unlinked mappings (ContaId null or 0) can be blocked; already-linked ones
             // always pass through without a Bloqueio, even when the user is over the limit.

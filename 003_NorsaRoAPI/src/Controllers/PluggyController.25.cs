@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NorsaRo.API.DTOs;
-using NorsaRo.API.Helper;
 using NorsaRo.API.Models;
 using NorsaRo.API.Services;
 using System.Security.Claims;
@@ -11,13 +10,10 @@ using System.Text.Json;
 
 namespace NorsaRo.API.Controllers;
 
-[ApiController]
-[Route("api/[controller]")]
-[Authorize]
 public partial class PluggyController : ControllerBase
 {
     [HttpGet("admin/bancos-mapping")]
-    public async Task<IActionResult> GetBancosForMapping()
+    public async Task<IActionResult> GetAdminBancosForMapping()
     {
         try
         {

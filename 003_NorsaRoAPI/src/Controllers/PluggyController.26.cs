@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.API.Interfaces;
 using NorsaRo.API.DTOs;
 using NorsaRo.API.Data;
 using NorsaRo.API.Helpers;
@@ -45,7 +44,7 @@ namespace NorsaRo.API.Controllers
                 return NotFound("Usuario nao encontrado");
 
             // Plano do usuario: premium e qualquer plano que nao seja TRIAL/NONE.
-            var (_, planName, _, _) = await CheckPluggyAccessAsync(userId);
+            var (_, planName, _, _) = await CheckPluggyAccessAsync((short)userId);
             // Any plan name other than TRIAL or NONE counts as premium, including null or an
             // unknown name, and that turns off the plan-ceiling flags for this user.
             var isPremium = planName != "TRIAL" && planName != "NONE";

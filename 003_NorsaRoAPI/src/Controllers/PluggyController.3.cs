@@ -18,18 +18,8 @@ namespace NorsaRo.API.Controllers
     /// - Connector management and synchronization (name-based matching for existing/migrated banks)
     /// - Manual bank mapping
     /// </summary>
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class PluggyController : ControllerBase
     {
-        private readonly AlvaVanContext _context;
-        private readonly IPluggyApiClient _pluggyClient;
-        private readonly ILogger<PluggyController> _logger;
-        private readonly PluggyWebhookQueue _webhookQueue;
-        private readonly IConfiguration _configuration;
-        private readonly IWebHostEnvironment _env;
-
         #region Webhook Management
 
         /// <summary>

@@ -439,7 +439,7 @@ namespace NorsaRo.API.Controllers
                         t.Suggestions = await GetSuggestionsForTransaction(usuarioId, t.Description, t.PluggyCategoryId, t.PluggyCategoryDesc, t.MerchantCnpj);
 
                         // Fase 2: Buscar matches
-                        t.Matches = await FindMatchesForTransaction(usuarioId, t.ContaId, t.Date, t.Amount, t.Description);
+                        t.Matches = await FindMatchesAsync(usuarioId, t.Date, t.Amount, t.Description, t.ContaId);
                     }
 
                     // Save auto-discards in batch

@@ -13,6 +13,7 @@ namespace NorsaRo.API.Controllers
     public partial class PluggyController : ControllerBase
     {
         [HttpPost("link-transaction")]
+        [HttpPost("link")]
         public async Task<IActionResult> LinkTransaction([FromBody] LinkPluggyTransactionDTO request)
         {
             try

@@ -6,18 +6,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.DTOs;
-using NorsaRo.API.DTOs.FlagsRecursos;
-using NorsaRo.API.DTOs.Plano;
 using NorsaRo.API.Models;
 using NorsaRo.API.Services;
 using NorsaRo.API.Services.Conversao;
-using NorsaRo.API.Services.FlagsRecursos;
 
 namespace NorsaRo.API.Controllers
 {
-    [Microsoft.AspNetCore.Authorization.Authorize]
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class PluggyController : ControllerBase
     {
         public async Task<Dictionary<string, List<string>>> GetOpenFinanceAccountsGroupedAsync(short usuarioId)

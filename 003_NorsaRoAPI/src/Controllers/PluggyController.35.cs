@@ -18,7 +18,7 @@ namespace NorsaRo.API.Controllers
         /// registra (ou reativa) a conexão, mapeia as contas e cria automaticamente as contas acompanhadas.
         /// </summary>
         [HttpPost("process-connection")]
-        public async Task<ActionResult<PluggyProcessConnectionResponseDTO>> ProcessConnection([FromBody] PluggyProcessConnectionRequestDTO request)
+        public async Task<ActionResult<PluggyProcessConnectionResponseDTO>> ProcessConnection([FromBody] PluggyProcessConnectionDTO request)
         {
             // A result of 0 is treated as no authenticated user; the request stops here before any
             // database or aggregator call.

@@ -8,9 +8,6 @@ using NorsaRo.API.Models;
 using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers {
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class PluggyController : ControllerBase {
         /// <summary>
         /// Links an imported card invoice to the bank debit that paid it and records that payment

@@ -14,9 +14,6 @@ using NorsaRo.API.Services.Conversao;
 
 namespace NorsaRo.API.Controllers
 {
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiController]
     public partial class PluggyController : ControllerBase
     {
         [HttpPost("replace-account")]

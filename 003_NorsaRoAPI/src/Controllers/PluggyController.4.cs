@@ -1,23 +1,10 @@
 using FirebaseAdmin.Messaging;
-using Google.Apis.AndroidPublisher.v3;
 using Google.Apis.Services;
-using HipotecaConsigConsole.Enums;
 using NorsaRo.API.Data;
 using NorsaRo.API.DTOs;
-using NorsaRo.API.Extensions;
 using NorsaRo.API.Models;
-using NorsaRo.API.Models.Views;
 using NorsaRo.API.Services;
 using NorsaRo.API.Services.Conversao;
-using NorsaRo.API.Services.Lancamentos;
-using NorsaRo.API.Services.Notificacoes;
-using NorsaRo.API.Services.OpenFinance;
-using NorsaRo.API.Services.Pluggy;
-using NorsaRo.API.Services.Regras;
-using NorsaRo.API.Services.Saves;
-using NorsaRo.API.Services.WhatsApp;
-using NorsaRo.API.Shared.Loggers;
-using Google.Apis.AndroidPublisher.v3.Data;
 using Google.Apis.Auth.OAuth2;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.HttpResults;
@@ -26,7 +13,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using NorsaRo.API.Shared;
 
 namespace NorsaRo.API.Controllers {
     public partial class PluggyController : ControllerBase

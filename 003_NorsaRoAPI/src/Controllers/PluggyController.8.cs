@@ -417,7 +417,7 @@ namespace NorsaRo.API.Controllers
                 if (_audit.IsEnabled)
                 {
                     await _audit.LogErrorAsync("PLUGGY", "ADMIN_FULL_RESYNC", ex, usuarioId: userId,
-                        referenceTable: "PluggyConnection", referenceId: connId,
+                        entityType: "PluggyConnection", entityId: connId,
                         detailJson: $"{{\"adminId\":{adminId},\"connId\":{connId}}}");
                 }
                 // Returns HTTP 200 with Success = false. Callers must check Success, not the

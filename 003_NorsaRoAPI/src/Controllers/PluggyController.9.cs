@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 using NorsaRo.API.DTOs;
-using NorsaRo.API.Extensions;
 using NorsaRo.API.Helpers;
 using NorsaRo.API.Models;
 using NorsaRo.API.Services;

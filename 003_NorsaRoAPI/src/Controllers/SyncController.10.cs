@@ -9,21 +9,24 @@ namespace NorsaRo.API.Controllers
 {
     public partial class SyncController : ControllerBase
     {
-        // GET /api/sync/contas?lastSync=2025-01-01T00:00:00.000Z
+        // GET /api/sync/contas?lastSync=<epoch ms>
         // Retorna todas as contas do usuário modificadas após lastSync (incluindo deletadas)
         [HttpGet("contas")]
-        public async Task<ActionResult<List<ContaSyncDTO>>> GetContasSync([FromQuery] DateTime lastSync)
+        public async Task<ActionResult<List<ContaSyncDTO>>> GetContasSync([FromQuery] long lastSync)
         {
-            // This expects an authenticated user whose NameIdentifier claim is an integer. It
-            // throws if the claim is absent or not numeric.
-            var usuarioId = int.Parse(User.FindFirstValue(ClaimTypes.NameIdentifier)!);
+            var usuarioId = GetJwtUsuarioId();
+            var sharedKeys = _sharedResolver.Enabled
+                ? (await _sharedResolver.GetSharedKeysAsync(usuarioId, false)).ToList()
+                : new List<long>();
+            return Ok(await GetContasChanges(usuarioId, lastSync, sharedKeys));
+        }
 
-            // Subquery: contas de outros usuários compartilhadas com este usuário (ou ALL) e acessíveis até agora
-            var sharedKeys = await _context.ContaShares
-                .Where(cs => (cs.SharedUsuarioId == usuarioId || cs.SharedUsuarioId == null) && cs.AccessibleFrom <= DateTime.UtcNow)
-                .Select(cs => (long)cs.OwnerUsuarioId * 100000 + cs.ContaId)
-                .ToListAsync();
-
+        /// <summary>
+        /// Contas do usuário modificadas após lastSync (epoch ms, incluindo deletadas) mais as contas
+        /// compartilhadas com ele (chaves owner*100000 + ContaId).
+        /// </summary>
+        private async Task<List<ContaSyncDTO>> GetContasChanges(short usuarioId, long lastSync, List<long> sharedKeys)
+        {
             // When nothing is shared, hasShared is false and the shared-key Contains branch is
             // short-circuited by that flag rather than run against an empty list.
             var hasShared = sharedKeys.Count > 0;
@@ -161,7 +164,7 @@ namespace NorsaRo.API.Controllers
             }
 
             // Non-"R" accounts are returned without any overlay values.
-            return Ok(contas);
+            return contas;
         }
     }
 }

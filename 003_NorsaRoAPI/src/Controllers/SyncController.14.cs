@@ -9,9 +9,6 @@ using NorsaRo.API.Services;
 
 namespace NorsaRo.API.Controllers
 {
-    [Authorize]
-    [ApiController]
-    [Route("api/[controller]")]
     public partial class SyncController : ControllerBase
     {
         /// <summary>

@@ -18,7 +18,7 @@ public partial class SyncController : ControllerBase
     /// <summary>
     /// Aplica uma mudança de Movimentacao recebida no push.
     /// </summary>
-    private async Task PushMovimentacaoAsync(TursoChange change, short usuarioId)
+    private async Task ProcessMovimentacaoChange(EntityChange change, short usuarioId)
     {
         var dto = JsonSerializer.Deserialize<MovimentacaoSyncDTO>(change.Payload!, _jsonOptions);
         if (dto == null) return;
@@ -40,7 +40,7 @@ public partial class SyncController : ControllerBase
             {
                 await _audit.LogAnomalyAsync("SYNC", "TEMPLATE_POSICAO_C_GUARD",
                     $"{{\"SyncId\":\"{dto.SyncId}\",\"Despfixa\":true,\"PosicaoReceived\":\"C\",\"PosicaoForced\":\"A\",\"clientPayload\":{change.Payload}}}",
-                    userId: usuarioId, tableName: "Movimentacao", recordId: dto.MovimentacaoId, correlationId: GetCorrelationId());
+                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: (long)dto.MovimentacaoId, correlationId: GetCorrelationId());
             }
             dto.MovimentacaoPosicao = "A";
         }
@@ -67,7 +67,7 @@ public partial class SyncController : ControllerBase
                 if (_audit.IsEnabled)
                     await _audit.LogAnomalyAsync("SYNC", "SHARED_WRITE_DENIED",
                         $"{{\"me\":{usuarioId},\"owner\":{owner},\"conta\":{dto.ContaId},\"role\":\"{role}\"}}",
-                        userId: usuarioId, tableName: "Movimentacao");
+                        usuarioId: usuarioId, entityType: "Movimentacao");
                 // Returning without throwing lets the rest of the push batch continue; the client
                 // learns of the rejection only through the SyncDiscarded list, and only when a
                 // SyncId is present.
@@ -128,7 +128,7 @@ public partial class SyncController : ControllerBase
             {
                 await _audit.LogAnomalyAsync("SYNC", "PUSH_ITEM",
                     $"Materializacao com Despfixa=true normalizada para false. Template={dto.MovimentacaoOrigemTemplateId} Mov={dto.MovimentacaoId}",
-                    userId: usuarioId, tableName: "Movimentacao", recordId: dto.MovimentacaoId);
+                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: (long)dto.MovimentacaoId);
             }
         }
 

@@ -17,7 +17,7 @@ public partial class SyncController : ControllerBase
     /// Se ja existe entrada pra (ownerUsuarioId, movimentacaoId), atualiza AtualizadoPor;
     /// caso contrario insere linha nova. Caller deve invocar SaveChangesAsync depois.
     /// </summary>
-    private async Task UpsertAutoriaMovimentacaoAsync(short ownerId, decimal movId, short actor)
+    private async Task StampAutoriaInlineAsync(short ownerId, decimal movId, short actor)
     {
         // Nothing is recorded when the actor owns the entry; an authorship row exists only when
         // someone else created or changed it.

@@ -41,6 +41,7 @@ namespace NorsaRo.API.Controllers
             return subcategorias;
         }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
         // NOTE: Do NOT use a CancellationToken from the HTTP request here.
         // After a client timeout, ToListAsync() with the request token throws
         // "The query has been canceled" on every subsequent sync call.
@@ -246,6 +247,7 @@ namespace NorsaRo.API.Controllers
                 })
                 .ToListAsync();
         }
+#endif
 
         private async Task<List<ContaCreditoSyncDTO>> GetContasCreditoChanges(short usuarioId, long lastSync)
         {
@@ -280,10 +282,9 @@ namespace NorsaRo.API.Controllers
             // The change filter compares calendar dates, not instants. Only rules whose
             // DataAtualizacao falls on a later day than lastSync are returned. For example, with
             // lastSync at 10:00 on a day, a rule updated at 15:00 that same day is not included.
-            // Rules with a null DataAtualizacao are never returned.
             var regras = await _context.CategorizacaoRegras
                 .Include(r => r.Categoria)
-                .Where(r => r.UsuarioId == usuarioId && r.DataAtualizacao.HasValue && r.DataAtualizacao.Value.Date > DateTimeHelper.UnixEpoch.AddMilliseconds(lastSync).Date)
+                .Where(r => r.UsuarioId == usuarioId && r.DataAtualizacao.Date > DateTime.UnixEpoch.AddMilliseconds(lastSync).Date)
                 .Select(r => new CategorizacaoRegraSyncDTO
                 {
                     RegraId = r.RegraId,
@@ -293,10 +294,10 @@ namespace NorsaRo.API.Controllers
                     CategoriaId = r.CategoriaId,
                     SubcategoriaId = r.SubcategoriaId,
                     Confianca = r.Confianca,
-                    TotalAplicacoes = r.TotalAplicacoes ?? 0,
-                    Prioridade = r.Prioridade ?? 0,
-                    Ativo = r.Ativo ?? false,
-                    UpdatedAt = r.DataAtualizacao.HasValue ? ((DateTimeOffset)r.DataAtualizacao.Value).ToUnixTimeMilliseconds() : 0,
+                    TotalAplicacoes = r.TotalAplicacoes,
+                    Prioridade = r.Prioridade,
+                    Ativo = r.Ativo,
+                    UpdatedAt = ((DateTimeOffset)r.DataAtualizacao).ToUnixTimeMilliseconds(),
                     SyncId = r.SyncId,
                     CategoriaSyncId = r.Categoria != null ? r.Categoria.SyncId : null,
                     SubcategoriaSyncId = r.SubcategoriaId != null
@@ -515,6 +516,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
         // B4.2: GET /api/sync/bancos
         private async Task<List<BancoSyncDTO>> GetBancosChanges(int usuarioId, long? lastSync)
         {
@@ -593,6 +595,7 @@ namespace NorsaRo.API.Controllers
                 .ToListAsync();
             return usuarios;
         }
+#endif
 
 
 
@@ -647,6 +650,7 @@ namespace NorsaRo.API.Controllers
                 .ToListAsync();
         }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
         /// <summary>
         /// ContaSyncId is null when the goal has no linked Conta, so the client can match by GUID
         /// only when one exists.
@@ -680,6 +684,7 @@ namespace NorsaRo.API.Controllers
 
             return metas;
         }
+#endif
 
         /// <summary>
         /// MetaSyncId is read through the Meta navigation and has no null fallback, unlike

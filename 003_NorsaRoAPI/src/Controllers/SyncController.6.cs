@@ -464,6 +464,5 @@ namespace NorsaRo.API.Controllers
                 _context.CarneLeoDeducaoVinculos.Add(newItem);
             }
         }
-        private static readonly DateTime SqlDateTimeMin = new(1753, 1, 1);
     }
 }

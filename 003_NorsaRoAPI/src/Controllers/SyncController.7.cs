@@ -10,9 +10,6 @@ using System.Text.Json;
 
 namespace NorsaRo.API.Controllers;
 
-[Authorize]
-[ApiController]
-[Route("api/[controller]")]
 public partial class SyncController : ControllerBase
 {
     /// <summary>
@@ -78,6 +75,7 @@ public partial class SyncController : ControllerBase
         return bancos;
     }
 
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (CarneLeosDeducaoVinculos, _empresaContexto, TransacaoId/ParcelamentoId); a cópia do modelo atual é GetCarneLeoDeducaoVinculo em SyncController.8.cs
     /// <summary>
     /// Unlike GetAll, soft-deleted links are filtered out, so clients never receive their deletion.
     /// Links with no BancoSync are sent to every company. usuarioId is not used in the filter.
@@ -106,4 +104,5 @@ public partial class SyncController : ControllerBase
         SyncId = v.SyncId,
         IsDeleted = v.IsDeleted
     };
+#endif
 }

@@ -10,6 +10,7 @@ using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers
 {
+#if OUTRO_MODELO // ctrl2: endpoints escritos para outro modelo (Moedas, TipoSituacaos, Salarios, Lancamentos, ItemContas...); ficam fora do build
     [Authorize]
     [ApiController]
     [Route("api/[controller]")]
@@ -312,6 +313,10 @@ namespace NorsaRo.API.Controllers
             return Ok(data);
         }
 
+#else
+    public partial class SyncController : ControllerBase
+    {
+#endif
         /// <summary>
         /// The caller must supply the user id, because this helper reads no claims itself.
         /// </summary>
@@ -338,6 +343,7 @@ namespace NorsaRo.API.Controllers
             return data;
         }
 
+#if OUTRO_MODELO // ctrl2: outro modelo (CategorizacaoRegra.UpdatedAt/TipoTermo/TextoBusca); a cópia do modelo atual é GetCategorizacaoRegrasChanges (SyncController.5.cs)
         private async Task<List<CategorizacaoRegraSyncDTO>> GetCategorizacaoRegras(short usuarioId, long lastSync)
         {
             var query = _context.CategorizacaoRegras.Where(r => r.UsuarioId == usuarioId && r.UpdatedAt > lastSync);
@@ -360,7 +366,9 @@ namespace NorsaRo.API.Controllers
             }).ToListAsync();
             return data;
         }
+#endif
 
+#if OUTRO_MODELO // ctrl2: outro modelo (UsuarioIdSeray, ItemContas); a cópia do modelo atual é DownloadContaCompartilhamentosAsync (SyncController.9.cs)
         private async Task<List<ContaCompartilhamentoSyncDTO>> GetContaCompartilhamentos(short usuarioId, long lastSync)
         {
             // Only shares where this user is UsuarioIdSeray are returned. Shares where the user
@@ -383,5 +391,6 @@ namespace NorsaRo.API.Controllers
             }).ToListAsync();
             return data;
         }
+#endif
     }
 }

@@ -254,18 +254,18 @@ public partial class SyncController : ControllerBase
         if (_audit.IsEnabled)
         {
             await _audit.LogBatchAsync(
-                app: "SYNC",
+                source: "SYNC",
                 operation: "PUSH_BATCH",
                 usuarioId: request.UsuarioId,
                 durationMs: (int)pushStarted.ElapsedMilliseconds,
                 itemCount: orderedChanges.Count,
                 status: response.Success ? "OK" : "ERROR",
-                serverTimestamp: response.ServerTimestamp,
+                serverTimestampOut: response.ServerTimestamp,
                 platform: platform,
                 clientVersion: clientVersion,
-                extra: $"{{\"received\":{request.Changes.Count},\"unique\":{orderedChanges.Count},\"processed\":{response.ProcessedCount},\"failed\":{response.FailedCount}}}",
-                errors: response.Errors.Count > 0 ? string.Join(" | ", response.Errors.Select(e => $"{e.EntityType}#{e.EntityId}: {e.ErrorMessage}")) : null,
-                corr: GetCorrelationId());
+                detailJson: $"{{\"received\":{request.Changes.Count},\"unique\":{orderedChanges.Count},\"processed\":{response.ProcessedCount},\"failed\":{response.FailedCount}}}",
+                errorMessage: response.Errors.Count > 0 ? string.Join(" | ", response.Errors.Select(e => $"{e.EntityType}#{e.EntityId}: {e.ErrorMessage}")) : null,
+                correlationId: GetCorrelationId());
         }
 
         return Ok(response);
@@ -329,33 +329,33 @@ public partial class SyncController : ControllerBase
             : new List<long>();
 
         // Fetch data based on lastSync timestamp (or all if lastSync=0) + shared accounts
-        response.Usuarios = await GetUsuariosChanges(usuarioId, lastSync);
-        response.Bancos = await GetBancosChanges(usuarioId, lastSync);
+        response.Usuarios = await GetUsuarioServerChanges(usuarioId);
+        response.Bancos = await GetAll(lastSync);
         response.Contas = await GetContasChanges(usuarioId, lastSync, sharedKeys);
         response.Categorias = await GetCategoriasChanges(usuarioId, lastSync);
         response.SubCategorias = await GetSubCategoriasChanges(usuarioId, lastSync);
-        response.Movimentacoes = await GetMovimentacoesChanges(usuarioId, lastSync, sharedKeys);
-        response.Planejamentos = await GetPlanejamentosChanges(usuarioId, lastSync);
-        response.PlanejamentoCategorias = await GetPlanejamentoCategoriasChanges(usuarioId, lastSync);
-        response.PlanejamentoSubCategorias = await GetPlanejamentoSubCategoriasChanges(usuarioId, lastSync);
+        response.Movimentacoes = await GetMovimentacoesChanges(lastSync, usuarioId, sharedKeys);
+        response.Planejamentos = await GetPlanejamentoServerChanges(usuarioId, lastSync);
+        response.PlanejamentoCategorias = await GetPlanejamentoCategoriasAsync(usuarioId);
+        response.PlanejamentoSubCategorias = await GetPlanejamentoSubCategoriasAsync(usuarioId);
         response.ContasCredito = await GetContasCreditoChanges(usuarioId, lastSync);
         response.Alertas = await GetAlertasChanges(usuarioId, lastSync);
         response.ConfiguracoesAlerta = await GetConfiguracoesAlertaChanges(usuarioId, lastSync);
-        response.Metas = await GetMetasChanges(usuarioId, lastSync);
+        response.Metas = await GetMetasAfter(usuarioId, lastSync);
         response.MetaDepositos = await GetMetaDepositosChanges(usuarioId, lastSync);
         response.CategorizacaoRegras = await GetCategorizacaoRegrasChanges(usuarioId, lastSync);
         response.InvestimentoProdutoRegras = await GetInvestimentoProdutoRegrasChanges(lastSync);
         response.InvestimentoTaxasReferencia = await GetInvestimentoTaxasReferenciaChanges(lastSync);
         response.IRPFTabelaProgressiva = await GetIRPFTabelaProgressivaChanges(lastSync);
         response.CarneLeoMensal = await GetCarneLeoMensalChanges(usuarioId, lastSync);
-        response.CarneLeoDeducaoVinculos = await GetCarneLeoDeducaoVinculosChanges(usuarioId, lastSync);
+        response.CarneLeoDeducaoVinculos = await GetCarneLeoDeducaoVinculo(usuarioId, lastSync);
 
         // Contas compartilhadas: compartilhamentos e Movimentacao_Autoria (quem lancou)
         // so trafegam para clientes que trazem o flag.
         if (shareOn)
         {
-            response.ContaCompartilhamentos = await GetContaCompartilhamentosChanges(usuarioId, lastSync);
-            response.MovimentacaoAutorias = await GetMovimentacaoAutoriasChanges(usuarioId, lastSync, sharedKeys);
+            response.ContaCompartilhamentos = await DownloadContaCompartilhamentosAsync(usuarioId, lastSync);
+            response.MovimentacaoAutorias = await GetAutoriasCompartilhadas(lastSync, sharedKeys);
         }
 
         _logger.LogInformation($"[SYNC PULL] Sending {response.Categorias?.Count ?? 0} categorias, {response.Movimentacoes?.Count ?? 0} movimentacoes, {response.Alertas?.Count ?? 0} alertas, {response.CategorizacaoRegras?.Count ?? 0} regras");
@@ -371,18 +371,18 @@ public partial class SyncController : ControllerBase
                 + (response.Planejamentos?.Count ?? 0) + (response.Metas?.Count ?? 0)
                 + (response.Alertas?.Count ?? 0);
             await _audit.LogBatchAsync(
-                app: "SYNC",
+                source: "SYNC",
                 operation: "PULL",
                 usuarioId: usuarioId,
                 durationMs: (int)pullStarted.ElapsedMilliseconds,
                 itemCount: totalItems,
                 status: "OK",
-                sinceVersion: lastSync,
-                serverTimestamp: response.ServerTimestamp,
+                lastSyncIn: lastSync,
+                serverTimestampOut: response.ServerTimestamp,
                 platform: platform,
                 clientVersion: clientVersion,
-                extra: $"{{\"movs\":{response.Movimentacoes?.Count ?? 0},\"cats\":{response.Categorias?.Count ?? 0},\"subs\":{response.SubCategorias?.Count ?? 0},\"contas\":{response.Contas?.Count ?? 0},\"plans\":{response.Planejamentos?.Count ?? 0},\"metas\":{response.Metas?.Count ?? 0},\"alertas\":{response.Alertas?.Count ?? 0},\"isFull\":{response.IsFullSync.ToString().ToLower()}}}",
-                corr: GetCorrelationId());
+                detailJson: $"{{\"movs\":{response.Movimentacoes?.Count ?? 0},\"cats\":{response.Categorias?.Count ?? 0},\"subs\":{response.SubCategorias?.Count ?? 0},\"contas\":{response.Contas?.Count ?? 0},\"plans\":{response.Planejamentos?.Count ?? 0},\"metas\":{response.Metas?.Count ?? 0},\"alertas\":{response.Alertas?.Count ?? 0},\"isFull\":{response.IsFullSync.ToString().ToLower()}}}",
+                correlationId: GetCorrelationId());
         }
 
         return Ok(response);

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
-using NorsaRo.API.Models.Common;
 using NorsaRo.API.Data;
 using NorsaRo.API.Services.MercadoPago;
 using NorsaRo.API.Services.Security;

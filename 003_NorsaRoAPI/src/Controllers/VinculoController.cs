@@ -3,11 +3,7 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.API.Hubs;
 using NorsaRo.API.Services;
-using NorsaRo.Data;
-using NorsaRo.Data.Context;
-using NorsaRo.Data.Models;
 using OtpNet;
 
 namespace NorsaRo.API.Controllers;

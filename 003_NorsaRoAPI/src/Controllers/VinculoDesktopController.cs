@@ -75,13 +75,13 @@ namespace NorsaRo.API.Controllers
                 escopos.Add("dados");
 
             var pedido = await _codigos.CriarAsync(
-                tipo: "VINCULO",
+                proposito: "VINCULO",
                 dispositivo: req.Dispositivo,
                 machineSeed: req.MachineSeed,
                 instalacaoPerfilId: req.InstalacaoPerfilId,
                 so: req.So,
                 appVersao: req.AppVersao,
-                escoposPedidos: string.Join(",", escopos));
+                escopos: string.Join(",", escopos));
 
             // Falls back from the import URL to the app URL; with neither configured the
             // verification URI becomes the relative path "/Vincular".

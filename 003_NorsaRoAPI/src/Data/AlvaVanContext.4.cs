@@ -50,6 +50,7 @@ public partial class AlvaVanContext : DbContext
     {
         // DbContext já configurado pelo Program.cs via AddDbContext<AlvaVanContext>()
         // Não reconfigurar - usar o que foi injetado
+        OnConfiguringRelational(optionsBuilder);
     }
 
     /// <summary>
@@ -198,5 +199,15 @@ public partial class AlvaVanContext : DbContext
                 .HasForeignKey(d => d.UsuarioId)
                 .OnDelete(DeleteBehavior.ClientSetNull);
         });
+
+        OnModelCreatingExtra(modelBuilder);
+        OnModelCreatingRelational(modelBuilder);
+        modelBuilder.Entity<PluggyTransaction>(ConfigurePluggyTransaction);
+        MigracaoModelConfiguration.Apply(modelBuilder);
+        OnModelCreatingModelo(modelBuilder);
+        AplicarNomesDeTabela(modelBuilder);
+
+        // Por último: o ajuste para SQLite e a criptografia valem para tudo o que foi configurado acima.
+        OnModelCreatingPartial(modelBuilder);
     }
 }

@@ -5,7 +5,7 @@ namespace NorsaRo.API.Data;
 
 public partial class AlvaVanContext : DbContext
 {
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private void OnModelCreatingExtra(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<BillPagamento>(entity =>
         {

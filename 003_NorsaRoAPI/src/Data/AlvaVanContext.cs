@@ -12,26 +12,15 @@ namespace NorsaRo.API.Data;
 public partial class AlvaVanContext : DbContext
 {
     /// <summary>
-    /// This may be null. Neither constructor shown assigns it.
+    /// This may be null. Only the constructor that takes a protector assigns it.
     /// </summary>
     private readonly ISensitiveDataProtector? _sensitiveDataProtector;
 
-    /// <summary>
-    /// The parameterless constructor leaves the options unset, so the provider and connection must
-    /// come from OnConfiguring in another part of this partial class.
-    /// </summary>
-    public AlvaVanContext()
-    {
-    }
+    partial void OnModelCreatingPartial(ModelBuilder modelBuilder);
 
-    /// <summary>
-    /// This constructor is for dependency injection, where the provider and connection string come
-    /// from the supplied options.
-    /// </summary>
-    public AlvaVanContext(DbContextOptions<AlvaVanContext> options)
-        : base(options)
-    {
-    }
+    partial void OnModelCreatingRelational(ModelBuilder modelBuilder);
+
+    partial void OnConfiguringRelational(DbContextOptionsBuilder optionsBuilder);
 
     public virtual DbSet<Aluno> Alunos { get; set; }
 

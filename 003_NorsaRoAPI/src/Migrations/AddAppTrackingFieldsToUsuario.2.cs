@@ -42,6 +42,8 @@ namespace NorsaRo.API.Migrations
             migrationBuilder.DropColumn(
                 name: "UltimaAtividade",
                 table: "Usuarios");
+
+            DownParte1(migrationBuilder);
         }
     }
 }

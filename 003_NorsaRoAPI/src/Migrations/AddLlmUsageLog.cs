@@ -8,6 +8,12 @@ namespace NorsaRo.API.Migrations
     public partial class AddLlmUsageLog : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Nenhuma parte desta migração traz as operações de Up; só o Down foi preservado.
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // The five new tables are dropped first. Each is dropped as a whole, so none of these

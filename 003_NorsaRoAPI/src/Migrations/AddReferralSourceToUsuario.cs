@@ -10,6 +10,12 @@ namespace NorsaRo.API.Migrations
     public partial class AddReferralSourceToUsuario : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Nenhuma parte desta migração traz as operações de Up; só o Down foi preservado.
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Leaf tables are dropped first and parent tables later, so no dropped table is still

@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte10(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "ContaCredito",

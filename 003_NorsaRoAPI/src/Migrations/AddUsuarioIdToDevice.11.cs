@@ -8,12 +8,10 @@ using NorsaRo.API.Data;
 namespace NorsaRo.API.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AlvaVanContext))]
-    [Migration("20260105213315_AddUsuarioIdToDevice")]
-    public class AddUsuarioIdToDevice : Migration
+    public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte11(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "CursoProfissional",
@@ -87,7 +85,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownParte11(MigrationBuilder migrationBuilder)
         {
             // Dropping a table also drops its keys and references, so the link table goes without
             // separate constraint drops.

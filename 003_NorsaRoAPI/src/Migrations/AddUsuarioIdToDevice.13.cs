@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
 
 namespace NorsaRo.API.Migrations
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(NorsaRo.API.Data.AlvaVanContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20260105213315_AddUsuarioIdToDevice")]
     public partial class AddUsuarioIdToDevice : Migration
     {
         private static void VendaTurmaConstraints<TColumns>(CreateTableBuilder<TColumns> table)

@@ -7,12 +7,10 @@ using NorsaRo.API.Data;
 namespace NorsaRo.API.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AlvaVanContext))]
-    [Migration("20260105213315_AddUsuarioIdToDevice")]
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte14(MigrationBuilder migrationBuilder)
         {
             // Creates the table only; no Down is shown, so rolling this migration back has no
             // matching drop here.

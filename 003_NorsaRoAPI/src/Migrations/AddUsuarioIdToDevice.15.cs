@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte15(MigrationBuilder migrationBuilder)
         {
             // Balances are stored as decimal(18,2), so values are kept to two decimal places.
             migrationBuilder.CreateTable(

@@ -7,12 +7,10 @@ using NorsaRo.API.Data;
 namespace NorsaRo.API.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AlvaVanContext))]
-    [Migration("20260105213315_AddUsuarioIdToDevice")]
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte18(MigrationBuilder migrationBuilder)
         {
             // Up creates one table; Down drops it whole, so rolling back loses every checklist row
             // along with the schema.
@@ -70,7 +68,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownParte18(MigrationBuilder migrationBuilder)
         {
             // Dropping the table also removes its key and the three foreign keys.
             migrationBuilder.DropTable(

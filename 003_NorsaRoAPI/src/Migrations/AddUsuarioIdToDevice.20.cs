@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte20(MigrationBuilder migrationBuilder)
         {
             // Foreign keys go first. SQL Server will not drop a primary key that a foreign key
             // still references, and FK_UsuarioCategoriaPriv points at the UsuarioCategoria key
@@ -166,7 +166,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownParte20(MigrationBuilder migrationBuilder)
         {
             // Down reverses Up. Foreign keys are dropped before the keys they depend on.
             migrationBuilder.DropForeignKey(

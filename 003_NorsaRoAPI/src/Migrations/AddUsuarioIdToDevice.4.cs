@@ -9,7 +9,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte4(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "GeoTrackLocation",
@@ -90,7 +90,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private void DownParte4(MigrationBuilder migrationBuilder)
         {
             // Down drops exactly what Up created, so applying Up again after Down succeeds.
             migrationBuilder.DropTable(

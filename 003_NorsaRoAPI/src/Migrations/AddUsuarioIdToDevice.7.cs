@@ -11,7 +11,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte7(MigrationBuilder migrationBuilder)
         {
             // Creates the Aula table. A lesson must always reference a subject, while the course
             // and class group columns are declared optional.

@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte8(MigrationBuilder migrationBuilder)
         {
             
             // Creates the link table tying a course's files to its classes. The file and the class

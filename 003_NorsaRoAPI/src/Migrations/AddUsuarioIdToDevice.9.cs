@@ -6,11 +6,9 @@ using NorsaRo.API.Data;
 
 namespace NorsaRo.API.Migrations
 {
-    [DbContext(typeof(AlvaVanContext))]
-    [Migration("20260105213315_AddUsuarioIdToDevice")]
     public partial class AddUsuarioIdToDevice : Migration
     {
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private void UpParte9(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "EmailEnviadoDestinatario",

@@ -11,8 +11,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace NorsaRo.API.Migrations
 {
-    [DbContext(typeof(AlvaVanContext))]
-    [Migration("20260105213315_AddUsuarioIdToDevice")]
     partial class AddUsuarioIdToDevice
     {
         /// <inheritdoc />

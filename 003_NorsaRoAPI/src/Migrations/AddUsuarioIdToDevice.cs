@@ -9,8 +9,37 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Keys and indexes are replaced first, then the tables are created with referenced
+            // tables ahead of the tables that point to them, and the added keys come last.
+            UpParte20(migrationBuilder);
+            UpParte3(migrationBuilder);
+            UpParte5(migrationBuilder);
+            UpParte10(migrationBuilder);
+            UpParte15(migrationBuilder);
+            UpParte4(migrationBuilder);
+            UpParte7(migrationBuilder);
+            UpParte8(migrationBuilder);
+            UpParte9(migrationBuilder);
+            UpParte11(migrationBuilder);
+            UpParte14(migrationBuilder);
+            UpParte17(migrationBuilder);
+            UpParte18(migrationBuilder);
+            UpParte19(migrationBuilder);
+            UpParte12(migrationBuilder);
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            DownParte20(migrationBuilder);
+            DownParte18(migrationBuilder);
+            DownParte11(migrationBuilder);
+            DownParte4(migrationBuilder);
+            DownParte3(migrationBuilder);
+            DownParte5(migrationBuilder);
+
             // Down undoes this migration by dropping every table it created. The order matters:
             // tables holding foreign keys go first, then the tables they point to, so no drop is
             // refused by a constraint still referencing it. A new table must go before every table
@@ -320,6 +349,8 @@ namespace NorsaRo.API.Migrations
             // earlier would fail while any table still holding a reference to it remains.
             migrationBuilder.DropTable(
                 name: "Usuario");
+
+            DownParte16(migrationBuilder);
         }
     }
 }

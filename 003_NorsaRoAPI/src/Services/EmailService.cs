@@ -121,12 +121,12 @@ namespace NorsaRo.API.Services
             // body, so a provider-side template gets the unescaped value and must do its own
             // escaping.
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toName,
                 Subject: "Confirme seu email - WellaVik",
                 HtmlBody: htmlBody,
-                TemplateKey: "email-verification",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "email-verification",
+                Variables: new Dictionary<string, object?>
                 {
                     ["to_name"] = toName,
                     ["verification_link"] = verificationLink
@@ -190,12 +190,12 @@ namespace NorsaRo.API.Services
                 </html>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toName,
                 Subject: "Recuperação de Senha - WellaVik",
                 HtmlBody: htmlBody,
-                TemplateKey: "password-reset",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "password-reset",
+                Variables: new Dictionary<string, object?>
                 {
                     ["to_name"] = toName,
                     ["reset_link"] = resetLink
@@ -232,12 +232,12 @@ namespace NorsaRo.API.Services
                 </html>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: null,
                 Subject: "Seu Código de Acesso - WellaVik",
                 HtmlBody: htmlBody,
-                TemplateKey: "pin-validation",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "pin-validation",
+                Variables: new Dictionary<string, object?>
                 {
                     ["pin"] = pin
                 }));
@@ -279,12 +279,12 @@ namespace NorsaRo.API.Services
                 </html>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toName,
                 Subject: "Recuperação de Senha - WellaVik",
                 HtmlBody: htmlBody,
-                TemplateKey: "password-reset-pin",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "password-reset-pin",
+                Variables: new Dictionary<string, object?>
                 {
                     ["to_name"] = toName,
                     ["pin"] = pin
@@ -298,7 +298,7 @@ namespace NorsaRo.API.Services
         public async Task SendHtmlEmailAsync(string toEmail, string toName, string subject, string htmlContent, string? unsubscribeUrl = null)
         {
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toName,
                 Subject: subject,
                 HtmlBody: htmlContent,
@@ -422,12 +422,12 @@ namespace NorsaRo.API.Services
             // days_remaining is sent as an int and expiration_text as the already formatted
             // string, so a provider template receives the same values the HTML body shows.
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: userName,
                 Subject: "Sentiremos sua falta — WellaVik Premium",
                 HtmlBody: htmlBody,
-                TemplateKey: "premium-cancelled",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "premium-cancelled",
+                Variables: new Dictionary<string, object?>
                 {
                     ["user_name"] = userName,
                     ["plan_name"] = planName,
@@ -569,12 +569,12 @@ namespace NorsaRo.API.Services
                 </html>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: userName,
                 Subject: "🎉 Bem-vindo ao WellaVik Premium!",
                 HtmlBody: htmlBody,
-                TemplateKey: "premium-welcome",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "premium-welcome",
+                Variables: new Dictionary<string, object?>
                 {
                     ["user_name"] = userName,
                     ["plan_name"] = planName
@@ -641,12 +641,12 @@ namespace NorsaRo.API.Services
                 </html>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toName,
                 Subject: $"🔔 {titulo} - WellaVik",
                 HtmlBody: htmlBody,
-                TemplateKey: "alerta",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "alerta",
+                Variables: new Dictionary<string, object?>
                 {
                     ["to_name"] = toName,
                     ["titulo"] = titulo,
@@ -767,12 +767,12 @@ namespace NorsaRo.API.Services
             // carries the raw contaDes, which may be null, while the body uses the encoded,
             // null-safe copy.
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: toEmail,
                 Subject: titulo,
                 HtmlBody: htmlBody,
-                TemplateKey: template,
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: template,
+                Variables: new Dictionary<string, object?>
                 {
                     ["owner_nome"] = string.IsNullOrWhiteSpace(ownerNome) ? "Um usuário" : ownerNome,
                     ["conta_des"] = contaDes,
@@ -835,12 +835,12 @@ namespace NorsaRo.API.Services
             // ToName falls back to the address when the name is blank, while TemplateData keeps
             // the original toName, which may be blank.
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: string.IsNullOrWhiteSpace(toName) ? toEmail : toName,
                 Subject: titulo,
                 HtmlBody: htmlBody,
-                TemplateKey: "loan-payment-reminder",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "loan-payment-reminder",
+                Variables: new Dictionary<string, object?>
                 {
                     ["to_name"] = toName,
                     ["contraparte_nome"] = contraparteNome,
@@ -871,12 +871,12 @@ namespace NorsaRo.API.Services
 <p><b>Atenção:</b> você ainda tem assinatura ativa na {storeName} até <b>{expDate}</b>. Cancele lá pra evitar cobrança dupla: <a href='{cancelUrl}'>{cancelUrl}</a></p>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: userName,
                 Subject: "Sua nova assinatura está ativa — atenção à anterior",
                 HtmlBody: htmlBody,
-                TemplateKey: "iap-superseded-by-mp",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "iap-superseded-by-mp",
+                Variables: new Dictionary<string, object?>
                 {
                     ["user_name"] = userName,
                     ["store_name"] = storeName,
@@ -901,12 +901,12 @@ namespace NorsaRo.API.Services
 <p>Sua assinatura anterior no Mercado Pago foi cancelada automaticamente para evitar cobrança dupla. Você só será cobrado pela {storeName} daqui pra frente.</p>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: userName,
                 Subject: "Sua nova assinatura está ativa — Mercado Pago cancelado",
                 HtmlBody: htmlBody,
-                TemplateKey: "mp-canceled-by-iap",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "mp-canceled-by-iap",
+                Variables: new Dictionary<string, object?>
                 {
                     ["user_name"] = userName,
                     ["store_name"] = storeName,
@@ -931,12 +931,12 @@ namespace NorsaRo.API.Services
 <p>Se quiser solicitar reembolso da cobrança duplicada, responda este email.</p>";
 
             await _provider.SendAsync(new EmailMessage(
-                To: toEmail,
+                ToEmail: toEmail,
                 ToName: userName,
                 Subject: "⚠️ Cobrança duplicada detectada — cancele sua assinatura antiga",
                 HtmlBody: htmlBody,
-                TemplateKey: "iap-double-charge-reminder",
-                TemplateData: new Dictionary<string, object?>
+                TemplateCode: "iap-double-charge-reminder",
+                Variables: new Dictionary<string, object?>
                 {
                     ["user_name"] = userName,
                     ["store_name"] = storeName,
@@ -960,7 +960,7 @@ namespace NorsaRo.API.Services
                 _logger.LogWarning("SendToAdminsAsync ignorado: nenhum destinatário admin configurado.");
                 return;
             }
-            await _provider.SendAsync(new EmailMessage(To: to, ToName: "Admin", Subject: subject, HtmlBody: htmlBody, Cc: cc));
+            await _provider.SendAsync(new EmailMessage(ToEmail: to, ToName: "Admin", Subject: subject, HtmlBody: htmlBody, CcEmails: cc));
         }
     }
 }

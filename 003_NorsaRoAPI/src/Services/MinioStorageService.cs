@@ -190,7 +190,7 @@ namespace NorsaRo.API.Services
             }
         }
 
-        public async Task<(MemoryStream stream, string contentType)> GetFileStreamAsync(string fileUrl)
+        public async Task<(MemoryStream, string)> GetFileStreamAsync(string fileUrl)
         {
             await EnsureInitializedAsync();
 
@@ -248,7 +248,7 @@ namespace NorsaRo.API.Services
             return url;
         }
 
-        public async Task<(MemoryStream stream, string contentType)> GetSupportFileStreamAsync(string objectKey)
+        public async Task<(MemoryStream, string)> GetSupportFileStreamAsync(string objectKey)
         {
             await EnsureInitializedAsync();
 

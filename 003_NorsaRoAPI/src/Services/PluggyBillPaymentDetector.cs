@@ -142,15 +142,15 @@ namespace NorsaRo.API.Services
 
                     var mesAno = ResolveMesAno(t.TransactionDate, cc, debitAbs, ccContaId, usuarioId);
                     var match = new BillPaymentMatch(
-                        PluggyTransactionId: t.PluggyTransactionId,
-                        BankContaId: bankContaId,
-                        CcContaId: ccContaId,
-                        CcNome: cc.ContaDes,
+                        TransactionId: t.PluggyTransactionId,
+                        ContaPagadoraId: bankContaId,
+                        ContaCartaoId: ccContaId,
+                        ContaCartaoNome: cc.ContaDes,
                         MesAno: mesAno,
-                        ValorAbs: debitAbs,
-                        Confidence: 95, // mesmo valor + datas próximas = match alta confiança
-                        Source: "INTRA_PLUGGY",
-                        Reasoning: $"Par espelho intra-Pluggy: DEBIT corrente {t.TransactionDate:dd/MM} ↔ CREDIT CC {partner.TransactionDate:dd/MM}");
+                        ValorFatura: debitAbs,
+                        Score: 95, // mesmo valor + datas próximas = match alta confiança
+                        Estrategia: "INTRA_PLUGGY",
+                        Razao: $"Par espelho intra-Pluggy: DEBIT corrente {t.TransactionDate:dd/MM} ↔ CREDIT CC {partner.TransactionDate:dd/MM}");
 
                     // Both ids go into pairedTxIds. The debit's id is what makes pass 2 skip it.
                     // The credit's id keeps later debits in this loop from claiming the same
@@ -230,15 +230,15 @@ namespace NorsaRo.API.Services
             var mesAno = ResolveMesAno(debit.TransactionDate, cc, debitAbs, ccContaId, debit.UsuarioId);
 
             return new BillPaymentMatch(
-                PluggyTransactionId: debit.PluggyTransactionId,
-                BankContaId: debit.PluggyAccountMapping!.ContaId!.Value,
-                CcContaId: ccContaId,
-                CcNome: cc.ContaDes,
+                TransactionId: debit.PluggyTransactionId,
+                ContaPagadoraId: debit.PluggyAccountMapping!.ContaId!.Value,
+                ContaCartaoId: ccContaId,
+                ContaCartaoNome: cc.ContaDes,
                 MesAno: mesAno,
-                ValorAbs: debitAbs,
-                Confidence: 90,
-                Source: "BILL_ID",
-                Reasoning: $"creditCardMetadata.billId={candidate.PluggyBillId} (Open Finance)");
+                ValorFatura: debitAbs,
+                Score: 90,
+                Estrategia: "BILL_ID",
+                Razao: $"creditCardMetadata.billId={candidate.PluggyBillId} (Open Finance)");
         }
 
         /// <summary>
@@ -266,15 +266,15 @@ namespace NorsaRo.API.Services
             var mesAno = ResolveMesAno(debit.TransactionDate, cc, debitAbs, cc.ContaId, usuarioId);
 
             return new BillPaymentMatch(
-                PluggyTransactionId: debit.PluggyTransactionId,
-                BankContaId: debit.PluggyAccountMapping!.ContaId!.Value,
-                CcContaId: cc.ContaId,
-                CcNome: cc.ContaDes,
+                TransactionId: debit.PluggyTransactionId,
+                ContaPagadoraId: debit.PluggyAccountMapping!.ContaId!.Value,
+                ContaCartaoId: cc.ContaId,
+                ContaCartaoNome: cc.ContaDes,
                 MesAno: mesAno,
-                ValorAbs: debitAbs,
-                Confidence: 85,
-                Source: "FINALNUM_4",
-                Reasoning: $"Final {cc.ContaCartaoFinalnum} encontrado na descrição");
+                ValorFatura: debitAbs,
+                Score: 85,
+                Estrategia: "FINALNUM_4",
+                Razao: $"Final {cc.ContaCartaoFinalnum} encontrado na descrição");
         }
 
         /// <summary>
@@ -361,15 +361,15 @@ namespace NorsaRo.API.Services
             var mesAno = ResolveMesAno(debit.TransactionDate, top.Cc, debitAbs, top.Cc.ContaId, usuarioId);
 
             return new BillPaymentMatch(
-                PluggyTransactionId: debit.PluggyTransactionId,
-                BankContaId: debit.PluggyAccountMapping!.ContaId!.Value,
-                CcContaId: top.Cc.ContaId,
-                CcNome: top.Cc.ContaDes,
+                TransactionId: debit.PluggyTransactionId,
+                ContaPagadoraId: debit.PluggyAccountMapping!.ContaId!.Value,
+                ContaCartaoId: top.Cc.ContaId,
+                ContaCartaoNome: top.Cc.ContaDes,
                 MesAno: mesAno,
-                ValorAbs: debitAbs,
-                Confidence: conf,
-                Source: "DESC_HEURISTIC",
-                Reasoning: top.Reason);
+                ValorFatura: debitAbs,
+                Score: conf,
+                Estrategia: "DESC_HEURISTIC",
+                Razao: top.Reason);
         }
 
         /// <summary>

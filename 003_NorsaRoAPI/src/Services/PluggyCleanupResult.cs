@@ -1,9 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.Data;
-using NorsaRo.Data.Entities;
-using NorsaRo.API.Services.Integrations;
-using NorsaRo.API.Services.Integrations.Pluggy;
 
 namespace NorsaRo.API.Services;
 

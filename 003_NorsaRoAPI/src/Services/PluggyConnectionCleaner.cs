@@ -130,14 +130,14 @@ namespace NorsaRo.API.Services
                 categoryMappings.Count, usageLogs.Count, reason);
 
             return new PluggyCleanupResult(
-                DeletedItemsCount: deletedItems,
-                FailedItemIds: failedItemIds,
-                LocalConnectionsDeleted: connections.Count,
-                LocalAccountMappingsDeleted: accountMappingsCount,
-                LocalTransactionsDeleted: transactionsCount,
-                LocalCategoryMappingsDeleted: categoryMappings.Count,
-                LocalUsageLogsDeleted: usageLogs.Count,
-                ContasCleared: contas.Count);
+                DeletedPluggyItems: deletedItems,
+                FailedPluggyItemIds: failedItemIds,
+                LocalConnectionsRemoved: connections.Count,
+                LocalAccountMappingsRemoved: accountMappingsCount,
+                LocalTransactionsRemoved: transactionsCount,
+                LocalCategoryMappingsRemoved: categoryMappings.Count,
+                LocalUsageLogsRemoved: usageLogs.Count,
+                ContasReferencesCleared: contas.Count);
         }
 
         /// <summary>
@@ -255,14 +255,14 @@ namespace NorsaRo.API.Services
                 userId, connectionId, deletedItems, connMappings.Count, transactionsCount, contas.Count, usageLogs.Count, reason);
 
             return new PluggyCleanupResult(
-                DeletedItemsCount: deletedItems,
-                FailedItemIds: failedItemIds,
-                LocalConnectionsDeleted: 1,
-                LocalAccountMappingsDeleted: connMappings.Count,
-                LocalTransactionsDeleted: transactionsCount,
-                LocalCategoryMappingsDeleted: 0,
-                LocalUsageLogsDeleted: usageLogs.Count,
-                ContasCleared: contas.Count);
+                DeletedPluggyItems: deletedItems,
+                FailedPluggyItemIds: failedItemIds,
+                LocalConnectionsRemoved: 1,
+                LocalAccountMappingsRemoved: connMappings.Count,
+                LocalTransactionsRemoved: transactionsCount,
+                LocalCategoryMappingsRemoved: 0,
+                LocalUsageLogsRemoved: usageLogs.Count,
+                ContasReferencesCleared: contas.Count);
         }
     }
 }

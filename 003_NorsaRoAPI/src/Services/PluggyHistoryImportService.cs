@@ -1,7 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using NorsaRo.Data;
-using NorsaRo.Data.Entities;
-using NorsaRo.API.Services.Integrations.Pluggy;
 
 namespace NorsaRo.API.Services;
 

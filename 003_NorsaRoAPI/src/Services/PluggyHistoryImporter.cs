@@ -294,13 +294,13 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
             result.Success = true;
 
             await _audit.LogBatchAsync(
-                system: "PLUGGY",
+                source: "PLUGGY",
                 operation: "HISTORY_IMPORT",
                 usuarioId: usuarioId,
                 durationMs: result.DurationMs,
-                recordsImpacted: result.ImportedTransactions,
-                direction: "OK",
-                details: JsonSerializer.Serialize(new
+                itemCount: result.ImportedTransactions,
+                status: "OK",
+                detailJson: JsonSerializer.Serialize(new
                 {
                     days,
                     connectionId,
@@ -327,11 +327,11 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
             result.ErrorMessage = ex.Message;
 
             await _audit.LogErrorAsync(
-                system: "PLUGGY",
+                source: "PLUGGY",
                 operation: "HISTORY_IMPORT",
-                exception: ex,
+                ex: ex,
                 usuarioId: usuarioId,
-                details: JsonSerializer.Serialize(new { days, connectionId }),
+                detailJson: JsonSerializer.Serialize(new { days, connectionId }),
                 correlationId: correlationId);
 
             _logger.LogError(ex, "[PLUGGY-HIST] falha no import (corrId={CorrId})", correlationId);

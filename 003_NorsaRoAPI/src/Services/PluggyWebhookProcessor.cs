@@ -293,7 +293,7 @@ public partial class PluggyWebhookProcessor : BackgroundService
         connection.UpdatedAt = DateTimeHelper.Now;
 
         // 🔴 Save with retry on duplicate-key violation (handles race conditions from concurrent webhooks)
-        await PluggyTransactionPersister.SaveWithDuplicateRecoveryAsync(context, _logger, ct, maxAttempts: 2);
+        await PluggyTransactionPersister.SaveWithDuplicateRecoveryAsync(context, _logger, ct, maxRetries: 2);
 
         // Upsert merchant profiles
         foreach (var merchant in uniqueMerchants.Values)
@@ -568,7 +568,7 @@ public partial class PluggyWebhookProcessor : BackgroundService
         connection.UpdatedAt = DateTimeHelper.Now;
 
         // 🔴 Save with retry on duplicate-key violation (handles race conditions from concurrent webhooks)
-        await PluggyTransactionPersister.SaveWithDuplicateRecoveryAsync(context, _logger, ct, maxAttempts: 2);
+        await PluggyTransactionPersister.SaveWithDuplicateRecoveryAsync(context, _logger, ct, maxRetries: 2);
 
         // Upsert merchant profiles
         foreach (var merchant in uniqueMerchants.Values)

@@ -75,6 +75,9 @@ public class FaturaResumoDTO
     /// Marks the bill that matches MesAnoAtual on the parent card summary.
     /// </summary>
     public bool IsAtual { get; set; }
+    public short ContaCartaoId { get; set; }
+    public DateTime VencimentoPrevisto { get; set; }
+    public bool Paga { get; set; }
 }
 
 /// <summary>

@@ -1,5 +1,3 @@
-using NorsaRo.API.Models.Enums;
-
 namespace NorsaRo.API.Models.DTOs
 {
     public class UpdateMovimentacaoDTO

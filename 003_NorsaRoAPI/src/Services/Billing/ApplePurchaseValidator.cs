@@ -49,7 +49,7 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
         // With the flag off, every purchase is rejected. The store is never contacted and no
         // configuration is checked.
         if (!_opts.AppleRealVerificationEnabled)
-            return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false, ErrorMessage: "Validação Apple desabilitada (feature flag)");
+            return new(IsValid: false, ExpirationDate: null, AutoRenewing: false, Reason: "Validação Apple desabilitada (feature flag)");
 
         // All four settings are needed, both to sign the JWT and for the bundleId check. A blank
         // one stops validation before any network call.
@@ -90,7 +90,7 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
             // 404 is checked before the generic failure branch. It gets its own message and its
             // body is neither read nor logged.
             if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
-                return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false, ErrorMessage: "Transação não encontrada na App Store");
+                return new(IsValid: false, ExpirationDate: null, AutoRenewing: false, Reason: "Transação não encontrada na App Store");
 
             if (!resp.IsSuccessStatusCode)
             {
@@ -98,22 +98,22 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
                 // The body is cut to 500 characters to bound the size of the log entry.
                 _logger.LogWarning("[APPLE-VALIDATE] HTTP {Status} de {Url}. body={Body}",
                     resp.StatusCode, url, body.Length > 500 ? body[..500] : body);
-                return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false,
-                    ErrorMessage: $"HTTP {(int)resp.StatusCode} da App Store");
+                return new(IsValid: false, ExpirationDate: null, AutoRenewing: false,
+                    Reason: $"HTTP {(int)resp.StatusCode} da App Store");
             }
 
             var json = await resp.Content.ReadAsStringAsync(ct);
 
             var parsed = JsonSerializer.Deserialize<AppleStatusResponse>(json, _jsonOpts);
             if (parsed?.Data is null || parsed.Data.Length == 0)
-                return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false, ErrorMessage: "Resposta Apple sem data");
+                return new(IsValid: false, ExpirationDate: null, AutoRenewing: false, Reason: "Resposta Apple sem data");
 
             // Only the first data group and its first transaction are inspected. Any further
             // entries are ignored.
             var data = parsed.Data[0];
             var lastTx = data.LastTransactions?.FirstOrDefault();
             if (lastTx is null)
-                return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false, ErrorMessage: "Apple não devolveu lastTransactions");
+                return new(IsValid: false, ExpirationDate: null, AutoRenewing: false, Reason: "Apple não devolveu lastTransactions");
 
             // Renewal info is optional because a null result only affects AutoRenewing. A null
             // transaction info aborts the validation below.
@@ -121,7 +121,7 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
             var renewal = ParseJwsPayload<AppleRenewalInfo>(lastTx.SignedRenewalInfo);
 
             if (info is null)
-                return new(IsValid: false, ExpiresAtUtc: null, AutoRenewing: false, ErrorMessage: "Falha ao parsear signedTransactionInfo");
+                return new(IsValid: false, ExpirationDate: null, AutoRenewing: false, Reason: "Falha ao parsear signedTransactionInfo");
 
             // bundleId do subscription Apple precisa bater com o nosso. Se vier
             // outro bundleId (ex: cliente reusando token de outro app, ou sandbox
@@ -152,15 +152,15 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
             // A missing expiresDate counts the same as an expired one. Only a transaction whose
             // expiry is still in the future reaches IsValid=true.
             if (expiresAt is null || expiresAt < DateTimeOffset.UtcNow)
-                return new(IsValid: false, ExpiresAtUtc: expiresAt, AutoRenewing: false,
-                    ErrorMessage: "Assinatura Apple expirada ou sem expiresDate");
+                return new(IsValid: false, ExpirationDate: expiresAt, AutoRenewing: false,
+                    Reason: "Assinatura Apple expirada ou sem expiresDate");
 
             // Only a status of exactly 1 counts as renewing. A null renewal payload or an absent
             // status gives false.
             var autoRenewing = renewal?.AutoRenewStatus == 1;
-            return new(IsValid: true, ExpiresAtUtc: expiresAt, AutoRenewing: autoRenewing,
-                ErrorMessage: null,
-                RawPayload: $"type={info.Type};inAppOwnership={info.InAppOwnershipType}");
+            return new(IsValid: true, ExpirationDate: expiresAt, AutoRenewing: autoRenewing,
+                Reason: null,
+                RawState: $"type={info.Type};inAppOwnership={info.InAppOwnershipType}");
         }
         catch (Exception ex)
         {

@@ -88,10 +88,10 @@ public class EntitlementService : IEntitlementService
                     "[ENTITLEMENT] Usuario {UserId} tem BillUsuario ativo (BillId={BillId}) com ExpirationDate NULA — tratado como SEM acesso.",
                     id, semData.BillId);
                 await _audit.LogWarnAsync(
-                    module: "PLUGGY", operation: "ENTITLEMENT_EXPIRATION_NULL",
+                    source: "PLUGGY", operation: "ENTITLEMENT_EXPIRATION_NULL",
                     message: "Assinatura ativa sem ExpirationDate — tratada como expirada pelo predicado canônico.",
                     usuarioId: id,
-                    newData: $"{{\"billId\":{semData.BillId}}}");
+                    detailJson: $"{{\"billId\":{semData.BillId}}}");
             }
             // Only rows with a date strictly after now count as current. A row expiring exactly at
             // now grants no access.

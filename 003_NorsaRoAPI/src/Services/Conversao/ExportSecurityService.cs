@@ -231,12 +231,12 @@ public class ExportSecurityService : IExportSecurityService
             // The body is left empty because the content comes from the "export-realizado"
             // template and its data.
             await _email.SendAsync(new EmailMessage(
-                To: dest.UsuarioEmail,
+                ToEmail: dest.UsuarioEmail,
                 ToName: dest.UsuarioNome,
                 Subject: titulo,
                 HtmlBody: "",
-                TemplateName: "export-realizado",
-                TemplateData: new Dictionary<string, object>
+                TemplateCode: "export-realizado",
+                Variables: new Dictionary<string, object>
                 {
                     ["to_name"] = dest.UsuarioNome,
                     ["escopo"] = escopo,

@@ -84,11 +84,11 @@ public class StepUpVerifier : IStepUpVerifier
     {
         _logger.LogWarning("[STEP-UP] Falha de reautenticação ({Metodo}) do usuario {UserId}.", metodo, usuarioId);
         await _audit.LogWarnAsync(
-            modulo: "EXPORT",
-            acao: "STEP_UP_FAILED",
-            mensagem: $"Reautenticação reprovada ({metodo}).",
+            source: "EXPORT",
+            operation: "STEP_UP_FAILED",
+            message: $"Reautenticação reprovada ({metodo}).",
             usuarioId: usuarioId,
-            extraJson: $"{{\"metodo\":\"{metodo}\"}}");
+            detailJson: $"{{\"metodo\":\"{metodo}\"}}");
     }
 
     private static StepUpResult Reprovado(string erro, string mensagem) => new()

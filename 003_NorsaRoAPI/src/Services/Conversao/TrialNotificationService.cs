@@ -293,7 +293,7 @@ public class TrialNotificationService : ITrialNotificationService
                     marco.AssuntoEmail,
                     "",  // corpo vazio: o provedor renderiza pelo template
                     TemplateCode: marco.TemplateCode,
-                    TemplateData: new Dictionary<string, object>
+                    Variables: new Dictionary<string, object>
                     {
                         ["to_name"] = u.UsuarioNome,
                         ["marco"] = marco.Codigo,

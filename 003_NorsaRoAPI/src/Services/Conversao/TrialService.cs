@@ -73,10 +73,10 @@ public class TrialService : ITrialService
         var ofConcedido = false;
         if (ofHabilitado)
         {
-            // enforce: true is passed to the quota check; when Open Finance is disabled by
+            // The grant is a trial, so the trial pool is checked; when Open Finance is disabled by
             // parameter the quota is not consulted at all and the trial is granted without a
             // connection.
-            var quota = await _quota.CanConnectAsync(usuarioId, enforce: true, ct);
+            var quota = await _quota.CanConnectAsync(usuarioId, isTrial: true, ct);
             ofConcedido = quota.Allowed;
         }
 

@@ -101,7 +101,7 @@ public static class DesktopServiceCollectionExtensions
     /// Override do <c>IEntitlementService</c> no processo Desktop: entra só quando a edição é Local
     /// E o host é o principal.
     /// </summary>
-    public static IServiceCollection AddDesktopEntitlementOverride(IServiceCollection services, IConfiguration configuration)
+    public static IServiceCollection AddDesktopEntitlementOverride(this IServiceCollection services, IConfiguration configuration)
     {
         var local = string.Equals(configuration["Edition"], "Local", StringComparison.OrdinalIgnoreCase);
         // Both conditions are required; in any other case the existing IEntitlementService

@@ -36,7 +36,7 @@ public sealed class EditionService : IEditionService
     /// configured, and then the store default applies.
     /// </summary>
     public AiMode AiMode => _aiModeStore.IsConfigured ? _aiModeStore.Get().Mode : _configSeed ?? _aiModeStore.Get().Mode;
-    public bool AiEnabled => AiMode != AiMode.Off;
+    public bool AiEnabled => AiMode != AiMode.Disabled;
 
     /// <summary>
     /// In the cloud it is always on; locally it depends on the injected switch, which is off by

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
 
 namespace NorsaRo.API.Services.Desktop;
@@ -113,10 +114,10 @@ public sealed class LocalAttachmentStorage : IAttachmentStorage
         }
     }
 
-    public Task<(MemoryStream Stream, string ContentType)> GetFileStreamAsync(string fileUrl)
+    public Task<(MemoryStream, string)> GetFileStreamAsync(string fileUrl)
         => LerAsync(fileUrl, "Anexo não encontrado: " + fileUrl);
 
-    public Task<(MemoryStream Stream, string ContentType)> GetSupportFileStreamAsync(string objectKey)
+    public Task<(MemoryStream, string)> GetSupportFileStreamAsync(string objectKey)
         => LerAsync("support/" + (objectKey ?? "").TrimStart('/'),
                     "Arquivo de suporte não encontrado: " + objectKey);
 

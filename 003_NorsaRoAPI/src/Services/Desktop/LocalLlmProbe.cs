@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using NorsaRo.API.Services.Ia;
 
 namespace NorsaRo.API.Services.Desktop;
 

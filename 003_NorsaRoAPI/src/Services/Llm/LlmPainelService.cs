@@ -247,7 +247,7 @@ public sealed class LlmPainelService : ILlmPainelService
         // Any plan other than Gratuito or Trial is shown as PAGANTE; a user without entitlements
         // is shown as DESCONHECIDO.
         return e is null ? "DESCONHECIDO"
-            : e.Plano == PlanoEfetivo.Gratuito ? "GRATUITO"
+            : e.Plano == PlanoEfetivo.Free ? "GRATUITO"
             : e.Plano == PlanoEfetivo.Trial ? "EM TESTE"
             : "PAGANTE";
     }

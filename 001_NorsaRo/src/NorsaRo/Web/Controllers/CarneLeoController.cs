@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using NorsaRo.Web.Helpers;
 using NorsaRo.Web.Models.DTOs;
-using NorsaRo.Web.Models.ViewModels.Category;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;

@@ -1,6 +1,4 @@
 using System.Net.Http.Headers;
-using NorsaRo.Web.Security;
-using NorsaRo.Web.Validations;
 using NorsaRo.Web.Models.DTOs;
 using NorsaRo.Web.Models.ViewModels;
 using Microsoft.AspNetCore.Authorization;

@@ -4,7 +4,6 @@ using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using NorsaRo.Web.Extensions;
 using NorsaRo.Web.Models.DTOs;
 using NorsaRo.Web.Models.ViewModels;
 

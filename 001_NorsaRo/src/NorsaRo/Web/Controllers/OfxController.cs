@@ -2,8 +2,6 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using NorsaRo.API.Services.OfxImport;
-
 namespace NorsaRo.Web.Controllers;
 
 [Authorize]

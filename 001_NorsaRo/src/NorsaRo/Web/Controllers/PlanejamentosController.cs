@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using NorsaRo.Web.Helpers;
 using NorsaRo.Web.Infrastructure;
 using NorsaRo.Web.Models.DTOs;
-using NorsaRo.Web.ViewModels;
-
 namespace NorsaRo.Web.Controllers;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using NorsaRo.Web.Extensions;
 using NorsaRo.Web.Helpers;
 using NorsaRo.Web.Models.DTOs;
 using NorsaRo.Web.Models.ViewModels;

@@ -1,3 +1,5 @@
+using NorsaRo.API.Models.DTOs;
+
 namespace NorsaRo.Web.Models.DTOs
 {
     /// <summary>

@@ -1,3 +1,5 @@
+using NorsaRo.API.Models;
+
 namespace NorsaRo.Web.Models.DTOs;
 
 /// <summary>

@@ -1,0 +1,20 @@
+// Tipos que a Web usa pelo nome e que estão no NorsaRo.API (a Web referencia a API).
+global using AdminUserSummaryDTO = NorsaRo.API.Models.DTOs.AdminUserSummaryDTO;
+global using BankAnalyticsDTO = NorsaRo.API.Models.DTOs.BankAnalyticsDTO;
+global using CartaoResumoDTO = NorsaRo.API.Models.DTOs.CartaoResumoDTO;
+global using ChartDataPoint = NorsaRo.API.Models.DTOs.ChartDataPoint;
+global using DashboardPlanItemDTO = NorsaRo.API.Models.DTOs.DashboardPlanItemDTO;
+global using DashboardSummaryDTO = NorsaRo.API.Models.DTOs.DashboardSummaryDTO;
+global using FaturaCartaoDTO = NorsaRo.API.Models.DTOs.FaturaCartaoDTO;
+global using FaturaDetalheDTO = NorsaRo.API.Models.DTOs.FaturaDetalheDTO;
+global using FaturaReconciliacaoDTO = NorsaRo.API.Models.DTOs.FaturaReconciliacaoDTO;
+global using FaturaResumoDTO = NorsaRo.API.Models.DTOs.FaturaResumoDTO;
+global using FixedExpenseTemplateDTO = NorsaRo.API.Models.DTOs.FixedExpenseTemplateDTO;
+global using InvestmentItemDTO = NorsaRo.API.Models.InvestmentItemDTO;
+global using InvestmentSummaryDTO = NorsaRo.API.Models.InvestmentSummaryDTO;
+global using IProfileRegistry = NorsaRo.API.Services.Desktop.IProfileRegistry;
+global using ReconciliacaoRequest = NorsaRo.API.Models.DTOs.ReconciliacaoRequest;
+global using UserExportScope = NorsaRo.API.Services.Desktop.UserExportScope;
+global using CarneLeoConfigDTO = NorsaRo.API.Services.CarneLeoConfigDTO;
+global using AdminPushNotificationDTO = NorsaRo.API.Models.DTOs.AdminPushNotificationDTO;
+global using ExternalAuthDTO = NorsaRo.API.Models.DTOs.ExternalAuthRequest;

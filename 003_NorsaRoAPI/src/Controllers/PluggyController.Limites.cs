@@ -1,0 +1,52 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace NorsaRo.API.Controllers;
+
+public partial class PluggyController
+{
+    // Lê os limites do Open Finance da tabela Parametros, com as mesmas chaves que
+    // SaveAdminLimits grava; chave ausente ou não numérica vale 0 (sem teto de parâmetro).
+    private async Task<PluggyLimitsConfig> GetPluggyLimitsAsync()
+    {
+        var ids = new[]
+        {
+            "PLUGGY_LMT_BK_FREE", "PLUGGY_LMT_CC_FREE", "PLUGGY_LMT_BK_PREM", "PLUGGY_LMT_CC_PREM",
+            "PLUGGY_CONN_FREE", "PLUGGY_CONN_PREMIUM", "PLUGGY_CONN_PLUS", "PLUGGY_CONN_PRO",
+            "PLG_HIDE_CONN_BTN", "PLG_WEBHOOK_MON"
+        };
+        var valores = await _context.Parametros.AsNoTracking()
+            .Where(p => ids.Contains(p.ParametroId))
+            .ToDictionaryAsync(p => p.ParametroId, p => p.ParametroValor);
+
+        int Num(string id) => valores.TryGetValue(id, out var v) && int.TryParse(v, out var n) ? n : 0;
+
+        var limits = new PluggyLimitsConfig
+        {
+            BankFree = Num("PLUGGY_LMT_BK_FREE"),
+            CcFree = Num("PLUGGY_LMT_CC_FREE"),
+            BankPremium = Num("PLUGGY_LMT_BK_PREM"),
+            CcPremium = Num("PLUGGY_LMT_CC_PREM"),
+            ConnFree = Num("PLUGGY_CONN_FREE"),
+            ConnPremium = Num("PLUGGY_CONN_PREMIUM"),
+            ConnPremiumPlus = Num("PLUGGY_CONN_PLUS"),
+            ConnPro = Num("PLUGGY_CONN_PRO")
+        };
+        if (valores.TryGetValue("PLG_HIDE_CONN_BTN", out var hide) && hide != null) limits.HideConnectBtn = hide;
+        if (valores.TryGetValue("PLG_WEBHOOK_MON", out var mon) && mon != null) limits.WebhookMonitor = mon;
+        return limits;
+    }
+
+    // Quem ocupa as vagas do plano, por tipo ("CARTAO"/"CONTA", como DescreverBloqueio):
+    // os nomes das contas Pluggy do usuário já vinculadas a uma conta local.
+    private async Task<IReadOnlyDictionary<string, List<string>>> OcupantesDasVagasAsync(short usuarioId)
+    {
+        var vinculadas = await _context.PluggyAccountMappings.AsNoTracking()
+            .Where(m => m.UsuarioId == usuarioId && m.ContaId != null && m.ContaId > 0)
+            .Select(m => new { m.PluggyAccountType, m.PluggyAccountName })
+            .ToListAsync();
+        return vinculadas
+            .GroupBy(m => m.PluggyAccountType == "CREDIT" ? "CARTAO" : "CONTA")
+            .ToDictionary(g => g.Key, g => g.Select(m => string.IsNullOrWhiteSpace(m.PluggyAccountName)
+                ? (g.Key == "CARTAO" ? "Cartão" : "Conta") : m.PluggyAccountName!).ToList());
+    }
+}

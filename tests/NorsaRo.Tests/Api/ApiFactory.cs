@@ -1,0 +1,95 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Data;
+
+namespace NorsaRo.Tests.Api;
+
+/// <summary>
+/// The API as Program builds it (its own registrations), cloud edition settings on a temporary
+/// SQLite database. Program reads its settings while building, so they go in as environment
+/// variables, the way the README's run command gives them; the schema is created from the model
+/// as the code does for a new SQLite database (EnsureCreated).
+/// </summary>
+public class ApiFactory : WebApplicationFactory<Program>
+{
+    public const string McpApiKey = "test-mcp-key";
+    public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "norsaro-api-tests-" + Environment.ProcessId);
+    private static readonly object SchemaLock = new();
+    private static bool _schemaPronto;
+
+    static ApiFactory()
+    {
+        Directory.CreateDirectory(DataDir);
+        var settings = new Dictionary<string, string>
+        {
+            ["ASPNETCORE_ENVIRONMENT"] = "Development",
+            ["Database__Provider"] = "Sqlite",
+            ["ConnectionStrings__SqliteConnection"] = $"Data Source={Path.Combine(DataDir, "api.db")}",
+            ["Jwt__Key"] = "chave-de-teste-com-mais-de-32-caracteres-0123456789",
+            ["Jwt__Issuer"] = "NorsaRo.API",
+            ["Jwt__Audience"] = "NorsaRo.Clients",
+            ["OpenTelemetry__Enabled"] = "false",
+            ["Mcp__ApiKey"] = McpApiKey,
+        };
+        foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
+
+    protected override Microsoft.Extensions.Hosting.IHost CreateHost(Microsoft.Extensions.Hosting.IHostBuilder builder)
+    {
+        var host = base.CreateHost(builder);
+        lock (SchemaLock)
+        {
+            if (!_schemaPronto)
+            {
+                using var scope = host.Services.CreateScope();
+                scope.ServiceProvider.GetRequiredService<AlvaVanContext>().Database.EnsureCreated();
+                _schemaPronto = true;
+            }
+        }
+        return host;
+    }
+
+    /// <summary>
+    /// Registers a new user, confirms the e-mail with the PIN the API stored, logs in and returns
+    /// a client carrying the JWT.
+    /// </summary>
+    public async Task<HttpClient> CreateUserClientAsync(string? email = null, string senha = "Senha123abc")
+    {
+        email ??= $"u{Guid.NewGuid():N}@teste.com.br";
+        var client = CreateClient();
+        var reg = await client.PostAsJsonAsync("/api/Auth/register", new { UsuarioNome = "Teste", UsuarioSobrenome = "Api", UsuarioEmail = email, UsuarioSenha = senha });
+        reg.EnsureSuccessStatusCode();
+
+        string pin;
+        using (var scope = Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
+            pin = (await db.Usuarios.AsNoTracking().FirstAsync(u => u.UsuarioEmail == email)).ValidationPin!;
+        }
+        (await client.PostAsJsonAsync("/api/Auth/validate-pin", new { Email = email, Pin = pin })).EnsureSuccessStatusCode();
+
+        var login = await client.PostAsJsonAsync("/api/Auth/login", new { Email = email, Password = senha });
+        login.EnsureSuccessStatusCode();
+        var json = await login.Content.ReadFromJsonAsync<JsonElement>();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", json.GetProperty("token").GetString());
+        UltimoUsuarioId = json.GetProperty("userId").GetInt16();
+        return client;
+    }
+
+    /// <summary>UsuarioId of the last user made by <see cref="CreateUserClientAsync"/>.</summary>
+    public short UltimoUsuarioId { get; private set; }
+
+    /// <summary>Runs a query against the API's own database.</summary>
+    public async Task<T> WithDbAsync<T>(Func<AlvaVanContext, Task<T>> query)
+    {
+        using var scope = Services.CreateScope();
+        return await query(scope.ServiceProvider.GetRequiredService<AlvaVanContext>());
+    }
+}
