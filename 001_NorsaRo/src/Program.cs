@@ -326,6 +326,8 @@ public class Program
         }
 
         builder.Services.AddSingleton<GoogleAnalyticsService>();
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddScoped<IInvestimentosService, InvestimentosService>();
         // ---------------- END MODULAR MONOLITH CONFIGURATION ----------------
 
         var app = builder.Build();

@@ -15,6 +15,7 @@ using Swashbuckle.AspNetCore.SwaggerGen;
 using Microsoft.OpenApi.Models;
 using System.Text;
 using NorsaRo.API.Mcp;
+using NorsaRo.API.Services.Json;
 using OpenTelemetry.Logs;
 using OpenTelemetry.Resources;
 using OpenTelemetry.Trace;
@@ -88,7 +89,9 @@ public class Program
 
         Console.WriteLine("[STARTUP] Phase 2: AddControllers...");
         // Configuração de JSON para lidar com ciclos
-        builder.Services.AddControllers().AddJsonOptions(options =>
+        // Entidades são recebidas direto no corpo (ex.: POST api/Contas com Conta) e suas navegações
+        // (Banco, Usuario) não vêm no JSON: não-anuláveis não viram [Required] implícito.
+        builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddJsonOptions(options =>
         {
             // When a reference repeats inside a cycle it is written as null instead of failing
             // serialization.
@@ -593,7 +596,7 @@ public class Program
         {
             c.SwaggerDoc("v1", new OpenApiInfo { Title = "NorsaRo API", Version = "v1" });
 
-            c.DocumentFilter<NorsaRo.API.Services.Desktop.HideAiRoutesDocumentFilter>();
+            c.DocumentFilter<NorsaRo.API.Filters.HideAiRoutesDocumentFilter>();
 
             c.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
             {

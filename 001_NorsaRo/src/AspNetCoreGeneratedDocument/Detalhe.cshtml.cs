@@ -108,7 +108,7 @@ using NorsaRo.Web.Models.ViewModels;
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Investimentos/Detalhe.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
     #nullable restore
-    internal sealed class Views_Investimentos_Detalhe : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.API.Models.InvestmentItemDTO>
+    internal sealed class Views_Investimentos_Detalhe : global::Microsoft.AspNetCore.Mvc.Razor.RazorPage<NorsaRo.Web.Models.DTOs.InvestmentItemDTO>
     #nullable disable
     {
         #line hidden
@@ -1852,7 +1852,7 @@ WriteAttributeValue("", 20450, Model.IOF.ToString("F2", System.Globalization.Cul
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
         public global::Microsoft.AspNetCore.Mvc.Rendering.IJsonHelper Json { get; private set; } = default!;
         [global::Microsoft.AspNetCore.Mvc.Razor.Internal.RazorInjectAttribute]
-        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.API.Models.InvestmentItemDTO> Html { get; private set; } = default!;
+        public global::Microsoft.AspNetCore.Mvc.Rendering.IHtmlHelper<NorsaRo.Web.Models.DTOs.InvestmentItemDTO> Html { get; private set; } = default!;
         #nullable disable
     }
 }

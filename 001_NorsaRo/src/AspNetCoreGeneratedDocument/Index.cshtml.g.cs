@@ -1265,7 +1265,7 @@ WriteAttributeValue("", 41306, f.MesAno, 41306, 14, false);
         const fluxoData = ");
 #nullable restore
 #line 614 "C:\Projetos\AppContasV2\AppContas\src\NorsaRo.Web\Views\Dashboard\Index.cshtml"
-                     Write(Html.Raw(Json.Serialize(Model.FluxoCaixaSixMonths ?? new List<NorsaRo.Web.Models.DTOs.ChartDataPoint>())));
+                     Write(Html.Raw(Json.Serialize(Model.FluxoCaixaSixMonths ?? new List<NorsaRo.API.Models.DTOs.ChartDataPoint>())));
 
 #line default
 #line hidden
@@ -1285,7 +1285,7 @@ WriteAttributeValue("", 41306, f.MesAno, 41306, 14, false);
         const catData = ");
 #nullable restore
 #line 625 "C:\Projetos\AppContasV2\AppContas\src\NorsaRo.Web\Views\Dashboard\Index.cshtml"
-                   Write(Html.Raw(Json.Serialize(Model.DespesasPorCategoriaTop5 ?? new List<NorsaRo.Web.Models.DTOs.ChartDataPoint>())));
+                   Write(Html.Raw(Json.Serialize(Model.DespesasPorCategoriaTop5 ?? new List<NorsaRo.API.Models.DTOs.ChartDataPoint>())));
 
 #line default
 #line hidden

@@ -88,7 +88,7 @@ namespace NorsaRo.API.Controllers
                 // charged amount.
                 var receitaMensal = bu13
                     .Where(bu => bu.BillUsuarioStatus && (bu.ExpirationDate == null || bu.ExpirationDate > now))
-                    .Sum(bu => PrecoMensalLiquido(bu.BillId, bu.BillUsuarioValor));
+                    .Sum(bu => MonthlyValue(bu.BillId, bu.BillUsuarioValor));
                 // Cash received in the last 30 days, by creation date. It uses the raw
                 // BillUsuarioValor without monthly conversion, and only rows that are present in
                 // bu13.
@@ -119,7 +119,7 @@ namespace NorsaRo.API.Controllers
                     // The status flag is not checked here, unlike the current-revenue figure.
                     var mrrMes = bu13
                         .Where(bu => bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart))
-                        .Sum(bu => PrecoMensalLiquido(bu.BillId, bu.BillUsuarioValor));
+                        .Sum(bu => MonthlyValue(bu.BillId, bu.BillUsuarioValor));
 
                     // Subscribers are counted separately for BillId 1 and BillId 2, using the same
                     // overlap rule. Rows with any other BillId appear in Mrr but in neither count.

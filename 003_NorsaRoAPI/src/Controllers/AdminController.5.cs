@@ -111,7 +111,7 @@ public partial class AdminController : ControllerBase
         var eligible = await _context.WebhooksRecebidos.CountAsync(w => w.RecebidoEm < cutoff);
         var byType = await _context.WebhooksRecebidos
             .Where(w => w.RecebidoEm < cutoff)
-            .GroupBy(w => w.WebhookTipo)
+            .GroupBy(w => w.Tipo)
             .Select(g => new { tipo = g.Key, count = g.Count() })
             .OrderByDescending(g => g.count)
             .ToListAsync();
@@ -136,6 +136,7 @@ public partial class AdminController : ControllerBase
 
     // ── Desktop client analytics ────────────────────────────────────────
 
+#if NR_LEFT_OUT // ctrl1: reads ClientInstallProfiles, a table of another data model; api/Admin/vinculos-desktop (AdminController.7) reports the same DesktopVinculos
     // Detecta máquinas compartilhadas entre perfis de usuários diferentes
     [HttpGet("desktop/vinculos")]
     public async Task<IActionResult> DesktopVinculos(CancellationToken ct = default)
@@ -198,6 +199,7 @@ public partial class AdminController : ControllerBase
             grupos,
         });
     }
+#endif
 
     /// <summary>
     /// For billId 2 the yearly amount is spread over 12 months (1200.00 becomes 100.00, and 100

@@ -48,7 +48,7 @@ namespace NorsaRo.API.Controllers
             // input is ordered by VinculoId descending.
             var vinculos = brutos
                 .GroupBy(v => new {
-                    id = IdentificarMaquina(v.MachineSeedHash, v.InstalacaoPerfilId),
+                    id = MachineIdentity(v.MachineSeedHash, v.InstalacaoPerfilId),
                     chave = v.InstalacaoPerfilId,
                     usuario = v.UsuarioId
                 })
@@ -62,10 +62,10 @@ namespace NorsaRo.API.Controllers
                     appVersao = g.First().AppVersao,
                     orfao = !donoPorId.ContainsKey(g.Key.usuario),
                     ultimaGeracao = g.Max(x => x.Geracao),
-                    operacoesAtivas = g.Count(x => x.Status == DesktopVinculoStatus.Ativo),
+                    operacoesAtivas = g.Count(x => x.Status == DesktopVinculo.StatusAtivo),
                     instaladoEm = g.Min(x => x.CriadoEm),
                     ultimoUsoEm = g.Max(x => x.UltimoUsoEm),
-                    vivo = g.Any(x => x.Status == DesktopVinculoStatus.Ativo),
+                    vivo = g.Any(x => x.Status == DesktopVinculo.StatusAtivo),
                     voltouAFalar = g.Any(x => x.UltimoUsoEm != null)
                 })
                 .OrderByDescending(x => x.instaladoEm)
@@ -94,8 +94,8 @@ namespace NorsaRo.API.Controllers
                     maquinasOrfas = orfaos_.Select(v => v.maquina).Distinct().Count(),
                     linhas        = brutos.Count
                 },
-                sistemas = Distribuicao(validas.Select(v => v.so)),
-                versoes  = Distribuicao(validas.Select(v => v.appVersao)),
+                sistemas = CountByValue(validas.Select(v => v.so)),
+                versoes  = CountByValue(validas.Select(v => v.appVersao)),
                 geracoes = validas
                     .GroupBy(v => v.instaladoEm.ToString("yyyy-MM"))
                     .OrderBy(g => g.Key)

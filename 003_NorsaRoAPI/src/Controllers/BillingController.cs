@@ -240,7 +240,7 @@ namespace NorsaRo.API.Controllers
                     {
                         try { await _audit.LogAnomalyAsync("BILLING", "VERIFY_PURCHASE_REJECTED",
                             System.Text.Json.JsonSerializer.Serialize(new { store = storeReceiptLabel, reason = validation.Reason, product = request.ProductId, orderId = request.OrderId, packageName = request.PackageName }),
-                            userId: userId); } catch { }
+                            usuarioId: userId); } catch { }
                     }
                     try
                     {
@@ -411,14 +411,14 @@ namespace NorsaRo.API.Controllers
                         await _billingHistory.RecordPaymentAsync(
                             usuarioId: userId,
                             billId: bill.BillId,
-                            gateway: provider,
-                            referencia: request.OrderId,
-                            valor: valorReal,
+                            provider: provider,
+                            providerPaymentId: request.OrderId,
+                            valorBruto: valorReal,
                             status: "approved",
-                            origem: "verify_purchase",
+                            providerRawType: "verify_purchase",
                             moeda: "BRL",
                             metodoPagamento: isAppleReceipt ? "iap_apple" : "iap_google",
-                            dataPagamento: DateTime.UtcNow);
+                            pagoEm: DateTime.UtcNow);
                     }
                     catch (Exception ex)
                     {

@@ -97,15 +97,15 @@ public partial class CartoesController : ControllerBase
             decimal total;
             if (faturaPaga)
             {
-                // Usa o valor calculado gravado; sem ele, soma ao vivo incluindo os pagamentos.
+                // Usa o valor calculado gravado; sem ele, soma ao vivo (sem os fixos ainda não lançados).
                 total = cred?.CcvalorFatCalculado
-                     ?? await SumFaturaLiveAsync(resolvedUserId, contaId, mesAno, closingDay, excluirPagamentos: false);
+                     ?? await SumFaturaLiveAsync(resolvedUserId, contaId, mesAno, closingDay, includeVirtuals: false);
             }
             else
             {
-                // On an unpaid bill, payments are left out so the total shows what is still owed,
-                // not the charges net of partial payments.
-                total = await SumFaturaLiveAsync(resolvedUserId, contaId, mesAno, closingDay, excluirPagamentos: true);
+                // On an unpaid bill the fixed expenses not yet posted are added, so the total shows
+                // what is still owed.
+                total = await SumFaturaLiveAsync(resolvedUserId, contaId, mesAno, closingDay, includeVirtuals: true);
             }
 
             // Despite its name, diaPag holds the month (1 to 12) taken from mesAno, and anoPag

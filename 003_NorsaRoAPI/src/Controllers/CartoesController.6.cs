@@ -110,7 +110,7 @@ public partial class CartoesController : ControllerBase
                     && m.MovimentacaoValor > 0
                 )
             )
-            .SumAsync(m => m.MovimentacaoValor) ?? 0m;
+            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m;
 
         // Fixed expenses not yet posted as rows are projected for the same period so the app debt
         // matches what the invoice screen shows.

@@ -78,7 +78,7 @@ public partial class CartoesController : ControllerBase
             .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && m.ContaId == contaId)
             .Where(Services.FaturaRules.PertenceAFatura(mesAno, dataIni, dataFim))
             .Where(Services.FaturaRules.ComporFatura)
-            .SumAsync(m => m.MovimentacaoValor) ?? 0m);
+            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m);
 
         var creditoLocal = await _context.ContaCreditos.FirstOrDefaultAsync(x =>
             x.CcusuarioId == usuarioId && x.CccontaId == contaId && x.Ccmesano == mesAno);
@@ -122,7 +122,7 @@ public partial class CartoesController : ControllerBase
             .Where(m => m.UsuarioId == owner && !m.IsDeleted && m.ContaId == contaId)
             .Where(Services.FaturaRules.PertenceAFatura(mesAno, dIni, dFim))
             .Where(Services.FaturaRules.ComporFatura)
-            .SumAsync(m => m.MovimentacaoValor) ?? 0m);
+            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m);
         if (includeVirtuals)
         {
             var virtuals = await GetVirtualFixedExpenses(owner, contaId, mesAno, fechamento, dIni, dFim);
@@ -431,7 +431,7 @@ public partial class CartoesController : ControllerBase
                 .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && m.ContaId == contaId)
                 .Where(Services.FaturaRules.PertenceAFatura(mesAno, dataIni, dataFim))
                 .Where(Services.FaturaRules.ComporFatura)
-                .SumAsync(m => m.MovimentacaoValor) ?? 0m) * -1;
+                .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m) * -1;
 
             _logger.LogInformation($"[PAGAR] Valor Total Fatura: {valorTotalFatura}, Valor Pagamento: {request.ValorPagamento}");
             

@@ -476,12 +476,12 @@ namespace NorsaRo.API.Controllers
                     g.ContaCompartilhamentoId, g.ContaId,
                     ContaDes = g.Conta!.ContaDes,
                     g.ConvidadoEmail, g.ConvidadoUsuarioId,
-                    ConvidadoNome = g.Convidado != null ? g.Convidado.UsuarioNome : null,
+                    ConvidadoNome = _context.Usuarios.Where(u => u.UsuarioId == g.ConvidadoUsuarioId).Select(u => u.UsuarioNome).FirstOrDefault(),
                     g.Permissao, g.Status, g.DataConvite, g.DataResposta,
-                    BancoNome = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.BancoNome : null,
-                    BancoIcone = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.BancoIcone : null,
-                    BancoIconeGxi = g.Conta!.VwContaIcone != null ? g.Conta.VwContaIcone.Gxi : null,
-                    LogoUrl = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.LogoUrl : null
+                    BancoNome = g.Conta!.Banco != null ? g.Conta.Banco.BancoNome : null,
+                    BancoIcone = g.Conta!.Banco != null ? g.Conta.Banco.BancoIcone : null,
+                    BancoIconeGxi = g.Conta!.Banco != null ? g.Conta.Banco.BancoIconeGxi : null,
+                    LogoUrl = g.Conta!.Banco != null ? g.Conta.Banco.LogoUrl : null
                 })
                 .ToListAsync();
 
@@ -541,18 +541,18 @@ namespace NorsaRo.API.Controllers
 
             var rows = await _context.ContaCompartilhamentos
                 .Where(g => g.IsDeleted == false && (g.ConvidadoUsuarioId == me
-                            || (g.Convidado == null && g.ConvidadoEmail == _context.Usuarios
+                            || (g.ConvidadoUsuarioId == null && g.ConvidadoEmail == _context.Usuarios
                                 .Where(u => u.UsuarioId == me).Select(u => u.UsuarioEmail).FirstOrDefault())))
                 .Select(g => new {
                     g.ContaCompartilhamentoId, g.ContaId,
                     ContaDes = g.Conta!.ContaDes,
                     OwnerUsuarioId = g.OwnerUsuarioId,
-                    OwnerNome = g.Owner != null ? g.Owner.UsuarioNome : null,
+                    OwnerNome = _context.Usuarios.Where(u => u.UsuarioId == g.OwnerUsuarioId).Select(u => u.UsuarioNome).FirstOrDefault(),
                     g.Permissao, g.Status, g.DataConvite, g.IncluirNosTotais,
-                    BancoNome = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.BancoNome : null,
-                    BancoIcone = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.BancoIcone : null,
-                    BancoIconeGxi = g.Conta!.VwContaIcone != null ? g.Conta.VwContaIcone.Gxi : null,
-                    LogoUrl = g.Conta!.BancoConfig != null ? g.Conta.BancoConfig.LogoUrl : null
+                    BancoNome = g.Conta!.Banco != null ? g.Conta.Banco.BancoNome : null,
+                    BancoIcone = g.Conta!.Banco != null ? g.Conta.Banco.BancoIcone : null,
+                    BancoIconeGxi = g.Conta!.Banco != null ? g.Conta.Banco.BancoIconeGxi : null,
+                    LogoUrl = g.Conta!.Banco != null ? g.Conta.Banco.LogoUrl : null
                 })
                 .ToListAsync();
 

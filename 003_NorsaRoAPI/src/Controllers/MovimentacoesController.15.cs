@@ -328,6 +328,6 @@ public partial class MovimentacoesController : ControllerBase
 
         // The location uses both halves of the per-owner key, with the id possibly changed by a
         // retry.
-        return CreatedAtAction("GetMovimentacao", new { userId = movimentacao.UsuarioId, id = movimentacao.MovimentacaoId }, movimentacao);
+        return CreatedAtAction("GetMovimentacao", new { userId = movimentacao.UsuarioId, movimentacaoId = movimentacao.MovimentacaoId }, movimentacao);
     }
 }

@@ -70,7 +70,7 @@ namespace NorsaRo.API.Controllers
                 var trialUserIds = ents.Where(kv => kv.Value.IsTrial).Select(kv => kv.Key).ToHashSet();
                 // Throws KeyNotFoundException if the entitlements result lacks an id from
                 // usersWithConnections; the catch then turns the whole report into a 500.
-                var semDireitoIds = usersWithConnections.Where(id => !ents[id].TemDireito).ToHashSet();
+                var semDireitoIds = usersWithConnections.Where(id => !(ents[id].IsPremiumPago || ents[id].IsTrial)).ToHashSet();
 
                 // Detalhe por usuário
                 var userDetails = await _context.PluggyConnections
@@ -230,10 +230,10 @@ namespace NorsaRo.API.Controllers
                         Tipo = semDireitoIds.Contains(u.UsuarioId)
                             ? "Sem direito"
                             : premiumUserIds.Contains(u.UsuarioId)
-                                ? (ents[u.UsuarioId].PremiumPago ?? "PREMIUM")
+                                ? (ents[u.UsuarioId].PlanoNome ?? "PREMIUM")
                                 : trialUserIds.Contains(u.UsuarioId)
                                     ? "Teste"
-                                    : (ents[u.UsuarioId].PremiumPago ?? "SEM LICENÇA"),
+                                    : (ents[u.UsuarioId].PlanoNome ?? "SEM LICENÇA"),
                         Segmento = semDireitoIds.Contains(u.UsuarioId)
                             ? "SEM DIREITO"
                             : premiumUserIds.Contains(u.UsuarioId)
@@ -248,10 +248,10 @@ namespace NorsaRo.API.Controllers
                         ExpirationDate = licencaPorUsuario.TryGetValue(u.UsuarioId, out var lic3) ? lic3.ExpirationDate : null,
 
                         // Trial (quando não tem licença paga)
-                        TrialDiasRestantes = ents[u.UsuarioId].Trial is { } trial
-                            ? (int)Math.Ceiling((trial.ExpiraEm - DateTime.UtcNow).TotalDays)
+                        TrialDiasRestantes = ents[u.UsuarioId].TrialEndsAt is { } trialFim
+                            ? (int)Math.Ceiling((trialFim - DateTime.UtcNow).TotalDays)
                             : (int?)null, // null = sem trial
-                        DataInicioTrial = ents[u.UsuarioId].Trial?.StartAt,
+                        DataInicioTrial = (DateTime?)null, // Entitlements não guarda o início do trial
 
                         AcimaDoLimite = false,
                         u.ConnectionCount,

@@ -17,7 +17,7 @@ public partial class PluggyController
     /// <c>mostRecentTs</c> é o cursor para a próxima chamada e <c>moreAvailable</c> indica que a
     /// página veio cheia.
     /// </summary>
-    [HttpGet("transactions")]
+    [HttpGet("export")]
     [ProducesResponseType(typeof(object), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     public async Task<ActionResult<object>> GetPendingTransactions(
@@ -147,9 +147,9 @@ public partial class PluggyController
 
         return Ok(new
         {
-            connections,
-            mappings,
-            transactions = txs,
+            conexoes = connections,
+            contas = mappings,
+            lancamentos = txs,
             mostRecentTs,
             moreAvailable = txs.Count >= limite,
             message,

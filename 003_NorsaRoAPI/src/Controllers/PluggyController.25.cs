@@ -39,6 +39,7 @@ public partial class PluggyController : ControllerBase
         }
     }
 
+#if NR_LEFT_OUT // ctrl1: another data model (_pluggyService, EncryptionHelper, Usuario.UsuarioLogin, Contas, AdminOpenFinance*ItemDTO); the overview stands in PluggyController.26
     [HttpGet("admin/open-finance-overview")]
     public async Task<ActionResult<AdminOpenFinanceOverviewDTO>> GetAdminOpenFinanceOverview(
         [FromQuery] short userId)
@@ -379,4 +380,5 @@ public partial class PluggyController : ControllerBase
             return StatusCode(500, new { error = "Erro ao buscar resumo admin Open Finance" });
         }
     }
+#endif
 }

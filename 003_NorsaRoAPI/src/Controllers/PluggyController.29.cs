@@ -91,12 +91,11 @@ public partial class PluggyController : ControllerBase
             .OrderByDescending(a => movsPorConta.GetValueOrDefault(a.ContaId))
             .Select(a => new PluggyReplaceCandidateDTO {
                 ContaId = a.ContaId,
-                Descricao = a.ContaDes,
+                ContaDes = a.ContaDes,
                 BancoNome = bancoNomes.TryGetValue(a.BancoId, out var bn) ? bn : null,
-                LogoUrl = BancoLogos.ByName(bancoNomes.TryGetValue(a.BancoId, out var bln) ? bln : null),
-                Saldo = a.ContaSaldoAtual,
-                PluggySts = a.ContaPluggySts,
-                MovimentacoesCount = movsPorConta.GetValueOrDefault(a.ContaId)
+                SaldoAtual = a.ContaSaldoAtual ?? 0m,
+                DeOpenFinance = a.ContaPluggySts != null,
+                Movimentacoes = movsPorConta.GetValueOrDefault(a.ContaId)
             })
             .ToList();
 

@@ -511,7 +511,7 @@ namespace NorsaRo.API.Controllers
         public async Task<IActionResult> GetBancosForMapping()
         {
             var bancos = await _context.Bancos
-                .Where(b => b.BancoTaxa >= 0)
+                .Where(b => b.BancoStatus)
                 .OrderBy(b => b.BancoNome)
                 .Select(b => new
                 {

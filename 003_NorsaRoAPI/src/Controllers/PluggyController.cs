@@ -101,6 +101,7 @@ namespace NorsaRo.API.Controllers
             return short.TryParse(claim, out var id) ? id : (short)0;
         }
 
+#if NR_LEFT_OUT // ctrl1: another data model (IPluggyApiClient.GetItemsAsync(usuarioId), PluggyStatusResponseDTO.IsConnected)
         /// <summary>
         /// Get Pluggy connection status for current user
         /// </summary>
@@ -127,6 +128,7 @@ namespace NorsaRo.API.Controllers
                 return StatusCode(500, "Erro ao buscar status da conexão");
             }
         }
+#endif
 
         /// <summary>
         /// Generate Connect Token to open Pluggy widget
@@ -241,6 +243,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
+#if NR_LEFT_OUT // ctrl1: another data model (StatusParaMigrar, PluggyTransaction.NeverClaims/MigratedToDesktopAt, ConnectionAccountMappings, UnprotectPluggyTransaction, PluggyTransaction.ToDTO)
         /// <summary>
         /// FASE 3 do migrador: ponte usada pelo app desktop para buscar na nuvem os
         /// lancamentos que vieram do Pluggy e ainda estao abertos (PENDING/PREVIEW).
@@ -306,6 +309,7 @@ namespace NorsaRo.API.Controllers
 
             return Ok(dtos);
         }
+#endif
 
         /// <summary>
         /// FASE 3: o DESKTOP confirma que migrou localmente estas transacoes. So aqui
@@ -513,6 +517,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
+#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId)
         /// <summary>
         /// Returns pending Pluggy transfer events with full details
         /// </summary>
@@ -566,5 +571,6 @@ namespace NorsaRo.API.Controllers
                 return StatusCode(500, "Erro ao buscar transferências sugeridas");
             }
         }
+#endif
     }
 }

@@ -16,7 +16,7 @@ public partial class SyncController : ControllerBase
     /// Returns the bank catalogue for sync. A null lastSync returns every bank, soft-deleted ones
     /// included, so a new client gets the full list and existing clients learn of deletions.
     /// </summary>
-    public async Task<List<BancoSyncDTO>> GetAll(long? lastSync)
+    private async Task<List<BancoSyncDTO>> GetAll(long? lastSync)
     {
         IQueryable<Banco> query = _context.Bancos
         .Include(b => b.BancoImportacaos)

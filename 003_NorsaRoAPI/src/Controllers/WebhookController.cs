@@ -351,16 +351,16 @@ public class WebhookController : ControllerBase
                     ? DateTimeOffset.FromUnixTimeMilliseconds(eventTimeMillis).UtcDateTime
                     : DateTime.UtcNow;
                 await _billingHistory.RecordPaymentAsync(
-                    userId: subscription.UsuarioId,
+                    usuarioId: subscription.UsuarioId,
                     billId: subscription.BillId,
                     provider: "GOOGLE",
                     providerPaymentId: orderId,
-                    amount: subscription.BillUsuarioValor,
+                    valorBruto: subscription.BillUsuarioValor,
                     status: "approved",
                     statusDetail: $"google_nt_{notificationType}",
-                    currency: "BRL",
-                    paymentMethodId: "iap_google",
-                    paidAt: occurredAt);
+                    moeda: "BRL",
+                    metodoPagamento: "iap_google",
+                    pagoEm: occurredAt);
             }
             else if (!string.IsNullOrEmpty(purchaseToken) && notificationType == 12)
             {
@@ -855,16 +855,16 @@ public class WebhookController : ControllerBase
                     if (isFreshPayment && !string.IsNullOrEmpty(transactionId))
                     {
                         await _billingHistory.RecordPaymentAsync(
-                            userId: subscription.UsuarioId,
+                            usuarioId: subscription.UsuarioId,
                             billId: subscription.BillId,
                             provider: "APPLE",
                             providerPaymentId: transactionId,
-                            amount: amount,
+                            valorBruto: amount,
                             status: "approved",
                             statusDetail: notification.NotificationType,
-                            currency: cur,
-                            paymentMethodId: "iap_apple",
-                            paidAt: occurredAt);
+                            moeda: cur,
+                            metodoPagamento: "iap_apple",
+                            pagoEm: occurredAt);
                     }
                     else if (notification.NotificationType == "REFUND" && !string.IsNullOrEmpty(transactionId))
                     {
@@ -1050,7 +1050,7 @@ public class WebhookController : ControllerBase
         {
             if (pay.Status == "approved" && _desktopSales != null)
             {
-                await _desktopSales.ConcluirAsync(pay.ExternalReference!, paymentId, pay.TransactionAmount);
+                await _desktopSales.ConcluirAsync(pay.ExternalReference!, paymentId, pay.TransactionAmount, pay.Payer?.Email ?? "");
             }
             else
             {
@@ -1069,18 +1069,18 @@ public class WebhookController : ControllerBase
         // Registra sempre em BillPagamento (todos eventos approved/refunded/chargeback/etc)
         var feeBrl = pay.FeeDetails?.Sum(f => f.Amount) ?? 0m;
         await _billingHistory.RecordPaymentAsync(
-            userId: (short)userId,
+            usuarioId: (short)userId,
             billId: (short)billId,
             provider: "MERCADO_PAGO",
             providerPaymentId: paymentId,
-            amount: pay.TransactionAmount,
+            valorBruto: pay.TransactionAmount,
             status: NormalizeMpStatus(pay.Status),
             statusDetail: $"payment.{pay.Status}",
-            netAmount: feeBrl > 0 ? feeBrl : null,
-            currency: pay.CurrencyId ?? "BRL",
-            rawStatusDetail: pay.StatusDetail,
-            paymentMethodId: pay.PaymentTypeId ?? pay.PaymentMethodId,
-            paidAt: pay.DateApproved);
+            taxaProvider: feeBrl > 0 ? feeBrl : null,
+            moeda: pay.CurrencyId ?? "BRL",
+            providerRawType: pay.StatusDetail,
+            metodoPagamento: pay.PaymentTypeId ?? pay.PaymentMethodId,
+            pagoEm: pay.DateApproved);
 
         if (pay.Status == "approved")
         {
@@ -1320,16 +1320,16 @@ public class WebhookController : ControllerBase
         if (ap.Payment?.Id != null && ap.Status == "approved")
         {
             await _billingHistory.RecordPaymentAsync(
-                userId: sub.UsuarioId,
+                usuarioId: sub.UsuarioId,
                 billId: sub.BillId,
                 provider: "MERCADO_PAGO",
                 providerPaymentId: ap.Payment.Id.Value.ToString(),
-                amount: ap.TransactionAmount,
+                valorBruto: ap.TransactionAmount,
                 status: "approved",
                 statusDetail: "authorized_payment",
-                currency: "BRL",
-                paymentMethodId: "credit_card",
-                paidAt: ap.DebitDate);
+                moeda: "BRL",
+                metodoPagamento: "credit_card",
+                pagoEm: ap.DebitDate);
 
             // Valida valor do débito vs BillValor vigente.
             var valueOk = await ValidateMpValueAsync(sub.BillId, ap.TransactionAmount,
@@ -1424,9 +1424,9 @@ public class WebhookController : ControllerBase
                 try
                 {
                     await _audit.LogAnomalyAsync(
-                        module: "MERCADOPAGO",
-                        action: "WEBHOOK_VALUE_MISMATCH",
-                        newData: $"{{\"bill\":{billId},\"expected\":{expected},\"got\":{receivedAmount},\"devPct\":\"{deviationPct:F2}\",\"ctx\":\"{context}\"}}");
+                        source: "MERCADOPAGO",
+                        operation: "WEBHOOK_VALUE_MISMATCH",
+                        detailJson: $"{{\"bill\":{billId},\"expected\":{expected},\"got\":{receivedAmount},\"devPct\":\"{deviationPct:F2}\",\"ctx\":\"{context}\"}}");
                 }
                 catch { /* ignore audit error — não pode bloquear a validação */ }
             }

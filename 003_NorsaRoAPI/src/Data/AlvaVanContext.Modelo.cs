@@ -91,6 +91,9 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Aviso>().HasKey(e => new { e.UsuarioId, e.AvisoId });
         modelBuilder.Entity<ChatMensagem>().HasKey(e => new { e.ChatId, e.ChatMensagemId });
         modelBuilder.Entity<Checklist>().HasKey(e => new { e.UsuarioId, e.ReservaId, e.ChecklistId });
+        // Conta e SubcategoriaBase: o id é numerado dentro do usuário / da categoria base.
+        modelBuilder.Entity<Conta>().HasKey(e => new { e.ContaId, e.UsuarioId });
+        modelBuilder.Entity<SubcategoriaBase>().HasKey(e => new { e.CategoriaBaseId, e.SubcategoriaBaseId });
         modelBuilder.Entity<Comodo>().HasKey(e => new { e.UsuarioId, e.PropriedadeId, e.ComodoId });
         modelBuilder.Entity<ComodoItem>().HasKey(e => new { e.UsuarioId, e.PropriedadeId, e.ComodoId, e.ComodoItemId });
         modelBuilder.Entity<Device>().HasKey(e => new { e.DeviceId, e.DeviceType });
@@ -128,6 +131,47 @@ public partial class AlvaVanContext
             .OnDelete(DeleteBehavior.ClientSetNull);
         modelBuilder.Entity<Profissional>().HasOne(d => d.ProfissionalNavigation).WithOne(p => p.Profissional)
             .HasForeignKey<Profissional>(d => d.ProfissionalId)
+            .OnDelete(DeleteBehavior.ClientSetNull);
+
+        // Chaves estrangeiras compostas que a convenção não acha pelos nomes das colunas.
+        modelBuilder.Entity<ContaCredito>().HasOne(d => d.Conta).WithMany(p => p.ContaCreditos)
+            .HasForeignKey(d => new { d.CccontaId, d.CcusuarioId })
+            .HasPrincipalKey(p => new { p.ContaId, p.UsuarioId })
+            .HasConstraintName("ICONTACREDITO1");
+        modelBuilder.Entity<ContaCompartilhamento>().HasOne(d => d.Conta).WithMany()
+            .HasForeignKey(d => new { d.ContaId, d.OwnerUsuarioId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<ContaSaldo>().HasOne(d => d.Conta).WithMany(p => p.ContaSaldos)
+            .HasForeignKey(d => new { d.ContaSaldoContaId, d.UsuarioId })
+            .HasPrincipalKey(p => new { p.ContaId, p.UsuarioId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<ContaSaldoHistorico>().HasOne(d => d.ContaSaldo).WithMany(p => p.ContaSaldoHistoricos)
+            .HasForeignKey(d => new { d.UsuarioId, d.ContaSaldoContaId })
+            .OnDelete(DeleteBehavior.ClientSetNull)
+            .HasConstraintName("ICONTASALDOHISTORICO1");
+        modelBuilder.Entity<DespesaFiixa>().HasOne(d => d.Movimentacao).WithMany(p => p.DespesaFiixas)
+            .HasForeignKey(d => new { d.UsuarioId, d.MovimentacaoId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<MovimentacaoAutoria>().HasOne(d => d.Movimentacao).WithMany()
+            .HasForeignKey(d => new { d.OwnerUsuarioId, d.MovimentacaoId })
+            .OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensag>().HasOne(d => d.EmailEnviadoDestinatario).WithMany(p => p.EmailEnviadoDestinatarioMensags)
+            .HasForeignKey(d => new { d.EmailEnviadoId, d.EmailEnviadoDestinatarioEmail })
+            .OnDelete(DeleteBehavior.ClientSetNull)
+            .HasConstraintName("IEMAILENVIADODESTINATARIOMENS1");
+        modelBuilder.Entity<Reserva>().HasOne(d => d.Propriedade).WithMany(p => p.Reservas)
+            .HasForeignKey(d => new { d.UsuarioId, d.PropriedadeId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<Estatistica>().HasOne(d => d.Reserva).WithMany(p => p.Estatisticas)
+            .HasForeignKey(d => new { d.UsuarioId, d.ReservaId });
+        modelBuilder.Entity<Atendimento>().HasOne(d => d.SolicitacaoProfissionai).WithMany(p => p.Atendimentos)
+            .HasForeignKey(d => new { d.SolicitacaoId, d.ProfissionalId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<Chat>().HasOne(d => d.SolicitacaoProfissionai).WithMany(p => p.Chats)
+            .HasForeignKey(d => new { d.SolicitacaoId, d.ProfissionalId })
+            .OnDelete(DeleteBehavior.ClientSetNull);
+        modelBuilder.Entity<PagamentoProfissional>().HasOne(d => d.TurmaProfissional).WithMany(p => p.PagamentoProfissionals)
+            .HasForeignKey(d => new { d.TurmaId, d.CursoId, d.ProfissionalId })
             .OnDelete(DeleteBehavior.ClientSetNull);
 
         // Venda é a tabela de ligação entre a venda (Venda1) e as turmas vendidas.

@@ -24,12 +24,15 @@ public sealed class UserIdAllocator : IUserIdAllocator
 
     public UserIdAllocator(AlvaVanContext context) => _context = context;
 
-    /// <summary>
-    /// Any provider whose name does not contain "Npgsql" takes the sp_getapplock path in
-    /// TravarAsync.
-    /// </summary>
     private bool EhPostgres =>
         _context.Database.ProviderName?.Contains("Npgsql", StringComparison.OrdinalIgnoreCase) == true;
+
+    /// <summary>
+    /// SQLite (edição desktop) não tem sp_getapplock nem advisory lock; ali o próprio banco só
+    /// aceita um escritor por vez, e TravarAsync não trava nada.
+    /// </summary>
+    private bool EhSqlite =>
+        _context.Database.ProviderName?.Contains("Sqlite", StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>
     /// Trava exclusiva para [UsuarioId, recurso] até o commit da transação
@@ -48,7 +51,7 @@ public sealed class UserIdAllocator : IUserIdAllocator
                 [LockNamespace + recurso, (int)usuarioId],
                 ct);
         }
-        else
+        else if (!EhSqlite)
         {
             // LockOwner = Transaction: a liberação acontece no commit/rollback
             // da transação corrente. O LockTimeout de 15s evita pendurar o

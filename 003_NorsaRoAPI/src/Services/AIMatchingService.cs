@@ -212,7 +212,7 @@ namespace NorsaRo.API.Services
             var model = "gemini-2.5-flash";
             // The model name must match the one passed to LlmPricing and the one stored in
             // LlmUsageLog, or the recorded cost will not match the model actually called.
-            var url = $"https://generativelanguage.googleapis.com/v1beta/models/{model}:generateContent?key={apiKey}";
+            var url = $"{(_configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{model}:generateContent?key={apiKey}";
 
             _logger.LogInformation("[LLM_CALL] provider=gemini model={Model} origem=ofx_match", model);
 

@@ -142,7 +142,7 @@ public class AppleTokenValidator : IAppleTokenValidator
 
     private async Task<List<SecurityKey>> FetchJwksAsync(CancellationToken cancellationToken)
     {
-        using var response = await _httpClient.GetAsync(JwksUrl, cancellationToken);
+        using var response = await _httpClient.GetAsync(_configuration["Apple:JwksUrl"] ?? JwksUrl, cancellationToken);
         // A non-success HTTP status throws HttpRequestException instead of parsing an error body.
         response.EnsureSuccessStatusCode();
 

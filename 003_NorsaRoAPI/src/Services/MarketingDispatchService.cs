@@ -206,7 +206,7 @@ public class MarketingDispatchService : IMarketingDispatchService
             });
 
             var client = _httpFactory.CreateClient();
-            using var request = new HttpRequestMessage(HttpMethod.Post, SEND_URL);
+            using var request = new HttpRequestMessage(HttpMethod.Post, _cfg["OneSignal:ApiUrl"] ?? SEND_URL);
             // Sending uses the Basic scheme while reading stats uses Key; each call keeps its own
             // scheme.
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", apiKey);
@@ -362,7 +362,7 @@ public class MarketingDispatchService : IMarketingDispatchService
         try
         {
             var client = _httpFactory.CreateClient();
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"{STATS_URL}{notificationId}?app_id={appId}");
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"{_cfg["OneSignal:StatsUrl"] ?? STATS_URL}{notificationId}?app_id={appId}");
             request.Headers.Authorization = new AuthenticationHeaderValue("Key", apiKey);
             var resp = await client.SendAsync(request);
             // Failures return null rather than throwing so the stats screen still loads.

@@ -88,7 +88,7 @@ public class OneSignalService : IOneSignalService
             });
 
             var client = _httpClientFactory.CreateClient();
-            var request = new HttpRequestMessage(HttpMethod.Post, ONESIGNAL_API_URL)
+            var request = new HttpRequestMessage(HttpMethod.Post, _configuration["OneSignal:ApiUrl"] ?? ONESIGNAL_API_URL)
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json")
             };

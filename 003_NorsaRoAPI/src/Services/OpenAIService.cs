@@ -105,7 +105,7 @@ public class OpenAIService : IAIService
         try 
         {
             var jsonContent = new StringContent(JsonSerializer.Serialize(chatPayload), Encoding.UTF8, "application/json");
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/chat/completions");
+            var request = new HttpRequestMessage(HttpMethod.Post, (_configuration["OpenAI:BaseUrl"] ?? "https://api.openai.com").TrimEnd('/') + "/v1/chat/completions");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
             request.Content = jsonContent;
 

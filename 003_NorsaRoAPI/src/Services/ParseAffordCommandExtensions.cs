@@ -97,7 +97,7 @@ EXEMPLOS:
             // Also the model name passed to pricing and the usage log, so all three stay
             // consistent.
             var modelName = "gemini-2.5-flash";
-            var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={apiKey}";
+            var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
             var request = new
             {
                 contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },
@@ -254,7 +254,7 @@ Escreva 3 a 6 frases em português brasileiro explicando o veredito ({{result.Ve
             var apiKey = configuration["Gemini:ApiKey"];
             if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
 
-            var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={apiKey}";
+            var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
             var request = new
             {
                 contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },

@@ -419,7 +419,7 @@ IMPORTANTE:
             SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] API Key found. Calling Gemini...\n");
 
             // The API key is sent in the query string, so this URL carries the key.
-            var apiUrl = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={geminiApiKey}";
+            var apiUrl = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={geminiApiKey}";
 
             // The text prompt always goes first. For a receipt, the image is added as a second
             // inline part in the same user turn.

@@ -80,7 +80,7 @@ EXEMPLOS:
                 if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
 
                 var modelName = "gemini-2.5-flash";
-                var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={apiKey}";
+                var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
 
                 var payload = new
                 {
@@ -212,7 +212,7 @@ Escreva 3 a 5 frases em PT-BR, tom de consultor que negocia (direto e prático).
                 var narrativaApiKey = configuration["Gemini:ApiKey"];
                 if (string.IsNullOrEmpty(narrativaApiKey)) throw new Exception("Gemini API Key not configured");
 
-                var narrativaUrl = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={narrativaApiKey}";
+                var narrativaUrl = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={narrativaApiKey}";
 
                 var narrativaPayload = new
                 {

@@ -599,7 +599,7 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
                     m.ContaId == conta.ContaId)
                 .Where(FaturaRules.PertenceAFatura(mesAno, inicioFatura, fechamentoDate))
                 .Where(FaturaRules.ComporFatura)
-                .SumAsync(m => m.MovimentacaoValor) ?? 0m) * -1;
+                .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m) * -1;
 
             // Months where credits equal or outweigh purchases produce zero or a negative value,
             // and no payment is created for them.

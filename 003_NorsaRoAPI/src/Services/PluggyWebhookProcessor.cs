@@ -724,6 +724,41 @@ public partial class PluggyWebhookProcessor : BackgroundService
         }
     }
 
+    /// <summary>
+    /// Upsert do perfil do estabelecimento pelo CNPJ (contagem de ocorrências e dados da Pluggy).
+    /// Falha aqui só é registrada: não pode derrubar a importação já gravada.
+    /// </summary>
+    private async Task UpdateMerchantProfileSafeAsync(AlvaVanContext context, PluggyMerchantDTO merchant, short usuarioId)
+    {
+        if (string.IsNullOrWhiteSpace(merchant.Cnpj)) return;
+        try
+        {
+            var cnpj = merchant.Cnpj.Trim();
+            var profile = await context.MerchantProfiles.FirstOrDefaultAsync(mp => mp.Cnpj == cnpj);
+            if (profile == null)
+            {
+                profile = new MerchantProfile
+                {
+                    Cnpj = cnpj,
+                    Name = (merchant.Name ?? merchant.BusinessName ?? cnpj).Trim(),
+                };
+                context.MerchantProfiles.Add(profile);
+            }
+            profile.BusinessName ??= merchant.BusinessName;
+            profile.MerchantCategory ??= merchant.Category;
+            profile.Cnae ??= merchant.Cnae;
+            profile.TotalOccurrences++;
+            profile.UpdatedAt = DateTimeHelper.Now;
+            await context.SaveChangesAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "[PLUGGY WEBHOOK] MerchantProfile {Cnpj} não atualizado (user {UserId})", merchant.Cnpj, usuarioId);
+            foreach (var entry in context.ChangeTracker.Entries<MerchantProfile>().ToList())
+                entry.State = EntityState.Detached;
+        }
+    }
+
     private async Task SendTransactionNotificationAsync(IAlertaService alertaService, short usuarioId, int transactionCount, int connectionId)
     {
         // As with the auto-confirm notice, a push failure is logged and never rethrown.

@@ -18,9 +18,10 @@ namespace NorsaRo.Tests.Api;
 public class ApiFactory : WebApplicationFactory<Program>
 {
     public const string McpApiKey = "test-mcp-key";
+    public const short BancoId = 1;
     public static readonly string DataDir = Path.Combine(Path.GetTempPath(), "norsaro-api-tests-" + Environment.ProcessId);
-    private static readonly object SchemaLock = new();
-    private static bool _schemaPronto;
+    /// <summary>Each factory (test class) gets its own database file.</summary>
+    public string DbPath { get; } = Path.Combine(DataDir, $"api-{Guid.NewGuid():N}.db");
 
     static ApiFactory()
     {
@@ -29,31 +30,38 @@ public class ApiFactory : WebApplicationFactory<Program>
         {
             ["ASPNETCORE_ENVIRONMENT"] = "Development",
             ["Database__Provider"] = "Sqlite",
-            ["ConnectionStrings__SqliteConnection"] = $"Data Source={Path.Combine(DataDir, "api.db")}",
             ["Jwt__Key"] = "chave-de-teste-com-mais-de-32-caracteres-0123456789",
-            ["Jwt__Issuer"] = "NorsaRo.API",
-            ["Jwt__Audience"] = "NorsaRo.Clients",
             ["OpenTelemetry__Enabled"] = "false",
             ["Mcp__ApiKey"] = McpApiKey,
         };
         foreach (var (k, v) in settings) Environment.SetEnvironmentVariable(k, v);
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Development");
+        builder.UseSetting("ConnectionStrings:SqliteConnection", $"Data Source={DbPath}");
+    }
 
     protected override Microsoft.Extensions.Hosting.IHost CreateHost(Microsoft.Extensions.Hosting.IHostBuilder builder)
     {
         var host = base.CreateHost(builder);
-        lock (SchemaLock)
+        using (var scope = host.Services.CreateScope())
         {
-            if (!_schemaPronto)
-            {
-                using var scope = host.Services.CreateScope();
-                scope.ServiceProvider.GetRequiredService<AlvaVanContext>().Database.EnsureCreated();
-                _schemaPronto = true;
-            }
+            var db = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
+            db.Database.EnsureCreated();
+            // Reference data the product ships in its seed database: one bank for the accounts.
+            db.Bancos.Add(new NorsaRo.API.Models.Banco { BancoId = BancoId, BancoNome = "Banco de Teste", BancoStatus = true });
+            db.SaveChanges();
         }
         return host;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        foreach (var f in new[] { DbPath, DbPath + "-wal", DbPath + "-shm" })
+            try { File.Delete(f); } catch (IOException) { }
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ global using FaturaDetalheDTO = NorsaRo.API.Models.DTOs.FaturaDetalheDTO;
 global using FaturaReconciliacaoDTO = NorsaRo.API.Models.DTOs.FaturaReconciliacaoDTO;
 global using FaturaResumoDTO = NorsaRo.API.Models.DTOs.FaturaResumoDTO;
 global using FixedExpenseTemplateDTO = NorsaRo.API.Models.DTOs.FixedExpenseTemplateDTO;
-global using InvestmentItemDTO = NorsaRo.API.Models.InvestmentItemDTO;
 global using InvestmentSummaryDTO = NorsaRo.API.Models.InvestmentSummaryDTO;
 global using IProfileRegistry = NorsaRo.API.Services.Desktop.IProfileRegistry;
 global using ReconciliacaoRequest = NorsaRo.API.Models.DTOs.ReconciliacaoRequest;

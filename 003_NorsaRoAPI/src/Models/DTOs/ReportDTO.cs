@@ -340,6 +340,11 @@ namespace NorsaRo.API.Models.DTOs
         /// order must be kept.
         /// </summary>
         public List<double> RetencaoMensal { get; set; } = new();
+        /// <summary>Mês de cadastro (yyyy-MM) na análise de retenção do admin.</summary>
+        public string Cohort { get; set; } = string.Empty;
+        public int Size { get; set; }
+        /// <summary>Usuários do cohort com sessão no próprio mês de cadastro.</summary>
+        public int RetainedM0 { get; set; }
     }
 
     public class FeatureUsageStats

@@ -75,7 +75,9 @@ public sealed class ApplePurchaseValidator : IPurchaseValidator
             return new(false, null, false, "Falha ao montar credencial Apple");
         }
 
-        var baseHost = _opts.AppleUseSandbox ? SandboxHost : ProdHost;
+        var baseHost = !string.IsNullOrWhiteSpace(_opts.AppleStoreKitBaseUrl)
+            ? _opts.AppleStoreKitBaseUrl.TrimEnd('/')
+            : _opts.AppleUseSandbox ? SandboxHost : ProdHost;
         // purchaseToken is sent as the originalTransactionId path segment. Escaping keeps '/', '?'
         // or '#' inside it from changing the path or query.
         var url = baseHost + "/inApps/v1/subscriptions/" + Uri.EscapeDataString(purchaseToken);

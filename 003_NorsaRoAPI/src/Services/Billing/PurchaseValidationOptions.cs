@@ -27,4 +27,6 @@ public sealed class PurchaseValidationOptions
     public string? ApplePrivateKeyPem { get; set; }
     public string? AppleBundleId { get; set; }
     public bool AppleUseSandbox { get; set; } = false;
+    /// <summary>Base do App Store Server API; vazio = o host de produção ou de sandbox da Apple.</summary>
+    public string? AppleStoreKitBaseUrl { get; set; }
 }

@@ -1,5 +1,6 @@
 using System.Reflection;
 using NorsaRo.Licensing;
+using NorsaRo.API.Filters;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.Extensions.Logging.Abstractions;

@@ -132,7 +132,7 @@ public class OneSignalEmailProvider : IEmailProvider
             // Cliente sem nome vindo da factory: o handler é reaproveitado, mas não há timeout nem
             // base configurados aqui.
             var client = _httpClientFactory.CreateClient();
-            using var request = new HttpRequestMessage(HttpMethod.Post, ONESIGNAL_API_URL)
+            using var request = new HttpRequestMessage(HttpMethod.Post, _configuration["OneSignal:ApiUrl"] ?? ONESIGNAL_API_URL)
             {
                 Content = new StringContent(payloadJson, Encoding.UTF8, "application/json")
             };

@@ -100,6 +100,7 @@ public class MpPaymentResponse
     [JsonPropertyName("payment_type_id")] public string? PaymentTypeId { get; set; }
     [JsonPropertyName("date_approved")] public DateTime? DateApproved { get; set; }
     [JsonPropertyName("fee_details")] public List<MpFeeDetail>? FeeDetails { get; set; }
+    [JsonPropertyName("payer")] public MpPayer? Payer { get; set; }
 }
 
 public class MpFeeDetail

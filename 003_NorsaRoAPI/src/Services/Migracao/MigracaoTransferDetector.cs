@@ -394,7 +394,7 @@ public sealed class MigracaoTransferDetector : IMigracaoTransferDetector
 
     /// <summary>
     /// Aplica as marcas (transferencia_grupo, transferencia_papel,
-    /// transferencia_espelho) nas linhas do job, em chunks de
+    /// conta espelho em ContaDestinoTexto) nas linhas do job, em chunks de
     /// <see cref="TamanhoChunk"/> ids.
     /// </summary>
     private async Task GravarMarcasAsync(
@@ -417,7 +417,7 @@ public sealed class MigracaoTransferDetector : IMigracaoTransferDetector
                 var marca = marcas[linha.MigracaoLinhaId];
                 linha.TransferenciaGrupo = marca.Grupo;
                 linha.TransferenciaPapel = marca.Papel;
-                linha.TransferenciaEspelho = marca.Espelho;
+                linha.ContaDestinoTexto = marca.Espelho ?? linha.ContaDestinoTexto;
             }
 
             await _context.SaveChangesAsync(ct);

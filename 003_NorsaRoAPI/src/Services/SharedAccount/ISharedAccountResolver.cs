@@ -6,6 +6,6 @@ public interface ISharedAccountResolver
     bool Enabled { get; }
     Task<IReadOnlyList<AccessibleAccount>> GetSharedWithMeAsync(short me);
     Task<IReadOnlyList<AccessibleAccount>> GetAccessibleAccountsAsync(short me);
-    Task<IReadOnlyList<long>> GetSharedKeysAsync(short me, bool onlyIncludedInTotals);
+    Task<IReadOnlyList<long>> GetSharedKeysAsync(short me, bool onlyIncludedInTotals = false);
     Task<AccessRole?> ResolveRoleAsync(short me, short ownerUsuarioId, short contaId);
 }

@@ -23,7 +23,7 @@ public sealed class SharedAccountResolver : ISharedAccountResolver
 
     /// <summary>
     /// Only accepted, non-deleted grants on non-deleted accounts are returned. The owner name comes
-    /// from a left join, so it is null when no person row matches.
+    /// from a left join, so it is null when no user row matches.
     /// </summary>
     public async Task<IReadOnlyList<AccessibleAccount>> GetSharedWithMeAsync(short me)
     {
@@ -32,17 +32,17 @@ public sealed class SharedAccountResolver : ISharedAccountResolver
             where g.ConvidadoUsuarioId == me
                && g.Status == "ACEITO"
                && !g.IsDeleted
-            join c in _ctx.Conta on g.ContaId equals c.ContaId
+            join c in _ctx.Conta on new { Cid = g.ContaId, Uid = g.OwnerUsuarioId } equals new { Cid = c.ContaId, Uid = c.UsuarioId }
             where !c.IsDeleted
-            join o in _ctx.Pessoa on c.UsuarioId equals o.UsuarioId into owners
+            join o in _ctx.Usuarios on c.UsuarioId equals o.UsuarioId into owners
             from o in owners.DefaultIfEmpty()
             select new
             {
                 g.ContaId,
                 g.OwnerUsuarioId,
                 g.Permissao,
-                OwnerNome = o != null ? o.ContaNome : null,
-                c.IncluirNosTotais,
+                OwnerNome = o != null ? o.UsuarioNome : null,
+                g.IncluirNosTotais,
             };
 
         // The query is materialised first because MapRole is a local method and runs in memory.

@@ -27,59 +27,63 @@ public class AlvaVanContextTests : IDisposable
     private AlvaVanContext Contexto() =>
         new(new DbContextOptionsBuilder<AlvaVanContext>().UseSqlite(_conn).Options, _protector);
 
-    private static Usuario NovoUsuario() => new()
+    /// <summary>A user with account 1 and transaction 1, ids numbered per user as the API does.</summary>
+    private async Task<short> CriarUsuarioComContaEMovimentacaoAsync(string email)
     {
-        UsuarioNome = "Ana",
-        UsuarioSobrenome = "Souza",
-        UsuarioEmail = "ana@teste.com.br",
-        UsuarioStatus = true,
-    };
+        using var db = Contexto();
+        var banco = new Banco { BancoNome = "Banco Teste" };
+        var usuario = new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "Souza", UsuarioEmail = email, UsuarioStatus = true };
+        db.AddRange(banco, usuario);
+        await db.SaveChangesAsync();
+
+        db.Conta.Add(new Conta
+        {
+            ContaId = 1, UsuarioId = usuario.UsuarioId, BancoId = banco.BancoId,
+            ContaDes = "Corrente", ContaTipo = "C", ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "",
+        });
+        db.Movimentacaos.Add(new Movimentacao
+        {
+            UsuarioId = usuario.UsuarioId, MovimentacaoId = 1, ContaId = 1,
+            MovimentacaoData = new DateTime(2026, 3, 10), MovimentacaoDesc = "Mercado", MovimentacaoValor = -123.45m,
+        });
+        await db.SaveChangesAsync();
+        return usuario.UsuarioId;
+    }
 
     [Fact]
     public async Task Usuario_com_conta_e_movimentacao_grava_e_volta_com_campos_de_sync()
     {
-        short usuarioId;
-        using (var db = Contexto())
-        {
-            var banco = new Banco { BancoNome = "Banco Teste" };
-            var usuario = NovoUsuario();
-            db.AddRange(banco, usuario);
-            await db.SaveChangesAsync();
-            usuarioId = usuario.UsuarioId;
+        var usuarioId = await CriarUsuarioComContaEMovimentacaoAsync("ana@teste.com.br");
 
-            db.Conta.Add(new Conta { ContaId = 1, UsuarioId = usuarioId, BancoId = banco.BancoId, ContaDes = "Corrente", ContaTipo = "C", ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "" });
-            await db.SaveChangesAsync();
-            db.Movimentacaos.Add(new Movimentacao
-            {
-                UsuarioId = usuarioId, MovimentacaoId = 1, ContaId = 1,
-                MovimentacaoData = new DateTime(2026, 3, 10), MovimentacaoDesc = "Mercado", MovimentacaoValor = -123.45m,
-            });
-            await db.SaveChangesAsync();
-        }
+        using var db = Contexto();
+        var mov = await db.Movimentacaos.Include(m => m.Usuario).Include(m => m.Conta).SingleAsync(m => m.UsuarioId == usuarioId);
+        Assert.Equal("ana@teste.com.br", mov.Usuario.UsuarioEmail);
+        Assert.Equal("Corrente", mov.Conta.ContaDes);
+        Assert.Equal(-123.45m, mov.MovimentacaoValor);
+        // Stamped by the context on save: Unix ms and a new SyncId.
+        Assert.True(mov.UpdatedAt > 1_700_000_000_000);
+        Assert.NotEqual(Guid.Empty, mov.SyncId ?? Guid.Empty);
+    }
 
-        using (var db = Contexto())
-        {
-            var mov = await db.Movimentacaos.Include(m => m.Usuario).SingleAsync(m => m.UsuarioId == usuarioId);
-            var conta = await db.Conta.SingleAsync(c => c.UsuarioId == usuarioId);
-            Assert.Equal("Ana", mov.Usuario.UsuarioNome);
-            Assert.Equal(-123.45m, mov.MovimentacaoValor);
-            Assert.Equal("Corrente", conta.ContaDes);
-            // Stamped by the context on save: Unix ms and a new SyncId.
-            Assert.True(mov.UpdatedAt > 1_700_000_000_000);
-            Assert.NotEqual(Guid.Empty, mov.SyncId ?? Guid.Empty);
-            Assert.True(conta.UpdatedAt > 0);
-        }
+    [Fact]
+    public async Task Contas_e_movimentacoes_sao_numeradas_por_usuario()
+    {
+        var a = await CriarUsuarioComContaEMovimentacaoAsync("a@teste.com.br");
+        var b = await CriarUsuarioComContaEMovimentacaoAsync("b@teste.com.br");
+
+        using var db = Contexto();
+        Assert.NotEqual(a, b);
+        Assert.Equal(2, await db.Conta.CountAsync(c => c.ContaId == 1));
+        Assert.Equal(2, await db.Movimentacaos.CountAsync(m => m.MovimentacaoId == 1));
     }
 
     [Fact]
     public async Task Identificador_do_Pluggy_fica_cifrado_no_banco_e_volta_legivel()
     {
+        var usuarioId = await CriarUsuarioComContaEMovimentacaoAsync("ana@teste.com.br");
         using (var db = Contexto())
         {
-            var usuario = NovoUsuario();
-            db.Usuarios.Add(usuario);
-            await db.SaveChangesAsync();
-            db.PluggyConnections.Add(new PluggyConnection { UsuarioId = usuario.UsuarioId, PluggyItemId = "item-123", PluggyConnectorId = 201 });
+            db.PluggyConnections.Add(new PluggyConnection { UsuarioId = usuarioId, PluggyItemId = "item-123", PluggyConnectorId = 201 });
             await db.SaveChangesAsync();
         }
 

@@ -712,18 +712,18 @@ public class AccountController : Controller
         var client = _httpClientFactory.CreateClient("API");
         var payload = new
         {
-            name = nome,
-            lastName = sobrenome ?? "",
-            email = email,
-            password = password,
-            cpf = "00000000000",
-            birthDate = DateTime.Now.AddYears(-20).ToString("yyyy-MM-dd"),
-            genero = "M",
-            whatsapp = "",
+            UsuarioNome = nome,
+            UsuarioSobrenome = sobrenome ?? "",
+            UsuarioEmail = email,
+            UsuarioSenha = password,
+            UsuarioCpf = "00000000000",
+            UsuarioDataNascimento = DateTime.Now.AddYears(-20).ToString("yyyy-MM-dd"),
+            UsuarioGenero = "M",
+            UsuarioCelular = "",
             pais = "",
             temporaryToken = Guid.NewGuid().ToString(),
-            canal = isMobile ? "MOBILE" : "WEB",
-            referralSource = string.IsNullOrWhiteSpace(referralSource) ? null : referralSource
+            RegistrationSource = isMobile ? "MOBILE" : "WEB",
+            ReferralSource = string.IsNullOrWhiteSpace(referralSource) ? null : referralSource
         };
 
         var response = await client.PostAsJsonAsync("api/Auth/register", payload);

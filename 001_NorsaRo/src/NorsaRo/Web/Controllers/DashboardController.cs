@@ -97,7 +97,7 @@ public class DashboardController : Controller
             viewModel.FluxoCaixaSixMonths ??= new List<ChartDataPoint>();
             viewModel.DespesasPorCategoriaTop5 ??= new List<ChartDataPoint>();
             viewModel.PlanningItems ??= new List<DashboardPlanItemDTO>();
-            viewModel.ProximasContas ??= new List<MovimentacaoDTO>();
+            viewModel.ProximasContas ??= new();
             viewModel.FaturasAbertas ??= new List<FaturaCartaoDTO>();
             
             ViewBag.IsPremium = isPremium;

@@ -20,7 +20,7 @@ namespace NorsaRo.Web.Controllers
         {
             if (!ModelState.IsValid)
             {
-                await PopulateContasForTransfer(viewModel, isEdit: true);
+                await PopulateContasForTransfer(viewModel, includeInactive: true);
                 ViewData["Title"] = "Editar Transferência";
                 ViewData["IsEdit"] = true;
                 ViewData["ReturnUrl"] = returnUrl;
@@ -31,7 +31,7 @@ namespace NorsaRo.Web.Controllers
             if (viewModel.ContaOrigemId == viewModel.ContaDestinoId)
             {
                 ModelState.AddModelError(string.Empty, "Conta de origem e destino devem ser diferentes.");
-                await PopulateContasForTransfer(viewModel, isEdit: true);
+                await PopulateContasForTransfer(viewModel, includeInactive: true);
                 ViewData["Title"] = "Editar Transferência";
                 ViewData["IsEdit"] = true;
                 ViewData["ReturnUrl"] = returnUrl;
@@ -100,7 +100,7 @@ namespace NorsaRo.Web.Controllers
                 ModelState.AddModelError(string.Empty, "Erro de conexão.");
             }
 
-            await PopulateContasForTransfer(viewModel, isEdit: true);
+            await PopulateContasForTransfer(viewModel, includeInactive: true);
             ViewData["Title"] = "Editar Transferência";
             ViewData["IsEdit"] = true;
             ViewData["ReturnUrl"] = returnUrl;

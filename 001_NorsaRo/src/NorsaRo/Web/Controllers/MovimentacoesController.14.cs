@@ -95,7 +95,7 @@ namespace NorsaRo.Web.Controllers
 
                 // Account and category fall back to the nested object's description when the flat
                 // field is null; N2 uses the current culture's separators.
-                csv.AppendLine($"{m.MovimentacaoData:dd/MM/yyyy};{Csv(m.MovimentacaoDesc)};{Csv(m.MovimentacaoConta ?? m.Conta?.ContaDes)};{Csv(m.MovimentacaoCategoria ?? m.Categoria?.CategoriaDes)};{Csv(m.MovimentacaoSubcategoria)};{valor.ToString("N2")};{statusText};{Csv(m.MovimentacaoObs)}");
+                csv.AppendLine($"{m.MovimentacaoData:dd/MM/yyyy};{SanitizeCsvField(m.MovimentacaoDesc)};{SanitizeCsvField(m.MovimentacaoConta ?? m.Conta?.ContaDes)};{SanitizeCsvField(m.MovimentacaoCategoria ?? m.Categoria?.CategoriaDes)};{SanitizeCsvField(m.MovimentacaoSubcategoria)};{valor.ToString("N2")};{statusText};{SanitizeCsvField(m.MovimentacaoObs)}");
             }
 
             // The UTF-8 byte order mark is prepended so spreadsheets detect the encoding and show

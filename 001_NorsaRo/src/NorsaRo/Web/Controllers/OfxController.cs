@@ -2,6 +2,7 @@ using System.Security.Claims;
 using System.Text;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using NorsaRo.API.Services.OfxImport;
 namespace NorsaRo.Web.Controllers;
 
 [Authorize]

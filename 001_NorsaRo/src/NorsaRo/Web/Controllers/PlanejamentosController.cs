@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using NorsaRo.Web.Helpers;
 using NorsaRo.Web.Infrastructure;
 using NorsaRo.Web.Models.DTOs;
+using NorsaRo.Web.ViewModels;
 namespace NorsaRo.Web.Controllers;
 
 /// <summary>
@@ -133,7 +134,7 @@ public class PlanejamentosController : Controller
 
         // V2: paralelamente buscar o BudgetDetailViewModel de cada plan do mês para exibir
         // limite diário/semanal/mensal disponível no card.
-        if (HttpContext.IsV2() && plans.Any())
+        if (UiV2ViewLocationExpander.IsV2(HttpContext) && plans.Any())
         {
             var jsonOpts = new System.Text.Json.JsonSerializerOptions
             {
@@ -194,7 +195,7 @@ public class PlanejamentosController : Controller
         {
             var client = GetClient();
 
-            if (HttpContext.IsV2())
+            if (UiV2ViewLocationExpander.IsV2(HttpContext))
             {
                 try
                 {
@@ -260,7 +261,7 @@ public class PlanejamentosController : Controller
     public async Task<IActionResult> Details(short id)
     {
         // The V2 UI has no separate Details page and forwards to Detail with the same id.
-        if (HttpContext.IsV2())
+        if (UiV2ViewLocationExpander.IsV2(HttpContext))
             return RedirectToAction(nameof(Detail), new { id });
 
         try

@@ -903,22 +903,14 @@ namespace NorsaRo.Web.Controllers
             try
             {
                 using (var stream = new FileStream(tempPdfPath, FileMode.Open, FileAccess.Read))
+                using (var pdfDoc = UglyToad.PdfPig.PdfDocument.Open(stream, new UglyToad.PdfPig.ParsingOptions { Password = password }))
                 {
-                    var readerProps = new iText.Kernel.Pdf.ReaderProperties();
-                    readerProps.SetPassword(System.Text.Encoding.UTF8.GetBytes(password));
-                    
-                    using (var reader = new iText.Kernel.Pdf.PdfReader(stream, readerProps))
-                    using (var pdfDoc = new iText.Kernel.Pdf.PdfDocument(reader))
+                    int numberOfPages = pdfDoc.NumberOfPages;
+                    _logger.LogInformation("[RETRY] PDF unlocked. Pages: {Pages}", numberOfPages);
+
+                    foreach (var page in pdfDoc.GetPages())
                     {
-                        int numberOfPages = pdfDoc.GetNumberOfPages();
-                        _logger.LogInformation("[RETRY] PDF unlocked. Pages: {Pages}", numberOfPages);
-                        
-                        for (int i = 1; i <= numberOfPages; i++)
-                        {
-                            var page = pdfDoc.GetPage(i);
-                            var text = iText.Kernel.Pdf.Canvas.Parser.PdfTextExtractor.GetTextFromPage(page);
-                            sb.AppendLine(text);
-                        }
+                        sb.AppendLine(page.Text);
                     }
                 }
                 // Stream and PdfDocument are now disposed, file is unlocked on disk.
@@ -967,7 +959,7 @@ namespace NorsaRo.Web.Controllers
                 var apiMessage = TryExtractApiMessage(error) ?? $"Erro na IA: {error}";
                 return BadRequest(new { Message = apiMessage });
             }
-            catch (iText.Kernel.Exceptions.BadPasswordException)
+            catch (UglyToad.PdfPig.Exceptions.PdfDocumentEncryptedException)
             {
                 return BadRequest(new { Message = "Senha incorreta." });
             }

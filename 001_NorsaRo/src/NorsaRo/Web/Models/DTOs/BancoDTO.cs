@@ -8,6 +8,7 @@ public class BancoDTO
     public short BancoId { get; set; }
     public string BancoNome { get; set; } = string.Empty;
     public byte[]? BancoIcone { get; set; }
+    public string? BancoIconeGxi { get; set; }
     public bool BancoStatus { get; set; }
     public bool BancoPadrao { get; set; }
     public int? BancoRanking { get; set; }

@@ -31,11 +31,14 @@ public class ContaDTO
     public string? InvestimentoProduto { get; set; }
     public DateTime? InvestimentoVencimento { get; set; }
     public DateTime? InvestimentoDataInicio { get; set; }
+    public decimal? ContaSaldoAtual { get; set; }
+    public string? BancoNome { get; set; }
     public string? LogoUrl { get; set; }
     public bool IsDeleted { get; set; }
     /// <summary>Conta de outro usuário compartilhada comigo; OwnerUsuarioId é o dono.</summary>
     public bool IsShared { get; set; }
     public short? OwnerUsuarioId { get; set; }
+    public string? OwnerNome { get; set; }
 }
 
 /// <summary>

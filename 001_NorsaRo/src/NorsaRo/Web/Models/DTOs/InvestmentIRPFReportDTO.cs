@@ -37,3 +37,10 @@ public class IRPFAssetDTO
     public string? Agencia { get; set; }
     public string? Codigo { get; set; }
 }
+
+/// <summary>
+/// Um ativo da carteira (api/Investimentos/Asset/{id}), como a API o descreve.
+/// </summary>
+public class InvestmentItemDTO : NorsaRo.API.Models.InvestmentItemDTO
+{
+}

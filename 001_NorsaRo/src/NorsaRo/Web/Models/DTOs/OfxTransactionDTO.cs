@@ -34,4 +34,6 @@ public class OfxTransactionDTO
     /// null means no duplicate was found.
     /// </summary>
     public string? DuplicateReason { get; set; }
+    /// <summary>Resposta crua de api/OFX/FindPendingMatches, preenchida pela Web na revisão.</summary>
+    public string? PendingMatchesJson { get; set; }
 }

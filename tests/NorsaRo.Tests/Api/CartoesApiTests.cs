@@ -1,0 +1,25 @@
+namespace NorsaRo.Tests.Api;
+
+public class CartoesApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public CartoesApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Compra_no_cartao_cai_na_fatura_pelo_fechamento()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R", fechamento: 10, vencimento: 20);
+        var categoria = await ApiData.CriarCategoriaAsync(c, "Restaurante");
+        var mes = DateTime.Today.AddMonths(-2);
+        // Dia 5 fecha no próprio mês; dia 15 passa para a fatura seguinte.
+        await ApiData.LancarAsync(c, cartao, categoria, -50m, new DateTime(mes.Year, mes.Month, 5), "Almoço");
+        await ApiData.LancarAsync(c, cartao, categoria, -70m, new DateTime(mes.Year, mes.Month, 15), "Jantar");
+
+        var mesAno = mes.Year * 100 + mes.Month;
+        var fatura = await (await c.GetAsync($"/api/Cartoes/{cartao}/Faturas/{mesAno}")).ReadJsonAsync();
+        Assert.Equal(50m, fatura.GetProperty("valorTotal").GetDecimal());
+        Assert.Equal("Aberta", fatura.GetProperty("status").GetString());
+        Assert.Single(fatura.GetProperty("transacoes").EnumerateArray());
+    }
+}

@@ -1,0 +1,43 @@
+using System.Net;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class AdminPagesTests
+{
+    private readonly WebAppFixture _web;
+    public AdminPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Admin_ve_o_usuario_cadastrado_na_lista_de_usuarios()
+    {
+        var admin = await _web.AdminAsync();
+        await _web.UsuarioAsync();
+        var lista = await PaginaAsync(admin, "/Admin/Users");
+        Assert.Contains(_web.UsuarioEmail!, lista);
+        Assert.Contains("/Admin/EditUser/", lista);
+    }
+
+    [Fact]
+    public async Task Categoria_base_criada_pelo_admin_aparece_na_lista()
+    {
+        var admin = await _web.AdminAsync();
+        var nome = "Base " + Guid.NewGuid().ToString("N")[..8];
+        var r = await EnviarAsync(admin, "/CategoriasBase/Create", "/CategoriasBase/Create",
+            new() { ["CategoriaBaseDes"] = nome, ["CategoriaBaseTipo"] = "S", ["CategoriaBaseStatus"] = "true" });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Contains(nome, await PaginaAsync(admin, "/CategoriasBase"));
+    }
+
+    [Fact]
+    public async Task Banco_criado_pelo_admin_aparece_na_lista()
+    {
+        var admin = await _web.AdminAsync();
+        var nome = "Banco " + Guid.NewGuid().ToString("N")[..8];
+        var r = await EnviarAsync(admin, "/Bancos/Create", "/Bancos/Create",
+            new() { ["BancoNome"] = nome, ["BancoStatus"] = "true", ["BancoLlmProvider"] = "LOCAL" });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Contains(nome, await PaginaAsync(admin, "/Bancos"));
+    }
+}

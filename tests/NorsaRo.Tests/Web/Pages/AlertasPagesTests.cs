@@ -1,0 +1,30 @@
+using System.Net.Http.Json;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class AlertasPagesTests
+{
+    private readonly WebAppFixture _web;
+    public AlertasPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Configuracao_de_alertas_salva_volta_na_pagina()
+    {
+        var c = await _web.UsuarioAsync();
+        var token = Token(await PaginaAsync(c, "/Alertas/Configuracoes"));
+
+        var req = new HttpRequestMessage(HttpMethod.Post, "/Alertas/SalvarConfiguracoes")
+        {
+            Content = JsonContent.Create(new { AlertaSaldoBaixoAtivo = true, AlertaSaldoBaixoValor = 321.5m, AlertaVencimentoDiasAntecedencia = 7, CanalEmailAtivo = true })
+        };
+        req.Headers.Add("RequestVerificationToken", token);
+        var salvo = await (await c.SendAsync(req)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        Assert.True(salvo.GetProperty("success").GetBoolean(), salvo.ToString());
+
+        var pagina = await PaginaAsync(c, "/Alertas/Configuracoes");
+        Assert.Contains("value=\"321.5", pagina);
+        Assert.Contains("value=\"7\"", pagina);
+    }
+}

@@ -1,0 +1,33 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class CartoesPagesTests
+{
+    private readonly WebAppFixture _web;
+    public CartoesPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Cartao_criado_aparece_em_cartoes_e_abre_a_fatura()
+    {
+        var c = await _web.UsuarioAsync();
+        var nome = "Visa " + Guid.NewGuid().ToString("N")[..8];
+
+        var r = await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+        {
+            ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = "0", ["ContaSaldoInicial"] = "0",
+            ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
+        });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+
+        var cartoes = await PaginaAsync(c, "/Cartoes");
+        Assert.Contains(nome, cartoes);
+
+        var link = Regex.Match(cartoes, "href=\"(/Cartoes/Fatura/[^\"]+)\"[^>]*>Ver fatura").Groups[1].Value;
+        var fatura = await PaginaAsync(c, WebUtility.HtmlDecode(link));
+        Assert.Contains("Pagar fatura", fatura);
+    }
+}

@@ -1,0 +1,26 @@
+using System.Net;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class ContasPagesTests
+{
+    private readonly WebAppFixture _web;
+    public ContasPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Conta_criada_pelo_formulario_aparece_na_lista()
+    {
+        var c = await _web.UsuarioAsync();
+        var nome = "Conta " + Guid.NewGuid().ToString("N")[..8];
+
+        var r = await EnviarAsync(c, "/Contas/Create", "/Contas/Create",
+            new() { ["ContaTipo"] = "C", ["ContaDes"] = nome, ["BancoId"] = "0", ["ContaSaldoInicial"] = "1.234,56" });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+
+        var lista = await PaginaAsync(c, r.Headers.Location!.ToString());
+        Assert.Contains(nome, lista);
+        Assert.Contains("Conta criada com sucesso", lista);
+    }
+}

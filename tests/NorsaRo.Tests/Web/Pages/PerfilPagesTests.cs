@@ -1,0 +1,32 @@
+using System.Net;
+using static NorsaRo.Tests.Web.Pages.PaginasDados;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class PerfilPagesTests
+{
+    private readonly WebAppFixture _web;
+    public PerfilPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Nome_alterado_no_perfil_aparece_no_perfil_e_nas_configuracoes()
+    {
+        var email = $"p{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(email, "Senha123abc");
+        var c = await _web.EntrarAsync(email, "Senha123abc");
+        var nome = Unico("Marina");
+
+        var r = await EnviarAsync(c, "/Profile", "/Profile/Update",
+            new() { ["Nome"] = nome, ["Sobrenome"] = "Souza", ["Email"] = email });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+
+        var perfil = await TextoAsync(c, r.Headers.Location!.ToString());
+        Assert.Contains("Perfil atualizado com sucesso", perfil);
+        Assert.Contains(nome, perfil);
+        var config = await TextoAsync(c, "/Settings");
+        Assert.Contains(nome, config);
+        Assert.Contains(email, config);
+    }
+}

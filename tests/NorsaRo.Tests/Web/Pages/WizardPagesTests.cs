@@ -1,0 +1,44 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using NorsaRo.API.Models;
+using static NorsaRo.Tests.Web.Pages.PaginasDados;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+[Collection(WebAppCollection.Name)]
+public class WizardPagesTests
+{
+    private readonly WebAppFixture _web;
+    public WizardPagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Assistente_oferece_o_banco_e_cria_a_conta_escolhida()
+    {
+        var nomeBanco = Unico("Banco");
+        var bancoId = await _web.ComBancoAsync(async db =>
+        {
+            var b = new Banco { BancoNome = nomeBanco, BancoStatus = true, BancoPadrao = true, BancoRanking = 1 };
+            db.Bancos.Add(b);
+            await db.SaveChangesAsync();
+            return b.BancoId;
+        });
+        var c = await NovoUsuarioAsync(_web);
+
+        Assert.Contains(nomeBanco, await TextoAsync(c, "/Wizard"));
+
+        var conta = Unico("Minha conta");
+        var r = await c.PostAsJsonAsync("/Wizard/Finish", new
+        {
+            nome = "Teste", sobrenome = "Wizard", dataNascimento = "1990-01-01",
+            selectedBankIds = new[] { bancoId },
+            bankAccountNames = new Dictionary<string, string> { [bancoId.ToString()] = conta },
+            selectedCategoryBaseIds = Array.Empty<short>(),
+            availableCategoriesBase = Array.Empty<object>(),
+        });
+        var resposta = await r.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(resposta.GetProperty("success").GetBoolean(), resposta.ToString());
+
+        Assert.Contains(conta, await TextoAsync(c, "/Contas"));
+    }
+}
