@@ -26,7 +26,9 @@ public static class FaturaRules
     /// <summary>Vencimento sem dia definido: dia 10.</summary>
     public static int NormalizarVencimento(short? vencimento) => vencimento is >= 1 and <= 31 ? vencimento.Value : 10;
 
-    public static bool EhCartaoCredito(Conta? conta) => conta != null && conta.ContaTipo?.Trim() == "R";
+    public static bool EhCartaoCredito(Conta? conta) => conta != null && EhCartaoCredito(conta.ContaTipo);
+
+    public static bool EhCartaoCredito(string? contaTipo) => contaTipo?.Trim() == "R";
 
     /// <summary>
     /// Período da fatura AAAAMM: do dia seguinte ao fechamento do mês anterior até o fechamento
@@ -48,10 +50,13 @@ public static class FaturaRules
     public static int ProximoMesAno(int mesAno) => mesAno % 100 == 12 ? (mesAno / 100 + 1) * 100 + 1 : mesAno + 1;
 
     /// <summary>Fatura (AAAAMM) de uma compra no cartão: após o fechamento cai na do mês seguinte. Null se a conta não é cartão.</summary>
-    public static int? CalcularFaturaMesAno(Conta? conta, DateTime data)
+    public static int? CalcularFaturaMesAno(Conta? conta, DateTime data) =>
+        conta == null ? null : CalcularFaturaMesAno(conta.ContaTipo, conta.ContaFechamentofatura, data);
+
+    public static int? CalcularFaturaMesAno(string? contaTipo, short? fechamentoDia, DateTime data)
     {
-        if (!EhCartaoCredito(conta)) return null;
-        var fechamento = Math.Min(NormalizarFechamento(conta!.ContaFechamentofatura), DateTime.DaysInMonth(data.Year, data.Month));
+        if (!EhCartaoCredito(contaTipo)) return null;
+        var fechamento = Math.Min(NormalizarFechamento(fechamentoDia), DateTime.DaysInMonth(data.Year, data.Month));
         var mesAno = data.Year * 100 + data.Month;
         return data.Day > fechamento ? ProximoMesAno(mesAno) : mesAno;
     }

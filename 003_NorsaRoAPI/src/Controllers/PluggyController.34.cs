@@ -14,6 +14,7 @@ namespace NorsaRo.API.Controllers
 {
     public partial class PluggyController : ControllerBase
     {
+        [NonAction]
         public async Task<Dictionary<string, List<string>>> GetOpenFinanceAccountsGroupedAsync(short usuarioId)
         {
             // Distinct here removes duplicate rows when several mappings point at the same

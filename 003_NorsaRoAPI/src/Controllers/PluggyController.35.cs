@@ -333,7 +333,7 @@ namespace NorsaRo.API.Controllers
                     AutoCreatedAccounts = autoCreatedAccounts.Any() ? autoCreatedAccounts : null,
                     BlockedAccounts = blockedAccounts.Any() ? blockedAccounts : null,
                     BlockedMessage = ComporMensagemBloqueio(blockedAccounts,
-                        blockedAccounts.Any() ? await OcupantesDasVagasAsync(usuarioId) : null),
+                        blockedAccounts.Any() ? await GetOpenFinanceAccountsGroupedAsync(usuarioId) : null),
                     CategoryMappingsCreated = categoryMappingsCreated,
                     ImportWindowDays = 30
                 };

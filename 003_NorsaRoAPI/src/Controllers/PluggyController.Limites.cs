@@ -35,18 +35,4 @@ public partial class PluggyController
         if (valores.TryGetValue("PLG_WEBHOOK_MON", out var mon) && mon != null) limits.WebhookMonitor = mon;
         return limits;
     }
-
-    // Quem ocupa as vagas do plano, por tipo ("CARTAO"/"CONTA", como DescreverBloqueio):
-    // os nomes das contas Pluggy do usuário já vinculadas a uma conta local.
-    private async Task<IReadOnlyDictionary<string, List<string>>> OcupantesDasVagasAsync(short usuarioId)
-    {
-        var vinculadas = await _context.PluggyAccountMappings.AsNoTracking()
-            .Where(m => m.UsuarioId == usuarioId && m.ContaId != null && m.ContaId > 0)
-            .Select(m => new { m.PluggyAccountType, m.PluggyAccountName })
-            .ToListAsync();
-        return vinculadas
-            .GroupBy(m => m.PluggyAccountType == "CREDIT" ? "CARTAO" : "CONTA")
-            .ToDictionary(g => g.Key, g => g.Select(m => string.IsNullOrWhiteSpace(m.PluggyAccountName)
-                ? (g.Key == "CARTAO" ? "Cartão" : "Conta") : m.PluggyAccountName!).ToList());
-    }
 }

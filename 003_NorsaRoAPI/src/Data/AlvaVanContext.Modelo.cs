@@ -244,6 +244,59 @@ public partial class AlvaVanContext
     }
 
     /// <summary>
+    /// No PostgreSQL (edição nuvem) os tipos de coluna e DEFAULTs escritos para o SQL Server não
+    /// existem: esses tipos dão lugar ao tipo padrão do provedor para a propriedade (mantendo tamanho
+    /// e precisão configurados) e os DEFAULTs de data/guid são traduzidos.
+    /// </summary>
+    private void AjustarParaPostgres(ModelBuilder modelBuilder)
+    {
+        if (Database.ProviderName?.Contains("Npgsql", StringComparison.OrdinalIgnoreCase) != true)
+        {
+            return;
+        }
+
+        foreach (var entity in modelBuilder.Model.GetEntityTypes())
+        {
+            foreach (var property in entity.GetProperties())
+            {
+                var tipo = property.GetColumnType();
+                if (tipo != null && TipoSoDoSqlServer(tipo))
+                {
+                    property.SetColumnType(null);
+                }
+
+                var defaultSql = property.GetDefaultValueSql();
+                if (defaultSql != null)
+                {
+                    property.SetDefaultValueSql(DefaultSqlPostgres(defaultSql));
+                }
+            }
+        }
+    }
+
+    private static bool TipoSoDoSqlServer(string tipo)
+    {
+        var t = tipo.Trim().ToLowerInvariant();
+        var nome = t.Split('(')[0].Trim();
+        return t.Contains("(max)") || nome is "datetime" or "datetime2" or "smalldatetime" or "datetimeoffset"
+            or "nvarchar" or "nchar" or "ntext" or "money" or "smallmoney" or "bit" or "tinyint"
+            or "uniqueidentifier" or "varbinary" or "image";
+    }
+
+    /// <summary>Como TranslateDefaultSql faz para o SQLite; sem tradução conhecida, a coluna fica sem DEFAULT.</summary>
+    private static string? DefaultSqlPostgres(string sql)
+    {
+        var trimmed = sql.Trim().Trim('(', ')').Trim().ToUpperInvariant();
+        return trimmed switch
+        {
+            "GETDATE" or "SYSDATETIME" => "LOCALTIMESTAMP",
+            "GETUTCDATE" or "SYSUTCDATETIME" => "(now() at time zone 'utc')",
+            "NEWID" => "gen_random_uuid()",
+            _ => null
+        };
+    }
+
+    /// <summary>
     /// Entidades sem ToTable/[Table] usam o nome da classe como tabela, e não o nome do DbSet.
     /// Roda depois de toda a configuração.
     /// </summary>

@@ -15,10 +15,10 @@ public class MigracaoServicesTests : IClassFixture<ApiFactory>
     public MigracaoServicesTests(ApiFactory api) => _api = api;
 
     private const string Planilha =
-        "Data;Descrição;Valor;Categoria;Conta\n" +
-        "05/01/2025;Supermercado Bom Preço;-150,00;Mercado;Conta Principal\n" +
-        "10/01/2025;Salário;3000,00;Salário;Conta Principal\n" +
-        "sem data;Linha quebrada;10,00;Mercado;Conta Principal\n";
+        "Data;Descrição;Valor;Categoria;Subcategoria;Conta\n" +
+        "05/01/2025;Supermercado Bom Preço;-150,00;Mercado;Hortifruti;Conta Principal\n" +
+        "10/01/2025;Salário;3000,00;Salário;Empresa;Conta Principal\n" +
+        "sem data;Linha quebrada;10,00;Mercado;;Conta Principal\n";
 
     [Fact]
     public async Task Planilha_estagiada_passa_no_dry_run_e_o_commit_grava_e_desfaz()
@@ -70,12 +70,14 @@ public class MigracaoServicesTests : IClassFixture<ApiFactory>
         var linhas = await db.MigracaoLinhas.AsNoTracking().Where(l => l.MigracaoImportacaoId == job.MigracaoImportacaoId && l.Data != null).ToListAsync();
         Assert.All(linhas, l => Assert.Equal(conta, l.ContaId));
 
-        // Commit writes only the valid row (the salary); undo removes exactly what it wrote.
+        // Commit writes only the valid row (the salary, in its category although the row names a
+        // subcategory); undo removes exactly what it wrote.
         var commit = sp.GetRequiredService<IMigracaoCommitService>();
         var gravado = await commit.CommitarAsync(job, plano);
         Assert.Equal(1, gravado.MovimentacoesCriadas);
         var salario = await db.Movimentacaos.AsNoTracking().SingleAsync(m => m.UsuarioId == uid && m.MovimentacaoValor == 3000m && !m.IsDeleted);
         Assert.Equal(conta, salario.ContaId);
+        Assert.NotNull(salario.CategoriaId);
 
         var desfeito = await commit.DesfazerAsync(job);
         await db.SaveChangesAsync();

@@ -25,7 +25,7 @@ public class AdminPagesTests
         var admin = await _web.AdminAsync();
         var nome = "Base " + Guid.NewGuid().ToString("N")[..8];
         var r = await EnviarAsync(admin, "/CategoriasBase/Create", "/CategoriasBase/Create",
-            new() { ["CategoriaBaseDes"] = nome, ["CategoriaBaseTipo"] = "S", ["CategoriaBaseStatus"] = "true" });
+            new() { ["CategoriaBaseDes"] = nome, ["CategoriaBaseTipo"] = "S", ["Icone"] = "bi-cart", ["CategoriaBaseStatus"] = "true" });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
         Assert.Contains(nome, await PaginaAsync(admin, "/CategoriasBase"));
     }

@@ -1,3 +1,4 @@
+using NorsaRo.Tests.Api;
 using System.Net;
 using System.Text.RegularExpressions;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -18,7 +19,7 @@ public class CartoesPagesTests
 
         var r = await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
         {
-            ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = "0", ["ContaSaldoInicial"] = "0",
+            ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0",
             ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
         });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
+using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -22,14 +23,14 @@ internal static class PaginasDados
     public static async Task<short> CriarContaAsync(WebAppFixture web, HttpClient c, string nome, string tipo = "C", string saldo = "0")
     {
         var r = await EnviarAsync(c, "/Contas/Create", "/Contas/Create",
-            new() { ["ContaTipo"] = tipo, ["ContaDes"] = nome, ["BancoId"] = "0", ["ContaSaldoInicial"] = saldo });
-        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+            new() { ["ContaTipo"] = tipo, ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = saldo });
+        Assert.True(r.StatusCode == HttpStatusCode.Redirect, $"Contas/Create -> {(int)r.StatusCode}");
         return await web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == nome).Select(x => x.ContaId).SingleAsync());
     }
 
     public static async Task<short> CriarCategoriaAsync(WebAppFixture web, HttpClient c, string nome, string tipo = "S")
     {
-        (await c.PostAsJsonAsync("/api/Categorias", new { CategoriaDes = nome, CategoriaTipo = tipo, IsDeleted = false, CategoriaIcoGxi = "bi-tag" })).EnsureSuccessStatusCode();
+        (await c.PostAsJsonAsync("/api/Categorias", new { CategoriaDes = nome, CategoriaTipo = tipo, IsDeleted = false, CategoriaIcoGxi = "bi-tag", CategoriaIco = "" })).EnsureSuccessStatusCode();
         return await web.ComBancoAsync(db => db.Categoria.Where(x => x.CategoriaDes == nome).Select(x => x.CategoriaId).SingleAsync());
     }
 

@@ -84,7 +84,11 @@ public sealed class WebAppFixture : IDisposable
             var email = $"w{Guid.NewGuid():N}@teste.com.br";
             await CriarUsuarioAsync(email, "Senha123abc", admin);
             var c = await EntrarAsync(email, "Senha123abc");
-            if (!admin) UsuarioEmail = email;
+            // Only a user's first access accepts the terms by itself; the admin accepts them on the page.
+            if (admin)
+                await SeguirAsync(c, await EnviarAsync(c, "/Termos/Aceitar", "/Termos/Aceitar",
+                    new() { ["aceitoTermos"] = "true", ["aceitoPrivacidade"] = "true", ["returnUrl"] = "/Admin" }));
+            else UsuarioEmail = email;
             guardar(c);
             return c;
         }

@@ -1,0 +1,33 @@
+using System.Net.Http.Json;
+
+namespace NorsaRo.Tests.Api;
+
+public class PlanejamentosApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public PlanejamentosApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Plano_do_mes_soma_o_gasto_da_categoria_e_avisa_estouro()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var cat = await ApiData.CriarCategoriaAsync(c, "Lazer");
+        var hoje = DateTime.Today;
+        var ini = new DateTime(hoje.Year, hoje.Month, 1);
+        var plano = await (await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Mês", PlanejamentoDataini = ini, PlanejamentoDataFim = ini.AddMonths(1).AddDays(-1),
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 500m } }
+        })).ReadJsonAsync();
+        var id = plano.GetProperty("planejamentoId").GetInt16();
+
+        await ApiData.LancarAsync(c, conta, cat, -120m, hoje, "Cinema");
+
+        var det = await (await c.GetAsync($"/api/Planejamentos/{id}/details")).ReadJsonAsync();
+        Assert.Equal(120m, det.GetProperty("planejamentoTotalApurado").GetDecimal());
+        var check = await (await c.GetAsync($"/api/Planejamentos/check-budget?categoriaId={cat}&date={hoje:yyyy-MM-dd}&amount=400")).ReadJsonAsync();
+        Assert.True(check.GetProperty("isOverBudget").GetBoolean());
+        Assert.Equal(-20m, check.GetProperty("remainingAfter").GetDecimal());
+    }
+}
