@@ -27,6 +27,7 @@ namespace NorsaRo.API.Controllers
         /// aggregated.
         /// </summary>
         [HttpGet("stats/llm-usage")]
+        [HttpGet("llm-usage")]
         public async Task<ActionResult<List<AdminLlmUsageDTO>>> GetLlmUsageStats(
             [FromQuery] DateTime? startDate,
             [FromQuery] DateTime? endDate,

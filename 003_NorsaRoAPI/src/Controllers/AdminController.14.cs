@@ -15,6 +15,7 @@ namespace NorsaRo.API.Controllers
         // GET: api/admin/marketing-unsubscribed
         // Users who opted out of marketing, newest opt-out first.
         [HttpGet("marketing-unsubscribed")]
+        [HttpGet("marketing/unsubscribed")]
         public async Task<IActionResult> GetMarketingUnsubscribed()
         {
             // Only the exact string "true" counts as opted out.

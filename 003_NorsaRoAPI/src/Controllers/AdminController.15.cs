@@ -14,6 +14,7 @@ public partial class AdminController : ControllerBase
     /// Returns every user with no paging, so the response grows with the user table.
     /// </summary>
     [HttpGet("users/summary")]
+    [HttpGet("users")]
     public async Task<ActionResult<List<AdminUserSummaryDTO>>> GetUsersSummary()
     {
         // Guids of users whose marketing opt-out flag is exactly "true" are loaded up front, so

@@ -10,6 +10,7 @@ namespace NorsaRo.API.Controllers;
 public partial class PluggyController : ControllerBase
 {
     [HttpPost("cleanup-expired")]
+    [HttpPost("admin/cleanup-expired")]
     public async Task<IActionResult> CleanupExpired([FromBody] NorsaRo.API.DTOs.PluggyCleanupExpiredDTO request, [FromServices] IPluggyConnectionCleaner cleaner, CancellationToken ct)
     {
         // This bound keeps AddDays on the cutoff within a sane range.

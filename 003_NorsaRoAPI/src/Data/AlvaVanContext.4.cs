@@ -206,6 +206,7 @@ public partial class AlvaVanContext : DbContext
         MigracaoModelConfiguration.Apply(modelBuilder);
         OnModelCreatingModelo(modelBuilder);
         AplicarNomesDeTabela(modelBuilder);
+        LiberarNulosDaConvencao(modelBuilder);
         AjustarParaPostgres(modelBuilder);
 
         // Por último: o ajuste para SQLite e a criptografia valem para tudo o que foi configurado acima.

@@ -244,6 +244,28 @@ public partial class AlvaVanContext
     }
 
     /// <summary>
+    /// As anotações de nulidade das classes não dizem como as colunas são no banco (Conta.ContaAg,
+    /// Usuario.UsuarioSobrenome... aceitam nulo e os controllers gravam sem eles): uma coluna só é
+    /// obrigatória quando a configuração ou [Required] o dizem, não pela convenção de tipos de
+    /// referência não anuláveis.
+    /// </summary>
+    private static void LiberarNulosDaConvencao(ModelBuilder modelBuilder)
+    {
+        foreach (var entity in modelBuilder.Model.GetEntityTypes())
+        {
+            foreach (var property in entity.GetProperties())
+            {
+                var origem = ((Microsoft.EntityFrameworkCore.Metadata.IConventionProperty)property).GetIsNullableConfigurationSource();
+                if (!property.ClrType.IsValueType && !property.IsNullable && !property.IsKey() && !property.IsForeignKey()
+                    && (origem == null || origem == Microsoft.EntityFrameworkCore.Metadata.ConfigurationSource.Convention))
+                {
+                    property.IsNullable = true;
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// No PostgreSQL (edição nuvem) os tipos de coluna e DEFAULTs escritos para o SQL Server não
     /// existem: esses tipos dão lugar ao tipo padrão do provedor para a propriedade (mantendo tamanho
     /// e precisão configurados) e os DEFAULTs de data/guid são traduzidos.

@@ -1,8 +1,12 @@
+using System.Text.Json.Serialization;
+using NorsaRo.API.Services.Json;
+
 namespace NorsaRo.API.Models.DTOs;
 
 /// <summary>Sugestão de conciliação da IA: o lançamento existente que casa com a transação do OFX.</summary>
 public class AIMatchResultDTO
 {
+    [JsonConverter(typeof(IdentificadorDecimalJsonConverter))]
     public decimal MovimentacaoId { get; set; }
     public DateTime MovimentacaoData { get; set; }
     public decimal MovimentacaoValor { get; set; }

@@ -32,15 +32,12 @@ public class AlvaVanContextTests : IDisposable
     {
         using var db = Contexto();
         var banco = new Banco { BancoNome = "Banco Teste" };
-        var usuario = new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "Souza", UsuarioEmail = email, UsuarioStatus = true };
+        var usuario = new Usuario { UsuarioNome = "Ana", UsuarioEmail = email, UsuarioStatus = true };
         db.AddRange(banco, usuario);
         await db.SaveChangesAsync();
 
-        db.Conta.Add(new Conta
-        {
-            ContaId = 1, UsuarioId = usuario.UsuarioId, BancoId = banco.BancoId,
-            ContaDes = "Corrente", ContaTipo = "C", ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "",
-        });
+        // Only what the API's account form sends: agency, number and card digits stay null.
+        db.Conta.Add(new Conta { ContaId = 1, UsuarioId = usuario.UsuarioId, BancoId = banco.BancoId, ContaDes = "Corrente", ContaTipo = "C" });
         db.Movimentacaos.Add(new Movimentacao
         {
             UsuarioId = usuario.UsuarioId, MovimentacaoId = 1, ContaId = 1,
@@ -97,6 +94,27 @@ public class AlvaVanContextTests : IDisposable
 
         using (var db = Contexto())
             Assert.Equal("item-123", (await db.PluggyConnections.SingleAsync()).PluggyItemId);
+    }
+
+    [Fact]
+    public async Task Desktop_sem_semente_cria_o_banco_pelo_modelo_e_ele_aceita_dados()
+    {
+        var pasta = Directory.CreateTempSubdirectory("norsaro-data-").FullName;
+        var caminho = Path.Combine(pasta, "moneygenie.db");
+
+        NorsaRo.API.Services.Desktop.DesktopDatabaseBootstrap.Garantir(caminho, pasta);
+
+        var opcoes = new DbContextOptionsBuilder<AlvaVanContext>()
+            .UseSqlite($"Data Source={caminho};Pooling=False").AddInterceptors(new SqliteCollationInterceptor()).Options;
+        using (var db = new AlvaVanContext(opcoes, _protector))
+        {
+            db.Usuarios.Add(new Usuario { UsuarioNome = "Ana", UsuarioEmail = "ana@teste.com.br" });
+            await db.SaveChangesAsync();
+        }
+        // Text columns compare without case (MZ_CI collation, registered on every open).
+        using (var db = new AlvaVanContext(opcoes, _protector))
+            Assert.Equal("ana@teste.com.br", (await db.Usuarios.SingleAsync(u => u.UsuarioNome == "ana")).UsuarioEmail);
+        Directory.Delete(pasta, true);
     }
 
     public void Dispose() => _conn.Dispose();

@@ -23,13 +23,17 @@ public class AccountPagesTests
         Assert.Contains(email, enviado);
         var confirmar = WebUtility.HtmlDecode(Regex.Match(enviado, "href=\"(/Account/VerifyPin[^\"]*)\"").Groups[1].Value);
 
+        // O PIN confirma o e-mail e já abre a sessão.
         var pin = await EnviarAsync(c, confirmar, "/Account/VerifyPin", new() { ["email"] = email, ["pin"] = await _web.PinAsync(email) });
         Assert.Equal(HttpStatusCode.Redirect, pin.StatusCode);
-        Assert.Contains("Conta verificada", await PaginaAsync(c, pin.Headers.Location!.ToString()));
+        Assert.Contains(email, await PaginaAsync(c, "/Contas"));   // o menu mostra quem entrou
+
+        await SeguirAsync(c, await c.GetAsync("/Account/Logout"));
+        Assert.Contains("/Account/Login", (await c.GetAsync("/Contas")).Headers.Location!.ToString());
 
         var login = await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" });
         Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
-        Assert.Contains(email, await PaginaAsync(c, "/Contas"));   // o menu mostra quem entrou
+        Assert.Contains(email, await PaginaAsync(c, "/Contas"));
     }
 
     [Fact]

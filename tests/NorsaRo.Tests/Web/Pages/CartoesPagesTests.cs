@@ -20,7 +20,7 @@ public class CartoesPagesTests
         var r = await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
         {
             ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0",
-            ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
+            ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000", ["ContaCartaoFinalnum"] = "4321",
         });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
 

@@ -17,7 +17,7 @@ public class ContasPagesTests
         var nome = "Conta " + Guid.NewGuid().ToString("N")[..8];
 
         var r = await EnviarAsync(c, "/Contas/Create", "/Contas/Create",
-            new() { ["ContaTipo"] = "C", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "1.234,56" });
+            new() { ["ContaTipo"] = "C", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "1.234,56", ["ContaAg"] = "0001", ["ContaNum"] = "12345-6" });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
 
         var lista = await PaginaAsync(c, r.Headers.Location!.ToString());

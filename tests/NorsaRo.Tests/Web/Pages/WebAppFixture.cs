@@ -38,7 +38,11 @@ public sealed class WebAppFixture : IDisposable
     {
         // Program reads the API address while building, so it goes in as the README's run command gives it.
         Environment.SetEnvironmentVariable("ApiSettings__BaseUrl", "http://localhost/");
+        // The API's admin endpoints also require the e-mail to be on its allowlist.
+        Environment.SetEnvironmentVariable("AdminAllowlist__Emails__0", AdminEmail);
     }
+
+    private static readonly string AdminEmail = $"admin{Environment.ProcessId}@teste.com.br";
 
     public WebAppFixture()
     {
@@ -81,7 +85,7 @@ public sealed class WebAppFixture : IDisposable
         try
         {
             if (atual() is { } pronto) return pronto;
-            var email = $"w{Guid.NewGuid():N}@teste.com.br";
+            var email = admin ? AdminEmail : $"w{Guid.NewGuid():N}@teste.com.br";
             await CriarUsuarioAsync(email, "Senha123abc", admin);
             var c = await EntrarAsync(email, "Senha123abc");
             // Only a user's first access accepts the terms by itself; the admin accepts them on the page.

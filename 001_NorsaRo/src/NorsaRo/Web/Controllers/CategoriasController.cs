@@ -112,7 +112,7 @@ namespace NorsaRo.Web.Controllers
                     new AuthenticationHeaderValue("Bearer", accessTokenClaim.Value);
             }
 
-            // POST /api/Categorias — full DTO for create; PluggyIcone is sent empty.
+            // POST /api/Categorias — full DTO for create; CategoriaIco is sent empty.
             var category = new
             {
                 CategoriaDes = viewModel.CategoriaDes,
@@ -121,7 +121,7 @@ namespace NorsaRo.Web.Controllers
                 CategoriaIcoGxi = viewModel.CategoriaIcoGxi ?? "bi-tag",
                 IconId = viewModel.IconId,
                 PluggyCategoryId = viewModel.PluggyCategoryId,
-                PluggyIcone = new byte[0]
+                CategoriaIco = new byte[0]
             };
 
             // PostAsJsonAsync uses web JSON defaults, so these property names go out in camelCase.
@@ -234,7 +234,7 @@ namespace NorsaRo.Web.Controllers
                     new AuthenticationHeaderValue("Bearer", accessTokenClaim.Value);
             }
 
-            // PUT /api/Categorias/{id} — full DTO for update; PluggyIcone is sent empty.
+            // PUT /api/Categorias/{id} — full DTO for update; CategoriaIco is sent empty.
             var category = new {
                 CategoriaId = viewModel.CategoriaId,
                 CategoriaDes = viewModel.CategoriaDes,
@@ -243,7 +243,7 @@ namespace NorsaRo.Web.Controllers
                 CategoriaIcoGxi = viewModel.CategoriaIcoGxi ?? "bi-tag",
                 IconId = viewModel.IconId,
                 PluggyCategoryId = viewModel.PluggyCategoryId,
-                PluggyIcone = new byte[0]
+                CategoriaIco = new byte[0]
             };
 
             // The backend's success body is not read. Only the status decides the outcome.

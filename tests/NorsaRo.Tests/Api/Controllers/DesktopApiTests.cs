@@ -1,0 +1,65 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace NorsaRo.Tests.Api;
+
+/// <summary>
+/// The API in the Desktop edition (environment "Desktop", data folder from MONEYGENIE_DATA_DIR).
+/// The in-memory test server has no socket, so requests are given the loopback address the
+/// desktop shell's calls come from; the shell's boot token is fixed through Desktop:LocalToken.
+/// </summary>
+public class DesktopApiFactory : ApiFactory
+{
+    public const string LocalToken = "token-local-de-teste";
+
+    static DesktopApiFactory()
+    {
+        var dados = Path.Combine(Path.GetTempPath(), "norsaro-desktop-tests-" + Environment.ProcessId);
+        Directory.CreateDirectory(dados);
+        Environment.SetEnvironmentVariable("MONEYGENIE_DATA_DIR", dados);
+        Environment.SetEnvironmentVariable("Desktop__LocalToken", LocalToken);
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Desktop");
+        builder.ConfigureServices(s => s.AddSingleton<IStartupFilter, Loopback>());
+    }
+
+    private sealed class Loopback : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use(async (ctx, proximo) => { ctx.Connection.RemoteIpAddress = IPAddress.Loopback; await proximo(); });
+            next(app);
+        };
+    }
+}
+
+public class DesktopApiTests : IClassFixture<DesktopApiFactory>
+{
+    private readonly DesktopApiFactory _api;
+    public DesktopApiTests(DesktopApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Licenca_comeca_em_avaliacao_e_recusa_chave_forjada_so_para_o_app_local()
+    {
+        var c = _api.CreateClient();
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.GetAsync("/api/Desktop/license/estado")).StatusCode);
+
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        var estado = await (await c.GetAsync("/api/Desktop/license/estado")).ReadJsonAsync();
+        Assert.Equal("trial", estado.GetProperty("situacao").GetString());
+        Assert.True(estado.GetProperty("podeUsar").GetBoolean());
+
+        var colar = await (await c.PostAsJsonAsync("/api/Desktop/license/colar", new { LicenseKey = "{\"key\":\"FALSA\",\"owner\":\"x\"}" })).ReadJsonAsync();
+        Assert.Equal("erro", colar.GetProperty("status").GetString());
+        Assert.Equal("trial", (await (await c.GetAsync("/api/Desktop/license/estado")).ReadJsonAsync()).GetProperty("situacao").GetString());
+
+        var menu = await (await c.GetAsync("/api/Desktop/menu")).ReadJsonAsync();
+        Assert.True(menu.GetProperty("menus").GetArrayLength() > 0);
+    }
+}
