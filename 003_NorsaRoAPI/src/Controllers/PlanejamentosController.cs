@@ -28,10 +28,12 @@ public class PlanejamentosController : ControllerBase
 
     private static long Agora() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-    /// <summary>Despesas (valor positivo) do usuário nas categorias, no período.</summary>
+    /// <summary>Despesas do usuário no período: sem transferências, templates de despesa fixa
+    /// (só as instâncias contam) nem cabeçalhos de fatura.</summary>
     private IQueryable<Movimentacao> Despesas(short usuarioId, DateTime ini, DateTime fim) =>
         _context.Movimentacaos.AsNoTracking().Where(m => m.UsuarioId == usuarioId && !m.IsDeleted
-            && m.MovimentacaoValor < 0 && m.MovimentacaoTag != "TRANSFERENCIA"
+            && m.MovimentacaoValor < 0 && m.MovimentacaoTag != "TRANSFERENCIA" && m.MovimentacaoTrfContaOrigemId == 0
+            && !m.MovimentacaoDespfixa && !m.MovimentacaoControle
             && m.MovimentacaoData >= ini && m.MovimentacaoData <= fim);
 
     private Task<Planejamento?> CarregarAsync(short usuarioId, short id) =>

@@ -23,6 +23,7 @@ public class PlanejamentosApiTests : IClassFixture<ApiFactory>
         var id = plano.GetProperty("planejamentoId").GetInt16();
 
         await ApiData.LancarAsync(c, conta, cat, -120m, hoje, "Cinema");
+        await ApiData.LancarAsync(c, conta, cat, -99m, hoje, "Streaming", fixa: true); // template: só a instância conta
 
         var det = await (await c.GetAsync($"/api/Planejamentos/{id}/details")).ReadJsonAsync();
         Assert.Equal(120m, det.GetProperty("planejamentoTotalApurado").GetDecimal());

@@ -49,7 +49,8 @@ internal static class PaginasDados
             ["OwnerUsuarioId"] = "0",
             ["MovimentacaoOrigemId"] = "0",
         });
-        Assert.True(r.StatusCode == HttpStatusCode.Redirect, $"Create -> {(int)r.StatusCode}\n{await r.Content.ReadAsStringAsync()}");
+        Assert.True(r.StatusCode == HttpStatusCode.Redirect,
+            $"Create -> {(int)r.StatusCode} " + System.Text.RegularExpressions.Regex.Match(WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()), "(?s)validation-summary-errors.*?</ul>").Value);
         return r.Headers.Location!.ToString();
     }
 
