@@ -88,8 +88,9 @@ namespace NorsaRo.API.Services
                 .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoData >= minDate
                     && m.MovimentacaoData <= maxDate
-                    && Math.Abs(m.MovimentacaoValor) >= absAmount - tolerance
-                    && Math.Abs(m.MovimentacaoValor) <= absAmount + tolerance
+                    // |valor| within [min, max], written without Math.Abs, which SQLite can't translate.
+                    && ((m.MovimentacaoValor >= absAmount - tolerance && m.MovimentacaoValor <= absAmount + tolerance)
+                        || (m.MovimentacaoValor >= -(absAmount + tolerance) && m.MovimentacaoValor <= -(absAmount - tolerance)))
                     && m.OfxTransactionId == null
                     && m.MovimentacaoPosicao != "C"
                     && m.MovimentacaoDespfixa == false);

@@ -3,9 +3,9 @@ using NorsaRo.Web.Models.DTOs;
 namespace NorsaRo.API.Services.OfxImport;
 
 // O contrato que o OfxController (Web) usa para importar e conciliar OFX dentro do processo.
-// Nenhuma implementação existe na árvore (a API também não tem rotas api/OFX), então nada o
-// registra: as ações /Ofx/* respondem erro até haver um serviço. A importação e a conciliação
-// da Web passam pelo ReconciliationController.
+// Nenhuma implementação existe na árvore, então nada o registra: as ações /Ofx/* respondem erro
+// até haver um serviço. A importação e a conciliação da Web passam pelo ReconciliationController,
+// que chama as rotas api/OFX da API.
 
 public interface IOfxImportService
 {
