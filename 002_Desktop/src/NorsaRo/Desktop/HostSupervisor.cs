@@ -51,7 +51,15 @@ public sealed class HostSupervisor : IDisposable
             ["ApiSettings__BaseUrl"] = api,
         };
         Iniciar("API", _apiDir, "NorsaRo.API", api, ajustes);
-        Iniciar("Web", _webDir, "NorsaRo.Web", web, ajustes);
+        // O Web abre o perfil local na API ja no primeiro GET, e a pagina de aguarde navega assim
+        // que o Web responde: ele sobe so depois que a API atende ("abrindo os seus dados…").
+        _ = Task.Run(async () =>
+        {
+            using var http = Cliente();
+            while (!_parando && DeadHost == null && !await Responde(http, $"{api}/api/Health"))
+                await Task.Delay(250);
+            if (!_parando && DeadHost == null) Iniciar("Web", _webDir, "NorsaRo.Web", web, ajustes);
+        });
     }
 
     private void Iniciar(string nome, string pasta, string assembly, string url, Dictionary<string, string> ajustes)
@@ -89,8 +97,12 @@ public sealed class HostSupervisor : IDisposable
             Console.WriteLine($"[HOST] {nome} saiu com codigo {p.ExitCode}");
             DeadHost ??= nome;
         };
-        p.Start();
-        _processos.Add(p);
+        lock (_processos)
+        {
+            if (_parando) return;
+            p.Start();
+            _processos.Add(p);
+        }
         Console.WriteLine($"[HOST] {nome} pid={p.Id} em {url}");
     }
 
@@ -100,8 +112,7 @@ public sealed class HostSupervisor : IDisposable
     /// </summary>
     public async Task<bool> WaitReadyAsync(TimeSpan limite)
     {
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
-        http.DefaultRequestHeaders.Add("X-MZ-Local", LocalToken);
+        using var http = Cliente();
         var fim = DateTime.UtcNow + limite;
         bool apiOk = false, webOk = false;
         while (DateTime.UtcNow < fim && DeadHost == null)
@@ -112,6 +123,13 @@ public sealed class HostSupervisor : IDisposable
             await Task.Delay(250);
         }
         return false;
+    }
+
+    private HttpClient Cliente()
+    {
+        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+        http.DefaultRequestHeaders.Add("X-MZ-Local", LocalToken);
+        return http;
     }
 
     private static async Task<bool> Responde(HttpClient http, string url)
@@ -147,7 +165,7 @@ public sealed class HostSupervisor : IDisposable
     /// <summary>Derruba os hosts; pode ser chamado mais de uma vez.</summary>
     public void Dispose()
     {
-        _parando = true;
+        lock (_processos) _parando = true;
         foreach (var p in _processos)
         {
             try
