@@ -207,11 +207,11 @@ namespace NorsaRo.Web.Controllers
                     UsuarioDataNascimento = data.DataNascimento,
                     TwoFactorEnabled = data.TwoFactorEnabled,
                     ReferralSource = data.ReferralSource,
-                    IsOnboarded = true,
+                    UsuarioPrimeiroAcesso = false,
                     IsAccountConfigured = false
                 };
                 // The response status is not checked, so a rejected profile update still lets
-                // accounts and categories be created. IsOnboarded is always sent as true here.
+                // accounts and categories be created. The first access always ends here.
                 await client.PutAsJsonAsync($"api/Usuarios/{usuarioId}", updateDto);
 
                 // 2. Create Accounts
