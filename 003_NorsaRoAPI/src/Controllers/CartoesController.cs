@@ -320,7 +320,7 @@ public partial class CartoesController : ControllerBase
                     MesAno = mesAno,
                     ValorTotal = valorFatura,
                     VencimentoPrevisto = Services.FaturaRules.CalcularPrevisaoVencimento(
-                        mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaVencimentoFatura)),
+                        mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaVencimentoFatura), diaFechamento),
                     Paga = mesStatus?.Ccstatus == true || totalRaw > 0
                 });
             }

@@ -20,6 +20,7 @@ namespace NorsaRo.API.Controllers
         /// Gets all active fixed transfer templates with calculated next due date.
         /// </summary>
         [HttpGet("transferencias-fixas/templates")]
+        [HttpGet("FixedTransferTemplates")]
         public async Task<ActionResult<IEnumerable<FixedExpenseTemplateDTO>>> GetTransferenciasFixasTemplates()
         {
             var usuarioId = GetUsuarioId();

@@ -15,6 +15,7 @@ namespace NorsaRo.API.Controllers
         /// Buscar movimentações com filtros avançados
         /// </summary>
         [HttpGet("filtro")]
+        [HttpGet]
         public async Task<ActionResult<IEnumerable<MovimentacaoResponseDTO>>> GetMovimentacoesFiltradasGet([FromQuery] MovimentacaoFilterRequestDTO filter)
         {
             var usuarioId = GetUsuarioId();

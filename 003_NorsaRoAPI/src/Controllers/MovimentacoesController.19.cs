@@ -88,8 +88,8 @@ namespace NorsaRo.API.Controllers
                         !m.IsDeleted &&
                         m.MovimentacaoId != id && 
                         m.MovimentacaoData.Date == mov.MovimentacaoData.Date &&
-                        Math.Abs(m.MovimentacaoValor) == targetValor &&
-                        m.ContaId == mov.MovimentacaoTrfContaOrigemId);
+                        (m.MovimentacaoValor == targetValor || m.MovimentacaoValor == -targetValor) &&
+                        m.ContaId == (short)mov.MovimentacaoTrfContaOrigemId);
                 }
 
                 if (parMov != null)

@@ -121,8 +121,8 @@ public partial class MovimentacoesController : ControllerBase
                     !m.IsDeleted &&
                     m.MovimentacaoId != movimentacaoId &&
                     m.MovimentacaoData.Date == movimentacao.MovimentacaoData.Date &&
-                    Math.Abs(m.MovimentacaoValor) == valorAbs &&
-                    m.ContaId == movimentacao.MovimentacaoTrfContaOrigemId);
+                    (m.MovimentacaoValor == valorAbs || m.MovimentacaoValor == -valorAbs) &&
+                    m.ContaId == (short)movimentacao.MovimentacaoTrfContaOrigemId);
             }
 
             if (otherMovimentacao != null)

@@ -9,6 +9,7 @@ public partial class MovimentacoesController : ControllerBase
 {
     [Route("GetFixedExpenseTemplates")]
     [HttpGet]
+    [HttpGet("FixedExpenseTemplates")]
     public async Task<ActionResult<IEnumerable<FixedExpenseTemplateDTO>>> GetFixedExpenseTemplates()
     {
         var usuarioId = GetUsuarioId();

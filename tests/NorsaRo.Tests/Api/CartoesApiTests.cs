@@ -21,5 +21,10 @@ public class CartoesApiTests : IClassFixture<ApiFactory>
         Assert.Equal(50m, fatura.GetProperty("valorTotal").GetDecimal());
         Assert.Equal("Aberta", fatura.GetProperty("status").GetString());
         Assert.Single(fatura.GetProperty("transacoes").EnumerateArray());
+
+        // Vencimento (20) depois do fechamento (10): vence no próprio mês da fatura.
+        var faturas = await (await c.GetAsync($"/api/Cartoes/{cartao}/Faturas")).ReadJsonAsync();
+        var resumo = faturas.EnumerateArray().Single(f => f.GetProperty("mesAno").GetInt32() == mesAno);
+        Assert.Equal(new DateTime(mes.Year, mes.Month, 20), resumo.GetProperty("vencimentoPrevisto").GetDateTime());
     }
 }

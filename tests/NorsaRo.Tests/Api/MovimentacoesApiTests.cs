@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 
 namespace NorsaRo.Tests.Api;
 
@@ -19,18 +20,40 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         Assert.Equal(categoria, mov.GetProperty("categoriaId").GetInt16());
 
         var inicio = new DateTime(hoje.Year, hoje.Month, 1);
-        var mes = await (await c.GetAsync($"/api/Movimentacoes/filtro?DataInicio={inicio:yyyy-MM-dd}&DataFim={inicio.AddMonths(1).AddDays(-1):yyyy-MM-dd}")).ReadJsonAsync();
+        var mes = await (await c.GetAsync($"/api/Movimentacoes?DataInicio={inicio:yyyy-MM-dd}&DataFim={inicio.AddMonths(1).AddDays(-1):yyyy-MM-dd}")).ReadJsonAsync();
         Assert.Contains(mes.EnumerateArray(), m => m.GetProperty("movimentacaoDesc").GetString() == "Feira"
             && m.GetProperty("movimentacaoValor").GetDecimal() == -123.45m && m.GetProperty("movimentacaoCategoria").GetString() == "Mercado");
 
         // Despesa fixa: o template gera a instância do mês pedido, uma só vez.
         var template = await ApiData.LancarAsync(c, conta, categoria, -80m, hoje, "Internet", fixa: true);
         var templateId = template.GetProperty("movimentacaoId").GetDecimal();
+        var templates = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();
+        Assert.Contains(templates.EnumerateArray(), t => t.GetProperty("movimentacaoId").GetDecimal() == templateId);
         var alvo = hoje.AddMonths(1);
         var inst = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(templateId, inst.GetProperty("movimentacaoOrigemTemplateId").GetDecimal());
         Assert.False(inst.GetProperty("movimentacaoDespfixa").GetBoolean());
         var repetida = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(inst.GetProperty("movimentacaoId").GetDecimal(), repetida.GetProperty("movimentacaoId").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Excluir_transferencia_sem_vinculo_exclui_o_par_pelo_valor_espelhado()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var origem = await ApiData.CriarContaAsync(c, "Corrente");
+        var destino = await ApiData.CriarContaAsync(c, "Poupança");
+        var hoje = DateTime.Today;
+        // Saída que aponta a conta do par; a entrada espelhada não tem vínculo nenhum com ela.
+        var saida = await (await c.PostAsJsonAsync("/api/Movimentacoes", new
+        {
+            MovimentacaoData = hoje, MovimentacaoDesc = "Para poupança", MovimentacaoValor = -100m, ContaId = origem,
+            MovimentacaoTrfContaOrigemId = destino, MovimentacaoPosicao = "A"
+        })).ReadJsonAsync();
+        var entrada = await ApiData.LancarAsync(c, destino, null, 100m, hoje, "Da corrente");
+
+        (await c.DeleteAsync($"/api/Movimentacoes/{saida.GetProperty("movimentacaoId").GetDecimal()}")).EnsureSuccessStatusCode();
+        var entradaId = entrada.GetProperty("movimentacaoId").GetDecimal();
+        Assert.True(await _api.WithDbAsync(db => db.Movimentacaos.AnyAsync(m => m.MovimentacaoId == entradaId && m.IsDeleted)));
     }
 }

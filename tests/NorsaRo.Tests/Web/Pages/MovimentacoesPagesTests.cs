@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -38,5 +40,37 @@ public class MovimentacoesPagesTests
         lista = await TextoAsync(c, r.Headers.Location!.ToString());
         Assert.Contains(reserva, lista);
         Assert.Contains("Transferência criada com sucesso", lista);
+    }
+    [Fact]
+    public async Task Despesa_fixa_editada_mantem_a_conta_e_efetivada_fica_confirmada()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var contaNome = Unico("Corrente");
+        var conta = await CriarContaAsync(_web, c, contaNome);
+        var categoria = await CriarCategoriaAsync(_web, c, Unico("Aluguel"));
+        var campos = new Dictionary<string, string>
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Aluguel"), ["MovimentacaoValor"] = "1200,00",
+            ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ContaId"] = conta.ToString(),
+            ["CategoriaId"] = categoria.ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+            ["MovimentacaoOrigemId"] = "0", ["MovimentacaoDespfixa"] = "true",
+            ["MovimentacaoDataFinalDespFixa"] = DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"),
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new(campos))).StatusCode);
+        var (u, id) = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == campos["MovimentacaoDesc"] && m.MovimentacaoDespfixa).Select(m => ValueTuple.Create(m.UsuarioId, m.MovimentacaoId)).SingleAsync());
+
+        campos["MovimentacaoDesc"] = Unico("Aluguel novo");
+        var editar = $"/Movimentacoes/EditFixedExpenseTemplate/{id:0}";
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, editar, editar, new(campos))).StatusCode);
+        var conteudo = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.UsuarioId == u && m.MovimentacaoId == id).Select(m => new { m.MovimentacaoDesc, m.MovimentacaoConta }).SingleAsync());
+        Assert.Equal(campos["MovimentacaoDesc"], conteudo.MovimentacaoDesc.Trim());
+        Assert.Equal(contaNome, conteudo.MovimentacaoConta?.Trim());
+
+        var efetivar = new HttpRequestMessage(HttpMethod.Post, "/Movimentacoes/MaterializeFixedExpenseProxy")
+        { Content = JsonContent.Create(new { TemplateId = id, TargetDate = DateTime.Today }) };
+        efetivar.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(c, editar)));
+        var r = await c.SendAsync(efetivar);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        Assert.Equal("C", await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.UsuarioId == u && m.MovimentacaoOrigemTemplateId == id).Select(m => m.MovimentacaoPosicao).SingleAsync()));
     }
 }

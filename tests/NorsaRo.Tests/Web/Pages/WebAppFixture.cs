@@ -38,11 +38,11 @@ public sealed class WebAppFixture : IDisposable
     {
         // Program reads the API address while building, so it goes in as the README's run command gives it.
         Environment.SetEnvironmentVariable("ApiSettings__BaseUrl", "http://localhost/");
-        // The API's admin endpoints also require the e-mail to be on its allowlist.
-        Environment.SetEnvironmentVariable("AdminAllowlist__Emails__0", AdminEmail);
     }
 
-    private static readonly string AdminEmail = $"admin{Environment.ProcessId}@teste.com.br";
+    // The API's admin endpoints also require the e-mail on its allowlist; with none configured (the
+    // settings are process-wide, shared with the API tests) only this default address passes.
+    private static readonly string AdminEmail = "admin@finance-app.example";
 
     public WebAppFixture()
     {

@@ -174,13 +174,13 @@ public partial class MovimentacoesController : Controller
 
                 var transferRequest = new
                 {
-                    movimentacaoData = data,
-                    movimentacaoTrfContaOrigemId = req.ContaId,
-                    movimentacaoTrfContaDestinoId = req.ContaDestinoId,
-                    movimentacaoValor = Math.Abs(req.Valor),
-                    movimentacaoDesc = desc,
-                    movimentacaoObs = "",
-                    movimentacaoParcTot = (short)1,
+                    dataTransferencia = data,
+                    contaOrigemId = req.ContaId,
+                    contaDestinoId = req.ContaDestinoId,
+                    valor = Math.Abs(req.Valor),
+                    descricao = desc,
+                    observacao = "",
+                    numeroParcelas = (short)1,
                     ownerUsuarioId = req.OwnerUsuarioId,
                     posicao
                 };
@@ -255,15 +255,15 @@ public partial class MovimentacoesController : Controller
                 MovimentacaoValor = isDespesa ? -Math.Abs(req.Valor) : Math.Abs(req.Valor),
 
                 ContaId = req.ContaId,
-                ContaDes = contaSelecionada.ContaDes ?? "",
+                MovimentacaoConta = contaSelecionada.ContaDes ?? "",
 
                 CategoriaId = req.CategoriaId,
-                CategoriaDes = categoriaSelecionada?.CategoriaDes ?? "",
+                MovimentacaoCategoria = categoriaSelecionada?.CategoriaDes ?? "",
 
                 SubcategoriaId = req.SubcategoriaId > 0 ? req.SubcategoriaId : (short?)null,
-                SubcategoriaDes = subcategoriaSelecionada?.SubcategoriaDes ?? "",
+                MovimentacaoSubcategoria = subcategoriaSelecionada?.SubcategoriaDes ?? "",
 
-                MovimentacaoFatrefmes = faturaReferencia,
+                MovimentacaoFaturaMesano = faturaReferencia,
                 MovimentacaoFitid = "",
 
                 MovimentacaoParcatual = (short)1,

@@ -78,16 +78,16 @@ public partial class MovimentacoesController : Controller
 
             var payload = new
             {
-                MovimentacaoData = targetDate,
+                DataTransferencia = targetDate,
                 ContaOrigemId = req.ContaOrigemId,
                 ContaDestinoId = req.ContaDestinoId,
-                MovimentacaoValor = req.Valor,
-                MovimentacaoDescricao = !string.IsNullOrWhiteSpace(req.Descricao) ? req.Descricao : (!string.IsNullOrWhiteSpace(req.Observacao) ? req.Observacao : "Transferência Fixa"),
-                MovimentacaoObservacao = req.Observacao ?? "",
+                Valor = req.Valor,
+                Descricao = !string.IsNullOrWhiteSpace(req.Descricao) ? req.Descricao : (!string.IsNullOrWhiteSpace(req.Observacao) ? req.Observacao : "Transferência Fixa"),
+                Observacao = req.Observacao ?? "",
                 IsPaga = (short)1,
-                FixedTemplateId = req.TemplateId,
+                MovimentacaoOrigemTemplateId = req.TemplateId,
                 OwnerUsuarioId = req.OwnerUsuarioId,
-                MovimentacaoTipoId = req.Posicao ?? "C"
+                Posicao = req.Posicao ?? "C"
             };
 
             var resp = await client.PostAsJsonAsync("api/Movimentacoes/Transferencia", payload);
@@ -125,14 +125,14 @@ public partial class MovimentacoesController : Controller
 
             var payload = new
             {
-                MovimentacaoData = targetDate,
+                DataTransferencia = targetDate,
                 ContaOrigemId = req.ContaOrigemId,
                 ContaDestinoId = req.ContaDestinoId,
-                MovimentacaoValor = 0.01m,
-                MovimentacaoDescricao = "[PULADA] Transferência Fixa",
-                MovimentacaoObservacao = "Ocorrência pulada pelo usuário",
+                Valor = 0.01m,
+                Descricao = "[PULADA] Transferência Fixa",
+                Observacao = "Ocorrência pulada pelo usuário",
                 IsPaga = (short)1,
-                FixedTemplateId = req.TemplateId,
+                MovimentacaoOrigemTemplateId = req.TemplateId,
                 OwnerUsuarioId = req.OwnerUsuarioId
             };
 

@@ -55,7 +55,7 @@ namespace NorsaRo.Web.Controllers
                     movimentacaoValor = -Math.Abs(movimentacaoValor),
                     contaId = contaOrigemId,
                     ownerUsuarioId = ownerUsuarioId,
-                    contaDestinoId = contaDestinoId,
+                    movimentacaoTrfContaOrigemId = contaDestinoId,
                     movimentacaoData = movimentacaoData,
                     movimentacaoDataFinalDespFixa = movimentacaoDataFinalDespFixa,
                     movimentacaoObs = movimentacaoObs ?? ""
@@ -162,7 +162,7 @@ namespace NorsaRo.Web.Controllers
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", tokenClaim.Value);
 
                 // Posicao defaults to "C" when the caller omits it.
-                var body = new { dto.TemplateId, dto.TargetDate, posicao = dto.Posicao ?? "C", OwnerUsuarioId = dto.OwnerUsuarioId };
+                var body = new { dto.TemplateId, dto.TargetDate, MovimentacaoPosicao = dto.Posicao ?? "C", OwnerUsuarioId = dto.OwnerUsuarioId };
                 var response = await client.PostAsJsonAsync("api/Movimentacoes/MaterializeFixedExpense", body);
 
                 if (response.IsSuccessStatusCode)

@@ -339,7 +339,7 @@ public partial class MovimentacoesController : Controller
 
             var requestBody = new 
             {
-                UsuarioId = viewModel.OwnerUsuarioId,
+                OwnerUsuarioId = viewModel.OwnerUsuarioId,
                 MovimentacaoData = viewModel.MovimentacaoData,
                 MovimentacaoDesc = viewModel.MovimentacaoDesc,
                 MovimentacaoValor = movValor,

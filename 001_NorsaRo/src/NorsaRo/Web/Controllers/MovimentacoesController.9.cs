@@ -121,20 +121,20 @@ public partial class MovimentacoesController : Controller
                     ? -Math.Abs(viewModel.MovimentacaoValor)
                     : Math.Abs(viewModel.MovimentacaoValor);
 
-                // UsuarioId comes from OwnerUsuarioId, not the logged-in user, so editing a shared
-                // template keeps the original owner.
+                // OwnerUsuarioId, not the logged-in user, so editing a shared template keeps the
+                // original owner.
                 var movData = new
                 {
-                    UsuarioId = viewModel.OwnerUsuarioId,
+                    viewModel.OwnerUsuarioId,
                     viewModel.MovimentacaoData,
                     viewModel.MovimentacaoDesc,
                     MovimentacaoValor = valorFinal,
                     viewModel.ContaId,
-                    ContaDes = conta?.ContaDes ?? "",
+                    MovimentacaoConta = conta?.ContaDes ?? "",
                     viewModel.CategoriaId,
-                    CategoriaDes = categoria?.CategoriaDes ?? "",
+                    MovimentacaoCategoria = categoria?.CategoriaDes ?? "",
                     SubcategoriaId = viewModel.SubcategoriaId == 0 ? null : viewModel.SubcategoriaId,
-                    SubcategoriaDes = subcategoria?.SubcategoriaDes ?? "",
+                    MovimentacaoSubcategoria = subcategoria?.SubcategoriaDes ?? "",
                     MovimentacaoObs = viewModel.MovimentacaoObs ?? "",
                     // Force fixed expense logic
                     MovimentacaoDespfixa = true,

@@ -72,7 +72,7 @@ public class TermosController : Controller
 
             var body = new
             {
-                versaoTermos = versao,
+                versao = versao,
                 origem = "Web",
                 ipAddress = (string?)null,
                 device = (string?)null,
