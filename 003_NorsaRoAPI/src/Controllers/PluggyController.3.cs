@@ -22,6 +22,10 @@ namespace NorsaRo.API.Controllers
     {
         #region Webhook Management
 
+        /// <summary>Pluggy:BaseUrl, as PluggyApiClient reads it (blank or missing = the public API host).</summary>
+        private string PluggyBaseUrl =>
+            string.IsNullOrWhiteSpace(_configuration["Pluggy:BaseUrl"]) ? "https://api.pluggy.ai" : _configuration["Pluggy:BaseUrl"]!;
+
         /// <summary>
         /// Webhook endpoint for Pluggy notifications (public, no authentication required)
         /// SECURITY: NEVER logs full webhook payload - only logs event metadata and masked identifiers
@@ -149,7 +153,7 @@ namespace NorsaRo.API.Controllers
                 var accessToken = await _pluggyClient.GetAccessTokenAsync();
 
                 using var httpClient = new HttpClient();
-                httpClient.BaseAddress = new Uri("https://api.pluggy.ai");
+                httpClient.BaseAddress = new Uri(PluggyBaseUrl);
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", accessToken);
 
                 // Include webhook authentication header if configured
@@ -239,7 +243,7 @@ namespace NorsaRo.API.Controllers
                 var accessToken = await _pluggyClient.GetAccessTokenAsync();
 
                 using var httpClient = new HttpClient();
-                httpClient.BaseAddress = new Uri("https://api.pluggy.ai");
+                httpClient.BaseAddress = new Uri(PluggyBaseUrl);
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", accessToken);
 
                 var response = await httpClient.GetAsync("/webhooks");
@@ -275,7 +279,7 @@ namespace NorsaRo.API.Controllers
                 var accessToken = await _pluggyClient.GetAccessTokenAsync();
 
                 using var httpClient = new HttpClient();
-                httpClient.BaseAddress = new Uri("https://api.pluggy.ai");
+                httpClient.BaseAddress = new Uri(PluggyBaseUrl);
                 httpClient.DefaultRequestHeaders.Add("X-API-KEY", accessToken);
 
                 var response = await httpClient.DeleteAsync($"/webhooks/{id}");
