@@ -228,6 +228,8 @@ class Banco
     public readonly Dictionary<string, (string? ClientUserId, DateTime Expira)> ConnectTokens = new();
     public readonly Dictionary<string, Item> Items = new();
     public readonly Dictionary<string, object> Webhooks = new();
+    /// <summary>The bank's day (Brasília, UTC-3).</summary>
+    public static DateTime Hoje => DateTime.UtcNow.AddHours(-3).Date;
 
     public static object Conector(JsonNode c, bool completo) => completo
         ? new
@@ -250,7 +252,7 @@ class Banco
 
     public Item CriarItem(JsonNode conector, string? clientUserId)
     {
-        var hoje = DateTime.UtcNow.Date;
+        var hoje = Banco.Hoje;
         var item = new Item { Conector = conector, ClientUserId = clientUserId };
         foreach (var modelo in conector["accounts"]!.AsArray())
         {
@@ -265,7 +267,7 @@ class Banco
 
     public void Atualizar(Item item)
     {
-        var hoje = DateTime.UtcNow.Date;
+        var hoje = Banco.Hoje;
         foreach (var conta in item.Contas)
         {
             conta.Transacoes.AddRange(conta.APostar.Select(t => Postar(t, hoje)));
@@ -291,7 +293,7 @@ class Banco
         object? creditData = null;
         if (ehCartao)
         {
-            var hoje = DateTime.UtcNow.Date;
+            var hoje = Banco.Hoje;
             var fecha = new DateTime(hoje.Year, hoje.Month, (int)m["balanceCloseDay"]!, 0, 0, 0, DateTimeKind.Utc);
             if (fecha < hoje) fecha = fecha.AddMonths(1);
             var vence = new DateTime(fecha.Year, fecha.Month, (int)m["balanceDueDay"]!, 0, 0, 0, DateTimeKind.Utc);
