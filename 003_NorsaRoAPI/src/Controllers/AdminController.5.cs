@@ -220,6 +220,6 @@ public partial class AdminController : ControllerBase
             .Select(v => string.IsNullOrWhiteSpace(v) ? "(nao informado)" : v)
             .GroupBy(v => v)
             .OrderByDescending(g => g.Count())
-            .Select(g => (object)new { valor = g.Key, count = g.Count() })
+            .Select(g => (object)new { valor = g.Key, total = g.Count() })
             .ToArray();
 }

@@ -55,13 +55,19 @@ namespace NorsaRo.API.Controllers
                 .Select(g => new
                 {
                     maquina = g.Key.id,
-                    instalacaoPerfilId = g.Key.chave,
+                    maquinaCurta = g.Key.id.Length > 12 ? g.Key.id[..12] : g.Key.id,
+                    perfilId = g.Key.chave,
                     usuarioId = g.Key.usuario,
+                    usuarioNome = donoPorId.GetValueOrDefault(g.Key.usuario)?.UsuarioNome,
+                    usuarioEmail = donoPorId.GetValueOrDefault(g.Key.usuario)?.UsuarioEmail,
                     apelido = g.First().Apelido,
                     so = g.First().SistemaOperacional,
                     appVersao = g.First().AppVersao,
                     orfao = !donoPorId.ContainsKey(g.Key.usuario),
-                    ultimaGeracao = g.Max(x => x.Geracao),
+                    geracao = g.Max(x => x.Geracao),
+                    status = g.First().Status,
+                    revogadoMotivo = g.First().RevogadoMotivo,
+                    tentativas = g.Count(),
                     operacoesAtivas = g.Count(x => x.Status == DesktopVinculo.StatusAtivo),
                     instaladoEm = g.Min(x => x.CriadoEm),
                     ultimoUsoEm = g.Max(x => x.UltimoUsoEm),
@@ -71,37 +77,37 @@ namespace NorsaRo.API.Controllers
                 .OrderByDescending(x => x.instaladoEm)
                 .ToList();
 
-            // Every count in resumo, sistemas, versoes and geracoes uses owned installations only;
-            // orphans feed just orfaos and maquinasOrfas, while the vinculos list keeps both.
+            // Every count in resumo, porSo, porVersao and porMes uses owned installations only;
+            // orphans feed just orfaos and orfaosComputadores, while the computadores list keeps both.
             var validas = vinculos.Where(v => !v.orfao).ToList();
             var orfaos_ = vinculos.Where(v => v.orfao).ToList();
 
             return Ok(new
             {
-                extraidoEm = DateTime.UtcNow,
+                medidoEm = DateTime.UtcNow,
                 truncado,
                 teto = DesktopVinculosTeto,
                 resumo = new
                 {
-                    usuarios      = validas.Select(v => v.usuarioId).Distinct().Count(),
-                    maquinas      = validas.Select(v => v.maquina).Distinct().Count(),
-                    instalacoes   = validas.Count,
-                    vivas         = validas.Count(v => v.vivo),
-                    mortas        = validas.Count(v => !v.vivo),
+                    pessoas       = validas.Select(v => v.usuarioId).Distinct().Count(),
+                    computadores  = validas.Select(v => v.maquina).Distinct().Count(),
+                    perfis        = validas.Count,
+                    vivos         = validas.Count(v => v.vivo),
+                    encerrados    = validas.Count(v => !v.vivo),
                     voltaramAFalar= validas.Count(v => v.voltouAFalar),
-                    semRegistro   = validas.Count(v => !v.voltouAFalar),
+                    soInstalaram  = validas.Count(v => !v.voltouAFalar),
                     orfaos        = orfaos_.Count,
-                    maquinasOrfas = orfaos_.Select(v => v.maquina).Distinct().Count(),
+                    orfaosComputadores = orfaos_.Select(v => v.maquina).Distinct().Count(),
                     linhas        = brutos.Count
                 },
-                sistemas = CountByValue(validas.Select(v => v.so)),
-                versoes  = CountByValue(validas.Select(v => v.appVersao)),
-                geracoes = validas
+                porSo    = CountByValue(validas.Select(v => v.so)),
+                porVersao = CountByValue(validas.Select(v => v.appVersao)),
+                porMes   = validas
                     .GroupBy(v => v.instaladoEm.ToString("yyyy-MM"))
                     .OrderBy(g => g.Key)
-                    .Select(g => new { mes = g.Key, instalacoes = g.Count() })
+                    .Select(g => new { mes = g.Key, total = g.Count() })
                     .ToArray(),
-                vinculos = vinculos
+                computadores = vinculos
             });
         }
     }

@@ -16,7 +16,9 @@ namespace NorsaRo.API.Controllers
         /// name, mapped account count and pending count in a single EF Core query. An empty list is
         /// returned as 200 when the user has none.
         /// </summary>
-        private async Task<IActionResult> GetUserConnections(short userId)
+        [HttpGet("admin/user-connections")]
+        [Authorize(Policy = "AdminOnly")]
+        public async Task<IActionResult> GetUserConnections(short userId)
         {
             // PendingCount is filtered by user only, not by connection, so every entry carries the
             // same total: three pending transactions appear as 3 on each connection. A connection

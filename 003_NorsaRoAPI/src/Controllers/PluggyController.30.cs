@@ -55,14 +55,11 @@ namespace NorsaRo.API.Controllers
                     })
                     .ToDictionaryAsync(c => c.ContaId);
 
-                // Only pairs with a PluggyPayment are returned. An account detail object is null
-                // when its id is null or was not found among this user's accounts, while the raw
-                // id fields are still sent.
+                // An account detail object is null when its id is null or was not found among this
+                // user's accounts, while the raw id fields are still sent.
                 var result = pairs
-                    .Where(p => p.PluggyPayment != null)
                     .Select(p => new
                     {
-                        transferId = p.TransferId,
                         debitTransactionId = p.DebitTransactionId,
                         creditTransactionId = p.CreditTransactionId,
                         debitContaId = p.DebitContaId,
@@ -92,11 +89,10 @@ namespace NorsaRo.API.Controllers
                         valor = p.Amount,
                         debitDate = p.DebitDate,
                         creditDate = p.CreditDate,
-                        debitDescricao = p.DebitDescricao,
-                        creditDescricao = p.CreditDescricao,
-                        debitRaw = p.DebitRaw,
-                        confidence = p.Confidence,
-                        matchedRule = p.MatchedRule,
+                        debitDescricao = p.DebitDescription,
+                        creditDescricao = p.CreditDescription,
+                        confidence = p.Score,
+                        matchedRule = p.Reason,
                     })
                     .ToList();
 

@@ -101,7 +101,6 @@ namespace NorsaRo.API.Controllers
             return short.TryParse(claim, out var id) ? id : (short)0;
         }
 
-#if NR_LEFT_OUT // ctrl1: another data model (IPluggyApiClient.GetItemsAsync(usuarioId), PluggyStatusResponseDTO.IsConnected)
         /// <summary>
         /// Get Pluggy connection status for current user
         /// </summary>
@@ -114,11 +113,31 @@ namespace NorsaRo.API.Controllers
 
             try
             {
-                var connections = await _pluggyClient.GetItemsAsync(usuarioId);
+                // The user's connections as stored here (the Pluggy item list is per client, not per user).
+                var connections = await _context.PluggyConnections
+                    .Where(c => c.UsuarioId == usuarioId)
+                    .OrderByDescending(c => c.CreatedAt)
+                    .Select(c => new PluggyConnectionDTO
+                    {
+                        ConnectionId = c.PluggyConnectionId,
+                        PluggyConnectorId = c.PluggyConnectorId,
+                        BancoId = c.BancoId,
+                        BancoNome = c.Banco != null ? c.Banco.BancoNome : c.ConnectorName ?? "",
+                        StatusDetail = c.StatusDetail,
+                        Status = c.Status,
+                        LastSyncAt = c.LastSyncAt
+                    })
+                    .ToListAsync();
+                var (hasAccess, accessType, maxConnections, trialDias) = await CheckPluggyAccessAsync(usuarioId);
 
                 return Ok(new PluggyStatusResponseDTO
                 {
-                    IsConnected = connections.Any(c => string.Equals(c.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase)),
+                    HasAccess = hasAccess,
+                    AccessType = accessType,
+                    MaxConnections = maxConnections,
+                    TrialDaysRemaining = trialDias,
+                    ActiveConnections = connections.Count(c => string.Equals(c.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase)),
+                    TotalConnections = connections.Count,
                     Connections = connections
                 });
             }
@@ -128,7 +147,6 @@ namespace NorsaRo.API.Controllers
                 return StatusCode(500, "Erro ao buscar status da conexão");
             }
         }
-#endif
 
         /// <summary>
         /// Generate Connect Token to open Pluggy widget
@@ -517,7 +535,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
-#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId)
+#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId); the suggested pairs stand in PluggyController.30 (transferencias/detectar)
         /// <summary>
         /// Returns pending Pluggy transfer events with full details
         /// </summary>

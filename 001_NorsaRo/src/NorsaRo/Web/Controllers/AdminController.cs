@@ -152,7 +152,7 @@ public class AdminController : Controller
         
         try
         {
-            var response = await client.GetAsync("api/Admin/anonymize/eligible");
+            var response = await client.GetAsync("api/Admin/anonymization-candidates");
             if (response.IsSuccessStatusCode)
             {
                 list = await response.Content.ReadFromJsonAsync<List<AnonymizeEligibleDTO>>() ?? new List<AnonymizeEligibleDTO>();
@@ -716,7 +716,7 @@ public class AdminController : Controller
     public async Task<IActionResult> GetDesktopVinculos()
     {
         var client = CreateClient();
-        var response = await client.GetAsync("api/Admin/desktop/vinculos");
+        var response = await client.GetAsync("api/Admin/vinculos-desktop");
         var content = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
             return StatusCode((int)response.StatusCode, content);
@@ -754,7 +754,7 @@ public class AdminController : Controller
     public async Task<IActionResult> GetOrphanItems()
     {
         var client = CreateClient();
-        var response = await client.GetAsync("api/pluggy/admin/orphan-items");
+        var response = await client.GetAsync("api/pluggy/admin/all-items");
         if (response.IsSuccessStatusCode)
         {
             var data = await response.Content.ReadAsStringAsync();
@@ -917,7 +917,7 @@ public class AdminController : Controller
     public async Task<IActionResult> UserOpenFinanceData(int id)
     {
         var client = CreateClient();
-        var response = await client.GetAsync($"api/pluggy/admin/users/{id}/of-overview");
+        var response = await client.GetAsync($"api/pluggy/admin/user/{id}/open-finance");
         // The overview body is relayed with status 200 even when the backend failed, so the page
         // script must inspect the content itself.
         var content = await response.Content.ReadAsStringAsync();
@@ -941,7 +941,7 @@ public class AdminController : Controller
             case "backfill-connector":
                 // The connection ops interpolate connId directly, so a missing connId leaves an
                 // empty segment in the backend path.
-                response = await client.PostAsync($"api/pluggy/admin/users/{id}/connections/{connId}/backfill-connector", null);
+                response = await client.PostAsync($"api/pluggy/admin/backfill-connector/{connId}?userId={id}", null);
                 break;
             case "backfill-hash":
                 response = await client.PostAsync($"api/pluggy/admin/users/{id}/connections/{connId}/backfill-hash", null);

@@ -57,7 +57,7 @@ namespace NorsaRo.Web.Controllers
 
                     // The leading slash resolves against the root of the client's BaseAddress,
                     // which drops any path segment the base address has.
-                    var response = await client.GetAsync("/api/Admin/analytics/recent-users");
+                    var response = await client.GetAsync("/api/Admin/devices-usuarios");
 
                     if (response.IsSuccessStatusCode)
                     {

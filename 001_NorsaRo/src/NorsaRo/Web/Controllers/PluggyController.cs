@@ -302,7 +302,7 @@ public class PluggyController : Controller
     public async Task<IActionResult> SuggestedTransfers()
     {
         SetAuthHeader();
-        var response = await _httpClient.GetAsync("api/pluggy/suggested-transfers");
+        var response = await _httpClient.GetAsync("api/pluggy/transferencias/detectar");
         return await ProxyJsonResponse(response);
     }
 
@@ -334,7 +334,7 @@ public class PluggyController : Controller
     public async Task<IActionResult> GetAccountMappings(int? connectionId = null)
     {
         SetAuthHeader();
-        var url = "api/pluggy/account-mappings";
+        var url = "api/pluggy/accounts";
         if (connectionId.HasValue) url += $"?connectionId={connectionId}";
         var response = await _httpClient.GetAsync(url);
         return await ProxyJsonResponse(response);
