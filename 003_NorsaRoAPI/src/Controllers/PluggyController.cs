@@ -138,6 +138,7 @@ namespace NorsaRo.API.Controllers
                     TrialDaysRemaining = trialDias,
                     ActiveConnections = connections.Count(c => string.Equals(c.Status, "ACTIVE", StringComparison.OrdinalIgnoreCase)),
                     TotalConnections = connections.Count,
+                    PendingTransactions = await _context.PluggyTransactions.CountAsync(t => t.UsuarioId == usuarioId && t.Status == "PENDING"),
                     Connections = connections
                 });
             }
