@@ -14,7 +14,7 @@ namespace NorsaRo.API.Controllers
     {
         // ============ DESPESAS FIXAS ============
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoFixas, MovimentacaoSituacao/BaixadoPor/BaixadoEm, AccessScope, User.GetUsuarioId); fica fora do build
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoFixas, MovimentacaoSituacao/BaixadoPor/BaixadoEm, FixedExpenseProjectionService.TryDecodeVirtualId/ReProjectFromAsync); fica fora do build; a Web dá baixa por Confirmar
         /// <summary>
         /// Dá baixa (Situacao = 2) em uma movimentação. Se o id for de uma despesa fixa
         /// virtual, materializa a despesa antes e dispara reprojeção das ocorrências seguintes.
@@ -149,75 +149,67 @@ namespace NorsaRo.API.Controllers
                 return StatusCode((int)ex.StatusCode, $"{ex.Code}: {ex.Message}");
             }
         }
+#endif
 
         /// <summary>
-        /// Confirma uma movimentação que estava pendente, setando Situacao = 1 (confirmada).
-        /// Verifica o usuario dono da Movimentacao; se a Movimentacao pertence a outro usuario,
-        /// retorna 403. Situacao nula ou 0 passa a 1.
+        /// Confirma (dá baixa em) uma movimentação pendente: MovimentacaoPosicao "A" passa a "C"
+        /// (efetivada, entra no saldo) com a data de pagamento de hoje.
         /// </summary>
         [HttpPost("Confirmar/{id}")]
         public async Task<IActionResult> ConfirmarMovimentacao(decimal id)
         {
-            var usuarioId = User.GetUsuarioId();
+            var usuarioId = GetUsuarioId();
             if (usuarioId <= 0) return Unauthorized();
 
+            // Ids are per owner, so the lookup is scoped to the caller's own rows.
             var movimentacao = await _context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null));
+                .FirstOrDefaultAsync(m => m.UsuarioId == usuarioId && m.MovimentacaoId == id && !m.IsDeleted);
 
             if (movimentacao == null)
                 return NotFound();
 
-            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
-                return Forbid();
-
-            // A paid entry has to be reopened before it can be confirmed.
-            if (movimentacao.Situacao == 2)
-                return BadRequest("Movimentação já foi paga — reabra antes de editar");
-
-            // Normaliza Situacao nula ou 0 para 1 (confirmada) antes de salvar
-            var sirep = (byte)(movimentacao.Situacao ?? 0);
-            // Only null or 0 becomes 1. Any other non-paid value is left as it is and saved
-            // unchanged.
-            if (sirep == 0)
-                movimentacao.Situacao = 1;
+            // Only a pending entry changes. "C" and "M" already count in the balance and are
+            // saved unchanged.
+            var posicao = movimentacao.MovimentacaoPosicao?.Trim().ToUpper();
+            if (posicao != "C" && posicao != "M")
+            {
+                movimentacao.MovimentacaoPosicao = "C";
+                movimentacao.MovimentacaoDataPagto = DateTimeHelper.Today;
+                movimentacao.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            }
 
             await _context.SaveChangesAsync();
 
-            return Ok(new { movimentacao.MovimentacaoId, movimentacao.Situacao });
+            return Ok(new { movimentacao.MovimentacaoId, movimentacao.MovimentacaoPosicao });
         }
 
         /// <summary>
-        /// Reabre uma movimentação que foi baixada (Situacao = 2).
+        /// Reabre uma movimentação efetivada (MovimentacaoPosicao "C").
         /// Use isso quando o pagamento for desfeito.
         /// </summary>
         [HttpPost("Reabrir/{id}")]
         public async Task<IActionResult> ReabrirMovimentacao(decimal id)
         {
-            var usuarioId = User.GetUsuarioId();
+            var usuarioId = GetUsuarioId();
             if (usuarioId <= 0) return Unauthorized();
 
             var movimentacao = await _context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null));
+                .FirstOrDefaultAsync(m => m.UsuarioId == usuarioId && m.MovimentacaoId == id && !m.IsDeleted);
 
             if (movimentacao == null)
                 return NotFound();
 
-            if (!AccessScope.CanAccessUserData(usuarioId, movimentacao.UsuarioId))
-                return Forbid();
-
-            // Reopening always returns to 1 (confirmed), not 0, whatever the previous state. All
-            // payment stamps are cleared together, so no entry keeps a payment date without
-            // Situacao 2.
-            movimentacao.Situacao = 1;
-            movimentacao.MovimentacaoDataPagamento = null;
-            movimentacao.MovimentacaoBaixadoPor = null;
-            movimentacao.MovimentacaoBaixadoEm = null;
+            // Reopening always returns to "A" (pending), whatever the previous state. The payment
+            // date goes back to 1753-01-01, the model's "not paid" value, so no entry keeps a
+            // payment date while pending.
+            movimentacao.MovimentacaoPosicao = "A";
+            movimentacao.MovimentacaoDataPagto = new DateTime(1753, 1, 1);
+            movimentacao.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             await _context.SaveChangesAsync();
 
-            return Ok(new { movimentacao.MovimentacaoId, movimentacao.Situacao });
+            return Ok(new { movimentacao.MovimentacaoId, movimentacao.MovimentacaoPosicao });
         }
-#endif
 
         /// <summary>
         /// Matches on owner and id only. Soft-deleted rows still count as existing.
@@ -352,130 +344,112 @@ namespace NorsaRo.API.Controllers
 
         // ============ RELATED ============
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetSharedAccountsAsync, MovimentacaoTrfContaDestino/CriadoEm/BaixadoEm); fica fora do build
         /// <summary>
-        /// Obtém movimentações relacionadas (mesmo agrupamento)
+        /// Obtém movimentações relacionadas (mesmo agrupamento: a movimentação-mãe e as que
+        /// apontam para ela por MovimentacaoOrigemId, como parcelas e ocorrências de despesa fixa)
         /// </summary>
         /// <param name="id">ID da movimentação</param>
         [HttpGet("Related/{id}")]
         public async Task<ActionResult<List<MovimentacaoResponseDTO>>> GetRelated(decimal id)
         {
-            var usuarioId = User.GetUsuarioId();
+            var usuarioId = GetUsuarioId();
             if (usuarioId <= 0) return Unauthorized();
 
-            var baseMovimentacao = await _context.Movimentacaos
-                .AsNoTracking()
-                .Where(m => m.MovimentacaoId == id && (!m.IsDeleted || m.IsDeleted == null))
-                .FirstOrDefaultAsync();
-
-            if (baseMovimentacao == null)
-            {
-                return NotFound($"Movimentação {id} não encontrada");
-            }
-
-            if (!baseMovimentacao.AgrupamentoId.HasValue)
-            {
-                return NotFound($"Movimentação {id} não possui agrupamento");
-            }
-
-            // Visibility is decided per (owner, account) pair from the user's shared accounts, not
-            // by ownership alone.
-            var accessibleSet = (await _context.GetSharedAccountsAsync(usuarioId))
+            // Visibility is decided per (owner, account) pair from the user's own and shared
+            // accounts, not by ownership alone.
+            var accessibleSet = (await _sharedResolver.GetAccessibleAccountsAsync(usuarioId))
                 .Select(s => (s.OwnerUsuarioId, s.ContaId))
                 .ToHashSet();
             // Kept as a local function over the in-memory set. EF cannot translate it, so
             // filtering happens after the query.
             bool CanSee(short ownerId, short contaId) => accessibleSet.Contains((ownerId, contaId));
 
-            // Related entries must share both the account and the grouping id of the base entry.
-            // The base entry itself is included when visible.
+            // Ids are per owner: the caller's own row comes first, then one of a shared account.
+            var ownerIds = accessibleSet.Select(s => s.OwnerUsuarioId).Append(usuarioId).Distinct().ToList();
+            var baseMovimentacao = (await _context.Movimentacaos
+                .AsNoTracking()
+                .Where(m => ownerIds.Contains(m.UsuarioId) && m.MovimentacaoId == id && !m.IsDeleted)
+                .ToListAsync())
+                .OrderBy(m => m.UsuarioId == usuarioId ? 0 : 1)
+                .FirstOrDefault(m => m.UsuarioId == usuarioId || CanSee(m.UsuarioId, m.ContaId ?? 0));
+
+            if (baseMovimentacao == null)
+            {
+                return NotFound($"Movimentação {id} não encontrada");
+            }
+
+            // The group key is the mother entry: the origin when the entry points to one,
+            // otherwise the entry itself.
+            var grupoId = baseMovimentacao.MovimentacaoOrigemId > 0 ? baseMovimentacao.MovimentacaoOrigemId : baseMovimentacao.MovimentacaoId;
+
+            // Related entries must share the owner, the account and the group of the base entry.
+            // The base entry itself is included.
             var relatedMovimentacoes = await _context.Movimentacaos
                 .AsNoTracking()
-                .Where(m => m.ContaId == baseMovimentacao.ContaId && m.AgrupamentoId.HasValue && m.AgrupamentoId == baseMovimentacao.AgrupamentoId && (!m.IsDeleted || m.IsDeleted == null))
+                .Where(m => m.UsuarioId == baseMovimentacao.UsuarioId && m.ContaId == baseMovimentacao.ContaId
+                            && (m.MovimentacaoId == grupoId || m.MovimentacaoOrigemId == grupoId) && !m.IsDeleted)
                 .Select(m => new
                 {
                     m.MovimentacaoId,
                     m.UsuarioId,
                     m.ContaId,
+                    m.CategoriaId,
                     m.MovimentacaoData,
                     m.MovimentacaoDesc,
                     m.MovimentacaoValor,
-                    m.MovimentacaoStatus,
-                    m.MovimentacaoObservacao,
+                    m.MovimentacaoPosicao,
+                    m.MovimentacaoObs,
+                    m.MovimentacaoTag,
                     m.MovimentacaoTrfContaOrigemId,
-                    m.MovimentacaoTrfContaDestinoId,
-                    m.MovimentacaoTotalParcelas,
+                    m.MovimentacaoParcTot,
                     m.MovimentacaoParcatual,
-                    m.Situacao,
+                    m.MovimentacaoDespfixa,
                     m.MovimentacaoOrigemId,
-                    m.MovimentacaoOrigemTemplateId,
-                    Conta = new { m.Conta.ContaDes },
+                    m.MovimentacaoFaturaMesano,
+                    Conta = m.Conta != null ? new { m.Conta.ContaDes } : null,
                     Categoria = m.Categoria != null ? new { m.Categoria.CategoriaDes } : null,
-                    Subcategoria = m.Subcategoria != null ? new { m.Subcategoria.SubcategoriaDes } : null,
-                    Usuario = m.Usuario != null ? new { m.Usuario.UsuarioNome } : null,
-                    TrfContaOrigem = m.MovimentacaoTrfContaOrigem != null ? new { m.MovimentacaoTrfContaOrigem.ContaDes } : null,
-                    TrfContaDestino = m.MovimentacaoTrfContaDestino != null ? new { m.MovimentacaoTrfContaDestino.ContaDes } : null,
+                    Subcategoria = m.SubCategoria != null ? new { m.SubCategoria.SubcategoriaDes } : null,
                     m.MovimentacaoAnexo,
-                    m.MovimentacaoAnexoNome,
-                    m.MovimentacaoAnexoMimeType,
-                    m.MovimentacaoCriadoEm,
-                    m.MovimentacaoDataPagamento,
-                    m.MovimentacaoBaixadoPor,
-                    m.MovimentacaoBaixadoEm
+                    m.MovimentacaoDataPagto
                 })
                 .OrderBy(m => m.MovimentacaoData)
                 .ToListAsync();
 
-            // Aplicar filtro de compartilhamento em memória (CanSee não é traduzível pelo EF)
-            var visibleIds = relatedMovimentacoes
-                .Where(m => CanSee(m.UsuarioId, m.ContaId))
-                .Select(m => m.MovimentacaoId)
-                .ToList();
-
-            // When none of the group is visible, the result is an empty list, not 403.
-            if (visibleIds.Count == 0)
+            // An entry alone in its group has no grouping.
+            if (relatedMovimentacoes.Count <= 1)
             {
-                return new List<MovimentacaoResponseDTO>();
+                return NotFound($"Movimentação {id} não possui agrupamento");
             }
 
-            var filteredMovimentacoes = relatedMovimentacoes
-                .Where(m => visibleIds.Contains(m.MovimentacaoId))
-                .ToList();
-
-            // Attachments are sent inline as Base64, about 4/3 of the stored size per entry.
-            var responses = filteredMovimentacoes.Select(m => new MovimentacaoResponseDTO
+            var responses = relatedMovimentacoes.Select(m => new MovimentacaoResponseDTO
                 {
                     MovimentacaoId = m.MovimentacaoId,
                     UsuarioId = m.UsuarioId,
+                    ContaId = m.ContaId,
+                    CategoriaId = m.CategoriaId,
                     MovimentacaoData = m.MovimentacaoData,
                     MovimentacaoDesc = m.MovimentacaoDesc,
                     MovimentacaoValor = m.MovimentacaoValor,
-                    MovimentacaoStatus = m.MovimentacaoStatus,
-                    MovimentacaoObservacao = m.MovimentacaoObservacao,
-                    MovimentacaoConta = m.Conta.ContaDes,
+                    MovimentacaoPosicao = m.MovimentacaoPosicao,
+                    MovimentacaoStatus = true,
+                    MovimentacaoObs = m.MovimentacaoObs,
+                    MovimentacaoTag = m.MovimentacaoTag,
+                    MovimentacaoConta = m.Conta?.ContaDes,
                     MovimentacaoCategoria = m.Categoria?.CategoriaDes,
                     MovimentacaoSubcategoria = m.Subcategoria?.SubcategoriaDes,
-                    MovimentacaoUsuario = m.Usuario?.UsuarioNome,
-                    MovimentacaoTransferenciaOrigem = m.TrfContaOrigem?.ContaDes,
-                    MovimentacaoTransferenciaDestino = m.TrfContaDestino?.ContaDes,
-                    MovimentacaoTrfContaOrigemId = m.MovimentacaoTrfContaOrigemId,
-                    MovimentacaoTrfContaDestinoId = m.MovimentacaoTrfContaDestinoId,
-                    MovimentacaoTotalParcelas = m.MovimentacaoTotalParcelas,
+                    MovimentacaoTrfContaOrigemId = (short?)(short)m.MovimentacaoTrfContaOrigemId,
+                    MovimentacaoParcTot = m.MovimentacaoParcTot,
                     MovimentacaoParcatual = m.MovimentacaoParcatual,
-                    Situacao = m.Situacao,
+                    MovimentacaoDespfixa = m.MovimentacaoDespfixa,
                     MovimentacaoOrigemId = m.MovimentacaoOrigemId,
-                    MovimentacaoOrigemTemplateId = m.MovimentacaoOrigemTemplateId,
-                    MovimentacaoCriadoEm = m.MovimentacaoCriadoEm,
-                    MovimentacaoDataPagamento = m.MovimentacaoDataPagamento,
-                    MovimentacaoAnexo = m.MovimentacaoAnexo != null ? Convert.ToBase64String(m.MovimentacaoAnexo) : null,
-                    MovimentacaoAnexoNome = m.MovimentacaoAnexoNome,
-                    MovimentacaoAnexoMimeType = m.MovimentacaoAnexoMimeType
+                    MovimentacaoFaturaMesano = m.MovimentacaoFaturaMesano,
+                    MovimentacaoDataPagto = m.MovimentacaoDataPagto,
+                    MovimentacaoAnexo = m.MovimentacaoAnexo
                 })
                 .ToList();
 
             return responses;
         }
-#endif
 
         /// <summary>
         /// Gera o hash de identificação de uma transação

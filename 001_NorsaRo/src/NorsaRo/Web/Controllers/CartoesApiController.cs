@@ -35,7 +35,7 @@ public class CartoesApiController : ControllerBase
     public async Task<IActionResult> GetInsight(short contaId)
     {
         var client = CreateAuthenticatedClient();
-        var response = await client.GetAsync($"api/Cartoes/{contaId}/insight");
+        var response = await client.GetAsync($"api/Cartoes/{contaId}/pluggy-insight");
         var content = await response.Content.ReadAsStringAsync();
         // The backend status code and body are passed through unchanged, so callers see the
         // backend's own error.

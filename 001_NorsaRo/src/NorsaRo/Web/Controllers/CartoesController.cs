@@ -213,8 +213,8 @@ namespace NorsaRo.Web.Controllers
         {
             _logger.LogInformation($"[WEB REVERT] Reverting Payment for {id} - {mesAno}");
             var client = GetClient();
-            var ownerQs = ownerUsuarioId.HasValue && ownerUsuarioId.Value != 0 ? $"?ownerUsuarioId={ownerUsuarioId.Value}" : "";
-            var response = await client.PostAsync($"api/Cartoes/{id}/Faturas/{mesAno}/Reverter{ownerQs}", null);
+            var ownerQs = ownerUsuarioId.HasValue && ownerUsuarioId.Value != 0 ? $"&ownerUsuarioId={ownerUsuarioId.Value}" : "";
+            var response = await client.PostAsync($"api/Cartoes/revertpagamento?contaId={id}&mesAno={mesAno}{ownerQs}", null);
 
             if (response.IsSuccessStatusCode)
             {

@@ -308,7 +308,7 @@ namespace NorsaRo.Web.Controllers
                     {
                         // Types from this account list overwrite the fallback map. A failure here
                         // or a thrown exception leaves the map as built from the results alone.
-                        var contasResponse = await client.GetAsync("api/Conta");
+                        var contasResponse = await client.GetAsync("api/Contas");
                         if (contasResponse.IsSuccessStatusCode)
                         {
                             var contas = await contasResponse.Content.ReadFromJsonAsync<List<ContaDTO>>() ?? new();

@@ -234,8 +234,9 @@ public class SettingsController : Controller
             int ofTeto = premiumStatus?.OpenFinanceMax ?? 0;
             try
             {
-                var pluggyResponse = await client.GetAsync("api/Billing/PluggyLimit");
-                if (pluggyResponse.IsSuccessStatusCode)
+                // api/Billing só existe na nuvem; a edição local não o monta.
+                var pluggyResponse = PremiumHelper.IsLocalEdition ? null : await client.GetAsync("api/Billing/PluggyLimit");
+                if (pluggyResponse?.IsSuccessStatusCode == true)
                 {
                     var limit = await pluggyResponse.Content.ReadFromJsonAsync<NorsaRo.API.Models.DTOs.PluggyLimitDTO>();
                     // The connectable ceiling is the larger of the plan's OpenFinanceMax and the

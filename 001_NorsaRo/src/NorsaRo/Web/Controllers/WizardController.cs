@@ -53,7 +53,8 @@ namespace NorsaRo.Web.Controllers
             {
                 // Any failure of this optional check, including a network error, only hides the
                 // import option.
-                var importStatus = await client.GetFromJsonAsync<ImportDisponivelDTO>("api/Desktop/import/disponivel");
+                // api/Desktop só existe na edição local; a nuvem não o monta.
+                var importStatus = PremiumHelper.IsLocalEdition ? await client.GetFromJsonAsync<ImportDisponivelDTO>("api/Desktop/import/disponivel") : null;
                 ViewBag.ImportarDisponivel = importStatus?.Disponivel ?? false;
             }
             catch
