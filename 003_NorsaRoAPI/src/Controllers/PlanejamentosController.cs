@@ -227,6 +227,58 @@ public class PlanejamentosController : ControllerBase
         return await PostPlanejamento(dto);
     }
 
+    // POST api/Planejamentos/auto-renew?month=&year= — sem plano no mês, o último plano já
+    // encerrado é renovado para ele (mesmas categorias e metas, mesma duração em meses).
+    [HttpPost("auto-renew")]
+    public async Task<IActionResult> AutoRenew([FromQuery] int? month, [FromQuery] int? year)
+    {
+        var usuarioId = GetUsuarioId();
+        if (usuarioId == 0) return Unauthorized();
+        var hoje = DateTime.Today;
+        var ini = new DateTime(year ?? hoje.Year, month ?? hoje.Month, 1);
+        var fim = ini.AddMonths(1).AddDays(-1);
+        // Future months are not filled in: a plan is renewed only once its month has come.
+        if (ini > hoje || await _context.Planejamentos.AnyAsync(p => p.UsuarioId == usuarioId && !p.IsDeleted
+                && p.PlanejamentoDataini <= fim && p.PlanejamentoDataFim >= ini))
+            return Ok(new { renovados = 0 });
+
+        var ultimoId = await _context.Planejamentos
+            .Where(p => p.UsuarioId == usuarioId && !p.IsDeleted && p.PlanejamentoDataFim < ini)
+            .OrderByDescending(p => p.PlanejamentoDataFim).Select(p => (short?)p.PlanejamentoId).FirstOrDefaultAsync();
+        if (ultimoId == null) return Ok(new { renovados = 0 });
+
+        var ultimo = (await CarregarAsync(usuarioId, ultimoId.Value))!;
+        var dto = await ParaDtoAsync(ultimo);
+        var meses = Math.Max(1, (ultimo.PlanejamentoDataFim.Year - ultimo.PlanejamentoDataini.Year) * 12 + ultimo.PlanejamentoDataFim.Month - ultimo.PlanejamentoDataini.Month + 1);
+        dto.PlanejamentoDataini = ini;
+        dto.PlanejamentoDataFim = ini.AddMonths(meses).AddDays(-1);
+        var criado = (await PostPlanejamento(dto)).Result as ObjectResult;
+        return Ok(new { renovados = 1, planejamento = criado?.Value });
+    }
+
+    // GET api/Planejamentos/suggest?categoriaId=&months=6 — valor sugerido para a categoria: a
+    // média do gasto nos últimos meses fechados (o mês corrente fica de fora).
+    [HttpGet("suggest")]
+    public async Task<IActionResult> Suggest([FromQuery] short categoriaId, [FromQuery] int months = 6)
+    {
+        var usuarioId = GetUsuarioId();
+        if (usuarioId == 0) return Unauthorized();
+        months = Math.Clamp(months, 1, 24);
+        var fim = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        var ini = fim.AddMonths(-months);
+        var porMes = await Despesas(usuarioId, ini, fim.AddTicks(-1)).Where(m => m.CategoriaId == categoriaId)
+            .GroupBy(m => new { m.MovimentacaoData.Year, m.MovimentacaoData.Month })
+            .Select(g => new { g.Key.Year, g.Key.Month, Total = -g.Sum(m => m.MovimentacaoValor) })
+            .ToListAsync();
+        var historico = Enumerable.Range(0, months).Select(i => ini.AddMonths(i)).Select(d => new
+        {
+            mesAno = d.Year * 100 + d.Month,
+            total = porMes.Where(x => x.Year == d.Year && x.Month == d.Month).Sum(x => x.Total)
+        }).ToList();
+        var media = Math.Round(historico.Sum(h => h.total) / months, 2);
+        return Ok(new { categoriaId, months, valorSugerido = media, historico });
+    }
+
     // GET api/Planejamentos/{id}/dashboard-detail?month=&year=
     [HttpGet("{id}/dashboard-detail")]
     public async Task<ActionResult<BudgetDetailResponseDTO>> GetDashboardDetail(short id, [FromQuery] int? month, [FromQuery] int? year)
