@@ -328,6 +328,7 @@ public class Program
         builder.Services.AddSingleton<GoogleAnalyticsService>();
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddScoped<IInvestimentosService, InvestimentosService>();
+        builder.Services.AddScoped<NorsaRo.API.Services.OfxImport.IOfxImportService, NorsaRo.API.Services.OfxImport.ApiOfxImportService>();
         // ---------------- END MODULAR MONOLITH CONFIGURATION ----------------
 
         var app = builder.Build();

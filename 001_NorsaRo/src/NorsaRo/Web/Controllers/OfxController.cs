@@ -15,9 +15,9 @@ public class OfxController(
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> Upload(IFormFile ofxFile)
     {
-        // Every action takes the user id from the NameIdentifier claim and passes it to the
-        // service with each call. A signed-in principal without that claim gets 400, not 401.
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        // Every action takes the user id from the UsuarioId claim (the one the sign-in sets) and
+        // passes it to the service with each call. A signed-in principal without that claim gets 400, not 401.
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             return BadRequest(new { error = "Usuário não autenticado." });
@@ -92,7 +92,7 @@ public class OfxController(
     [HttpGet]
     public async Task<IActionResult> Inbox(bool showReconciled = false, bool showIgnored = false)
     {
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             return BadRequest(new { error = "Usuário não autenticado." });
@@ -108,7 +108,7 @@ public class OfxController(
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> TriggerStaleReconcile()
     {
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             return BadRequest(new { error = "Usuário não autenticado." });
@@ -122,7 +122,7 @@ public class OfxController(
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> QuickReconcile([FromBody] QuickReconcileRequest request)
     {
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             // This action adds an errorCode next to each message so clients can branch on the code
@@ -179,7 +179,7 @@ public class OfxController(
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> Discard([FromBody] DiscardRequest request)
     {
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             return BadRequest(new { error = "Usuário não autenticado." });
@@ -208,7 +208,7 @@ public class OfxController(
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> ReconcileAsInvoicePayment([FromBody] ReconcileAsInvoicePaymentRequest request)
     {
-        var userId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+        var userId = User.FindFirst("UsuarioId")?.Value;
         if (string.IsNullOrEmpty(userId))
         {
             return BadRequest(new { error = "Usuário não autenticado." });

@@ -2,10 +2,8 @@ using NorsaRo.Web.Models.DTOs;
 
 namespace NorsaRo.API.Services.OfxImport;
 
-// O contrato que o OfxController (Web) usa para importar e conciliar OFX dentro do processo.
-// Nenhuma implementação existe na árvore, então nada o registra: as ações /Ofx/* respondem erro
-// até haver um serviço. A importação e a conciliação da Web passam pelo ReconciliationController,
-// que chama as rotas api/OFX da API.
+// O contrato que o OfxController (Web) usa para importar e conciliar OFX. A implementação,
+// ApiOfxImportService, chama as rotas api/OFX da API, como o ReconciliationController.
 
 public interface IOfxImportService
 {
