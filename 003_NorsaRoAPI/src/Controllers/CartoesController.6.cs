@@ -33,7 +33,7 @@ public partial class CartoesController : ControllerBase
     /// <response code="404">Conta não encontrada.</response>
     /// <response code="400">Conta não é cartão de crédito.</response>
     [HttpGet("{contaId}/pluggy-insight")]
-    [EnableRateLimiting("Api")]
+    [EnableRateLimiting("general")]
     public async Task<ActionResult<CartaoInsightDTO>> GetPluggyInsight(
         short contaId, [FromQuery] short? ownerUsuarioId = null)
     {
