@@ -855,8 +855,8 @@ namespace NorsaRo.Web.Controllers
                 
                 var apiRequest = new
                 {
-                    CartaoId = request.CartaoId,
-                    FaturaMesAno = request.FaturaMesAno,
+                    ContaCartaoId = request.CartaoId,
+                    MesAno = request.FaturaMesAno,
                     OfxTransactionId = request.OfxTransactionId,
                     Description = "Conciliado via Revisão OFX"
                 };
