@@ -93,10 +93,8 @@ namespace NorsaRo.API.Controllers
                     .ToList();
 
 
-                // 3. Dividir em pendentes (< mesAnoBio) e futuros (> mesAnoBio)
-                var mAnosPendentes = sorted.Where(m => m < mesAnoBio).ToList();
-                // The current bill month itself is in neither list, so it only gets a pending
-                // entry or total if it appears in mAnosPendentes, which it never does.
+                // 3. Dividir em pendentes (<= mesAnoBio, com a fatura atual) e futuros (> mesAnoBio)
+                var mAnosPendentes = sorted.Where(m => m <= mesAnoBio).ToList();
                 var mAnosFuturos = sorted.Where(m => m > mesAnoBio).ToList();
 
 
@@ -134,7 +132,7 @@ namespace NorsaRo.API.Controllers
                         dataPaginaPendentes = mAno;
                     }
 
-                    // Every unpaid past month is summed into totalPendentes, which later becomes
+                    // Every unpaid past or current month is summed into totalPendentes, which later becomes
                     // ValorFaturaAtual, not just the focused month.
                     decimal valorFatura = await SumFaturaLiveAsync(cardOwner, c.ContaId, mAno, fechamentoNorm, true);
 
@@ -147,8 +145,6 @@ namespace NorsaRo.API.Controllers
 
                     // Fatura passada que NÃO foi paga nem tem CardCredito
                     string currentStatus = "Aberta";
-                    // Only the first branch is reachable here, because mAnosPendentes holds months
-                    // below mesAnoBio.
                     if (mAno < mesAnoBio)
                     {
                         if (hoje.Date > dataVencimentoPagtoFatura.Date)
@@ -244,9 +240,8 @@ namespace NorsaRo.API.Controllers
                     statusFatura_f = "Aberta";
                 }
 
-                // ValorCompromissoLimite adds pending and future totals. The current month's own
-                // amount is not in either total. OwnerUsuarioId is 0 for own cards so clients can
-                // tell them from shared ones.
+                // ValorCompromissoLimite adds pending (current bill included) and future totals.
+                // OwnerUsuarioId is 0 for own cards so clients can tell them from shared ones.
                 dashboards.Add(new CartaoResumoDTO
                 {
                     ContaId = c.ContaId,

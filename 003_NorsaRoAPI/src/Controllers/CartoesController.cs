@@ -295,18 +295,12 @@ public partial class CartoesController : ControllerBase
                 .Where(Services.FaturaRules.ComporFatura);
 
             var totalRaw = await query.SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m;
-            decimal valorFatura;
+            // Charges are stored negative, so the sum is negated to a positive amount; only an
+            // unpaid month adds the virtual shared expenses.
+            decimal valorFatura = totalRaw * -1;
 
-            // For a paid month the raw sum is kept as is, with no virtual expenses; an unpaid
-            // month is negated to a positive amount and the virtual shared expenses are added.
-            if (mesStatus?.Ccstatus == true)
+            if (mesStatus?.Ccstatus != true)
             {
-                valorFatura = totalRaw;
-            }
-            else
-            {
-                valorFatura = totalRaw * -1;
-
                 var virtuals = await GetVirtualFixedExpenses(usuarioId, contaId, mesAno, diaFechamento, dataInicio, dataFim);
                 valorFatura -= virtuals.Sum(v => v.MovimentacaoValor);
             }
@@ -321,7 +315,8 @@ public partial class CartoesController : ControllerBase
                     ValorTotal = valorFatura,
                     VencimentoPrevisto = Services.FaturaRules.CalcularPrevisaoVencimento(
                         mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaVencimentoFatura), diaFechamento),
-                    Paga = mesStatus?.Ccstatus == true || totalRaw > 0
+                    Paga = mesStatus?.Ccstatus == true || totalRaw > 0,
+                    Status = mesStatus?.Ccstatus == true ? "Paga" : "Aberta"
                 });
             }
         }

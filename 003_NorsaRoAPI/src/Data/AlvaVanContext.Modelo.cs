@@ -91,9 +91,10 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Aviso>().HasKey(e => new { e.UsuarioId, e.AvisoId });
         modelBuilder.Entity<ChatMensagem>().HasKey(e => new { e.ChatId, e.ChatMensagemId });
         modelBuilder.Entity<Checklist>().HasKey(e => new { e.UsuarioId, e.ReservaId, e.ChecklistId });
-        // Conta e SubcategoriaBase: o id é numerado dentro do usuário / da categoria base.
+        // Conta e SubcategoriaBase: o id é numerado dentro do usuário / da categoria base, e vem
+        // primeiro na chave, a ordem em que o código passa as chaves ao FindAsync.
         modelBuilder.Entity<Conta>().HasKey(e => new { e.ContaId, e.UsuarioId });
-        modelBuilder.Entity<SubcategoriaBase>().HasKey(e => new { e.CategoriaBaseId, e.SubcategoriaBaseId });
+        modelBuilder.Entity<SubcategoriaBase>().HasKey(e => new { e.SubcategoriaBaseId, e.CategoriaBaseId });
         modelBuilder.Entity<Comodo>().HasKey(e => new { e.UsuarioId, e.PropriedadeId, e.ComodoId });
         modelBuilder.Entity<ComodoItem>().HasKey(e => new { e.UsuarioId, e.PropriedadeId, e.ComodoId, e.ComodoItemId });
         modelBuilder.Entity<Device>().HasKey(e => new { e.DeviceId, e.DeviceType });

@@ -82,7 +82,8 @@ namespace NorsaRo.API.Services
                 .ToListAsync();
 
             var receitaTributavel = receitasTributaveis.Sum(r => r.Valor);
-            var deducaoTotal = despesas.Sum(d => d.Valor);
+            // Despesas são gravadas negativas: a dedução é o valor positivo delas.
+            var deducaoTotal = -despesas.Sum(d => d.Valor);
 
             //  3. Base de Cálculo
             decimal baseCalculo = Math.Max(0, receitaTributavel - deducaoTotal);

@@ -45,9 +45,10 @@ public class InvestmentYieldCalculator : IInvestmentYieldCalculator
         int startMesAno = startDate.Year * 100 + startDate.Month;
         int endMesAno   = endDate.Year   * 100 + endDate.Month;
 
+        // Rows before the start count too: a month with no row of its own borrows the nearest
+        // one, so the latest published rate also serves the months after it.
         var taxasList = await _context.InvestimentoTaxasReferencia
             .Where(t => t.TaxaIndexador == indexer &&
-                        t.TaxaMesAno >= startMesAno &&
                         t.TaxaMesAno <= endMesAno &&
                         !t.IsDeleted)
             .OrderBy(t => t.TaxaMesAno)
