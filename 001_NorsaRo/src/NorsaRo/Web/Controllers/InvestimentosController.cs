@@ -13,11 +13,13 @@ namespace NorsaRo.Web.Controllers
     {
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly ILogger<InvestimentosController> _logger;
+        private readonly Services.IInvestimentosService _service;
 
-        public InvestimentosController(IHttpClientFactory httpClientFactory, ILogger<InvestimentosController> logger)
+        public InvestimentosController(IHttpClientFactory httpClientFactory, ILogger<InvestimentosController> logger, Services.IInvestimentosService service)
         {
             _httpClientFactory = httpClientFactory;
             _logger = logger;
+            _service = service;
         }
 
         private HttpClient GetAuthorizedClient()
@@ -327,45 +329,11 @@ namespace NorsaRo.Web.Controllers
             }
         }
 
+        // Aporte e resgate vão pelo IInvestimentosService, a cópia única dessas chamadas à API (a mesma do V2).
         [HttpPost]
-        public async Task<IActionResult> ProcessarAporte([FromBody] AporteResgateRequest request)
+        public async Task<IActionResult> ProcessarAporte([FromBody] AporteRequestDTO request)
         {
-            try
-            {
-                var client = GetAuthorizedClient();
-
-                // The contribution is recorded as a plain account transfer with CheckStatusId 1. A
-                // missing Descricao falls back to "Aporte". An unparsable Data throws before the
-                // request is sent.
-                var transferRequest = new
-                {
-                    ContaOrigemId = request.ContaOrigemId,
-                    ContaDestinoId = request.ContaDestinoId,
-                    Data = DateTime.Parse(request.Data),
-                    Valor = request.Valor,
-                    Descricao = request.Descricao ?? "Aporte",
-                    CheckStatusId = (short)1,
-                    Observacao = "Aporte em investimento"
-                };
-
-                _logger.LogInformation(
-                    "[APORTE] Processing aporte: {Amount} from account {Source} to {Dest}",
-                    request.Valor, request.ContaOrigemId, request.ContaDestinoId);
-
-                var response = await client.PostAsJsonAsync("api/Movimentacoes/Transferencia", transferRequest);
-
-                if (response.IsSuccessStatusCode)
-                {
-                    return Json(new { success = true, message = "Aporte registrado com sucesso!" });
-                }
-                else
-                {
-                    var error = await response.Content.ReadAsStringAsync();
-                    _logger.LogError("[APORTE] API Error: {Status} {Content}", response.StatusCode, error);
-                    // The raw body of the API error is passed on to the client inside the message.
-                    return Json(new { success = false, message = "Erro ao registrar aporte: " + error });
-                }
-            }
+            try { return Json(await _service.ProcessarAporteAsync(0, request)); }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[APORTE] Exception processing aporte");
@@ -374,122 +342,9 @@ namespace NorsaRo.Web.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> ProcessarResgate([FromBody] ResgateRequest request)
+        public async Task<IActionResult> ProcessarResgate([FromBody] ResgateRequestDTO request)
         {
-            try
-            {
-                var client = GetAuthorizedClient();
-                // DateTime.Parse uses the server's current culture, so the accepted date formats
-                // depend on it. A string it cannot parse throws and falls through to the generic
-                // error response before anything is posted.
-                var dataResgate = DateTime.Parse(request.Data);
-
-                _logger.LogInformation(
-                    "[RESGATE] Processing resgate: Principal={Principal}, Rendimento={Rend}, Bruto={Bruto}, Líquido={Liq}, IR={IR}, IOF={IOF}, IsTotal={IsTotal}",
-                    request.ValorPrincipal, request.RendimentoBruto, request.ValorBrutoSaida, request.ValorLiquidoDeposito,
-                    request.IrDesconto, request.IofDesconto, request.IsTotal);
-
-                // 1. Transfer the net amount (what the user actually receives)
-                var descricaoResgate = request.IsTotal
-                    ? $"Resgate de investimento | Rendimento: {request.RendimentoBruto:C} | IR: {request.IrDesconto:C} | IOF: {request.IofDesconto:C}"
-                    : "Resgate parcial de investimento";
-
-                // Only the net amount (ValorLiquidoDeposito) moves between accounts. On a total
-                // redemption, the gross yield and the taxes are recorded on their own afterwards,
-                // so the origin account reflects principal, yield and taxes one by one.
-                var transferRequest = new
-                {
-                    ContaOrigemId = request.ContaOrigemId,
-                    ContaDestinoId = request.ContaDestinoId,
-                    Data = dataResgate,
-                    Valor = request.ValorLiquidoDeposito,
-                    Descricao = request.Descricao ?? "Resgate",
-                    CheckStatusId = (short)1,
-                    Observacao = descricaoResgate
-                };
-
-                var response = await client.PostAsJsonAsync("api/Movimentacoes/Transferencia", transferRequest);
-                // The transfer must succeed before any yield or tax entry is attempted. If it
-                // fails, the method returns early, so no follow-up entries exist without it.
-                if (!response.IsSuccessStatusCode)
-                {
-                    var error = await response.Content.ReadAsStringAsync();
-                    _logger.LogError("[RESGATE] Transfer API Error: {Status} {Content}", response.StatusCode, error);
-                    return Json(new { success = false, message = "Erro ao registrar transferência: " + error });
-                }
-
-                // 2. If there's a yield or a loss, create a movimentação for it
-                if (request.IsTotal && request.RendimentoBruto != 0)
-                {
-                    // Only on a total redemption with a nonzero gross yield: a gain or a loss is
-                    // posted to the origin account as a separate entry, with the sign of
-                    // RendimentoBruto kept, so a loss goes in as a negative credit.
-                    var incomeRequest = new
-                    {
-                        CheckStatusId = (short)0,
-                        Data = dataResgate,
-                        Descricao = request.RendimentoBruto > 0
-                            ? $"Rendimento — {request.Descricao ?? "Resgate"}"
-                            : $"Prejuízo — {request.Descricao ?? "Resgate"}",
-                        Valor = request.RendimentoBruto,
-                        ContaId = request.ContaOrigemId,
-                        TipoMovimentacaoCodigo = request.RendimentoBruto > 0 ? "Rendimento" : "Prejuízo",
-                        DebitoCreditoFlag = "C",
-                        Observacao = "Rendimento bruto do resgate de investimento",
-                        Ativo = true
-                    };
-
-                    // A failure here only logs a warning and the method still reports success,
-                    // because the transfer above has already been recorded and is not rolled back.
-                    var incomeResponse = await client.PostAsJsonAsync("api/Movimentacoes", incomeRequest);
-                    if (!incomeResponse.IsSuccessStatusCode)
-                    {
-                        _logger.LogWarning("[RESGATE] Failed to create yield movimentação (non-blocking): {Status}",
-                            incomeResponse.StatusCode);
-                    }
-                    else
-                    {
-                        _logger.LogInformation("[RESGATE] Created yield movimentação: {Valor}", request.RendimentoBruto);
-                    }
-                }
-
-                // 3. If there are taxes (IR + IOF), create a tax movimentação
-                var totalImpostos = request.IrDesconto + request.IofDesconto;
-                if (request.IsTotal && totalImpostos > 0)
-                {
-                    // Taxes are posted as one entry holding the negated sum of IR and IOF, flagged
-                    // "C" like the yield entry, so it lowers the origin account's balance. For
-                    // example, IR 15.00 plus IOF 2.50 gives Valor -17.50.
-                    var taxRequest = new
-                    {
-                        CheckStatusId = (short)0,
-                        Data = dataResgate,
-                        Descricao = $"IR/IOF — {request.Descricao ?? "Resgate"}",
-                        Valor = -totalImpostos,
-                        ContaId = request.ContaOrigemId,
-                        TipoMovimentacaoCodigo = "Impostos",
-                        DebitoCreditoFlag = "C",
-                        Observacao = $"IR: {request.IrDesconto:C} | IOF: {request.IofDesconto:C}",
-                        Ativo = true
-                    };
-
-                    // As with the yield entry, a failed tax post does not undo the transfer or
-                    // change the success result.
-                    var taxResponse = await client.PostAsJsonAsync("api/Movimentacoes", taxRequest);
-                    if (!taxResponse.IsSuccessStatusCode)
-                    {
-                        _logger.LogWarning("[RESGATE] Failed to create tax movimentação (non-blocking): {Status}",
-                            taxResponse.StatusCode);
-                    }
-                    else
-                    {
-                        _logger.LogInformation("[RESGATE] Created tax movimentação: IR={IR}, IOF={IOF}",
-                            request.IrDesconto, request.IofDesconto);
-                    }
-                }
-
-                return Json(new { success = true, message = "Resgate registrado com sucesso!" });
-            }
+            try { return Json(await _service.ProcessarResgateAsync(0, request)); }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "[RESGATE] Exception processing resgate");

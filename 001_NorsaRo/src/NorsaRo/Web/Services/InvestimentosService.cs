@@ -106,10 +106,9 @@ public class InvestimentosService : IInvestimentosService
         {
             request.ContaOrigemId,
             request.ContaDestinoId,
-            Data = DateTime.Parse(request.Data),
+            DataTransferencia = DateTime.Parse(request.Data),
             request.Valor,
             Descricao = request.Descricao ?? "Aporte",
-            CheckStatusId = (short)1,
             Observacao = "Aporte em investimento"
         });
         if (response.IsSuccessStatusCode)
@@ -128,10 +127,9 @@ public class InvestimentosService : IInvestimentosService
         {
             request.ContaOrigemId,
             request.ContaDestinoId,
-            Data = dataResgate,
+            DataTransferencia = dataResgate,
             Valor = request.ValorLiquidoDeposito,
             Descricao = descricao,
-            CheckStatusId = (short)1,
             Observacao = request.IsTotal
                 ? $"Resgate de investimento | Rendimento: {request.RendimentoBruto:C} | IR: {request.IRDesconto:C} | IOF: {request.IOFDesconto:C}"
                 : "Resgate parcial de investimento"
@@ -143,33 +141,31 @@ public class InvestimentosService : IInvestimentosService
             return new { success = false, message = "Erro ao registrar transferência: " + error };
         }
 
-        // No resgate total, o rendimento e os impostos viram lançamentos na conta do investimento.
+        // No resgate total, o rendimento e os impostos viram lançamentos realizados ("C") na conta do investimento.
         if (request.IsTotal && request.RendimentoBruto != 0)
             await client.PostAsJsonAsync("api/Movimentacoes", new
             {
-                CheckStatusId = (short)0,
-                Data = dataResgate,
-                Descricao = (request.RendimentoBruto > 0 ? "Rendimento — " : "Prejuízo — ") + descricao,
-                Valor = request.RendimentoBruto,
+                MovimentacaoData = dataResgate,
+                MovimentacaoDesc = (request.RendimentoBruto > 0 ? "Rendimento — " : "Prejuízo — ") + descricao,
+                MovimentacaoValor = request.RendimentoBruto,
                 ContaId = request.ContaOrigemId,
-                TipoMovimentacaoCodigo = request.RendimentoBruto > 0 ? "Rendimento" : "Prejuízo",
-                DebitoCreditoFlag = "C",
-                Observacao = "Rendimento bruto do resgate de investimento",
-                Ativo = true
+                MovimentacaoCategoria = request.RendimentoBruto > 0 ? "Rendimento" : "Prejuízo",
+                MovimentacaoPosicao = "C",
+                MovimentacaoObs = "Rendimento bruto do resgate de investimento",
+                MovimentacaoStatus = true
             });
         var impostos = request.IRDesconto + request.IOFDesconto;
         if (request.IsTotal && impostos > 0)
             await client.PostAsJsonAsync("api/Movimentacoes", new
             {
-                CheckStatusId = (short)0,
-                Data = dataResgate,
-                Descricao = "IR/IOF — " + descricao,
-                Valor = -impostos,
+                MovimentacaoData = dataResgate,
+                MovimentacaoDesc = "IR/IOF — " + descricao,
+                MovimentacaoValor = -impostos,
                 ContaId = request.ContaOrigemId,
-                TipoMovimentacaoCodigo = "Impostos",
-                DebitoCreditoFlag = "C",
-                Observacao = $"IR: {request.IRDesconto:C} | IOF: {request.IOFDesconto:C}",
-                Ativo = true
+                MovimentacaoCategoria = "Impostos",
+                MovimentacaoPosicao = "C",
+                MovimentacaoObs = $"IR: {request.IRDesconto:C} | IOF: {request.IOFDesconto:C}",
+                MovimentacaoStatus = true
             });
         return new { success = true, message = "Resgate registrado com sucesso!" };
     }
