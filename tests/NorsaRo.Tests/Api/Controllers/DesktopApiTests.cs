@@ -21,6 +21,8 @@ public class DesktopApiFactory : ApiFactory
         Directory.CreateDirectory(dados);
         Environment.SetEnvironmentVariable("MONEYGENIE_DATA_DIR", dados);
         Environment.SetEnvironmentVariable("Desktop__LocalToken", LocalToken);
+        // The database is made from the seed beside the executable (reference.db), as the API's own host does at start.
+        NorsaRo.API.Services.Desktop.DesktopDatabaseBootstrap.Garantir(Path.Combine(dados, "moneygenie.db"), AppContext.BaseDirectory);
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)

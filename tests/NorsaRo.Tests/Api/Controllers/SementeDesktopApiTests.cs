@@ -1,0 +1,72 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+
+namespace NorsaRo.Tests.Api;
+
+/// <summary>The Desktop edition on the database made from the seed (reference.db), with the local profile signed in.</summary>
+public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
+{
+    private readonly DesktopApiFactory _api;
+    public SementeDesktopApiTests(DesktopApiFactory api) => _api = api;
+
+    /// <summary>The local profile's client: the desktop shell's token plus the JWT of profile/signin.</summary>
+    private async Task<HttpClient> PerfilAsync()
+    {
+        var c = _api.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        var login = await (await c.PostAsync("/api/Desktop/profile/signin", null)).ReadJsonAsync();
+        c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
+        return c;
+    }
+
+    [Fact]
+    public async Task Simulacao_usa_o_CDI_e_as_regras_do_semente_e_a_LCA_nao_paga_IR()
+    {
+        var c = await PerfilAsync();
+        var taxas = await (await c.GetAsync("/api/Investimentos/TaxasReferencia")).ReadJsonAsync();
+        var cdi = taxas.EnumerateArray().Single(t => t.GetProperty("taxaIndexador").GetString() == "CDI").GetProperty("taxaAnual").GetDecimal();
+        var regras = await (await c.GetAsync("/api/Investimentos/ProdutoRegras")).ReadJsonAsync();
+        Assert.Equal("ISENTO", regras.EnumerateArray().Single(r => r.GetProperty("produtoCodigo").GetString() == "LCA").GetProperty("irTipo").GetString());
+
+        var cmp = await (await c.GetAsync("/api/Investimentos/Comparar?inicial=1000&meses=12&props=CDB:CDI:110|LCA:CDI:90")).ReadJsonAsync();
+        var r = cmp.GetProperty("resultados").EnumerateArray().ToList();
+        decimal Bruto(int i) => r[i].GetProperty("valorFinalBruto").GetDecimal();
+        // About a year of the seed's CDI, 110% and 90% of it; the CDB pays 17.5% (361-720 days), the LCA nothing.
+        Assert.InRange((Bruto(1) - 1000m) / 0.9m, 9m * cdi, 10m * cdi);
+        Assert.Equal(110m / 90m, (Bruto(0) - 1000m) / (Bruto(1) - 1000m), 3);
+        Assert.Equal(17.5m, r[0].GetProperty("aliquotaMedia").GetDecimal(), 3);
+        Assert.Equal(0m, r[1].GetProperty("aliquotaMedia").GetDecimal());
+        Assert.Equal(Bruto(1), r[1].GetProperty("valorFinalLiquido").GetDecimal());
+    }
+
+    [Fact]
+    public async Task Carne_Leao_deduz_a_despesa_vinculada_e_aplica_a_tabela_progressiva_do_semente()
+    {
+        var c = await PerfilAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Conta PF");
+        var receita = await ApiData.CriarCategoriaAsync(c, "Honorários", "E");
+        var saude = await ApiData.CriarCategoriaAsync(c, "Saúde PF", "S");
+        var sub = (await (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = receita, SubcategoriaDes = "Consultas" })).ReadJsonAsync()).GetProperty("subcategoriaId").GetInt16();
+        (await c.PostAsync($"/api/CarneLeo/ToggleTributavel?cat={receita}&sub={sub}&status=true", null)).EnsureSuccessStatusCode();
+        (await c.PostAsync($"/api/CarneLeo/AddVinculo?catRec={receita}&catDed={saude}", null)).EnsureSuccessStatusCode();
+        var hoje = DateTime.Today;
+        await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje, MovimentacaoDesc = "Honorários", MovimentacaoValor = 8000m, ContaId = conta, CategoriaId = receita, SubcategoriaId = sub, MovimentacaoStatus = true });
+        await ApiData.LancarAsync(c, conta, saude, -300m, hoje, "Consulta médica");
+
+        var mes = await (await c.GetAsync($"/api/CarneLeo/Summary?mesAno={hoje.Year * 100 + hoje.Month}")).ReadJsonAsync();
+        Assert.Equal(300m, mes.GetProperty("deducaoTotal").GetDecimal());
+        Assert.Equal(7700m, mes.GetProperty("baseCalculo").GetDecimal());
+        // Top bracket of the monthly table: 27.5% less R$ 908.73.
+        Assert.Equal(27.5m, mes.GetProperty("aliquota").GetDecimal());
+        Assert.Equal(7700m * 0.275m - 908.73m, mes.GetProperty("irDevido").GetDecimal());
+    }
+
+    [Fact]
+    public async Task SubcategoriaBase_da_rota_categoria_subcategoria_e_a_linha_pedida()
+    {
+        var c = await PerfilAsync();
+        var sub = await (await c.GetAsync("/api/SubcategoriaBase/2/1")).ReadJsonAsync();
+        Assert.Equal("Mercado", sub.GetProperty("subcategoriaBaseDes").GetString());
+        Assert.Equal(2, sub.GetProperty("categoriaBaseId").GetInt32());
+    }
+}
