@@ -1,5 +1,7 @@
 -- Reference data of the desktop edition's seed database (reference.db, beside the executable; see
 -- Services/Desktop/DesktopDatabaseBootstrap). reference.db = the schema EnsureCreated makes from the model + these rows.
+-- Rebuild: DesktopDatabaseBootstrap.Garantir on a new file with no seed found (EnsureCreated, WAL), GarantirTabelaDeAnexos,
+-- then this file run in one transaction on a connection with SqliteCollation.Register (MZ_CI) and a WAL checkpoint.
 INSERT INTO "Banco" ("BancoNome","BancoStatus","BancoPadrao","BancoRanking","BancoPluggyHabilitado","BancoLlmProvider","UpdatedAt","IsDeleted") VALUES
  ('Banco do Brasil',1,1,1,0,'LOCAL',0,0), ('Caixa Econômica Federal',1,1,2,0,'LOCAL',0,0), ('Itaú',1,1,3,0,'LOCAL',0,0),
  ('Bradesco',1,1,4,0,'LOCAL',0,0), ('Santander',1,1,5,0,'LOCAL',0,0), ('Nubank',1,1,6,0,'LOCAL',0,0),
