@@ -58,7 +58,7 @@ app.MapPost("/api/webhooks/{webhookId}/{token}", async (string webhookId, string
     lock (messages)
     {
         messages.Add(kept);
-        File.WriteAllText(Path.Combine(dir, $"{messages.Count:D4}-{channelId}.json"), kept.ToJsonString(json));
+        File.WriteAllText(Path.Combine(dir, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{messages.Count:D4}-{channelId}.json"), kept.ToJsonString(json));
     }
     app.Logger.LogInformation("Notice kept in thread {Thread}: {Title}", kept["thread_name"], msg["embeds"]?[0]?["title"]);
     // Without wait=true Discord answers 204 with no body.

@@ -6,7 +6,7 @@
 //        include_subscription_ids, headings.en, contents.en); answers {id, recipients}.
 //   GET  /notifications/{id}?app_id=   (OneSignal:StatsUrl = .../notifications/)   {successful, failed, converted}.
 // Nothing is sent anywhere: every message is kept, one entry per recipient, where a person reads it:
-//   GET /messages[?to=address]  (JSON, oldest first)   and files <n>-<to>.json / .html in the folder
+//   GET /messages[?to=address]  (JSON, oldest first)   and files <time>-<n>-<to>.json / .html in the folder
 //   Messages:Dir (default <temp>/norsaro-onesignal), printed at start.
 using System.Collections.Concurrent;
 using System.Text.Encodings.Web;
@@ -85,7 +85,7 @@ app.MapPost("/api/v1/notifications", async (HttpRequest req) =>
             var m = new Message(messages.Count + 1, id, channel, appId!, from, recipient, subject, content,
                 body["data"] as JsonObject, DateTimeOffset.UtcNow);
             messages.Add(m);
-            var name = $"{m.N:D4}-{string.Concat(recipient.Select(c => char.IsLetterOrDigit(c) || c is '@' or '.' or '-' ? c : '_'))}";
+            var name = $"{m.Time:yyyyMMdd-HHmmss}-{m.N:D4}-{string.Concat(recipient.Select(c => char.IsLetterOrDigit(c) || c is '@' or '.' or '-' ? c : '_'))}";
             File.WriteAllText(Path.Combine(dir, name + ".json"), JsonSerializer.Serialize(m, json));
             if (channel == "email") File.WriteAllText(Path.Combine(dir, name + ".html"), content);
         }

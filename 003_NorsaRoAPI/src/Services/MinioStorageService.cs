@@ -15,6 +15,7 @@ namespace NorsaRo.API.Services
         private readonly AlvaVanContext _context;
         private readonly IConfiguration _configuration;
         private readonly ILogger<MinioStorageService> _logger;
+        private readonly IHttpClientFactory _httpClientFactory;
 
         private string _endpoint;
         private string _accessKey;
@@ -22,11 +23,12 @@ namespace NorsaRo.API.Services
         private string _bucket;
         private IMinioClient _client;
 
-        public MinioStorageService(AlvaVanContext context, IConfiguration configuration, ILogger<MinioStorageService> logger)
+        public MinioStorageService(AlvaVanContext context, IConfiguration configuration, ILogger<MinioStorageService> logger, IHttpClientFactory httpClientFactory)
         {
             _context = context;
             _configuration = configuration;
             _logger = logger;
+            _httpClientFactory = httpClientFactory;
         }
 
         private async Task<(string endpoint, string accessKey, string secretKey, string bucket)> ResolveConfigAsync()
@@ -98,7 +100,9 @@ namespace NorsaRo.API.Services
             var uri = new Uri(_endpoint);
             var minioBuilder = new MinioClient()
                 .WithEndpoint(uri.Host, uri.Port)
-                .WithCredentials(_accessKey, _secretKey);
+                .WithCredentials(_accessKey, _secretKey)
+                // The app's HttpClient factory (named client "Minio"), as the other outside clients.
+                .WithHttpClient(_httpClientFactory.CreateClient("Minio"));
 
             if (uri.Scheme == "https")
                 minioBuilder = minioBuilder.WithSSL(true);
