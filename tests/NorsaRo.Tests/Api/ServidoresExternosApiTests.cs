@@ -148,7 +148,7 @@ public sealed class ForaDaMaquina : HttpMessageHandler
 
 /// <summary>
 /// The jobs that reach the outside servers. The sign-up and login limits (3 and 5 a minute from one address)
-/// hold per API host, so the jobs are spread over three classes, each with its own host.
+/// hold per API host, so the jobs are spread over four classes, each with its own host.
 /// </summary>
 public abstract class ServidoresExternosTestes : IClassFixture<ApiComServidoresExternos>
 {
@@ -168,7 +168,6 @@ public abstract class ServidoresExternosTestes : IClassFixture<ApiComServidoresE
         c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
         return c;
     }
-
 }
 
 public class EmailsApiTests(ApiComServidoresExternos api) : ServidoresExternosTestes(api)
