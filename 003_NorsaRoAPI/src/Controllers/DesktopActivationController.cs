@@ -241,7 +241,7 @@ public class DesktopActivationController : ControllerBase
             http.Timeout = TimeSpan.FromSeconds(15);
 
             var resposta = await http.PostAsJsonAsync(EmissorBaseUrl + "/device/code",
-                new { machineSeed = MachineSeed.Compute(), appBuildUtc = BuildDate });
+                new { machineSeed = MachineSeed.Compute(), buildDate = BuildDate });
 
             if (!resposta.IsSuccessStatusCode) {
                 return Ok(new InicioAtivacaoDTO {
@@ -430,6 +430,6 @@ public class DesktopActivationController : ControllerBase
     private sealed class RespostaToken
     {
         [JsonPropertyName("status")] public string Status { get; set; }
-        [JsonPropertyName("license")] public string License { get; set; }
+        [JsonPropertyName("signedLicense")] public string License { get; set; }
     }
 }

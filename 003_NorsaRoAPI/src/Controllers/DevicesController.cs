@@ -76,7 +76,7 @@ public class DevicesController : ControllerBase
                 now,
                 request.AppVersion ?? "",
                 request.IsOfflineMode,
-                (object?)request.PushToken ?? DBNull.Value);
+                request.PushToken);
         }
         else
         {
@@ -101,7 +101,7 @@ public class DevicesController : ControllerBase
                 now,
                 request.AppVersion ?? "",
                 request.IsOfflineMode,
-                (object?)request.PushToken ?? DBNull.Value);
+                request.PushToken);
         }
 
         // Both branches report one row whether it was inserted or updated, so the count does not

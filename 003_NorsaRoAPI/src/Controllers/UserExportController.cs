@@ -346,19 +346,14 @@ public class UserExportController : ControllerBase
     ///
     /// AlertaUsuario é Synced, tem que carregar SyncId/UpdatedAt/IsDeleted.
     ///
-    /// AlertaId é int e não tem identity no banco: o próximo número sai do maior existente.
+    /// AlertaId é a coluna identity: o banco dá o número.
     /// </summary>
     private async Task AvisarAsync(short usuarioId, string? dispositivo)
     {
         try
         {
-            var proximoId = await _context.Set<AlertaUsuario>().AnyAsync()
-                ? await _context.Set<AlertaUsuario>().MaxAsync(a => a.AlertaId) + 1
-                : 1;
-
             var alerta = new AlertaUsuario
             {
-                AlertaId = proximoId,
                 UsuarioId = usuarioId,
                 AlertaTipo = "SEGURANCA",
                 AlertaTitulo = "Sua conta foi copiada para um computador",

@@ -451,12 +451,6 @@ namespace NorsaRo.API.Controllers
         {
             try
             {
-                // The next id is the current maximum plus one, or 1 for an empty table; for
-                // example, with ids up to 57 the new alert gets 58.
-                var novoId = (await _context.Set<AlertaUsuario>().AnyAsync())
-                    ? await _context.Set<AlertaUsuario>().MaxAsync(a => a.AlertaId) + 1
-                    : 1;
-
                 // A null device name is shown as a generic computer name in the alert text.
                 var nome = dispositivo ?? "um computador";
                 var msg = $"O MoneyGenie instalado em {nome} foi ligado à sua conta"
@@ -465,7 +459,6 @@ namespace NorsaRo.API.Controllers
 
                 _context.Set<AlertaUsuario>().Add(new AlertaUsuario
                 {
-                    AlertaId = novoId,
                     UsuarioId = usuarioId,
                     AlertaTipo = "SEGURANCA",
                     AlertaTitulo = "Um computador foi vinculado à sua conta",

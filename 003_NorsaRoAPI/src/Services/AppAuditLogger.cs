@@ -162,6 +162,7 @@ public class AppAuditLogger : IAppAuditLogger
             // is never attached to a long-lived context.
             using var scope = _scopeFactory.CreateScope();
             var ctx = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
+            row.Timestamp = DateTime.UtcNow;
             ctx.AppAuditLogs.Add(row);
             await ctx.SaveChangesAsync();
         }
