@@ -35,7 +35,7 @@ public class MarketingController : ControllerBase
         if (usuario == null) return Ok(new { success = true });
 
         // The opt-out is keyed by UsuarioGamGuid, as the readers look it up.
-        usuario.UsuarioGamGuid ??= Guid.NewGuid().ToString();
+        if (string.IsNullOrEmpty(usuario.UsuarioGamGuid)) usuario.UsuarioGamGuid = Guid.NewGuid().ToString();
         Gravar(usuario.UsuarioGamGuid, "Marketing_Unsubscribed", "true");
         Gravar(usuario.UsuarioGamGuid, "Marketing_Unsubscribed_At", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString());
         await _context.SaveChangesAsync();

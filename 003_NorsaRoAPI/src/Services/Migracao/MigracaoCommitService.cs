@@ -121,6 +121,14 @@ public sealed class MigracaoCommitService : IMigracaoCommitService
             await _context.SaveChangesAsync(ct);
         }
 
+        // Subcategorias do usuário por (categoria, nome): a coluna Subcategoria de cada linha casa com
+        // uma delas ou nasce aqui.
+        var subsPorNome = (await _context.Subcategoria.AsNoTracking()
+                .Where(s => s.UsuarioId == usuarioId && !s.IsDeleted)
+                .Select(s => new { s.CategoriaId, s.SubcategoriaId, s.SubcategoriaDes }).ToListAsync(ct))
+            .GroupBy(s => (s.CategoriaId, MigracaoParsers.Normalizar(s.SubcategoriaDes)))
+            .ToDictionary(g => g.Key, g => g.First().SubcategoriaId);
+
         // Lançamentos, em blocos.
         long ultimoId = 0;
         var pernas = new Dictionary<int, Movimentacao>();
@@ -153,6 +161,26 @@ public sealed class MigracaoCommitService : IMigracaoCommitService
                     linha.CategoriaId = cat.CategoriaId;
                     linha.SubcategoriaId = cat.SubcategoriaId;
                 }
+                if (linha.TransferenciaGrupo == null && linha.CategoriaId is { } catId && linha.SubcategoriaId == null
+                    && !string.IsNullOrWhiteSpace(linha.SubcategoriaTexto))
+                {
+                    var chaveSub = (catId, MigracaoParsers.Normalizar(linha.SubcategoriaTexto));
+                    if (!subsPorNome.TryGetValue(chaveSub, out var subId))
+                    {
+                        subId = await _ids.ReservarSubcategoriaAsync(usuarioId, catId, 1, ct);
+                        _context.Subcategoria.Add(new SubCategoria
+                        {
+                            UsuarioId = usuarioId,
+                            CategoriaId = catId,
+                            SubcategoriaId = subId,
+                            SubcategoriaDes = Truncar(linha.SubcategoriaTexto, 50),
+                        });
+                        await _context.SaveChangesAsync(ct);
+                        subsPorNome[chaveSub] = subId;
+                        resultado.SubcategoriasCriadas++;
+                    }
+                    linha.SubcategoriaId = subId;
+                }
 
                 var mov = new Movimentacao
                 {
@@ -166,6 +194,8 @@ public sealed class MigracaoCommitService : IMigracaoCommitService
                     MovimentacaoDescOriginal = Truncar(linha.Descricao, 200),
                     MovimentacaoValor = linha.Valor,
                     MovimentacaoValorImport = linha.Valor,
+                    // Lançamento já realizado, como a Web grava um pago: conta no saldo.
+                    MovimentacaoPosicao = "C",
                     ContaId = contaId,
                     CategoriaId = linha.TransferenciaGrupo == null ? linha.CategoriaId : null,
                     SubcategoriaId = linha.TransferenciaGrupo == null ? linha.SubcategoriaId : null,
