@@ -70,14 +70,15 @@ public class MigracaoServicesTests : IClassFixture<ApiFactory>
         var linhas = await db.MigracaoLinhas.AsNoTracking().Where(l => l.MigracaoImportacaoId == job.MigracaoImportacaoId && l.Data != null).ToListAsync();
         Assert.All(linhas, l => Assert.Equal(conta, l.ContaId));
 
-        // Commit writes only the valid row (the salary, in its category although the row names a
-        // subcategory); undo removes exactly what it wrote.
+        // Commit writes only the valid row (the salary, in its category and subcategory); undo
+        // removes exactly what it wrote.
         var commit = sp.GetRequiredService<IMigracaoCommitService>();
         var gravado = await commit.CommitarAsync(job, plano);
         Assert.Equal(1, gravado.MovimentacoesCriadas);
         var salario = await db.Movimentacaos.AsNoTracking().SingleAsync(m => m.UsuarioId == uid && m.MovimentacaoValor == 3000m && !m.IsDeleted);
         Assert.Equal(conta, salario.ContaId);
         Assert.NotNull(salario.CategoriaId);
+        Assert.NotNull(salario.SubcategoriaId);
 
         var desfeito = await commit.DesfazerAsync(job);
         await db.SaveChangesAsync();
