@@ -453,7 +453,6 @@ public class Program
         builder.Services.AddScoped<IMarketingDispatchService, MarketingDispatchService>();
         builder.Services.AddScoped<IAlertaService, AlertaService>();
         builder.Services.AddSingleton<IScreenKnowledgeProvider, ScreenKnowledgeProvider>();
-        builder.Services.AddHttpClient<AiAssistantService>(c => c.Timeout = TimeSpan.FromMinutes(2));
         builder.Services.AddScoped<IAiAssistantService, AiAssistantService>();
         builder.Services.AddScoped<IPurchaseSimulationService, PurchaseSimulationService>();
         builder.Services.AddScoped<IGoalNegotiationService, GoalNegotiationService>();
@@ -512,10 +511,7 @@ public class Program
         builder.Services.AddScoped<DatabaseComparisonService>();
 
         // AI "Match da Web" para lançamentos não casados.
-        builder.Services.AddHttpClient<IAIMatchingService, AIMatchingService>(c =>
-        {
-            c.Timeout = TimeSpan.FromSeconds(20);
-        });
+        builder.Services.AddScoped<IAIMatchingService, AIMatchingService>();
 
         // ─── Painel de LLM (AI Observability) ───
         // Pricing, registro de uso e painel admin.
@@ -524,10 +520,6 @@ public class Program
         builder.Services.AddScoped<NorsaRo.API.Services.Llm.ILlmPainelService, NorsaRo.API.Services.Llm.LlmPainelService>();
 
         // Monthly Report PDF generation
-        builder.Services.AddHttpClient<MonthlyReportService>(c =>
-        {
-            c.Timeout = TimeSpan.FromSeconds(30);
-        });
         builder.Services.AddScoped<IMonthlyReportService, MonthlyReportService>();
 
 

@@ -19,8 +19,9 @@ namespace NorsaRo.API.Services
 {
     /// <summary>
     /// AI-powered fallback matching for OFX transactions that the deterministic
-    /// rules engine could not confidently resolve. Uses Gemini to analyze
-    /// transaction descriptions and find semantic matches.
+    /// rules engine could not confidently resolve. Asks the AI provider of the
+    /// edition's AI mode (<see cref="AiProvedores"/>) to analyze transaction
+    /// descriptions and find semantic matches.
     ///
     /// Architecture:
     /// - Deterministic matching = primary (value, rules)
@@ -31,9 +32,8 @@ namespace NorsaRo.API.Services
     public class AIMatchingService : IAIMatchingService
     {
         private readonly AlvaVanContext _context;
-        private readonly IConfiguration _configuration;
         private readonly ILogger<AIMatchingService> _logger;
-        private readonly HttpClient _httpClient;
+        private readonly IServiceProvider _services;
 
         // ±15 dias: cobre boletos pagos atrasados, faturas vencidas e meses diferentes.
         private const int DATE_WINDOW_DAYS = 15;
@@ -42,14 +42,12 @@ namespace NorsaRo.API.Services
 
         public AIMatchingService(
             AlvaVanContext context,
-            IConfiguration configuration,
             ILogger<AIMatchingService> logger,
-            HttpClient httpClient)
+            IServiceProvider services)
         {
             _context = context;
-            _configuration = configuration;
             _logger = logger;
-            _httpClient = httpClient;
+            _services = services;
         }
 
         /// <summary>
@@ -152,7 +150,7 @@ namespace NorsaRo.API.Services
         }
 
         /// <summary>
-        /// Builds the Gemini prompt for matching.
+        /// Builds the model prompt for matching.
         /// </summary>
         private string BuildMatchPrompt(OfxTransactionDTO ofx, List<CandidateTransaction> candidates)
         {
@@ -183,9 +181,8 @@ namespace NorsaRo.API.Services
             sb.AppendLine();
             sb.AppendLine("INSTRUCTIONS:");
             sb.AppendLine("- Respond ONLY with valid JSON, no markdown, no explanation.");
-            // These JSON shapes must match responseSchema and the parsing in
-            // CallGeminiForMatchAsync. The candidateIndex N refers to the bracketed numbers shown
-            // to the model.
+            // These JSON shapes must match the parsing in CallModelForMatchAsync. The
+            // candidateIndex N refers to the bracketed numbers shown to the model.
             sb.AppendLine("- If you find a match, respond: {\"match\": true, \"candidateIndex\": N, \"confidence\": 60-95, \"reasoning\": \"brief explanation in Portuguese\"}");
             sb.AppendLine("- If no match, respond: {\"match\": false, \"reasoning\": \"brief explanation in Portuguese\"}");
             sb.AppendLine("- Consider: same person/merchant names even if abbreviated differently, date offsets up to 5 days for processing delays, value within 5% for rounding.");
@@ -197,107 +194,27 @@ namespace NorsaRo.API.Services
         }
 
         /// <summary>
-        /// Calls Gemini API with structured output — schema JSON garante que o LLM
-        /// retorna um objeto válido, evitando parse de JSON inválido/truncado.
+        /// Asks the model for JSON only; the prompt states the shape of the answer.
         /// </summary>
-        private async Task<(AIMatchResultDTO? Result, int InputTokens, int OutputTokens)> CallGeminiForMatchAsync(string prompt)
+        private async Task<(AIMatchResultDTO? Result, RespostaIa Resposta)> CallModelForMatchAsync(string prompt)
         {
-            var apiKey = _configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(apiKey))
-            {
-                _logger.LogWarning("[AI_MATCH] Gemini API Key not configured, skipping AI match");
-                return (null, 0, 0);
-            }
-
-            // Force Gemini 2.5 Flash: matching semântico ofx × movimentação é simples.
-            var model = "gemini-2.5-flash";
-            // The model name must match the one passed to LlmPricing and the one stored in
-            // LlmUsageLog, or the recorded cost will not match the model actually called.
-            var url = $"{(_configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{model}:generateContent?key={apiKey}";
-
-            _logger.LogInformation("[LLM_CALL] provider=gemini model={Model} origem=ofx_match", model);
-
-            // Response Schema — garante JSON válido na resposta. candidateIndex int
-            // em vez de string evita parse + ToString no downstream.
-            var requestBody = new
-            {
-                contents = new[]
-                {
-                    new { role = "user", parts = new[] { new { text = prompt } } }
-                },
-                generationConfig = new
-                {
-                    temperature = 0.1,
-                    maxOutputTokens = 1024,
-                    thinkingConfig = new { thinkingBudget = 0 },
-                    responseMimeType = "application/json",
-                    responseSchema = new
-                    {
-                        type = "OBJECT",
-                        properties = new
-                        {
-                            match = new { type = "BOOLEAN" },
-                            candidateIndex = new { type = "INTEGER" },
-                            confidence = new { type = "INTEGER" },
-                            reasoning = new { type = "STRING" }
-                        },
-                        required = new[] { "match" }
-                    }
-                }
-            };
-
-            // CamelCase leaves these already-camelCase names unchanged. The schema type names stay
-            // uppercase because they are string values, not property names.
-            var json = JsonSerializer.Serialize(requestBody, new JsonSerializerOptions
-            {
-                PropertyNamingPolicy = JsonNamingPolicy.CamelCase
-            });
-
-            var content = new StringContent(json, Encoding.UTF8, "application/json");
-            var response = await _httpClient.PostAsync(url, content);
-            var responseBody = await response.Content.ReadAsStringAsync();
-
-            if (!response.IsSuccessStatusCode)
-            {
-                _logger.LogError("[AI_MATCH] Gemini API error {Code}: {Body}", response.StatusCode, responseBody);
-                return (null, 0, 0);
-            }
-
-            using var doc = JsonDocument.Parse(responseBody);
-            var root = doc.RootElement;
-
-            // Extrai usage metadata (tokens).
-            int inputTokens = 0, outputTokens = 0;
-            if (root.TryGetProperty("usageMetadata", out var usage))
-            {
-                // Missing token counts default to 0, so the logged cost can be understated but
-                // never fails.
-                inputTokens = usage.TryGetProperty("promptTokenCount", out var promptTokens) ? promptTokens.GetInt32() : 0;
-                outputTokens = usage.TryGetProperty("candidatesTokenCount", out var responseTokens) ? responseTokens.GetInt32() : 0;
-            }
-
-            // This assumes at least one candidate with content.parts[0].text. A reply blocked for
-            // safety or empty throws here and is caught by the outer method.
-            var candidates = root.GetProperty("candidates");
-            var firstCandidate = candidates[0];
-            var finishReason = firstCandidate.TryGetProperty("finishReason", out var finishProp)
-                ? finishProp.GetString() : null;
-
-            var text = firstCandidate.GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString();
+            var (ia, modelo) = AiProvedores.Escolher(_services, null);
+            var resposta = await ia.ResponderAsync(prompt, modelo, 0.1, 1024, json: true);
+            _logger.LogInformation("[LLM_CALL] provider={Provider} model={Model} origem=ofx_match", resposta.Provedor, resposta.Modelo);
+            var text = resposta.Texto;
 
             if (string.IsNullOrEmpty(text))
             {
-                return (null, inputTokens, outputTokens);
+                return (null, resposta);
             }
 
-            // Modo structured output (responseSchema) retorna JSON puro, sem markdown.
-            // CleanJsonResponse continua como fallback defensivo.
+            // JSON puro na maioria das vezes; CleanJsonResponse tira cercas de markdown.
             var cleanText = CleanJsonResponse(text);
             if (string.IsNullOrEmpty(cleanText))
             {
-                _logger.LogWarning("[AI_MATCH] Gemini returned non-JSON response (len={Len}, finish={Finish}): {Text}",
-                    text.Length, finishReason ?? "null", text.Length > 2000 ? text[..2000] : text);
-                return (null, inputTokens, outputTokens);
+                _logger.LogWarning("[AI_MATCH] {Provider} returned non-JSON response (len={Len}): {Text}",
+                    resposta.Provedor, text.Length, text.Length > 2000 ? text[..2000] : text);
+                return (null, resposta);
             }
 
             try
@@ -312,14 +229,14 @@ namespace NorsaRo.API.Services
 
                 if (!match)
                 {
-                    return (null, inputTokens, outputTokens);
+                    return (null, resposta);
                 }
 
                 // The prompt numbers candidates from 1, so an index of 1 becomes 0. A model answer
                 // of 0 becomes -1 and is rejected by the range check in the caller.
                 var candidateIndex = resultRoot.GetProperty("candidateIndex").GetInt32() - 1; // 1-indexed → 0-indexed
-                // The schema does not list confidence as required, so a match answer without it
-                // throws here. The value is passed through unchecked against the 60–95 range the
+                // Nothing makes the model send confidence, so a match answer without it throws
+                // here. The value is passed through unchecked against the 60–95 range the
                 // prompt asks for.
                 var confidence = resultRoot.GetProperty("confidence").GetInt32();
                 var reasoning = resultRoot.TryGetProperty("reasoning", out var reason) ? reason.GetString() ?? "" : "";
@@ -330,21 +247,21 @@ namespace NorsaRo.API.Services
                     Confidence = confidence,
                     Reasoning = reasoning,
                     Source = "AI"
-                }, inputTokens, outputTokens);
+                }, resposta);
             }
             catch (JsonException ex)
             {
-                _logger.LogWarning("[AI_MATCH] Gemini retornou JSON inválido (finish={Finish}, len={Len}): {Sample} | parse error: {Err}",
-                    finishReason ?? "null",
+                _logger.LogWarning("[AI_MATCH] {Provider} retornou JSON inválido (len={Len}): {Sample} | parse error: {Err}",
+                    resposta.Provedor,
                     cleanText.Length,
                     cleanText.Length > 500 ? cleanText[..500] : cleanText,
                     ex.Message);
-                return (null, inputTokens, outputTokens);
+                return (null, resposta);
             }
         }
 
         /// <summary>
-        /// Strips markdown code fences from Gemini response.
+        /// Strips markdown code fences from the model's response.
         /// </summary>
         private static string? CleanJsonResponse(string text)
         {
@@ -397,7 +314,7 @@ namespace NorsaRo.API.Services
         }
 
         /// <summary>
-        /// Fetches candidates, asks Gemini for a match and resolves the chosen candidate
+        /// Fetches candidates, asks the model for a match and resolves the chosen candidate
         /// to the actual movement.
         /// This is the CANONICAL implementation - TryAIMatchAsync delegates here.
         /// </summary>
@@ -418,8 +335,8 @@ namespace NorsaRo.API.Services
                 // 2. Build the prompt
                 var prompt = BuildMatchPrompt(ofxTrans, candidates);
 
-                // 3. Call Gemini
-                var (partialResult, inputTokens, outputTokens) = await CallGeminiForMatchAsync(prompt);
+                // 3. Call the model
+                var (partialResult, resposta) = await CallModelForMatchAsync(prompt);
 
                 // Token usage is recorded only when the model reported a match. A missing key, an
                 // HTTP error, an empty reply, a "match": false answer and unparseable JSON all
@@ -428,7 +345,7 @@ namespace NorsaRo.API.Services
                     return null;
 
                 // Log usage
-                await LogUsageAsync(usuarioId, inputTokens, outputTokens);
+                await LogUsageAsync(usuarioId, resposta);
 
                 // 4. Resolve candidate index to actual movement
                 var candidateIndex = (int)partialResult.MovimentacaoId;
@@ -459,23 +376,23 @@ namespace NorsaRo.API.Services
         }
 
         /// <summary>
-        /// Logs Gemini API usage to the database.
+        /// Logs the model's usage to the database.
         /// </summary>
-        private async Task LogUsageAsync(short usuarioId, int inputTokens, int outputTokens)
+        private async Task LogUsageAsync(short usuarioId, RespostaIa resposta)
         {
             try
             {
-                // Billed at Gemini 2.5 Flash (see CallGeminiForMatchAsync). Centralized via LlmPricing.
-                decimal totalUsd = LlmPricing.CalcularComTabelaPadrao("gemini-2.5-flash", inputTokens, outputTokens);
+                // Billed at the model that answered. Centralized via LlmPricing.
+                decimal totalUsd = LlmPricing.CalcularComTabelaPadrao(resposta.Modelo, resposta.Entrada, resposta.Saida);
 
                 var log = new LlmUsageLog
                 {
                     UsuarioId = usuarioId,
-                    Provider = "Gemini",
-                    Model = "gemini-2.5-flash",
+                    Provider = resposta.Provedor,
+                    Model = resposta.Modelo,
                     Context = "AIMatching",
-                    InputTokens = inputTokens,
-                    OutputTokens = outputTokens,
+                    InputTokens = resposta.Entrada,
+                    OutputTokens = resposta.Saida,
                     TotalCost = totalUsd,
                     Timestamp = DateTimeHelper.Now
                 };

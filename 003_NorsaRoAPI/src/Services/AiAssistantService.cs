@@ -11,26 +11,24 @@ using NorsaRo.API.Services.Llm;
 namespace NorsaRo.API.Services
 {
     /// <summary>
-    /// Assistente financeiro: responde perguntas com o contexto do usuário (Gemini), interpreta
+    /// Assistente financeiro: responde perguntas com o contexto do usuário, interpreta
     /// comandos de despesa/compra/meta (ver Parse*CommandExtensions) e expõe as consultas de dados
     /// que as ferramentas MCP usam. Valores negativos são saídas; transferências e templates de
     /// despesa fixa ficam fora dos totais.
     /// </summary>
     public class AiAssistantService : IAiAssistantService
     {
-        private const string ModeloPadrao = "gemini-2.5-flash";
-
-        private readonly HttpClient _httpClient;
+        private readonly IServiceProvider _services;
         private readonly AlvaVanContext _context;
         private readonly IConfiguration _configuration;
         private readonly ILogger<AiAssistantService> _logger;
         private readonly IScreenKnowledgeProvider _screens;
         private readonly ILlmUsageRecorder _usage;
 
-        public AiAssistantService(HttpClient httpClient, AlvaVanContext context, IConfiguration configuration,
+        public AiAssistantService(IServiceProvider services, AlvaVanContext context, IConfiguration configuration,
             ILogger<AiAssistantService> logger, IScreenKnowledgeProvider screens, ILlmUsageRecorder usage)
         {
-            _httpClient = httpClient;
+            _services = services;
             _context = context;
             _configuration = configuration;
             _logger = logger;
@@ -38,19 +36,10 @@ namespace NorsaRo.API.Services
             _usage = usage;
         }
 
-        private string GeminiBaseUrl => (_configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/');
-
         // ── Pergunta livre ───────────────────────────────────────────────
 
         public async Task<AiAssistantResponseDTO> AskQuestionAsync(short userId, string question, string? modelPreference = null, string? platform = null, string? currentScreen = null, string? screenPath = null, string? screenFacts = null)
         {
-            var apiKey = _configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
-
-            var modelo = !string.IsNullOrWhiteSpace(modelPreference) && modelPreference.StartsWith("gemini", StringComparison.OrdinalIgnoreCase)
-                ? modelPreference.Trim()
-                : ModeloPadrao;
-
             var ctx = await BuildUserContextAsync(userId);
             var isMobile = string.Equals(platform, "mobile", StringComparison.OrdinalIgnoreCase)
                            || string.Equals(platform, "android", StringComparison.OrdinalIgnoreCase)
@@ -76,69 +65,51 @@ namespace NorsaRo.API.Services
             }
             sb.AppendLine("PERGUNTA: " + question);
 
-            var (texto, entrada, saida) = await ChamarGeminiAsync(apiKey, modelo, sb.ToString(), 0.3, 2000);
-            await _usage.RegistrarAsync(userId, "Gemini", modelo, entrada, saida, "AiAssistant");
+            var r = await ResponderAsync(userId, "AiAssistant", sb.ToString(), modelPreference, 0.3, 2000);
 
             return new AiAssistantResponseDTO
             {
-                Answer = texto,
-                ModelUsed = modelo,
-                InputTokens = entrada,
-                OutputTokens = saida,
-                EstimatedCost = LlmPricing.CalcularComTabelaPadrao(modelo, entrada, saida),
+                Answer = r.Texto,
+                ModelUsed = r.Modelo,
+                InputTokens = r.Entrada,
+                OutputTokens = r.Saida,
+                EstimatedCost = LlmPricing.CalcularComTabelaPadrao(r.Modelo, r.Entrada, r.Saida),
             };
         }
 
-        private async Task<(string Texto, int Entrada, int Saida)> ChamarGeminiAsync(string apiKey, string modelo, string prompt, double temperatura, int maxTokens)
+        /// <summary>
+        /// Pergunta ao provedor que a preferência (sem ela, a guardada em AI_PROVIDER_{userId}) e o
+        /// modo de IA da edição nomeiam (<see cref="AiProvedores"/>) e registra o uso.
+        /// </summary>
+        internal async Task<RespostaIa> ResponderAsync(short userId, string uso, string prompt, string? preferencia, double temperatura, int maxTokens,
+            bool json = false, string? imagemBase64 = null, string? imagemMime = null)
         {
-            var url = $"{GeminiBaseUrl}/v1beta/models/{modelo}:generateContent?key={apiKey}";
-            var corpo = new
-            {
-                contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },
-                generationConfig = new { temperature = temperatura, maxOutputTokens = maxTokens }
-            };
-            using var resp = await _httpClient.PostAsync(url, new StringContent(JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json"));
-            var json = await resp.Content.ReadAsStringAsync();
-            if (!resp.IsSuccessStatusCode)
-            {
-                _logger.LogError("[AI_ASSISTANT] Gemini {Status}: {Erro}", (int)resp.StatusCode, json.Length > 500 ? json[..500] : json);
-                throw new HttpRequestException($"Gemini respondeu {(int)resp.StatusCode}");
-            }
-
-            using var doc = JsonDocument.Parse(json);
-            var raiz = doc.RootElement;
-            var texto = raiz.TryGetProperty("candidates", out var cands) && cands.GetArrayLength() > 0
-                        && cands[0].TryGetProperty("content", out var content) && content.TryGetProperty("parts", out var parts)
-                ? string.Concat(parts.EnumerateArray().Select(p => p.TryGetProperty("text", out var t) ? t.GetString() : null))
-                : string.Empty;
-            int entrada = 0, saida = 0;
-            if (raiz.TryGetProperty("usageMetadata", out var uso))
-            {
-                if (uso.TryGetProperty("promptTokenCount", out var pt)) entrada = pt.GetInt32();
-                if (uso.TryGetProperty("candidatesTokenCount", out var ctk)) saida = ctk.GetInt32();
-            }
-            return (texto.Trim(), entrada, saida);
+            preferencia ??= (await _context.Parametros.AsNoTracking().FirstOrDefaultAsync(p => p.ParametroId == $"AI_PROVIDER_{userId}"))?.ParametroValor;
+            var (ia, modelo) = AiProvedores.Escolher(_services, preferencia);
+            var r = await ia.ResponderAsync(prompt, modelo, temperatura, maxTokens, json, imagemBase64, imagemMime);
+            await _usage.RegistrarAsync(userId, r.Provedor, r.Modelo, r.Entrada, r.Saida, uso);
+            return r;
         }
 
         // ── Comandos (Parse*CommandExtensions) ───────────────────────────
 
         public Task<ExpenseCommandDTO> ParseExpenseCommandAsync(short userId, string command) =>
-            ParseExpenseCommandExtensions.ParseExpenseCommandAsync(this, _context, _httpClient, _configuration, _logger, userId, command);
+            ParseExpenseCommandExtensions.ParseExpenseCommandAsync(this, _context, _logger, userId, command);
 
         public Task<ExpenseCommandDTO> ParseReceiptImageAsync(short userId, string imagemBase64, string mimeType, string observacao) =>
-            ParseExpenseCommandExtensions.ParseExpenseCommandAsync(this, _context, _httpClient, _configuration, _logger, userId, observacao, imagemBase64, mimeType);
+            ParseExpenseCommandExtensions.ParseExpenseCommandAsync(this, _context, _logger, userId, observacao, imagemBase64, mimeType);
 
         public Task<AffordCommandDTO> ParseAffordQuestionAsync(short userId, string question) =>
-            ParseAffordCommandExtensions.ParseAffordCommandAsync(this, _context, _httpClient, _configuration, _logger, userId, question);
+            ParseAffordCommandExtensions.ParseAffordCommandAsync(this, _context, _logger, userId, question);
 
         public Task NarrateAffordResultAsync(short userId, string question, PurchaseSimulationResultDTO result) =>
-            ParseAffordCommandExtensions.NarrateAffordAsync(this, _context, _httpClient, _configuration, _logger, userId, question, result);
+            ParseAffordCommandExtensions.NarrateAffordAsync(this, _context, _logger, userId, question, result);
 
         public Task<GoalParseDTO> ParseGoalQuestionAsync(short userId, string question) =>
-            ParseGoalCommandExtensions.ParseGoalAsync(this, _context, _httpClient, _configuration, _logger, userId, question);
+            ParseGoalCommandExtensions.ParseGoalAsync(this, _context, _logger, userId, question);
 
         public Task NarrateGoalNegotiationAsync(short userId, string question, GoalNegotiationResultDTO result) =>
-            ParseGoalCommandExtensions.NarrateNegotiationAsync(this, _context, _httpClient, _configuration, _logger, userId, question, result);
+            ParseGoalCommandExtensions.NarrateNegotiationAsync(this, _context, _logger, userId, question, result);
 
         // ── Consultas ────────────────────────────────────────────────────
 
@@ -454,9 +425,6 @@ namespace NorsaRo.API.Services
 
         public async Task<AnaliseAiDTO> AnalyzeFaturaDiscrepancyAsync(short userId, decimal valorInformado, decimal valorCalculado, List<MovimentacaoResponseDTO> transacoes, FaturaReconciliacaoDTO localAnalysis)
         {
-            var apiKey = _configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
-
             var sb = new StringBuilder();
             sb.AppendLine("Você confere faturas de cartão de crédito. Explique em até 5 frases, em português do Brasil, o que provavelmente causa a diferença entre o total impresso e o calculado, apontando os lançamentos suspeitos.");
             sb.AppendLine($"Total impresso: {valorInformado:N2}; total calculado: {valorCalculado:N2}; diferença: {valorInformado - valorCalculado:N2}.");
@@ -465,9 +433,8 @@ namespace NorsaRo.API.Services
             foreach (var t in transacoes.Take(300))
                 sb.AppendLine($"{t.MovimentacaoData:dd/MM}; {t.MovimentacaoDesc?.Trim()}; {t.MovimentacaoValor:N2}; {t.MovimentacaoParcatual}/{t.MovimentacaoParcTot}");
 
-            var (texto, entrada, saida) = await ChamarGeminiAsync(apiKey, ModeloPadrao, sb.ToString(), 0.2, 1500);
-            await _usage.RegistrarAsync(userId, "Gemini", ModeloPadrao, entrada, saida, "FaturaReconciliacao");
-            return new AnaliseAiDTO { Resumo = texto };
+            var r = await ResponderAsync(userId, "FaturaReconciliacao", sb.ToString(), null, 0.2, 1500);
+            return new AnaliseAiDTO { Resumo = r.Texto };
         }
     }
 }

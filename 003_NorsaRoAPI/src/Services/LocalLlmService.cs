@@ -38,90 +38,7 @@ namespace NorsaRo.API.Services
         /// </summary>
         public async Task<List<OfxTransactionDTO>> ParseStatementTextAsync(string text, Dictionary<string, string>? metadata = null)
         {
-            // Configuration resolution
-            var baseUrlParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_BASE_URL");
-            // Database parameters win over appsettings; only a missing row falls back, a row with
-            // an empty value does not.
-            var tokenParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_TOKEN");
-            
-            var baseUrl = baseUrlParam?.ParametroValor ?? _configuration["LocalLlm:BaseUrl"] ?? "http://10.10.0.9:33489"; 
-            
-            var token = tokenParam?.ParametroValor ?? _configuration["LocalLlm:Token"];
-
-            // Without a token the call fails before any HTTP traffic is made.
-            if (string.IsNullOrEmpty(token))
-            {
-                _logger.LogError("[LOCAL LLM] Token not configured in database or appsettings");
-                throw new InvalidOperationException("LOCAL_LLM_TOKEN not configured");
-            }
-
-            // Sanitize Base URL (remove trailing slash)
-            string sanitizedBaseUrl = baseUrl?.Trim();
-            if (string.IsNullOrEmpty(sanitizedBaseUrl))
-            {
-                 _logger.LogError("[LOCAL LLM] Base URL is empty");
-                 throw new InvalidOperationException("LOCAL_LLM_BASE_URL cannot be empty");
-            }
-            
-            // TrimEnd removes every trailing slash, so "host//" becomes "host" before the path is
-            // appended.
-            if (sanitizedBaseUrl.EndsWith("/"))
-            {
-                sanitizedBaseUrl = sanitizedBaseUrl.TrimEnd('/');
-            }
-            
-            // Ensure scheme (http/https)
-            if (!sanitizedBaseUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && 
-                !sanitizedBaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                sanitizedBaseUrl = "http://" + sanitizedBaseUrl;
-            }
-
-            // Determine Model
-            var modelParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_MODEL");
-            var endpointParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_ENDPOINT");
-            
-            // Default Model
-            string model = "phi4:14b"; 
-            
-            // 1. Check Metadata (Request Delegation Strategy)
-            if (metadata != null && metadata.ContainsKey("LlmModel"))
-            {
-                // Matching is case-insensitive for the aliases, but passthrough keeps the caller's
-                // original casing. An unknown value starting with LOCAL keeps the default model.
-                var requested = metadata["LlmModel"].ToUpper();
-                // Map friendly names to actual Ollama model names
-                if (requested == "LOCAL_QWEN") model = "qwen3:14b"; 
-                else if (requested == "LOCAL_GEMMA") model = "gemma3:12b";
-                else if (requested == "LOCAL_GPT_OSS") model = "gpt-oss:20b";
-                else if (!requested.StartsWith("LOCAL")) model = metadata["LlmModel"]; // Allow direct model name passthrough
-            }
-            // 2. Check Database Param (Global Fallback)
-            else if (modelParam != null && !string.IsNullOrWhiteSpace(modelParam.ParametroValor))
-            {
-                // The database model is used only when metadata has no LlmModel key at all.
-                model = modelParam.ParametroValor;
-            }
-
-            // An endpoint row with an empty value yields no path, so the request goes to the bare
-            // base URL.
-            var pathFragment = endpointParam?.ParametroValor ?? "/chat";
-            
-            // Ensure path starts with / if not empty
-            if (!string.IsNullOrEmpty(pathFragment) && !pathFragment.StartsWith("/")) 
-            {
-                pathFragment = "/" + pathFragment;
-            }
-            
-            // Combine: 
-            string apiUrl = sanitizedBaseUrl + pathFragment;
-            
-            // Validate URL
-            if (!Uri.TryCreate(apiUrl, UriKind.Absolute, out Uri? validatedUri))
-            {
-                 _logger.LogError("[LOCAL LLM] Invalid API URL: '{Url}'", apiUrl);
-                 throw new InvalidOperationException($"URL Inválida: {apiUrl}");
-            }
+            var (apiUrl, token, model) = await EnderecoAsync(metadata != null && metadata.ContainsKey("LlmModel") ? metadata["LlmModel"] : null);
 
             // text is dereferenced here, so a null text throws before any request is sent.
             _logger.LogInformation($"[LOCAL LLM] Preparing to send text ({text.Length} chars) to {apiUrl}");
@@ -294,6 +211,119 @@ namespace NorsaRo.API.Services
                 _logger.LogError(ex, "[LOCAL LLM] Critical error parsing text");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Address, token and model of the local server: database parameters first, then settings.
+        /// llmModel is the caller's LlmModel (an alias, a model name, or null for the default).
+        /// </summary>
+        private async Task<(string ApiUrl, string Token, string Model)> EnderecoAsync(string? llmModel)
+        {
+            // Configuration resolution
+            var baseUrlParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_BASE_URL");
+            // Database parameters win over appsettings; only a missing row falls back, a row with
+            // an empty value does not.
+            var tokenParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_TOKEN");
+            
+            var baseUrl = baseUrlParam?.ParametroValor ?? _configuration["LocalLlm:BaseUrl"] ?? "http://10.10.0.9:33489"; 
+            
+            var token = tokenParam?.ParametroValor ?? _configuration["LocalLlm:Token"];
+
+            // Without a token the call fails before any HTTP traffic is made.
+            if (string.IsNullOrEmpty(token))
+            {
+                _logger.LogError("[LOCAL LLM] Token not configured in database or appsettings");
+                throw new InvalidOperationException("LOCAL_LLM_TOKEN not configured");
+            }
+
+            // Sanitize Base URL (remove trailing slash)
+            string sanitizedBaseUrl = baseUrl?.Trim();
+            if (string.IsNullOrEmpty(sanitizedBaseUrl))
+            {
+                 _logger.LogError("[LOCAL LLM] Base URL is empty");
+                 throw new InvalidOperationException("LOCAL_LLM_BASE_URL cannot be empty");
+            }
+            
+            // TrimEnd removes every trailing slash, so "host//" becomes "host" before the path is
+            // appended.
+            if (sanitizedBaseUrl.EndsWith("/"))
+            {
+                sanitizedBaseUrl = sanitizedBaseUrl.TrimEnd('/');
+            }
+            
+            // Ensure scheme (http/https)
+            if (!sanitizedBaseUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && 
+                !sanitizedBaseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            {
+                sanitizedBaseUrl = "http://" + sanitizedBaseUrl;
+            }
+
+            // Determine Model
+            var modelParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_MODEL");
+            var endpointParam = await _context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == "LOCAL_LLM_ENDPOINT");
+            
+            // Default Model
+            string model = "phi4:14b"; 
+            
+            // 1. Check Metadata (Request Delegation Strategy)
+            if (llmModel != null)
+            {
+                // Matching is case-insensitive for the aliases, but passthrough keeps the caller's
+                // original casing. An unknown value starting with LOCAL keeps the default model.
+                var requested = llmModel.ToUpper();
+                // Map friendly names to actual Ollama model names
+                if (requested == "LOCAL_QWEN") model = "qwen3:14b"; 
+                else if (requested == "LOCAL_GEMMA") model = "gemma3:12b";
+                else if (requested == "LOCAL_GPT_OSS") model = "gpt-oss:20b";
+                else if (!requested.StartsWith("LOCAL")) model = llmModel; // Allow direct model name passthrough
+            }
+            // 2. Check Database Param (Global Fallback)
+            else if (modelParam != null && !string.IsNullOrWhiteSpace(modelParam.ParametroValor))
+            {
+                // The database model is used only when no LlmModel was asked for.
+                model = modelParam.ParametroValor;
+            }
+
+            // An endpoint row with an empty value yields no path, so the request goes to the bare
+            // base URL.
+            var pathFragment = endpointParam?.ParametroValor ?? "/chat";
+            
+            // Ensure path starts with / if not empty
+            if (!string.IsNullOrEmpty(pathFragment) && !pathFragment.StartsWith("/")) 
+            {
+                pathFragment = "/" + pathFragment;
+            }
+            
+            // Combine: 
+            string apiUrl = sanitizedBaseUrl + pathFragment;
+            
+            // Validate URL
+            if (!Uri.TryCreate(apiUrl, UriKind.Absolute, out Uri? validatedUri))
+            {
+                 _logger.LogError("[LOCAL LLM] Invalid API URL: '{Url}'", apiUrl);
+                 throw new InvalidOperationException($"URL Inválida: {apiUrl}");
+            }
+
+            return (apiUrl, token, model);
+        }
+
+        public async Task<RespostaIa> ResponderAsync(string prompt, string? modelo = null, double temperatura = 0.2, int maxTokens = 2000,
+            bool json = false, string? imagemBase64 = null, string? imagemMime = null)
+        {
+            // O servidor local só recebe texto: a imagem não vai, e o pedido de JSON já está no prompt.
+            var (apiUrl, token, model) = await EnderecoAsync(modelo);
+            using var request = new HttpRequestMessage(HttpMethod.Post, apiUrl)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(new { model, prompt, stream = false, temperature = temperatura }),
+                    System.Text.Encoding.UTF8, "application/json")
+            };
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            using var response = await _httpClient.SendAsync(request);
+            var responseRaw = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode)
+                throw new Exception($"Erro na API do LLM ({response.StatusCode}): {responseRaw}");
+            var result = JsonSerializer.Deserialize<LocalLlmResponse>(responseRaw, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            return new RespostaIa(result?.Message?.Trim() ?? "", 0, 0, "Local", model);
         }
 
         /// <summary>

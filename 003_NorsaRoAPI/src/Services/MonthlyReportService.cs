@@ -11,21 +11,22 @@ namespace NorsaRo.API.Services
     /// <summary>
     /// Relatório do mês (RelatorioMensal): receitas, despesas, gasto no cartão, saldo, variação
     /// contra o mês anterior, maiores categorias e faturas. Gerar de novo o mesmo mês substitui o
-    /// anterior. Com Gemini configurado o resumo executivo vem do modelo; sem ele, é montado aqui.
+    /// anterior. O resumo executivo vem do provedor de IA do modo da edição (AiProvedores); sem ele
+    /// configurado ou no ar, é montado aqui.
     /// </summary>
     public class MonthlyReportService : IMonthlyReportService
     {
         private const int TopCategorias = 5;
         private static readonly CultureInfo Pt = new("pt-BR");
 
-        private readonly HttpClient _httpClient;
+        private readonly IServiceProvider _services;
         private readonly AlvaVanContext _context;
         private readonly IConfiguration _configuration;
         private readonly ILogger<MonthlyReportService> _logger;
 
-        public MonthlyReportService(HttpClient httpClient, AlvaVanContext context, IConfiguration configuration, ILogger<MonthlyReportService> logger)
+        public MonthlyReportService(IServiceProvider services, AlvaVanContext context, IConfiguration configuration, ILogger<MonthlyReportService> logger)
         {
-            _httpClient = httpClient;
+            _services = services;
             _context = context;
             _configuration = configuration;
             _logger = logger;
@@ -145,21 +146,13 @@ namespace NorsaRo.API.Services
         {
             var local = $"Em {NomeMes(r.Ano, r.Mes)} você recebeu {r.TotalReceita.ToString("C", Pt)} e gastou {r.TotalDespesa.ToString("C", Pt)}, " +
                         $"fechando o mês com {r.SaldoMes.ToString("C", Pt)}.";
-            var apiKey = _configuration["Gemini:ApiKey"];
-            if (string.IsNullOrWhiteSpace(apiKey)) return local;
-
             try
             {
-                var baseUrl = (_configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/');
                 var prompt = "Escreva um resumo executivo de 3 frases, em português do Brasil, do mês financeiro abaixo. Sem inventar números.\n" +
                              JsonSerializer.Serialize(new { r.Ano, r.Mes, r.TotalReceita, r.TotalDespesa, r.TotalCartaoCredito, r.SaldoMes, r.VariacaoReceitaPct, r.VariacaoDespesaPct, top });
-                var corpo = new { contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } } };
-                using var resp = await _httpClient.PostAsync($"{baseUrl}/v1beta/models/gemini-2.5-flash:generateContent?key={apiKey}",
-                    new StringContent(JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json"));
-                if (!resp.IsSuccessStatusCode) return local;
-                using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-                var texto = doc.RootElement.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString();
-                return string.IsNullOrWhiteSpace(texto) ? local : texto.Trim();
+                var (ia, modelo) = AiProvedores.Escolher(_services, null);
+                var texto = (await ia.ResponderAsync(prompt, modelo)).Texto;
+                return string.IsNullOrWhiteSpace(texto) ? local : texto;
             }
             catch (Exception ex)
             {

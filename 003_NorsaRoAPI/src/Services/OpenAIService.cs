@@ -227,6 +227,47 @@ public class OpenAIService : IAIService
         }
     }
 
+    public async Task<RespostaIa> ResponderAsync(string prompt, string? modelo = null, double temperatura = 0.2, int maxTokens = 2000,
+        bool json = false, string? imagemBase64 = null, string? imagemMime = null)
+    {
+        var apiKey = _configuration["OpenAI:ApiKey"];
+        if (string.IsNullOrEmpty(apiKey) || apiKey == "YOUR_OPENAI_API_KEY")
+            throw new Exception("OpenAI API Key não configurada. Por favor, configure a chave no appsettings.json.");
+
+        // gpt-* vale como veio; OPENAI_GPT4O é o gpt-4o; o resto, o gpt-4o-mini.
+        var m = modelo?.Trim().ToLowerInvariant() ?? "";
+        var selectedModel = m.StartsWith("gpt") ? m : m.Contains("4o") && !m.Contains("mini") ? "gpt-4o" : "gpt-4o-mini";
+        object conteudo = string.IsNullOrWhiteSpace(imagemBase64) ? prompt : new object[]
+        {
+            new { type = "text", text = prompt },
+            new { type = "image_url", image_url = new { url = $"data:{(string.IsNullOrWhiteSpace(imagemMime) ? "image/jpeg" : imagemMime)};base64,{imagemBase64}" } }
+        };
+        var corpo = new
+        {
+            model = selectedModel,
+            messages = new[] { new { role = "user", content = conteudo } },
+            temperature = temperatura,
+            max_tokens = maxTokens,
+            response_format = json ? new { type = "json_object" } : null
+        };
+        using var request = new HttpRequestMessage(HttpMethod.Post, (_configuration["OpenAI:BaseUrl"] ?? "https://api.openai.com").TrimEnd('/') + "/v1/chat/completions")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(corpo, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull }), Encoding.UTF8, "application/json")
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+
+        using var response = await _httpClient.SendAsync(request);
+        var resposta = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            _logger.LogError("OpenAI API error: {Error}", resposta);
+            throw new Exception($"Erro ao consultar OpenAI: {resposta}");
+        }
+        var r = JsonSerializer.Deserialize<OpenAIResponse>(resposta);
+        return new RespostaIa(r?.choices?.FirstOrDefault()?.message?.content?.Trim() ?? "",
+            r?.usage?.prompt_tokens ?? 0, r?.usage?.completion_tokens ?? 0, "OpenAI", selectedModel);
+    }
+
     private class OpenAIResponse
     {
         public Choice[] choices { get; set; }

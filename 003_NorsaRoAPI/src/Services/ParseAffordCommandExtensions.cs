@@ -11,7 +11,7 @@ namespace NorsaRo.API.Services;
 
 public static class ParseAffordCommandExtensions
 {
-    // ── PARSER: pergunta livre → parâmetros estruturados (Gemini + JSON) ────
+    // ── PARSER: pergunta livre → parâmetros estruturados (modelo + JSON) ────
     private class AffordParseRaw
     {
         public bool IsAffordQuestion { get; set; }
@@ -24,7 +24,7 @@ public static class ParseAffordCommandExtensions
 
     public static async Task<AffordCommandDTO> ParseAffordCommandAsync(
         this AiAssistantService service,
-        AlvaVanContext context, HttpClient httpClient, IConfiguration configuration,
+        AlvaVanContext context,
         ILogger logger, short userId, string question)
     {
         try
@@ -91,42 +91,9 @@ EXEMPLOS:
 - "quanto gastei com mercado?" → {"isAffordQuestion": false}
 """;
 
-            var apiKey = configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
-
-            // Also the model name passed to pricing and the usage log, so all three stay
-            // consistent.
-            var modelName = "gemini-2.5-flash";
-            var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
-            var request = new
-            {
-                contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },
-                generationConfig = new { temperature = 0.1, maxOutputTokens = 1000 }
-            };
-            var response = await httpClient.PostAsync(url, new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json"));
-
-            if (!response.IsSuccessStatusCode)
-            {
-                var error = await response.Content.ReadAsStringAsync();
-                logger.LogError("[AI_AFFORD_PARSER] Gemini API error: {Error}", error);
-                return new AffordCommandDTO { IsAffordQuestion = false, FallbackMessage = "Erro ao interpretar a pergunta. Tente novamente." };
-            }
-
-            var responseJson = await response.Content.ReadAsStringAsync();
-            using var doc = JsonDocument.Parse(responseJson);
-            var root = doc.RootElement;
-
-            // An empty candidates array counts as "not an afford question" and carries no fallback
-            // message. Usage is not logged on this path.
-            if (root.GetProperty("candidates").GetArrayLength() == 0)
-                return new AffordCommandDTO { IsAffordQuestion = false };
-
-            var textResponse = root.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString() ?? "";
-            textResponse = CleanJson(textResponse);
-
-            // Usage is recorded before the answer is parsed, so malformed model output still gets
-            // logged.
-            LogLlmUsage(context, logger, doc, userId, modelName, "AffordParser");
+            // Usage is recorded by the call itself, so malformed model output still gets logged.
+            var resposta = await service.ResponderAsync(userId, "AffordParser", prompt, null, 0.1, 1000);
+            var textResponse = CleanJson(resposta.Texto);
 
             AffordParseRaw? raw = null;
             try
@@ -220,15 +187,12 @@ EXEMPLOS:
         }
     }
 
-    // ── NARRADOR: traduz o resultado determinístico em linguagem natural (1 segunda chamada Gemini) ──
+    // ── NARRADOR: traduz o resultado determinístico em linguagem natural (1 segunda chamada ao modelo) ──
     public static async Task NarrateAffordAsync(
         this AiAssistantService service,
-        AlvaVanContext context, HttpClient httpClient, IConfiguration configuration,
+        AlvaVanContext context,
         ILogger logger, short userId, string question, PurchaseSimulationResultDTO result)
     {
-        var modelName = "gemini-2.5-flash";
-        // Set before the call, so ModelUsed is filled even when the fallback narrative is used.
-        result.ModelUsed = modelName;
         try
         {
             var projecao = string.Join("\n", result.Projecao.Select(p =>
@@ -251,42 +215,19 @@ Uma simulação DETERMINÍSTICA já foi calculada. Dados (NÃO recalcule nada, u
 Escreva 3 a 6 frases em português brasileiro explicando o veredito ({{result.Verdict}}) de forma direta e amigável. USE EXATAMENTE os números fornecidos (formato R$ 1.234,56), não calcule nada novo, não invente valores. Não use markdown de cabeçalho; negrito ** é permitido.
 """;
 
-            var apiKey = configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
-
-            var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
-            var request = new
-            {
-                contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },
-                generationConfig = new { temperature = 0.4, maxOutputTokens = 1200 }
-            };
-            var response = await httpClient.PostAsync(url, new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json"));
-
-            if (response.IsSuccessStatusCode)
-            {
-                var resultJson = await response.Content.ReadAsStringAsync();
-                using var doc = JsonDocument.Parse(resultJson);
-                var root = doc.RootElement;
-                if (root.GetProperty("candidates").GetArrayLength() > 0)
-                {
-                    var narra = root.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString();
-                    if (!string.IsNullOrWhiteSpace(narra)) result.Narrativa = narra.Trim();
-                    // Usage is recorded only when a candidate exists, and token totals accumulate
-                    // on the result rather than overwriting it.
-                    LogLlmUsage(context, logger, doc, userId, modelName, "AffordNarrator", result);
-                }
-            }
-            else
-            {
-                logger.LogWarning("[AI_AFFORD_NARRATOR] Gemini error {Status} — usando narrativa fallback", response.StatusCode);
-            }
+            var resposta = await service.ResponderAsync(userId, "AffordNarrator", prompt, null, 0.4, 1200);
+            result.ModelUsed = resposta.Modelo;
+            if (!string.IsNullOrWhiteSpace(resposta.Texto)) result.Narrativa = resposta.Texto;
+            // Token totals accumulate on the result rather than overwriting it.
+            result.InputTokens += resposta.Entrada;
+            result.OutputTokens += resposta.Saida;
         }
         catch (Exception ex)
         {
             logger.LogError(ex, "[AI_AFFORD_NARRATOR] Error — usando narrativa fallback");
         }
 
-        // Covers an HTTP error, an exception, an empty candidate list and blank model text alike,
+        // Covers an HTTP error, an exception and blank model text alike,
         // so Narrativa is never left empty.
         if (string.IsNullOrWhiteSpace(result.Narrativa))
             result.Narrativa = BuildFallbackNarrative(result);
@@ -328,50 +269,6 @@ Escreva 3 a 6 frases em português brasileiro explicando o veredito ({{result.Ve
         if (textResponse.StartsWith("```")) textResponse = textResponse.Substring(3);
         if (textResponse.EndsWith("```")) textResponse = textResponse.Substring(0, textResponse.Length - 3);
         return textResponse.Trim();
-    }
-
-    /// <summary>
-    /// Failures are logged and swallowed so that usage tracking never breaks the user-facing
-    /// result. Missing usageMetadata or token counts are recorded as zero.
-    /// </summary>
-    private static void LogLlmUsage(AlvaVanContext context, ILogger logger, JsonDocument doc, short userId, string modelName, string usageContext, PurchaseSimulationResultDTO? result = null)
-    {
-        try
-        {
-            var inputTokens = 0;
-            var outputTokens = 0;
-            if (doc.RootElement.TryGetProperty("usageMetadata", out var usageMetadata))
-            {
-                if (usageMetadata.TryGetProperty("promptTokenCount", out var pt)) inputTokens = pt.GetInt32();
-                if (usageMetadata.TryGetProperty("candidatesTokenCount", out var ot)) outputTokens = ot.GetInt32();
-            }
-
-            if (result != null)
-            {
-                result.InputTokens += inputTokens;
-                result.OutputTokens += outputTokens;
-            }
-
-            var totalCost = LlmPricing.CalcularComTabelaPadrao(modelName, inputTokens, outputTokens);
-            context.LlmUsageLogs.Add(new LlmUsageLog
-            {
-                UsuarioId = userId,
-                Provider = "Gemini",
-                Model = modelName,
-                InputTokens = inputTokens,
-                OutputTokens = outputTokens,
-                TotalCost = totalCost,
-                Timestamp = DateTimeHelper.Now,
-                Context = usageContext
-            });
-            // Saves synchronously and immediately, which also commits any other pending changes
-            // tracked on this context.
-            context.SaveChanges();
-        }
-        catch (Exception ex)
-        {
-            logger.LogError(ex, "[AI_AFFORD] Failed to log LLM usage");
-        }
     }
 
     internal static string FormatIsoDate(DateTime d) { return (d.ToString("yyyy-MM-dd")); }

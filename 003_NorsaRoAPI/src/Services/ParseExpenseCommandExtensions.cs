@@ -44,8 +44,6 @@ public static class ParseExpenseCommandExtensions
     public static async Task<ExpenseCommandDTO> ParseExpenseCommandAsync(
         this AiAssistantService service,
         AlvaVanContext context,
-        HttpClient httpClient,
-        IConfiguration configuration,
         ILogger logger,
         short userId,
         string command,
@@ -398,113 +396,15 @@ IMPORTANTE:
 - Se NÃO for um comando de lançamento financeiro válido, retorne apenas: {{""isExpenseCommand"": false, ""isTransferCommand"": false}}";
 
             // ═══════════════════════════════════════════════════════════════════════
-            // CALL GEMINI API
+            // CALL THE AI PROVIDER (user's AI_PROVIDER preference and the edition's AI mode)
             // ═══════════════════════════════════════════════════════════════════════
 
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Getting user AI configuration...\n");
-            // Provider preference is a per-user row keyed by "AI_PROVIDER_" plus the user id. With
-            // no row, the flash model is used.
-            var userPrefs = await context.Parametros.FirstOrDefaultAsync(p => p.ParametroId == string.Format("AI_PROVIDER_{0}", userId.ToString()));
-            var provider = userPrefs?.ParametroValor ?? "GEMINI_FLASH";
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] User provider: {provider}\n");
-            var modelName = DetermineModelName(provider);
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Using model: {modelName}\n");
-
-            var geminiApiKey = configuration["Gemini:ApiKey"];
-            if (string.IsNullOrEmpty(geminiApiKey))
-            {
-                SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] ERROR: Gemini API Key not configured\n");
-                throw new Exception("Gemini API Key not configured");
-            }
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] API Key found. Calling Gemini...\n");
-
-            // The API key is sent in the query string, so this URL carries the key.
-            var apiUrl = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={geminiApiKey}";
-
-            // The text prompt always goes first. For a receipt, the image is added as a second
-            // inline part in the same user turn.
-            var parts = new List<object> { new { text = temImagem ? promptImage : prompt } };
-            if (temImagem)
-            {
-                parts.Add(new
-                {
-                    inline_data = new
-                    {
-                        mime_type = string.IsNullOrWhiteSpace(imagemMimeType) ? "image/jpeg" : imagemMimeType,
-                        data = imagemBase64
-                    }
-                });
-            }
-
-            // JSON estrito na foto: o Gemini embrulha a resposta em cerca ```json, o que
+            // A foto pede JSON estrito: o modelo embrulha a resposta em cerca ```json, o que
             // derruba o parse um andar abaixo e devolve "formato inválido" em vez de ler.
-            object generationConfig = temImagem
-                ? new { temperature = 0.1, maxOutputTokens = 2000, responseMimeType = "application/json" }
-                : new { temperature = 0.1, maxOutputTokens = 2000 };
-
-            var geminiRequest = new
-            {
-                contents = new[] { new { role = "user", parts } },
-                generationConfig
-            };
-
-            var response = await httpClient.PostAsync(apiUrl,
-                new StringContent(JsonSerializer.Serialize(geminiRequest), System.Text.Encoding.UTF8, "application/json"));
-
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Gemini response status: {response.StatusCode}\n");
-
-            if (!response.IsSuccessStatusCode)
-            {
-                var errorContent = await response.Content.ReadAsStringAsync();
-                SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Gemini API error: {errorContent}\n");
-                logger.LogError("[AI_EXPENSE_PARSER] Gemini API error: {Error}", errorContent);
-
-                return new ExpenseCommandDTO
-                {
-                    IsExpenseCommand = false,
-                    FallbackMessage = "Erro ao processar comando"
-                };
-            }
-
-            var jsonResponse = await response.Content.ReadAsStringAsync();
-            // Only the first 2000 characters of the raw response are written to the temp log.
-            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Gemini raw response: {jsonResponse.Substring(0, Math.Min(2000, jsonResponse.Length))}...\n");
-
-            // Extract text from Gemini response
-            using var doc = JsonDocument.Parse(jsonResponse);
-            var root = doc.RootElement;
-            // GetProperty throws when "candidates" is absent. The outer catch then turns that into
-            // a fallback message.
-            var candidates = root.GetProperty("candidates");
-
-            if (candidates.GetArrayLength() == 0)
-            {
-                SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] No candidates in response\n");
-                // An empty candidate list returns a plain non-command, with no FallbackMessage.
-                return new ExpenseCommandDTO { IsExpenseCommand = false };
-            }
-
-            var candidate = candidates[0];
-
-            // Check finish reason for potential truncation
-            if (candidate.TryGetProperty("finishReason", out var finishReason))
-            {
-                var reason = finishReason.GetString();
-                SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] Finish reason: {reason}\n");
-                // A reason other than STOP is only logged. Parsing still goes on, and the repair
-                // step below handles a cut JSON.
-                if (reason != "STOP")
-                {
-                    SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] WARNING: Response was truncated! Reason: {reason}\n");
-                }
-            }
-
-            var content = candidate.GetProperty("content");
-            var partsEl = content.GetProperty("parts");
-            // Only the first part's text is read. parts[0] throws on an empty array, and the outer
-            // catch handles it.
-            var firstPart = partsEl[0];
-            var text = firstPart.GetProperty("text").GetString() ?? "";
+            var resposta = await service.ResponderAsync(userId, temImagem ? "ReceiptParser" : "ExpenseParser",
+                temImagem ? promptImage : prompt, null, 0.1, 2000, temImagem, imagemBase64, imagemMimeType);
+            SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] {resposta.Provedor} {resposta.Modelo}: {resposta.Entrada} input, {resposta.Saida} output tokens\n");
+            var text = resposta.Texto;
 
             // Clean up markdown if present
             text = text.Trim();
@@ -518,51 +418,6 @@ IMPORTANTE:
             SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] AI Response (cleaned): {text}\n");
             SafeDbgLog(logPath, $"[{DateTimeHelper.Now:HH:mm:ss.fff}] AI Response length: {text.Length}\n");
             logger.LogInformation("[AI_EXPENSE_PARSER] AI Response: {Response}", text);
-
-            // ═══════════════════════════════════════════════════════════════════════
-            // LOG LLM USAGE WITH TOKEN COUNTS AND COST
-            // ═══════════════════════════════════════════════════════════════════════
-            var inputTokens = 0;
-            var outputTokens = 0;
-
-            var rootElement = doc.RootElement;
-            // Token counts stay 0 when usageMetadata or a count is missing, so cost is logged as
-            // zero rather than skipped.
-            if (rootElement.TryGetProperty("usageMetadata", out var usageMetadata))
-            {
-                if (usageMetadata.TryGetProperty("promptTokenCount", out var ptc))
-                    inputTokens = ptc.GetInt32();
-                if (usageMetadata.TryGetProperty("candidatesTokenCount", out var ctc))
-                    outputTokens = ctc.GetInt32();
-            }
-
-            // Usage logging has its own try so a database failure here never stops the parsed
-            // result from being returned.
-            try
-            {
-                var llmUsageLog = new NorsaRo.API.Models.LlmUsageLog
-                {
-                    UsuarioId = userId,
-                    Provider = "Gemini",
-                    Model = modelName,
-                    InputTokens = inputTokens,
-                    OutputTokens = outputTokens,
-                    TotalCost = CalculateGeminiCost(modelName, inputTokens, outputTokens),
-                    Context = temImagem ? "ReceiptParser" : "ExpenseParser",
-                    Timestamp = DateTimeHelper.Now
-                };
-                context.LlmUsageLogs.Add(llmUsageLog);
-                // This SaveChangesAsync also commits any other pending changes tracked on the
-                // shared context.
-                await context.SaveChangesAsync();
-                logger.LogInformation(
-                    "[AI_EXPENSE_PARSER] LLM usage logged: {InputTokens} input, {OutputTokens} output, ${Cost:F4}",
-                    inputTokens, outputTokens, llmUsageLog.TotalCost);
-            }
-            catch (Exception logEx)
-            {
-                logger.LogError(logEx, "[AI_EXPENSE_PARSER] Failed to log LLM usage");
-            }
 
             // Parse JSON response with robust truncation recovery
             ExpenseCommandDTO? result = null;
@@ -799,35 +654,6 @@ IMPORTANTE:
             return null;
         }
     }
-
-    /// <summary>
-    /// Determines the Gemini model name based on user preference.
-    /// </summary>
-    private static string DetermineModelName(string preference)
-    {
-        // Every value other than GEMINI_PRO, case-insensitive, maps to the flash model, so unknown
-        // preferences fall back to flash.
-        if (string.IsNullOrEmpty(preference))
-            return "gemini-2.5-flash";
-
-        var prefUpper = preference.ToUpper();
-
-        if (prefUpper == "GEMINI_FLASH")
-            return "gemini-2.5-flash";
-        else if (prefUpper == "GEMINI_PRO")
-            return "gemini-2.5-pro";
-        else if (prefUpper == "GEMINI")
-            return "gemini-2.5-flash";
-        else
-            return "gemini-2.5-flash";
-    }
-
-    /// <summary>
-    /// Calculates the estimated cost for a Gemini API call.
-    /// </summary>
-    private static decimal CalculateGeminiCost(string model, int inputTokens, int outputTokens)
-        => NorsaRo.API.Services.Llm.LlmPricing.CalcularComTabelaPadrao(model, inputTokens, outputTokens);
-
 
     // ═══════════════════════════════════════════════════════════════════════════
     // JSON TRUNCATION REPAIR: Attempt to fix incomplete JSON from AI responses

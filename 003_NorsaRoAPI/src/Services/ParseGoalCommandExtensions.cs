@@ -14,15 +14,13 @@ namespace NorsaRo.API.Services
     ///   "quero juntar R$ 5.000 pra viagem em junho"
     ///   "guardar 5000 pra uma viagem em 6 meses"
     ///   "criar uma reserva de emergência de 10 mil"
-    /// Também narra via Gemini o resultado da negociação da meta.
+    /// Também narra pelo modelo o resultado da negociação da meta.
     /// </summary>
     public static class ParseGoalCommandExtensions
     {
         public static async Task<GoalParseDTO> ParseGoalAsync(
             this AiAssistantService service,
             AlvaVanContext context,
-            HttpClient httpClient,
-            IConfiguration configuration,
             ILogger logger,
             short userId,
             string question)
@@ -76,48 +74,10 @@ EXEMPLOS:
 - ""criar uma reserva de emergência de 10 mil"" → nome ""reserva de emergência"", valorAlvo 10000, dataMeta null
 - ""quanto gastei com mercado?"" → {{""isGoalQuestion"": false}}";
 
-                var apiKey = configuration["Gemini:ApiKey"];
-                if (string.IsNullOrEmpty(apiKey)) throw new Exception("Gemini API Key not configured");
-
-                var modelName = "gemini-2.5-flash";
-                var url = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={apiKey}";
-
-                var payload = new
-                {
-                    contents = new[]
-                    {
-                        new { role = "user", parts = new[] { new { text = prompt } } }
-                    },
-                    generationConfig = new { temperature = 0.1, maxOutputTokens = 800 }
-                };
-
-                var response = await httpClient.PostAsync(url,
-                    new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json"));
-
-                if (!response.IsSuccessStatusCode)
-                {
-                    var errorBody = await response.Content.ReadAsStringAsync();
-                    logger.LogError("[AI_GOAL_PARSER] Gemini error: {Err}", errorBody);
-                    return new GoalParseDTO { IsGoalQuestion = false, FallbackMessage = "Erro ao interpretar a meta. Tente novamente." };
-                }
-
-                var raw = await response.Content.ReadAsStringAsync();
-                using var doc = JsonDocument.Parse(raw);
-
-                // GetProperty throws if the response has no "candidates" (for example a blocked
-                // prompt). The outer catch turns that into a fallback whose message includes
-                // ex.Message.
-                var candidates = doc.RootElement.GetProperty("candidates");
-                if (candidates.GetArrayLength() == 0)
-                    return new GoalParseDTO { IsGoalQuestion = false };
-
-                var rawText = candidates[0].GetProperty("content").GetProperty("parts")[0]
-                    .GetProperty("text").GetString() ?? "";
-                var cleanJson = CleanJson(rawText);
-
-                // Usage is recorded before deserializing, so calls that return malformed JSON are
-                // still costed. The null result means the tokens are not added to any DTO.
-                LogLlmUsage(context, logger, doc, userId, modelName, "GoalParser", null);
+                // Usage is recorded by the call itself, so calls that return malformed JSON are
+                // still costed.
+                var resposta = await service.ResponderAsync(userId, "GoalParser", prompt, null, 0.1, 800);
+                var cleanJson = CleanJson(resposta.Texto);
 
                 GoalParseRaw? parsed = null;
                 try
@@ -159,28 +119,21 @@ EXEMPLOS:
         /// <summary>
         /// Narrativa do consultor. Recebe o resultado já calculado
         /// deterministicamente e devolve 3-5 frases no tom "consultor que
-        /// negocia". O backend injeta os números EXATOS no prompt pra Gemini
+        /// negocia". O backend injeta os números EXATOS no prompt pro modelo
         /// não inventar valores.
         ///
-        /// Best-effort: se a chamada Gemini falha, fica com a narrativa
+        /// Best-effort: se a chamada ao modelo falha, fica com a narrativa
         /// fallback determinística (<see cref="BuildFallback"/>) — nunca
         /// quebra o fluxo de chat.
         /// </summary>
         public static async Task NarrateNegotiationAsync(
             this AiAssistantService service,
             AlvaVanContext context,
-            HttpClient httpClient,
-            IConfiguration configuration,
             ILogger logger,
             short userId,
             string question,
             GoalNegotiationResultDTO result)
         {
-            var modelName = "gemini-2.5-flash";
-            // Set before the try so ModelUsed is filled even when the call fails and the fallback
-            // text is used.
-            result.ModelUsed = modelName;
-
             try
             {
                 var pt = new System.Globalization.CultureInfo("pt-BR");
@@ -209,43 +162,13 @@ Dados JÁ CALCULADOS (use EXATAMENTE, não recalcule):
 
 Escreva 3 a 5 frases em PT-BR, tom de consultor que negocia (direto e prático). Se viável sem cortes, parabenize e diga o aporte. Se precisa cortar, explique o gap e proponha os cortes listados. Se os cortes não cobrem o gap ({(result.TotalCortesSugeridos < result.Gap ? "É O CASO" : "não é o caso")}), seja honesto que ainda falta e sugira esticar o prazo. USE EXATAMENTE os números (formato R$ 1.234,56). Negrito ** permitido; sem cabeçalho markdown.";
 
-                var narrativaApiKey = configuration["Gemini:ApiKey"];
-                if (string.IsNullOrEmpty(narrativaApiKey)) throw new Exception("Gemini API Key not configured");
-
-                var narrativaUrl = $"{(configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/')}/v1beta/models/{modelName}:generateContent?key={narrativaApiKey}";
-
-                var narrativaPayload = new
-                {
-                    contents = new[]
-                    {
-                        new { role = "user", parts = new[] { new { text = narrativaPrompt } } }
-                    },
-                    generationConfig = new { temperature = 0.4, maxOutputTokens = 1000 }
-                };
-
-                var narrativaResp = await httpClient.PostAsync(narrativaUrl,
-                    new StringContent(JsonSerializer.Serialize(narrativaPayload), Encoding.UTF8, "application/json"));
-
-                // A non-success status is not logged here. Narrativa stays empty and the fallback
-                // below takes over.
-                if (narrativaResp.IsSuccessStatusCode)
-                {
-                    var raw = await narrativaResp.Content.ReadAsStringAsync();
-                    using var doc = JsonDocument.Parse(raw);
-                    var candidates = doc.RootElement.GetProperty("candidates");
-                    if (candidates.GetArrayLength() > 0)
-                    {
-                        var text = candidates[0].GetProperty("content").GetProperty("parts")[0]
-                            .GetProperty("text").GetString();
-                        // A whitespace-only reply leaves Narrativa untouched, which triggers the
-                        // fallback.
-                        if (!string.IsNullOrWhiteSpace(text)) result.Narrativa = text.Trim();
-
-                        // Usage is only logged when at least one candidate came back. Passing
-                        // result adds these tokens to its running totals.
-                        LogLlmUsage(context, logger, doc, userId, modelName, "GoalNarrator", result);
-                    }
-                }
+                var resposta = await service.ResponderAsync(userId, "GoalNarrator", narrativaPrompt, null, 0.4, 1000);
+                result.ModelUsed = resposta.Modelo;
+                // A whitespace-only reply leaves Narrativa untouched, which triggers the fallback.
+                if (!string.IsNullOrWhiteSpace(resposta.Texto)) result.Narrativa = resposta.Texto;
+                // Acumula os tokens no resultado pra transparência
+                result.InputTokens += resposta.Entrada;
+                result.OutputTokens += resposta.Saida;
             }
             catch (Exception ex)
             {
@@ -305,56 +228,6 @@ Escreva 3 a 5 frases em PT-BR, tom de consultor que negocia (direto e prático).
             if (t.StartsWith("```")) t = t.Substring(3);
             if (t.EndsWith("```")) t = t.Substring(0, t.Length - 3);
             return t.Trim();
-        }
-
-        private static void LogLlmUsage(
-            AlvaVanContext context, ILogger logger, JsonDocument doc,
-            short userId, string modelName, string ctx, GoalNegotiationResultDTO? result)
-        {
-            try
-            {
-                // Missing usageMetadata or counts leave zero tokens, so the row is still written,
-                // with a cost computed from zero tokens.
-                int inputTokens = 0, outputTokens = 0;
-                if (doc.RootElement.TryGetProperty("usageMetadata", out var usage))
-                {
-                    if (usage.TryGetProperty("promptTokenCount", out var pTok))
-                        inputTokens = pTok.GetInt32();
-                    if (usage.TryGetProperty("candidatesTokenCount", out var cTok))
-                        outputTokens = cTok.GetInt32();
-                }
-
-                // Acumula os tokens no resultado pra transparência
-                if (result != null)
-                {
-                    // += rather than =, so repeated calls against the same result accumulate their
-                    // token counts.
-                    result.InputTokens += inputTokens;
-                    result.OutputTokens += outputTokens;
-                }
-
-                var cost = LlmPricing.CalcularComTabelaPadrao(modelName, inputTokens, outputTokens);
-                var logEntry = new LlmUsageLog
-                {
-                    UsuarioId = userId,
-                    Provider = "Gemini",
-                    Model = modelName,
-                    InputTokens = inputTokens,
-                    OutputTokens = outputTokens,
-                    TotalCost = cost,
-                    Timestamp = DateTimeHelper.Now,
-                    Context = ctx
-                };
-                context.LlmUsageLogs.Add(logEntry);
-                // SaveChanges also persists any other pending changes tracked by this context. Any
-                // failure is logged and swallowed so that cost logging cannot break parsing or
-                // narration.
-                context.SaveChanges();
-            }
-            catch (Exception ex)
-            {
-                logger.LogError(ex, "[AI_GOAL] log usage falhou");
-            }
         }
 
         /// <summary>

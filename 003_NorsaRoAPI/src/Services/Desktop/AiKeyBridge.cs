@@ -7,7 +7,8 @@ namespace NorsaRo.API.Services.Desktop;
 ///
 /// Os providers de IA lêem sempre <c>Gemini:ApiKey</c>/<c>OpenAI:ApiKey</c> da
 /// configuração. O modo <c>OwnKey</c> só traduz o arquivo de IA do Desktop para essas
-/// chaves. Os demais modos deixam as chaves vazias.
+/// chaves. Os demais modos deixam as chaves vazias; <c>LocalModel</c> aponta
+/// <c>LocalLlm:BaseUrl</c> para o endereço do runtime escolhido.
 /// </summary>
 public static class AiKeyBridge
 {
@@ -16,6 +17,8 @@ public static class AiKeyBridge
         // Limpa sempre, depois aplica conforme o modo.
         configuration["Gemini:ApiKey"] = "";
         configuration["OpenAI:ApiKey"] = "";
+        if (settings.Mode == AiMode.LocalModel && !string.IsNullOrWhiteSpace(settings.LocalEndpoint))
+            configuration["LocalLlm:BaseUrl"] = settings.LocalEndpoint;
 
         // OwnKey with a blank key leaves both keys empty, the same as the other modes.
         if (settings.Mode != AiMode.OwnKey || string.IsNullOrWhiteSpace(settings.ApiKey))

@@ -1,32 +1,32 @@
 using System.Text;
 using System.Text.Json;
 using NorsaRo.API.Models.DTOs;
+using NorsaRo.API.Services.Desktop;
 
 namespace NorsaRo.API.Services.Migracao;
 
 /// <summary>
-/// Pede ao Gemini (Gemini:ApiKey, Gemini:BaseUrl) uma segunda leitura do plano: quais colunas são
+/// Pede ao provedor de IA do modo da edição (<see cref="AiProvedores"/>) uma segunda leitura do plano: quais colunas são
 /// data, descrição, valor etc. quando o analisador ficou inseguro, e quais categorias do arquivo
 /// equivalem a categorias que o usuário já tem. A resposta do modelo só preenche o que ela
 /// aponta dentro da planilha; qualquer falha devolve o plano como estava.
 /// </summary>
 public sealed class AiPlanoRefiner : IAiPlanoRefiner
 {
-    private const string Modelo = "gemini-2.5-flash";
     private const decimal ConfiancaMinima = 0.7m;
 
-    private readonly HttpClient _http;
-    private readonly IConfiguration _configuration;
+    private readonly IServiceProvider _services;
+    private readonly IEditionService _edition;
     private readonly ILogger<AiPlanoRefiner> _logger;
 
-    public AiPlanoRefiner(HttpClient http, IConfiguration configuration, ILogger<AiPlanoRefiner> logger)
+    public AiPlanoRefiner(IServiceProvider services, IEditionService edition, ILogger<AiPlanoRefiner> logger)
     {
-        _http = http;
-        _configuration = configuration;
+        _services = services;
+        _edition = edition;
         _logger = logger;
     }
 
-    public bool Disponivel => !string.IsNullOrWhiteSpace(_configuration["Gemini:ApiKey"]);
+    public bool Disponivel => _edition.AiEnabled;
 
     public bool DeveRefinar(PlanoImportacao plano) =>
         Disponivel && !plano.RefinadoPorIa && plano.Confianca < ConfiancaMinima;
@@ -111,30 +111,15 @@ public sealed class AiPlanoRefiner : IAiPlanoRefiner
     /// <summary>Texto JSON da resposta do modelo, ou null quando a chamada falha.</summary>
     private async Task<string?> PerguntarAsync(string prompt, CancellationToken ct)
     {
-        var apiKey = _configuration["Gemini:ApiKey"];
-        if (string.IsNullOrWhiteSpace(apiKey)) return null;
-        var baseUrl = (_configuration["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com").TrimEnd('/');
-        var corpo = new
-        {
-            contents = new[] { new { role = "user", parts = new[] { new { text = prompt } } } },
-            generationConfig = new { temperature = 0.0, responseMimeType = "application/json" }
-        };
         try
         {
-            using var resp = await _http.PostAsync($"{baseUrl}/v1beta/models/{Modelo}:generateContent?key={apiKey}",
-                new StringContent(JsonSerializer.Serialize(corpo), Encoding.UTF8, "application/json"), ct);
-            var texto = await resp.Content.ReadAsStringAsync(ct);
-            if (!resp.IsSuccessStatusCode)
-            {
-                _logger.LogWarning("[MIGRACAO IA] Gemini {Status}", (int)resp.StatusCode);
-                return null;
-            }
-            using var doc = JsonDocument.Parse(texto);
-            var resposta = doc.RootElement.GetProperty("candidates")[0].GetProperty("content").GetProperty("parts")[0].GetProperty("text").GetString();
+            var (ia, modelo) = AiProvedores.Escolher(_services, null);
+            var resposta = (await ia.ResponderAsync(prompt, modelo, 0.0, 8192, json: true)).Texto;
             return resposta?.Trim().Trim('`').Replace("json\n", "", StringComparison.OrdinalIgnoreCase).Trim();
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or IndexOutOfRangeException)
+        catch (Exception ex)
         {
+            // Sem chave ou servidor, ou uma resposta fora do formato: o plano fica como estava.
             _logger.LogWarning("[MIGRACAO IA] chamada falhou: {Erro}", ex.Message);
             return null;
         }

@@ -5,7 +5,7 @@ namespace NorsaRo.API.Services.Migracao;
 /// <summary>Segunda opinião de um modelo de IA sobre o plano de importação.</summary>
 public interface IAiPlanoRefiner
 {
-    /// <summary>Há modelo configurado para ser chamado.</summary>
+    /// <summary>A edição tem a IA ligada (o modelo é o do modo de IA, ver AiProvedores).</summary>
     bool Disponivel { get; }
     /// <summary>O plano heurístico saiu com confiança baixa e vale pedir ajuda.</summary>
     bool DeveRefinar(PlanoImportacao plano);

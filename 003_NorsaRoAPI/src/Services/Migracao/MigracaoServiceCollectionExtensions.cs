@@ -14,9 +14,8 @@ public static class MigracaoServiceCollectionExtensions
         services.AddSingleton<ISpreadsheetReader, SpreadsheetReader>();
         services.AddSingleton<IQifParser, QifParser>();
         services.AddSingleton<IPlanoImportacaoAnalyzer, PlanoImportacaoAnalyzer>();
-        // Typed client: the refiner gets its HttpClient from the factory, so it is created per
-        // resolution rather than living as a singleton.
-        services.AddHttpClient<IAiPlanoRefiner, AiPlanoRefiner>();
+        // The refiner asks the AI provider of the request's scope (AiProvedores).
+        services.AddScoped<IAiPlanoRefiner, AiPlanoRefiner>();
         services.AddScoped<IImportProfileRegistry, ImportProfileRegistry>();
         services.AddScoped<IUserIdAllocator, UserIdAllocator>();
         services.AddScoped<ICategoriaResolver, CategoriaResolver>();
