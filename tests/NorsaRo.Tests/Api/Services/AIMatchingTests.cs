@@ -1,8 +1,4 @@
-using System.Net;
-using System.Text;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using NorsaRo.API.Data;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
@@ -10,23 +6,11 @@ using NorsaRo.API.Services;
 
 namespace NorsaRo.Tests.Api.Services;
 
-/// <summary>AI fallback of OFX reconciliation on the SQLite database (desktop edition).</summary>
-public class AIMatchingTests : IClassFixture<ApiFactory>
+/// <summary>AI fallback of OFX reconciliation on the SQLite database, through the edition's AI provider.</summary>
+public class AIMatchingTests : IClassFixture<IaApiFactory>
 {
-    private readonly ApiFactory _api;
-    public AIMatchingTests(ApiFactory api) => _api = api;
-
-    /// <summary>Answers every call as the model would: the first candidate matches.</summary>
-    private sealed class ModeloResponde : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent(
-                    """{"candidates":[{"content":{"parts":[{"text":"{\"match\":true,\"candidateIndex\":1,\"confidence\":90,\"reasoning\":\"mesmo valor\"}"}]}}]}""",
-                    Encoding.UTF8, "application/json")
-            });
-    }
+    private readonly IaApiFactory _api;
+    public AIMatchingTests(IaApiFactory api) => _api = api;
 
     [Fact]
     public async Task Lancamento_em_aberto_com_valor_na_faixa_vira_candidato_e_a_ia_o_escolhe()
@@ -43,15 +27,15 @@ public class AIMatchingTests : IClassFixture<ApiFactory>
         });
         await db.SaveChangesAsync();
 
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Gemini:ApiKey"] = "chave-de-teste", ["Gemini:BaseUrl"] = "http://gemini.invalid",
-        }).Build();
-        var servico = new AIMatchingService(db, config, NullLogger<AIMatchingService>.Instance, new HttpClient(new ModeloResponde()));
+        // As the model would: the first candidate matches.
+        _api.Modelo.Responde = _ => """{"match":true,"candidateIndex":1,"confidence":90,"reasoning":"mesmo valor"}""";
+        var servico = scope.ServiceProvider.GetRequiredService<IAIMatchingService>();
 
         var ofx = new OfxTransactionDTO { Date = new DateTime(2026, 12, 5), Amount = -160m, Description = "SUPERMERCADO BOM PRECO" };
         var match = await servico.TryAIMatchAsync(ofx, uid, conta);
 
+        Assert.Contains("Description: SUPERMERCADO BOM PRECO", _api.Modelo.Ultimo.Prompt);
+        Assert.Contains("[1] ID=7001", _api.Modelo.Ultimo.Prompt);
         Assert.NotNull(match);
         Assert.Equal(7001m, match!.MovimentacaoId);
     }
