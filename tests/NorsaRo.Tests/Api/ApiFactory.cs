@@ -50,8 +50,10 @@ public class ApiFactory : WebApplicationFactory<Program>
         {
             var db = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
             db.Database.EnsureCreated();
-            // Reference data the product ships in its seed database: one bank for the accounts.
-            db.Bancos.Add(new NorsaRo.API.Models.Banco { BancoId = BancoId, BancoNome = "Banco de Teste", BancoStatus = true });
+            // Reference data the product ships in its seed database: one bank for the accounts (the
+            // Desktop edition's database, in the data folder, is shared by the run's Desktop factories).
+            if (db.Bancos.Find(BancoId) == null)
+                db.Bancos.Add(new NorsaRo.API.Models.Banco { BancoId = BancoId, BancoNome = "Banco de Teste", BancoStatus = true });
             db.SaveChanges();
         }
         return host;
