@@ -100,6 +100,8 @@ public class Program
             // the framework's built-in decimal binder. This lets views send either
             // "15,42" or "15.42" and have both parsed as invariant decimals.
             options.ModelBinderProviders.Insert(0, new FlexibleDecimalModelBinderProvider());
+            // As in the API: a non-nullable string parameter (tipoForca, tipo) is not implicitly required.
+            options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
         })
         .ConfigureApplicationPartManager(manager =>
         {

@@ -6,3 +6,10 @@ document.addEventListener('DOMContentLoaded', function () {
         });
     }
 });
+
+// Escreve num elemento .money-value (pelo id) o valor já formatado pela tela, ex.:
+// updateMoneyValue('kSaldo', '+R$ 1.200') no Calendário V2.
+window.updateMoneyValue = function (id, texto) {
+    var el = document.getElementById(id);
+    if (el) el.textContent = texto;
+};

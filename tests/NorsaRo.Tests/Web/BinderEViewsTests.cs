@@ -68,8 +68,8 @@ public class UiV2ViewLocationExpanderTests
         => Assert.Equal(new[] { "/Views/{1}/V2/{0}.cshtml", "/Views/Shared/V2/{0}.cshtml", "/Views/{1}/{0}.cshtml" }, Locais(false, "v2"));
 
     [Fact]
-    public void Sem_cookie_na_nuvem_fica_a_view_classica()
-        => Assert.Equal(new[] { "/Views/{1}/{0}.cshtml" }, Locais(false, null));
+    public void Sem_cookie_na_nuvem_fica_a_view_classica_e_a_V2_so_na_falta_dela()
+        => Assert.Equal(new[] { "/Views/{1}/{0}.cshtml", "/Views/{1}/V2/{0}.cshtml", "/Views/Shared/V2/{0}.cshtml" }, Locais(false, null));
 
     [Fact]
     public void Edicao_local_usa_sempre_V2()

@@ -281,21 +281,20 @@ public partial class MovimentacoesController : Controller
             
             if (response.IsSuccessStatusCode)
             {
-                // Callers read the "ok" field, while DeleteFixedTransfer answers with "success".
-                // Keep each shape as the pages expect it.
-                return Json(new { ok = true, message = "Transferência fixa criada com sucesso!" });
+                // Both FixedTransfers views read the "success" field, as DeleteFixedTransfer answers.
+                return Json(new { success = true, message = "Transferência fixa criada com sucesso!" });
             }
             else
             {
                 var errorBody = await response.Content.ReadAsStringAsync();
                 _logger.LogError("[WEB] CreateFixedTransfer API error: {Status} - {Body}", response.StatusCode, errorBody);
-                return Json(new { ok = false, message = "Erro ao criar transferência fixa." });
+                return Json(new { success = false, message = "Erro ao criar transferência fixa." });
             }
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "[WEB] CreateFixedTransfer exception");
-            return Json(new { ok = false, message = "Erro ao processar requisição." });
+            return Json(new { success = false, message = "Erro ao processar requisição." });
         }
     }
 

@@ -40,12 +40,10 @@ public class UiV2ViewLocationExpander : IViewLocationExpander
         IEnumerable<string> viewLocations)
     {
         // The V2 locations come before the defaults, so a V2 view wins and a missing one falls
-        // back to the normal view.
-        if (context.Values.TryGetValue("uimode", out var mode) && mode == V2)
-        {
-            yield return "/Views/{1}/V2/{0}.cshtml";
-            yield return "/Views/Shared/V2/{0}.cshtml";
-        }
-        foreach (var loc in viewLocations) yield return loc;
+        // back to the normal view; in classic mode they come after, so areas with only V2 views
+        // (Metas, Investimentos, IRPF...) still render.
+        var v2 = context.Values.TryGetValue("uimode", out var mode) && mode == V2;
+        var locais = new[] { "/Views/{1}/V2/{0}.cshtml", "/Views/Shared/V2/{0}.cshtml" };
+        return v2 ? locais.Concat(viewLocations) : viewLocations.Concat(locais);
     }
 }
