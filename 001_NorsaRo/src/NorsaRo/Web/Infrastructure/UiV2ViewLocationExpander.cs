@@ -6,7 +6,8 @@ namespace NorsaRo.Web.Infrastructure;
 /// <summary>
 /// Locates Views/{Controller}/V2/{View}.cshtml when the v2 UI is active
 /// (local edition OR cookie mz_ui=v2). Falls back to Views/Shared/V2/{View}.cshtml,
-/// then to the default view locations.
+/// then to the default view locations. In classic mode the default locations come first and the V2 ones
+/// after them.
 /// </summary>
 public class UiV2ViewLocationExpander : IViewLocationExpander
 {
