@@ -6,7 +6,8 @@ namespace NorsaRo.Web.Infrastructure;
 /// <summary>
 /// Locates Views/{Controller}/V2/{View}.cshtml when the v2 UI is active
 /// (local edition OR cookie mz_ui=v2). Falls back to Views/Shared/V2/{View}.cshtml,
-/// then to the default view locations.
+/// then to the default view locations. In classic mode the default locations come first and the V2 ones
+/// after them.
 /// </summary>
 public class UiV2ViewLocationExpander : IViewLocationExpander
 {
@@ -40,12 +41,10 @@ public class UiV2ViewLocationExpander : IViewLocationExpander
         IEnumerable<string> viewLocations)
     {
         // The V2 locations come before the defaults, so a V2 view wins and a missing one falls
-        // back to the normal view.
-        if (context.Values.TryGetValue("uimode", out var mode) && mode == V2)
-        {
-            yield return "/Views/{1}/V2/{0}.cshtml";
-            yield return "/Views/Shared/V2/{0}.cshtml";
-        }
-        foreach (var loc in viewLocations) yield return loc;
+        // back to the normal view; in classic mode they come after, so areas with only V2 views
+        // (Metas, Investimentos, IRPF...) still render.
+        var v2 = context.Values.TryGetValue("uimode", out var mode) && mode == V2;
+        var locais = new[] { "/Views/{1}/V2/{0}.cshtml", "/Views/Shared/V2/{0}.cshtml" };
+        return v2 ? locais.Concat(viewLocations) : viewLocations.Concat(locais);
     }
 }
