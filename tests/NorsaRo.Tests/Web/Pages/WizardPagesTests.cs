@@ -41,4 +41,19 @@ public class WizardPagesTests
 
         Assert.Contains(conta, await TextoAsync(c, "/Contas"));
     }
+
+    [Fact]
+    public async Task Nome_recusado_pela_API_volta_ao_assistente_com_a_mensagem()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var r = await c.PostAsJsonAsync("/Wizard/Finish", new
+        {
+            nome = "Eu", sobrenome = "", dataNascimento = "1990-01-01",
+            selectedBankIds = Array.Empty<short>(), selectedCategoryBaseIds = Array.Empty<short>(),
+            availableCategoriesBase = Array.Empty<object>(),
+        });
+        var resposta = await r.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.False(resposta.GetProperty("success").GetBoolean());
+        Assert.Contains("entre 3 e 100", resposta.GetProperty("message").GetString());
+    }
 }

@@ -153,6 +153,9 @@ namespace NorsaRo.Web.Controllers
                     if (doc.RootElement.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.String)
                         return v.GetString();
                 }
+                // A validation answer (400 of [ApiController]) carries its messages under "errors".
+                if (doc.RootElement.TryGetProperty("errors", out var erros) && erros.ValueKind == JsonValueKind.Object)
+                    return string.Join(" ", erros.EnumerateObject().SelectMany(e => e.Value.EnumerateArray()).Select(m => m.GetString()));
             }
             catch { }
             return null;
@@ -211,9 +214,11 @@ namespace NorsaRo.Web.Controllers
                     UsuarioPrimeiroAcesso = false,
                     IsAccountConfigured = false
                 };
-                // The response status is not checked, so a rejected profile update still lets
-                // accounts and categories be created. The first access always ends here.
-                await client.PutAsJsonAsync($"api/Usuarios/{usuarioId}", updateDto);
+                // A rejected profile (e.g. a name under 3 letters) keeps the first access open:
+                // the API's message goes back to the Wizard.
+                var respPerfil = await client.PutAsJsonAsync($"api/Usuarios/{usuarioId}", updateDto);
+                if (!respPerfil.IsSuccessStatusCode)
+                    return Json(new { success = false, message = ExtrairMensagem(await respPerfil.Content.ReadAsStringAsync()) ?? $"HTTP {(int)respPerfil.StatusCode}" });
 
                 // 2. Create Accounts
                 var existingAccountsResponse = await client.GetAsync("api/Contas?activeOnly=true");
