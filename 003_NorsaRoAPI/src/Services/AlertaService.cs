@@ -208,7 +208,7 @@ namespace NorsaRo.API.Services
             var ate = hoje.AddDays(Math.Max(0, config.AlertaVencimentoDiasAntecedencia) + 1);
             var contas = await _context.Movimentacaos.AsNoTracking()
                 .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa
-                         && m.MovimentacaoValor < 0 && m.MovimentacaoConciliada != true
+                         && m.MovimentacaoValor < 0 && m.MovimentacaoConciliada != true && m.MovimentacaoPosicao != "C"
                          && m.MovimentacaoData >= hoje && m.MovimentacaoData < ate)
                 .Select(m => new { m.MovimentacaoId, m.MovimentacaoDesc, m.MovimentacaoValor, m.MovimentacaoData })
                 .ToListAsync();

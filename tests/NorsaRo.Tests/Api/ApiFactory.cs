@@ -41,6 +41,8 @@ public class ApiFactory : WebApplicationFactory<Program>
     {
         builder.UseEnvironment("Development");
         builder.UseSetting("ConnectionStrings:SqliteConnection", $"Data Source={DbPath}");
+        // Sign-ups post an admin notice; tests that check it answer it in-process (ApiComServidoresExternos).
+        builder.UseSetting("Discord:WebhookUrl", "");
     }
 
     protected override Microsoft.Extensions.Hosting.IHost CreateHost(Microsoft.Extensions.Hosting.IHostBuilder builder)

@@ -32,6 +32,7 @@ public class ApiComServidoresExternos : ApiFactory
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         base.ConfigureWebHost(builder);
+        builder.UseSetting("Discord:WebhookUrl", "http://127.0.0.1:5303/api/webhooks/norsaro/local");
         builder.UseSetting("OneSignal:AppId", "app-teste");
         builder.UseSetting("OneSignal:ApiKey", "chave-teste");
         builder.UseSetting("Minio:AccessKey", "S3RVER");

@@ -1,0 +1,31 @@
+using System.Net.Http.Json;
+
+namespace NorsaRo.Tests.Api;
+
+public class AlertasApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public AlertasApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Vencimento_avisa_a_conta_pendente_e_nao_a_ja_paga()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var cat = await ApiData.CriarCategoriaAsync(c, "Casa");
+        var amanha = DateTime.Today.AddDays(1);
+        await ApiData.LancarAsync(c, conta, cat, -80m, amanha, "Luz");
+        (await c.PostAsJsonAsync("/api/Movimentacoes", new
+        {
+            MovimentacaoData = amanha, MovimentacaoDesc = "Agua", MovimentacaoValor = -50m, ContaId = conta, CategoriaId = cat,
+            MovimentacaoPosicao = "C", MovimentacaoParcTot = (short)1, MovimentacaoParcatual = (short)1
+        })).EnsureSuccessStatusCode();
+        (await c.PostAsJsonAsync("/api/Alertas/configuracao", new { AlertaVencimentoAtivo = true, AlertaVencimentoDiasAntecedencia = 3 })).EnsureSuccessStatusCode();
+
+        (await c.PostAsync("/api/Alertas/verificar", null)).EnsureSuccessStatusCode();
+        var alertas = await c.GetStringAsync("/api/Alertas");
+
+        Assert.Contains("Luz", alertas);
+        Assert.DoesNotContain("Agua", alertas);
+    }
+}
