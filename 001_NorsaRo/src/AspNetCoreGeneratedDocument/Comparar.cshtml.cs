@@ -513,9 +513,9 @@ using NorsaRo.API.Data;
                         <div class=""fw-bold"">${res.nome}</div>
                         <div class=""small text-muted"">Aliquota IR: ${res.aliquotaMedia.toFixed(1)}%</div>
                     </td>
-                    <td class=""text-success"">R$ ${rendBruto.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
-                    <td class=""text-danger"">R$ ${impostos.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
-                    <td class=""fw-800 text-primary"">R$ ${res.valorFinalLiquido.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
+                    <td class=""text-success"">R$ ${rendBruto.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
+                    <td class=""text-danger"">R$ ${impostos.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
+                    <td class=""fw-800 text-primary"">R$ ${res.valorFinalLiquido.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
                     <td class=""pe-4"">
                         ${res.isVencedor ? '<span class=""badge bg-success"">Vencedor! 🏆</span>' : ''}
                     </td>

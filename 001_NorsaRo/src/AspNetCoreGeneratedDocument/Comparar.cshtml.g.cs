@@ -398,9 +398,9 @@ var produtos = ViewBag.Produtos as List<NorsaRo.Web.Models.DTOs.InvestmentProduc
                         <div class=""fw-bold"">${res.nome}</div>
                         <div class=""small text-muted"">Aliquota IR: ${res.aliquotaMedia.toFixed(1)}%</div>
                     </td>
-                    <td class=""text-success money-value"">R$ ${rendBruto.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
-                    <td class=""text-danger money-value"">R$ ${impostos.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
-                    <td class=""fw-800 text-primary money-value"">R$ ${res.valorFinalLiquido.toLocaleString('pt-BR', {minimumFractionDigits: 2})}</td>
+                    <td class=""text-success money-value"">R$ ${rendBruto.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
+                    <td class=""text-danger money-value"">R$ ${impostos.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
+                    <td class=""fw-800 text-primary money-value"">R$ ${res.valorFinalLiquido.toLocaleString('pt-BR', {minimumFractionDigits: 2, maximumFractionDigits: 2})}</td>
                     <td class=""pe-4"">
                         ${res.isVencedor ? '<span class=""badge bg-success"">Vencedor! 🏆</span>' : ''}
                     </td>
