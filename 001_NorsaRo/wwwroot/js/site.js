@@ -13,3 +13,8 @@ window.updateMoneyValue = function (id, texto) {
     var el = document.getElementById(id);
     if (el) el.textContent = texto;
 };
+
+// Formata um número como moeda brasileira, ex.: formatBRL(45.9) → 'R$ 45,90' (confirmação do Assistente IA).
+window.formatBRL = function (valor) {
+    return Number(valor).toLocaleString('pt-BR', { style: 'currency', currency: 'BRL' });
+};

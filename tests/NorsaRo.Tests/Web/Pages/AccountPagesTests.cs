@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.RegularExpressions;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -19,9 +18,8 @@ public class AccountPagesTests
         var cadastro = await EnviarAsync(c, "/Account/Register", "/Account/Register",
             new() { ["nome"] = "Maria", ["sobrenome"] = "Teste", ["email"] = email, ["password"] = "Senha123abc" });
         Assert.Equal(HttpStatusCode.Redirect, cadastro.StatusCode);
-        var enviado = await PaginaAsync(c, cadastro.Headers.Location!.ToString());
-        Assert.Contains(email, enviado);
-        var confirmar = WebUtility.HtmlDecode(Regex.Match(enviado, "href=\"(/Account/VerifyPin[^\"]*)\"").Groups[1].Value);
+        var confirmar = cadastro.Headers.Location!.ToString();
+        Assert.Contains(email, WebUtility.UrlDecode(confirmar));
 
         // O PIN confirma o e-mail e já abre a sessão.
         var pin = await EnviarAsync(c, confirmar, "/Account/VerifyPin", new() { ["email"] = email, ["pin"] = await _web.PinAsync(email) });

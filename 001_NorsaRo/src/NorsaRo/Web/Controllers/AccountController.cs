@@ -732,9 +732,9 @@ public class AccountController : Controller
             // Check response type
             var result = await response.Content.ReadFromJsonAsync<Dictionary<string, object>>();
             
-            if (result != null && result.ContainsKey("requiresPinValidation"))
+            if (result != null && result.ContainsKey("success"))
             {
-                 // Old behavior (PIN) - keep for backwards compatibility
+                 // The API's register e-mails a 6-digit PIN and answers { success: true }
                 _logger.LogInformation("Registration successful for {Email}. Redirecting to PIN verification.", email);
                 return RedirectToAction("VerifyPin", new { email = email });
             }

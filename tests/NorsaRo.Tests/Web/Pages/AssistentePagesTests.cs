@@ -1,0 +1,49 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using static NorsaRo.Tests.Web.Pages.PaginasDados;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+/// <summary>
+/// O que o usuário vê na confirmação do Assistente IA, no seletor de ano do Informe IRPF e depois do cadastro.
+/// </summary>
+[Collection(WebAppCollection.Name)]
+public class AssistentePagesTests
+{
+    private readonly WebAppFixture _web;
+    public AssistentePagesTests(WebAppFixture web) => _web = web;
+
+    [Fact]
+    public async Task Assistente_chama_formatBRL_que_o_script_do_site_define()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var html = await PaginaAsync(c, "/AiAssistant");
+        Assert.Contains("${formatBRL(parseData.valor)}", html);
+        Assert.Contains("window.formatBRL = function", await c.GetStringAsync("/js/site.js"));
+        Assert.Contains("src=\"/js/site.js", html);   // chamado no envio, depois de a página carregar
+    }
+
+    [Fact]
+    public async Task IRPF_o_ano_escolhido_no_seletor_abre_o_informe_desse_ano()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var ano = DateTime.Today.Year - 2;
+        var link = WebUtility.HtmlDecode(Regex.Match(await PaginaAsync(c, "/Investimentos/IRPF"),
+            $"class=\"dropdown-item\" href=\"([^\"]*IRPF[^\"]*)\">{ano}<").Groups[1].Value);
+        Assert.Contains($"Informe de Rendimentos {ano}", await TextoAsync(c, link));
+    }
+
+    [Fact]
+    public async Task Cadastro_abre_a_pagina_do_codigo_de_6_digitos_que_o_email_traz()
+    {
+        var email = $"pin{Guid.NewGuid():N}@teste.com.br";
+        var c = _web.NovoNavegador();
+        var r = await EnviarAsync(c, "/Account/Register", "/Account/Register",
+            new() { ["nome"] = "Ana", ["sobrenome"] = "Teste", ["email"] = email, ["password"] = "Senha123abc" });
+        var pagina = await TextoAsync(c, r.Headers.Location!.ToString());
+        Assert.Contains("Enviamos um código de 6 dígitos", pagina);
+        Assert.DoesNotContain("link de confirmação", pagina);
+        Assert.Matches("^[0-9]{6}$", await _web.PinAsync(email));
+    }
+}
