@@ -18,12 +18,15 @@ public class EditionServiceTests : IClassFixture<ApiFactory>
         Assert.True(nuvem.BillingEnabled && nuvem.SharingEnabled && nuvem.OpenFinanceEnabled);
         Assert.Empty(nuvem.RemovedControllers);
 
+        // The data folder is process-wide: the Desktop factories' folder is given back afterwards.
+        var antes = Environment.GetEnvironmentVariable(DesktopEnvironment.DataDirOverrideVar);
         Environment.SetEnvironmentVariable(DesktopEnvironment.DataDirOverrideVar, Path.Combine(ApiFactory.DataDir, "desktop"));
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local", ["Ai:Mode"] = "LocalModel" })
             .Build();
         var local = new ServiceCollection().AddLogging().AddDesktopEdition(config).BuildServiceProvider()
             .GetRequiredService<IEditionService>();
+        Environment.SetEnvironmentVariable(DesktopEnvironment.DataDirOverrideVar, antes);
 
         Assert.True(local.IsLocal);
         Assert.False(local.BillingEnabled || local.SharingEnabled || local.CloudNotificationsEnabled);
