@@ -125,16 +125,9 @@ public partial class PluggyController : ControllerBase
                 .FirstOrDefaultAsync() ?? "Banco";
 
             // Checar acesso Pluggy (trial vs premium)
-            var (hasAccess, accessType, _, _) = await CheckPluggyAccessAsync(usuarioId);
-            var limits = await GetPluggyLimitsAsync();
             // Premium requires an active BillUsuario, an active Bill, and an expiration that is
             // either absent or still in the future; a null ExpirationDate counts as no expiry.
-            var isPremium = await _context.BillUsuarios
-                .Include(bu => bu.Bill)
-                .AnyAsync(bu => bu.UsuarioId == usuarioId
-                    && bu.BillUsuarioStatus
-                    && bu.Bill.BillStatus
-                    && (bu.ExpirationDate == null || bu.ExpirationDate > DateTime.UtcNow));
+            var (accessType, limits, isPremium) = await PlanoETetosAsync(usuarioId);
 
             // The internal call decides creation against the trial/premium access type and the
             // limits; on failure, error is non-null and contaCriada is null, which the

@@ -227,16 +227,7 @@ namespace NorsaRo.API.Controllers
                         {
                             // The plan is read again here instead of reusing the earlier value,
                             // because the earlier read only runs for first-time connections.
-                            var (_, planoAtual, _, _) = await CheckPluggyAccessAsync(usuarioId);
-                            var limits = await GetPluggyLimitsAsync();
-                            // An active bill needs both the link and the bill enabled, and an
-                            // expiration that is either absent or still in the future (UTC).
-                            var hasActiveBill = await _context.BillUsuarios
-                                .Include(bu => bu.Bill)
-                                .AnyAsync(bu => bu.UsuarioId == usuarioId
-                                    && bu.BillUsuarioStatus
-                                    && bu.Bill.BillStatus
-                                    && (bu.ExpirationDate == null || bu.ExpirationDate > DateTime.UtcNow));
+                            var (planoAtual, limits, hasActiveBill) = await PlanoETetosAsync(usuarioId);
 
                             foreach (var mapping in candidatos)
                             {

@@ -24,14 +24,7 @@ public partial class PluggyController : ControllerBase
                 .Where(m => m.UsuarioId == usuarioId && m.ContaId == null)
                 .ToListAsync();
 
-            var (_, planoAtual, _, _) = await CheckPluggyAccessAsync(usuarioId);
-            var limits = await GetPluggyLimitsAsync();
-            var hasActiveBill = await _context.BillUsuarios
-                .Include(bu => bu.Bill)
-                .AnyAsync(bu => bu.UsuarioId == usuarioId
-                    && bu.BillUsuarioStatus
-                    && bu.Bill.BillStatus
-                    && (bu.ExpirationDate == null || bu.ExpirationDate > DateTime.UtcNow));
+            var (planoAtual, limits, hasActiveBill) = await PlanoETetosAsync(usuarioId);
 
             int transactionsImported = 0;
             var autoCreatedAccounts = new List<PluggyAutoCreatedAccountDTO>();

@@ -4,6 +4,21 @@ namespace NorsaRo.API.Controllers;
 
 public partial class PluggyController
 {
+    // O que auto-create-account pesa para dar vaga a uma conta: o plano (trial/premium), os tetos e
+    // se há assinatura ativa (vínculo e Bill ativos, expiração ausente ou ainda futura, em UTC).
+    private async Task<(string Plano, PluggyLimitsConfig Limits, bool AssinaturaAtiva)> PlanoETetosAsync(short usuarioId)
+    {
+        var (_, plano, _, _) = await CheckPluggyAccessAsync(usuarioId);
+        var limits = await GetPluggyLimitsAsync();
+        var assinaturaAtiva = await _context.BillUsuarios
+            .Include(bu => bu.Bill)
+            .AnyAsync(bu => bu.UsuarioId == usuarioId
+                && bu.BillUsuarioStatus
+                && bu.Bill.BillStatus
+                && (bu.ExpirationDate == null || bu.ExpirationDate > DateTime.UtcNow));
+        return (plano, limits, assinaturaAtiva);
+    }
+
     // Lê os limites do Open Finance da tabela Parametros, com as mesmas chaves que
     // SaveAdminLimits grava; chave ausente ou não numérica vale 0 (sem teto de parâmetro).
     private async Task<PluggyLimitsConfig> GetPluggyLimitsAsync()
