@@ -197,12 +197,12 @@ namespace NorsaRo.API.Services
 
         public async Task<List<AccountBalanceDetail>> GetAccountBalancesAsync(short userId)
         {
-            var hoje = DateTimeHelper.Now;
+            var hoje = DateTimeHelper.Today;
             var contas = await _context.Conta.AsNoTracking()
                 .Where(c => c.UsuarioId == userId && !c.IsDeleted)
                 .Select(c => new { c.ContaId, c.ContaDes, c.ContaTipo, c.ContaSaldoInicial, Banco = c.Banco != null ? c.Banco.BancoNome : null })
                 .ToListAsync();
-            var somas = await Movs(userId).Where(m => m.ContaId != null && m.MovimentacaoData <= hoje)
+            var somas = await Movs(userId).Where(m => m.ContaId != null && m.MovimentacaoData <= hoje && (m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M"))
                 .GroupBy(m => m.ContaId)
                 .Select(g => new { ContaId = g.Key, Total = g.Sum(m => m.MovimentacaoValor) })
                 .ToListAsync();

@@ -257,7 +257,7 @@ namespace NorsaRo.API.Services
             var config = await ObterConfiguracaoAsync(usuarioId);
             if (!config.AlertaSaldoBaixoAtivo) return 0;
 
-            var hoje = DateTimeHelper.Now;
+            var hoje = DateTimeHelper.Today;
             var contas = await _context.Conta.AsNoTracking()
                 .Where(c => c.UsuarioId == usuarioId && !c.IsDeleted && c.ContaTipo == "C")
                 .Select(c => new
@@ -265,7 +265,7 @@ namespace NorsaRo.API.Services
                     c.ContaId,
                     c.ContaDes,
                     Saldo = c.ContaSaldoInicial + (_context.Movimentacaos
-                        .Where(m => m.UsuarioId == usuarioId && m.ContaId == c.ContaId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.MovimentacaoData <= hoje)
+                        .Where(m => m.UsuarioId == usuarioId && m.ContaId == c.ContaId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.MovimentacaoData <= hoje && (m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M"))
                         .Sum(m => (decimal?)m.MovimentacaoValor) ?? 0),
                 })
                 .ToListAsync();

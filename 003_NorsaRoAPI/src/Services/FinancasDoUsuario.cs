@@ -15,13 +15,13 @@ internal static class FinancasDoUsuario
 
     public static async Task<List<(short ContaId, string Nome, string Tipo, decimal Saldo)>> ContasAsync(AlvaVanContext context, short usuarioId)
     {
-        var hoje = DateTimeHelper.Now;
+        var hoje = DateTimeHelper.Today;
         var contas = await context.Conta.AsNoTracking()
             .Where(c => c.UsuarioId == usuarioId && !c.IsDeleted)
             .Select(c => new { c.ContaId, c.ContaDes, c.ContaTipo, c.ContaSaldoInicial })
             .ToListAsync();
         var somas = await context.Movimentacaos.AsNoTracking()
-            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId != null && m.MovimentacaoData <= hoje)
+            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId != null && m.MovimentacaoData <= hoje && (m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M"))
             .GroupBy(m => m.ContaId)
             .Select(g => new { ContaId = g.Key, Total = g.Sum(m => m.MovimentacaoValor) })
             .ToListAsync();

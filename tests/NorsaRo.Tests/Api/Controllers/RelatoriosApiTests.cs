@@ -29,7 +29,7 @@ public class RelatoriosApiTests : IClassFixture<ApiFactory>
         Assert.Equal(1000m, dash.GetProperty("entradasMes").GetDecimal());
         Assert.Equal(200m, dash.GetProperty("saidasMes").GetDecimal());
         Assert.Equal(800m, dash.GetProperty("resultadoMes").GetDecimal());
-        Assert.Equal(800m, dash.GetProperty("saldoTotalAtual").GetDecimal());
+        Assert.Equal(0m, dash.GetProperty("saldoTotalAtual").GetDecimal()); // em aberto: fora do saldo, como em saldo-atual
         Assert.Equal("Mercado", dash.GetProperty("top5Categorias")[0].GetProperty("categoriaNome").GetString());
     }
 

@@ -1,0 +1,47 @@
+using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services;
+
+namespace NorsaRo.Tests.Api;
+
+public class SaldoContasApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public SaldoContasApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Saldo_da_conta_e_o_mesmo_em_todos_os_lugares_so_realizados_ate_hoje()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var usuario = _api.UltimoUsuarioId;
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var hoje = DateTime.Today;
+        async Task Lancar(decimal valor, DateTime data, string posicao, decimal? template = null) =>
+            await (await c.PostAsJsonAsync("/api/Movimentacoes", new
+            {
+                MovimentacaoData = data, MovimentacaoDesc = "x", MovimentacaoValor = valor, ContaId = conta, MovimentacaoPosicao = posicao,
+                MovimentacaoOrigemTemplateId = template, MovimentacaoParcTot = (short)1, MovimentacaoParcatual = (short)1
+            })).ReadJsonAsync();
+        await Lancar(1000m, hoje.AddDays(-1), "C");
+        await Lancar(-300m, hoje.AddDays(5), "C");
+        // Despesa fixa: o modelo e o mês de hoje ainda pendente ficam fora do saldo.
+        var modelo = (await ApiData.LancarAsync(c, conta, null, -35m, hoje, "Aluguel", fixa: true)).GetProperty("movimentacaoId").GetDecimal();
+        await Lancar(-35m, hoje, "A", modelo);
+
+        Assert.Equal(1000m, (await (await c.GetAsync($"/api/Contas/{conta}/saldo-atual")).ReadJsonAsync()).GetDecimal());
+        Assert.Equal(1000m, (await (await c.GetAsync($"/api/Dashboard/Summary?ano={hoje.Year}&mes={hoje.Month}")).ReadJsonAsync()).GetProperty("saldoAtual").GetDecimal());
+        Assert.Equal(1000m, (await (await c.GetAsync($"/api/Relatorios/Dashboard?ano={hoje.Year}&mes={hoje.Month}")).ReadJsonAsync()).GetProperty("saldoTotalAtual").GetDecimal());
+        using (var scope = _api.Services.CreateScope())
+        {
+            var assistente = scope.ServiceProvider.GetRequiredService<IAiAssistantService>();
+            Assert.Equal(1000m, Assert.Single(await assistente.GetAccountBalancesAsync(usuario)).Balance);
+            Assert.Equal(1000m, (await assistente.BuildUserContextAsync(usuario)).TotalBalance);
+        }
+        // Saldo baixo: nenhum aviso abaixo de 999,99; um aviso abaixo de 1000,01.
+        foreach (var (limite, avisos) in new[] { (999.99m, "0 alerta"), (1000.01m, "1 alerta") })
+        {
+            (await c.PostAsJsonAsync("/api/Alertas/configuracao", new { AlertaSaldoBaixoAtivo = true, AlertaSaldoBaixoValor = limite })).EnsureSuccessStatusCode();
+            Assert.StartsWith(avisos, (await (await c.PostAsync("/api/Alertas/verificar/saldo", null)).ReadJsonAsync()).GetProperty("message").GetString());
+        }
+    }
+}
