@@ -40,4 +40,12 @@ public class AdminPagesTests
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
         Assert.Contains(nome, await PaginaAsync(admin, "/Bancos"));
     }
+
+    [Fact]
+    public async Task Configuracoes_so_levam_o_admin_a_categorizacao_inteligente()
+    {
+        // As regras e estatísticas que a página lê são só do admin na API.
+        Assert.DoesNotContain("/SmartCategorization", await PaginaAsync(await _web.UsuarioAsync(), "/Settings"));
+        Assert.Contains("href=\"/SmartCategorization\"", await PaginaAsync(await _web.AdminAsync(), "/Settings"));
+    }
 }
