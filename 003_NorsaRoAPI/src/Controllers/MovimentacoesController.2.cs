@@ -378,16 +378,17 @@ namespace NorsaRo.API.Controllers
                 return NotFound($"Movimentação {id} não encontrada");
             }
 
-            // The group key is the mother entry: the origin when the entry points to one,
-            // otherwise the entry itself.
-            var grupoId = baseMovimentacao.MovimentacaoOrigemId > 0 ? baseMovimentacao.MovimentacaoOrigemId : baseMovimentacao.MovimentacaoId;
+            // The group key is the mother entry: the origin when the entry points to one, else the
+            // fixed-expense template of a month launched from it, otherwise the entry itself.
+            var grupoId = baseMovimentacao.MovimentacaoOrigemId > 0 ? baseMovimentacao.MovimentacaoOrigemId
+                : baseMovimentacao.MovimentacaoOrigemTemplateId > 0 ? baseMovimentacao.MovimentacaoOrigemTemplateId.Value : baseMovimentacao.MovimentacaoId;
 
             // Related entries must share the owner, the account and the group of the base entry.
             // The base entry itself is included.
             var relatedMovimentacoes = await _context.Movimentacaos
                 .AsNoTracking()
                 .Where(m => m.UsuarioId == baseMovimentacao.UsuarioId && m.ContaId == baseMovimentacao.ContaId
-                            && (m.MovimentacaoId == grupoId || m.MovimentacaoOrigemId == grupoId) && !m.IsDeleted)
+                            && (m.MovimentacaoId == grupoId || m.MovimentacaoOrigemId == grupoId || m.MovimentacaoOrigemTemplateId == grupoId) && !m.IsDeleted)
                 .Select(m => new
                 {
                     m.MovimentacaoId,

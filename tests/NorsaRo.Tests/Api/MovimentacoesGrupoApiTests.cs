@@ -10,7 +10,7 @@ public class MovimentacoesGrupoApiTests : IClassFixture<ApiFactory>
     public MovimentacoesGrupoApiTests(ApiFactory api) => _api = api;
 
     [Fact]
-    public async Task Related_lista_as_parcelas_do_grupo_e_avulsa_nao_tem_grupo()
+    public async Task Related_lista_as_parcelas_do_grupo_o_modelo_fixo_com_seus_meses_e_avulsa_nao_tem_grupo()
     {
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
@@ -28,6 +28,18 @@ public class MovimentacoesGrupoApiTests : IClassFixture<ApiFactory>
         var grupo = await (await c.GetAsync($"/api/Movimentacoes/Related/{ids[2]}")).ReadJsonAsync();
         Assert.Equal(ids, grupo.EnumerateArray().Select(m => m.GetProperty("movimentacaoId").GetDecimal()));
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/api/Movimentacoes/Related/{avulsa}")).StatusCode);
+
+        // Meses de despesa fixa lançados como o "Lançar" da Web: ligados ao modelo por MovimentacaoOrigemTemplateId, origem 0.
+        var modelo = (await ApiData.LancarAsync(c, conta, null, -80m, hoje, "Academia", fixa: true)).GetProperty("movimentacaoId").GetDecimal();
+        var fixos = new List<decimal> { modelo };
+        for (var i = 1; i <= 2; i++)
+            fixos.Add((await (await c.PostAsJsonAsync("/api/Movimentacoes", new
+            {
+                MovimentacaoData = hoje.AddMonths(i), MovimentacaoDesc = "Academia", MovimentacaoValor = -80m, ContaId = conta,
+                MovimentacaoPosicao = "A", MovimentacaoOrigemId = 0m, MovimentacaoOrigemTemplateId = modelo
+            })).ReadJsonAsync()).GetProperty("movimentacaoId").GetDecimal());
+        var meses = await (await c.GetAsync($"/api/Movimentacoes/Related/{fixos[1]}")).ReadJsonAsync();
+        Assert.Equal(fixos, meses.EnumerateArray().Select(m => m.GetProperty("movimentacaoId").GetDecimal()));
     }
 
     [Fact]
