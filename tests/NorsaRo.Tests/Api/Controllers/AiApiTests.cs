@@ -44,11 +44,11 @@ public sealed class ModeloFalso : HttpMessageHandler
     public (Uri Url, string? Auth, JsonNode Corpo, string Prompt) Ultimo { get { lock (Pedidos) return Pedidos[^1]; } }
 
     /// <summary>Dummy keys as a try passes them, and every named HttpClient sent to this handler.</summary>
-    public void Ligar(IWebHostBuilder b)
+    public void Ligar(IWebHostBuilder b, bool tokenLocal = true)
     {
         b.UseSetting("Gemini:ApiKey", "chave-gemini-de-teste");
         b.UseSetting("OpenAI:ApiKey", "chave-openai-de-teste");
-        b.UseSetting("LocalLlm:Token", "token-local-de-teste");
+        if (tokenLocal) b.UseSetting("LocalLlm:Token", "token-local-de-teste");
         b.ConfigureTestServices(s => s.ConfigureAll<HttpClientFactoryOptions>(o => o.HttpMessageHandlerBuilderActions.Add(h => h.PrimaryHandler = this)));
     }
 }
@@ -66,7 +66,8 @@ public class IaApiFactory : ApiFactory
 public class IaDesktopApiFactory : DesktopApiFactory
 {
     public ModeloFalso Modelo { get; } = new();
-    protected override void ConfigureWebHost(IWebHostBuilder builder) { base.ConfigureWebHost(builder); Modelo.Ligar(builder); }
+    /// <summary>The local server's token comes from the Desktop settings, as in the desktop shell's API.</summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder) { base.ConfigureWebHost(builder); Modelo.Ligar(builder, tokenLocal: false); }
 }
 
 /// <summary>The AI jobs of the cloud edition, each through the provider it names.</summary>
@@ -214,6 +215,7 @@ public class AiDesktopApiTests : IClassFixture<IaDesktopApiFactory>
             Assert.Equal("Resposta do modelo.", r.GetProperty("answer").GetString());
             Assert.Equal("http://127.0.0.1:5301/chat", _api.Modelo.Ultimo.Url.ToString());
             Assert.Equal("llama3.2", (string?)_api.Modelo.Ultimo.Corpo["model"]);
+            Assert.Equal("Bearer desktop-local", _api.Modelo.Ultimo.Auth);
 
             await (await c.PutAsJsonAsync("/api/Desktop/ai-config", new { Mode = "ownKey", Provider = "OpenAI", ApiKey = "minha-chave" })).ReadJsonAsync();
             r = await (await c.PostAsJsonAsync("/api/AiAssistant/ask", new { Question = "como estou este mês?" })).ReadJsonAsync();

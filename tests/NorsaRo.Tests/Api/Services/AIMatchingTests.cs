@@ -38,5 +38,9 @@ public class AIMatchingTests : IClassFixture<IaApiFactory>
         Assert.Contains("[1] ID=7001", _api.Modelo.Ultimo.Prompt);
         Assert.NotNull(match);
         Assert.Equal(7001m, match!.MovimentacaoId);
+
+        // The model finds no candidate that fits: no match.
+        _api.Modelo.Responde = _ => """{"match":false,"reasoning":"nenhum lançamento parecido"}""";
+        Assert.Null(await servico.TryAIMatchAsync(ofx, uid, conta));
     }
 }
