@@ -73,4 +73,16 @@ public class MovimentacoesPagesTests
         Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
         Assert.Equal("C", await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.UsuarioId == u && m.MovimentacaoOrigemTemplateId == id).Select(m => m.MovimentacaoPosicao).SingleAsync()));
     }
+    [Fact]
+    public async Task Create_aberto_pelo_assistente_vem_preenchido_com_a_url()
+    {
+        var c = await _web.UsuarioAsync();
+        var mercado = await CriarCategoriaAsync(_web, c, Unico("Mercado"));
+        var html = await TextoAsync(c, $"/Movimentacoes/Create?valor=45.90&desc=mercado&categoriaId={mercado}&data=2024-05-10&parcelas=3&obs=feira&tipo=S");
+        Assert.Matches("id=\"MovimentacaoValor\"[^>]*value=\"45.90\"", html);
+        Assert.Matches("id=\"MovimentacaoDesc\" name=\"MovimentacaoDesc\" value=\"mercado\"", html);
+        Assert.Matches($"<option value=\"{mercado}\" selected=\"selected\">", html);
+        Assert.Matches("id=\"MovimentacaoParcTot\" name=\"MovimentacaoParcTot\" value=\"3\"", html);
+        Assert.Matches(">\\s*feira</textarea>", html);
+    }
 }

@@ -16,7 +16,7 @@ public partial class MovimentacoesController : Controller
 {
     // GET: MovimentacoesController/Create
     [HttpGet]
-    public async Task<IActionResult> Create(string tipoForca, string tipo, DateTime? data, short? contaId, bool fromFixedExpenses = false, bool isVirtual = false, decimal? baseId = null, string? returnUrl = null)
+    public async Task<IActionResult> Create(string tipoForca, string tipo, DateTime? data, short? contaId, bool fromFixedExpenses = false, bool isVirtual = false, decimal? baseId = null, string? returnUrl = null, decimal? valor = null, string? desc = null, short? categoriaId = null, short? subcategoriaId = null, short? parcelas = null, string? obs = null)
     {
         if (Request.Query["embed"] == "1") ViewBag.HideMenu = true;
 
@@ -30,7 +30,14 @@ public partial class MovimentacoesController : Controller
         {
             MovimentacaoData = data ?? DateTime.Now,
             ContaId = contaId ?? 0,
-            TipoMovimentacao = tipo
+            TipoMovimentacao = tipo,
+            // Fields the AI assistant's ParseExpense redirect carries; the baseId prefill below overrides them.
+            MovimentacaoValor = valor ?? 0,
+            MovimentacaoDesc = desc ?? string.Empty,
+            CategoriaId = categoriaId ?? 0,
+            SubcategoriaId = subcategoriaId,
+            MovimentacaoObs = obs,
+            MovimentacaoParcTot = parcelas ?? 1
         };
 
         // The type always ends up "E" or "S" only when it comes from tipoForca, the default here,
