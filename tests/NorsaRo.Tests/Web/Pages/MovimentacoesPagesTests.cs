@@ -78,10 +78,16 @@ public class MovimentacoesPagesTests
     {
         var c = await _web.UsuarioAsync();
         var mercado = await CriarCategoriaAsync(_web, c, Unico("Mercado"));
-        var html = await TextoAsync(c, $"/Movimentacoes/Create?valor=45.90&desc=mercado&categoriaId={mercado}&data=2024-05-10&parcelas=3&obs=feira&tipo=S");
+        var transporte = await CriarCategoriaAsync(_web, c, Unico("Transporte"));
+        // Subcategory ids count from 1 in each category, so both of these are 1.
+        foreach (var (cat, nome) in new[] { (mercado, "Supermercado"), (transporte, "Ônibus") })
+            (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = cat, SubcategoriaDes = nome, IsDeleted = false })).EnsureSuccessStatusCode();
+        var html = await TextoAsync(c, $"/Movimentacoes/Create?valor=45.90&desc=mercado&categoriaId={mercado}&subcategoriaId=1&data=2024-05-10&parcelas=3&obs=feira&tipo=S");
         Assert.Matches("id=\"MovimentacaoValor\"[^>]*value=\"45.90\"", html);
         Assert.Matches("id=\"MovimentacaoDesc\" name=\"MovimentacaoDesc\" value=\"mercado\"", html);
         Assert.Matches($"<option value=\"{mercado}\" selected=\"selected\">", html);
+        Assert.Matches($"data-cat=\"{mercado}\" selected=\"selected\">Supermercado<", html);
+        Assert.Matches($"data-cat=\"{transporte}\">Ônibus<", html);
         Assert.Matches("id=\"MovimentacaoParcTot\" name=\"MovimentacaoParcTot\" value=\"3\"", html);
         Assert.Matches(">\\s*feira</textarea>", html);
     }
