@@ -18,3 +18,6 @@ window.updateMoneyValue = function (id, texto) {
 window.formatBRL = function (valor) {
     return Number(valor).toLocaleString('pt-BR', { style: 'currency', currency: 'BRL' });
 };
+
+// Abre o Lançamento rápido (/Movimentacoes/Arcade), ex.: o botão "Lançar" do Painel V2.
+window.mzOpenArcade = function () { window.location.href = '/Movimentacoes/Arcade'; };

@@ -66,6 +66,17 @@ public class NavegadorPagesTests
     }
 
     [Fact]
+    public async Task Lancar_do_painel_chama_mzOpenArcade_que_o_script_do_site_define_e_leva_ao_lancamento_rapido()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var html = await PaginaAsync(c, "/Dashboard");
+        Assert.Contains("event.preventDefault(); window.mzOpenArcade && window.mzOpenArcade();", html);
+        var js = await CarregarRecursosAsync(c, "/Dashboard");
+        Assert.Contains("window.mzOpenArcade = function () { window.location.href = '/Movimentacoes/Arcade'; };", js["/js/site.js"]);
+        Assert.Contains("Lançamento rápido", await PaginaAsync(c, "/Movimentacoes/Arcade"));
+    }
+
+    [Fact]
     public async Task Alertas_e_assistente_carregam_todos_os_scripts_e_o_manifesto_e_seus_icones()
     {
         var c = await NovoUsuarioAsync(_web);
