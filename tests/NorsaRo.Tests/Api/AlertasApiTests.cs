@@ -13,7 +13,7 @@ public class AlertasApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var cat = await ApiData.CriarCategoriaAsync(c, "Casa");
-        var amanha = DateTime.Today.AddDays(1);
+        var amanha = DateTimeHelper.Today.AddDays(1);
         await ApiData.LancarAsync(c, conta, cat, -80m, amanha, "Luz");
         (await c.PostAsJsonAsync("/api/Movimentacoes", new
         {

@@ -11,7 +11,7 @@ public class CartoesApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R", fechamento: 10, vencimento: 20);
         var categoria = await ApiData.CriarCategoriaAsync(c, "Restaurante");
-        var mes = DateTime.Today.AddMonths(-2);
+        var mes = DateTimeHelper.Today.AddMonths(-2);
         // Dia 5 fecha no próprio mês; dia 15 passa para a fatura seguinte.
         await ApiData.LancarAsync(c, cartao, categoria, -50m, new DateTime(mes.Year, mes.Month, 5), "Almoço");
         await ApiData.LancarAsync(c, cartao, categoria, -70m, new DateTime(mes.Year, mes.Month, 15), "Jantar");

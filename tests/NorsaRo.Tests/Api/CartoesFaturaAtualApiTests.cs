@@ -14,7 +14,7 @@ public class CartoesFaturaAtualApiTests : IClassFixture<ApiFactory>
         var corrente = await ApiData.CriarContaAsync(c, "Corrente");
         var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R", fechamento: 10, vencimento: 20);
         var categoria = await ApiData.CriarCategoriaAsync(c, "Restaurante");
-        await ApiData.LancarAsync(c, cartao, categoria, -90m, DateTime.Today, "Jantar");
+        await ApiData.LancarAsync(c, cartao, categoria, -90m, DateTimeHelper.Today, "Jantar");
 
         var resumo = (await (await c.GetAsync("/api/Cartoes/Resumo")).ReadJsonAsync()).EnumerateArray().Single();
         var mesAno = resumo.GetProperty("mesAnoAtual").GetInt32();
@@ -23,7 +23,7 @@ public class CartoesFaturaAtualApiTests : IClassFixture<ApiFactory>
         Assert.True(resumo.GetProperty("faturasPendentes").EnumerateArray().Single().GetProperty("isAtual").GetBoolean());
 
         (await c.PostAsJsonAsync($"/api/Cartoes/{cartao}/Faturas/{mesAno}/Pagar",
-            new { ContaCartaoId = cartao, MesAno = mesAno, ContaOrigemId = corrente, ValorPagamento = 90m, DataPagamento = DateTime.Today })).EnsureSuccessStatusCode();
+            new { ContaCartaoId = cartao, MesAno = mesAno, ContaOrigemId = corrente, ValorPagamento = 90m, DataPagamento = DateTimeHelper.Today })).EnsureSuccessStatusCode();
         var paga = (await (await c.GetAsync($"/api/Cartoes/{cartao}/Faturas")).ReadJsonAsync()).EnumerateArray().Single(f => f.GetProperty("mesAno").GetInt32() == mesAno);
         Assert.Equal(90m, paga.GetProperty("valorTotal").GetDecimal());
         Assert.Equal("Paga", paga.GetProperty("status").GetString());

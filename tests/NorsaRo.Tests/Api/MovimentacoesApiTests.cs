@@ -14,7 +14,7 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var categoria = await ApiData.CriarCategoriaAsync(c, "Mercado");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
 
         var mov = await ApiData.LancarAsync(c, conta, categoria, -123.45m, hoje, "Feira");
         Assert.Equal(categoria, mov.GetProperty("categoriaId").GetInt16());
@@ -43,7 +43,7 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var origem = await ApiData.CriarContaAsync(c, "Corrente");
         var destino = await ApiData.CriarContaAsync(c, "Poupança");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         // Saída que aponta a conta do par; a entrada espelhada não tem vínculo nenhum com ela.
         var saida = await (await c.PostAsJsonAsync("/api/Movimentacoes", new
         {

@@ -17,7 +17,7 @@ public class MovimentacoesBaixaApiTests : IClassFixture<ApiFactory>
     {
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        var id = (await ApiData.LancarAsync(c, conta, null, -150m, DateTime.Today, "Luz")).GetProperty("movimentacaoId").GetDecimal();
+        var id = (await ApiData.LancarAsync(c, conta, null, -150m, DateTimeHelper.Today, "Luz")).GetProperty("movimentacaoId").GetDecimal();
         Assert.Equal(0m, await SaldoAsync(c, conta));
 
         // Os ids são por usuário: outro usuário, sem movimentação com esse id, não confirma a de ninguém.

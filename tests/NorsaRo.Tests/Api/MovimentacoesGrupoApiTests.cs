@@ -14,7 +14,7 @@ public class MovimentacoesGrupoApiTests : IClassFixture<ApiFactory>
     {
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         var mae = (await ApiData.LancarAsync(c, conta, null, -100m, hoje, "TV (1/3)")).GetProperty("movimentacaoId").GetDecimal();
         var ids = new List<decimal> { mae };
         for (short i = 2; i <= 3; i++)
@@ -64,7 +64,7 @@ public class MovimentacoesGrupoApiTests : IClassFixture<ApiFactory>
         var modelos = (await (await c.GetAsync("/api/Movimentacoes/GetFixedExpenseTemplates")).ReadJsonAsync()).EnumerateArray().ToList();
         var aluguel = modelos.Single(m => m.GetProperty("movimentacaoDesc").GetString() == "Aluguel");
         Assert.Equal(-1200m, aluguel.GetProperty("movimentacaoValor").GetDecimal());
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         Assert.Equal(new DateTime(hoje.Year, hoje.Month, DateTime.DaysInMonth(hoje.Year, hoje.Month)), aluguel.GetProperty("movimentacaoData").GetDateTime());
         Assert.Equal("Casa", aluguel.GetProperty("movimentacaoCategoria").GetString());
         Assert.Equal(2, modelos.Count);

@@ -13,7 +13,7 @@ public class PlanejamentosApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var cat = await ApiData.CriarCategoriaAsync(c, "Lazer");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         var ini = new DateTime(hoje.Year, hoje.Month, 1);
         var plano = await (await c.PostAsJsonAsync("/api/Planejamentos", new
         {

@@ -8,7 +8,7 @@ public class PlanejamentosRenovacaoApiTests : IClassFixture<ApiFactory>
     private readonly ApiFactory _api;
     public PlanejamentosRenovacaoApiTests(ApiFactory api) => _api = api;
 
-    private static readonly DateTime MesAtual = new(DateTime.Today.Year, DateTime.Today.Month, 1);
+    private static readonly DateTime MesAtual = new(DateTimeHelper.Today.Year, DateTimeHelper.Today.Month, 1);
 
     [Fact]
     public async Task Auto_renew_renova_o_plano_encerrado_para_o_mes_uma_vez()

@@ -10,7 +10,7 @@ public class ReportDataApiTests : IClassFixture<ApiFactory>
     {
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         await ApiData.LancarAsync(c, conta, null, 1000m, hoje, "Salário");
         await ApiData.LancarAsync(c, conta, null, -300m, hoje, "Aluguel");
 

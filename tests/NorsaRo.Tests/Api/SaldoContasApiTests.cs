@@ -15,7 +15,7 @@ public class SaldoContasApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var usuario = _api.UltimoUsuarioId;
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         async Task Lancar(decimal valor, DateTime data, string posicao, decimal? template = null) =>
             await (await c.PostAsJsonAsync("/api/Movimentacoes", new
             {

@@ -81,7 +81,7 @@ public class AiApiTests : IClassFixture<IaApiFactory>
     {
         var c = await _api.ClienteAsync();
         var conta = _api.Conta = _api.Conta != 0 ? _api.Conta : await ApiData.CriarContaAsync(c, "Corrente");
-        await ApiData.LancarAsync(c, conta, null, -15m, DateTime.Today, "Padaria do Bairro");
+        await ApiData.LancarAsync(c, conta, null, -15m, DateTimeHelper.Today, "Padaria do Bairro");
         _api.Modelo.Responde = p => p.Contains("Padaria do Bairro") ? "Você gastou R$ 15,00 na Padaria do Bairro." : "sem dados";
 
         foreach (var (preferencia, caminho, auth, modelo) in new[]

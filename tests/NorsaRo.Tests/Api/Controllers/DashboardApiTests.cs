@@ -19,7 +19,7 @@ public class DashboardApiTests : IClassFixture<ApiFactory>
             ContaDes = "Corrente", ContaTipo = "C", ContaSaldoInicial = 1000m, BancoId = ApiFactory.BancoId, ContaAg = "", ContaNum = "", ContaCartaoFinalnum = ""
         })).ReadJsonAsync()).GetProperty("contaId").GetInt16();
         var categoria = await ApiData.CriarCategoriaAsync(c, "Mercado");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         // Um lançamento pago (entra no saldo) e um em aberto (a pagar no mês).
         await (await c.PostAsJsonAsync("/api/Movimentacoes", new
         {

@@ -15,7 +15,7 @@ public class ExportApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync(email, "Senha123abc");
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var cat = await ApiData.CriarCategoriaAsync(c, "Lazer");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         await ApiData.LancarAsync(c, conta, cat, -42.50m, hoje, "Cinema");
 
         // Sem data inicial é o histórico inteiro: só com step-up (o limite é de 3 exports por hora).

@@ -32,7 +32,7 @@ public class McpApiTests : IClassFixture<ApiFactory>
     {
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        await ApiData.LancarAsync(c, conta, null, -15m, DateTime.Today, "Padaria do Bairro");
+        await ApiData.LancarAsync(c, conta, null, -15m, DateTimeHelper.Today, "Padaria do Bairro");
 
         const string init = """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"teste","version":"1"}}}""";
         Assert.Equal(HttpStatusCode.Unauthorized, (await c.SendAsync(Rpc(init, "chave-errada"))).StatusCode);

@@ -29,7 +29,7 @@ public class OfxApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var mercado = await ApiData.CriarCategoriaAsync(c, "Mercado");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         var salario = await ApiData.LancarAsync(c, conta, null, 1000m, hoje, "Salário");
 
         var ofx = $"""

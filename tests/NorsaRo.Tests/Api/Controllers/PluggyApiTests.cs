@@ -172,7 +172,7 @@ public class PluggyApiTests : IClassFixture<PluggyApiTests.Fabrica>
         {
             var t = new PluggyTransaction
             {
-                UsuarioId = uid, PluggyAccountMappingId = mapping, PluggyExternalId = Guid.NewGuid().ToString(), TransactionDate = DateTime.Today.AddDays(-1),
+                UsuarioId = uid, PluggyAccountMappingId = mapping, PluggyExternalId = Guid.NewGuid().ToString(), TransactionDate = DateTimeHelper.Today.AddDays(-1),
                 Description = desc, Amount = valor, Type = tipo, PaymentMethod = "PIX", Status = "PENDING", CreatedAt = DateTime.Now,
             };
             db.PluggyTransactions.Add(t);
@@ -210,7 +210,7 @@ public class PluggyApiTests : IClassFixture<PluggyApiTests.Fabrica>
             {
                 "/auth" => new { apiKey = "chave" },
                 "/items" => new { results = new[] { new { id = ItemOrfao, connectorId = Conector, status = "UPDATED" } }, totalPages = 1 },
-                "/transactions" => new { results = new[] { new { id = Guid.NewGuid().ToString(), date = DateTime.Today, description = "MERCADO", amount = -42.5m, type = "DEBIT" } }, totalPages = 1 },
+                "/transactions" => new { results = new[] { new { id = Guid.NewGuid().ToString(), date = DateTimeHelper.Today, description = "MERCADO", amount = -42.5m, type = "DEBIT" } }, totalPages = 1 },
                 _ when path.StartsWith("/items/") => new { id = path[7..], status = "UPDATED", connector = new { id = Conector, name = "Banco de Teste" } },
                 _ => null,
             };

@@ -8,7 +8,7 @@ public class RelatoriosApiTests : IClassFixture<ApiFactory>
     public RelatoriosApiTests(ApiFactory api) => _api = api;
 
     /// <summary>O mês passado: nada nele depende do dia de hoje.</summary>
-    private static readonly DateTime Mes = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-1);
+    private static readonly DateTime Mes = new DateTime(DateTimeHelper.Today.Year, DateTimeHelper.Today.Month, 1).AddMonths(-1);
 
     [Fact]
     public async Task Gastos_por_categoria_e_dashboard_refletem_receita_e_despesa_do_mes()

@@ -49,7 +49,7 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
         var sub = (await (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = receita, SubcategoriaDes = "Consultas" })).ReadJsonAsync()).GetProperty("subcategoriaId").GetInt16();
         (await c.PostAsync($"/api/CarneLeo/ToggleTributavel?cat={receita}&sub={sub}&status=true", null)).EnsureSuccessStatusCode();
         (await c.PostAsync($"/api/CarneLeo/AddVinculo?catRec={receita}&catDed={saude}", null)).EnsureSuccessStatusCode();
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje, MovimentacaoDesc = "Honorários", MovimentacaoValor = 8000m, ContaId = conta, CategoriaId = receita, SubcategoriaId = sub, MovimentacaoStatus = true });
         await ApiData.LancarAsync(c, conta, saude, -300m, hoje, "Consulta médica");
 

@@ -19,7 +19,7 @@ public class TransferDetectionTests : IClassFixture<ApiFactory>
         // The detector pairs only accounts of type "R" (see TransferDetectionService).
         var origem = await _api.ContaAsync(uid, "Banco A", "R");
         var destino = await _api.ContaAsync(uid, "Banco B", "R");
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
 
         using (var scope = _api.Services.CreateScope())
         {
