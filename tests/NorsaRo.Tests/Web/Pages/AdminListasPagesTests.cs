@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
@@ -86,5 +87,19 @@ public class AdminListasPagesTests
         var usuario = await _web.EntrarAsync(email, "Senha123abc");
         var contas = JsonDocument.Parse(await PaginaAsync(usuario, $"/Pluggy/GetAccountMappings?connectionId={con.PluggyConnectionId}")).RootElement;
         Assert.Equal("Corrente Web", Assert.Single(contas.EnumerateArray()).GetProperty("pluggyAccountName").GetString());
+    }
+
+    [Fact]
+    public async Task Sincronizar_do_Open_Finance_envia_a_conexao_que_a_API_pede()
+    {
+        var (email, uid) = await UsuarioAsync();
+        var con = new PluggyConnection { UsuarioId = uid, PluggyItemId = "item-sync-" + uid, PluggyConnectorId = 0, ConnectorName = "Banco Web", Status = "LOGIN_ERROR", CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
+        await GravarAsync(db => db.PluggyConnections.Add(con));
+        var usuario = await _web.EntrarAsync(email, "Senha123abc");
+        Assert.Contains("pluggyConnectionId: pick(c, 'connectionId', 'ConnectionId')", await PaginaAsync(usuario, "/Pluggy"));
+
+        // A API só sincroniza conexões ACTIVE: a desta conta responde 404 (antes o corpo vazio dava 415).
+        var r = await usuario.PostAsJsonAsync("/Pluggy/Sync", new { pluggyConnectionId = con.PluggyConnectionId });
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, r.StatusCode);
     }
 }

@@ -178,10 +178,10 @@ public class PluggyController : Controller
     }
 
     [HttpPost]
-    public async Task<IActionResult> Sync()
+    public async Task<IActionResult> Sync([FromBody] object payload)
     {
         SetAuthHeader();
-        var response = await _httpClient.PostAsync("api/pluggy/sync", null);
+        var response = await _httpClient.PostAsJsonAsync("api/pluggy/sync", payload);
         return await ProxyJsonResponse(response);
     }
 
