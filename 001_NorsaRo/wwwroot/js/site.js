@@ -21,3 +21,8 @@ window.formatBRL = function (valor) {
 
 // Abre o Lançamento rápido (/Movimentacoes/Arcade), ex.: o botão "Lançar" do Painel V2.
 window.mzOpenArcade = function () { window.location.href = '/Movimentacoes/Arcade'; };
+
+// Formata um número com duas casas no padrão brasileiro, sem o símbolo, ex.: formatNumberBR(1234.5) → '1.234,50' (CSV das Despesas fixas).
+window.formatNumberBR = function (valor) {
+    return Number(valor).toLocaleString('pt-BR', { minimumFractionDigits: 2, maximumFractionDigits: 2 });
+};

@@ -77,6 +77,17 @@ public class NavegadorPagesTests
     }
 
     [Fact]
+    public async Task Csv_das_despesas_fixas_classicas_usa_formatNumberBR_que_o_script_do_site_define()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        await PaginaAsync(c, "/Home/SetUiMode?mode=classic&returnUrl=/Movimentacoes/FixedExpenses");
+        var html = await PaginaAsync(c, "/Movimentacoes/FixedExpenses");
+        Assert.Contains("formatNumberBR(Math.abs(", html);
+        var js = await CarregarRecursosAsync(c, "/Movimentacoes/FixedExpenses");
+        Assert.Contains("window.formatNumberBR = function (valor) {", js["/js/site.js"]);
+    }
+
+    [Fact]
     public async Task Alertas_e_assistente_carregam_todos_os_scripts_e_o_manifesto_e_seus_icones()
     {
         var c = await NovoUsuarioAsync(_web);
