@@ -609,7 +609,7 @@ namespace NorsaRo.API.Controllers
 
                 var produto = parts[0];
                 var indexador = parts[1];
-                decimal.TryParse(parts[2], out decimal taxa);
+                decimal.TryParse(parts[2], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal taxa);
 
                 var calc = await _yieldCalculator.CalculateYieldAsync(
                     DateTime.Today, 

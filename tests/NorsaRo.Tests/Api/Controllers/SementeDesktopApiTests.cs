@@ -40,6 +40,16 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     }
 
     [Fact]
+    public async Task Comparador_le_a_taxa_com_ponto_decimal_num_servidor_pt_BR()
+    {
+        _api.Server.PreserveExecutionContext = true; // the request runs in the test's culture
+        var c = await PerfilAsync();
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+        var cmp = await (await c.GetAsync("/api/Investimentos/Comparar?inicial=1000&meses=12&props=CDB:CDI:110.5")).ReadJsonAsync();
+        Assert.Equal(110.5m, cmp.GetProperty("resultados")[0].GetProperty("taxaPct").GetDecimal());
+    }
+
+    [Fact]
     public async Task Carne_Leao_deduz_a_despesa_vinculada_e_aplica_a_tabela_progressiva_do_semente()
     {
         var c = await PerfilAsync();

@@ -146,11 +146,11 @@ namespace NorsaRo.Web.Controllers
             try
             {
                 var client = GetAuthorizedClient();
-                // The numbers are formatted into the query with the server's current culture, so
-                // the decimal separator depends on it. produto and indexador are inserted as
+                // The numbers are formatted into the query with the invariant culture, which the
+                // API's query binding reads. produto and indexador are inserted as
                 // given, without URL encoding.
-                var response = await client.GetAsync(
-                    $"api/Investimentos/Simular?inicial={inicial}&mensal={mensal}&meses={meses}&produto={produto}&indexador={indexador}&taxa={taxa}");
+                var response = await client.GetAsync(FormattableString.Invariant(
+                    $"api/Investimentos/Simular?inicial={inicial}&mensal={mensal}&meses={meses}&produto={produto}&indexador={indexador}&taxa={taxa}"));
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -194,8 +194,8 @@ namespace NorsaRo.Web.Controllers
             {
                 var client = GetAuthorizedClient();
                 // props is forwarded into the query string exactly as received.
-                var response = await client.GetAsync(
-                    $"api/Investimentos/Comparar?inicial={inicial}&meses={meses}&props={props}");
+                var response = await client.GetAsync(FormattableString.Invariant(
+                    $"api/Investimentos/Comparar?inicial={inicial}&meses={meses}&props={props}"));
 
                 if (response.IsSuccessStatusCode)
                 {
