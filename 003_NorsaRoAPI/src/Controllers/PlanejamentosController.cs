@@ -113,14 +113,18 @@ public class PlanejamentosController : ControllerBase
         p.PlanejamentoValorPlan = dto.PlanejamentoValorPlan ?? dto.Categorias.Sum(c => c.ValorPlanejado ?? 0);
     }
 
-    // GET api/Planejamentos?activeOnly=true
+    // GET api/Planejamentos?activeOnly=true | ?dataInicio=&dataFim=&termo= (the Web's month list)
     [HttpGet]
-    public async Task<ActionResult<List<PlanejamentoDTO>>> GetPlanejamentos([FromQuery] bool activeOnly = false)
+    public async Task<ActionResult<List<PlanejamentoDTO>>> GetPlanejamentos([FromQuery] bool activeOnly = false,
+        [FromQuery] DateTime? dataInicio = null, [FromQuery] DateTime? dataFim = null, [FromQuery] string? termo = null)
     {
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0) return Unauthorized();
         var hoje = DateTime.Today;
-        var planos = await CarregarTodosAsync(usuarioId, activeOnly ? hoje : null);
+        var planos = (await CarregarTodosAsync(usuarioId, activeOnly ? hoje : null))
+            .Where(p => (dataFim == null || p.PlanejamentoDataini <= dataFim) && (dataInicio == null || p.PlanejamentoDataFim >= dataInicio)
+                        && (string.IsNullOrEmpty(termo) || (p.PlanejamentoDesc ?? "").Contains(termo, StringComparison.OrdinalIgnoreCase)))
+            .ToList();
         var lista = new List<PlanejamentoDTO>();
         foreach (var p in planos) lista.Add(await ParaDtoAsync(p));
         return lista;

@@ -36,4 +36,21 @@ public class PlanejamentosPagesTests
         Assert.Contains(plano, pagina);
         Assert.Contains("1.500,00", pagina);
     }
+
+    [Fact]
+    public async Task Lista_do_mes_mostra_so_os_planos_do_mes_e_da_busca()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var plano = Unico("Futuro");
+        var inicio = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1);
+        (await c.PostAsJsonAsync("/Planejamentos/Create", new
+        {
+            planejamentoDesc = plano, planejamentoDataini = inicio.ToString("yyyy-MM-dd"),
+            planejamentoDataFim = inicio.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"), planejamentoTipo = 1, categorias = Array.Empty<object>(),
+        })).EnsureSuccessStatusCode();
+
+        Assert.Contains(plano, await TextoAsync(c, $"/Planejamentos?month={inicio.Month}&year={inicio.Year}"));
+        Assert.DoesNotContain(plano, await TextoAsync(c, $"/Planejamentos?month={inicio.AddMonths(2).Month}&year={inicio.AddMonths(2).Year}"));
+        Assert.DoesNotContain(plano, await TextoAsync(c, $"/Planejamentos?month={inicio.Month}&year={inicio.Year}&termo=outro"));
+    }
 }
