@@ -91,4 +91,25 @@ public class MovimentacoesPagesTests
         Assert.Matches("id=\"MovimentacaoParcTot\" name=\"MovimentacaoParcTot\" value=\"3\"", html);
         Assert.Matches(">\\s*feira</textarea>", html);
     }
+    [Fact]
+    public async Task Lancar_de_transferencia_fixa_e_de_previsao_de_fatura_abre_a_tela_de_cada_uma()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var corrente = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var poupanca = await CriarContaAsync(_web, c, Unico("Poupança"));
+        var aporte = Unico("Aporte");
+        (await c.PostAsJsonAsync("/Movimentacoes/CreateFixedTransfer", new { ContaOrigemId = corrente, ContaDestinoId = poupanca, Valor = 300m, Descricao = aporte, DiaVencimento = 15, DataFim = DateTime.Today.AddYears(1) })).EnsureSuccessStatusCode();
+        var id = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == aporte && m.MovimentacaoDespfixa).Select(m => m.MovimentacaoId).SingleAsync());
+        var cartao = Unico("Cartao");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = NorsaRo.Tests.Api.ApiFactory.BancoId.ToString(), ["ContaFechamentoFatura"] = "5", ["ContaVencimentoFatura"] = "12" })).StatusCode);
+        var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        await LancarDespesaAsync(c, cartaoId, await CriarCategoriaAsync(_web, c, Unico("Restaurante")), Unico("Jantar"), "90,00");
+
+        var html = await PaginaAsync(c, $"/Movimentacoes?dataInicio={DateTime.Today.AddMonths(-1):yyyy-MM-01}&dataFim={DateTime.Today.AddMonths(2):yyyy-MM-dd}");
+        Assert.Contains($"href=\"/Movimentacoes/MaterializeFixedTransfer?templateId={id:0}&amp;data=", html);
+        Assert.DoesNotContain($"Create?baseId={id:0}&amp;", html);
+        Assert.Contains($"href=\"/Cartoes/Fatura/{cartaoId}?mesAno=", html);
+        Assert.DoesNotContain("Create?baseId=0&amp;", html);
+    }
 }
