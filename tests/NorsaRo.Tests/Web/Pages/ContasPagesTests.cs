@@ -24,4 +24,15 @@ public class ContasPagesTests
         Assert.Contains(nome, lista);
         Assert.Contains("Conta criada com sucesso", lista);
     }
+
+    [Fact]
+    public async Task GetContas_do_calibrar_saldo_traz_o_nome_do_banco()
+    {
+        var c = await PaginasDados.NovoUsuarioAsync(_web);
+        var nome = PaginasDados.Unico("Corrente");
+        await PaginasDados.CriarContaAsync(_web, c, nome);
+        var json = await PaginaAsync(c, "/Contas/GetContas");
+        // O do objeto banco aninhado não conta: o script lê c.bancoNome da conta.
+        Assert.Matches("\"contaSaldoAtual\":[^,]*,\"bancoNome\":\"Banco de Teste\"", json);
+    }
 }

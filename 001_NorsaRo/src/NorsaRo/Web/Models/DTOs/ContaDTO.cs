@@ -32,7 +32,9 @@ public class ContaDTO
     public DateTime? InvestimentoVencimento { get; set; }
     public DateTime? InvestimentoDataInicio { get; set; }
     public decimal? ContaSaldoAtual { get; set; }
-    public string? BancoNome { get; set; }
+    // A API manda o nome do banco em Banco.BancoNome (e NomeDoBanco), não em BancoNome.
+    private string? _bancoNome;
+    public string? BancoNome { get => _bancoNome ?? Banco?.BancoNome; set => _bancoNome = value; }
     public string? LogoUrl { get; set; }
     public bool IsDeleted { get; set; }
     /// <summary>Conta de outro usuário compartilhada comigo; OwnerUsuarioId é o dono.</summary>
