@@ -139,21 +139,21 @@ WriteLiteral("\r\n");
         var isTransfer = m.MovimentacaoCategoria?.Trim().Equals("Transferência", StringComparison.OrdinalIgnoreCase) == true
                       || m.MovimentacaoTag?.Trim().Equals("TRANSFERENCIA", StringComparison.OrdinalIgnoreCase) == true;
         // A virtual entry with id 0 opens the card invoice page for its account and invoice month
-        // instead of an edit form.
+        // (id, mesAno) instead of an edit form.
         if (m.IsVirtual && m.MovimentacaoId == 0)
-            return Url.Action("Fatura", "Cartoes", new { contaId = m.ContaId, faturaMesAno = m.MovimentacaoFaturaMesano })!;
+            return Url.Action("Fatura", "Cartoes", new { id = m.ContaId, mesAno = m.MovimentacaoFaturaMesano })!;
         if (m.MovimentacaoDespfixa && isTransfer)
             return Url.Action("EditFixedTransferTemplate", "Movimentacoes", new { id = m.MovimentacaoId, returnUrl })!;
         if (m.MovimentacaoDespfixa)
             return Url.Action("EditFixedExpenseTemplate", "Movimentacoes", new { id = m.MovimentacaoId, returnUrl })!;
-        // Virtual transfer: passes the occurrence date as yyyy-MM-dd so that specific occurrence
-        // can be materialized. Unlike the other branches, no returnUrl is sent.
+        // Virtual transfer: passes the template as templateId and the occurrence date as data
+        // (yyyy-MM-dd) so that specific occurrence can be materialized. Unlike the other branches, no returnUrl is sent.
         if (m.IsVirtual && isTransfer)
-            return Url.Action("MaterializeFixedTransfer", "Movimentacoes", new { id = m.MovimentacaoId, posDate = m.MovimentacaoData.ToString("yyyy-MM-dd") })!;
-        // Virtual non-transfer: opens Create linked to the source entry with materializar=true and
+            return Url.Action("MaterializeFixedTransfer", "Movimentacoes", new { templateId = m.MovimentacaoId, data = m.MovimentacaoData.ToString("yyyy-MM-dd") })!;
+        // Virtual non-transfer: opens Create prefilled from the source entry (baseId) with materializar=true and
         // the occurrence date, so saving turns this projected occurrence into a real entry.
         if (m.IsVirtual)
-            return Url.Action("Create", "Movimentacoes", new { linkId = m.MovimentacaoId, data = m.MovimentacaoData.ToString("yyyy-MM-dd"), materializar = true, returnUrl })!;
+            return Url.Action("Create", "Movimentacoes", new { baseId = m.MovimentacaoId, data = m.MovimentacaoData.ToString("yyyy-MM-dd"), materializar = true, returnUrl })!;
         if (isTransfer)
             return Url.Action("EditTransferencia", "Movimentacoes", new { id = m.MovimentacaoId, returnUrl })!;
         return Url.Action("Edit", "Movimentacoes", new { id = m.MovimentacaoId, returnUrl })!;

@@ -112,4 +112,36 @@ public class MovimentacoesPagesTests
         Assert.Contains($"href=\"/Cartoes/Fatura/{cartaoId}?mesAno=", html);
         Assert.DoesNotContain("Create?baseId=0&amp;", html);
     }
+    [Fact]
+    public async Task Calendario_leva_as_previsoes_a_fatura_a_transferencia_fixa_e_ao_lancamento_com_os_parametros_das_acoes()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var corrente = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var poupanca = await CriarContaAsync(_web, c, Unico("Poupança"));
+        var categoria = await CriarCategoriaAsync(_web, c, Unico("Aluguel"));
+        var aporte = Unico("Aporte");
+        (await c.PostAsJsonAsync("/Movimentacoes/CreateFixedTransfer", new { ContaOrigemId = corrente, ContaDestinoId = poupanca, Valor = 300m, Descricao = aporte, DiaVencimento = 15, DataFim = DateTime.Today.AddYears(1) })).EnsureSuccessStatusCode();
+        var aluguel = Unico("Aluguel");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new()
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = aluguel, ["MovimentacaoValor"] = "1200,00", ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"),
+            ["ContaId"] = corrente.ToString(), ["CategoriaId"] = categoria.ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+            ["MovimentacaoOrigemId"] = "0", ["MovimentacaoDespfixa"] = "true", ["MovimentacaoDataFinalDespFixa"] = DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"),
+        })).StatusCode);
+        var cartao = Unico("Cartao");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = NorsaRo.Tests.Api.ApiFactory.BancoId.ToString(), ["ContaFechamentoFatura"] = "5", ["ContaVencimentoFatura"] = "12" })).StatusCode);
+        var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        await LancarDespesaAsync(c, cartaoId, categoria, Unico("Jantar"), "90,00");
+        var (transferencia, despesa) = await _web.ComBancoAsync(async db => (
+            await db.Movimentacaos.Where(m => m.MovimentacaoDesc == aporte && m.MovimentacaoDespfixa).Select(m => m.MovimentacaoId).SingleAsync(),
+            await db.Movimentacaos.Where(m => m.MovimentacaoDesc == aluguel && m.MovimentacaoDespfixa).Select(m => m.MovimentacaoId).SingleAsync()));
+
+        // A previsão da fatura cai neste mês ou no próximo, conforme o dia do fechamento.
+        var proximo = DateTime.Today.AddMonths(1);
+        var html = await PaginaAsync(c, "/Calendario") + await PaginaAsync(c, $"/Calendario?mes={proximo.Month}&ano={proximo.Year}");
+        Assert.Contains($"/Movimentacoes/Create?baseId={despesa:0}\\u0026data=", html);
+        Assert.Contains($"/Movimentacoes/MaterializeFixedTransfer?templateId={transferencia:0}\\u0026data=", html);
+        Assert.Contains($"/Cartoes/Fatura/{cartaoId}?mesAno=", html);
+    }
 }
