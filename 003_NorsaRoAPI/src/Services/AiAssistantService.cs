@@ -336,7 +336,7 @@ namespace NorsaRo.API.Services
             var (ini, _) = Mes(2);
             var movs = await Fluxo(userId).Where(m => m.MovimentacaoValor < 0 && m.MovimentacaoData >= ini)
                 .Select(m => new { m.MovimentacaoData, m.MovimentacaoValor }).ToListAsync();
-            var grupos = patternType == "monthday"
+            var grupos = patternType is "monthly" or "monthday"
                 ? movs.GroupBy(m => m.MovimentacaoData.Day.ToString())
                 : movs.GroupBy(m => m.MovimentacaoData.ToString("dddd", new CultureInfo("pt-BR")));
             return grupos.Select(g => (object)new { chave = g.Key, total = -g.Sum(x => x.MovimentacaoValor), quantidade = g.Count() }).ToList();
