@@ -282,10 +282,15 @@ namespace NorsaRo.API.Services
         {
             var hoje = DateTimeHelper.Now.Date;
             var ate = hoje.AddDays(Math.Max(1, daysAhead));
-            return (await Movs(userId).Where(m => m.MovimentacaoValor < 0 && m.MovimentacaoData >= hoje && m.MovimentacaoData <= ate)
-                .OrderBy(m => m.MovimentacaoData)
+            var contas = await Movs(userId).Where(m => m.MovimentacaoValor < 0 && m.MovimentacaoData >= hoje && m.MovimentacaoData <= ate)
                 .Select(m => new { data = m.MovimentacaoData, descricao = m.MovimentacaoDesc, valor = -m.MovimentacaoValor })
-                .ToListAsync()).Cast<object>().ToList();
+                .ToListAsync();
+            // Despesas fixas: as ocorrências dos templates ainda não lançadas, como no Dashboard.
+            var projecao = new FixedExpenseProjectionService(_context);
+            foreach (var contaId in await _context.Conta.AsNoTracking().Where(c => c.UsuarioId == userId && !c.IsDeleted).Select(c => c.ContaId).ToListAsync())
+                foreach (var p in await projecao.GetTemplatesForFaturaPeriodAsync(userId, contaId, hoje, ate))
+                    if (p.ValorDefault < 0) contas.Add(new { data = p.Data, descricao = p.Template.MovimentacaoDesc, valor = -p.ValorDefault });
+            return contas.OrderBy(m => m.data).Cast<object>().ToList();
         }
 
         public async Task<List<object>> GetBudgetStatusAsync(short userId)

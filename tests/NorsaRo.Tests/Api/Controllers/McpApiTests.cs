@@ -4,10 +4,20 @@ using System.Text.Json;
 
 namespace NorsaRo.Tests.Api;
 
-public class McpApiTests : IClassFixture<ApiFactory>
+/// <summary>One user for the class (sign-up and login/PIN are rate-limited per minute).</summary>
+public class McpApiFactory : ApiFactory
 {
-    private readonly ApiFactory _api;
-    public McpApiTests(ApiFactory api) => _api = api;
+    private Task<HttpClient>? _cliente;
+    public Task<HttpClient> ClienteAsync() => _cliente ??= CreateUserClientAsync();
+    private Task<short>? _conta;
+    /// <summary>One account for the class too (a trial has 2).</summary>
+    public async Task<short> ContaAsync() => await (_conta ??= ClienteAsync().ContinueWith(c => ApiData.CriarContaAsync(c.Result, "Corrente")).Unwrap());
+}
+
+public class McpApiTests : IClassFixture<McpApiFactory>
+{
+    private readonly McpApiFactory _api;
+    public McpApiTests(McpApiFactory api) => _api = api;
 
     private static HttpRequestMessage Rpc(string json, string? apiKey, string? sessao = null)
     {
@@ -30,8 +40,8 @@ public class McpApiTests : IClassFixture<ApiFactory>
     [Fact]
     public async Task Ferramenta_MCP_responde_com_chave_e_JWT_e_so_ve_o_usuario_do_token()
     {
-        var c = await _api.CreateUserClientAsync();
-        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var c = await _api.ClienteAsync();
+        var conta = await _api.ContaAsync();
         await ApiData.LancarAsync(c, conta, null, -15m, DateTimeHelper.Today, "Padaria do Bairro");
 
         const string init = """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"teste","version":"1"}}}""";
@@ -47,5 +57,41 @@ public class McpApiTests : IClassFixture<ApiFactory>
         Assert.True(call.IsSuccessStatusCode, corpo);
         var texto = Resultado(corpo).GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString();
         Assert.Contains("Padaria do Bairro", texto);
+    }
+
+    /// <summary>Opens a session and calls one tool; returns the tool's text.</summary>
+    private static async Task<string> FerramentaAsync(HttpClient c, string nome, string argumentos)
+    {
+        const string init = """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"teste","version":"1"}}}""";
+        var ini = await c.SendAsync(Rpc(init, ApiFactory.McpApiKey));
+        var sessao = ini.Headers.TryGetValues("Mcp-Session-Id", out var v) ? v.First() : null;
+        await c.SendAsync(Rpc("""{"jsonrpc":"2.0","method":"notifications/initialized"}""", ApiFactory.McpApiKey, sessao));
+        var call = await c.SendAsync(Rpc($$$"""{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"{{{nome}}}","arguments":{{{argumentos}}}}}""", ApiFactory.McpApiKey, sessao));
+        return Resultado(await call.Content.ReadAsStringAsync()).GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+    }
+
+    [Fact]
+    public async Task Proximas_contas_trazem_a_despesa_fixa_que_vence_na_janela()
+    {
+        var c = await _api.ClienteAsync();
+        var conta = await _api.ContaAsync();
+        await ApiData.LancarAsync(c, conta, null, -1200m, DateTimeHelper.Today.AddDays(2), "Aluguel fixo", fixa: true);
+
+        var texto = await FerramentaAsync(c, "get_upcoming_bills", """{"days_ahead":7}""");
+
+        Assert.Contains("Aluguel fixo", texto);
+        Assert.Contains("1200", texto);
+    }
+
+    [Fact]
+    public async Task Padrao_monthly_agrupa_pelo_dia_do_mes()
+    {
+        var c = await _api.ClienteAsync();
+        var conta = await _api.ContaAsync();
+        await ApiData.LancarAsync(c, conta, null, -30m, DateTimeHelper.Today, "Feira");
+
+        var padroes = JsonDocument.Parse(await FerramentaAsync(c, "analyze_patterns", """{"pattern_type":"monthly"}""")).RootElement;
+
+        Assert.Equal(DateTimeHelper.Today.Day.ToString(), padroes[0].GetProperty("chave").GetString());
     }
 }
