@@ -76,7 +76,7 @@ public class PerfisController : Controller
         // Vinculado false is ignored.
         ViewBag.VinculoEmail = (est?.Vinculado ?? false) ? est.Email : null;
 
-        ViewBag.Ativo = lista?.Ativo;
+        ViewBag.Ativo = lista?.AtivoId;
         // A null list response renders an empty page rather than failing.
         return View(lista?.Perfis ?? new List<PerfilItem>());
     }
@@ -393,7 +393,7 @@ public class PerfisController : Controller
         /// <summary>
         /// Null when no profile is active.
         /// </summary>
-        public short? Ativo { get; set; }
+        public short? AtivoId { get; set; }
         public List<PerfilItem> Perfis { get; set; } = new();
     }
 

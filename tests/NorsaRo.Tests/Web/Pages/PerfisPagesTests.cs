@@ -1,0 +1,54 @@
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
+using static NorsaRo.Tests.Web.Pages.WebAppFixture;
+
+namespace NorsaRo.Tests.Web.Pages;
+
+/// <summary>A tela Perfis da edição local, com a lista de perfis que a API do desktop devolve.</summary>
+[Collection(WebAppCollection.Name)]
+public class PerfisPagesTests
+{
+    private readonly WebAppFixture _web;
+    public PerfisPagesTests(WebAppFixture web) => _web = web;
+
+    /// <summary>Responde os endpoints api/Desktop/* como a API do desktop; o resto segue para a API em memória.</summary>
+    private sealed class ApiDesktop(HttpMessageHandler resto) : DelegatingHandler(resto)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
+            req.RequestUri!.AbsolutePath == "/api/Desktop/profile/list"
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+                {
+                    Content = new StringContent("""{"ativoId":2,"perfis":[{"usuarioId":1,"nome":"Ana","criadoEm":"2026-01-01T00:00:00Z"},{"usuarioId":2,"nome":"Bruno","criadoEm":"2026-01-01T00:00:00Z"}]}""", Encoding.UTF8, "application/json")
+                })
+                : req.RequestUri.AbsolutePath.StartsWith("/api/Desktop/")
+                    ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound))
+                    : base.SendAsync(req, ct);
+    }
+
+    [Fact]
+    public async Task Perfil_em_uso_aparece_marcado_e_sem_Entrar()
+    {
+        var email = $"p{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(email, "Senha123abc");
+        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
+        using var local = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+        {
+            s.AddSingleton<IEditionService>(edicao);
+            s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler()));
+        }));
+        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
+        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
+
+        var html = await PaginaAsync(c, "/Perfis");
+        Assert.Matches(new Regex("Bruno</strong>\\s*<span class=\"badge bg-success ms-1\">Em uso"), html);
+        // Só o outro perfil tem "Entrar" (o formulário oculto do fluxo de vínculo é o outro Trocar).
+        Assert.Single(Regex.Matches(html, "name=\"id\" value=\"1\" />\\s*<button type=\"submit\" class=\"btn btn-sm btn-dark\">Entrar"));
+        Assert.DoesNotMatch(new Regex("name=\"id\" value=\"2\" />\\s*<button type=\"submit\" class=\"btn btn-sm btn-dark\">Entrar"), html);
+    }
+}
