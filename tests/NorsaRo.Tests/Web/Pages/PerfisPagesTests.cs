@@ -1,3 +1,4 @@
+extern alias web;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -26,29 +27,51 @@ public class PerfisPagesTests
                 {
                     Content = new StringContent("""{"ativoId":2,"perfis":[{"usuarioId":1,"nome":"Ana","criadoEm":"2026-01-01T00:00:00Z"},{"usuarioId":2,"nome":"Bruno","criadoEm":"2026-01-01T00:00:00Z"}]}""", Encoding.UTF8, "application/json")
                 })
+                : req.RequestUri.AbsolutePath == "/api/Desktop/profile/32000"
+                    ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("""{"mensagem":"Digite o nome do perfil exatamente como aparece."}""", Encoding.UTF8, "application/json") })
                 : req.RequestUri.AbsolutePath.StartsWith("/api/Desktop/")
                     ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound))
                     : base.SendAsync(req, ct);
     }
 
-    [Fact]
-    public async Task Perfil_em_uso_aparece_marcado_e_sem_Entrar()
+    private async Task<HttpClient> LocalAsync(WebApplicationFactory<web::Program> local)
     {
         var email = $"p{Guid.NewGuid():N}@teste.com.br";
         await _web.CriarUsuarioAsync(email, "Senha123abc");
+        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
+        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
+        return c;
+    }
+
+    private WebApplicationFactory<web::Program> Local()
+    {
         var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
-        using var local = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+        return _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
         {
             s.AddSingleton<IEditionService>(edicao);
             s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler()));
         }));
-        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
-        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
+    }
+
+    [Fact]
+    public async Task Perfil_em_uso_aparece_marcado_e_sem_Entrar()
+    {
+        using var local = Local();
+        var c = await LocalAsync(local);
 
         var html = await PaginaAsync(c, "/Perfis");
         Assert.Matches(new Regex("Bruno</strong>\\s*<span class=\"badge bg-success ms-1\">Em uso"), html);
         // Só o outro perfil tem "Entrar" (o formulário oculto do fluxo de vínculo é o outro Trocar).
         Assert.Single(Regex.Matches(html, "name=\"id\" value=\"1\" />\\s*<button type=\"submit\" class=\"btn btn-sm btn-dark\">Entrar"));
         Assert.DoesNotMatch(new Regex("name=\"id\" value=\"2\" />\\s*<button type=\"submit\" class=\"btn btn-sm btn-dark\">Entrar"), html);
+    }
+
+    [Fact]
+    public async Task Apagar_recusado_mostra_a_mensagem_da_API()
+    {
+        using var local = Local();
+        var c = await LocalAsync(local);
+        var r = await SeguirAsync(c, await EnviarAsync(c, "/Perfis", "/Perfis/Apagar", new() { ["id"] = "32000", ["confirmarNome"] = "Outro" }));
+        Assert.Contains("Digite o nome do perfil exatamente como aparece.", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
     }
 }

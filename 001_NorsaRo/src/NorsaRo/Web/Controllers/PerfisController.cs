@@ -312,7 +312,7 @@ public class PerfisController : Controller
         try
         {
             using var doc = System.Text.Json.JsonDocument.Parse(corpo);
-            foreach (var chave in new[] { "erro", "error", "message" })
+            foreach (var chave in new[] { "erro", "error", "message", "mensagem" })
                 if (doc.RootElement.TryGetProperty(chave, out var el)
                     && el.ValueKind == System.Text.Json.JsonValueKind.String)
                     return el.GetString();
