@@ -77,7 +77,7 @@ public class DesktopImportController : ControllerBase
         {
             disponivel = !string.IsNullOrWhiteSpace(NuvemApiUrl)
                       && !string.IsNullOrWhiteSpace(NuvemWebUrl),
-            nuvem = NuvemWebUrl
+            servidor = NuvemWebUrl
         });
     }
 

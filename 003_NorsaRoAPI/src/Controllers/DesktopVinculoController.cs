@@ -77,12 +77,12 @@ public class DesktopVinculoController : ControllerBase
         {
             vinculado = !conta.Desvinculado,
             motivo = conta.Desvinculado ? conta.DesvinculadoMotivo : null,
-            conta = conta.Email,
+            email = conta.Email,
             nome = conta.Nome,
             origem = conta.OrigemNuvem,
             desde = conta.VinculadoEm,
             direitos = forma,
-            obtidoEm = direitos?.ObtidoEmUtc
+            direitosAtualizadosEm = direitos?.ObtidoEmUtc
         });
     }
 

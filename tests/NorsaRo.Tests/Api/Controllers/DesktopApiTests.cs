@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 
 namespace NorsaRo.Tests.Api;
 
@@ -63,5 +65,24 @@ public class DesktopApiTests : IClassFixture<DesktopApiFactory>
 
         var menu = await (await c.GetAsync("/api/Desktop/menu")).ReadJsonAsync();
         Assert.True(menu.GetProperty("menus").GetArrayLength() > 0);
+    }
+
+    [Fact]
+    public async Task Vinculo_estado_da_o_email_e_a_data_dos_direitos_com_os_nomes_que_a_Web_le()
+    {
+        var c = _api.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        (await c.PostAsync("/api/Desktop/profile/signin", null)).EnsureSuccessStatusCode();
+        var ativo = _api.Services.GetRequiredService<IProfileRegistry>().ActiveId!.Value;
+        var contas = _api.Services.GetRequiredService<IContaNuvemStore>();
+        contas.Gravar(ativo, new ContaNuvem { Email = "ana@exemplo.com.br", VinculadoEm = DateTime.UtcNow });
+        _api.Services.GetRequiredService<IDireitoNuvemStore>().Gravar(ativo, """{"plano":"Premium"}""", "http://127.0.0.1", 7);
+        try
+        {
+            var estado = await (await c.GetAsync("/api/Desktop/vinculo/estado")).ReadJsonAsync();
+            Assert.Equal("ana@exemplo.com.br", estado.GetProperty("email").GetString());
+            Assert.Equal(JsonValueKind.String, estado.GetProperty("direitosAtualizadosEm").ValueKind);
+        }
+        finally { contas.Apagar(ativo); }
     }
 }
