@@ -74,7 +74,7 @@ public partial class MovimentacoesController : Controller
         try
         {
             if (!DateTime.TryParse(req.TargetDate, out var targetDate))
-                return Json(new { isOk = false, message = "Data inválida." });
+                return Json(new { success = false, message = "Data inválida." });
 
             var payload = new
             {
@@ -93,17 +93,17 @@ public partial class MovimentacoesController : Controller
             var resp = await client.PostAsJsonAsync("api/Movimentacoes/Transferencia", payload);
             if (resp.IsSuccessStatusCode)
             {
-                return Json(new { isOk = true });
+                return Json(new { success = true });
             }
 
             var body = await resp.Content.ReadAsStringAsync();
             _logger.LogError("[WEB] MaterializeFixedTransferPost error: {Status} {Body}", resp.StatusCode, body);
-            return Json(new { isOk = false, message = "Erro ao efetivar transferência. Verifique os dados." });
+            return Json(new { success = false, message = "Erro ao efetivar transferência. Verifique os dados." });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "[WEB] MaterializeFixedTransferPost exception");
-            return Json(new { isOk = false, message = "Erro interno." });
+            return Json(new { success = false, message = "Erro interno." });
         }
     }
 
@@ -121,7 +121,7 @@ public partial class MovimentacoesController : Controller
         try
         {
             if (!DateTime.TryParse(req.TargetDate, out var targetDate))
-                return Json(new { isOk = false, message = "Data inválida." });
+                return Json(new { success = false, message = "Data inválida." });
 
             var payload = new
             {
@@ -139,17 +139,17 @@ public partial class MovimentacoesController : Controller
             var resp = await client.PostAsJsonAsync("api/Movimentacoes/Transferencia", payload);
             if (resp.IsSuccessStatusCode)
             {
-                return Json(new { isOk = true });
+                return Json(new { success = true });
             }
 
             var body = await resp.Content.ReadAsStringAsync();
             _logger.LogError("[WEB] SkipFixedTransferPost error: {Status} {Body}", resp.StatusCode, body);
-            return Json(new { isOk = false, message = "Erro ao pular transferência." });
+            return Json(new { success = false, message = "Erro ao pular transferência." });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "[WEB] SkipFixedTransferPost exception");
-            return Json(new { isOk = false, message = "Erro interno." });
+            return Json(new { success = false, message = "Erro interno." });
         }
     }
 
