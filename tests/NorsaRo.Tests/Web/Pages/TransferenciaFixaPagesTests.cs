@@ -46,4 +46,39 @@ public class TransferenciaFixaPagesTests
         Assert.Equal([(short?)corrente, poupanca], pernas.Select(p => p.ContaId));
         Assert.Equal([-250m, 250m], pernas.Select(p => p.MovimentacaoValor));
     }
+
+    /// <summary>Dono com Corrente e Poupança compartilhadas (COLABORADOR) com um convidado que aceitou, pelas rotas da página Compartilhamentos.</summary>
+    private async Task<(HttpClient dono, HttpClient convidado, short donoId, short corrente, short poupanca)> CompartilharAsync()
+    {
+        var emailDono = $"d{Guid.NewGuid():N}@teste.com.br"; var emailConvidado = $"c{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(emailDono, "Senha123abc"); await _web.CriarUsuarioAsync(emailConvidado, "Senha123abc");
+        var dono = await _web.EntrarAsync(emailDono, "Senha123abc"); var convidado = await _web.EntrarAsync(emailConvidado, "Senha123abc");
+        var corrente = await CriarContaAsync(_web, dono, Unico("Corrente"));
+        var poupanca = await CriarContaAsync(_web, dono, Unico("Poupança"));
+        foreach (var conta in new[] { corrente, poupanca })
+        {
+            var criar = new HttpRequestMessage(HttpMethod.Post, "/Compartilhamentos/Criar") { Content = JsonContent.Create(new { contaId = conta, email = emailConvidado, permissao = "COLABORADOR" }) };
+            criar.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(dono, "/Compartilhamentos")));
+            (await dono.SendAsync(criar)).EnsureSuccessStatusCode();
+        }
+        foreach (var id in await _web.ComBancoAsync(db => db.ContaCompartilhamentos.Where(g => g.ConvidadoEmail == emailConvidado).Select(g => g.ContaCompartilhamentoId).ToListAsync()))
+        {
+            var aceitar = new HttpRequestMessage(HttpMethod.Post, $"/Compartilhamentos/Accept?id={id}");
+            aceitar.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(convidado, "/Compartilhamentos")));
+            (await convidado.SendAsync(aceitar)).EnsureSuccessStatusCode();
+        }
+        var donoId = await _web.ComBancoAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == emailDono).Select(u => u.UsuarioId).SingleAsync());
+        return (dono, convidado, donoId, corrente, poupanca);
+    }
+
+    [Fact]
+    public async Task Convidado_abre_a_transferencia_fixa_compartilhada_com_as_contas_do_modelo()
+    {
+        var (dono, convidado, _, corrente, poupanca) = await CompartilharAsync();
+        var id = await CriarTransferenciaFixaAsync(dono, corrente, poupanca, Unico("Aporte"));
+
+        var html = await PaginaAsync(convidado, $"/Movimentacoes/MaterializeFixedTransfer?templateId={id:0}&data={DateTime.Today:yyyy-MM-dd}");
+        Assert.Matches($"(?s)id=\"contaOrigem\".*?<option value=\"{corrente}\" selected", html);
+        Assert.Matches($"(?s)id=\"contaDestino\".*?<option value=\"{poupanca}\" selected", html);
+    }
 }

@@ -39,7 +39,10 @@ public class ContaDTO
     public bool IsDeleted { get; set; }
     /// <summary>Conta de outro usuário compartilhada comigo; OwnerUsuarioId é o dono.</summary>
     public bool IsShared { get; set; }
-    public short? OwnerUsuarioId { get; set; }
+    // A API manda o dono da conta compartilhada em OwnerId.
+    private short? _ownerUsuarioId;
+    public short? OwnerUsuarioId { get => _ownerUsuarioId ?? OwnerId; set => _ownerUsuarioId = value; }
+    public short? OwnerId { get; set; }
     public string? OwnerNome { get; set; }
 }
 
