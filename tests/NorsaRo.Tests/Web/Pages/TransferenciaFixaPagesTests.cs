@@ -81,4 +81,26 @@ public class TransferenciaFixaPagesTests
         Assert.Matches($"(?s)id=\"contaOrigem\".*?<option value=\"{corrente}\" selected", html);
         Assert.Matches($"(?s)id=\"contaDestino\".*?<option value=\"{poupanca}\" selected", html);
     }
+
+    [Fact]
+    public async Task Convidado_lanca_pelo_formulario_na_conta_compartilhada_do_dono()
+    {
+        var (_, convidado, donoId, corrente, _) = await CompartilharAsync();
+        var categoria = await CriarCategoriaAsync(_web, convidado, Unico("Mercado"));
+
+        // The account's option carries its owner, which the select's onchange copies into OwnerUsuarioId.
+        var html = await PaginaAsync(convidado, "/Movimentacoes/Create?tipoForca=despesa");
+        Assert.Matches($"<option value=\"{corrente}\" data-owner=\"{donoId}\"", html);
+        Assert.Contains("this.form.elements.OwnerUsuarioId.value = this.selectedOptions[0].dataset.owner", html);
+
+        var desc = Unico("Padaria");
+        var r = await EnviarAsync(convidado, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new()
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = desc, ["MovimentacaoValor"] = "13,40",
+            ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ContaId"] = corrente.ToString(),
+            ["CategoriaId"] = categoria.ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = donoId.ToString(), ["MovimentacaoOrigemId"] = "0",
+        });
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Equal((donoId, (short?)corrente), await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == desc).Select(m => ValueTuple.Create(m.UsuarioId, m.ContaId)).SingleAsync()));
+    }
 }
