@@ -93,8 +93,10 @@ public class OfxPagesTests
         });
         var cartao = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartaoNome).Select(x => x.ContaId).SingleAsync());
         var categoria = await CriarCategoriaAsync(_web, c, Unico("Restaurante"));
-        await LancarDespesaAsync(c, cartao, categoria, Unico("Jantar"), "90,00");
-        var mesAno = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.ContaId == cartao).Select(m => m.MovimentacaoFaturaMesano!.Value).SingleAsync());
+        var jantar = Unico("Jantar");
+        await LancarDespesaAsync(c, cartao, categoria, jantar, "90,00");
+        // Account ids count from 1 for each user: the purchase is found by its description.
+        var mesAno = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == jantar).Select(m => m.MovimentacaoFaturaMesano!.Value).SingleAsync());
 
         var token = Token(await PaginaAsync(c, "/Reconciliation"));
         var ofx = (await EnviarOfxAsync(c, token, "555551", (-90m, "PAGTO CARTAO"))).GetProperty("transactions")[0].GetProperty("ofxTransactionPk").GetInt32();
