@@ -773,7 +773,7 @@ public class AuthController : ControllerBase
         // Usuários SSO sem `SenhaHash` (sem uma senha configurada) podem definir a primeira pelo fluxo "Criar senha".
         if (!string.IsNullOrEmpty(user.SenhaHash))
         {
-             if (string.IsNullOrEmpty(model.OldPassword) || !BCrypt.Net.BCrypt.Verify(model.OldPassword, user.SenhaHash))
+             if (string.IsNullOrEmpty(model.CurrentPassword) || !BCrypt.Net.BCrypt.Verify(model.CurrentPassword, user.SenhaHash))
              {
                  return BadRequest(new { message = "Senha atual incorreta." });
              }

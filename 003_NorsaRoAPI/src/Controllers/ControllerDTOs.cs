@@ -17,7 +17,7 @@ public class ExternalAuthRequest
 /// <summary>Troca de senha do usuário autenticado (POST api/Auth/change-password).</summary>
 public class ChangePasswordRequest
 {
-    public string? OldPassword { get; set; }
+    public string? CurrentPassword { get; set; }
     public string NewPassword { get; set; } = "";
 }
 
