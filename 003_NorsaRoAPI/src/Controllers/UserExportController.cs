@@ -33,7 +33,7 @@ public sealed class ExportDeviceCodeResponse
 /// <summary>O celular devolve o código; o backend confere a sessão e a senha.</summary>
 public sealed class ExportAprovarRequest
 {
-    public string? UserCode { get; set; }
+    public string? Code { get; set; }
     public string? Senha { get; set; }
 }
 
@@ -110,11 +110,11 @@ public class UserExportController : ControllerBase
 
         var linha = await _codigos.AcharPendentePorUserCodeAsync(code, "EXPORT");
         if (linha == null)
-            return Ok(new { existe = false });
+            return Ok(new { encontrado = false });
 
         return Ok(new
         {
-            existe = true,
+            encontrado = true,
             dispositivo = linha.Dispositivo,
             expiraEm = linha.ExpiresAt,
             jaAprovado = linha.AprovadoPorUsuarioId.HasValue,
@@ -131,7 +131,7 @@ public class UserExportController : ControllerBase
         var usuarioId = UsuarioIdDaSessao();
         if (usuarioId == null) return Unauthorized();
 
-        var linha = await _codigos.AcharPendentePorUserCodeAsync(req?.UserCode, "EXPORT");
+        var linha = await _codigos.AcharPendentePorUserCodeAsync(req?.Code, "EXPORT");
         if (linha == null)
             return BadRequest(new { error = "Código não encontrado ou expirado. Gere outro no aplicativo." });
 
