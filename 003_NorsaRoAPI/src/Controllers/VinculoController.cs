@@ -52,7 +52,7 @@ public sealed class VinculoAprovarRequest
     /// <summary>
     /// Nullable so a missing code binds as null rather than failing model binding.
     /// </summary>
-    public string? UserCode { get; set; }
+    public string? Code { get; set; }
     public string? Senha { get; set; }
     /// <summary>
     /// False unless the request sets it, so data is copied only on explicit opt-in.

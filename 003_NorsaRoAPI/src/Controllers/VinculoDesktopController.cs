@@ -111,13 +111,13 @@ namespace NorsaRo.API.Controllers
             // type is answered as invalid rather than revealing that it exists.
             var linha = await _codigos.AcharPendentePorUserCodeAsync(code, "VINCULO");
             if (linha == null)
-                return Ok(new { valido = false });
+                return Ok(new { encontrado = false });
 
             return Ok(new
             {
-                valido = true,
+                encontrado = true,
                 dispositivo = linha.Dispositivo,
-                sistemaOperacional = linha.SistemaOperacional,
+                so = linha.SistemaOperacional,
                 appVersao = linha.AppVersao,
                 expiresAt = linha.ExpiresAt,
                 jaAprovado = linha.AprovadoPorUsuarioId != null,
@@ -140,7 +140,7 @@ namespace NorsaRo.API.Controllers
 
             // The code is resolved before the user and password are checked, so an unknown or
             // expired code is rejected without spending a password check.
-            var linha = await _codigos.AcharPendentePorUserCodeAsync(req?.UserCode, "VINCULO");
+            var linha = await _codigos.AcharPendentePorUserCodeAsync(req?.Code, "VINCULO");
             if (linha == null)
                 return BadRequest(new { erro = "Código não encontrado ou expirado. Gere outro no aplicativo." });
 
