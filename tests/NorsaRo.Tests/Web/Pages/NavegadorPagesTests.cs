@@ -88,6 +88,19 @@ public class NavegadorPagesTests
     }
 
     [Fact]
+    public async Task Botao_do_tour_das_despesas_fixas_classicas_fica_oculto_sem_o_Driver_js()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        await PaginaAsync(c, "/Home/SetUiMode?mode=classic&returnUrl=/Movimentacoes/FixedExpenses");
+        var html = await PaginaAsync(c, "/Movimentacoes/FixedExpenses");
+        var botao = Regex.Match(html, "<button id=\"btn-tour-help\"[^>]*>").Value;
+        Assert.Contains("display:none;", botao);
+        Assert.DoesNotContain("d-flex", botao);
+        Assert.DoesNotContain("driver.js", html);
+        Assert.Contains("tourBtn.style.display = 'flex';", html);
+    }
+
+    [Fact]
     public async Task Alertas_e_assistente_carregam_todos_os_scripts_e_o_manifesto_e_seus_icones()
     {
         var c = await NovoUsuarioAsync(_web);
