@@ -1,6 +1,7 @@
 using NorsaRo.Tests.Api;
 using System.Net;
 using System.Text.RegularExpressions;
+using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -30,5 +31,29 @@ public class CartoesPagesTests
         var link = Regex.Match(cartoes, "href=\"(/Cartoes/Fatura/[^\"]+)\"[^>]*>Ver fatura").Groups[1].Value;
         var fatura = await PaginaAsync(c, WebUtility.HtmlDecode(link));
         Assert.Contains("Pagar fatura", fatura);
+    }
+    [Fact]
+    public async Task Pagamento_da_fatura_digitado_com_virgula_registra_o_valor_digitado()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var nome = Unico("Master");
+        await CriarContaAsync(_web, c, Unico("Corrente"), saldo: "1000");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+        {
+            ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0",
+            ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
+        })).StatusCode);
+        var cartoes = await PaginaAsync(c, "/Cartoes");
+        var link = WebUtility.HtmlDecode(Regex.Match(cartoes, "href=\"(/Cartoes/Fatura/[^\"]+)\"[^>]*>Ver fatura").Groups[1].Value);
+        var fatura = await PaginaAsync(c, link);
+        var acao = WebUtility.HtmlDecode(Regex.Match(fatura, "<form[^>]*action=\"(/Cartoes/Pagar[^\"]+)\"").Groups[1].Value);
+        var origem = Regex.Match(fatura, "<select[^>]*name=\"ContaOrigemId\"[^>]*>\\s*<option value=\"(\\d+)\"").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, link, acao, new()
+        {
+            ["ContaOrigemId"] = origem, ["DataPagamento"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ValorPagamento"] = "90,00", ["OwnerUsuarioId"] = "0",
+        })).StatusCode);
+        var paga = WebUtility.HtmlDecode(await PaginaAsync(c, link));
+        Assert.Matches("Paga em [^<]*90,00", paga);
+        Assert.DoesNotContain("9.000,00", paga);
     }
 }

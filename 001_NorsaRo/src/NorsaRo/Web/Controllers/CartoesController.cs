@@ -168,10 +168,7 @@ namespace NorsaRo.Web.Controllers
             
             // Parse value explicitly
             decimal val = 0;
-            if (!decimal.TryParse(request.ValorPagamento, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out val))
-            {
-                decimal.TryParse(request.ValorPagamento, out val);
-            }
+            NorsaRo.Web.Models.Binders.FlexibleDecimalModelBinder.TryParseFlexible(request.ValorPagamento ?? "", out val);
             
             // AUTO-CORRECT: If value is negative, flip to positive
             if (val < 0) val = val * -1;
