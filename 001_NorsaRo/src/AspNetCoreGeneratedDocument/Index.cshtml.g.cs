@@ -1449,7 +1449,7 @@ WriteAttributeValue("", 41306, f.MesAno, 41306, 14, false);
             if (inputs.length === 0) { re");
                 WriteLiteral(@"turn; }
             btn.prop('disabled', true).html('<span class=""spinner-border spinner-border-sm me-2""></span> Processando...');
-            const promises = []; inputs.each(function(){ promises.push($.ajax({ url: '/Dashboard/SyncBalance', type: 'POST', data: { contaId: $(this).data('conta-id'), targetBalance: $(this).val() } })); });
+            const promises = []; inputs.each(function(){ promises.push($.ajax({ url: '/Dashboard/SyncBalance', type: 'POST', headers: { RequestVerificationToken: $('input[name=""__RequestVerificationToken""]').val() }, data: { contaId: $(this).data('conta-id'), targetBalance: $(this).val() } })); });
             try { await Promise.all(promises); localStorage.setItem(storageKey, '2'); $('#syncBalanceModal').modal('hide'); const t = document.getElementById('calibrationToast'); if(t) new bootstrap.Toast(t).show(); setTimeout(() => location.reload(), 1500); } catch(err) { alert('Erro ao atualizar.'); btn.prop('disabled', false).html('Confirmar Saldos'); }
         });
         // ===== INVESTMENTS WIDGET (Premium) =====

@@ -101,6 +101,25 @@ public class NavegadorPagesTests
     }
 
     [Fact]
+    public async Task Calibrar_saldo_do_painel_classico_envia_o_token_antiforgery_e_ajusta_o_saldo()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"), saldo: "100");
+        await PaginaAsync(c, "/Home/SetUiMode?mode=classic&returnUrl=/Dashboard");
+        var html = await PaginaAsync(c, "/Dashboard");
+        Assert.Contains("url: '/Dashboard/SyncBalance', type: 'POST', headers: { RequestVerificationToken: $('input[name=\"__RequestVerificationToken\"]').val() }", html);
+        var req = new HttpRequestMessage(HttpMethod.Post, "/Dashboard/SyncBalance")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["contaId"] = conta.ToString(), ["targetBalance"] = "350" }),
+        };
+        req.Headers.Add("RequestVerificationToken", Token(html));
+        var r = await c.SendAsync(req);
+        Assert.True(r.IsSuccessStatusCode, $"SyncBalance -> {(int)r.StatusCode}");
+        Assert.True(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+        Assert.Equal(350m, await c.GetFromJsonAsync<decimal>($"/Contas/{conta}/saldo-atual"));
+    }
+
+    [Fact]
     public async Task Alertas_e_assistente_carregam_todos_os_scripts_e_o_manifesto_e_seus_icones()
     {
         var c = await NovoUsuarioAsync(_web);
