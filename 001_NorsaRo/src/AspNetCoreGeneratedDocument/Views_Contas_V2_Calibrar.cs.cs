@@ -263,7 +263,10 @@ WriteAttributeValue("", 4549, c.ContaId, 4549, 14, false);
                         <button class=""btn b");
             WriteLiteral(@"tn-calibrar-outline btn-lg px-5"" id=""btn-prev-2""><i class=""bi bi-arrow-left me-2""></i> Voltar</button>
                         <button class=""btn btn-calibrar-success btn-lg px-5"" id=""btn-confirm"">Confirmar e Aplicar <i class=""bi bi-check-lg ms-2""></i></button>
-                    </div>
+");
+            // The token the confirm script sends to /Dashboard/SyncBalance, which validates it.
+            Write(Html.AntiForgeryToken());
+            WriteLiteral(@"                    </div>
                 </div>
 
                 <!-- Step 3: Success -->
@@ -470,6 +473,7 @@ WriteAttributeValue("", 4549, c.ContaId, 4549, 14, false);
                         promises.push($.ajax({
                             url: '/Dashboard/SyncBalance',
                             type: 'POST',
+                            headers: { RequestVerificationToken: $('input[name=""__RequestVerificationToken""]').val() },
                             data: {
                                 contaId: $(this).data('conta-id'),
                                 targetBalance: val

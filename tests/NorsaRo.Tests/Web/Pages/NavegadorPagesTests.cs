@@ -117,6 +117,11 @@ public class NavegadorPagesTests
         Assert.True(r.IsSuccessStatusCode, $"SyncBalance -> {(int)r.StatusCode}");
         Assert.True(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
         Assert.Equal(350m, await c.GetFromJsonAsync<decimal>($"/Contas/{conta}/saldo-atual"));
+        // A tela V2 Contas/Calibrar posta na mesma ação, com o token da página.
+        await PaginaAsync(c, "/Home/SetUiMode?mode=v2&returnUrl=/Contas/Calibrar");
+        var v2 = await PaginaAsync(c, "/Contas/Calibrar");
+        Assert.Contains("headers: { RequestVerificationToken: $('input[name=\"__RequestVerificationToken\"]').val() }", v2);
+        Assert.NotEmpty(Token(v2));
     }
 
     [Fact]
