@@ -20,13 +20,9 @@ public class AjudaPagesTests
     [Fact]
     public async Task Link_de_ajuda_da_tela_no_desktop_abre_a_pagina_dela_que_volta_para_a_tela()
     {
-        var email = $"a{Guid.NewGuid():N}@teste.com.br";
-        await _web.CriarUsuarioAsync(email, "Senha123abc");
         // A tela como a edição local a mostra: as views leem a edição do IEditionService do pedido.
-        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
-        using var local = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IEditionService>(edicao)));
-        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
-        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
+        using var local = _web.Local();
+        var c = await _web.NovoUsuarioEmAsync(local);
         var href = Regex.Match(await PaginaAsync(c, "/Metas"), "class=\"mz-help-link\" href=\"([^\"]+)\"").Groups[1].Value;
         Assert.Equal("/ajuda/metas", href);
 

@@ -198,13 +198,9 @@ public class NavegadorPagesTests
     [Fact]
     public async Task Na_edicao_local_configuracoes_e_migracao_nao_levam_a_controles_removidos()
     {
-        var email = $"l{Guid.NewGuid():N}@teste.com.br";
-        await _web.CriarUsuarioAsync(email, "Senha123abc");
         // As views e o menu leem a edição do IEditionService do pedido; aqui ele diz "Local".
-        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
-        using var local = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IEditionService>(edicao)));
-        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
-        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
+        using var local = _web.Local();
+        var c = await _web.NovoUsuarioEmAsync(local);
 
         var html = await PaginaAsync(c, "/Settings") + await PaginaAsync(c, "/Migracao") + await PaginaAsync(c, "/Dashboard");
         var links = Regex.Matches(html, "(?:href|action)=\"(/[^\"]*)\"").Select(m => m.Groups[1].Value).ToList();

@@ -34,30 +34,14 @@ public class PerfisPagesTests
                     : base.SendAsync(req, ct);
     }
 
-    private async Task<HttpClient> LocalAsync(WebApplicationFactory<web::Program> local)
-    {
-        var email = $"p{Guid.NewGuid():N}@teste.com.br";
-        await _web.CriarUsuarioAsync(email, "Senha123abc");
-        var c = local.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost"), AllowAutoRedirect = false });
-        await SeguirAsync(c, await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = "Senha123abc" }));
-        return c;
-    }
-
-    private WebApplicationFactory<web::Program> Local()
-    {
-        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
-        return _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-        {
-            s.AddSingleton<IEditionService>(edicao);
-            s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler()));
-        }));
-    }
+    private WebApplicationFactory<web::Program> Local() =>
+        _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler())));
 
     [Fact]
     public async Task Perfil_em_uso_aparece_marcado_e_sem_Entrar()
     {
         using var local = Local();
-        var c = await LocalAsync(local);
+        var c = await _web.NovoUsuarioEmAsync(local);
 
         var html = await PaginaAsync(c, "/Perfis");
         Assert.Matches(new Regex("Bruno</strong>\\s*<span class=\"badge bg-success ms-1\">Em uso"), html);
@@ -70,7 +54,7 @@ public class PerfisPagesTests
     public async Task Apagar_recusado_mostra_a_mensagem_da_API()
     {
         using var local = Local();
-        var c = await LocalAsync(local);
+        var c = await _web.NovoUsuarioEmAsync(local);
         var r = await SeguirAsync(c, await EnviarAsync(c, "/Perfis", "/Perfis/Apagar", new() { ["id"] = "32000", ["confirmarNome"] = "Outro" }));
         Assert.Contains("Digite o nome do perfil exatamente como aparece.", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
     }

@@ -9,8 +9,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Data;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.Tests.Api;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -63,8 +65,8 @@ public sealed class WebAppFixture : IDisposable
     public WebApplicationFactory<Program> Api { get; }
     public WebApplicationFactory<web::Program> Web { get; }
 
-    /// <summary>A browser with no session.</summary>
-    public HttpClient NovoNavegador() => Web.CreateClient(new WebApplicationFactoryClientOptions
+    /// <summary>A browser with no session (on the given host, else the cloud Web).</summary>
+    public HttpClient NovoNavegador(WebApplicationFactory<web::Program>? host = null) => (host ?? Web).CreateClient(new WebApplicationFactoryClientOptions
     {
         BaseAddress = new Uri("https://localhost"),
         AllowAutoRedirect = false,
@@ -111,13 +113,28 @@ public sealed class WebAppFixture : IDisposable
     }
 
     /// <summary>Logs in through /Account/Login and returns the browser holding the auth cookie.</summary>
-    public async Task<HttpClient> EntrarAsync(string email, string senha)
+    public async Task<HttpClient> EntrarAsync(string email, string senha, WebApplicationFactory<web::Program>? host = null)
     {
-        var c = NovoNavegador();
+        var c = NovoNavegador(host);
         var r = await EnviarAsync(c, "/Account/Login", "/Account/Login", new() { ["email"] = email, ["password"] = senha });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
         await SeguirAsync(c, r);
         return c;
+    }
+
+    /// <summary>The Web in the Local edition (its views and menu read the edition from IEditionService), plus any test services.</summary>
+    public WebApplicationFactory<web::Program> Local(Action<IServiceCollection>? servicos = null)
+    {
+        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
+        return Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => { s.AddSingleton<IEditionService>(edicao); servicos?.Invoke(s); }));
+    }
+
+    /// <summary>A new user, signed up at the API and logged in on the given host.</summary>
+    public async Task<HttpClient> NovoUsuarioEmAsync(WebApplicationFactory<web::Program> host)
+    {
+        var email = $"l{Guid.NewGuid():N}@teste.com.br";
+        await CriarUsuarioAsync(email, "Senha123abc");
+        return await EntrarAsync(email, "Senha123abc", host);
     }
 
     public async Task<string> PinAsync(string email) =>
