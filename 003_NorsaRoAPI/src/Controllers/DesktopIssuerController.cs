@@ -181,12 +181,12 @@ public class DesktopIssuerController : ControllerBase
     public async Task<ActionResult<object>> AprovarPorChave([FromBody] AprovarPorChaveRequest req)
     {
         var agora = DateTime.UtcNow;
-        if (string.IsNullOrWhiteSpace(req?.UserCode) || string.IsNullOrWhiteSpace(req.LicenseKey))
+        if (string.IsNullOrWhiteSpace(req?.Code) || string.IsNullOrWhiteSpace(req.LicenseKey))
             return BadRequest(new { ok = false, error = "Informe o código e a chave da licença." });
 
         // Both inputs are normalized the way they are stored: user code to "XXXX-XXXX" and key
         // trimmed and uppercased.
-        var userCode = Normalizar(req!.UserCode);
+        var userCode = Normalizar(req!.Code);
         var chave = req.LicenseKey.Trim().ToUpperInvariant();
 
         var pedido = await _db.DesktopDeviceCodes
@@ -257,7 +257,7 @@ public class DesktopIssuerController : ControllerBase
         if (vendas is null)
             return NotFound();
 
-        if (string.IsNullOrWhiteSpace(req?.UserCode) || string.IsNullOrWhiteSpace(req.Email))
+        if (string.IsNullOrWhiteSpace(req?.Code) || string.IsNullOrWhiteSpace(req.Email))
             return BadRequest(new { ok = false, error = "Informe o código e o seu e-mail." });
 
         var email = req.Email.Trim();
@@ -265,7 +265,7 @@ public class DesktopIssuerController : ControllerBase
         if (!email.Contains('@') || email.Length > 254)
             return BadRequest(new { ok = false, error = "E-mail inválido." });
 
-        var compra = await vendas.IniciarAsync(Normalizar(req.UserCode), email,
+        var compra = await vendas.IniciarAsync(Normalizar(req.Code), email,
             req.Nome?.Trim(), ct);
         if (compra.Erro != null || string.IsNullOrWhiteSpace(compra.InitPoint))
             return BadRequest(new { ok = false, error = compra.Erro ?? "Não consegui abrir o checkout." });
@@ -288,18 +288,18 @@ public class DesktopIssuerController : ControllerBase
         {
             nome,
             precoVenda = preco,
-            maximoParcelas,
-            precoVendaTexto = preco.ToString("C2", pt),
-            precoParcelaTexto = maximoParcelas > 1 ? (preco / maximoParcelas).ToString("C2", pt) : null,
+            parcelasMax = maximoParcelas,
+            precoFormatado = preco.ToString("C2", pt),
+            parcelaFormatada = maximoParcelas > 1 ? (preco / maximoParcelas).ToString("C2", pt) : null,
         });
     }
 
     /// <summary>Situação de um código digitado na página: pendente, aprovado,
-    /// entregue, negado, expirado ou inválido.</summary>
+    /// conectado (entregue ao aplicativo), negado, expirado ou inválido.</summary>
     [HttpGet("device/situacao")]
     public async Task<ActionResult<object>> Situacao([FromQuery] string codigo)
     {
-        if (string.IsNullOrWhiteSpace(codigo)) return Ok(new { codigo = "invalido" });
+        if (string.IsNullOrWhiteSpace(codigo)) return Ok(new { situacao = "invalido" });
 
         var userCode = Normalizar(codigo);
         // The same user code can reappear after an old request, so the newest row by id decides
@@ -308,19 +308,19 @@ public class DesktopIssuerController : ControllerBase
             .OrderByDescending(p => p.DeviceCodeId) // o pedido mais recente com esse código
             .FirstOrDefaultAsync(p => p.UserCode == userCode && p.Proposito == "LICENCA");
 
-        if (pedido == null) return Ok(new { codigo = "invalido" });
+        if (pedido == null) return Ok(new { situacao = "invalido" });
         // Only PENDING checks expiry; an APPROVED request past its time still reports "aprovado"
         // here, although polling would say expired.
-        if (pedido.Status == "PENDING" && pedido.Expirado(DateTime.UtcNow)) return Ok(new { codigo = "expirado" });
+        if (pedido.Status == "PENDING" && pedido.Expirado(DateTime.UtcNow)) return Ok(new { situacao = "expirado" });
         // Any status outside the three known ones, including DENIED, shows as "negado".
         var estado = pedido.Status switch
         {
             "PENDING" => "pendente",
             "APPROVED" => "aprovado",
-            "CONSUMED" => "entregue",
+            "CONSUMED" => "conectado",
             _ => "negado",
         };
-        return Ok(new { codigo = estado });
+        return Ok(new { situacao = estado });
     }
 
     // -------------------------------------------------------------------

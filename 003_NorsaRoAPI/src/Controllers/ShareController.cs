@@ -34,13 +34,13 @@ public sealed class DeviceTokenRequest
 
 public sealed class AprovarPorChaveRequest
 {
-    public string UserCode { get; set; }
+    public string Code { get; set; }
     public string LicenseKey { get; set; }
 }
 
 public sealed class ComprarRequest
 {
-    public string UserCode { get; set; }
+    public string Code { get; set; }
     public string Email { get; set; }
     public string Nome { get; set; }
 }

@@ -1,3 +1,11 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
+using NorsaRo.API.Services.MercadoPago;
+using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -18,5 +26,47 @@ public class LicencaPagesTests
         var html = await PaginaAsync(c, "/Licenca");
         Assert.Contains("d.status === 'expirado' || d.status === 'negado' || d.status === 'erro'", html);
         Assert.Equal(2, html.Split("if (d.status === 'licenciado')").Length - 1);
+    }
+
+    [Fact]
+    public async Task Ativar_mostra_codigo_e_preco_abre_o_pagamento_pendente_e_recusa_chave_inventada()
+    {
+        // A venda só se registra com a API como seu próprio processo; aqui, com o MP do teste (tudo fica pendente).
+        var mp = new MercadoPagoNoTeste();
+        using var api = _web.Api.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("MercadoPago:Enabled", "true");
+            b.UseSetting("MercadoPago:AccessToken", "TEST-token-de-teste");
+            b.UseSetting("MercadoPago:WebReturnBaseUrl", "https://norsaro.example");
+            b.UseSetting("Comercial:Produto:Nome", "MoneyGenie Local");
+            b.UseSetting("Comercial:Produto:Preco", "199.90");
+            b.UseSetting("Comercial:Produto:ParcelasMax", "10");
+            b.ConfigureTestServices(s =>
+            {
+                s.AddScoped<IDesktopSalesService, DesktopSalesService>();
+                s.AddHttpClient(nameof(IMercadoPagoClient)).ConfigurePrimaryHttpMessageHandler(() => mp);
+            });
+        });
+        using var web = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+        var code = (await (await api.CreateClient().PostAsJsonAsync("/licenca/device/code", new { MachineSeed = "pc-teste" })).ReadJsonAsync())
+            .GetProperty("userCode").GetString()!;
+        var c = _web.NovoNavegador(web);
+        var pagina = "/ativar?code=" + code;
+
+        var html = WebUtility.HtmlDecode(await PaginaAsync(c, pagina));
+        Assert.Contains($"<strong>{code}</strong>", html);
+        Assert.Contains("MoneyGenie Local", html);
+        Assert.Matches(@"R\$\s199,90</div>\s*<div[^>]*>ou até 10x de R\$\s19,99", html);
+
+        var ativar = await EnviarAsync(c, pagina, "/ativar", new() { ["code"] = code, ["licenseKey"] = "MG-AAAA-BBBB-CCCC" });
+        Assert.Contains("Licença não encontrada.", WebUtility.HtmlDecode(await ativar.Content.ReadAsStringAsync()));
+
+        var comprar = await EnviarAsync(c, pagina, "/ativar/comprar", new() { ["code"] = code, ["email"] = "comprador@teste.com.br", ["nome"] = "Comprador" });
+        Assert.StartsWith("https://mp.local/sandbox/checkout", comprar.Headers.Location?.ToString());
+        mp.AbrirCheckout(mp.Preferencias.Keys.Single());
+        var pedido = await _web.ComBancoAsync(db => db.DesktopDeviceCodes.AsNoTracking().SingleAsync(p => p.UserCode == code));
+        Assert.Equal(("PENDING", null), (pedido.Status, pedido.DesktopLicenseId));
+        Assert.Contains("Comprar a licença", WebUtility.HtmlDecode(await PaginaAsync(c, pagina)));
     }
 }

@@ -108,7 +108,7 @@ namespace NorsaRo.Web.Controllers
             return View("Index");
         }
 
-        /// <summary>Situação deste código no escritório: pendente_aprovacao, aprovado ou conectado.</summary>
+        /// <summary>Situação deste código no escritório: pendente, aprovado, conectado, negado, expirado ou invalido.</summary>
         private async Task<string> ConsultarAsync(string? code)
         {
             // Null, empty or whitespace codes never reach the API.
