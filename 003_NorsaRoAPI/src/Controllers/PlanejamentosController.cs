@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
+using NorsaRo.API.Helpers;
 using NorsaRo.API.Models;
 using NorsaRo.API.Models.DTOs;
 
@@ -120,7 +121,7 @@ public class PlanejamentosController : ControllerBase
     {
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0) return Unauthorized();
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         var planos = (await CarregarTodosAsync(usuarioId, activeOnly ? hoje : null))
             .Where(p => (dataFim == null || p.PlanejamentoDataini <= dataFim) && (dataInicio == null || p.PlanejamentoDataFim >= dataInicio)
                         && (string.IsNullOrEmpty(termo) || (p.PlanejamentoDesc ?? "").Contains(termo, StringComparison.OrdinalIgnoreCase)))
@@ -238,7 +239,7 @@ public class PlanejamentosController : ControllerBase
     {
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0) return Unauthorized();
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         var ini = new DateTime(year ?? hoje.Year, month ?? hoje.Month, 1);
         var fim = ini.AddMonths(1).AddDays(-1);
         // Future months are not filled in: a plan is renewed only once its month has come.
@@ -268,7 +269,7 @@ public class PlanejamentosController : ControllerBase
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0) return Unauthorized();
         months = Math.Clamp(months, 1, 24);
-        var fim = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        var fim = new DateTime(DateTimeHelper.Today.Year, DateTimeHelper.Today.Month, 1);
         var ini = fim.AddMonths(-months);
         var porMes = await Despesas(usuarioId, ini, fim.AddTicks(-1)).Where(m => m.CategoriaId == categoriaId)
             .GroupBy(m => new { m.MovimentacaoData.Year, m.MovimentacaoData.Month })
@@ -290,7 +291,7 @@ public class PlanejamentosController : ControllerBase
         var usuarioId = GetUsuarioId();
         var p = await CarregarAsync(usuarioId, id);
         if (p == null) return NotFound();
-        var hoje = DateTime.Today;
+        var hoje = DateTimeHelper.Today;
         int m = month ?? hoje.Month, a = year ?? hoje.Year;
         var ini = new DateTime(a, m, 1);
         var fim = ini.AddMonths(1).AddTicks(-1);
