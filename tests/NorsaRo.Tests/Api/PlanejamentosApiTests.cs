@@ -31,4 +31,32 @@ public class PlanejamentosApiTests : IClassFixture<ApiFactory>
         Assert.True(check.GetProperty("isOverBudget").GetBoolean());
         Assert.Equal(-20m, check.GetProperty("remainingAfter").GetDecimal());
     }
+
+    [Fact]
+    public async Task Painel_do_plano_conta_o_dia_de_Brasilia_em_maquina_de_outro_fuso()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cat = await ApiData.CriarCategoriaAsync(c, "Mercado");
+        var ini = new DateTime(DateTimeHelper.Today.Year, DateTimeHelper.Today.Month, 1);
+        var plano = await (await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Mês", PlanejamentoDataini = ini, PlanejamentoDataFim = ini.AddMonths(1).AddDays(-1),
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 500m } }
+        })).ReadJsonAsync();
+
+        // The host's zone (TZ) set to one whose date is not Brasília's now: UTC+14 (17 h ahead) from 08:00, UTC-12 (9 h behind) before.
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", DateTimeHelper.Now.Hour >= 8 ? "Etc/GMT-14" : "Etc/GMT+12");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var det = await (await c.GetAsync($"/api/Planejamentos/{plano.GetProperty("planejamentoId").GetInt16()}/dashboard-detail")).ReadJsonAsync();
+            Assert.Equal(DateTimeHelper.Today.Day, det.GetProperty("currentDay").GetInt32());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
 }
