@@ -557,7 +557,7 @@ using NorsaRo.API.Data;
 
         // Logic for indexador filtering based on product
         document.getElementById('produtoSelect').addEventListener('change', function() {
-            const idxs = JSON.parse(this.selectedOptions[0].dataset.indexadores);
+            const v = this.selectedOptions[0].dataset.indexadores, idxs = v.startsWith('[') ? JSON.parse(v) : v.split(',');
             const idxSelect = document.getElementById('indexadorSelect');
             idxSelect.innerHTML = '';
             idxs.forEach(i => {
