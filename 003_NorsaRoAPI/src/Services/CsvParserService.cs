@@ -426,9 +426,8 @@ public class CsvParserService : ICsvParserService
                     var amtStr = parts[2].Trim();
                     var amtStrClean = amtStr.Replace("R$", "").Replace(" ", "");
                     NumberFormatInfo provider = CultureInfo.InvariantCulture.NumberFormat;
-                    // Unlike the layout path, a value containing both separators is always parsed
-                    // with the invariant culture here, so "1.234,56" is not read as pt-BR.
-                    if (amtStr.Contains("R$") || (amtStrClean.Contains(",") && !amtStrClean.Contains(".")))
+                    // As in the layout path, the separator appearing last is the decimal mark.
+                    if (amtStr.Contains("R$") || amtStrClean.LastIndexOf(',') > amtStrClean.LastIndexOf('.'))
                     {
                         provider = new CultureInfo("pt-BR").NumberFormat;
                     }
@@ -437,7 +436,7 @@ public class CsvParserService : ICsvParserService
                     // [SIGN CORRECTION]
                     // If the CSV comes from a Credit Card (like Visa), expenses are usually POSITIVE numbers in the CSV.
                     // We must invert them to be NEGATIVE in the app.
-                    amountFallback = amountFallback * -1;
+                    if (invertSign) amountFallback = amountFallback * -1;
 
                     transactions.Add(new OfxTransactionDTO
                     {

@@ -57,4 +57,16 @@ public class ImportParsersTests : IClassFixture<ApiFactory>
         Assert.Equal(-150.25m, lidos[0].Amount);
         Assert.Equal(3000m, lidos[1].Amount);
     }
+
+    [Fact]
+    public async Task Csv_sem_layout_de_conta_corrente_mantem_sinal_e_le_milhar_brasileiro()
+    {
+        const string csv = "Data;Descricao;Valor\n09/12/2026;Padaria;-12,50\n10/12/2026;Uber;-1.234,56\n";
+        using var scope = _api.Services.CreateScope();
+        var parser = scope.ServiceProvider.GetRequiredService<ICsvParserService>();
+
+        var lidos = await parser.ParseCsvFile(Arquivo(csv));
+
+        Assert.Equal(new[] { -12.5m, -1234.56m }, lidos.Select(l => l.Amount));
+    }
 }
