@@ -1383,7 +1383,7 @@ WriteAttributeValue("", 41306, f.MesAno, 41306, 14, false);
             currentLayout = newLayout;
             applyLayout();
             try {
-                await fetch('/Dashboard/SavePreferences', { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(newLayout) });
+                await fetch('/Dashboard/SavePreferences', { method: 'POST', headers: { 'Content-Type': 'application/json', RequestVerificationToken: $('input[name=""__RequestVerificationToken""]').val() }, body: JSON.stringify(newLayout) });
             } catch(e) { console.error('Save failed', e); }
             bootstrap.Modal.getInstance(document.getElementById('widgetCustomizerModal')).hide();
             // Toast
@@ -1397,7 +1397,7 @@ WriteAttributeValue("", 41306, f.MesAno, 41306, 14, false);
         document.getElementById('btnResetLayout').addEventListener('click', async () => {
             currentLayout = [...DEFAULT_LAYOUT];
             applyLayout();
-            try { await fetch('/Dashboard/SavePreferences', { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(DEFAULT_LAYOUT) }); } catch(e) {}
+            try { await fetch('/Dashboard/SavePreferences', { method: 'POST', headers: { 'Content-Type': 'application/json', RequestVerificationToken: $('input[name=""__RequestVerificationToken""]').val() }, body: JSON.stringify(DEFAULT_LAYOUT) }); } catch(e) {}
             bootstrap.Modal.getInstance(document.getElementById('widgetCustomizerModal')).hide();
         });
 

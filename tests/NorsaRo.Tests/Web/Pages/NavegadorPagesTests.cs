@@ -125,6 +125,20 @@ public class NavegadorPagesTests
     }
 
     [Fact]
+    public async Task Personalizar_widgets_do_painel_classico_envia_o_token_antiforgery_e_grava_o_layout()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        await PaginaAsync(c, "/Home/SetUiMode?mode=classic&returnUrl=/Dashboard");
+        var html = await PaginaAsync(c, "/Dashboard");
+        Assert.Equal(2, Regex.Matches(html, Regex.Escape("fetch('/Dashboard/SavePreferences', { method: 'POST', headers: { 'Content-Type': 'application/json', RequestVerificationToken: $('input[name=\"__RequestVerificationToken\"]').val() }")).Count);
+        var req = new HttpRequestMessage(HttpMethod.Post, "/Dashboard/SavePreferences") { Content = JsonContent.Create(new[] { new { id = "saldo", visible = false } }) };
+        req.Headers.Add("RequestVerificationToken", Token(html));
+        var r = await c.SendAsync(req);
+        Assert.True(JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+        Assert.Contains("\"visible\":false", await c.GetStringAsync("/Dashboard/GetPreferences"));
+    }
+
+    [Fact]
     public async Task Alertas_e_assistente_carregam_todos_os_scripts_e_o_manifesto_e_seus_icones()
     {
         var c = await NovoUsuarioAsync(_web);
