@@ -591,6 +591,9 @@ namespace AspNetCoreGeneratedDocument
     // ── Tela atual (FAB flutuante) — ver _AiDrawer. Query no 1º load + postMessage a cada abertura. ──
     let mzCurrentScreen = (new URLSearchParams(location.search).get('screen')) || '';
     let mzCurrentPath = (new URLSearchParams(location.search).get('path')) || '';
+    // ?q= (the dashboard's Mandar pra IA box and chips) is sent as if typed once the models load; not on a tab's
+    // first load, which the cleanup above reloads (it was asked twice).
+    const mzQ = ('serviceWorker' in navigator && !sessionStorage.getItem('sw_cleaned_v3')) ? '' : (new URLSearchParams(location.search).get('q')) || '';
     let mzScreenFacts = '';
     window.addEventListener('message', function (ev) {
         if (ev.origin !== location.origin) return;
@@ -994,7 +997,7 @@ namespace AspNetCoreGeneratedDocument
     }
 
     // Initialize
-    loadAvailableModels();
+    loadAvailableModels().then(() => { if (mzQ) { chatInput.value = mzQ; sendMessage(); } });
 
     // Auto-open help modal on first visit (onboarding)
     const hasSeenHelp = localStorage.getItem('norsaro_ai_help_seen');

@@ -6,7 +6,7 @@ using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 namespace NorsaRo.Tests.Web.Pages;
 
 /// <summary>
-/// O que o usuário vê na confirmação do Assistente IA, no seletor de ano do Informe IRPF e depois do cadastro.
+/// O que o usuário vê na confirmação do Assistente IA e ao chegar nele com o texto do painel, no seletor de ano do Informe IRPF e depois do cadastro.
 /// </summary>
 [Collection(WebAppCollection.Name)]
 public class AssistentePagesTests
@@ -22,6 +22,18 @@ public class AssistentePagesTests
         Assert.Contains("${formatBRL(parseData.valor)}", html);
         Assert.Contains("window.formatBRL = function", await c.GetStringAsync("/js/site.js"));
         Assert.Contains("src=\"/js/site.js", html);   // chamado no envio, depois de a página carregar
+    }
+
+    [Fact]
+    public async Task Texto_do_painel_vai_como_q_e_o_assistente_o_envia_ao_abrir()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var painel = await PaginaAsync(c, "/Dashboard");
+        Assert.Matches("action=\"/AiAssistant\" method=\"get\">\\s*<input type=\"text\" name=\"q\"", painel);   // a caixa "Mandar pra IA"
+        Assert.Contains("location.href='/AiAssistant?q='+encodeURIComponent(this.textContent)\">gastei 35 no mercado<", painel);
+        var html = await PaginaAsync(c, "/AiAssistant?q=gastei%2035%20no%20mercado");
+        Assert.Contains(": (new URLSearchParams(location.search).get('q')) || '';", html);
+        Assert.Contains("loadAvailableModels().then(() => { if (mzQ) { chatInput.value = mzQ; sendMessage(); } });", html);
     }
 
     [Fact]
