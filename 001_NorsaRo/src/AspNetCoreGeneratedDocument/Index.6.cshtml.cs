@@ -1059,8 +1059,10 @@ WriteAttributeValue(" ", 16834, ob.TemImportacao ? "done" : "", 16835, 34, false
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("              <a href=\"/Pluggy\" class=\"dvv-step-btn\"><i class=\"bi bi-bank2\"></i> Conectar ban" +
-"co</a>\r\n              <a href=\"/Reconciliation\" class=\"dvv-step-btn ghost\"><i class=\"bi bi-file-earmark" +
+            // Open Finance only where the edition keeps /Pluggy (the Local edition removes it), as Settings does.
+            if (Edition.HasAction("Pluggy", "Index"))
+            WriteLiteral("              <a href=\"/Pluggy\" class=\"dvv-step-btn\"><i class=\"bi bi-bank2\"></i> Conectar banco</a>\r\n");
+            WriteLiteral("              <a href=\"/Reconciliation\" class=\"dvv-step-btn ghost\"><i class=\"bi bi-file-earmark" +
 "-arrow-up\"></i> Importar extrato</a>\r\n");
 #nullable restore
 #line 279

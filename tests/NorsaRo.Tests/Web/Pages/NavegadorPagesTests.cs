@@ -208,4 +208,15 @@ public class NavegadorPagesTests
         Assert.DoesNotContain(links, l => Regex.IsMatch(l, "^/(Pluggy|Exportar|Premium|Compartilhamentos)(/|\\?|$)", RegexOptions.IgnoreCase));
         Assert.Contains("data-edition=\"local\"", html);
     }
+
+    [Fact]
+    public async Task Na_edicao_local_o_passo_do_extrato_do_painel_nao_leva_ao_open_finance()
+    {
+        using var local = _web.Local();
+        var c = await _web.NovoUsuarioEmAsync(local);
+        await CriarContaAsync(_web, c, Unico("Conta"));   // com conta e sem importação o passo oferece as rotas do extrato
+        var html = await PaginaAsync(c, "/Dashboard");
+        Assert.Contains("href=\"/Reconciliation\" class=\"dvv-step-btn ghost\"", html);
+        Assert.DoesNotContain("href=\"/Pluggy\"", html);
+    }
 }
