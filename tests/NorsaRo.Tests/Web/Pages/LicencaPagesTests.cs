@@ -60,7 +60,9 @@ public class LicencaPagesTests
         Assert.Matches(@"R\$\s199,90</div>\s*<div[^>]*>ou até 10x de R\$\s19,99", html);
 
         var ativar = await EnviarAsync(c, pagina, "/ativar", new() { ["code"] = code, ["licenseKey"] = "MG-AAAA-BBBB-CCCC" });
-        Assert.Contains("Licença não encontrada.", WebUtility.HtmlDecode(await ativar.Content.ReadAsStringAsync()));
+        var recusada = WebUtility.HtmlDecode(await ativar.Content.ReadAsStringAsync());
+        Assert.Contains("Licença não encontrada.", recusada);
+        Assert.Contains("Comprar a licença", recusada);
 
         var comprar = await EnviarAsync(c, pagina, "/ativar/comprar", new() { ["code"] = code, ["email"] = "comprador@teste.com.br", ["nome"] = "Comprador" });
         Assert.StartsWith("https://mp.local/sandbox/checkout", comprar.Headers.Location?.ToString());

@@ -104,6 +104,7 @@ namespace NorsaRo.Web.Controllers
             }
 
             ViewBag.Situacao = await ConsultarAsync(code);
+            ViewBag.Produto = await ProdutoAsync();
             ViewBag.Erro = resultado?.Error ?? "Não consegui confirmar agora. Tente de novo.";
             return View("Index");
         }
