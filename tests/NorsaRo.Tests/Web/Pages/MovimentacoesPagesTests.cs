@@ -42,6 +42,26 @@ public class MovimentacoesPagesTests
         Assert.Contains("Transferência criada com sucesso", lista);
     }
     [Fact]
+    public async Task Somente_efetivadas_lista_as_efetivadas_e_nao_as_pendentes()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var categoria = await CriarCategoriaAsync(_web, c, Unico("Mercado"));
+        var marca = Unico("Feira");
+        await LancarDespesaAsync(c, conta, categoria, marca + " pendente", "10,00");
+        var paga = new Dictionary<string, string>
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = marca + " paga", ["MovimentacaoValor"] = "20,00",
+            ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ContaId"] = conta.ToString(), ["CategoriaId"] = categoria.ToString(),
+            ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0", ["MovimentacaoOrigemId"] = "0", ["MovimentacaoStatus"] = "true",
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", paga)).StatusCode);
+
+        var lista = await TextoAsync(c, $"/Movimentacoes?status=true&descricao={Uri.EscapeDataString(marca)}");
+        Assert.Contains(marca + " paga", lista);
+        Assert.DoesNotContain(marca + " pendente", lista);
+    }
+    [Fact]
     public async Task Despesa_fixa_editada_mantem_a_conta_e_efetivada_fica_confirmada()
     {
         var c = await NovoUsuarioAsync(_web);

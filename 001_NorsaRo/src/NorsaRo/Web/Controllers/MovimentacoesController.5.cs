@@ -258,9 +258,6 @@ namespace NorsaRo.Web.Controllers
             if (viewModel.CategoriaId.HasValue) queryParams.Add($"categoriaId={viewModel.CategoriaId.Value}");
             if (viewModel.ContaId.HasValue) queryParams.Add($"contaId={viewModel.ContaId.Value}");
             if (viewModel.OwnerUsuarioId.HasValue) queryParams.Add($"ownerUsuarioId={viewModel.OwnerUsuarioId.Value}");
-            // Status is only sent when true, so false means no status filter rather than "only
-            // false".
-            if (viewModel.Status == true) queryParams.Add($"status={viewModel.Status.ToString().ToLower()}");
             if (viewModel.ExcluirTransferencias == true) queryParams.Add($"excluirTransferencias=true");
             if (viewModel.MostrarDetalhesCartao == true) queryParams.Add($"mostrarDetalhesCartao=true");
             if (viewModel.SomenteTransferencias == true) queryParams.Add($"somenteTransferencias=true");
@@ -283,6 +280,8 @@ namespace NorsaRo.Web.Controllers
                 if (response.IsSuccessStatusCode)
                 {
                     viewModel.Resultados = await response.Content.ReadFromJsonAsync<List<MovimentacaoDTO>>() ?? new();
+                    // "Somente efetivadas" keeps the settled entries (C) here: the API's status=true keeps the pending ones.
+                    if (viewModel.Status) viewModel.Resultados = viewModel.Resultados.Where(m => m.MovimentacaoPosicao?.ToUpper() == "C").ToList();
                     _logger.LogInformation("[WEB] Received {Count} results from API", viewModel.Resultados.Count);
 
                     // Calculate Totals (Simple client-side summation for filtered view)
