@@ -231,14 +231,16 @@ namespace NorsaRo.API.Controllers
                 .Include(m => m.Categoria)
                 .Include(m => m.Conta)
                 .Where(m => !m.IsDeleted && m.MovimentacaoDespfixa && (m.UsuarioId == usuarioId || (hasShared && m.ContaId != null && sharedKeys.Contains(m.UsuarioId * 100000L + m.ContaId!.Value))));
-            // The fixed-expense templates get the same account, category and text filters as the
-            // real rows, but no date filter, since their dates only mark when the series starts.
+            // The fixed-expense templates get the same account, category, text and transfers-only
+            // filters as the real rows, but no date filter, since their dates only mark when the series starts.
             if (filter.ContaId.HasValue)
                 fixedQuery = fixedQuery.Where(m => m.ContaId == filter.ContaId.Value && m.UsuarioId == contaFilterOwner);
             if (filter.CategoriaId.HasValue)
                 fixedQuery = fixedQuery.Where(m => m.CategoriaId == filter.CategoriaId.Value);
             if (!string.IsNullOrEmpty(filter.Descricao))
                 fixedQuery = fixedQuery.Where(m => m.MovimentacaoDesc.Contains(filter.Descricao));
+            if (filter.SomenteTransferencias == true)
+                fixedQuery = fixedQuery.Where(m => m.MovimentacaoTag == "TRANSFERENCIA");
             var incFixedMasters = await fixedQuery.ToListAsync();
 
             _logger.LogInformation("[API] Fixed master records found: {Count}", incFixedMasters.Count);

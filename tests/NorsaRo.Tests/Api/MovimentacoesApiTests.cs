@@ -29,6 +29,9 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         var templateId = template.GetProperty("movimentacaoId").GetDecimal();
         var templates = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();
         Assert.Contains(templates.EnumerateArray(), t => t.GetProperty("movimentacaoId").GetDecimal() == templateId);
+        // Its month is projected in the list, but not among the transfers only.
+        var somenteTransferencias = await (await c.GetAsync($"/api/Movimentacoes?DataInicio={inicio:yyyy-MM-dd}&DataFim={inicio.AddMonths(1).AddDays(-1):yyyy-MM-dd}&somenteTransferencias=true")).ReadJsonAsync();
+        Assert.DoesNotContain(somenteTransferencias.EnumerateArray(), m => m.GetProperty("movimentacaoDesc").GetString()!.StartsWith("Internet"));
         var alvo = hoje.AddMonths(1);
         var inst = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(templateId, inst.GetProperty("movimentacaoOrigemTemplateId").GetDecimal());
