@@ -231,7 +231,7 @@ namespace NorsaRo.API.Controllers
                 .Include(m => m.Categoria)
                 .Include(m => m.Conta)
                 .Where(m => !m.IsDeleted && m.MovimentacaoDespfixa && (m.UsuarioId == usuarioId || (hasShared && m.ContaId != null && sharedKeys.Contains(m.UsuarioId * 100000L + m.ContaId!.Value))));
-            // The fixed-expense templates get the same account, category, text and transfers-only
+            // The fixed-expense templates get the same account, category, text and transfer
             // filters as the real rows, but no date filter, since their dates only mark when the series starts.
             if (filter.ContaId.HasValue)
                 fixedQuery = fixedQuery.Where(m => m.ContaId == filter.ContaId.Value && m.UsuarioId == contaFilterOwner);
@@ -241,6 +241,8 @@ namespace NorsaRo.API.Controllers
                 fixedQuery = fixedQuery.Where(m => m.MovimentacaoDesc.Contains(filter.Descricao));
             if (filter.SomenteTransferencias == true)
                 fixedQuery = fixedQuery.Where(m => m.MovimentacaoTag == "TRANSFERENCIA");
+            if (filter.ExcluirTransferencias == true)
+                fixedQuery = fixedQuery.Where(m => m.MovimentacaoTag != "TRANSFERENCIA");
             var incFixedMasters = await fixedQuery.ToListAsync();
 
             _logger.LogInformation("[API] Fixed master records found: {Count}", incFixedMasters.Count);

@@ -29,9 +29,17 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         var templateId = template.GetProperty("movimentacaoId").GetDecimal();
         var templates = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();
         Assert.Contains(templates.EnumerateArray(), t => t.GetProperty("movimentacaoId").GetDecimal() == templateId);
-        // Its month is projected in the list, but not among the transfers only.
-        var somenteTransferencias = await (await c.GetAsync($"/api/Movimentacoes?DataInicio={inicio:yyyy-MM-dd}&DataFim={inicio.AddMonths(1).AddDays(-1):yyyy-MM-dd}&somenteTransferencias=true")).ReadJsonAsync();
-        Assert.DoesNotContain(somenteTransferencias.EnumerateArray(), m => m.GetProperty("movimentacaoDesc").GetString()!.StartsWith("Internet"));
+        // Its month is projected in the list, but not among the transfers only; a fixed transfer's month is, and not when transfers are hidden.
+        (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje, MovimentacaoDesc = "Reserva", MovimentacaoValor = -50m, ContaId = conta,
+            MovimentacaoDespfixa = true, MovimentacaoTag = "TRANSFERENCIA", MovimentacaoTrfContaOrigemId = conta, MovimentacaoPosicao = "A" })).EnsureSuccessStatusCode();
+        var mesFiltrado = async (string f) => (await (await c.GetAsync($"/api/Movimentacoes?DataInicio={inicio:yyyy-MM-dd}&DataFim={inicio.AddMonths(1).AddDays(-1):yyyy-MM-dd}&{f}=true")).ReadJsonAsync())
+            .EnumerateArray().Select(m => m.GetProperty("movimentacaoDesc").GetString()!).ToList();
+        var somenteTransferencias = await mesFiltrado("somenteTransferencias");
+        Assert.DoesNotContain(somenteTransferencias, d => d.StartsWith("Internet"));
+        Assert.Contains(somenteTransferencias, d => d.StartsWith("Reserva"));
+        var semTransferencias = await mesFiltrado("excluirTransferencias");
+        Assert.DoesNotContain(semTransferencias, d => d.StartsWith("Reserva"));
+        Assert.Contains(semTransferencias, d => d.StartsWith("Internet"));
         var alvo = hoje.AddMonths(1);
         var inst = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(templateId, inst.GetProperty("movimentacaoOrigemTemplateId").GetDecimal());
