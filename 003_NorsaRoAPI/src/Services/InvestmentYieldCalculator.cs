@@ -66,11 +66,9 @@ public class InvestmentYieldCalculator : IInvestmentYieldCalculator
                 var taxaMensal = taxasList.FirstOrDefault(t => t.TaxaMesAno == mesAno);
 
                 DateTime endOfMonth  = new DateTime(current.Year, current.Month, DateTime.DaysInMonth(current.Year, current.Month));
-                DateTime searchEnd   = endDate < endOfMonth ? endDate : endOfMonth;
+                DateTime searchEnd   = endDate < endOfMonth.AddDays(1) ? endDate : endOfMonth.AddDays(1);
                 int diasService      = (int)(searchEnd - current).TotalDays;
 
-                // A slice that starts exactly on endOfMonth at midnight has zero days and adds
-                // nothing.
                 if (diasService <= 0) { current = endOfMonth.AddDays(1); continue; }
 
                 if (taxaMensal != null)

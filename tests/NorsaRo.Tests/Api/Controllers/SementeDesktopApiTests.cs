@@ -31,8 +31,8 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
         var cmp = await (await c.GetAsync("/api/Investimentos/Comparar?inicial=1000&meses=12&props=CDB:CDI:110|LCA:CDI:90")).ReadJsonAsync();
         var r = cmp.GetProperty("resultados").EnumerateArray().ToList();
         decimal Bruto(int i) => r[i].GetProperty("valorFinalBruto").GetDecimal();
-        // About a year of the seed's CDI, 110% and 90% of it; the CDB pays 17.5% (361-720 days), the LCA nothing.
-        Assert.InRange((Bruto(1) - 1000m) / 0.9m, 9m * cdi, 10m * cdi);
+        // A year of the seed's CDI (every day of every month counted), 110% and 90% of it; the CDB pays 17.5% (361-720 days), the LCA nothing.
+        Assert.InRange((Bruto(1) - 1000m) / 0.9m, 9.95m * cdi, 10.05m * cdi);
         Assert.Equal(110m / 90m, (Bruto(0) - 1000m) / (Bruto(1) - 1000m), 3);
         Assert.Equal(17.5m, r[0].GetProperty("aliquotaMedia").GetDecimal(), 3);
         Assert.Equal(0m, r[1].GetProperty("aliquotaMedia").GetDecimal());
