@@ -240,7 +240,7 @@ namespace NorsaRo.Web.Controllers
                 // the incoming request.
                 var baseUrl = $"{Request.Scheme}://{Request.Host}";
 
-                var request = new { baseUrl, consentVersao = versao };
+                var request = new { backUrlBase = baseUrl, consentVersao = versao };
                 var response = await client.PostAsJsonAsync($"api/MercadoPago/preapproval/{billId}", request);
 
                 if (!response.IsSuccessStatusCode)
@@ -359,7 +359,7 @@ namespace NorsaRo.Web.Controllers
             try
             {
                 var baseUrl = $"{Request.Scheme}://{Request.Host}";
-                var request = new { baseUrl, consentVersao };
+                var request = new { backUrlBase = baseUrl, consentVersao };
 
                 // Card goes to preapproval, the recurring endpoint. Boleto goes to preference with
                 // the method in the query string. For plan 5 by boleto the path is
