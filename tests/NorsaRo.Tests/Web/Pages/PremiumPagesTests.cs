@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Services.MercadoPago;
 using NorsaRo.Tests.Api;
@@ -53,6 +54,8 @@ public class PremiumPagesTests
 
         var r = await EnviarAsync(c, $"/Premium/Checkout?planId={plano}", "/Premium/Checkout",
             new() { ["planId"] = plano.ToString(), ["consentVersao"] = "v1", ["metodo"] = "boleto", ["consent"] = "true" });
+        // O plano sai da oferta de novo: a página de Open Finance dos outros testes usa a oferta padrão.
+        await _web.ComBancoAsync(db => db.Bills.Where(b => b.BillId == plano).ExecuteUpdateAsync(u => u.SetProperty(b => b.BillStatus, false)));
 
         Assert.StartsWith("https://mp.local/", r.Headers.Location?.ToString());
         Assert.StartsWith("https://norsaro.example/Premium/Success?ref=", (string?)mp.Preferencias.Values.Single()["back_urls"]!["success"]);
