@@ -26,3 +26,12 @@ window.mzOpenArcade = function () { window.location.href = '/Movimentacoes/Arcad
 window.formatNumberBR = function (valor) {
     return Number(valor).toLocaleString('pt-BR', { minimumFractionDigits: 2, maximumFractionDigits: 2 });
 };
+
+// Mensagens da casca do desktop (o menu nativo, em 002_Desktop/src/Program.cs): "mz-navegar:/rota" abre a rota e
+// "mz-script:nome" chama a rotina window[nome] da página.
+if (window.external && window.external.receiveMessage) {
+    window.external.receiveMessage(function (m) {
+        if (m.indexOf('mz-navegar:') === 0) window.location.href = m.substring(11);
+        else if (m.indexOf('mz-script:') === 0 && window[m.substring(10)]) window[m.substring(10)]();
+    });
+}

@@ -23,6 +23,8 @@ public class LicencaPagesTests
         var c = await _web.NovoUsuarioEmAsync(local);
 
         // api/Desktop/license/device/poll e colar respondem { status, detalhe } (DesktopActivationApiTests), que Licenca repassa.
+        // Sem a barra de menus do macOS, a tela se abre pelo menu do usuário.
+        Assert.Contains("href=\"/Licenca\"", await PaginaAsync(c, "/Settings"));
         var html = await PaginaAsync(c, "/Licenca");
         Assert.Contains("d.status === 'expirado' || d.status === 'negado' || d.status === 'erro'", html);
         Assert.Equal(2, html.Split("if (d.status === 'licenciado')").Length - 1);
