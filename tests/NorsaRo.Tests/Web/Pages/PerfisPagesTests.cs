@@ -19,10 +19,12 @@ public class PerfisPagesTests
     public PerfisPagesTests(WebAppFixture web) => _web = web;
 
     /// <summary>Responde os endpoints api/Desktop/* como a API do desktop; o resto segue para a API em memória.</summary>
-    private sealed class ApiDesktop(HttpMessageHandler resto) : DelegatingHandler(resto)
+    private sealed class ApiDesktop(HttpMessageHandler resto, List<string>? vinculo = null) : DelegatingHandler(resto)
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
-            req.RequestUri!.AbsolutePath == "/api/Desktop/profile/list"
+            vinculo != null && req.RequestUri!.AbsolutePath.StartsWith("/api/Desktop/vinculo/")
+                ? Guardar(req, vinculo)
+            : req.RequestUri!.AbsolutePath == "/api/Desktop/profile/list"
                 ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
                 {
                     Content = new StringContent("""{"ativoId":2,"perfis":[{"usuarioId":1,"nome":"Ana","criadoEm":"2026-01-01T00:00:00Z"},{"usuarioId":2,"nome":"Bruno","criadoEm":"2026-01-01T00:00:00Z"}]}""", Encoding.UTF8, "application/json")
@@ -34,8 +36,14 @@ public class PerfisPagesTests
                     : base.SendAsync(req, ct);
     }
 
-    private WebApplicationFactory<web::Program> Local() =>
-        _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler())));
+    private static async Task<HttpResponseMessage> Guardar(HttpRequestMessage req, List<string> corpos)
+    {
+        corpos.Add(await req.Content!.ReadAsStringAsync());
+        return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"status":"pendente"}""", Encoding.UTF8, "application/json") };
+    }
+
+    private WebApplicationFactory<web::Program> Local(List<string>? vinculo = null) =>
+        _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new ApiDesktop(_web.Api.Server.CreateHandler(), vinculo)));
 
     [Fact]
     public async Task Perfil_em_uso_aparece_marcado_e_sem_Entrar()
@@ -57,5 +65,18 @@ public class PerfisPagesTests
         var c = await _web.NovoUsuarioEmAsync(local);
         var r = await SeguirAsync(c, await EnviarAsync(c, "/Perfis", "/Perfis/Apagar", new() { ["id"] = "32000", ["confirmarNome"] = "Outro" }));
         Assert.Contains("Digite o nome do perfil exatamente como aparece.", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
+    }
+
+    [Fact]
+    public async Task Vincular_liga_o_perfil_ativo_sem_criar_outro()
+    {
+        var corpos = new List<string>();
+        using var local = Local(corpos);
+        var c = await _web.NovoUsuarioEmAsync(local);
+        await EnviarAsync(c, "/Perfis", "/Perfis/VincularStart", new());
+        await EnviarAsync(c, "/Perfis", "/Perfis/VincularPoll", new() { ["codigo"] = "ABCD-EFGH" });
+        Assert.Equal(2, corpos.Count);
+        // The API reads VincularRequest (CriarPerfil defaults to true: a new profile from the cloud).
+        Assert.All(corpos, b => Assert.False(System.Text.Json.JsonSerializer.Deserialize<NorsaRo.API.Controllers.VincularRequest>(b, System.Text.Json.JsonSerializerOptions.Web)!.CriarPerfil));
     }
 }

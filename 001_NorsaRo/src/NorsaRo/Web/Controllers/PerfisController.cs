@@ -93,7 +93,7 @@ public class PerfisController : Controller
         var http = _httpClientFactory.CreateClient("API");
         var resp = await http.PostAsJsonAsync(
             "api/Desktop/vinculo/start",
-            new { forcar = false, novo = false });
+            new { forcar = false, criarPerfil = false });
         var corpo = await resp.Content.ReadAsStringAsync();
         // The server body is passed through as JSON whatever its status code, so the caller must
         // inspect the payload for errors.
@@ -102,8 +102,8 @@ public class PerfisController : Controller
 
     /// <summary>
     /// Acompanha a liberação pelo navegador (poll). Quando aprova, o
-    /// servidor cria o perfil e o "Continuar" chama /Perfis/Trocar com o id
-    /// que voltou aqui.
+    /// servidor vincula o perfil ativo e o "Continuar" chama /Perfis/Trocar
+    /// com o id que voltou aqui.
     /// </summary>
     [HttpPost]
     [ValidateAntiForgeryToken]
@@ -112,7 +112,7 @@ public class PerfisController : Controller
         if (!_edition.IsLocal) return NotFound();
         var http = _httpClientFactory.CreateClient("API");
         var resp = await http.PostAsJsonAsync(
-            "api/Desktop/vinculo/poll", new { codigo, novo = false });
+            "api/Desktop/vinculo/poll", new { codigo, criarPerfil = false });
         var corpo = await resp.Content.ReadAsStringAsync();
         return Content(corpo, "application/json");
     }
