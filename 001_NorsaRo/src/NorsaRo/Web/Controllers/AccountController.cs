@@ -114,7 +114,7 @@ public class AccountController : Controller
 
                 if (result?.Requires2FA == true)
                 {
-                    TempData["2FAUserId"] = result.UserId;
+                    TempData["2FAUserId"] = (int)result.UserId;
                     TempData["2FAEmail"] = email;
                     TempData["RememberMe"] = rememberMe;
                     return RedirectToAction("Verify2FA");
