@@ -272,12 +272,12 @@ public class ProfileController : Controller
 
     [HttpPost]
     [ValidateAntiForgeryToken]
-    public async Task<IActionResult> DisableTwoFactor()
+    public async Task<IActionResult> DisableTwoFactor([FromBody] TwoFactorVerifyRequestWeb model)
     {
         try 
         {
             var client = CreateClient();
-            var response = await client.PostAsync("api/TwoFactor/disable", null);
+            var response = await client.PostAsJsonAsync("api/TwoFactor/disable", new { model.Code });
             
             if (response.IsSuccessStatusCode)
             {
