@@ -40,4 +40,12 @@ public class AjudaPagesTests
         }
         finally { Environment.SetEnvironmentVariable(DesktopEnvironment.DataDirOverrideVar, pasta); }
     }
+
+    [Fact]
+    public async Task Link_de_ajuda_da_tela_na_nuvem_abre_a_mesma_pagina()
+    {
+        var c = await _web.UsuarioAsync();
+        var href = Regex.Match(await PaginaAsync(c, "/Metas"), "class=\"mz-help-link\" href=\"([^\"]+)\"").Groups[1].Value;
+        Assert.Contains("Nova meta", await PaginaAsync(c, href));
+    }
 }
