@@ -31,6 +31,20 @@ public class LicencaPagesTests
     }
 
     [Fact]
+    public async Task Atualizacoes_no_app_pede_a_casca_o_passo_de_cada_estado()
+    {
+        using var local = _web.Local();
+        var c = await _web.NovoUsuarioEmAsync(local);
+
+        // Program.cs atende estas mensagens; os estados são os de EstadoUpdate que a ponte publica.
+        var html = await PaginaAsync(c, "/Atualizacoes");
+        foreach (var (estado, msg) in new[] { ("PrecisaConsentir", "consentir"), ("PrecisaConsentir", "recusar"), ("EmDia", "verificar"),
+                     ("EmDia", "nao-avisar"), ("Disponivel", "baixar"), ("Pronto", "aplicar") })
+            Assert.Matches($@"{estado}: \[[^\n]*'atualizar-{msg}'", html);
+        Assert.Contains("window.external.sendMessage(b.dataset.msg)", html);
+    }
+
+    [Fact]
     public async Task Ativar_mostra_codigo_e_preco_abre_o_pagamento_pendente_e_recusa_chave_inventada()
     {
         // A venda só se registra com a API como seu próprio processo; aqui, com o MP do teste (tudo fica pendente).
