@@ -112,6 +112,20 @@ public class MovimentacoesPagesTests
         Assert.Matches(">\\s*feira</textarea>", html);
     }
     [Fact]
+    public async Task Transferencia_aberta_pelo_assistente_vem_preenchida_com_a_url()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var origem = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var destino = await CriarContaAsync(_web, c, Unico("Poupança"));
+        // The redirect ParseExpense makes of "transferir 200 da Corrente para a Poupança".
+        var html = await TextoAsync(c, $"/Movimentacoes/Transferencia?valor=200.00&contaOrigemId={origem}&contaDestinoId={destino}&data=2024-05-10&obs=reserva");
+        Assert.Matches("id=\"Valor\"[^>]*value=\"200.00\"", html);
+        Assert.Matches($"<select[^>]*id=\"ContaOrigemId\"(?s).*?<option value=\"{origem}\" selected=\"selected\"", html);
+        Assert.Matches($"<select[^>]*id=\"ContaDestinoId\"(?s).*?<option value=\"{destino}\" selected=\"selected\"", html);
+        Assert.Matches("id=\"DataTransferencia\"[^>]*value=\"2024-05-10\"", html);
+        Assert.Matches(">\\s*reserva</textarea>", html);
+    }
+    [Fact]
     public async Task Lancar_de_transferencia_fixa_e_de_previsao_de_fatura_abre_a_tela_de_cada_uma()
     {
         var c = await NovoUsuarioAsync(_web);

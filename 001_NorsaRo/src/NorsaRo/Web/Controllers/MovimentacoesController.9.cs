@@ -346,7 +346,7 @@ public partial class MovimentacoesController : Controller
     /// GET: Movimentações/Transferencia
     /// </summary>
     [HttpGet]
-    public async Task<IActionResult> Transferencia()
+    public async Task<IActionResult> Transferencia(decimal? valor = null, short? contaOrigemId = null, short? contaDestinoId = null, DateTime? data = null, string? obs = null)
     {
         // embed=1 hides the menu so the form can be shown inside another page.
         if (Request.Query["embed"] == "1")
@@ -354,7 +354,9 @@ public partial class MovimentacoesController : Controller
             ViewBag.HideMenu = true;
         }
 
-        var viewModel = new TransferenciaViewModel();
+        // Fields the AI assistant's ParseExpense transfer redirect carries.
+        var viewModel = new TransferenciaViewModel { Valor = valor ?? 0, ContaOrigemId = contaOrigemId ?? 0, ContaDestinoId = contaDestinoId ?? 0, Observacao = obs };
+        if (data.HasValue) viewModel.DataTransferencia = data.Value;
 
         await PopulateContasForTransfer(viewModel, false);
         return View(viewModel);
