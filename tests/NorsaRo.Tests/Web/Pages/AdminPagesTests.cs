@@ -48,4 +48,12 @@ public class AdminPagesTests
         Assert.DoesNotContain("/SmartCategorization", await PaginaAsync(await _web.UsuarioAsync(), "/Settings"));
         Assert.Contains("href=\"/SmartCategorization\"", await PaginaAsync(await _web.AdminAsync(), "/Settings"));
     }
+
+    [Fact]
+    public async Task Treinar_a_categorizacao_usa_o_periodo_escolhido_na_pagina()
+    {
+        var r = await (await _web.AdminAsync()).PostAsync("/SmartCategorization/Train", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["dataInicio"] = "2025-01-01", ["dataFim"] = "2025-03-31", ["minOccurrences"] = "2" }));
+        Assert.Contains("Período: 01/01/2025 a 31/03/2025", System.Text.RegularExpressions.Regex.Unescape(await r.Content.ReadAsStringAsync()));
+    }
 }

@@ -106,8 +106,8 @@ public class SmartCategorizationController : Controller
             // 2025-09-15.
             var request = new
             {
-                startDate = dataInicio ?? DateTime.Now.AddMonths(-6),
-                endDate = dataFim ?? DateTime.Now,
+                dataInicio = dataInicio ?? DateTime.Now.AddMonths(-6),
+                dataFim = dataFim ?? DateTime.Now,
                 minOccurrences = minOccurrences ?? 2
             };
 
