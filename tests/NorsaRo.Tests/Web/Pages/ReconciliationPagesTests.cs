@@ -1,6 +1,10 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -39,5 +43,28 @@ public class ReconciliationPagesTests
         var revisao = await TextoAsync(c, r.Headers.Location!.ToString());
         Assert.Contains(memo, revisao);
         Assert.Contains("-12,50", revisao);
+    }
+
+    [Fact]
+    public async Task Revisao_oferece_a_conciliacao_que_a_ia_sugere()
+    {
+        var modelo = new ModeloFalso { Responde = p => p.Contains("CANDIDATE RECORDS") ? "{\"match\": true, \"candidateIndex\": 1, \"confidence\": 85, \"reasoning\": \"mesma conta de luz\"}" : "" };
+        var api = _web.Api.WithWebHostBuilder(b => modelo.Ligar(b));
+        var web = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+        var c = await _web.NovoUsuarioEmAsync(web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        await LancarDespesaAsync(c, conta, await CriarCategoriaAsync(_web, c, Unico("Casa")), "Conta de luz", "180,00");
+        var mov = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.ContaId == conta && m.MovimentacaoDesc == "Conta de luz").Select(m => m.MovimentacaoId).SingleAsync());
+        // Ten days before the pending entry: past the rules' 7-day window, so only the model is asked.
+        var ofx = "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL<BANKTRANLIST>" +
+                  $"<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>{DateTime.Today.AddDays(-10):yyyyMMdd}<TRNAMT>-188.40<FITID>{Guid.NewGuid():N}<MEMO>ENEL ENERGIA</STMTTRN>" +
+                  "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+        var form = new MultipartFormDataContent { { new StringContent(Token(await PaginaAsync(c, "/Reconciliation"))), "__RequestVerificationToken" }, { new StringContent(conta.ToString()), "contaId" } };
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(ofx)), "file", "extrato.ofx");
+        var r = await c.PostAsync("/Reconciliation/Upload", form);
+
+        var revisao = await TextoAsync(c, r.Headers.Location!.ToString());
+        Assert.Contains($"data-mov=\"{mov:0}\"", revisao);
+        Assert.Contains($"Conciliar com {DateTime.Today:dd/MM} Conta de luz (IA 85%)", revisao);
     }
 }
