@@ -833,6 +833,8 @@ namespace AspNetCoreGeneratedDocument
                 })
             });
 
+            // 403 = the API's paywall (trial over, Premium needed): its message says why.
+            if (response.status === 403) { document.getElementById(loadingId).remove(); addMessage('ai', '🔒 ' + ((await response.json()).message || '')); return; }
             if (!response.ok) throw new Error('Erro ao consultar IA');
 
             const data = await response.json();

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -34,6 +36,21 @@ public class AssistentePagesTests
         var html = await PaginaAsync(c, "/AiAssistant?q=gastei%2035%20no%20mercado");
         Assert.Contains(": (new URLSearchParams(location.search).get('q')) || '';", html);
         Assert.Contains("loadAvailableModels().then(() => { if (mzQ) { chatInput.value = mzQ; sendMessage(); } });", html);
+    }
+
+    [Fact]
+    public async Task Teste_terminado_o_assistente_mostra_o_aviso_da_api_e_nao_um_erro()
+    {
+        var email = $"t{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(email, "Senha123abc");
+        await _web.ComBancoAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email)
+            .ExecuteUpdateAsync(u => u.SetProperty(x => x.UsuarioDataCriacao, DateTime.Now.AddDays(-30))));
+        var c = await _web.EntrarAsync(email, "Senha123abc");
+        var r = await c.PostAsJsonAsync("/AiAssistant/Ask", new { question = "qual meu saldo?" });
+        Assert.Equal(HttpStatusCode.Forbidden, r.StatusCode);
+        Assert.Contains("Seu teste terminou", System.Text.RegularExpressions.Regex.Unescape(await r.Content.ReadAsStringAsync()));
+        Assert.Contains("if (response.status === 403) { document.getElementById(loadingId).remove(); addMessage('ai', '🔒 ' + ((await response.json()).message || '')); return; }",
+            await PaginaAsync(c, "/AiAssistant"));
     }
 
     [Fact]
