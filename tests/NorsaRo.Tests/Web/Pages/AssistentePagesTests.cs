@@ -27,6 +27,18 @@ public class AssistentePagesTests
     }
 
     [Fact]
+    public async Task Assistente_flutuante_das_telas_abre_o_assistente_embutido_com_a_tela_atual()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var metas = await PaginaAsync(c, "/Metas");
+        Assert.Contains("id=\"mzAiDrawer\"", metas);
+        Assert.Contains("'/AiAssistant?embed=1&screen=' + encodeURIComponent(tela.screen)", metas);
+        var embutido = await PaginaAsync(c, "/AiAssistant?embed=1&screen=metas&path=%2FMetas");
+        Assert.DoesNotContain("id=\"mzAiDrawer\"", embutido);
+        Assert.Contains("d.type === 'mz-screen'", embutido);
+    }
+
+    [Fact]
     public async Task Texto_do_painel_vai_como_q_e_o_assistente_o_envia_ao_abrir()
     {
         var c = await NovoUsuarioAsync(_web);
