@@ -114,12 +114,12 @@ public class DesktopVinculoController : ControllerBase
                 _nuvem.ApiUrl + "/api/Desktop/vinculo/device/code",
                 new
                 {
-                    deviceName = Environment.MachineName,
+                    dispositivo = Environment.MachineName,
                     instalacaoPerfilId,
-                    system = DescreverSistema(),
-                    clientVersion = NorsaRo.Licensing.BuildStamp.Version,
+                    so = DescreverSistema(),
+                    appVersao = NorsaRo.Licensing.BuildStamp.Version,
                     machineSeed = NorsaRo.Licensing.MachineSeed.Compute(),
-                    fields = escopos
+                    escopos
                 });
 
             if (!resposta.IsSuccessStatusCode)
@@ -202,7 +202,7 @@ public class DesktopVinculoController : ControllerBase
             cliente.Timeout = TimeSpan.FromSeconds(20);
 
             var resposta = await cliente.PostAsJsonAsync(
-                _nuvem.ApiUrl + "/api/Desktop/vinculo/device/token",
+                _nuvem.ApiUrl + "/api/Desktop/vinculo/device/token?deviceCode=" + Uri.EscapeDataString(deviceCode),
                 new { deviceCode });
 
             dados = await resposta.Content.ReadFromJsonAsync<RespostaToken>();
@@ -544,9 +544,9 @@ public class DesktopVinculoController : ControllerBase
     {
         [JsonPropertyName("status")] public string? Status { get; set; }
         [JsonPropertyName("refreshToken")] public string? RefreshToken { get; set; }
-        [JsonPropertyName("accessToken")] public string? AccessToken { get; set; }
+        [JsonPropertyName("token")] public string? AccessToken { get; set; }
         [JsonPropertyName("exportToken")] public string? ExportToken { get; set; }
-        [JsonPropertyName("conta")] public ContaDTO? Conta { get; set; }
+        [JsonPropertyName("usuario")] public ContaDTO? Conta { get; set; }
         [JsonPropertyName("direitos")] public JsonElement Direitos { get; set; }
     }
 

@@ -65,3 +65,40 @@ public class VinculoDesktopApiTests : IClassFixture<ExportDesktopApiFactory>
         Assert.False(string.IsNullOrEmpty(renovado.GetProperty("token").GetString()));
     }
 }
+
+/// <summary>The desktop's API (Nuvem:ApiUrl) talking to the cloud's API in memory, as DesktopVinculoController calls it.</summary>
+public class DesktopVinculoNaNuvemTests : IClassFixture<ExportDesktopApiFactory>, IClassFixture<DesktopApiFactory>
+{
+    private readonly ExportDesktopApiFactory _nuvem;
+    private readonly DesktopApiFactory _desktop;
+    public DesktopVinculoNaNuvemTests(ExportDesktopApiFactory nuvem, DesktopApiFactory desktop) => (_nuvem, _desktop) = (nuvem, desktop);
+
+    [Fact]
+    public async Task Perfil_em_uso_fica_ligado_a_conta_que_aprovou_na_nuvem()
+    {
+        var email = $"u{Guid.NewGuid():N}@teste.com.br";
+        var web = await _nuvem.CreateUserClientAsync(email);
+        using var desktop = _desktop.WithWebHostBuilder(b => b.UseSetting("Nuvem:ApiUrl", "http://nuvem").UseSetting("Nuvem:WebUrl", "http://nuvem")
+            .UseSetting("Importacao:AbrirNavegador", "false")
+            .ConfigureTestServices(s => s.ConfigureHttpClientDefaults(h => h.ConfigurePrimaryHttpMessageHandler(() => _nuvem.Server.CreateHandler()))));
+        var c = desktop.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        (await c.PostAsync("/api/Desktop/profile/signin", null)).EnsureSuccessStatusCode();
+        var code = (await (await c.PostAsJsonAsync("/api/Desktop/vinculo/start", new { criarPerfil = false })).ReadJsonAsync()).GetProperty("codigoUsuario").GetString();
+
+        var pendente = await (await web.GetAsync($"/api/Desktop/vinculo/device/pendente?code={code}")).ReadJsonAsync();
+        Assert.Equal(Environment.MachineName, pendente.GetProperty("dispositivo").GetString());
+        Assert.Contains("dados", pendente.GetProperty("escopos").EnumerateArray().Select(e => e.GetString()));
+        (await web.PostAsJsonAsync("/api/Desktop/vinculo/device/aprovar", new { code, senha = "Senha123abc", copiarDados = false })).EnsureSuccessStatusCode();
+
+        var ativo = desktop.Services.GetRequiredService<IProfileRegistry>().ActiveId!.Value;
+        try
+        {
+            var poll = await (await c.PostAsJsonAsync("/api/Desktop/vinculo/poll", new { codigo = code, criarPerfil = false })).ReadJsonAsync();
+            Assert.Equal("vinculado", poll.GetProperty("status").GetString());
+            Assert.Equal(ativo, poll.GetProperty("usuarioId").GetInt16());
+            Assert.Equal(email, (await (await c.GetAsync("/api/Desktop/vinculo/estado")).ReadJsonAsync()).GetProperty("email").GetString());
+        }
+        finally { desktop.Services.GetRequiredService<IContaNuvemStore>().Apagar(ativo); }
+    }
+}
