@@ -2,6 +2,7 @@ extern alias web;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
@@ -78,5 +79,19 @@ public class PerfisPagesTests
         Assert.Equal(2, corpos.Count);
         // The API reads VincularRequest (CriarPerfil defaults to true: a new profile from the cloud).
         Assert.All(corpos, b => Assert.False(System.Text.Json.JsonSerializer.Deserialize<NorsaRo.API.Controllers.VincularRequest>(b, System.Text.Json.JsonSerializerOptions.Web)!.CriarPerfil));
+    }
+
+    [Fact]
+    public async Task VincularLocal_le_a_resposta_do_poll_com_os_nomes_da_API()
+    {
+        // VincularLocal is Local-only: the controller convention reads the edition from the settings, as the desktop starts the Web.
+        using var local = _web.Web.WithWebHostBuilder(b => b.UseEnvironment("Desktop").UseSetting("Edition", "Local"));
+        var html = await PaginaAsync(_web.NovoNavegador(local), "/VincularLocal");
+        // DesktopVinculoController's poll answers status ("vinculado"/"erro"), apagouDados, linhasGravadas and erro.
+        Assert.Contains("if (d.status === 'vinculado') {", html);
+        Assert.Contains("d.apagouDados", html);
+        Assert.Contains("(d.linhasGravadas || 0)", html);
+        Assert.Contains("diz(d.erro ||", html);
+        Assert.DoesNotContain("d.situacao", html);
     }
 }
