@@ -106,7 +106,7 @@ public class DesktopImportController : ControllerBase
 
             var resposta = await cliente.PostAsJsonAsync(
                 $"{NuvemApiUrl}/api/Export/device/code",
-                new { machineSeed = Environment.MachineName }
+                new { dispositivo = Environment.MachineName }
             );
 
             if (!resposta.IsSuccessStatusCode)

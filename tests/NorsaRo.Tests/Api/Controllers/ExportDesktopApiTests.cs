@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Services.Desktop;
@@ -73,17 +74,29 @@ public class DesktopVinculoNaNuvemTests : IClassFixture<ExportDesktopApiFactory>
     private readonly DesktopApiFactory _desktop;
     public DesktopVinculoNaNuvemTests(ExportDesktopApiFactory nuvem, DesktopApiFactory desktop) => (_nuvem, _desktop) = (nuvem, desktop);
 
+    private WebApplicationFactory<Program> NaNuvem() => NaNuvem(_desktop, _nuvem);
+
+    /// <summary>Each test class has its own cloud: the cloud's "auth" rate limit (5 a minute) counts every call of a class.</summary>
+    internal static WebApplicationFactory<Program> NaNuvem(DesktopApiFactory desktop, ExportDesktopApiFactory nuvem) => desktop.WithWebHostBuilder(b => b
+        .UseSetting("Nuvem:ApiUrl", "http://nuvem").UseSetting("Nuvem:WebUrl", "http://nuvem").UseSetting("Importacao:AbrirNavegador", "false")
+        .ConfigureTestServices(s => s.ConfigureHttpClientDefaults(h => h.ConfigurePrimaryHttpMessageHandler(() => nuvem.Server.CreateHandler()))));
+
+    internal static HttpClient Cliente(WebApplicationFactory<Program> desktop)
+    {
+        var c = desktop.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        return c;
+    }
+
     [Fact]
     public async Task Perfil_em_uso_fica_ligado_a_conta_que_aprovou_na_nuvem()
     {
         var email = $"u{Guid.NewGuid():N}@teste.com.br";
         var web = await _nuvem.CreateUserClientAsync(email);
-        using var desktop = _desktop.WithWebHostBuilder(b => b.UseSetting("Nuvem:ApiUrl", "http://nuvem").UseSetting("Nuvem:WebUrl", "http://nuvem")
-            .UseSetting("Importacao:AbrirNavegador", "false")
-            .ConfigureTestServices(s => s.ConfigureHttpClientDefaults(h => h.ConfigurePrimaryHttpMessageHandler(() => _nuvem.Server.CreateHandler()))));
-        var c = desktop.CreateClient();
-        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
-        (await c.PostAsync("/api/Desktop/profile/signin", null)).EnsureSuccessStatusCode();
+        // The profile in use, made as a desktop without Nuvem settings signs in (with them, signin waits for the link).
+        (await Cliente(_desktop).PostAsync("/api/Desktop/profile/signin", null)).EnsureSuccessStatusCode();
+        using var desktop = NaNuvem();
+        var c = Cliente(desktop);
         var code = (await (await c.PostAsJsonAsync("/api/Desktop/vinculo/start", new { criarPerfil = false })).ReadJsonAsync()).GetProperty("codigoUsuario").GetString();
 
         var pendente = await (await web.GetAsync($"/api/Desktop/vinculo/device/pendente?code={code}")).ReadJsonAsync();
@@ -100,5 +113,23 @@ public class DesktopVinculoNaNuvemTests : IClassFixture<ExportDesktopApiFactory>
             Assert.Equal(email, (await (await c.GetAsync("/api/Desktop/vinculo/estado")).ReadJsonAsync()).GetProperty("email").GetString());
         }
         finally { desktop.Services.GetRequiredService<IContaNuvemStore>().Apagar(ativo); }
+    }
+}
+
+public class DesktopImportNaNuvemTests : IClassFixture<ExportDesktopApiFactory>, IClassFixture<DesktopApiFactory>
+{
+    private readonly ExportDesktopApiFactory _nuvem;
+    private readonly DesktopApiFactory _desktop;
+    public DesktopImportNaNuvemTests(ExportDesktopApiFactory nuvem, DesktopApiFactory desktop) => (_nuvem, _desktop) = (nuvem, desktop);
+
+    [Fact]
+    public async Task Copia_pedida_pelo_computador_mostra_o_nome_dele_na_pagina_Exportar()
+    {
+        var web = await _nuvem.CreateUserClientAsync();
+        using var desktop = DesktopVinculoNaNuvemTests.NaNuvem(_desktop, _nuvem);
+        var code = (await (await DesktopVinculoNaNuvemTests.Cliente(desktop).PostAsync("/api/Desktop/import/start", null)).ReadJsonAsync()).GetProperty("codigoUsuario").GetString();
+        // ExportarController (Web) shows "O computador <dispositivo> pediu uma cópia dos seus dados".
+        var pendente = await (await web.GetAsync($"/api/Export/device/pendente?code={code}")).ReadJsonAsync();
+        Assert.Equal(Environment.MachineName, pendente.GetProperty("dispositivo").GetString());
     }
 }
