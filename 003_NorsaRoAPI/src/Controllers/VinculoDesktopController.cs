@@ -420,15 +420,15 @@ namespace NorsaRo.API.Controllers
             var e = await _entitlements.GetAsync(usuarioId);
             return new
             {
-                planoNome = e.PlanoNome,
-                ehPremiumEfetivo = e.IsPremiumPago,
-                ehTrial = e.IsTrial,
+                plano = e.PlanoNome,
+                isPremiumPago = e.IsPremiumPago,
+                isTrial = e.IsTrial,
                 contasMax = e.ContasMax == int.MaxValue ? -1 : e.ContasMax,
                 cartoesMax = e.CartoesMax == int.MaxValue ? -1 : e.CartoesMax,
                 openFinanceMax = e.OpenFinanceMax == int.MaxValue ? -1 : e.OpenFinanceMax,
-                aiHabilitada = e.AiEnabled,
-                recursosPremium = e.PremiumFeatures,
-                trialTerminaEm = e.TrialEndsAt,
+                aiEnabled = e.AiEnabled,
+                premiumFeatures = e.PremiumFeatures,
+                trialEndsAt = e.TrialEndsAt,
                 assinaturaExpiraEm = e.AssinaturaExpiraEm,
             };
         }

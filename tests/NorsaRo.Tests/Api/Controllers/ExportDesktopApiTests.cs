@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Conversao;
 using NorsaRo.API.Services.Desktop;
 
 namespace NorsaRo.Tests.Api;
@@ -111,6 +112,10 @@ public class DesktopVinculoNaNuvemTests : IClassFixture<ExportDesktopApiFactory>
             Assert.Equal("vinculado", poll.GetProperty("status").GetString());
             Assert.Equal(ativo, poll.GetProperty("usuarioId").GetInt16());
             Assert.Equal(email, (await (await c.GetAsync("/api/Desktop/vinculo/estado")).ReadJsonAsync()).GetProperty("email").GetString());
+            // LocalEntitlementService reads the snapshot the cloud sent by the names plano, isTrial, aiEnabled...
+            using var nuvem = _nuvem.Services.CreateScope();
+            var naNuvem = await nuvem.ServiceProvider.GetRequiredService<IEntitlementService>().GetAsync(_nuvem.UltimoUsuarioId);
+            Assert.Equal(naNuvem.PlanoNome, desktop.Services.GetRequiredService<IDireitoNuvemStore>().Ler(ativo)!.Campo<string>("plano", null));
         }
         finally { desktop.Services.GetRequiredService<IContaNuvemStore>().Apagar(ativo); }
     }
