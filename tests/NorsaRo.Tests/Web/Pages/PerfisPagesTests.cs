@@ -86,12 +86,42 @@ public class PerfisPagesTests
     {
         // VincularLocal is Local-only: the controller convention reads the edition from the settings, as the desktop starts the Web.
         using var local = _web.Web.WithWebHostBuilder(b => b.UseEnvironment("Desktop").UseSetting("Edition", "Local"));
-        var html = await PaginaAsync(_web.NovoNavegador(local), "/VincularLocal");
+        string html;
+        try { html = await PaginaAsync(_web.NovoNavegador(local), "/VincularLocal"); }
+        finally { web::NorsaRo.Web.Helpers.PremiumHelper.IsLocalEdition = false; }
         // DesktopVinculoController's poll answers status ("vinculado"/"erro"), apagouDados, linhasGravadas and erro.
         Assert.Contains("if (d.status === 'vinculado') {", html);
         Assert.Contains("d.apagouDados", html);
         Assert.Contains("(d.linhasGravadas || 0)", html);
         Assert.Contains("diz(d.erro ||", html);
         Assert.DoesNotContain("d.situacao", html);
+    }
+
+    /// <summary>The desktop API's vinculo/disponivel and vinculo/estado of a linked profile.</summary>
+    private sealed class Vinculado(HttpMessageHandler resto) : DelegatingHandler(resto)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct) =>
+            req.RequestUri!.AbsolutePath switch
+            {
+                "/api/Desktop/vinculo/disponivel" => Json("""{"configurado":true}"""),
+                "/api/Desktop/vinculo/estado" => Json("""{"vinculado":true,"email":"ana@exemplo.com.br","direitos":{"plano":"TRIAL","openFinanceMax":1},"direitosAtualizadosEm":"2026-12-14T04:00:00Z"}"""),
+                _ => base.SendAsync(req, ct)
+            };
+
+        private static Task<HttpResponseMessage> Json(string corpo) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(corpo, Encoding.UTF8, "application/json") });
+    }
+
+    [Fact]
+    public async Task Configuracoes_mostram_o_dia_dos_direitos_no_fuso_do_app()
+    {
+        using var local = _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new Vinculado(_web.Api.Server.CreateHandler())));
+        var c = await _web.NovoUsuarioEmAsync(local);
+        web::NorsaRo.Web.Helpers.PremiumHelper.IsLocalEdition = true;
+        string html;
+        try { html = await PaginaAsync(c, "/Settings"); }
+        finally { web::NorsaRo.Web.Helpers.PremiumHelper.IsLocalEdition = false; }
+        // 04:00 UTC on the 14th is 01:00 in Brasília (the app's zone, TZ in the README), still the 14th.
+        Assert.Contains("atualizado em 14/12/2026", html);
     }
 }

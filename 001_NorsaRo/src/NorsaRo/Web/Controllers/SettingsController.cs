@@ -76,10 +76,10 @@ public class SettingsController : Controller
                 // as "0 banco(s)".
                 ViewBag.VinculoOfMax = open < 0 ? "sem limite" : $"{open} banco(s)";
             }
-            // The timestamp is treated as UTC whatever kind it parsed as, then shown in the app
+            // The timestamp is read as written (UTC, or no zone taken as UTC), then shown in the app
             // time zone as a day only.
             if (est.TryGetProperty("direitosAtualizadosEm", out var at) && at.ValueKind == JsonValueKind.String
-                && DateTime.TryParse(at.GetString(), out var dt))
+                && at.TryGetDateTime(out var dt))
                 ViewBag.VinculoAtualizadoEm = TimeZoneInfo.ConvertTimeFromUtc(
                     DateTime.SpecifyKind(dt, DateTimeKind.Utc), DateTimeHelper.TimeZone).ToString("dd/MM/yyyy");
         }
