@@ -52,16 +52,17 @@ namespace NorsaRo.API.Services
                 .Where(v => v.UsuarioId == usuarioId && !v.IsDeleted)
                 .ToListAsync();
 
-            // Category ids come from every active link. Subcategory ids come only from links that
-            // name one.
+            // Category ids come from links that name no subcategory (the whole category); links
+            // that name one match that category and subcategory pair (cat * 1000 + sub).
             var catIds = vinculos
+                .Where(v => v.SubcategoriaDeducaoId == null)
                 .Select(v => v.CategoriaDeducaoId)
                 .Distinct()
                 .ToList();
                 
             var subIds = vinculos
                 .Where(v => v.SubcategoriaDeducaoId != null)
-                .Select(v => v.SubcategoriaDeducaoId!.Value)
+                .Select(v => v.CategoriaDeducaoId * 1000 + v.SubcategoriaDeducaoId!.Value)
                 .Distinct()
                 .ToList();
 
@@ -72,7 +73,7 @@ namespace NorsaRo.API.Services
                          && m.Categoria.CategoriaTipo == "S" 
                          && m.IsDeleted == false
                          && (catIds.Contains(m.CategoriaId ?? 0)
-                             || (m.SubcategoriaId != null && subIds.Contains(m.SubcategoriaId.Value))))
+                             || (m.SubcategoriaId != null && subIds.Contains((m.CategoriaId ?? 0) * 1000 + m.SubcategoriaId.Value))))
                 .Select(m => new CarneLeoItemDTO {
                     Data = m.MovimentacaoData,
                     Descricao = m.MovimentacaoDesc,

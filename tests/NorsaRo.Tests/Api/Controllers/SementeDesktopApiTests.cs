@@ -72,6 +72,26 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     }
 
     [Fact]
+    public async Task Carne_Leao_vinculo_de_subcategoria_nao_deduz_a_subcategoria_de_mesmo_numero_de_outra_categoria()
+    {
+        var c = await PerfilAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Conta Sub");
+        var medica = await ApiData.CriarCategoriaAsync(c, "Médica", "S");
+        var lazer = await ApiData.CriarCategoriaAsync(c, "Lazer PF", "S");
+        async Task<short> Sub(short cat, string nome) => (await (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = cat, SubcategoriaDes = nome })).ReadJsonAsync()).GetProperty("subcategoriaId").GetInt16();
+        var consulta = await Sub(medica, "Consulta");
+        var cinema = await Sub(lazer, "Cinema");
+        Assert.Equal(consulta, cinema); // subcategory ids count from 1 in each category
+        (await c.PostAsync($"/api/CarneLeo/AddVinculo?catRec={medica}&catDed={medica}&subDed={consulta}", null)).EnsureSuccessStatusCode();
+        var dia = DateTimeHelper.Today.AddYears(-2);
+        foreach (var (cat, sub, valor) in new[] { (medica, consulta, -300m), (lazer, cinema, -100m) })
+            await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = dia, MovimentacaoDesc = "Despesa", MovimentacaoValor = valor, ContaId = conta, CategoriaId = cat, SubcategoriaId = sub, MovimentacaoStatus = true });
+
+        var mes = await (await c.GetAsync($"/api/CarneLeo/Summary?mesAno={dia.Year * 100 + dia.Month}")).ReadJsonAsync();
+        Assert.Equal(300m, mes.GetProperty("deducaoTotal").GetDecimal());
+    }
+
+    [Fact]
     public async Task SubcategoriaBase_da_rota_categoria_subcategoria_e_a_linha_pedida()
     {
         var c = await PerfilAsync();
