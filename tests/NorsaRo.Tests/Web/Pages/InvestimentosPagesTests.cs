@@ -25,6 +25,10 @@ public class InvestimentosPagesTests
         Assert.Contains(cdb, carteira);
         Assert.Contains("1.000,00", carteira);
         Assert.Contains(cdb, await TextoAsync(c, $"/InvestimentosV2/Detalhe/{id}"));
+        // The detail page's aporte/resgate form offers the user's accounts.
+        var corrente = Unico("Corrente");
+        await CriarContaAsync(_web, c, corrente);
+        Assert.Contains($">{corrente}</option>", await c.GetStringAsync($"/InvestimentosV2/Detalhe/{id}"));
     }
 
     [Fact]

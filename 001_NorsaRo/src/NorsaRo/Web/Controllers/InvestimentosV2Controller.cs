@@ -34,6 +34,7 @@ public class InvestimentosV2Controller : Controller
         if (item == null) return NotFound();
 
         ViewBag.ProductRule = await _service.GetRegraProdutoAsync(item.Produto);
+        await LoadModalContasAsync();
         return View("V2/Detalhe", item);
     }
 
