@@ -522,6 +522,8 @@ namespace NorsaRo.API.Controllers
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFim, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112 += yieldResult.NetAmount;
                         }
+                        // Saídas (resgates) até a data abatem o saldo, como no resumo da carteira.
+                        saldo3112 += movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= dataFim).Sum(m => m.MovimentacaoValor) ?? 0;
                     }
 
                     // 2. Cálculo em 31/12 do Ano Anterior
@@ -537,6 +539,7 @@ namespace NorsaRo.API.Controllers
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFimAnterior, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112Ant += yieldResult.NetAmount;
                         }
+                        saldo3112Ant += movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= dataFimAnterior).Sum(m => m.MovimentacaoValor) ?? 0;
                     }
 
                     // Adiciona o ativo ao relatório IRPF (Bem e Direito - Cód 06)

@@ -92,6 +92,20 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     }
 
     [Fact]
+    public async Task IRPF_abate_o_resgate_do_saldo_em_31_12()
+    {
+        var c = await PerfilAsync();
+        var ano = DateTimeHelper.Today.Year - 1;
+        var cdb = (await (await c.PostAsJsonAsync("/api/Contas", new { ContaDes = "CDB IRPF", ContaTipo = "I", ContaSaldoInicial = 1000m, BancoId = ApiFactory.BancoId,
+            InvestimentoProduto = "CDB", InvestimentoIndexador = "CDI", InvestimentoTaxaPct = 100m, InvestimentoDataInicio = new DateTime(ano, 1, 2) })).ReadJsonAsync()).GetProperty("contaId").GetInt16();
+        async Task<decimal> Saldo() => (await (await c.GetAsync($"/api/Investimentos/IRPFReport?ano={ano}")).ReadJsonAsync())
+            .GetProperty("bensEDireitos").EnumerateArray().Single(b => b.GetProperty("descriminacao").GetString()!.EndsWith("CDB IRPF")).GetProperty("saldoAnoCalendario").GetDecimal();
+        var antes = await Saldo();
+        await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = new DateTime(ano, 6, 1), MovimentacaoDesc = "Resgate", MovimentacaoValor = -200m, ContaId = cdb, MovimentacaoStatus = true, MovimentacaoPosicao = "C" });
+        Assert.Equal(antes - 200m, await Saldo());
+    }
+
+    [Fact]
     public async Task SubcategoriaBase_da_rota_categoria_subcategoria_e_a_linha_pedida()
     {
         var c = await PerfilAsync();
