@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Services.Desktop;
-using NorsaRo.API.Services.MercadoPago;
 using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -49,22 +48,15 @@ public class LicencaPagesTests
     {
         // A venda só se registra com a API como seu próprio processo; aqui, com o MP do teste (tudo fica pendente).
         var mp = new MercadoPagoNoTeste();
-        using var api = _web.Api.WithWebHostBuilder(b =>
+        using var api = _web.ApiComMercadoPago(mp, b =>
         {
-            b.UseSetting("MercadoPago:Enabled", "true");
-            b.UseSetting("MercadoPago:AccessToken", "TEST-token-de-teste");
             b.UseSetting("MercadoPago:WebReturnBaseUrl", "https://norsaro.example");
             b.UseSetting("Comercial:Produto:Nome", "MoneyGenie Local");
             b.UseSetting("Comercial:Produto:Preco", "199.90");
             b.UseSetting("Comercial:Produto:ParcelasMax", "10");
-            b.ConfigureTestServices(s =>
-            {
-                s.AddScoped<IDesktopSalesService, DesktopSalesService>();
-                s.AddHttpClient(nameof(IMercadoPagoClient)).ConfigurePrimaryHttpMessageHandler(() => mp);
-            });
+            b.ConfigureTestServices(s => s.AddScoped<IDesktopSalesService, DesktopSalesService>());
         });
-        using var web = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-            s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+        using var web = _web.WebSobre(api);
         var code = (await (await api.CreateClient().PostAsJsonAsync("/licenca/device/code", new { MachineSeed = "pc-teste" })).ReadJsonAsync())
             .GetProperty("userCode").GetString()!;
         var c = _web.NovoNavegador(web);

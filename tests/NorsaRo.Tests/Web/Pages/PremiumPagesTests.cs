@@ -1,8 +1,5 @@
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using NorsaRo.API.Services.MercadoPago;
 using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -30,14 +27,8 @@ public class PremiumPagesTests
     {
         // Sem MercadoPago:WebReturnBaseUrl a API usa o endereço que a Web lhe manda (BackUrlBase); o pagamento fica pendente.
         var mp = new MercadoPagoNoTeste();
-        using var api = _web.Api.WithWebHostBuilder(b =>
-        {
-            b.UseSetting("MercadoPago:Enabled", "true");
-            b.UseSetting("MercadoPago:AccessToken", "TEST-token-de-teste");
-            b.ConfigureTestServices(s => s.AddHttpClient(nameof(IMercadoPagoClient)).ConfigurePrimaryHttpMessageHandler(() => mp));
-        });
-        using var web = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-            s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+        using var api = _web.ApiComMercadoPago(mp);
+        using var web = _web.WebSobre(api);
         var plano = await _web.ComBancoAsync(async db =>
         {
             var bill = new NorsaRo.API.Models.Bill { BillNombre = "Premium Mensal", BillStatus = true, PeriodMonths = 1 };

@@ -50,7 +50,7 @@ public class ReconciliationPagesTests
     {
         var modelo = new ModeloFalso { Responde = p => p.Contains("CANDIDATE RECORDS") ? "{\"match\": true, \"candidateIndex\": 1, \"confidence\": 85, \"reasoning\": \"mesma conta de luz\"}" : "" };
         var api = _web.Api.WithWebHostBuilder(b => modelo.Ligar(b));
-        var web = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+        var web = _web.WebSobre(api);
         var c = await _web.NovoUsuarioEmAsync(web);
         var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
         await LancarDespesaAsync(c, conta, await CriarCategoriaAsync(_web, c, Unico("Casa")), "Conta de luz", "180,00");

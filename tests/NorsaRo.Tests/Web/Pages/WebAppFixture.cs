@@ -13,6 +13,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Data;
 using NorsaRo.API.Services.Desktop;
+using NorsaRo.API.Services.MercadoPago;
 using NorsaRo.Tests.Api;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -128,6 +129,19 @@ public sealed class WebAppFixture : IDisposable
         var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
         return Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => { s.AddSingleton<IEditionService>(edicao); servicos?.Invoke(s); }));
     }
+
+    /// <summary>The cloud Web with its named HttpClient "API" pointed at another API host (one with test settings or services).</summary>
+    public WebApplicationFactory<web::Program> WebSobre(WebApplicationFactory<Program> api) =>
+        Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler())));
+
+    /// <summary>The API with Mercado Pago on, answered by the in-test <paramref name="mp"/> (payments stay pending), plus any other settings.</summary>
+    public WebApplicationFactory<Program> ApiComMercadoPago(MercadoPagoNoTeste mp, Action<IWebHostBuilder>? mais = null) => Api.WithWebHostBuilder(b =>
+    {
+        b.UseSetting("MercadoPago:Enabled", "true");
+        b.UseSetting("MercadoPago:AccessToken", "TEST-token-de-teste");
+        b.ConfigureTestServices(s => s.AddHttpClient(nameof(IMercadoPagoClient)).ConfigurePrimaryHttpMessageHandler(() => mp));
+        mais?.Invoke(b);
+    });
 
     /// <summary>A new user, signed up at the API and logged in on the given host.</summary>
     public async Task<HttpClient> NovoUsuarioEmAsync(WebApplicationFactory<web::Program> host)
