@@ -751,6 +751,16 @@ namespace NorsaRo.API.Controllers
                 return NotFound();
             }
 
+            return Ok(await SaldoAtualAsync(usuarioId, conta));
+        }
+
+        /// <summary>O saldo de saldo-atual para os serviços que têm só o contexto (assistente, relatórios, simulações).</summary>
+        internal static Task<decimal> SaldoAtualAsync(AlvaVanContext context, short usuarioId, Conta conta) =>
+            new ContasController(context, null!, null!, null!, null!).SaldoAtualAsync(usuarioId, conta);
+
+        private async Task<decimal> SaldoAtualAsync(short usuarioId, Conta conta)
+        {
+            var contaId = conta.ContaId;
             decimal saldoAtual;
 
             // Same source order as the list, but without the shared-account sign inversion.
@@ -784,7 +794,7 @@ namespace NorsaRo.API.Controllers
                 }
             }
 
-            return Ok(saldoAtual);
+            return saldoAtual;
         }
 
         // PATCH: api/Contas/{contaId}/chave-pix

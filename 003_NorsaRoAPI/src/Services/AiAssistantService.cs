@@ -197,23 +197,19 @@ namespace NorsaRo.API.Services
 
         public async Task<List<AccountBalanceDetail>> GetAccountBalancesAsync(short userId)
         {
-            var hoje = DateTimeHelper.Today;
-            var contas = await _context.Conta.AsNoTracking()
-                .Where(c => c.UsuarioId == userId && !c.IsDeleted)
-                .Select(c => new { c.ContaId, c.ContaDes, c.ContaTipo, c.ContaSaldoInicial, Banco = c.Banco != null ? c.Banco.BancoNome : null })
-                .ToListAsync();
-            var somas = await Movs(userId).Where(m => m.ContaId != null && m.MovimentacaoData <= hoje && (m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M"))
-                .GroupBy(m => m.ContaId)
-                .Select(g => new { ContaId = g.Key, Total = g.Sum(m => m.MovimentacaoValor) })
-                .ToListAsync();
-            return contas.Select(c => new AccountBalanceDetail
-            {
-                AccountId = c.ContaId,
-                Name = (c.ContaDes ?? "").Trim(),
-                Type = (c.ContaTipo ?? "").Trim(),
-                Bank = c.Banco?.Trim(),
-                Balance = c.ContaSaldoInicial + (somas.FirstOrDefault(s => s.ContaId == c.ContaId)?.Total ?? 0),
-            }).ToList();
+            var contas = await _context.Conta.AsNoTracking().Include(c => c.Banco)
+                .Where(c => c.UsuarioId == userId && !c.IsDeleted).ToListAsync();
+            var saldos = new List<AccountBalanceDetail>();
+            foreach (var c in contas)
+                saldos.Add(new AccountBalanceDetail
+                {
+                    AccountId = c.ContaId,
+                    Name = (c.ContaDes ?? "").Trim(),
+                    Type = (c.ContaTipo ?? "").Trim(),
+                    Bank = c.Banco?.BancoNome?.Trim(),
+                    Balance = await NorsaRo.API.Controllers.ContasController.SaldoAtualAsync(_context, userId, c),
+                });
+            return saldos;
         }
 
         public async Task<object> GetMonthlySummaryAsync(short userId, int monthsBack = 0)

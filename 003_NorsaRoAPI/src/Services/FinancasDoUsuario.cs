@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Controllers;
 using NorsaRo.API.Data;
 using NorsaRo.API.Helpers;
 
@@ -15,18 +16,11 @@ internal static class FinancasDoUsuario
 
     public static async Task<List<(short ContaId, string Nome, string Tipo, decimal Saldo)>> ContasAsync(AlvaVanContext context, short usuarioId)
     {
-        var hoje = DateTimeHelper.Today;
-        var contas = await context.Conta.AsNoTracking()
-            .Where(c => c.UsuarioId == usuarioId && !c.IsDeleted)
-            .Select(c => new { c.ContaId, c.ContaDes, c.ContaTipo, c.ContaSaldoInicial })
-            .ToListAsync();
-        var somas = await context.Movimentacaos.AsNoTracking()
-            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId != null && m.MovimentacaoData <= hoje && (m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M"))
-            .GroupBy(m => m.ContaId)
-            .Select(g => new { ContaId = g.Key, Total = g.Sum(m => m.MovimentacaoValor) })
-            .ToListAsync();
-        return contas.Select(c => (c.ContaId, (c.ContaDes ?? "").Trim(), (c.ContaTipo ?? "").Trim(),
-            c.ContaSaldoInicial + (somas.FirstOrDefault(s => s.ContaId == c.ContaId)?.Total ?? 0))).ToList();
+        var contas = await context.Conta.AsNoTracking().Where(c => c.UsuarioId == usuarioId && !c.IsDeleted).ToListAsync();
+        var lista = new List<(short ContaId, string Nome, string Tipo, decimal Saldo)>();
+        foreach (var c in contas)
+            lista.Add((c.ContaId, (c.ContaDes ?? "").Trim(), (c.ContaTipo ?? "").Trim(), await ContasController.SaldoAtualAsync(context, usuarioId, c)));
+        return lista;
     }
 
     /// <summary>Movimentos de receita/despesa dos últimos meses fechados.</summary>
