@@ -144,7 +144,7 @@ namespace NorsaRo.API.Services
             var metas = await _context.Metas.AsNoTracking()
                 .Where(m => m.UsuarioId == userId && !m.IsDeleted && !m.MetaConcluida).ToListAsync();
             var planos = await _context.Planejamentos.AsNoTracking()
-                .Where(p => p.UsuarioId == userId && !p.IsDeleted && p.PlanejamentoDataini <= DateTimeHelper.Now && p.PlanejamentoDataFim >= DateTimeHelper.Now)
+                .Where(p => p.UsuarioId == userId && !p.IsDeleted && p.PlanejamentoDataini <= DateTimeHelper.Today && p.PlanejamentoDataFim >= DateTimeHelper.Today)
                 .ToListAsync();
             var recentes = await Movs(userId).OrderByDescending(m => m.MovimentacaoData).Take(10)
                 .Select(m => new { m.MovimentacaoData, m.MovimentacaoDesc, m.MovimentacaoValor }).ToListAsync();
@@ -295,7 +295,7 @@ namespace NorsaRo.API.Services
 
         public async Task<List<object>> GetBudgetStatusAsync(short userId)
         {
-            var hoje = DateTimeHelper.Now;
+            var hoje = DateTimeHelper.Today;
             var planos = await _context.PlanejamentoCategoria.AsNoTracking()
                 .Where(pc => pc.UsuarioId == userId && !pc.IsDeleted && !pc.Planejamento.IsDeleted
                           && pc.Planejamento.PlanejamentoDataini <= hoje && pc.Planejamento.PlanejamentoDataFim >= hoje)

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 
@@ -94,4 +95,20 @@ public class McpApiTests : IClassFixture<McpApiFactory>
 
         Assert.Equal(DateTimeHelper.Today.Day.ToString(), padroes[0].GetProperty("chave").GetString());
     }
+
+    [Fact]
+    public async Task Orcamento_que_termina_hoje_ainda_aparece()
+    {
+        var c = await _api.ClienteAsync();
+        var cat = await ApiData.CriarCategoriaAsync(c, "Academia");
+        var hoje = DateTimeHelper.Today;
+        await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Semana", PlanejamentoDataini = hoje.AddDays(-6), PlanejamentoDataFim = hoje,
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 150m } }
+        });
+
+        Assert.Contains("Academia", await FerramentaAsync(c, "get_budget_status", "{}"));
+    }
+
 }
