@@ -146,7 +146,7 @@ namespace NorsaRo.API.Services
             var planos = await _context.Planejamentos.AsNoTracking()
                 .Where(p => p.UsuarioId == userId && !p.IsDeleted && p.PlanejamentoDataini <= DateTimeHelper.Today && p.PlanejamentoDataFim >= DateTimeHelper.Today)
                 .ToListAsync();
-            var recentes = await Movs(userId).OrderByDescending(m => m.MovimentacaoData).Take(10)
+            var recentes = await Movs(userId).Where(m => m.MovimentacaoData <= DateTimeHelper.Today).OrderByDescending(m => m.MovimentacaoData).Take(10)
                 .Select(m => new { m.MovimentacaoData, m.MovimentacaoDesc, m.MovimentacaoValor }).ToListAsync();
 
             return new UserFinancialContextDTO

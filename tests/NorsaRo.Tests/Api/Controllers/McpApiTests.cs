@@ -111,4 +111,13 @@ public class McpApiTests : IClassFixture<McpApiFactory>
         Assert.Contains("Academia", await FerramentaAsync(c, "get_budget_status", "{}"));
     }
 
+    [Fact]
+    public async Task Transacoes_recentes_da_visao_geral_nao_trazem_parcelas_futuras()
+    {
+        var c = await _api.ClienteAsync();
+        var conta = await _api.ContaAsync();
+        await ApiData.LancarAsync(c, conta, null, -300m, DateTimeHelper.Today.AddMonths(2), "Parcela futura");
+
+        Assert.DoesNotContain("Parcela futura", await FerramentaAsync(c, "get_financial_overview", "{}"));
+    }
 }
