@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 
@@ -93,5 +94,30 @@ public class McpApiTests : IClassFixture<McpApiFactory>
         var padroes = JsonDocument.Parse(await FerramentaAsync(c, "analyze_patterns", """{"pattern_type":"monthly"}""")).RootElement;
 
         Assert.Equal(DateTimeHelper.Today.Day.ToString(), padroes[0].GetProperty("chave").GetString());
+    }
+
+    [Fact]
+    public async Task Orcamento_que_termina_hoje_ainda_aparece()
+    {
+        var c = await _api.ClienteAsync();
+        var cat = await ApiData.CriarCategoriaAsync(c, "Academia");
+        var hoje = DateTimeHelper.Today;
+        await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Semana", PlanejamentoDataini = hoje.AddDays(-6), PlanejamentoDataFim = hoje,
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 150m } }
+        });
+
+        Assert.Contains("Academia", await FerramentaAsync(c, "get_budget_status", "{}"));
+    }
+
+    [Fact]
+    public async Task Transacoes_recentes_da_visao_geral_nao_trazem_parcelas_futuras()
+    {
+        var c = await _api.ClienteAsync();
+        var conta = await _api.ContaAsync();
+        await ApiData.LancarAsync(c, conta, null, -300m, DateTimeHelper.Today.AddMonths(2), "Parcela futura");
+
+        Assert.DoesNotContain("Parcela futura", await FerramentaAsync(c, "get_financial_overview", "{}"));
     }
 }
