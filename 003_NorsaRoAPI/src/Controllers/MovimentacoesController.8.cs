@@ -79,7 +79,7 @@ public partial class MovimentacoesController : ControllerBase
                 var thisMonthDate = new DateTime(today.Year, today.Month, thisMonthDay);
 
                 var existingOccurrence = generatedOccurrences.FirstOrDefault(o =>
-                    o.OriginTemplateId == template.MovimentacaoId);
+                    o.OriginTemplateId == template.MovimentacaoId && o.MovimentacaoData.Year == today.Year && o.MovimentacaoData.Month == today.Month);
 
                 if (existingOccurrence != null)
                 {

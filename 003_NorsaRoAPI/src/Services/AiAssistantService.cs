@@ -270,7 +270,7 @@ namespace NorsaRo.API.Services
         public async Task<List<object>> GetRecurringExpensesAsync(short userId) =>
             (await _context.Movimentacaos.AsNoTracking()
                 .Where(m => m.UsuarioId == userId && !m.IsDeleted && m.MovimentacaoDespfixa
-                         && (m.MovimentacaoDataFinalDespFixa == null || m.MovimentacaoDataFinalDespFixa >= DateTimeHelper.Now))
+                         && (m.MovimentacaoDataFinalDespFixa == null || m.MovimentacaoDataFinalDespFixa >= DateTimeHelper.Today))
                 .Select(m => new { descricao = m.MovimentacaoDesc, valor = m.MovimentacaoValor, dia = m.MovimentacaoData.Day })
                 .ToListAsync()).Cast<object>().ToList();
 
