@@ -245,7 +245,7 @@ namespace NorsaRo.API.Services
                 var limite = pct >= config.AlertaOrcamentoPercentual100 ? config.AlertaOrcamentoPercentual100
                            : pct >= config.AlertaOrcamentoPercentual80 ? config.AlertaOrcamentoPercentual80 : 0;
                 if (limite == 0) continue;
-                criados += await AlertarUmaVezAoDiaAsync(usuarioId, "ORCAMENTO", $"Orçamento de {i.Cat?.Trim()} em {limite}%",
+                criados += await AlertarUmaVezAoDiaAsync(usuarioId, limite == config.AlertaOrcamentoPercentual100 ? "ORCAMENTO_100" : "ORCAMENTO_80", $"Orçamento de {i.Cat?.Trim()} em {limite}%",
                     $"Você já usou {pct:0}% do orçamento de {i.Cat?.Trim()} ({gasto:C} de {i.Valor:C}).",
                     new() { ["categoriaId"] = i.CategoriaId.ToString(), ["planejamentoId"] = i.PlanejamentoId.ToString() });
             }

@@ -28,4 +28,26 @@ public class AlertasApiTests : IClassFixture<ApiFactory>
         Assert.Contains("Luz", alertas);
         Assert.DoesNotContain("Agua", alertas);
     }
+
+    [Fact]
+    public async Task Orcamento_estourado_tem_o_tipo_ORCAMENTO_100_que_a_pagina_le()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var cat = await ApiData.CriarCategoriaAsync(c, "Lazer");
+        var hoje = DateTimeHelper.Today;
+        var ini = new DateTime(hoje.Year, hoje.Month, 1);
+        (await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Mês", PlanejamentoDataini = ini, PlanejamentoDataFim = ini.AddMonths(1).AddDays(-1),
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 100m } }
+        })).EnsureSuccessStatusCode();
+        await ApiData.LancarAsync(c, conta, cat, -100m, hoje, "Show");
+        (await c.PostAsJsonAsync("/api/Alertas/configuracao", new { AlertaOrcamentoAtivo = true, AlertaOrcamentoPercentual80 = 80, AlertaOrcamentoPercentual100 = 100 })).EnsureSuccessStatusCode();
+
+        (await c.PostAsync("/api/Alertas/verificar/orcamento", null)).EnsureSuccessStatusCode();
+        var alertas = await (await c.GetAsync("/api/Alertas")).ReadJsonAsync();
+
+        Assert.Equal("ORCAMENTO_100", alertas[0].GetProperty("alertaTipo").GetString());
+    }
 }
