@@ -348,6 +348,14 @@ public class PlanejamentosController : ControllerBase
             acumulado += -movs.Where(x => x.MovimentacaoData.Day == d).Sum(x => x.MovimentacaoValor);
             dto.DailyAccumulated.Add(new BudgetDailyPointDTO { Day = d, Value = acumulado });
         }
+        // Os 5 meses antes deste (o gráfico "últimos 6 meses" soma o atual), nas mesmas categorias.
+        for (var i = 5; i >= 1; i--)
+        {
+            var mes = ini.AddMonths(-i);
+            var gasto = await Despesas(usuarioId, mes, mes.AddMonths(1).AddTicks(-1)).Where(x => catIds.Contains(x.CategoriaId))
+                .SumAsync(x => (decimal?)x.MovimentacaoValor) ?? 0;
+            dto.PreviousMonths.Add(new BudgetHistoryPointDTO { Year = mes.Year, Month = mes.Month, Consumed = -gasto, Budget = total });
+        }
         return dto;
     }
 

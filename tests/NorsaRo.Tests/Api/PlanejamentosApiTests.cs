@@ -59,4 +59,27 @@ public class PlanejamentosApiTests : IClassFixture<ApiFactory>
             TimeZoneInfo.ClearCachedData();
         }
     }
+
+    [Fact]
+    public async Task Painel_do_plano_traz_os_cinco_meses_anteriores_nas_categorias_do_plano()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var cat = await ApiData.CriarCategoriaAsync(c, "Mercado");
+        var ini = new DateTime(DateTimeHelper.Today.Year, DateTimeHelper.Today.Month, 1);
+        var plano = await (await c.PostAsJsonAsync("/api/Planejamentos", new
+        {
+            PlanejamentoDesc = "Mês", PlanejamentoDataini = ini, PlanejamentoDataFim = ini.AddMonths(1).AddDays(-1),
+            Categorias = new[] { new { CategoriaId = cat, ValorPlanejado = 500m } }
+        })).ReadJsonAsync();
+        await ApiData.LancarAsync(c, conta, cat, -120m, ini.AddMonths(-1).AddDays(4), "Feira");
+
+        var det = await (await c.GetAsync($"/api/Planejamentos/{plano.GetProperty("planejamentoId").GetInt16()}/dashboard-detail")).ReadJsonAsync();
+        var meses = det.GetProperty("previousMonths");
+
+        Assert.Equal(5, meses.GetArrayLength());
+        Assert.Equal(ini.AddMonths(-1).Month, meses[4].GetProperty("month").GetInt32());
+        Assert.Equal(120m, meses[4].GetProperty("consumed").GetDecimal());
+        Assert.Equal(500m, meses[4].GetProperty("budget").GetDecimal());
+    }
 }
