@@ -24,4 +24,18 @@ public class RelatoriosPagesTests
         Assert.Contains(lazer, pagina);
         Assert.Contains("80,00", pagina);
     }
+
+    [Fact]
+    public async Task Marcar_incluir_compartilhadas_e_filtrar_deixa_a_opcao_ligada()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var html = await PaginaAsync(c, "/Relatorios");
+
+        // The browser sends the form's fields in the page's order: the ticked box and its hidden "false".
+        var campos = System.Text.RegularExpressions.Regex.Matches(html, "<input[^>]*name=\"incluirCompartilhadas\"[^>]*value=\"(\\w+)\"")
+            .Select(m => "incluirCompartilhadas=" + m.Groups[1].Value);
+        var depois = await PaginaAsync(c, "/Relatorios?" + string.Join("&", campos));
+
+        Assert.Matches("id=\"incluirCompartilhadas\"[^>]*checked", depois);
+    }
 }
