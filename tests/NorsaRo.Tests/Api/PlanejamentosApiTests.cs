@@ -59,6 +59,13 @@ public class PlanejamentosApiTests : IClassFixture<ApiFactory>
             TimeZoneInfo.ClearCachedData();
         }
     }
+}
+
+/// <summary>Own API host: one more user in PlanejamentosApiTests would pass the sign-up limit (3 a minute).</summary>
+public class PlanejamentosHistoricoApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public PlanejamentosHistoricoApiTests(ApiFactory api) => _api = api;
 
     [Fact]
     public async Task Painel_do_plano_traz_os_cinco_meses_anteriores_nas_categorias_do_plano()
