@@ -350,15 +350,17 @@ public class RelatoriosController : ControllerBase
             SaldoProjetado = saldoAtual + Entradas(pendentes) - Saidas(pendentes),
             DiasRestantes = Hoje >= fim ? 0 : (fim - (Hoje > ini ? Hoje : ini)).Days,
         };
-        // Saldo acumulado dia a dia a partir do saldo das contas no início do mês.
-        var saldo = saldoAtual - (await _context.Movimentacaos.AsNoTracking()
+        // Saldo acumulado dia a dia a partir do saldo das contas no início do mês, com os movimentos
+        // dessas contas (as compras no cartão saem delas só no pagamento da fatura).
+        var dasContas = await _context.Movimentacaos.AsNoTracking()
             .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId != null
-                        && m.MovimentacaoData >= ini && m.MovimentacaoData <= DateTimeHelper.Now && m.Conta.ContaTipo != "R")
-            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0);
+                        && m.MovimentacaoData >= ini && m.MovimentacaoData < fim && m.Conta.ContaTipo != "R")
+            .Select(m => new { m.MovimentacaoData, m.MovimentacaoValor }).ToListAsync();
+        var saldo = saldoAtual - dasContas.Where(m => m.MovimentacaoData <= DateTimeHelper.Now).Sum(m => m.MovimentacaoValor);
         for (var d = ini; d < fim; d = d.AddDays(1))
         {
             var doDia = movs.Where(m => m.Data.Date == d).ToList();
-            saldo += Entradas(doDia) - Saidas(doDia);
+            saldo += dasContas.Where(m => m.MovimentacaoData.Date == d).Sum(m => m.MovimentacaoValor);
             dto.DetalheDiario.Add(new FluxoDiarioDTO { Data = d.ToString("yyyy-MM-dd"), Entradas = Entradas(doDia), Saidas = Saidas(doDia), SaldoAcumulado = saldo });
         }
         return dto;

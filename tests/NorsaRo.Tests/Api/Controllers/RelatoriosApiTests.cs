@@ -57,3 +57,24 @@ public class RelatoriosApiTests : IClassFixture<ApiFactory>
         Assert.Equal(50m, origem.GetProperty("totalSaidas").GetDecimal());
     }
 }
+
+/// <summary>Own API host: one more user in RelatoriosApiTests would pass the sign-up limit (3 a minute).</summary>
+public class RelatoriosFluxoCaixaApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public RelatoriosFluxoCaixaApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Fluxo_de_caixa_chega_hoje_ao_saldo_atual_sem_a_compra_no_cartao()
+    {
+        var c = await _api.CreateUserClientAsync();
+        await ApiData.CriarContaAsync(c, "Corrente");
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", "R", fechamento: 5, vencimento: 12);
+        await ApiData.LancarAsync(c, cartao, null, -50m, DateTimeHelper.Today, "Farmácia");
+
+        var fluxo = await (await c.GetAsync("/api/Relatorios/FluxoCaixa")).ReadJsonAsync();
+        var hoje = fluxo.GetProperty("detalheDiario").EnumerateArray().Single(d => d.GetProperty("data").GetString() == DateTimeHelper.Today.ToString("yyyy-MM-dd"));
+
+        Assert.Equal(fluxo.GetProperty("saldoAtual").GetDecimal(), hoje.GetProperty("saldoAcumulado").GetDecimal());
+    }
+}
