@@ -1150,14 +1150,13 @@ namespace NorsaRo.API.Controllers
                     {
                         if (!master.MovimentacaoDataFinalDespFixa.HasValue || generatedDate <= master.MovimentacaoDataFinalDespFixa.Value)
                         {
-                            // An occurrence counts as already real if the template itself, a copy
-                            // pointing to it or a movement spawned from it exists for this invoice
+                            // An occurrence counts as already real if a copy pointing to the
+                            // template (which never counts itself) or a movement spawned from it exists for this invoice
                             // month, or spawned from it dated up to a month past the close. In
                             // that case adding the template value again would count it twice.
                             bool exists = await _context.Movimentacaos.AnyAsync(m =>
                                 m.UsuarioId == usuarioId && !m.IsDeleted && m.ContaId == contaId &&
-                                (m.MovimentacaoId == master.MovimentacaoId || 
-                                 m.MovimentacaoOrigemId == master.MovimentacaoId ||
+                                (m.MovimentacaoOrigemId == master.MovimentacaoId ||
                                  m.MovimentacaoOrigemTemplateId == master.MovimentacaoId) &&
                                 (m.MovimentacaoFaturaMesano == mesAno ||
                                  (m.MovimentacaoOrigemTemplateId == master.MovimentacaoId

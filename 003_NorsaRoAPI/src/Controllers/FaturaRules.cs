@@ -78,11 +78,12 @@ public static class FaturaRules
              || (m.MovimentacaoFaturaMesano == null && m.MovimentacaoData >= inicio && m.MovimentacaoData <= fim);
 
     /// <summary>
-    /// Compõe o valor da fatura: fora ajustes (tag AJUSTE/AJUSTE_FATURA, categoria "Ajuste de Saldo")
+    /// Compõe o valor da fatura: fora modelos de despesa fixa (entram pelas ocorrências), ajustes (tag AJUSTE/AJUSTE_FATURA, categoria "Ajuste de Saldo")
     /// e entradas de transferência (tag TRANSFERENCIA, categoria com "Transfer" ou CategoriaTipo T, valor positivo).
     /// </summary>
     public static readonly Expression<Func<Movimentacao, bool>> ComporFatura = m =>
-        m.MovimentacaoTag != "AJUSTE"
+        !m.MovimentacaoDespfixa
+        && m.MovimentacaoTag != "AJUSTE"
         && m.MovimentacaoTag != "AJUSTE_FATURA"
         && m.MovimentacaoCategoria != "Ajuste de Saldo"
         && !((m.MovimentacaoTag == "TRANSFERENCIA"
