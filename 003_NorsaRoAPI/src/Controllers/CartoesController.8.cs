@@ -141,7 +141,7 @@ namespace NorsaRo.API.Controllers
                     int mesParseado = mAno / 100;
                     int diaVencSug = c.ContaVencimentoFatura ?? 5;
                     int diasNoMes = DateTime.DaysInMonth(mesParseado, anoParsueado);
-                    var dataVencimentoPagtoFatura = new DateTime(mesParseado, anoParsueado, Math.Min(diaVencSug, diasNoMes));
+                    var dataVencimentoPagtoFatura = FaturaRules.CalcularPrevisaoVencimento(mAno, diaVencSug, fechamentoNorm);
 
                     // Fatura passada que NÃO foi paga nem tem CardCredito
                     string currentStatus = "Aberta";
@@ -214,7 +214,7 @@ namespace NorsaRo.API.Controllers
                 int mesF_f = mesAnoFocus / 100;
                 int diaVenc_f = c.ContaVencimentoFatura ?? 5;
                 int diasNoMes_f = DateTime.DaysInMonth(mesF_f, anoF_f);
-                var dataVencimento_f = new DateTime(mesF_f, anoF_f, Math.Min(diaVenc_f, diasNoMes_f));
+                var dataVencimento_f = FaturaRules.CalcularPrevisaoVencimento(mesAnoFocus, diaVenc_f, fechamentoNorm);
 
                 // 7. Determina o status da fatura ativa exibida no cartão
                 string statusFatura_f = "Aberta";
@@ -227,7 +227,7 @@ namespace NorsaRo.API.Controllers
                     int ta_f = mesAnoFocus / 100;
                     int td_f = c.ContaVencimentoFatura ?? 5;
                     int diasNoMesT_f = DateTime.DaysInMonth(ta_f, tm_f);
-                    var dT_f = new DateTime(ta_f, tm_f, Math.Min(td_f, diasNoMesT_f));
+                    var dT_f = FaturaRules.CalcularPrevisaoVencimento(mesAnoFocus, td_f, fechamentoNorm);
                     if (hoje.Date > dT_f.Date)
                         statusFatura_f = "Atrasada";
                     else

@@ -28,4 +28,19 @@ public class CartoesFaturaAtualApiTests : IClassFixture<ApiFactory>
         Assert.Equal(90m, paga.GetProperty("valorTotal").GetDecimal());
         Assert.Equal("Paga", paga.GetProperty("status").GetString());
     }
+
+    [Fact]
+    public async Task Resumo_vence_no_mes_seguinte_quando_o_vencimento_vem_antes_do_fechamento()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R", fechamento: 25, vencimento: 5);
+        var categoria = await ApiData.CriarCategoriaAsync(c, "Farmácia");
+        await ApiData.LancarAsync(c, cartao, categoria, -80m, DateTimeHelper.Today, "Remédio");
+
+        var resumo = (await (await c.GetAsync("/api/Cartoes/Resumo")).ReadJsonAsync()).EnumerateArray().Single();
+        var mesAno = resumo.GetProperty("mesAnoAtual").GetInt32();
+        // A fatura fecha no dia 25 e vence no dia 5 do mês seguinte, como em api/Cartoes/{id}/Faturas.
+        Assert.Equal(new DateTime(mesAno / 100, mesAno % 100, 5).AddMonths(1), resumo.GetProperty("dataVencimento").GetDateTime());
+        Assert.Equal("Aberta", resumo.GetProperty("statusFaturaAtual").GetString());
+    }
 }
