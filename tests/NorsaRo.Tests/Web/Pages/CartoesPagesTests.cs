@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.Tests.Api;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -55,5 +59,24 @@ public class CartoesPagesTests
         var paga = WebUtility.HtmlDecode(await PaginaAsync(c, link));
         Assert.Matches("Paga em [^<]*90,00", paga);
         Assert.DoesNotContain("9.000,00", paga);
+    }
+
+    [Fact]
+    public async Task Na_edicao_local_o_segundo_cartao_e_criado()
+    {
+        // A edição Local não tem a área Premium: cartões sem limite, como a API do desktop (edição Local) os aceita.
+        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
+        using var api = _web.Api.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IEditionService>(edicao)));
+        using var local = _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler()));
+        var c = await _web.NovoUsuarioEmAsync(local);
+        foreach (var nome in new[] { Unico("Visa"), Unico("Master") })
+        {
+            var r = await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            {
+                ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0",
+                ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
+            });
+            Assert.Equal("/Contas", r.Headers.Location?.ToString());
+        }
     }
 }

@@ -313,7 +313,7 @@ namespace NorsaRo.Web.Controllers
             var usuarioId = short.Parse(usuarioIdClaim?.Value ?? "0");
 
             // Check card limit for FREE users before creating
-            if (viewModel.ContaTipo == "R") // "R" = Cartão de Crédito
+            if (viewModel.ContaTipo == "R" && _edition.HasController("Premium")) // "R" = Cartão de Crédito
             {
                 try
                 {
@@ -742,7 +742,7 @@ public async Task<IActionResult> DeleteConfirmed(short id)
             var usuarioId = short.Parse(usuarioIdClaim?.Value ?? "0");
             
             // Check card limit for FREE users before creating
-            if (dto.ContaTipo == "R") // "R" = Cartão de Crédito
+            if (dto.ContaTipo == "R" && _edition.HasController("Premium")) // "R" = Cartão de Crédito
             {
                 try
                 {
