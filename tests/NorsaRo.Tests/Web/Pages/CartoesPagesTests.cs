@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NorsaRo.API.Services.Desktop;
@@ -78,5 +79,22 @@ public class CartoesPagesTests
             });
             Assert.Equal("/Contas", r.Headers.Location?.ToString());
         }
+    }
+
+    [Fact]
+    public async Task Lancar_em_cartao_sem_fechamento_mostra_a_mensagem_da_API()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var cartao = Unico("Elo");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0" })).StatusCode);
+        var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        var r = await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new()
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Livro"), ["MovimentacaoValor"] = "50,00", ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"),
+            ["ContaId"] = cartaoId.ToString(), ["CategoriaId"] = (await CriarCategoriaAsync(_web, c, Unico("Livros"))).ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+        });
+        // A API (428) diz qual cartão precisa do dia de fechamento.
+        Assert.Contains($"Informe o dia de fechamento da fatura do cartão \"{cartao}\"", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
     }
 }

@@ -313,7 +313,7 @@ namespace NorsaRo.Web.Controllers
                             try
                             {
                                 using var doc = JsonDocument.Parse(body);
-                                if (doc.RootElement.TryGetProperty("message", out var m))
+                                if (doc.RootElement.TryGetProperty("mensagem", out var m))
                                     msg = m.GetString() ?? msg;
                             }
                             catch { }
