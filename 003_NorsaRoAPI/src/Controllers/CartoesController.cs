@@ -316,7 +316,8 @@ public partial class CartoesController : ControllerBase
                     VencimentoPrevisto = Services.FaturaRules.CalcularPrevisaoVencimento(
                         mesAno, Services.FaturaRules.NormalizarVencimento(conta.ContaVencimentoFatura), diaFechamento),
                     Paga = mesStatus?.Ccstatus == true || totalRaw > 0,
-                    Status = mesStatus?.Ccstatus == true ? "Paga" : "Aberta"
+                    Status = mesStatus?.Ccstatus == true ? "Paga" : "Aberta",
+                    IsAtual = mesAno == Services.FaturaRules.CalcularFaturaMesAno(conta, Helpers.DateTimeHelper.Today)
                 });
             }
         }
