@@ -1146,7 +1146,7 @@ namespace NorsaRo.API.Controllers
                     int maxDays = DateTime.DaysInMonth(currDate.Year, currDate.Month);
                     var generatedDate = new DateTime(currDate.Year, currDate.Month, Math.Min(diaBase, maxDays));
 
-                    if (generatedDate >= dataIni && generatedDate <= dataFim)
+                    if (generatedDate >= dataIni && generatedDate <= dataFim && generatedDate >= master.MovimentacaoData.Date)
                     {
                         if (!master.MovimentacaoDataFinalDespFixa.HasValue || generatedDate <= master.MovimentacaoDataFinalDespFixa.Value)
                         {

@@ -44,4 +44,18 @@ public class SaldoContasApiTests : IClassFixture<ApiFactory>
             Assert.StartsWith(avisos, (await (await c.PostAsync("/api/Alertas/verificar/saldo", null)).ReadJsonAsync()).GetProperty("message").GetString());
         }
     }
+
+    [Fact]
+    public async Task Despesa_fixa_do_cartao_nao_pesa_no_saldo_das_faturas_antes_de_comecar()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R", fechamento: 10, vencimento: 20);
+        var hoje = DateTimeHelper.Today;
+        await ApiData.LancarAsync(c, cartao, null, -50m, hoje.AddMonths(-1), "Compra da fatura anterior");
+        await ApiData.LancarAsync(c, cartao, null, -39.90m, hoje, "Netflix", fixa: true);
+
+        // A fatura anterior (em aberto) tem só a compra: a despesa fixa começa hoje, na fatura atual.
+        var conta = (await (await c.GetAsync("/api/Contas")).ReadJsonAsync()).EnumerateArray().Single(x => x.GetProperty("contaId").GetInt16() == cartao);
+        Assert.Equal(-89.90m, conta.GetProperty("saldoAtual").GetDecimal());
+    }
 }
