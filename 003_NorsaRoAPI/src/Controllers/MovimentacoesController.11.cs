@@ -400,7 +400,7 @@ namespace NorsaRo.API.Controllers
             {
                 var invMesInicio = filter.DataInicio ?? new DateTime(NorsaRo.API.Helpers.DateTimeHelper.Today.Year, NorsaRo.API.Helpers.DateTimeHelper.Today.Month, 1);
                 var invMesFim = filter.DataFim ?? invMesInicio.AddMonths(1);
-                var currentMes = new DateTime(invMesInicio.Year, invMesInicio.Month, 1);
+                var currentMes = new DateTime(invMesInicio.Year, invMesInicio.Month, 1).AddMonths(-1); // a fatura do mês anterior pode vencer nesta janela
                 while (currentMes <= invMesFim)
                 {
                     // The invoice month key is year * 100 + month. Example: March 2024 gives
@@ -454,7 +454,7 @@ namespace NorsaRo.API.Controllers
                         // The due day defaults to 10 when the account has none, and is capped to
                         // the month's length.
                         var vencDay = cc.ContaVencimentoFatura ?? (short)10;
-                        DateTime venc = new DateTime(currentMes.Year, currentMes.Month, Math.Min(vencDay, DateTime.DaysInMonth(currentMes.Year, currentMes.Month)));
+                        DateTime venc = FaturaRules.CalcularPrevisaoVencimento(mesano, vencDay, FaturaRules.NormalizarFechamento(cc.ContaFechamentofatura));
 
                         // The invoice is listed only when its due date falls inside the requested
                         // window, even though every month of the window is scanned.

@@ -21,4 +21,20 @@ public class CartoesFaturasApiTests : IClassFixture<ApiFactory>
         var atual = faturas.EnumerateArray().Single(f => f.GetProperty("isAtual").GetBoolean());
         Assert.Equal(FaturaRules.CalcularFaturaMesAno("R", 10, DateTimeHelper.Today), atual.GetProperty("mesAno").GetInt32());
     }
+
+    [Fact]
+    public async Task Previsao_da_fatura_na_lista_cai_no_vencimento_do_mes_seguinte()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cartao = await ApiData.CriarContaAsync(c, "Master", tipo: "R", fechamento: 25, vencimento: 5);
+        await ApiData.LancarAsync(c, cartao, null, -80m, DateTimeHelper.Today, "Farmácia");
+
+        // Fecha no dia 25, vence no dia 5 do mês seguinte (FaturaRules.CalcularPrevisaoVencimento): a lista do mês do vencimento a traz.
+        var mesAno = FaturaRules.CalcularFaturaMesAno("R", 25, DateTimeHelper.Today)!.Value;
+        var venc = FaturaRules.CalcularPrevisaoVencimento(mesAno, 5, 25);
+        var lista = await (await c.GetAsync($"/api/Movimentacoes?dataInicio={venc:yyyy-MM-01}&dataFim={venc.AddMonths(1).AddDays(-venc.Day):yyyy-MM-dd}")).ReadJsonAsync();
+        var previsao = lista.EnumerateArray().Single(m => m.GetProperty("movimentacaoDesc").GetString()!.StartsWith("[PREVISÃO] Fatura"));
+        Assert.Equal(venc, previsao.GetProperty("movimentacaoData").GetDateTime());
+        Assert.Equal(-80m, previsao.GetProperty("movimentacaoValor").GetDecimal());
+    }
 }
