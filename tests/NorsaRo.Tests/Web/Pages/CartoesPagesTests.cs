@@ -1,3 +1,8 @@
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.Tests.Api;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -55,5 +60,41 @@ public class CartoesPagesTests
         var paga = WebUtility.HtmlDecode(await PaginaAsync(c, link));
         Assert.Matches("Paga em [^<]*90,00", paga);
         Assert.DoesNotContain("9.000,00", paga);
+    }
+
+    [Fact]
+    public async Task Na_edicao_local_o_segundo_cartao_e_criado()
+    {
+        // A edição Local não tem a área Premium: cartões sem limite, como a API do desktop (edição Local) os aceita.
+        var edicao = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new CloudAiModeStore());
+        using var api = _web.Api.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IEditionService>(edicao)));
+        using var local = _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => api.Server.CreateHandler()));
+        var c = await _web.NovoUsuarioEmAsync(local);
+        foreach (var nome in new[] { Unico("Visa"), Unico("Master") })
+        {
+            var r = await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            {
+                ["ContaTipo"] = "R", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0",
+                ["ContaFechamentoFatura"] = "10", ["ContaVencimentoFatura"] = "20", ["ContaLimite"] = "5000",
+            });
+            Assert.Equal("/Contas", r.Headers.Location?.ToString());
+        }
+    }
+
+    [Fact]
+    public async Task Lancar_em_cartao_sem_fechamento_mostra_a_mensagem_da_API()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var cartao = Unico("Elo");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0" })).StatusCode);
+        var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        var r = await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new()
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Livro"), ["MovimentacaoValor"] = "50,00", ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"),
+            ["ContaId"] = cartaoId.ToString(), ["CategoriaId"] = (await CriarCategoriaAsync(_web, c, Unico("Livros"))).ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+        });
+        // A API (428) diz qual cartão precisa do dia de fechamento.
+        Assert.Contains($"Informe o dia de fechamento da fatura do cartão \"{cartao}\"", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
     }
 }
