@@ -25,17 +25,19 @@ public class RelatoriosPagesTests
         Assert.Contains("80,00", pagina);
     }
 
-    [Fact]
-    public async Task Marcar_incluir_compartilhadas_e_filtrar_deixa_a_opcao_ligada()
+    [Theory]
+    [InlineData("/Relatorios", "incluirCompartilhadas")]
+    [InlineData("/Movimentacoes", "fComp")]
+    public async Task Marcar_incluir_compartilhadas_e_filtrar_deixa_a_opcao_ligada(string pagina, string caixa)
     {
         var c = await NovoUsuarioAsync(_web);
-        var html = await PaginaAsync(c, "/Relatorios");
+        var html = await PaginaAsync(c, pagina);
 
         // The browser sends the form's fields in the page's order: the ticked box and its hidden "false".
         var campos = System.Text.RegularExpressions.Regex.Matches(html, "<input[^>]*name=\"incluirCompartilhadas\"[^>]*value=\"(\\w+)\"")
             .Select(m => "incluirCompartilhadas=" + m.Groups[1].Value);
-        var depois = await PaginaAsync(c, "/Relatorios?" + string.Join("&", campos));
+        var depois = await PaginaAsync(c, pagina + "?" + string.Join("&", campos));
 
-        Assert.Matches("id=\"incluirCompartilhadas\"[^>]*checked", depois);
+        Assert.Matches($"id=\"{caixa}\"[^>]*checked", depois);
     }
 }
