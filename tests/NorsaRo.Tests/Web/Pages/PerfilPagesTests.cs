@@ -1,4 +1,5 @@
 using System.Net;
+using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -28,5 +29,17 @@ public class PerfilPagesTests
         var config = await TextoAsync(c, "/Settings");
         Assert.Contains(nome, config);
         Assert.Contains(email, config);
+    }
+
+    [Fact]
+    public async Task Configuracoes_contam_as_contas_como_o_limite_do_plano()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        await CriarContaAsync(_web, c, Unico("Corrente"));
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = Unico("Cartão"), ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaFechamentoFatura"] = "5", ["ContaVencimentoFatura"] = "12" })).StatusCode);
+
+        // The card counts against CartoesMax, not ContasMax (it read "2 de 2" with one bank account left).
+        Assert.Matches(@"<dt[^>]*>Contas</dt>\s*<dd[^>]*>1 de ", await PaginaAsync(c, "/Settings"));
     }
 }

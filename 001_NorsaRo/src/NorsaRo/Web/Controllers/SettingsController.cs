@@ -217,9 +217,9 @@ public class SettingsController : Controller
                 var contasResponse = await client.GetAsync("api/Contas");
                 if (contasResponse.IsSuccessStatusCode)
                 {
-                    // Only the count is needed, so the items are read as plain objects.
-                    var contas = await contasResponse.Content.ReadFromJsonAsync<List<object>>();
-                    ViewBag.AccountCount = contas?.Count ?? 0;
+                    // Counted as the API's ContasMax counts: the user's own accounts, cards apart.
+                    var contas = await contasResponse.Content.ReadFromJsonAsync<List<ContaDTO>>();
+                    ViewBag.AccountCount = contas?.Count(c => !c.IsShared && c.ContaTipo != "R") ?? 0;
                 }
             }
             catch (Exception ex)
