@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.EntityFrameworkCore;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -24,5 +25,20 @@ public class TermosPagesTests
             new() { ["aceitoTermos"] = "true", ["aceitoPrivacidade"] = "true", ["returnUrl"] = "/Settings" });
         Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
         Assert.Equal("/Settings", r.Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task Aceite_automatico_e_pela_pagina_registram_a_plataforma_Web()
+    {
+        var email = $"t{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(email, "Senha123abc");
+        var c = await _web.EntrarAsync(email, "Senha123abc");   // first access: accepted by itself
+        Task<string?> Plataforma() => _web.ComBancoAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.TermosAceitoPlataforma).FirstAsync());
+        Assert.Equal("Web", await Plataforma());
+
+        await _web.ComBancoAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email)
+            .ExecuteUpdateAsync(u => u.SetProperty(x => x.TermosVersaoAceita, "2000-01-01").SetProperty(x => x.TermosAceitoPlataforma, (string?)null)));
+        await EnviarAsync(c, "/Termos/Aceitar", "/Termos/Aceitar", new() { ["aceitoTermos"] = "true", ["aceitoPrivacidade"] = "true" });
+        Assert.Equal("Web", await Plataforma());   // was sent as origem / canal_origem, which the API doesn't read
     }
 }

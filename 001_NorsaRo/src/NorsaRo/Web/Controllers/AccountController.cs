@@ -626,7 +626,7 @@ public class AccountController : Controller
             var payload = new
             {
                 versao = status.VersaoAtual,
-                canal_origem = "Web",
+                plataforma = "Web",
                 latitude = (decimal?)null,
                 longitude = (decimal?)null,
                 device_fingerprint = Request.Headers.UserAgent.ToString()

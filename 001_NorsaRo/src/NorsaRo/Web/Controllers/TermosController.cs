@@ -73,7 +73,7 @@ public class TermosController : Controller
             var body = new
             {
                 versao = versao,
-                origem = "Web",
+                plataforma = "Web",
                 ipAddress = (string?)null,
                 device = (string?)null,
                 userAgent = Request.Headers.UserAgent.ToString()
