@@ -34,8 +34,14 @@ public class CartoesPagesTests
         Assert.Contains(nome, cartoes);
 
         var link = Regex.Match(cartoes, "href=\"(/Cartoes/Fatura/[^\"]+)\"[^>]*>Ver fatura").Groups[1].Value;
-        var fatura = await PaginaAsync(c, WebUtility.HtmlDecode(link));
+        // Uma compra de hoje com só o id da categoria (como o app e a API a gravam) aparece com o nome dela.
+        var categoria = Unico("Restaurantes");
+        var jantar = Unico("Jantar");
+        await LancarDespesaAsync(c, short.Parse(Regex.Match(link, @"/Cartoes/Fatura/(\d+)").Groups[1].Value), await CriarCategoriaAsync(_web, c, categoria), jantar, "90,00");
+        await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == jantar).ExecuteUpdateAsync(u => u.SetProperty(m => m.MovimentacaoCategoria, "")));
+        var fatura = await TextoAsync(c, WebUtility.HtmlDecode(link));
         Assert.Contains("Pagar fatura", fatura);
+        Assert.Contains($"<td>{categoria}</td>", fatura);
     }
     [Fact]
     public async Task Pagamento_da_fatura_digitado_com_virgula_registra_o_valor_digitado()
