@@ -63,12 +63,12 @@ public class TransactionMatchingService : ITransactionMatchingService
         return Pontuar(candidatos, template.MovimentacaoValor, referencia, template.MovimentacaoDesc ?? "", janela);
     }
 
-    /// <summary>Lançamentos reais: sem excluídos e sem templates de despesa fixa.</summary>
+    /// <summary>Lançamentos reais: sem excluídos, sem templates de despesa fixa e sem o ajuste de saldo da âncora.</summary>
     private IQueryable<Movimentacao> Reais(short usuarioId) =>
         _context.Movimentacaos.AsNoTracking()
             .Include(m => m.Conta)
             .Include(m => m.Categoria)
-            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa);
+            .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted && !m.MovimentacaoDespfixa && m.MovimentacaoTag != "AJUSTE");
 
     private static List<MovimentacaoMatchDTO> Pontuar(List<Movimentacao> candidatos, decimal valor, DateTime data, string descricao, int janelaDias)
     {

@@ -84,6 +84,32 @@ public class OfxApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Ultima_linha_lancada_no_dia_do_saldo_declarado_vira_lancamento_e_nao_o_ajuste()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var transporte = await ApiData.CriarCategoriaAsync(c, "Transporte");
+        var hoje = DateTimeHelper.Today;
+        var ofx = $"""
+            OFXHEADER:100
+            DATA:OFXSGML
+            VERSION:102
+
+            <OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL<BANKTRANLIST>
+            <STMTTRN><TRNTYPE>DEBIT<DTPOSTED>{hoje:yyyyMMdd}<TRNAMT>-32.50<FITID>U1<MEMO>UBER DO BRASIL</STMTTRN>
+            </BANKTRANLIST><LEDGERBAL><BALAMT>-32.50<DTASOF>{hoje:yyyyMMdd}</LEDGERBAL>
+            </STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>
+            """;
+        var linha = (await (await EnviarAsync(c, conta, "extrato.ofx", ofx)).ReadJsonAsync()).GetProperty("transactions")[0];
+
+        // The declared balance left a -32,50 "Ajuste de Saldo" on that day; launching the line must not reconcile with it.
+        var r = await (await c.PostAsJsonAsync("/api/OFX/QuickReconcile", new { OfxTransactionId = linha.GetProperty("ofxTransactionPk").GetInt32(), CategoriaId = transporte })).ReadJsonAsync();
+        var mov = await (await c.GetAsync($"/api/Movimentacoes/{r.GetProperty("movimentacaoId").GetDecimal()}")).ReadJsonAsync();
+        Assert.Equal("UBER DO BRASIL", mov.GetProperty("movimentacaoDesc").GetString());
+        Assert.Equal(-32.50m, (await (await c.GetAsync($"/api/Contas/{conta}/saldo-atual")).ReadJsonAsync()).GetDecimal());
+    }
+
+    [Fact]
     public async Task Arquivo_que_nao_e_OFX_e_recusado_sem_gravar_importacao()
     {
         var c = await _api.CreateUserClientAsync();
