@@ -42,6 +42,22 @@ public class AdminPagesTests
     }
 
     [Fact]
+    public async Task Edicao_do_banco_mostra_os_formatos_e_o_layout_csv_gravados()
+    {
+        var bancoId = await _web.ComBancoAsync(async db =>
+        {
+            var b = new NorsaRo.API.Models.Banco { BancoNome = "Banco " + Guid.NewGuid().ToString("N")[..8], BancoStatus = true };
+            b.BancoImportacaos.Add(new NorsaRo.API.Models.BancoImportacao { ContaTipo = "C", Formatos = "OFX,CSV", CsvLayout = "Data;Descrição;Valor" });
+            db.Bancos.Add(b);
+            await db.SaveChangesAsync();
+            return b.BancoId;
+        });
+        var html = System.Net.WebUtility.HtmlDecode(await PaginaAsync(await _web.AdminAsync(), $"/Bancos/Edit/{bancoId}"));
+        Assert.Contains("id=\"cc_CSV\" checked=\"checked\"", html);
+        Assert.Contains("Data;Descrição;Valor</textarea>", html);
+    }
+
+    [Fact]
     public async Task Configuracoes_so_levam_o_admin_a_categorizacao_inteligente()
     {
         // As regras e estatísticas que a página lê são só do admin na API.

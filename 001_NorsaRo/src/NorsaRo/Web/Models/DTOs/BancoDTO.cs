@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace NorsaRo.Web.Models.DTOs;
 
 /// <summary>
@@ -20,6 +22,7 @@ public class BancoDTO
     public string? BancoLlmProvider { get; set; }
     public string? BancoCNPJ { get; set; }
     public string? LogoUrl { get; set; }
+    [JsonPropertyName("bancoImportacaos")]
     public List<BancoImportacaoDTO>? BancoImportacoes { get; set; }
 }
 
