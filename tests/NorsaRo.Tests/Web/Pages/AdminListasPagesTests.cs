@@ -102,4 +102,13 @@ public class AdminListasPagesTests
         var r = await usuario.PostAsJsonAsync("/Pluggy/Sync", new { pluggyConnectionId = con.PluggyConnectionId });
         Assert.Equal(System.Net.HttpStatusCode.NotFound, r.StatusCode);
     }
+
+    [Fact]
+    public async Task Equiparacao_de_bancos_Pluggy_recebe_a_lista_de_bancos_que_a_pagina_le()
+    {
+        // Admin/PluggyBancos' "Mapear" does allBancos.forEach(b => b.bancoId, b.bancoNome, b.pluggyConnectorId).
+        var bancos = JsonDocument.Parse(await PaginaAsync(await _web.AdminAsync(), "/Pluggy/GetBancos")).RootElement;
+        Assert.Equal(JsonValueKind.Array, bancos.ValueKind);
+        Assert.Contains(bancos.EnumerateArray(), b => b.GetProperty("bancoId").GetInt16() == NorsaRo.Tests.Api.ApiFactory.BancoId && b.TryGetProperty("bancoNome", out _));
+    }
 }

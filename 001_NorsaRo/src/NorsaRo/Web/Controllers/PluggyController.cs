@@ -466,7 +466,7 @@ public class PluggyController : Controller
     public async Task<IActionResult> GetBancos()
     {
         SetAuthHeader();
-        var response = await _httpClient.GetAsync("api/pluggy/bancos");
+        var response = await _httpClient.GetAsync("api/pluggy/admin/bancos-mapping");
         return await ProxyJsonResponse(response);
     }
 
