@@ -67,4 +67,21 @@ public class ReconciliationPagesTests
         Assert.Contains($"data-mov=\"{mov:0}\"", revisao);
         Assert.Contains($"Conciliar com {DateTime.Today:dd/MM} Conta de luz (IA 85%)", revisao);
     }
+
+    [Fact]
+    public async Task Revisao_ja_traz_a_categoria_que_o_usuario_deu_a_descricao()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var lazer = await CriarCategoriaAsync(_web, c, Unico("Lazer"));
+        await LancarDespesaAsync(c, conta, lazer, "Netflix", "55,90");
+        var ofx = "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL<BANKTRANLIST>" +
+                  $"<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>{DateTime.Today.AddDays(-20):yyyyMMdd}<TRNAMT>-55.90<FITID>{Guid.NewGuid():N}<MEMO>NETFLIX.COM</STMTTRN>" +
+                  "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+        var form = new MultipartFormDataContent { { new StringContent(Token(await PaginaAsync(c, "/Reconciliation"))), "__RequestVerificationToken" }, { new StringContent(conta.ToString()), "contaId" } };
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(ofx)), "file", "extrato.ofx");
+        var r = await c.PostAsync("/Reconciliation/Upload", form);
+
+        Assert.Contains($"<option value=\"{lazer}\" selected=\"selected\">", await PaginaAsync(c, r.Headers.Location!.ToString()));
+    }
 }

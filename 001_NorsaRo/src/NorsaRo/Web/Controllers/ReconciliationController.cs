@@ -467,8 +467,8 @@ namespace NorsaRo.Web.Controllers
                                 {
                                     var request = new
                                     {
-                                        Description = transaction.Description ?? transaction.Memo ?? "",
-                                        Amount = transaction.Amount
+                                        Descricao = transaction.Description ?? transaction.Memo ?? "",
+                                        Valor = transaction.Amount
                                     };
 
                                     var suggestionResponse = await _httpClient.PostAsync(
