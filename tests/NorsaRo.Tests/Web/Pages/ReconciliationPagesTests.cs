@@ -3,7 +3,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -83,5 +85,23 @@ public class ReconciliationPagesTests
         var r = await c.PostAsync("/Reconciliation/Upload", form);
 
         Assert.Contains($"<option value=\"{lazer}\" selected=\"selected\">", await PaginaAsync(c, r.Headers.Location!.ToString()));
+    }
+
+    [Fact]
+    public async Task Com_a_IA_desligada_a_importacao_nao_oferece_colar_o_extrato()
+    {
+        // api/OFX/ParseAiText answers 404 while the AI is off ([RequiresAi]); the page showed the box and then that 404's JSON.
+        var semIa = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new IaDesligada());
+        using var local = _web.Local(s => s.AddSingleton<IEditionService>(semIa));
+        var html = await PaginaAsync(await _web.NovoUsuarioEmAsync(local), "/Reconciliation");
+        Assert.Contains("/Reconciliation/Upload", html);
+        Assert.DoesNotContain("/Reconciliation/ImportText", html);
+    }
+
+    private sealed class IaDesligada : IAiModeStore
+    {
+        public AiSettings Get() => new() { Mode = AiMode.Disabled };
+        public bool IsConfigured => true;
+        public void Save(AiSettings settings) { }
     }
 }
