@@ -104,7 +104,7 @@ namespace NorsaRo.API.Controllers
                 query = query.Where(m => m.MovimentacaoPosicao != "C" && m.MovimentacaoPosicao.Trim() != "C");
 
             if (!string.IsNullOrEmpty(filter.Descricao))
-                query = query.Where(m => m.MovimentacaoDesc.Contains(filter.Descricao));
+                query = query.Where(m => EF.Functions.Like(m.MovimentacaoDesc, "%" + filter.Descricao + "%"));
 
             // Fixed-expense template rows are never listed as real rows; their monthly occurrences
             // are projected in step 3 instead.
@@ -238,7 +238,7 @@ namespace NorsaRo.API.Controllers
             if (filter.CategoriaId.HasValue)
                 fixedQuery = fixedQuery.Where(m => m.CategoriaId == filter.CategoriaId.Value);
             if (!string.IsNullOrEmpty(filter.Descricao))
-                fixedQuery = fixedQuery.Where(m => m.MovimentacaoDesc.Contains(filter.Descricao));
+                fixedQuery = fixedQuery.Where(m => EF.Functions.Like(m.MovimentacaoDesc, "%" + filter.Descricao + "%"));
             if (filter.SomenteTransferencias == true)
                 fixedQuery = fixedQuery.Where(m => m.MovimentacaoTag == "TRANSFERENCIA");
             if (filter.ExcluirTransferencias == true)

@@ -49,6 +49,18 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Busca_por_descricao_nao_diferencia_maiusculas()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var hoje = DateTimeHelper.Today;
+        await ApiData.LancarAsync(c, conta, null, -45.90m, hoje, "PADARIA BOM PAO");
+
+        var achados = await (await c.GetAsync($"/api/Movimentacoes/filtro?DataInicio={hoje:yyyy-MM-dd}&DataFim={hoje:yyyy-MM-dd}&Descricao=padaria")).ReadJsonAsync();
+        Assert.Equal("PADARIA BOM PAO", Assert.Single(achados.EnumerateArray()).GetProperty("movimentacaoDesc").GetString());
+    }
+
+    [Fact]
     public async Task Excluir_transferencia_sem_vinculo_exclui_o_par_pelo_valor_espelhado()
     {
         var c = await _api.CreateUserClientAsync();
