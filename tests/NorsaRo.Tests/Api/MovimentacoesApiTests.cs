@@ -49,18 +49,6 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task Busca_por_descricao_nao_diferencia_maiusculas()
-    {
-        var c = await _api.CreateUserClientAsync();
-        var conta = await ApiData.CriarContaAsync(c, "Corrente");
-        var hoje = DateTimeHelper.Today;
-        await ApiData.LancarAsync(c, conta, null, -45.90m, hoje, "PADARIA BOM PAO");
-
-        var achados = await (await c.GetAsync($"/api/Movimentacoes/filtro?DataInicio={hoje:yyyy-MM-dd}&DataFim={hoje:yyyy-MM-dd}&Descricao=padaria")).ReadJsonAsync();
-        Assert.Equal("PADARIA BOM PAO", Assert.Single(achados.EnumerateArray()).GetProperty("movimentacaoDesc").GetString());
-    }
-
-    [Fact]
     public async Task Excluir_transferencia_sem_vinculo_exclui_o_par_pelo_valor_espelhado()
     {
         var c = await _api.CreateUserClientAsync();
@@ -78,5 +66,24 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         (await c.DeleteAsync($"/api/Movimentacoes/{saida.GetProperty("movimentacaoId").GetDecimal()}")).EnsureSuccessStatusCode();
         var entradaId = entrada.GetProperty("movimentacaoId").GetDecimal();
         Assert.True(await _api.WithDbAsync(db => db.Movimentacaos.AnyAsync(m => m.MovimentacaoId == entradaId && m.IsDeleted)));
+    }
+}
+
+/// <summary>In a class of its own: each API factory allows a few sign-ups and logins a minute.</summary>
+public class MovimentacoesBuscaApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public MovimentacoesBuscaApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Busca_por_descricao_nao_diferencia_maiusculas()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var hoje = DateTimeHelper.Today;
+        await ApiData.LancarAsync(c, conta, null, -45.90m, hoje, "PADARIA BOM PAO");
+
+        var achados = await (await c.GetAsync($"/api/Movimentacoes/filtro?DataInicio={hoje:yyyy-MM-dd}&DataFim={hoje:yyyy-MM-dd}&Descricao=padaria")).ReadJsonAsync();
+        Assert.Equal("PADARIA BOM PAO", Assert.Single(achados.EnumerateArray()).GetProperty("movimentacaoDesc").GetString());
     }
 }

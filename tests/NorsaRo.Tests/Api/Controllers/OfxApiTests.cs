@@ -10,7 +10,7 @@ public class OfxApiTests : IClassFixture<ApiFactory>
     private readonly ApiFactory _api;
     public OfxApiTests(ApiFactory api) => _api = api;
 
-    private static Task<HttpResponseMessage> EnviarAsync(HttpClient c, short contaId, string nome, string conteudo)
+    internal static Task<HttpResponseMessage> EnviarAsync(HttpClient c, short contaId, string nome, string conteudo)
     {
         var form = new MultipartFormDataContent
         {
@@ -84,6 +84,25 @@ public class OfxApiTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Arquivo_que_nao_e_OFX_e_recusado_sem_gravar_importacao()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+
+        var resp = await EnviarAsync(c, conta, "extrato.ofx", "MZ isto não é um extrato");
+        Assert.Equal(HttpStatusCode.BadRequest, resp.StatusCode);
+        var imports = await (await c.GetAsync("/api/OFX/Imports")).ReadJsonAsync();
+        Assert.Empty(imports.EnumerateArray());
+    }
+}
+
+/// <summary>In a class of its own: each API factory allows a few sign-ups and logins a minute.</summary>
+public class OfxSaldoDeclaradoApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public OfxSaldoDeclaradoApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
     public async Task Ultima_linha_lancada_no_dia_do_saldo_declarado_vira_lancamento_e_nao_o_ajuste()
     {
         var c = await _api.CreateUserClientAsync();
@@ -100,24 +119,12 @@ public class OfxApiTests : IClassFixture<ApiFactory>
             </BANKTRANLIST><LEDGERBAL><BALAMT>-32.50<DTASOF>{hoje:yyyyMMdd}</LEDGERBAL>
             </STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>
             """;
-        var linha = (await (await EnviarAsync(c, conta, "extrato.ofx", ofx)).ReadJsonAsync()).GetProperty("transactions")[0];
+        var linha = (await (await OfxApiTests.EnviarAsync(c, conta, "extrato.ofx", ofx)).ReadJsonAsync()).GetProperty("transactions")[0];
 
         // The declared balance left a -32,50 "Ajuste de Saldo" on that day; launching the line must not reconcile with it.
         var r = await (await c.PostAsJsonAsync("/api/OFX/QuickReconcile", new { OfxTransactionId = linha.GetProperty("ofxTransactionPk").GetInt32(), CategoriaId = transporte })).ReadJsonAsync();
         var mov = await (await c.GetAsync($"/api/Movimentacoes/{r.GetProperty("movimentacaoId").GetDecimal()}")).ReadJsonAsync();
         Assert.Equal("UBER DO BRASIL", mov.GetProperty("movimentacaoDesc").GetString());
         Assert.Equal(-32.50m, (await (await c.GetAsync($"/api/Contas/{conta}/saldo-atual")).ReadJsonAsync()).GetDecimal());
-    }
-
-    [Fact]
-    public async Task Arquivo_que_nao_e_OFX_e_recusado_sem_gravar_importacao()
-    {
-        var c = await _api.CreateUserClientAsync();
-        var conta = await ApiData.CriarContaAsync(c, "Corrente");
-
-        var resp = await EnviarAsync(c, conta, "extrato.ofx", "MZ isto não é um extrato");
-        Assert.Equal(HttpStatusCode.BadRequest, resp.StatusCode);
-        var imports = await (await c.GetAsync("/api/OFX/Imports")).ReadJsonAsync();
-        Assert.Empty(imports.EnumerateArray());
     }
 }
