@@ -3,7 +3,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.Tests.Api;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -66,5 +68,40 @@ public class ReconciliationPagesTests
         var revisao = await TextoAsync(c, r.Headers.Location!.ToString());
         Assert.Contains($"data-mov=\"{mov:0}\"", revisao);
         Assert.Contains($"Conciliar com {DateTime.Today:dd/MM} Conta de luz (IA 85%)", revisao);
+    }
+
+    [Fact]
+    public async Task Revisao_ja_traz_a_categoria_que_o_usuario_deu_a_descricao()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var lazer = await CriarCategoriaAsync(_web, c, Unico("Lazer"));
+        await LancarDespesaAsync(c, conta, lazer, "Netflix", "55,90");
+        var ofx = "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL<BANKTRANLIST>" +
+                  $"<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>{DateTime.Today.AddDays(-20):yyyyMMdd}<TRNAMT>-55.90<FITID>{Guid.NewGuid():N}<MEMO>NETFLIX.COM</STMTTRN>" +
+                  "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+        var form = new MultipartFormDataContent { { new StringContent(Token(await PaginaAsync(c, "/Reconciliation"))), "__RequestVerificationToken" }, { new StringContent(conta.ToString()), "contaId" } };
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(ofx)), "file", "extrato.ofx");
+        var r = await c.PostAsync("/Reconciliation/Upload", form);
+
+        Assert.Contains($"<option value=\"{lazer}\" selected=\"selected\">", await PaginaAsync(c, r.Headers.Location!.ToString()));
+    }
+
+    [Fact]
+    public async Task Com_a_IA_desligada_a_importacao_nao_oferece_colar_o_extrato()
+    {
+        // api/OFX/ParseAiText answers 404 while the AI is off ([RequiresAi]); the page showed the box and then that 404's JSON.
+        var semIa = new EditionService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Edition"] = "Local" }).Build(), new IaDesligada());
+        using var local = _web.Local(s => s.AddSingleton<IEditionService>(semIa));
+        var html = await PaginaAsync(await _web.NovoUsuarioEmAsync(local), "/Reconciliation");
+        Assert.Contains("/Reconciliation/Upload", html);
+        Assert.DoesNotContain("/Reconciliation/ImportText", html);
+    }
+
+    private sealed class IaDesligada : IAiModeStore
+    {
+        public AiSettings Get() => new() { Mode = AiMode.Disabled };
+        public bool IsConfigured => true;
+        public void Save(AiSettings settings) { }
     }
 }
