@@ -157,6 +157,10 @@ namespace NorsaRo.API.Controllers
                 }
             }
 
+            // Desktop: the Perfis list (and its delete check) names a profile by the registry's copy of the name.
+            var registro = HttpContext.RequestServices.GetService<NorsaRo.API.Services.Desktop.IProfileRegistry>();
+            if (usuarioDto.UsuarioNome != null && registro?.IsRegistered(id) == true) registro.Register(id, existingUser.UsuarioNome.Trim());
+
             // v50 (Trial): na ativação (Status false→true) via update, tenta conceder o trial.
             if (ativouAgora)
             {

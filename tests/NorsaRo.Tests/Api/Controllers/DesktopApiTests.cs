@@ -85,4 +85,19 @@ public class DesktopApiTests : IClassFixture<DesktopApiFactory>
         }
         finally { contas.Apagar(ativo); }
     }
+
+    [Fact]
+    public async Task Perfil_renomeado_vai_para_a_lista_de_perfis_com_o_nome_que_apagar_pede()
+    {
+        var c = _api.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        var perfil = await (await c.PostAsJsonAsync("/api/Desktop/profile/create", new { Nome = "Eu" })).ReadJsonAsync();
+        var id = perfil.GetProperty("usuarioId").GetInt16();
+        c.DefaultRequestHeaders.Authorization = new("Bearer", perfil.GetProperty("token").GetString());
+
+        (await c.PutAsJsonAsync($"/api/Usuarios/{id}", new { UsuarioId = id, UsuarioNome = "Ana" })).EnsureSuccessStatusCode();
+
+        var lista = await (await c.GetAsync("/api/Desktop/profile/list")).ReadJsonAsync();
+        Assert.Equal("Ana", lista.GetProperty("perfis").EnumerateArray().Single(p => p.GetProperty("usuarioId").GetInt16() == id).GetProperty("nome").GetString());
+    }
 }
