@@ -52,6 +52,8 @@ public class PerfisPagesTests
         using var local = Local();
         var c = await _web.NovoUsuarioEmAsync(local);
 
+        // Sem a barra de menus do macOS (Trocar de perfil…), a tela se abre pelo menu do usuário.
+        Assert.Contains("href=\"/Perfis\"", await PaginaAsync(c, "/Settings"));
         var html = await PaginaAsync(c, "/Perfis");
         Assert.Matches(new Regex("Bruno</strong>\\s*<span class=\"badge bg-success ms-1\">Em uso"), html);
         // Só o outro perfil tem "Entrar" (o formulário oculto do fluxo de vínculo é o outro Trocar).
