@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using NorsaRo.API.Services.Desktop;
 using NorsaRo.API.Models;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -55,5 +57,15 @@ public class WizardPagesTests
         var resposta = await r.Content.ReadFromJsonAsync<JsonElement>();
         Assert.False(resposta.GetProperty("success").GetBoolean());
         Assert.Contains("entre 3 e 100", resposta.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task Assistente_do_app_oferece_so_os_provedores_de_chave_que_a_API_guarda()
+    {
+        using var local = _web.Local();
+        var c = await _web.NovoUsuarioEmAsync(local);
+        // api/Desktop/ai-config lê Provider como AiKeyProvider; um nome fora dele guardava a chave como a de outro provedor.
+        var select = Regex.Match(await PaginaAsync(c, "/Wizard"), "id=\"aiProvider\">(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
+        Assert.Equal(Enum.GetNames<AiKeyProvider>(), Regex.Matches(select, "<option>(\\w+)</option>").Select(m => m.Groups[1].Value));
     }
 }
