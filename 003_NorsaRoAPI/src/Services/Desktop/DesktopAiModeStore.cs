@@ -10,9 +10,11 @@ public sealed class DesktopAiModeStore : IAiModeStore
 {
     private readonly ILogger<DesktopAiModeStore> _logger;
     /// <summary>
-    /// Loaded once and reused; later edits to the file on disk are not seen until Save replaces it.
+    /// Loaded once and reused while the file keeps the write time it was read at: the desktop's API and
+    /// Web are two processes with a store each, and a Save by one is read again by the other.
     /// </summary>
     private AiSettings? _cache;
+    private DateTime _lidoEm;
     private readonly Lock _gate = new();
 
     public DesktopAiModeStore(ILogger<DesktopAiModeStore> logger)
@@ -31,7 +33,8 @@ public sealed class DesktopAiModeStore : IAiModeStore
     {
         lock (_gate)
         {
-            if (_cache is not null) return _cache;
+            if (_cache is not null && File.GetLastWriteTimeUtc(Path_) == _lidoEm) return _cache;
+            _lidoEm = File.GetLastWriteTimeUtc(Path_);
             // A missing file is cached too, so the existence check runs only until the first Save.
             if (!File.Exists(Path_)) return _cache = new AiSettings();
 

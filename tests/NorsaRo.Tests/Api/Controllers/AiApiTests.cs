@@ -229,4 +229,21 @@ public class AiDesktopApiTests : IClassFixture<IaDesktopApiFactory>
             File.Delete(Path.Combine(Environment.GetEnvironmentVariable("MONEYGENIE_DATA_DIR")!, "ai-config.dat"));
         }
     }
+
+    [Fact]
+    public async Task Modo_gravado_pela_API_chega_ao_Web_que_ja_tinha_lido_o_seu()
+    {
+        // The desktop runs the API and the Web as two processes, each with its own store of ai-config.dat (the Web's hides the assistant).
+        var web = new NorsaRo.API.Services.Desktop.DesktopAiModeStore(Microsoft.Extensions.Logging.Abstractions.NullLogger<NorsaRo.API.Services.Desktop.DesktopAiModeStore>.Instance);
+        var c = _api.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await (await c.PostAsync("/api/Desktop/profile/signin", null)).ReadJsonAsync()).GetProperty("token").GetString());
+        Assert.Equal(NorsaRo.API.Services.Desktop.AiMode.Disabled, web.Get().Mode);
+        try
+        {
+            (await c.PutAsJsonAsync("/api/Desktop/ai-config", new { Mode = "localModel", LocalEndpoint = "http://127.0.0.1:5301" })).EnsureSuccessStatusCode();
+            Assert.Equal(NorsaRo.API.Services.Desktop.AiMode.LocalModel, web.Get().Mode);
+        }
+        finally { File.Delete(Path.Combine(Environment.GetEnvironmentVariable("MONEYGENIE_DATA_DIR")!, "ai-config.dat")); }
+    }
 }
