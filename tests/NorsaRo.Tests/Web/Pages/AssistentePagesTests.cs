@@ -2,6 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using NorsaRo.API.Services.Desktop;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
@@ -36,6 +39,15 @@ public class AssistentePagesTests
         var embutido = await PaginaAsync(c, "/AiAssistant?embed=1&screen=metas&path=%2FMetas");
         Assert.DoesNotContain("id=\"mzAiDrawer\"", embutido);
         Assert.Contains("d.type === 'mz-screen'", embutido);
+    }
+
+    [Fact]
+    public async Task Com_a_IA_desligada_as_telas_nao_trazem_o_assistente_flutuante()
+    {
+        // O app Local começa no modo Disabled, em que /AiAssistant responde 404 (o painel abria vazio).
+        using var local = _web.Web.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IEditionService>(new EdicaoFixa(true))));
+        var c = await _web.NovoUsuarioEmAsync(local);
+        Assert.DoesNotContain("id=\"mzAiDrawer\"", await PaginaAsync(c, "/Metas"));
     }
 
     [Fact]
