@@ -511,7 +511,7 @@ namespace NorsaRo.API.Controllers
 
                     // 1. Cálculo em 31/12 (Ano Calendário)
                     decimal saldo3112 = 0;
-                    if (conta.InvestimentoDataInicio <= dataFim)
+                    if (!(conta.InvestimentoDataInicio > dataFim)) // sem data de início: o saldo inicial conta em 31/12 (acima)
                     {
                         foreach (var aporte in aportes)
                         {
@@ -528,7 +528,7 @@ namespace NorsaRo.API.Controllers
 
                     // 2. Cálculo em 31/12 do Ano Anterior
                     decimal saldo3112Ant = 0;
-                    if (conta.InvestimentoDataInicio <= dataFimAnterior)
+                    if (!(conta.InvestimentoDataInicio > dataFimAnterior))
                     {
                         foreach (var aporte in aportes)
                         {

@@ -106,6 +106,17 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     }
 
     [Fact]
+    public async Task IRPF_conta_o_investimento_sem_data_de_inicio()
+    {
+        var c = await PerfilAsync();
+        await c.PostAsJsonAsync("/api/Contas", new { ContaDes = "CDB sem data", ContaTipo = "I", ContaSaldoInicial = 1000m, BancoId = ApiFactory.BancoId,
+            InvestimentoProduto = "CDB", InvestimentoIndexador = "CDI", InvestimentoTaxaPct = 100m });
+        var irpf = await (await c.GetAsync($"/api/Investimentos/IRPFReport?ano={DateTimeHelper.Today.Year}")).ReadJsonAsync();
+        Assert.Equal(1000m, irpf.GetProperty("bensEDireitos").EnumerateArray()
+            .Single(b => b.GetProperty("descriminacao").GetString()!.EndsWith("CDB sem data")).GetProperty("saldoAnoCalendario").GetDecimal());
+    }
+
+    [Fact]
     public async Task SubcategoriaBase_da_rota_categoria_subcategoria_e_a_linha_pedida()
     {
         var c = await PerfilAsync();
