@@ -78,6 +78,19 @@ public class AssistentePagesTests
     }
 
     [Fact]
+    public async Task Compra_no_cartao_que_o_assistente_abre_vem_na_fatura_do_fechamento()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var cartao = Unico("Cartao");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
+            { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = NorsaRo.Tests.Api.ApiFactory.BancoId.ToString(), ["ContaFechamentoFatura"] = "5", ["ContaVencimentoFatura"] = "12" })).StatusCode);
+        var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        // O redirect de api/AiAssistant/parse-expense para "gastei 45 no mercado dia 13 no cartão": dia 13, depois do fechamento (5).
+        var html = await PaginaAsync(c, $"/Movimentacoes/Create?valor=45.00&desc=mercado&contaId={cartaoId}&data=2026-03-13&tipo=S");
+        Assert.Matches("<option selected=\"selected\" value=\"202604\">", html);
+    }
+
+    [Fact]
     public async Task IRPF_o_ano_escolhido_no_seletor_abre_o_informe_desse_ano()
     {
         var c = await NovoUsuarioAsync(_web);

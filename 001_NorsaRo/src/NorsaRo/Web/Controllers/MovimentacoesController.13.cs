@@ -120,6 +120,9 @@ public partial class MovimentacoesController : Controller
         }
 
         await PopulateLists(viewModel);
+        // A card the link already picks (the assistant's redirect) opens on the invoice its closing day gives, as the form's script does on a change.
+        var cartao = viewModel.Contas.FirstOrDefault(c => c.ContaId == viewModel.ContaId);
+        viewModel.FaturaMesAno ??= NorsaRo.API.Services.FaturaRules.CalcularFaturaMesAno(cartao?.ContaTipo, cartao?.ContaFechamentoFatura, viewModel.MovimentacaoData);
         GenerateFaturaOptions(viewModel);
 
         if (!string.IsNullOrEmpty(returnUrl))
