@@ -127,6 +127,7 @@ namespace NorsaRo.API.Controllers
         // POST: api/OFX/ParseAiText — extrato colado como texto, lido pela IA local.
         [HttpPost("ParseAiText")]
         [RequiresAi]
+        [Services.Conversao.RequirePremiumFeature("O Colar Extrato com IA")]   // o plano que a Web pede (HasPremiumFeatures)
         public async Task<IActionResult> ParseAiText([FromBody] ParseAiTextImportRequest request)
         {
             var usuarioId = GetUsuarioId();

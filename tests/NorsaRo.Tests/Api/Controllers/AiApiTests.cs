@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -161,6 +162,22 @@ public class AiApiTests : IClassFixture<IaApiFactory>
         var linha = r.GetProperty("transactions")[0];
         Assert.Equal(-15.90m, linha.GetProperty("amount").GetDecimal());
         Assert.Equal("PADARIA BOM PAO", linha.GetProperty("description").GetString());
+    }
+
+    [Fact]
+    public async Task Extrato_colado_com_o_teste_terminado_nao_chega_ao_modelo()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var uid = _api.UltimoUsuarioId;
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioId == uid)
+            .ExecuteUpdateAsync(s => s.SetProperty(u => u.UsuarioDataCriacao, DateTime.UtcNow.AddDays(-30))));
+        var antes = _api.Modelo.Pedidos.Count;
+
+        var r = await c.PostAsJsonAsync("/api/OFX/ParseAiText", new { ContaId = conta, TextContent = "05/12 PADARIA BOM PAO -15,90" });
+
+        Assert.Equal(HttpStatusCode.PaymentRequired, r.StatusCode);
+        Assert.Equal(antes, _api.Modelo.Pedidos.Count);
     }
 
     [Fact]
