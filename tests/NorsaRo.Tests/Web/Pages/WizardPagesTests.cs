@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using NorsaRo.API.Services.Desktop;
@@ -67,5 +69,31 @@ public class WizardPagesTests
         // api/Desktop/ai-config lê Provider como AiKeyProvider; um nome fora dele guardava a chave como a de outro provedor.
         var select = Regex.Match(await PaginaAsync(c, "/Wizard"), "id=\"aiProvider\">(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
         Assert.Equal(Enum.GetNames<AiKeyProvider>(), Regex.Matches(select, "<option>(\\w+)</option>").Select(m => m.Groups[1].Value));
+    }
+
+    /// <summary>A API do desktop em api/Desktop/ai-config: guarda o corpo do PUT; o resto segue para a API de teste.</summary>
+    private sealed class AiConfigDoDesktop(HttpMessageHandler resto, List<string> corpos) : DelegatingHandler(resto)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
+        {
+            if (req.RequestUri!.AbsolutePath != "/api/Desktop/ai-config") return await base.SendAsync(req, ct);
+            if (req.Method == HttpMethod.Put) corpos.Add(await req.Content!.ReadAsStringAsync(ct));
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(new { mode = "Disabled", provider = "Gemini" }) };
+        }
+    }
+
+    [Fact]
+    public async Task Configuracoes_do_app_mudam_o_modo_de_IA_que_o_Wizard_escolheu()
+    {
+        var corpos = new List<string>();
+        using var local = _web.Local(s => s.AddHttpClient("API").ConfigurePrimaryHttpMessageHandler(() => new AiConfigDoDesktop(_web.Api.Server.CreateHandler(), corpos)));
+        var c = await _web.NovoUsuarioEmAsync(local);
+        var html = await PaginaAsync(c, "/Settings");
+        // Settings/AiConfig (GET/POST) não tinha quem o chamasse: depois do Wizard o modo de IA não mudava mais.
+        Assert.Contains("await fetch('/Settings/AiConfig', { method: 'POST'", html);
+        var req = new HttpRequestMessage(HttpMethod.Post, "/Settings/AiConfig") { Content = JsonContent.Create(new { mode = "localModel", localEndpoint = "http://127.0.0.1:11434" }) };
+        req.Headers.Add("RequestVerificationToken", Token(html));
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(req)).StatusCode);
+        Assert.Contains("\"mode\":\"localModel\"", Assert.Single(corpos));
     }
 }
