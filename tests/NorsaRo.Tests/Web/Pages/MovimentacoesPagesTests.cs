@@ -112,6 +112,24 @@ public class MovimentacoesPagesTests
         Assert.Matches(">\\s*feira</textarea>", html);
     }
     [Fact]
+    public async Task Lancamento_rapido_sem_descricao_leva_a_subcategoria_da_categoria_escolhida()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var mercado = await CriarCategoriaAsync(_web, c, Unico("Mercado"));
+        var transporte = await CriarCategoriaAsync(_web, c, Unico("Transporte"));
+        // Subcategory ids count from 1 in each category, so both of these are 1.
+        foreach (var (cat, nome) in new[] { (mercado, "Supermercado"), (transporte, "Ônibus") })
+            (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = cat, SubcategoriaDes = nome, IsDeleted = false })).EnsureSuccessStatusCode();
+        var lancar = new HttpRequestMessage(HttpMethod.Post, "/Movimentacoes/ArcadeLaunch")
+        { Content = JsonContent.Create(new { Mode = "despesa", Valor = 4.5m, Data = DateTime.Today.ToString("yyyy-MM-dd"), ContaId = conta, CategoriaId = transporte, SubcategoriaId = 1, Descricao = "" }) };
+        lancar.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(c, "/Movimentacoes/Arcade")));
+        Assert.Contains("\"success\":true", await (await c.SendAsync(lancar)).Content.ReadAsStringAsync());
+        var m = await _web.ComBancoAsync(db => db.Movimentacaos.Where(x => x.CategoriaId == transporte && x.ContaId == conta && x.MovimentacaoValor == -4.5m).Select(x => new { x.MovimentacaoDesc, x.MovimentacaoSubcategoria }).SingleAsync());
+        Assert.EndsWith(" - Ônibus", m.MovimentacaoDesc);
+        Assert.Equal("Ônibus", m.MovimentacaoSubcategoria);
+    }
+    [Fact]
     public async Task Transferencia_aberta_pelo_assistente_vem_preenchida_com_a_url()
     {
         var c = await NovoUsuarioAsync(_web);

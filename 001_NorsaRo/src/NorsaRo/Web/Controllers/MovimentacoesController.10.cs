@@ -210,7 +210,7 @@ public partial class MovimentacoesController : Controller
             var contaSelecionada = contas.FirstOrDefault(c => c.ContaId == req.ContaId);
             var categoriaSelecionada = categorias.FirstOrDefault(c => c.CategoriaId == req.CategoriaId);
             var subcategoriaSelecionada = req.SubcategoriaId > 0
-                ? subcategorias.FirstOrDefault(s => s.SubcategoriaId == req.SubcategoriaId)
+                ? subcategorias.FirstOrDefault(s => s.SubcategoriaId == req.SubcategoriaId && s.CategoriaId == req.CategoriaId)
                 : null;
 
             if (contaSelecionada == null)

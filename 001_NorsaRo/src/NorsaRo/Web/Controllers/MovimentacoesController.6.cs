@@ -94,7 +94,7 @@ namespace NorsaRo.Web.Controllers
 
                     var conta = contas.FirstOrDefault(c => c.ContaId == viewModel.ContaId);
                     var categoria = categorias.FirstOrDefault(c => c.CategoriaId == viewModel.CategoriaId);
-                    var subcategoria = subcategorias.FirstOrDefault(c => c.SubcategoriaId == viewModel.SubcategoriaId);
+                    var subcategoria = subcategorias.FirstOrDefault(c => c.SubcategoriaId == viewModel.SubcategoriaId && c.CategoriaId == viewModel.CategoriaId);
 
                     var isStatusConfirmed = viewModel.MovimentacaoStatus;
                     var statusStr = isStatusConfirmed ? "C" : "A";

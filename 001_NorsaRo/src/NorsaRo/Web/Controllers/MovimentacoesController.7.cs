@@ -326,7 +326,7 @@ public partial class MovimentacoesController : Controller
             
             var conta = contas.FirstOrDefault(c => c.ContaId == viewModel.ContaId);
             var categoria = categorias.FirstOrDefault(c => c.CategoriaId == viewModel.CategoriaId);
-            var subcategoria = subcategorias.FirstOrDefault(s => s.SubcategoriaId == viewModel.SubcategoriaId);
+            var subcategoria = subcategorias.FirstOrDefault(s => s.SubcategoriaId == viewModel.SubcategoriaId && s.CategoriaId == viewModel.CategoriaId);
 
             // Determine Valor Sign (Update logic same as Create)
             var catTipo = categoria?.CategoriaTipo;

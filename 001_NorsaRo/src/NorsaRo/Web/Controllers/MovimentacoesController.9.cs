@@ -74,7 +74,7 @@ public partial class MovimentacoesController : Controller
                 // name.
                 var conta = contas.FirstOrDefault(c => c.ContaId == viewModel.ContaId);
                 var categoria = categorias.FirstOrDefault(c => c.CategoriaId == viewModel.CategoriaId);
-                var subcategoria = subcategorias.FirstOrDefault(c => c.SubcategoriaId == viewModel.SubcategoriaId);
+                var subcategoria = subcategorias.FirstOrDefault(c => c.SubcategoriaId == viewModel.SubcategoriaId && c.CategoriaId == viewModel.CategoriaId);
 
                 // We prioritize Category Type because forms only use the Category selector.
                 // We also resolve the type of the ORIGINAL owner if we are authorized to see it.
