@@ -130,6 +130,30 @@ public class MovimentacoesPagesTests
         Assert.Equal("Ônibus", m.MovimentacaoSubcategoria);
     }
     [Fact]
+    public async Task Mes_lancado_de_despesa_fixa_leva_o_modelo_a_tela_de_despesas_fixas()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var campos = new Dictionary<string, string>
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Aluguel"), ["MovimentacaoValor"] = "1200,00",
+            ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ContaId"] = (await CriarContaAsync(_web, c, Unico("Corrente"))).ToString(),
+            ["CategoriaId"] = (await CriarCategoriaAsync(_web, c, Unico("Aluguel"))).ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+            ["MovimentacaoOrigemId"] = "0", ["MovimentacaoDespfixa"] = "true", ["MovimentacaoDataFinalDespFixa"] = DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"),
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new(campos))).StatusCode);
+        var modelo = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == campos["MovimentacaoDesc"] && m.MovimentacaoDespfixa).Select(m => m.MovimentacaoId).SingleAsync());
+        // The forecast's Lançar: next month's entry, made from the template.
+        campos["MovimentacaoDespfixa"] = "false";
+        campos["MovimentacaoOrigemTemplateId"] = modelo.ToString("0");
+        campos["MovimentacaoData"] = DateTime.Today.AddMonths(1).ToString("yyyy-MM-dd");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, $"/Movimentacoes/Create?baseId={modelo:0}", "/Movimentacoes/Create", campos)).StatusCode);
+        var mes = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoOrigemTemplateId == modelo && m.MovimentacaoDesc == campos["MovimentacaoDesc"]).Select(m => m.MovimentacaoId).SingleAsync());
+
+        var html = await PaginaAsync(c, $"/Movimentacoes/Edit/{mes:0}");
+        Assert.Contains($"href=\"/Movimentacoes/EditFixedExpenseTemplate/{modelo:0}\"", html);
+        Assert.Contains($"href=\"/Movimentacoes/Edit/{mes:0}\"", html);
+    }
+    [Fact]
     public async Task Transferencia_aberta_pelo_assistente_vem_preenchida_com_a_url()
     {
         var c = await NovoUsuarioAsync(_web);
