@@ -72,7 +72,7 @@ namespace NorsaRo.API.Controllers
                     
                     if (dto.NumeroParcelas > 1)
                     {
-                        descFinal = $"{descFinal} ({i + 1}/{dto.NumeroParcelas})";
+                        descFinal = $"{descFinal} (Parcela {i + 1}/{dto.NumeroParcelas})";
                     }
 
                     var contaOrigemDesc = contaOrigem.ContaDes?.Trim();

@@ -154,6 +154,36 @@ public class MovimentacoesPagesTests
         Assert.Contains($"href=\"/Movimentacoes/Edit/{mes:0}\"", html);
     }
     [Fact]
+    public async Task Transferencia_parcelada_editada_com_as_seguintes_mantem_o_numero_de_cada_parcela()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var corrente = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var poupancaNome = Unico("Poupança");
+        var poupanca = await CriarContaAsync(_web, c, poupancaNome);
+        var poupar = Unico("Poupar");
+        var campos = new Dictionary<string, string>
+        {
+            ["ContaOrigemId"] = corrente.ToString(), ["ContaDestinoId"] = poupanca.ToString(), ["Valor"] = "100.00",
+            ["DataTransferencia"] = DateTime.Today.ToString("yyyy-MM-dd"), ["Descricao"] = poupar, ["NumeroParcelas"] = "3",
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Transferencia", "/Movimentacoes/Transferencia", campos)).StatusCode);
+        var saida = $"Transferência para {poupancaNome} - {poupar}";
+        var id = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc.StartsWith(saida) && m.MovimentacaoParcatual == 1).Select(m => m.MovimentacaoId).SingleAsync());
+
+        // The edit form as the browser posts it: its hidden fields and the description it shows, a new amount.
+        var editar = $"/Movimentacoes/EditTransferencia/{id:0}";
+        var html = WebUtility.HtmlDecode(await PaginaAsync(c, editar));
+        campos = System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\"[^>]*name=\"(\\w+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        campos["Descricao"] = System.Text.RegularExpressions.Regex.Match(html, "name=\"Descricao\" value=\"([^\"]*)\"").Groups[1].Value;
+        campos["__RequestVerificationToken"] = Token(html);
+        foreach (var (k, v) in new[] { ("ContaOrigemId", corrente.ToString()), ("ContaDestinoId", poupanca.ToString()), ("Valor", "120.00"), ("DataTransferencia", DateTime.Today.ToString("yyyy-MM-dd")), ("UpdateFuture", "true") })
+            campos[k] = v;
+        Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync(editar, new FormUrlEncodedContent(campos))).StatusCode);
+
+        var descricoes = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc.StartsWith(saida)).OrderBy(m => m.MovimentacaoParcatual).Select(m => m.MovimentacaoDesc).ToListAsync());
+        Assert.Equal(new[] { 1, 2, 3 }.Select(n => $"{saida} (Parcela {n}/3)"), descricoes);
+    }
+    [Fact]
     public async Task Transferencia_aberta_pelo_assistente_vem_preenchida_com_a_url()
     {
         var c = await NovoUsuarioAsync(_web);
