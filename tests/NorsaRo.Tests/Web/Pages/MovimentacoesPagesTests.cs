@@ -112,6 +112,78 @@ public class MovimentacoesPagesTests
         Assert.Matches(">\\s*feira</textarea>", html);
     }
     [Fact]
+    public async Task Lancamento_rapido_sem_descricao_leva_a_subcategoria_da_categoria_escolhida()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var mercado = await CriarCategoriaAsync(_web, c, Unico("Mercado"));
+        var transporte = await CriarCategoriaAsync(_web, c, Unico("Transporte"));
+        // Subcategory ids count from 1 in each category, so both of these are 1.
+        foreach (var (cat, nome) in new[] { (mercado, "Supermercado"), (transporte, "Ônibus") })
+            (await c.PostAsJsonAsync("/api/Subcategorias", new { CategoriaId = cat, SubcategoriaDes = nome, IsDeleted = false })).EnsureSuccessStatusCode();
+        var lancar = new HttpRequestMessage(HttpMethod.Post, "/Movimentacoes/ArcadeLaunch")
+        { Content = JsonContent.Create(new { Mode = "despesa", Valor = 4.5m, Data = DateTime.Today.ToString("yyyy-MM-dd"), ContaId = conta, CategoriaId = transporte, SubcategoriaId = 1, Descricao = "" }) };
+        lancar.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(c, "/Movimentacoes/Arcade")));
+        Assert.Contains("\"success\":true", await (await c.SendAsync(lancar)).Content.ReadAsStringAsync());
+        var m = await _web.ComBancoAsync(db => db.Movimentacaos.Where(x => x.CategoriaId == transporte && x.ContaId == conta && x.MovimentacaoValor == -4.5m).Select(x => new { x.MovimentacaoDesc, x.MovimentacaoSubcategoria }).SingleAsync());
+        Assert.EndsWith(" - Ônibus", m.MovimentacaoDesc);
+        Assert.Equal("Ônibus", m.MovimentacaoSubcategoria);
+    }
+    [Fact]
+    public async Task Mes_lancado_de_despesa_fixa_leva_o_modelo_a_tela_de_despesas_fixas()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var campos = new Dictionary<string, string>
+        {
+            ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Aluguel"), ["MovimentacaoValor"] = "1200,00",
+            ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"), ["ContaId"] = (await CriarContaAsync(_web, c, Unico("Corrente"))).ToString(),
+            ["CategoriaId"] = (await CriarCategoriaAsync(_web, c, Unico("Aluguel"))).ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+            ["MovimentacaoOrigemId"] = "0", ["MovimentacaoDespfixa"] = "true", ["MovimentacaoDataFinalDespFixa"] = DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"),
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new(campos))).StatusCode);
+        var modelo = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc == campos["MovimentacaoDesc"] && m.MovimentacaoDespfixa).Select(m => m.MovimentacaoId).SingleAsync());
+        // The forecast's Lançar: next month's entry, made from the template.
+        campos["MovimentacaoDespfixa"] = "false";
+        campos["MovimentacaoOrigemTemplateId"] = modelo.ToString("0");
+        campos["MovimentacaoData"] = DateTime.Today.AddMonths(1).ToString("yyyy-MM-dd");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, $"/Movimentacoes/Create?baseId={modelo:0}", "/Movimentacoes/Create", campos)).StatusCode);
+        var mes = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoOrigemTemplateId == modelo && m.MovimentacaoDesc == campos["MovimentacaoDesc"]).Select(m => m.MovimentacaoId).SingleAsync());
+
+        var html = await PaginaAsync(c, $"/Movimentacoes/Edit/{mes:0}");
+        Assert.Contains($"href=\"/Movimentacoes/EditFixedExpenseTemplate/{modelo:0}\"", html);
+        Assert.Contains($"href=\"/Movimentacoes/Edit/{mes:0}\"", html);
+    }
+    [Fact]
+    public async Task Transferencia_parcelada_editada_com_as_seguintes_mantem_o_numero_de_cada_parcela()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var corrente = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var poupancaNome = Unico("Poupança");
+        var poupanca = await CriarContaAsync(_web, c, poupancaNome);
+        var poupar = Unico("Poupar");
+        var campos = new Dictionary<string, string>
+        {
+            ["ContaOrigemId"] = corrente.ToString(), ["ContaDestinoId"] = poupanca.ToString(), ["Valor"] = "100.00",
+            ["DataTransferencia"] = DateTime.Today.ToString("yyyy-MM-dd"), ["Descricao"] = poupar, ["NumeroParcelas"] = "3",
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Movimentacoes/Transferencia", "/Movimentacoes/Transferencia", campos)).StatusCode);
+        var saida = $"Transferência para {poupancaNome} - {poupar}";
+        var id = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc.StartsWith(saida) && m.MovimentacaoParcatual == 1).Select(m => m.MovimentacaoId).SingleAsync());
+
+        // The edit form as the browser posts it: its hidden fields and the description it shows, a new amount.
+        var editar = $"/Movimentacoes/EditTransferencia/{id:0}";
+        var html = WebUtility.HtmlDecode(await PaginaAsync(c, editar));
+        campos = System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\"[^>]*name=\"(\\w+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        campos["Descricao"] = System.Text.RegularExpressions.Regex.Match(html, "name=\"Descricao\" value=\"([^\"]*)\"").Groups[1].Value;
+        campos["__RequestVerificationToken"] = Token(html);
+        foreach (var (k, v) in new[] { ("ContaOrigemId", corrente.ToString()), ("ContaDestinoId", poupanca.ToString()), ("Valor", "120.00"), ("DataTransferencia", DateTime.Today.ToString("yyyy-MM-dd")), ("UpdateFuture", "true") })
+            campos[k] = v;
+        Assert.Equal(HttpStatusCode.Redirect, (await c.PostAsync(editar, new FormUrlEncodedContent(campos))).StatusCode);
+
+        var descricoes = await _web.ComBancoAsync(db => db.Movimentacaos.Where(m => m.MovimentacaoDesc.StartsWith(saida)).OrderBy(m => m.MovimentacaoParcatual).Select(m => m.MovimentacaoDesc).ToListAsync());
+        Assert.Equal(new[] { 1, 2, 3 }.Select(n => $"{saida} (Parcela {n}/3)"), descricoes);
+    }
+    [Fact]
     public async Task Transferencia_aberta_pelo_assistente_vem_preenchida_com_a_url()
     {
         var c = await NovoUsuarioAsync(_web);
