@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -95,12 +96,17 @@ public class CartoesPagesTests
         Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create?tipo=R", "/Contas/Create", new()
             { ["ContaTipo"] = "R", ["ContaDes"] = cartao, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "0" })).StatusCode);
         var cartaoId = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == cartao).Select(x => x.ContaId).SingleAsync());
+        var categoria = await CriarCategoriaAsync(_web, c, Unico("Livros"));
         var r = await EnviarAsync(c, "/Movimentacoes/Create?tipoForca=despesa", "/Movimentacoes/Create", new()
         {
             ["TipoMovimentacao"] = "S", ["MovimentacaoDesc"] = Unico("Livro"), ["MovimentacaoValor"] = "50,00", ["MovimentacaoData"] = DateTime.Today.ToString("yyyy-MM-dd"),
-            ["ContaId"] = cartaoId.ToString(), ["CategoriaId"] = (await CriarCategoriaAsync(_web, c, Unico("Livros"))).ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
+            ["ContaId"] = cartaoId.ToString(), ["CategoriaId"] = categoria.ToString(), ["MovimentacaoParcTot"] = "1", ["OwnerUsuarioId"] = "0",
         });
-        // A API (428) diz qual cartão precisa do dia de fechamento.
+        // A API (428) diz qual cartão precisa do dia de fechamento, no formulário e no lançamento rápido.
         Assert.Contains($"Informe o dia de fechamento da fatura do cartão \"{cartao}\"", WebUtility.HtmlDecode(await r.Content.ReadAsStringAsync()));
+        var rapido = new HttpRequestMessage(HttpMethod.Post, "/Movimentacoes/ArcadeLaunch")
+        { Content = JsonContent.Create(new { Mode = "despesa", Valor = 50m, Data = DateTime.Today.ToString("yyyy-MM-dd"), ContaId = cartaoId, CategoriaId = categoria, Descricao = "Livro" }) };
+        rapido.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(c, "/Movimentacoes/Arcade")));
+        Assert.Contains(cartao, await (await c.SendAsync(rapido)).Content.ReadAsStringAsync());
     }
 }

@@ -332,7 +332,7 @@ public partial class MovimentacoesController : Controller
     }
 
     /// <summary>
-    /// Returns the "message" field of a JSON error body, or null when the body is not JSON or has
+    /// Returns the "message" (or "mensagem") field of a JSON error body, or null when the body is not JSON or has
     /// no such field, so callers fall back to their own text.
     /// </summary>
     private static string? ExtractApiMessage(string body)
@@ -340,7 +340,7 @@ public partial class MovimentacoesController : Controller
         try
         {
             var doc = System.Text.Json.JsonDocument.Parse(body);
-            if (doc.RootElement.TryGetProperty("message", out var msg))
+            if (doc.RootElement.TryGetProperty("message", out var msg) || doc.RootElement.TryGetProperty("mensagem", out msg))
                 return msg.GetString();
             return null;
         }
