@@ -308,7 +308,8 @@ public class DashboardController : ControllerBase
                 .Where(m => m.UsuarioId == owner && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId == c.ContaId)
                 .Where(FaturaRules.PertenceAFatura(mesAno, dIni, dFim))
                 .Where(FaturaRules.ComporFatura)
-                .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m);
+                .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m)
+                - (await projecao.GetTemplatesForFaturaPeriodAsync(owner, c.ContaId, dIni, dFim)).Sum(p => p.ValorDefault);
             if (valor <= 0) continue;
             dto.FaturasAbertas.Add(new FaturaCartaoDTO
             {

@@ -41,6 +41,19 @@ public class DashboardApiTests : IClassFixture<ApiFactory>
         Assert.True(r.GetProperty("onboarding").GetProperty("temLancamento").GetBoolean());
     }
 
+    [Fact]
+    public async Task Fatura_aberta_do_painel_soma_o_mes_da_despesa_fixa_do_cartao()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", "R", fechamento: 28, vencimento: 5);
+        var data = new DateTime(2027, 3, 10);
+        await ApiData.LancarAsync(c, cartao, null, -40m, data, "Padaria");
+        await ApiData.LancarAsync(c, cartao, null, -60m, data, "Streaming", fixa: true);
+
+        var r = await (await c.GetAsync("/api/Dashboard/Summary?ano=2027&mes=3")).ReadJsonAsync();
+        Assert.Equal(100m, r.GetProperty("faturasAbertas")[0].GetProperty("valor").GetDecimal());
+    }
+
 }
 
 public class MarketingTemplatesApiTests : IClassFixture<ApiFactory>
