@@ -366,7 +366,7 @@ public sealed class DesktopOpenFinanceSync
 
         // A failed or refused claim returns 0 and the pull goes on, so the count reported is what
         // the cloud accepted, not what was sent.
-        HttpResponseMessage? resposta = await _nuvemClient.PostAsync(usuarioId, "api/Pluggy/claim", new { ids }, ct);
+        HttpResponseMessage? resposta = await _nuvemClient.PostAsync(usuarioId, "api/Pluggy/claim", new { pluggyTransactionIds = ids }, ct);
 
         if (resposta is null || !resposta.IsSuccessStatusCode)
         {

@@ -61,4 +61,23 @@ public class DesktopOpenFinanceNaNuvemTests : IClassFixture<ExportDesktopApiFact
         }
         finally { _desktop.Services.GetRequiredService<IContaNuvemStore>().Apagar(ativo); }
     }
+
+    [Fact]
+    public async Task Lancamento_confirmado_no_computador_sai_da_fila_da_nuvem_no_proximo_sync()
+    {
+        var (desktop, c, ativo, tx) = await LigadoAsync();
+        using var _ = desktop;
+        try
+        {
+            (await c.PostAsync("/api/Pluggy/sync", null)).EnsureSuccessStatusCode();
+            using (var escopo = _desktop.Services.CreateScope())
+                await escopo.ServiceProvider.GetRequiredService<AlvaVanContext>().PluggyTransactions.Where(t => t.PluggyTransactionId == tx)
+                    .ExecuteUpdateAsync(s => s.SetProperty(t => t.Status, "ACCEPTED").SetProperty(t => t.ProcessedAt, DateTime.Now));
+
+            (await c.PostAsync("/api/Pluggy/sync", null)).EnsureSuccessStatusCode();
+            var naNuvem = await _nuvem.WithDbAsync(db => db.PluggyTransactions.AsNoTracking().SingleAsync(t => t.PluggyTransactionId == tx));
+            Assert.Equal(DesktopOpenFinanceSync.MotivoImportadoNoDesktop, naNuvem.DiscardReason);
+        }
+        finally { _desktop.Services.GetRequiredService<IContaNuvemStore>().Apagar(ativo); }
+    }
 }
