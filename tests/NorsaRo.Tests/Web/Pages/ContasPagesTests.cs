@@ -1,5 +1,6 @@
 using NorsaRo.Tests.Api;
 using System.Net;
+using Microsoft.EntityFrameworkCore;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
 
 namespace NorsaRo.Tests.Web.Pages;
@@ -35,4 +36,25 @@ public class ContasPagesTests
         // O do objeto banco aninhado não conta: o script lê c.bancoNome da conta.
         Assert.Matches("\"contaSaldoAtual\":[^,]*,\"bancoNome\":\"Banco de Teste\"", json);
     }
+
+    [Fact]
+    public async Task Deletar_conta_na_edicao_arquiva_sem_apagar_os_dados_de_investimento()
+    {
+        var c = await PaginasDados.NovoUsuarioAsync(_web);
+        var nome = PaginasDados.Unico("CDB");
+        Assert.Equal(HttpStatusCode.Redirect, (await EnviarAsync(c, "/Contas/Create", "/Contas/Create", new()
+        {
+            ["ContaTipo"] = "I", ["ContaDes"] = nome, ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaSaldoInicial"] = "1000",
+            ["InvestimentoProduto"] = "CDB", ["InvestimentoIndexador"] = "CDI", ["InvestimentoTaxaPct"] = "110",
+        })).StatusCode);
+        var id = await _web.ComBancoAsync(db => db.Conta.Where(x => x.ContaDes == nome).Select(x => x.ContaId).SingleAsync());
+
+        var r = await EnviarAsync(c, $"/Contas/Edit/{id}", "/Contas/DeleteSafe", new() { ["id"] = id.ToString() });
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+
+        var conta = await _web.ComBancoAsync(db => db.Conta.AsNoTracking().SingleAsync(x => x.ContaDes == nome));
+        Assert.True(conta.IsDeleted);
+        Assert.Equal(("CDB", "CDI", 110m), (conta.InvestimentoProduto, conta.InvestimentoIndexador, conta.InvestimentoTaxaPct));
+    }
+
 }

@@ -626,6 +626,10 @@ namespace NorsaRo.Web.Controllers
                 ContaAg = dto.ContaAg,
                 ContaNum = dto.ContaNum,
                 ContaCartaoFinalnum = dto.ContaCartaoFinalnum,
+                ContaLimite = dto.ContaLimite,
+                ContaSenhaDesbloqueioExtrato = dto.ContaSenhaDesbloqueioExtrato,
+                dto.InvestimentoIndexador, dto.InvestimentoTaxaPct, dto.InvestimentoTaxaPre,
+                dto.InvestimentoProduto, dto.InvestimentoVencimento, dto.InvestimentoDataInicio,
                 IsDeleted = true
             };
 
