@@ -57,4 +57,17 @@ public class ContasPagesTests
         Assert.Equal(("CDB", "CDI", 110m), (conta.InvestimentoProduto, conta.InvestimentoIndexador, conta.InvestimentoTaxaPct));
     }
 
+    [Fact]
+    public async Task Edicao_de_emprestimo_com_saldo_negativo_nao_trava_o_formulario()
+    {
+        var c = await PaginasDados.NovoUsuarioAsync(_web);
+        var id = await PaginasDados.CriarContaAsync(_web, c, PaginasDados.Unico("Emprestimo"), "E", "-2.000,00");
+        var html = await PaginaAsync(c, $"/Contas/Edit/{id}");
+        // O navegador não envia um formulário com valor abaixo do min: um saldo negativo travava a edição.
+        var campo = System.Text.RegularExpressions.Regex.Match(html, "<input[^>]*id=\"ContaSaldoInicial\"[^>]*>").Value;
+        Assert.Contains("value=\"-2000", campo);
+        Assert.DoesNotContain("min=", campo);
+    }
+
+
 }
