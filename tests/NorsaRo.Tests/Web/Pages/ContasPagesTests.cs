@@ -69,5 +69,15 @@ public class ContasPagesTests
         Assert.DoesNotContain("min=", campo);
     }
 
+    [Fact]
+    public async Task Confirmacao_de_exclusao_mostra_o_banco_da_conta()
+    {
+        var c = await PaginasDados.NovoUsuarioAsync(_web);
+        var id = await PaginasDados.CriarContaAsync(_web, c, PaginasDados.Unico("Corrente"));
+        var html = await PaginaAsync(c, $"/Contas/Delete/{id}");
+        Assert.Contains("<dt class=\"col-4\">Banco</dt><dd class=\"col-8\">Banco de Teste</dd>", html);
+    }
+
+
 
 }

@@ -665,6 +665,8 @@ namespace NorsaRo.Web.Controllers
     }
 
     var dto = await response.Content.ReadFromJsonAsync<ContaDTO>();
+    // api/Contas/{id} traz só o BancoId; o nome do banco que a view mostra vem de api/Bancos.
+    if (dto != null) dto.Banco = (await client.GetFromJsonAsync<List<BancoDTO>>("api/Bancos"))?.FirstOrDefault(b => b.BancoId == dto.BancoId);
     // The confirmation view receives the DTO as read, which may be null if the body was empty.
     return View(dto);
 }
