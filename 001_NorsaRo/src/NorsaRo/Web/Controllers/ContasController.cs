@@ -626,6 +626,10 @@ namespace NorsaRo.Web.Controllers
                 ContaAg = dto.ContaAg,
                 ContaNum = dto.ContaNum,
                 ContaCartaoFinalnum = dto.ContaCartaoFinalnum,
+                ContaLimite = dto.ContaLimite,
+                ContaSenhaDesbloqueioExtrato = dto.ContaSenhaDesbloqueioExtrato,
+                dto.InvestimentoIndexador, dto.InvestimentoTaxaPct, dto.InvestimentoTaxaPre,
+                dto.InvestimentoProduto, dto.InvestimentoVencimento, dto.InvestimentoDataInicio,
                 IsDeleted = true
             };
 
@@ -661,6 +665,8 @@ namespace NorsaRo.Web.Controllers
     }
 
     var dto = await response.Content.ReadFromJsonAsync<ContaDTO>();
+    // api/Contas/{id} traz só o BancoId; o nome do banco que a view mostra vem de api/Bancos.
+    if (dto != null) dto.Banco = (await client.GetFromJsonAsync<List<BancoDTO>>("api/Bancos"))?.FirstOrDefault(b => b.BancoId == dto.BancoId);
     // The confirmation view receives the DTO as read, which may be null if the body was empty.
     return View(dto);
 }
