@@ -23,4 +23,15 @@ public class CategoriasPagesTests
         Assert.Contains(nome, pagina);
         Assert.Contains("modalCategoria", pagina);
     }
+
+    [Fact]
+    public async Task Modal_lista_as_categorias_do_Open_Finance()
+    {
+        var c = await _web.UsuarioAsync();
+        var id = "x16-" + Guid.NewGuid().ToString("N")[..8];
+        await _web.ComBancoAsync(db => { db.PluggyCategories.Add(new NorsaRo.API.Models.PluggyCategory { PluggyCategoryId = id, Description = "Groceries", DescriptionTranslated = "Mercado " + id }); return db.SaveChangesAsync(); });
+
+        var pagina = await PaginaAsync(c, "/Categorias");
+        Assert.Contains($"<option value=\"{id}\">Mercado {id}</option>", pagina);
+    }
 }

@@ -36,7 +36,7 @@ public static class PluggyCategoryHelper
             var items = new List<PluggyCategorySelectItem>();
 
             // Adiciona categorias parent
-            if (root.TryGetProperty("parents", out var parents))
+            if (root.TryGetProperty("categories", out var parents))
             {
                 // Parents are added before children, so in the flat list all parents come first
                 // and keep the API's order.
@@ -44,7 +44,7 @@ public static class PluggyCategoryHelper
                 {
                     items.Add(new PluggyCategorySelectItem
                     {
-                        Id = p.GetProperty("id").GetString()!,
+                        Id = p.GetProperty("pluggyCategoryId").GetString()!,
                         Description = p.GetProperty("description").GetString()!,
                         DescriptionTranslated = p.TryGetProperty("descriptionTranslated", out var dt) ? dt.GetString() : null,
                         ParentId = null
@@ -53,7 +53,7 @@ public static class PluggyCategoryHelper
             }
 
             // Adiciona categorias child
-            if (root.TryGetProperty("children", out var children))
+            if (root.TryGetProperty("subcategories", out var children))
             {
                 // Children keep their parentId as sent, with no check that a matching parent was
                 // loaded.
@@ -61,7 +61,7 @@ public static class PluggyCategoryHelper
                 {
                     items.Add(new PluggyCategorySelectItem
                     {
-                        Id = c.GetProperty("id").GetString()!,
+                        Id = c.GetProperty("pluggyCategoryId").GetString()!,
                         Description = c.GetProperty("description").GetString()!,
                         DescriptionTranslated = c.TryGetProperty("descriptionTranslated", out var dt) ? dt.GetString() : null,
                         ParentId = c.TryGetProperty("parentId", out var pid) ? pid.GetString() : null,
