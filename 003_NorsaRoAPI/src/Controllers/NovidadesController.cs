@@ -389,7 +389,7 @@ namespace NorsaRo.API.Controllers
                 anuncioId = anuncio.NovidadeAnuncioId,
                 titulo = anuncio.Titulo,
                 totalVisualizacoes,
-                totalCliquesAcao,
+                totalCliques = totalCliquesAcao,
                 taxaClique = Math.Round(taxaClique, 2),
                 ultimaVisualizacao = anuncio.Visualizacoes.Any()
                     ? anuncio.Visualizacoes.Max(v => v.DataVisualizacao)

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using System.Net;
 using static NorsaRo.Tests.Web.Pages.PaginasDados;
 using static NorsaRo.Tests.Web.Pages.WebAppFixture;
@@ -30,5 +31,31 @@ public class NovidadesAdminPagesTests
         var lista = await TextoAsync(admin, r.Headers.Location!.ToString());
         Assert.Contains("Anúncio criado com sucesso", lista);
         Assert.Contains(titulo, lista);
+    }
+
+    [Fact]
+    public async Task Estatisticas_mostram_os_cliques_no_botao()
+    {
+        var admin = await _web.AdminAsync();
+        await _web.UsuarioAsync();
+        var titulo = Unico("Novidade");
+        await EnviarAsync(admin, "/NovidadesAdmin/Create", "/NovidadesAdmin/Create", new()
+        {
+            ["Titulo"] = titulo, ["DescricaoCurta"] = "Resumo", ["Ordem"] = "1",
+            ["Ativo"] = "true", ["ExibirWeb"] = "true", ["ExibirParaTodos"] = "true",
+        });
+        var id = await _web.ComBancoAsync(async db =>
+        {
+            var a = await db.NovidadeAnuncios.Where(x => x.Titulo == titulo).Select(x => x.NovidadeAnuncioId).SingleAsync();
+            var us = await db.Usuarios.Select(u => u.UsuarioId).Take(2).ToListAsync();
+            db.NovidadeVisualizacoes.Add(new() { UsuarioId = us[0], NovidadeAnuncioId = a, DataVisualizacao = DateTime.Now, CliqueAcao = true });
+            db.NovidadeVisualizacoes.Add(new() { UsuarioId = us[1], NovidadeAnuncioId = a, DataVisualizacao = DateTime.Now, CliqueAcao = false });
+            await db.SaveChangesAsync();
+            return a;
+        });
+
+        var html = await TextoAsync(admin, $"/NovidadesAdmin/Stats/{id}");
+        Assert.Contains("fs-3 fw-bold\">2</div>", html);
+        Assert.Contains("fs-3 fw-bold\">1</div>", html);
     }
 }
