@@ -41,6 +41,8 @@ public class DesktopOpenFinanceNaNuvemTests : IClassFixture<ExportDesktopApiFact
             Email = "ana@exemplo.com.br", VinculadoEm = DateTime.UtcNow, OrigemNuvem = "http://nuvem",
             AccessToken = web.DefaultRequestHeaders.Authorization!.Parameter, AccessTokenAte = DateTime.UtcNow.AddHours(1),
         });
+        // The profile's cloud rights come from this cloud (another class may have left another server's there).
+        _desktop.Services.GetRequiredService<IDireitoNuvemStore>().Gravar(ativo, "{}", "http://nuvem", uid);
         var desktop = DesktopVinculoNaNuvemTests.NaNuvem(_desktop, _nuvem);
         var c = DesktopVinculoNaNuvemTests.Cliente(desktop);
         c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", signin.GetProperty("token").GetString());
