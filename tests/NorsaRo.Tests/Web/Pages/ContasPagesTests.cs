@@ -27,6 +27,27 @@ public class ContasPagesTests
     }
 
     [Fact]
+    public async Task Limite_de_contas_abre_o_upgrade_com_o_aviso_de_contas()
+    {
+        // Fora do teste grátis (no teste a página de upgrade leva ao painel).
+        var email = $"v{Guid.NewGuid():N}@teste.com.br";
+        await _web.CriarUsuarioAsync(email, "Senha123abc");
+        await _web.ComBancoAsync(async db =>
+        {
+            var id = await db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.UsuarioId).SingleAsync();
+            await db.Usuarios.Where(u => u.UsuarioId == id).ExecuteUpdateAsync(u => u.SetProperty(x => x.UsuarioDataCriacao, DateTime.UtcNow.AddDays(-60)));
+            return await db.UsuarioTrials.Where(t => t.UsuarioId == id).ExecuteUpdateAsync(u => u.SetProperty(x => x.TrialEndsAt, DateTime.UtcNow.AddDays(-1)));
+        });
+        var c = await _web.EntrarAsync(email, "Senha123abc");
+        await PaginasDados.CriarContaAsync(_web, c, PaginasDados.Unico("Corrente"));
+        await PaginasDados.CriarContaAsync(_web, c, PaginasDados.Unico("Poupanca"));
+
+        var r = await c.GetAsync("/Contas/Create");
+        Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
+        Assert.Contains("Limite de Contas Atingido", await PaginasDados.TextoAsync(c, r.Headers.Location!.ToString()));
+    }
+
+    [Fact]
     public async Task GetContas_do_calibrar_saldo_traz_o_nome_do_banco()
     {
         var c = await PaginasDados.NovoUsuarioAsync(_web);

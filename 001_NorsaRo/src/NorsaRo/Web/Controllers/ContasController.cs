@@ -284,7 +284,7 @@ namespace NorsaRo.Web.Controllers
                 // Creation is allowed while the used count is strictly below the maximum. Example:
                 // max 2 with 1 used passes; max 2 with 2 used redirects to Upgrade.
                 if (usadas < max) return null;
-                return RedirectToAction("Upgrade", "Premium", new { reason = isCard ? "cards" : "accounts" });
+                return RedirectToAction("Upgrade", "Premium", new { feature = isCard ? "cards" : "accounts" });
             }
             catch (Exception ex)
             {
@@ -339,7 +339,7 @@ namespace NorsaRo.Web.Controllers
                         if (!isPremium && cardCount >= 1)
                         {
                             TempData["InfoMessage"] = "Você atingiu o limite de 1 cartão de crédito do plano gratuito. Assine o Premium para cartões ilimitados!";
-                            return RedirectToAction("Upgrade", "Premium", new { reason = "cards" });
+                            return RedirectToAction("Upgrade", "Premium", new { feature = "cards" });
                         }
                     }
                 }
@@ -393,7 +393,7 @@ namespace NorsaRo.Web.Controllers
                 if (errorContent.Contains("ACCOUNT_LIMIT_REACHED") || errorContent.Contains("limite"))
                 {
                     TempData["InfoMessage"] = "Você atingiu o limite de contas do plano gratuito.";
-                    return RedirectToAction("Upgrade", "Premium", new { reason = "accounts" });
+                    return RedirectToAction("Upgrade", "Premium", new { feature = "accounts" });
                 }
             }
 
