@@ -140,7 +140,6 @@ namespace NorsaRo.API.Controllers
                     int anoParsueado = mAno % 100;
                     int mesParseado = mAno / 100;
                     int diaVencSug = c.ContaVencimentoFatura ?? 5;
-                    int diasNoMes = DateTime.DaysInMonth(mesParseado, anoParsueado);
                     var dataVencimentoPagtoFatura = FaturaRules.CalcularPrevisaoVencimento(mAno, diaVencSug, fechamentoNorm);
 
                     // Fatura passada que NÃO foi paga nem tem CardCredito
@@ -210,10 +209,7 @@ namespace NorsaRo.API.Controllers
                 // 6. Processa o mês ativo pedido como página atual do frontend (dataPaginaPendentes)
                 int mesAnoFocus = dataPaginaPendentes ?? mesAnoBio;
 
-                int anoF_f = mesAnoFocus % 100;
-                int mesF_f = mesAnoFocus / 100;
                 int diaVenc_f = c.ContaVencimentoFatura ?? 5;
-                int diasNoMes_f = DateTime.DaysInMonth(mesF_f, anoF_f);
                 var dataVencimento_f = FaturaRules.CalcularPrevisaoVencimento(mesAnoFocus, diaVenc_f, fechamentoNorm);
 
                 // 7. Determina o status da fatura ativa exibida no cartão
@@ -223,12 +219,7 @@ namespace NorsaRo.API.Controllers
                 // becomes the 28th. With no due day set, the 5th is used.
                 if (mesAnoFocus < mesAnoBio)
                 {
-                    int tm_f = mesAnoFocus % 100;
-                    int ta_f = mesAnoFocus / 100;
-                    int td_f = c.ContaVencimentoFatura ?? 5;
-                    int diasNoMesT_f = DateTime.DaysInMonth(ta_f, tm_f);
-                    var dT_f = FaturaRules.CalcularPrevisaoVencimento(mesAnoFocus, td_f, fechamentoNorm);
-                    if (hoje.Date > dT_f.Date)
+                    if (hoje.Date > dataVencimento_f.Date)
                         statusFatura_f = "Atrasada";
                     else
                         statusFatura_f = "Fechada";

@@ -305,7 +305,7 @@ public class DashboardController : ControllerBase
             var fechamento = FaturaRules.NormalizarFechamento(c.ContaFechamentofatura);
             var (dIni, dFim) = FaturaRules.GetPeriodo(mesAno, fechamento);
             var valor = -(await _context.Movimentacaos
-                .Where(m => m.UsuarioId == owner && !m.IsDeleted && !m.MovimentacaoDespfixa && m.ContaId == c.ContaId)
+                .Where(m => m.UsuarioId == owner && !m.IsDeleted && m.ContaId == c.ContaId)
                 .Where(FaturaRules.PertenceAFatura(mesAno, dIni, dFim))
                 .Where(FaturaRules.ComporFatura)
                 .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m)

@@ -508,6 +508,9 @@ namespace NorsaRo.API.Controllers
                         foreach (var m in movList)
                             if (m.MovimentacaoValor > 0)
                                 aportes.Add((m.MovimentacaoData, m.MovimentacaoValor));
+                    // Saídas (resgates) até a data abatem o saldo, como no resumo da carteira.
+                    decimal ResgatesAte(DateTime data) =>
+                        movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= data).Sum(m => m.MovimentacaoValor) ?? 0;
 
                     // 1. Cálculo em 31/12 (Ano Calendário)
                     decimal saldo3112 = 0;
@@ -522,8 +525,7 @@ namespace NorsaRo.API.Controllers
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFim, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112 += yieldResult.NetAmount;
                         }
-                        // Saídas (resgates) até a data abatem o saldo, como no resumo da carteira.
-                        saldo3112 += movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= dataFim).Sum(m => m.MovimentacaoValor) ?? 0;
+                        saldo3112 += ResgatesAte(dataFim);
                     }
 
                     // 2. Cálculo em 31/12 do Ano Anterior
@@ -539,7 +541,7 @@ namespace NorsaRo.API.Controllers
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFimAnterior, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112Ant += yieldResult.NetAmount;
                         }
-                        saldo3112Ant += movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= dataFimAnterior).Sum(m => m.MovimentacaoValor) ?? 0;
+                        saldo3112Ant += ResgatesAte(dataFimAnterior);
                     }
 
                     // Adiciona o ativo ao relatório IRPF (Bem e Direito - Cód 06)

@@ -309,14 +309,7 @@ namespace NorsaRo.Web.Controllers
                         else if (response.StatusCode == HttpStatusCode.PreconditionRequired)
                         {
                             var body = await response.Content.ReadAsStringAsync();
-                            var msg = "Informe o dia de fechamento do cartao para continuar.";
-                            try
-                            {
-                                using var doc = JsonDocument.Parse(body);
-                                if (doc.RootElement.TryGetProperty("mensagem", out var m))
-                                    msg = m.GetString() ?? msg;
-                            }
-                            catch { }
+                            var msg = ExtractApiMessage(body) ?? "Informe o dia de fechamento do cartao para continuar.";
 
                             ModelState.AddModelError(string.Empty, msg);
                             // The raw API body is passed to the view so that it can ask for the
