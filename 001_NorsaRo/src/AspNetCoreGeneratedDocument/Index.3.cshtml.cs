@@ -185,7 +185,7 @@ using NorsaRo.Web.Models.DTOs;
                  <div class=""form-check form-switch d-flex align-items-center justify-content-center h-100 bg-white rounded-pill border px-3 user-select-none cursor-pointer"" onclick=""document.getElementById('activeFilter').click()"">
                     <input class=""form-check-input me-2"" type=""checkbox"" role=""switch"" id=""activeFilter"" checked onclick=""event.stopPropagation()"">
                  " +
-                "   <label class=\"form-check-label fw-medium small mb-0 cursor-pointer\" for=\"activeFilter\">Apenas Ativos</label>\r\n                </div>\r\n            </div>\r\n            <div class=\"col-6 col-md-3 col-lg-2 text-end\">\r\n                <span class=\"badge bg-light text-secondary border rounded-pill px-3 py-2 fw-normal\" id=\"countBadge\">\r\n                    <span id=\"visibleCount\">");
+                "   <label class=\"form-check-label fw-medium small mb-0 cursor-pointer\" for=\"activeFilter\" onclick=\"event.stopPropagation()\">Apenas Ativos</label>\r\n                </div>\r\n            </div>\r\n            <div class=\"col-6 col-md-3 col-lg-2 text-end\">\r\n                <span class=\"badge bg-light text-secondary border rounded-pill px-3 py-2 fw-normal\" id=\"countBadge\">\r\n                    <span id=\"visibleCount\">");
 #nullable restore
 #line 62 "/home/developer/Projetos/BackEnd/NorsaRo/src/NorsaRo.Web/Views/Bancos/Index.cshtml"
                                       // This is the server total, inactive banks included. The
