@@ -3354,7 +3354,7 @@ document.getElementById('dvvBtnSave').addEventListener('click', () => {
       else { editaveis++; right = `<div class=""inp""><span>R$</span><input type=""number"" step=""0.01"" class=""input-saldo-real"" placeholder=""novo saldo"" data-conta-id=""${c.contaId}""></div>`; }
       html += `<div class=""dvv-sync-row ${(card||of)?'locked':''}"">
         <div class=""ic""><i class=""bi ${icon}""></i></div>
-        <div class=""mn""><div class=""nm"">${c.contaDes||''}</div><div class=""sub"">${c.bancoNome||'Conta própria'}</div></div>
+        <div class=""mn""><div class=""nm"">${$('<div>').text(c.contaDes||'').html()}</div><div class=""sub"">${$('<div>').text(c.bancoNome||'Conta própria').html()}</div></div>
         <div class=""bal""><span class=""lab"">saldo atual</span><span class=""cur"" id=""dvvbal-${c.contaId}""><span class=""spinner-border spinner-border-sm"" style=""width:.7rem;height:.7rem;border-width:1px;""></span></span></div>
         ${right}
 ");
