@@ -404,9 +404,11 @@ function render(d){
     const criticalCount = connCritical + unmappedWithBala");
                 WriteLiteral(@"nce;
     const alertDiv = document.getElementById('issues-alert');
+    const driftBanners = [...alertDiv.querySelectorAll('[data-drift]')];
     alertDiv.innerHTML = criticalCount > 0
         ? `<div class=""alert alert-warning py-2 small""><i class=""bi bi-exclamation-triangle""></i> <strong>${criticalCount}</strong> ponto(s) de atenção — webhooks quebrados ou mappings soltos com saldo.</div>`
         : '';
+    driftBanners.forEach(b => alertDiv.appendChild(b));
 }
 
 async function runAction(op, connId, bodyObj, extraQs){
@@ -442,6 +444,7 @@ function showDriftBanner(d, connId){
     const wrap = document.getElementById('issues-alert');
     const banner = document.createElement('div');
     banner.className = 'alert alert-warning py-2 small d-flex justify-content-between align-items-center';
+    banner.dataset.drift = '1';
     banner.innerHTML = `
         <div>
             <i class=""bi bi-arrow-repeat""></i>
@@ -454,7 +457,7 @@ function showDriftBanner(d, connId){
             Remapear Banco ${d.driftBancoId} → connector ${d.connectorId}
         </button>`;
     wrap.appendChild(banner);
-    document.getElementById('btnRemapDrift').addEventListener('click', async ()=>{
+    banner.querySelector('#btnRemapDrift').addEventListener('click', async ()=>{
         if(!confirm(`Atualizar Banco ${d.driftBancoNome} (id=${d.driftBancoId}) para connector ${d.connectorId}? Isso afeta todos os usuários que conectarem esse banco.`)) return;
         const r = await runAction('remap-banco', null, null, { bancoId: d.driftBancoId, toConnectorId: d.connectorId });
         if(r && r.success){
@@ -474,7 +477,13 @@ async function runHeal(dryRun){
         headers:{'Content-Type':'application/json', 'RequestVerificationToken': CSRF_TOKEN},
         body: JSON.stringify({ dryRun })
     });
-    const j = await resp.json();
+    let j;
+    try { j = await resp.json(); } catch { j = {}; }
+    if(!resp.ok || !j.steps){
+        logAction(`  ✗ heal: ${j.detail||j.error||resp.statusText}`,'text-danger');
+        toast(`heal: ${j.detail||j.error||'erro'}`,'error');
+        return;
+    }
     if(j.steps){
         j.steps.forEach(s => {
             const cls = s.status === 'OK' ? 'text-success' : (s.status === 'ERROR' ? 'text-danger' : 'text-muted');
