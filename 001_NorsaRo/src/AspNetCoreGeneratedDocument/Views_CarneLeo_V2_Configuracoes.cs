@@ -310,7 +310,7 @@ WriteAttributeValue("", 5494, d.CategoriaId, 5494, 17, false);
             WriteAttributeValue("", 5536, 
 #nullable restore
 #line 113 "/Views/CarneLeo/V2/Configuracoes.cshtml"
-                                                                                             d.SubcategoriaNome
+                                                                                             global::System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(d.SubcategoriaNome ?? "")
 
 #line default
 #line hidden
