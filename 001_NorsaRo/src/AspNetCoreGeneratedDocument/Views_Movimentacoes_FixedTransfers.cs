@@ -741,6 +741,10 @@ WriteAttributeValue("", 21667, trfYearOut, 21667, 13, false);
     }
     document.getElementById('dueDaySelect')?.addEventListener('change', updateDueDateTooltip);
 
+    function escHtml(s) {
+        return String(s ?? '').replace(/&/g, '&amp;').replace(/</g, '&lt;').replace(/>/g, '&gt;').replace(/""/g, '&quot;').replace(/'/g, '&#39;');
+    }
+
     // ── Custom Dropdowns with Bank Logos (matching Transferencia.cshtml) ──
     function initTransferDropdown(type) {
         const list = document.getElementById(`dropdown${type}List`);
@@ -763,22 +767,22 @@ WriteAttributeValue("", 21667, trfYearOut, 21667, 13, false);
 
                 const bankName = c.isShared && c.ownerNome
                     ? `<small class=""text-muted"" style=""font-size:0.72rem;""><span clas");
-                WriteLiteral(@"s=""badge bg-primary-subtle text-primary me-1"" style=""font-size:.58rem;"">compartilhada</span>de ${c.ownerNome}${c.banco && c.banco.bancoNome ? ' · ' + c.banco.bancoNome : ''}</small>`
-                    : (c.banco && c.banco.bancoNome ? `<small class=""text-muted"" style=""font-size: 0.75rem;"">${c.banco.bancoNome}</small>` : '');
+                WriteLiteral(@"s=""badge bg-primary-subtle text-primary me-1"" style=""font-size:.58rem;"">compartilhada</span>de ${escHtml(c.ownerNome)}${c.banco && c.banco.bancoNome ? ' · ' + escHtml(c.banco.bancoNome) : ''}</small>`
+                    : (c.banco && c.banco.bancoNome ? `<small class=""text-muted"" style=""font-size: 0.75rem;"">${escHtml(c.banco.bancoNome)}</small>` : '');
 
                 const item = document.createElement('li');
                 item.innerHTML = `
                     <button class=""dropdown-item dropdown-item-conta d-flex align-items-center py-2 px-3""
                             type=""button""
                             data-id=""${c.contaId}""
-                            data-name=""${c.contaDes}""
+                            data-name=""${escHtml(c.contaDes)}""
                             data-owner=""${c.isShared && c.ownerUsuarioId ? c.ownerUsuarioId : 0}""
-                            data-owner-nome=""${c.ownerNome || ''}""
+                            data-owner-nome=""${escHtml(c.ownerNome || '')}""
                             data-icon-src=""${iconSrc}"">
                         ${iconHtml}
                         <div class=""d-flex flex-column"">
                    ");
-                WriteLiteral(@"         <span class=""fw-medium"">${c.contaDes}</span>
+                WriteLiteral(@"         <span class=""fw-medium"">${escHtml(c.contaDes)}</span>
                             ${bankName}
                         </div>
                     </button>
@@ -807,7 +811,7 @@ WriteAttributeValue("", 21667, trfYearOut, 21667, 13, false);
             document.getElementById(`${type.toLowerCase()}Select`).value = id;
             // Conta Compartilhada: dono da transferência fixa segue a ORIGEM (ContaId composto).
             if (type === 'Origem') { const ow = document.getElementById('fixedTransferOwner'); if (ow) ow.value = owner; }
-            btn.innerHTML = `<div class=""d-flex align-items-center"" style=""min-width:0;"">${iconHtml}<div class=""d-flex flex-column"" style=""min-width:0;""><span class=""fw-medium text-dark text-truncate"">${name}</span>${(parseInt(owner)||0) && ownerNome ? `<small class=""text-muted text-truncate"" style=""font-size:0.72rem;"">de ${ownerNome}</small>` : ''}</div></div>`;
+            btn.innerHTML = `<div class=""d-flex align-items-center"" style=""min-width:0;"">${iconHtml}<div class=""d-flex flex-column"" style=""min-width:0;""><span class=""fw-medium text-dark text-truncate"">${escHtml(name)}</span>${(parseInt(owner)||0) && ownerNome ? `<small class=""text-muted text-truncate"" style=""font-size:0.72rem;"">de ${escHtml(ownerNome)}</small>` : ''}</div></div>`;
         });
     }
 
