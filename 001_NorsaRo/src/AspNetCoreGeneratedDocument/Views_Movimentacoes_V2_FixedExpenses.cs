@@ -641,7 +641,7 @@ WriteAttributeValue("", 17151, editUrl, 17151, 8, false);
                     // Invariant culture keeps a dot as the decimal separator, which the client's
                     // parseFloat needs for sorting. The pt-BR form "12,50" would parse as 12. The
                     // amount is absolute, so the valor sort ranks items by size whatever their
-                    // direction. The CSV export also copies this text as written.
+                    // direction. The CSV export copies this text with the dot turned into a comma.
                     Write(Math.Abs(item.MovimentacaoValor).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
 #line default
@@ -1306,7 +1306,7 @@ Write(Html.AntiForgeryToken());
                 const cat = (r.querySelector('.x2f-tag.cat, .x2f-tag.flow')?.textContent || '').trim().replace(/;/g, ',');
                 const conta = (r.querySelector('.x2f-acct .a')?.textContent || '').trim().replace(/;/g, ',');
                 const venc = r.dataset.venc.replace(/(\d{4})(\d{2})(\d{2})/, '$3/$2/$1');
-                csv += `${desc};${tipo};${cat};${conta};${r.dataset.valor};${venc}\n`;
+                csv += `${desc};${tipo};${cat};${conta};${r.dataset.valor.replace('.', ',')};${venc}\n`;
             });
             const blob = new Blob([""\uFEFF"" + csv], { type: 'text/csv;charset=utf-8;' });
             const a = document.createElement('a');
