@@ -359,6 +359,7 @@ namespace NorsaRo.Web.Controllers
         /// Exclui um alerta
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> Excluir(int id)
         {
             try
@@ -510,7 +511,8 @@ namespace NorsaRo.Web.Controllers
             }
             catch (Exception ex)
             {
-                return Json(new { erro = ex.Message, stackTrace = ex.StackTrace });
+                _logger.LogError(ex, "Erro ao executar diagnóstico de alertas");
+                return Json(new { erro = "Erro ao executar diagnóstico" });
             }
         }
     }
