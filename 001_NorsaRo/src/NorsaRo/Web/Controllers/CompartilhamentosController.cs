@@ -49,11 +49,10 @@ public class CompartilhamentosController : Controller
     [HttpGet]
     public async Task<IActionResult> Given()
     {
-        // The API's status is not checked here: the body is relayed as JSON with a 200 even when
-        // the API returns an error.
+        // The API's status code is passed back with the body, which is relayed as JSON.
         var resp = await Api().GetAsync("api/Compartilhamentos/given");
         var json = await resp.Content.ReadAsStringAsync();
-        return Content(json, "application/json");
+        return new ContentResult { Content = json, ContentType = "application/json", StatusCode = (int)resp.StatusCode };
     }
 
     [HttpGet]
@@ -61,7 +60,7 @@ public class CompartilhamentosController : Controller
     {
         var resp = await Api().GetAsync("api/Compartilhamentos/received");
         var json = await resp.Content.ReadAsStringAsync();
-        return Content(json, "application/json");
+        return new ContentResult { Content = json, ContentType = "application/json", StatusCode = (int)resp.StatusCode };
     }
 
     [HttpPost]
