@@ -299,7 +299,7 @@ namespace NorsaRo.Web.Controllers
         {
             if (!ModelState.IsValid)
             {
-                await PopulateLists(viewModel);
+                await PopulateLists(viewModel, viewModel.ContaTipo?.Trim() == "R");
                 return View(viewModel);
             }
 
