@@ -411,6 +411,7 @@ namespace NorsaRo.Web.Controllers
         }
         
          [HttpPost]
+         [ValidateAntiForgeryToken]
          public async Task<IActionResult> ConfirmarTransferencia(decimal id)
          {
              try
