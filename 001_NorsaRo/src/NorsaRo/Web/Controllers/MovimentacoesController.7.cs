@@ -50,6 +50,7 @@ public partial class MovimentacoesController : Controller
     public async Task<IActionResult> SkipMonth(decimal templateId, DateTime skipDate, string? returnUrl = null)
     {
         _logger.LogInformation($"SkipMonth called: templateId={templateId}, skipDate={skipDate:yyyy-MM-dd}");
+        if (!Url.IsLocalUrl(returnUrl)) returnUrl = null;
         
         var client = _httpClientFactory.CreateClient("API");
         var tokenClaim = User.Claims.FirstOrDefault(c => c.Type == "AccessToken");
@@ -165,7 +166,11 @@ public partial class MovimentacoesController : Controller
                 MovimentacaoDesc = template.MovimentacaoDesc,
                 MovimentacaoValor = template.MovimentacaoValor, // Same value as template
                 ContaId = (short?)template.ContaId,
+                MovimentacaoConta = template.MovimentacaoConta ?? "",
                 CategoriaId = (short?)template.CategoriaId,
+                MovimentacaoCategoria = template.MovimentacaoCategoria ?? "",
+                SubcategoriaId = (short?)template.SubcategoriaId,
+                MovimentacaoSubcategoria = template.MovimentacaoSubcategoria ?? "",
                 MovimentacaoObs = template.MovimentacaoObs ?? "",
                 MovimentacaoPosicao = "C", // Confirmed
                 MovimentacaoStatus = true, // Active
@@ -299,6 +304,8 @@ public partial class MovimentacoesController : Controller
         if (!ModelState.IsValid)
         {
             await PopulateLists(viewModel, true);
+            GenerateFaturaOptions(viewModel);
+            ViewBag.ReturnUrl = returnUrl;
             return View(viewModel);
         }
 
@@ -391,6 +398,8 @@ public partial class MovimentacoesController : Controller
         }
 
         await PopulateLists(viewModel, true);
+        GenerateFaturaOptions(viewModel);
+        ViewBag.ReturnUrl = returnUrl;
         return View(viewModel);
     }
 }

@@ -51,6 +51,7 @@ public class MovimentacaoResponseDTO
     /// </summary>
     public short? CategoriaId { get; set; }
     public CategoriaResponseDTO? Categoria { get; set; }
+    public short? SubcategoriaId { get; set; }
 }
 
 /// <summary>DTO leve para Conta na resposta de movimentações.</summary>
