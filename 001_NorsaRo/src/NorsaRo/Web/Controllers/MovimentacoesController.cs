@@ -60,17 +60,27 @@ public partial class MovimentacoesController : Controller
 
             // Combine all recurring transactions (expenses + transfers)
             var allTemplates = new List<FixedExpenseTemplateDTO>();
-            // A failed status on either call leaves that group out silently. No error is shown, so
-            // a partial list looks complete.
+            // A failed status on either call leaves that group out and sets the error message, so
+            // a partial list is not shown as complete.
             if (expenseTask.Result.IsSuccessStatusCode)
             {
                 var expenseTemplates = await expenseTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>();
                 allTemplates.AddRange(expenseTemplates ?? new List<FixedExpenseTemplateDTO>());
             }
+            else
+            {
+                _logger.LogError("[WEB] FixedExpenseTemplates API error: {Status}", expenseTask.Result.StatusCode);
+                ViewBag.Error = "Erro ao carregar recorrências fixas.";
+            }
             if (transferTask.Result.IsSuccessStatusCode)
             {
                 var transferTemplates = await transferTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>();
                 allTemplates.AddRange(transferTemplates ?? new List<FixedExpenseTemplateDTO>());
+            }
+            else
+            {
+                _logger.LogError("[WEB] FixedTransferTemplates API error: {Status}", transferTask.Result.StatusCode);
+                ViewBag.Error = "Erro ao carregar recorrências fixas.";
             }
 
             _logger.LogInformation("[WEB] Loaded {Count} total recurring templates (expenses + transfers)", allTemplates.Count);
