@@ -189,7 +189,7 @@ namespace NorsaRo.Web.Controllers
             }
 
             // Handle Share Target flow where file is already saved
-            if (!string.IsNullOrEmpty(tempFilePath) && System.IO.File.Exists(tempFilePath))
+            if (!string.IsNullOrEmpty(tempFilePath) && IsAppTempFile(tempFilePath) && System.IO.File.Exists(tempFilePath))
             {
                 return await ProcessUploadedFile(tempFilePath, originalFileName ?? "shared_file", contaId, llmModel);
             }
@@ -207,7 +207,29 @@ namespace NorsaRo.Web.Controllers
                 await file.CopyToAsync(fs);
             }
 
-            return await ProcessUploadedFile(tempPath, file.FileName, contaId, llmModel);
+            try
+            {
+                return await ProcessUploadedFile(tempPath, file.FileName, contaId, llmModel);
+            }
+            finally
+            {
+                System.IO.File.Delete(tempPath);
+            }
+        }
+
+        private static bool IsAppTempFile(string path)
+        {
+            try
+            {
+                var fullPath = Path.GetFullPath(path);
+                var tempDir = Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                return string.Equals(Path.GetDirectoryName(fullPath), tempDir, StringComparison.Ordinal)
+                    && Guid.TryParse(Path.GetFileNameWithoutExtension(fullPath), out _);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private async Task<IActionResult> ProcessUploadedFile(string filePath, string fileName, short contaId, string? llmModel)
@@ -226,8 +248,12 @@ namespace NorsaRo.Web.Controllers
 
                 // Main OFX Import Flow (non-PDF)
 
-                // Use token from session
+                // Use token from session, falling back to claims
                 var token = HttpContext.Session.GetString("AccessToken");
+                if (string.IsNullOrEmpty(token))
+                {
+                    token = User.Claims.FirstOrDefault(c => c.Type == "AccessToken")?.Value;
+                }
                 if (string.IsNullOrEmpty(token))
                 {
                     _logger.LogWarning("[UPLOAD] No token found in session");
@@ -884,7 +910,7 @@ namespace NorsaRo.Web.Controllers
             // Sanitize password: Trim whitespace to prevent common copy-paste issues
             password = password?.Trim();
 
-            if (string.IsNullOrEmpty(tempPdfPath) || !System.IO.File.Exists(tempPdfPath))
+            if (string.IsNullOrEmpty(tempPdfPath) || !IsAppTempFile(tempPdfPath) || !System.IO.File.Exists(tempPdfPath))
             {
                 return BadRequest(new { Message = "Arquivo temporário expirou ou não existe. Por favor, envie o arquivo novamente." });
             }
