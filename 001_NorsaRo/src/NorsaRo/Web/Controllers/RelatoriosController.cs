@@ -207,6 +207,7 @@ namespace NorsaRo.Web.Controllers
                 if (viewModel.CategoriaId.HasValue)
                     queryHistorico["categoriaId"] = viewModel.CategoriaId.ToString();
                 queryHistorico["incluirCompartilhadas"] = incCompart ? "true" : "false";
+                queryHistorico["OcultarProjetadoFatura"] = "true";
                     
                 var urlHistorico = $"api/Movimentacoes?{queryHistorico}";
                 var responseHistorico = await client.GetAsync(urlHistorico);
