@@ -68,8 +68,8 @@ public class AdminPagesTests
     [Fact]
     public async Task Treinar_a_categorizacao_usa_o_periodo_escolhido_na_pagina()
     {
-        var r = await (await _web.AdminAsync()).PostAsync("/SmartCategorization/Train", new FormUrlEncodedContent(new Dictionary<string, string>
-            { ["dataInicio"] = "2025-01-01", ["dataFim"] = "2025-03-31", ["minOccurrences"] = "2" }));
+        var r = await EnviarAsync(await _web.AdminAsync(), "/SmartCategorization", "/SmartCategorization/Train", new Dictionary<string, string>
+            { ["dataInicio"] = "2025-01-01", ["dataFim"] = "2025-03-31", ["minOccurrences"] = "2" });
         Assert.Contains("Período: 01/01/2025 a 31/03/2025", System.Text.RegularExpressions.Regex.Unescape(await r.Content.ReadAsStringAsync()));
     }
 }

@@ -92,7 +92,7 @@ public class SmartCategorizationController : Controller
     /// Triggers model training
     /// </summary>
     [HttpPost]
-    [IgnoreAntiforgeryToken]
+    [ValidateAntiForgeryToken]
     public async Task<IActionResult> Train(DateTime? dataInicio, DateTime? dataFim, int? minOccurrences)
     {
         SetAuthHeader();
