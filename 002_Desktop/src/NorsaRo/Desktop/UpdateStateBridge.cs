@@ -58,6 +58,10 @@ internal sealed class UpdateStateBridge : IDisposable
             {
                 break;
             }
+            catch (ObjectDisposedException)
+            {
+                break;
+            }
         }
     }
 
