@@ -756,7 +756,7 @@ public partial class AdminController(
         return Ok(new { success = true, data = result });
     }
 
-    [AllowAnonymous]
+    [Authorize(Roles = "Admin")]
     [HttpGet("revenue/debug-launches")]
     public async Task<IActionResult> GetRevenueDebugLaunches(CancellationToken ct)
     {
@@ -778,9 +778,9 @@ public partial class AdminController(
     {
         var now = DateTime.UtcNow;
         var monthStart = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        // monthEnd is the last day at midnight, so comparisons using it exclude rows after 00:00
-        // on that day.
-        var monthEnd = monthStart.AddMonths(1).AddDays(-1);
+        // monthEnd is the last tick of the month's last day, so comparisons using it include
+        // that whole day.
+        var monthEnd = monthStart.AddMonths(1).AddTicks(-1);
 
         var todos = await context.UsuariosBilling
             .AsNoTracking()
