@@ -220,7 +220,7 @@ namespace NorsaRo.API.Controllers
                     ccExistente.Ccposicao = "F";
                     ccExistente.CcDataPagamento = dataPagamento;
                     ccExistente.CcValorPagamento = valorPagamento;
-                    ccExistente.CccontaIdpagamento = contaOrigemId;
+                    ccExistente.CccontaIdpagamento = contaDebito.ContaId;
                     ccExistente.CcvalorFatCalculado = valorTotalFatura;
                     _context.Entry(ccExistente).State = EntityState.Modified;
                 }
@@ -236,7 +236,7 @@ namespace NorsaRo.API.Controllers
                         Ccposicao = "F",
                         CcDataPagamento = dataPagamento,
                         CcValorPagamento = valorPagamento,
-                        CccontaIdpagamento = contaOrigemId,
+                        CccontaIdpagamento = contaDebito.ContaId,
                         CcvalorFatCalculado = valorTotalFatura
                     };
                     _context.ContaCreditos.Add(novaCC);
