@@ -128,12 +128,12 @@ namespace NorsaRo.API.Controllers
                     var cartao = info.Conta;
                     // Without its own due day, the card uses its closing day.
                     var diaVencimento = (short)(cartao.DiaVencimento ?? info.DiaFechamento);
-                    // Holds at most this card's id, and only when it has an accepted shadow-mode
-                    // link. When empty, the invoice and balance queries below match nothing, so
-                    // the balance is 0 and there are no invoices.
+                    // Always holds this card's id, whether or not it has an accepted shadow-mode
+                    // link, so the invoice and balance queries below cover the card itself.
                     var contaIdsCartao = vinculosVisiveis
                         .Where(cu => cu.ContaId == cartao.Id)
                         .Select(cu => cu.ContaId)
+                        .Append(cartao.Id)
                         .Distinct()
                         .OrderBy(id => id == cartao.Id ? 0 : 1)
                         .ToList();
