@@ -47,11 +47,11 @@ public partial class CartoesController : ControllerBase
 
         using var transaction = await _context.Database.BeginTransactionAsync();
 
-        // ownerUsuarioId.Value is read here without a null check, so a null owner that passed the
-        // account lookup throws at this point.
+        // The fatura owner is taken from the account, which also covers a null owner that passed
+        // the account lookup.
         var fatura = await _context.FaturasCartao
             .FirstOrDefaultAsync(f =>
-                f.endUsuario == ownerUsuarioId.Value &&
+                f.endUsuario == conta.endUsuario &&
                 f.endConta == contaId &&
                 f.MesAno == request.MesAno);
 
@@ -94,7 +94,7 @@ public partial class CartoesController : ControllerBase
             endConta = contaId,
             endConta_destino = contaDebito.id,
             endMovimentacaoRefNav = null,
-            endUsuario = ownerUsuarioId.Value,
+            endUsuario = conta.endUsuario,
 
             valor = valorPago,
             descricao = request.Descricao ?? $"Pagamento fatura {fatura.MesAno / 10000}/{fatura.MesAno % 10000:00}",
