@@ -462,6 +462,10 @@ namespace NorsaRo.API.Controllers
                             .FirstOrDefaultAsync(r => r.UsuarioId == usuarioId && 
                                                      r.Padrao == normalizedDesc && 
                                                      r.CategoriaId == grupo.CategoriaId &&
+                                                     r.SubcategoriaId == grupo.SubcategoriaId)
+                            ?? _context.CategorizacaoRegras.Local.FirstOrDefault(r => r.UsuarioId == usuarioId &&
+                                                     r.Padrao == normalizedDesc &&
+                                                     r.CategoriaId == grupo.CategoriaId &&
                                                      r.SubcategoriaId == grupo.SubcategoriaId);
 
                         if (existingRule != null)
