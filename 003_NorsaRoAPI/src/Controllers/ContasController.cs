@@ -535,6 +535,9 @@ namespace NorsaRo.API.Controllers
             existingConta.InvestimentoTaxaPct = conta.InvestimentoTaxaPct;
             existingConta.InvestimentoTaxaPre = conta.InvestimentoTaxaPre;
             existingConta.InvestimentoProduto = conta.InvestimentoProduto;
+            // The Web's PUTs don't carry these two, so a missing value keeps the stored one.
+            existingConta.InvestimentoIsentoIR = conta.InvestimentoIsentoIR ?? existingConta.InvestimentoIsentoIR;
+            existingConta.InvestimentoLiquidez = conta.InvestimentoLiquidez ?? existingConta.InvestimentoLiquidez;
             existingConta.InvestimentoVencimento = conta.InvestimentoVencimento;
             existingConta.InvestimentoDataInicio = conta.InvestimentoDataInicio;
 
