@@ -253,6 +253,9 @@ public class DesktopProfileController : ControllerBase
             return BadRequest(new { mensagem = "Digite o nome do perfil exatamente como aparece." });
 
         int apagadas = 0;
+        await using var transacao = await _context.Database.BeginTransactionAsync();
+        // As chaves estrangeiras só são conferidas no commit, então a ordem das tabelas não importa.
+        await _context.Database.ExecuteSqlRawAsync("PRAGMA defer_foreign_keys = ON");
         foreach (var entidade in _context.Model.GetEntityTypes())
         {
             if (entidade.IsOwned()) continue;
@@ -271,9 +274,11 @@ public class DesktopProfileController : ControllerBase
             }
             catch (Exception ex)
             {
-                // Falha ao limpar a tabela: registra e segue com as demais.
+                // Falha ao limpar a tabela: registra e desfaz toda a remoção.
                 _logger.LogWarning("[DESKTOP] limpeza de {Tabela} falhou: {Erro}",
                     tabela, ex.GetBaseException().Message);
+                await transacao.RollbackAsync();
+                return StatusCode(500, new { mensagem = "Não foi possível apagar o perfil. Nenhum dado foi alterado." });
             }
         }
 
@@ -282,6 +287,7 @@ public class DesktopProfileController : ControllerBase
             _context.Usuarios.Remove(usuario);
             await _context.SaveChangesAsync();
         }
+        await transacao.CommitAsync();
 
         // Se o perfil era vinculado à nuvem, avisa a nuvem para desfazer o vínculo.
         var contaNuvem = _contas.Ler(usuarioId);
