@@ -390,9 +390,9 @@ public class ExportController : ControllerBase
             : new DateTime(DateTimeHelper.Now.Year, DateTimeHelper.Now.Month, 1);
 
         var primeiroDia = new DateTime(dataRef.Year, dataRef.Month, 1);
-        // Last day of the month at midnight; for March 2024 this is 31/03/2024. Because the
-        // comparison below is <=, a transaction on that day with a time after midnight would fall
-        // outside the range.
+        // Last day of the month at midnight; for March 2024 this is 31/03/2024. The query below
+        // compares against the first day of the next month, so transactions with a time of day on
+        // that last day stay inside the range.
         var ultimoDia = primeiroDia.AddMonths(1).AddDays(-1);
 
         _logger.LogInformation("[EXPORT] MonthlyReport - User: {UserId}, Period: {Start} to {End}",
@@ -405,7 +405,7 @@ public class ExportController : ControllerBase
             .Include(m => m.SubCategoria)
             .Where(m => m.UsuarioId == usuarioId &&
                         m.MovimentacaoData >= primeiroDia &&
-                        m.MovimentacaoData <= ultimoDia &&
+                        m.MovimentacaoData < primeiroDia.AddMonths(1) &&
                         !m.IsDeleted &&
                         m.MovimentacaoTag != "TRANSFERENCIA" &&
                         m.MovimentacaoTag != "AJUSTE" &&
