@@ -190,6 +190,10 @@ public class MetasController : ControllerBase
         {
             meta.MetaConcluida = true;
         }
+        else if (meta.MetaValorAtual < meta.MetaValorAlvo && meta.MetaConcluida)
+        {
+            meta.MetaConcluida = false;
+        }
 
         await _context.SaveChangesAsync();
 
@@ -362,12 +366,13 @@ public class MetasController : ControllerBase
             return BadRequest("Valor da retirada deve ser positivo.");
         }
 
-        // Create withdrawal as negative deposit
+        // Create withdrawal as negative deposit, limited to the current balance
+        var saldoAtual = Math.Max(0m, meta.MetaDepositos.Sum(d => d.DepositoValor));
         var retirada = new MetaDeposito
         {
             MetaId = meta.MetaId,
             UsuarioId = usuarioId,
-            DepositoValor = -dto.Valor,
+            DepositoValor = -Math.Min(dto.Valor, saldoAtual),
             DepositoData = dto.Data ?? DateTimeHelper.Now,
             DepositoObs = dto.Obs ?? "Retirada",
             SyncId = Guid.NewGuid()
