@@ -149,11 +149,11 @@ namespace NorsaRo.API.Controllers
                     var safeDay = Math.Min(predictedAccountDay, DateTime.DaysInMonth(today.Year, today.Month));
                     var candidateDateCurrent = new DateTime(today.Year, today.Month, safeDay);
 
-                    // Matching uses the unclamped day, so in a month shorter than the template's
-                    // day no occurrence is found and the clamped date is used instead.
+                    // Matching uses the clamped day, so in a month shorter than the template's
+                    // day the occurrence generated on the clamped date is still found.
                     var pagamentoPendente = movimentacoes
                         .Where(m => m.MovimentacaoOrigemTemplateId == template.MovimentacaoId &&
-                                    m.MovimentacaoData.Day == predictedAccountDay &&
+                                    m.MovimentacaoData.Day == safeDay &&
                                     m.MovimentacaoData.Month == today.Month &&
                                     m.MovimentacaoData.Year == today.Year)
                         .FirstOrDefault();
