@@ -75,6 +75,13 @@ namespace NorsaRo.API.Controllers
                 if (bill == null)
                     return NotFound(new { error = "TemplateNotFound" });
 
+                if (bill.ContaId.HasValue)
+                {
+                    var billRole = await _sharedAccountsService.GetUserRoleOnAccountAsync(bill.ContaId.Value, userId);
+                    if (billRole == null || billRole < AccessRole.Editor)
+                        return Forbid();
+                }
+
                 if (bill.NextDueDate == null)
                     return BadRequest(new { error = "BillHasNoNextDueDate" });
 
@@ -113,6 +120,13 @@ namespace NorsaRo.API.Controllers
                 var invoice = await query.FirstOrDefaultAsync();
                 if (invoice == null)
                     return NotFound(new { error = "TemplateNotFound" });
+
+                if (invoice.ContaId.HasValue)
+                {
+                    var invoiceRole = await _sharedAccountsService.GetUserRoleOnAccountAsync(invoice.ContaId.Value, userId);
+                    if (invoiceRole == null || invoiceRole < AccessRole.Editor)
+                        return Forbid();
+                }
 
                 if (invoice.NextDueDate == null)
                     return BadRequest(new { error = "InvoiceHasNoNextDueDate" });
@@ -251,12 +265,15 @@ namespace NorsaRo.API.Controllers
 
             if (isTemplateMaterialization)
             {
-                var canWriteInTenant =
-                    await _sharedAccountsService.GetUserRoleOnAccountAsync(transacao.ContaId.GetValueOrDefault(), userId);
-
-                if (canWriteInTenant == null || canWriteInTenant < AccessRole.Editor)
+                if (transacao.ContaId.HasValue)
                 {
-                    return Forbid();
+                    var canWriteInTenant =
+                        await _sharedAccountsService.GetUserRoleOnAccountAsync(transacao.ContaId.Value, userId);
+
+                    if (canWriteInTenant == null || canWriteInTenant < AccessRole.Editor)
+                    {
+                        return Forbid();
+                    }
                 }
 
                 if (transacao.SpawnedBillId.HasValue)
