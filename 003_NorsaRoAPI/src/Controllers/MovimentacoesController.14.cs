@@ -137,6 +137,7 @@ namespace NorsaRo.API.Controllers
                 };
                 // The outgoing leg is created first; if it fails nothing has been written and the
                 // call stops with 500.
+                await using var tx = await _context.Database.BeginTransactionAsync();
                 var legSaida = await PostMovimentacao(outDto);
                 Movimentacao? saidaMov = null;
                 // PostMovimentacao can answer either 200 or 201, so both result types are
@@ -170,13 +171,13 @@ namespace NorsaRo.API.Controllers
                     MovimentacaoImpId = impId,
                     ForceCreate = true
                 };
-                // If this leg fails, the outgoing leg already saved stays in place and the call
-                // returns 500.
+                // If this leg fails, the transaction is rolled back, undoing the outgoing leg, and
+                // the call returns 500.
                 var legEntrada = await PostMovimentacao(inDto);
                 // Only the incoming leg is returned to the client. The transfer branch never calls
                 // AutoDepositOnLinkedMetas.
-                if (legEntrada.Result is OkObjectResult okE) return okE;
-                if (legEntrada.Result is CreatedAtActionResult caE) return caE;
+                if (legEntrada.Result is OkObjectResult okE) { await tx.CommitAsync(); return okE; }
+                if (legEntrada.Result is CreatedAtActionResult caE) { await tx.CommitAsync(); return caE; }
                 return StatusCode(500, new { message = "Erro ao criar pata de entrada da transferência fixa." });
             }
             else
