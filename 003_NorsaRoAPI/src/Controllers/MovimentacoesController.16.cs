@@ -175,13 +175,13 @@ namespace NorsaRo.API.Controllers
             movimentacao.MovimentacaoDataFinalDespFixa = updateDto.MovimentacaoDataFinalDespFixa;
             movimentacao.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            // File Debug Log
+            // Debug Log
             try {
                  var debugMsg = $"[UPDATE DEBUG {DateTimeHelper.Now}] ID={movimentacaoId} User={usuarioId} \n" +
                               $"DTO: Desc={updateDto.MovimentacaoDesc} Val={updateDto.MovimentacaoValor} CatId={updateDto.CategoriaId} SubId={updateDto.SubcategoriaId} ContaId={updateDto.ContaId} \n" +
                               $"DTO Strings: Cat='{updateDto.MovimentacaoCategoria}' Sub='{updateDto.MovimentacaoSubcategoria}' Conta='{updateDto.MovimentacaoConta}'\n";
-                 System.IO.File.AppendAllText(@"d:\projetos\norsaro\API_DEBUG_LOG.txt", debugMsg);
-            } catch {}
+                 _logger.LogDebug("{DebugMsg}", debugMsg);
+            } catch (Exception ex) { _logger.LogWarning(ex, "[UPDATE DEBUG] Debug log failed."); }
 
             _logger.LogInformation("[UPDATE] Movimentacao {Id}: Categoria='{Cat}', Subcategoria='{Sub}', Conta='{Conta}'",
                 movimentacaoId, movimentacao.MovimentacaoCategoria, movimentacao.MovimentacaoSubcategoria, movimentacao.MovimentacaoConta);
