@@ -45,7 +45,7 @@ public partial class MovimentacoesController : ControllerBase
             .Where(mm => mm.codigoVinculo == movSaida.codigoVinculo)
             .ToListAsync();
 
-        var movEntrada = movsVinculadas.FirstOrDefault(mm => mm.tipo == TipoTransacao.receita);
+        var movEntrada = movsVinculadas.FirstOrDefault(mm => mm.tipo == TipoTransacao.receita && mm.parcelaNumero == movSaida.parcelaNumero);
         if (movEntrada == null)
             return BadRequest(new { mensagem = "Movimentação de entrada não encontrada" });
 
@@ -80,12 +80,12 @@ public partial class MovimentacoesController : ControllerBase
         try
         {
             // === Reverter saldos ANTIGOS ===
-            contaOrigem.saldoAtual += movSaida.valor;    // reverte saída: volta a ter o valor
+            contaOrigemAtual!.saldoAtual += movSaida.valor;    // reverte saída: volta a ter o valor
             await _context.SaveChangesAsync();
 
             await _contaService.RecalcSaldoDerivadoAsync(movSaida.contaId);
 
-            contaDestino.saldoAtual -= movEntrada.valor; // reverte entrada
+            contaDestinoAtual!.saldoAtual -= movEntrada.valor; // reverte entrada
             await _context.SaveChangesAsync();
 
             await _contaService.RecalcSaldoDerivadoAsync(movEntrada.contaId);
@@ -114,7 +114,8 @@ public partial class MovimentacoesController : ControllerBase
             movSaida.data = dto.Data;
             movSaida.categoriaId = dto.CategoriaId;
             movSaida.origemDestinoContaId = dto.ContaDestinoId;   // atualiza refazimento
-            // contaId permanece igual (mesma conta da mov)
+            // contaId passa a ser a nova conta de origem
+            movSaida.contaId = dto.ContaOrigemId;
 
             // === Atualizar Entrada (é a "âncora" de Destino) ===
             movEntrada.valor = dto.Valor;
@@ -152,13 +153,15 @@ public partial class MovimentacoesController : ControllerBase
                 var contaDestinoAntiga = inPair.contaId;
 
                 // === Reverter saldos antigos do par inteiro ===
-                contaOrigem.saldoAtual += outPair.valor;
-                contaDestino.saldoAtual -= inPair.valor;
+                var contaOrigemPar = await _context.Contas.FirstAsync(cc => cc.id == contaOrigemAntiga);
+                var contaDestinoPar = await _context.Contas.FirstAsync(cc => cc.id == contaDestinoAntiga);
+                contaOrigemPar.saldoAtual += outPair.valor;
+                contaDestinoPar.saldoAtual -= inPair.valor;
                 await _context.SaveChangesAsync();
 
                 await _contaService.RecalcSaldoDerivadoAsync(contaOrigemAntiga);
 
-                contaDestino.saldoAtual = (await _context.Contas.FirstAsync(cc => cc.id == inPair.contaId)).saldoAtual;
+                contaDestinoPar = await _context.Contas.FirstAsync(cc => cc.id == inPair.contaId);
                 await _context.SaveChangesAsync();
                 await _contaService.RecalcSaldoDerivadoAsync(contaDestinoAntiga);
 
@@ -186,6 +189,7 @@ public partial class MovimentacoesController : ControllerBase
                 outPair.data = dto.Data;
                 outPair.categoriaId = dto.CategoriaId;
                 outPair.origemDestinoContaId = dto.ContaDestinoId;  // refazimento
+                outPair.contaId = dto.ContaOrigemId;
 
                 inPair.valor = dto.Valor;
                 inPair.descricao = dto.Descricao;
