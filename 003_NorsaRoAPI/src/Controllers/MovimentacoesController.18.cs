@@ -129,6 +129,19 @@ namespace NorsaRo.API.Controllers
             if (!pares.Any())
                 return NotFound("Nenhuma parcela encontrada para atualização.");
 
+            // Delegated edits also require Collaborator on the accounts the legs currently use.
+            if (targetUsuarioId != usuarioId)
+            {
+                foreach (var contaAtualId in allMovs.Select(m => m.ContaId ?? 0).Distinct())
+                {
+                    if (contaAtualId == dto.ContaOrigemId || contaAtualId == dto.ContaDestinoId)
+                        continue;
+                    var roleAtual = await _sharedResolver.ResolveRoleAsync(usuarioId, targetUsuarioId, contaAtualId);
+                    if (roleAtual != AccessRole.Collaborator)
+                        return Forbid();
+                }
+            }
+
             // Both legs of every instalment are committed together, or the whole edit is rolled
             // back.
             using var transaction = await _context.Database.BeginTransactionAsync();
