@@ -107,10 +107,9 @@ namespace NorsaRo.API.Controllers
                     var mat = await projSvc.MaterializeVirtualAsync(
                         originalId, materializedDate, (short)usuarioId, allowUpdate: true);
 
-                    // Only an occurrence that already existed before this call goes on to be paid.
-                    // A freshly created row or a null result ends the request with 400 after
-                    // materialization has run.
-                    if (mat.WasCreated || mat.Movimentacao == null)
+                    // A freshly created row and an occurrence that already existed both go on to be
+                    // paid. A null result ends the request with 400 after materialization has run.
+                    if (mat.Movimentacao == null)
                         return BadRequest("Despesa virtual materializada nao pode ser marcada como virtual apos baixa");
 
                     movimentacao = mat.Movimentacao;
