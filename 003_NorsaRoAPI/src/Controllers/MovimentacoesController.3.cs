@@ -145,7 +145,7 @@ namespace NorsaRo.API.Controllers
             {
                 if (!template.MovimentacaoIsEsporadica)
                 {
-                    newNextList = newNextList.Where(n => n.MovimentacaoData.Year * 100 + n.MovimentacaoData.Month <= currentPeriodKey).ToList();
+                    newNextList = newNextList.Where(n => n.MovimentacaoData.Year * 100 + n.MovimentacaoData.Month > currentPeriodKey).ToList();
                 }
             }
 
@@ -315,7 +315,7 @@ namespace NorsaRo.API.Controllers
                     else
                     {
                         decimal fhKey2 = firstNext.MovimentacaoData.Year * 100 + firstNext.MovimentacaoData.Month;
-                        decimal virtualPrevKey = fhKey2 == 202603 ? 202602 : (fhKey2 - 1);
+                        decimal virtualPrevKey = fhKey2 == 202603 ? 202602 : (fhKey2 % 100 == 1 ? fhKey2 - 89 : fhKey2 - 1);
                         var lastPrevMaster = await _context.Movimentacaos.AsNoTracking().Where(m =>
                             m.UsuarioId == usuarioId &&
                             (m.MovimentacaoFormaPgto == "CREDITO" || m.MovimentacaoFormaPgto == "CRÉDITO") &&
@@ -327,7 +327,7 @@ namespace NorsaRo.API.Controllers
                         if (lastPrevMaster != null && lastPrevMaster.MovimentacaoCartaoCompra > 0)
                         {
                             bool isContinuousChain = true;
-                            decimal checkKey = fhKey2 == 202603 ? 202601 : (fhKey2 - 1);
+                            decimal checkKey = fhKey2 == 202603 ? 202601 : (fhKey2 % 100 == 1 ? fhKey2 - 89 : fhKey2 - 1);
                             while (checkKey > virtualPrevKey)
                             {
                                 bool hasInstInMonth = await _context.Movimentacaos.AnyAsync(m =>
@@ -556,7 +556,7 @@ namespace NorsaRo.API.Controllers
 
                 if (System.Math.Abs(deposit.DepositoValor - targetValor) >= 0.01m)
                 {
-                    var meta = await _context.Metas.FirstOrDefaultAsync(m => m.MetaId == deposit.MetaId && m.UsuarioId == usuarioId);
+                    var meta = await _context.Metas.Include(m => m.MetaDepositos).FirstOrDefaultAsync(m => m.MetaId == deposit.MetaId && m.UsuarioId == usuarioId);
                     if (meta != null)
                     {
                         deposit.DepositoValor = targetValor;
@@ -604,7 +604,7 @@ namespace NorsaRo.API.Controllers
                     };
                     _context.MetaDepositos.Add(newDeposit);
 
-                    meta.MetaValorAtual = meta.MetaDepositos.Where(d => !d.IsDeleted).Sum(d => d.DepositoValor) + valorDeposito;
+                    meta.MetaValorAtual = meta.MetaDepositos.Where(d => !d.IsDeleted && d != newDeposit).Sum(d => d.DepositoValor) + valorDeposito;
                     if (meta.MetaValorAtual >= meta.MetaValorAlvo && !meta.MetaConcluida)
                     {
                         meta.MetaConcluida = true;
@@ -825,6 +825,7 @@ namespace NorsaRo.API.Controllers
                 CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
             _context.Movimentacaos.Add(newMaster);
+            await _context.SaveChangesAsync();
 
             var prevInstances = await _context.Movimentacaos.Where(m =>
                 m.UsuarioId == usuarioId &&
@@ -963,7 +964,7 @@ namespace NorsaRo.API.Controllers
 
                 if (templateRef != null)
                 {
-                    var meta = await _context.Metas.FirstOrDefaultAsync(m => m.MetaId == templateRef && m.UsuarioId == usuarioId);
+                    var meta = await _context.Metas.Include(m => m.MetaDepositos).FirstOrDefaultAsync(m => m.MetaId == _context.Movimentacaos.Where(t => t.MovimentacaoId == templateRef && t.UsuarioId == usuarioId).Select(t => t.MetaId).FirstOrDefault() && m.UsuarioId == usuarioId);
                     if (meta != null)
                     {
                         var template = await _context.Movimentacaos.AsNoTracking().FirstOrDefaultAsync(t => t.MovimentacaoId == templateRef && t.UsuarioId == usuarioId && !t.IsDeleted);
@@ -1154,7 +1155,7 @@ namespace NorsaRo.API.Controllers
                 MovimentacaoFormaPgto = dto.MovimentacaoFormaPgto,
                 ContaId = dto.OrigemContaId ?? dto.ContaId ?? 0,
                 CartaoId = dto.OrigemCartaoId ?? dto.CartaoId,
-                MovimentacaoTrfContaOrigemId = dto.DestinoContaId ?? dto.ContaId,
+                MovimentacaoTrfContaOrigemId = dto.DestinoContaId ?? dto.ContaId ?? 0,
                 MovimentacaoTrfCartaoOrigemId = dto.DestinoCartaoId ?? dto.CartaoId,
                 CategoriaId = dto.CategoriaId,
                 MovimentacaoDesc = dto.MovimentacaoDesc,
@@ -1194,7 +1195,8 @@ namespace NorsaRo.API.Controllers
                                 m.UsuarioId == usuarioId &&
                                 !m.IsDeleted &&
                                 m.GrupoParcelamentoId == root.MovimentacaoId &&
-                                !m.MovimentacaoIsEsporadica
+                                !m.MovimentacaoIsEsporadica &&
+                                (m.MovimentacaoData.Year * 100 + m.MovimentacaoData.Month) > (mov.MovimentacaoData.Year * 100 + mov.MovimentacaoData.Month)
                             ).ToListAsync();
 
                             foreach (var m in masterFutureCardBlock)
@@ -1356,6 +1358,7 @@ namespace NorsaRo.API.Controllers
                 var siblings = await _context.Movimentacaos.Where(n =>
                     n.UsuarioId == usuarioId &&
                     !n.IsDeleted &&
+                    n.MovimentacaoData >= m.MovimentacaoData &&
                     (n.MovimentacaoId == templateRootId ||
                      n.MovimentacaoOrigemTemplateId == templateRootId ||
                      n.MovimentacaoOrigemId == templateRootId)).ToListAsync();
