@@ -74,12 +74,13 @@ public partial class MovimentacoesController : ControllerBase
         var isTransfer = movimentacao.MovimentacaoTag?.Trim().ToUpper() == "TRANSFERENCIA" ||
                         movimentacao.MovimentacaoTrfContaOrigemId != 0;
 
+        Movimentacao? otherMovimentacao = null;
+
         if (isTransfer)
         {
             _logger.LogInformation(
                 ".");
 
-            Movimentacao? otherMovimentacao = null;
 
             var movImpIdTrim2 = movimentacao.MovimentacaoImpId?.Trim() ?? "";
             // "OFX" and "OFX_PARC" are shared markers, not pair keys. Matching on them would pick
@@ -158,22 +159,23 @@ public partial class MovimentacoesController : ControllerBase
                 tx.PluggyTransactionId, movimentacaoId);
         }
 
-        // Matched Pluggy transactions are reset using the transfer's other side again, taken from
-        // MovimentacaoOrigemId or from a row whose MovimentacaoOrigemId points here. This can
-        // differ from otherMovimentacao, which may have been found by import id or by date and
-        // value. In that case the deleted pair's transactions on that side stay linked.
+        // Matched Pluggy transactions are reset on the transfer's other side too. That side is
+        // otherMovimentacao when one was found; otherwise it is taken from MovimentacaoOrigemId
+        // or from a row whose MovimentacaoOrigemId points here.
         if (isTransfer)
         {
             // The lookup here filters on !m.IsDeleted and queries the database, so a counterpart
             // marked deleted above, but not yet saved, is still found.
-            var counterpartId = movimentacao.MovimentacaoOrigemId > 0
+            var counterpartId = otherMovimentacao != null
+                ? otherMovimentacao.MovimentacaoId
+                : (movimentacao.MovimentacaoOrigemId > 0
                 ? movimentacao.MovimentacaoOrigemId
                 : await _context.Movimentacaos
                     .Where(m => m.UsuarioId == usuarioId2
                         && !m.IsDeleted
                         && m.MovimentacaoOrigemId == movimentacaoId)
                     .Select(m => m.MovimentacaoId)
-                    .FirstOrDefaultAsync();
+                    .FirstOrDefaultAsync());
             if (counterpartId > 0)
             {
                 var counterpartTxs = await _context.PluggyTransactions
