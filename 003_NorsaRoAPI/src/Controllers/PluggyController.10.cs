@@ -15,6 +15,7 @@ public partial class PluggyController : ControllerBase
 {
     // Admin endpoint: fills PluggyConnectorId/BancoId on a connection that is missing them.
     [HttpPost("admin/backfill-connector/{connId:int}")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<ActionResult<AdminActionResultDTO>>
         AdminBackfillConnector(int connId, [FromQuery] short userId)
     {
