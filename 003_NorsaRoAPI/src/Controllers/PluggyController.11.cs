@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
@@ -10,6 +11,7 @@ namespace NorsaRo.API.Controllers;
 public partial class PluggyController : ControllerBase
 {
     [HttpPost("cleanup-expired")]
+    [Authorize(Policy = "AdminOnly")]
     [HttpPost("admin/cleanup-expired")]
     public async Task<IActionResult> CleanupExpired([FromBody] NorsaRo.API.DTOs.PluggyCleanupExpiredDTO request, [FromServices] IPluggyConnectionCleaner cleaner, CancellationToken ct)
     {
