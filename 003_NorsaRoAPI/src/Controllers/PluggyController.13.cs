@@ -23,6 +23,7 @@ public partial class PluggyController : ControllerBase
     /// - Confirmar que o DELETE /items/{id} funcionou remotamente
     /// </summary>
     [HttpGet("admin/all-items")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> AdminListAllItems(string? checkItemId = null)
     {
         try
