@@ -78,6 +78,9 @@ var iniciou = DateTime.Now;
             if (usuariosJaImportados.Contains(usuario))
                 continue;
 
+            if (idConta == null)
+                continue;
+
             var (sucessoDescriptografado, chaveApiDescriptografada, mensagemDescriptografada) = await ObterChaveApiDescriptografada((string)usuarioConta.chave_api, ct);
 
             if (!sucessoDescriptografado)
