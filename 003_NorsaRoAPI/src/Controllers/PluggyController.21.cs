@@ -13,7 +13,7 @@ public partial class PluggyController
 {
     /// <summary>
     /// Sincronização incremental dos dados importados da Pluggy: conexões, contas de integração e
-    /// transações do usuário. Com <c>desde</c>, só vêm transações criadas depois dele;
+    /// transações do usuário. Com <c>desde</c>, só vêm transações criadas a partir dele;
     /// <c>mostRecentTs</c> é o cursor para a próxima chamada e <c>moreAvailable</c> indica que a
     /// página veio cheia.
     /// </summary>
@@ -97,7 +97,7 @@ public partial class PluggyController
         if (!string.IsNullOrWhiteSpace(status) && status != "*")
             query = query.Where(t => t.Status == status);
         if (desde.HasValue)
-            query = query.Where(t => t.CreatedAt > desde.Value);
+            query = query.Where(t => t.CreatedAt >= desde.Value);
 
         // Mais antiga primeiro: o cursor mostRecentTs avança página a página sem pular linhas.
         var txs = await query
