@@ -38,6 +38,7 @@ public partial class PluggyController : ControllerBase
                 m.DataExecucao != null &&
                 m.DataExecucao >= inicio &&
                 m.DataExecucao <= fim)
+            .Include(m => m.TipoMovimentacao)
             .AsNoTracking()
             .ToListAsync();
 
