@@ -120,6 +120,8 @@ namespace NorsaRo.API.Controllers
             if (!enqueued)
             {
                 _logger.LogWarning("[PLUGGY WEBHOOK] ⚠️ Queue full — event {Event} may be retried by Pluggy", payload.Event);
+                return StatusCode(StatusCodes.Status503ServiceUnavailable,
+                    new { error = "Webhook queue full, retry later" });
             }
 
             return Ok();
@@ -337,6 +339,7 @@ namespace NorsaRo.API.Controllers
         /// Sync bank connectors from Pluggy and map them to existing banks in database by NAME MATCHING
         /// </summary>
         [HttpPost("sync-connectors")]
+        [Authorize(Policy = "AdminOnly")]
         public async Task<ActionResult<PluggyBancoMappingResultDTO>> SyncConnectors()
         {
             try
@@ -459,6 +462,7 @@ namespace NorsaRo.API.Controllers
         /// Manually map a Pluggy connector ID to an existing Banco
         /// </summary>
         [HttpPost("map-banco")]
+        [Authorize(Policy = "AdminOnly")]
         public async Task<IActionResult> MapBancoManual([FromBody] PluggyMapBancoManualDTO request)
         {
             try
