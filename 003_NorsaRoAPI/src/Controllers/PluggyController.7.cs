@@ -22,10 +22,9 @@ namespace NorsaRo.API.Controllers
             // An out-of-range ano or mes makes this constructor throw before the try block, so the
             // 500 handler below does not catch it.
             var startDate = new DateTime(year, month, 1);
-            // endDate is the last day of the month at midnight, because <= endDate is used below.
-            // For 03/2024 that is 31/03 00:00. Transactions later on that day count only if
-            // TransactionDate carries no time part.
-            var endDate = startDate.AddMonths(1).AddDays(-1);
+            // endDate is the first day of the next month at midnight, because < endDate is used below.
+            // For 03/2024 that is 01/04 00:00, so every time on 31/03 is included.
+            var endDate = startDate.AddMonths(1);
 
             try
             {
@@ -37,7 +36,7 @@ namespace NorsaRo.API.Controllers
                         && t.PluggyAccountMapping.UsuarioId == usuarioId
                         && t.Status == "ACCEPTED"
                         && t.TransactionDate >= startDate
-                        && t.TransactionDate <= endDate)
+                        && t.TransactionDate < endDate)
                     .ToListAsync();
 
                 // This early return keeps the zero-transaction shape explicit and skips the
