@@ -389,10 +389,11 @@ namespace NorsaRo.API.Controllers
 
                 // All payments of the matched users are reloaded, ignoring the window, because
                 // classifying a payment as first, renewal or provider switch needs the earlier
-                // approved payments too. This reload is not filtered by billId, so other plans of
-                // the same users are classified and can produce events as well.
+                // approved payments too. This reload keeps the billId filter, so only the
+                // requested plan is classified when one is given.
                 var porUsuario = await _context.BillPagamentos
                     .Where(p => userIds.Contains(p.UsuarioId))
+                    .Where(p => !billId.HasValue || p.BillId == billId.Value)
                     .ToListAsync();
 
                 // Por (usuario, bill): classifica assinou/renovou/troca de provider
@@ -456,6 +457,7 @@ namespace NorsaRo.API.Controllers
                 // 3) BillingAudit — saúde/falhas (não movimentações)
                 var audQuery = _context.AppAuditLogs.Where(a => a.Source == "BILLING" && a.Timestamp >= since);
                 if (userId.HasValue) audQuery = audQuery.Where(a => a.UsuarioId == userId.Value);
+                if (billId.HasValue) audQuery = audQuery.Where(a => a.EntityId == billId.Value);
                 var auditos = await audQuery.OrderByDescending(a => a.Timestamp).Take(500).ToListAsync();
                 // Audit rows without a user are dropped. EntityId is cast to short and becomes
                 // BillId, with 0 when null; a value beyond the short range wraps, and an id with
