@@ -347,11 +347,12 @@ namespace NorsaRo.API.Controllers
                 {
                     // Integers above 100,000,000,000 are read as Unix milliseconds and those above
                     // 1,000,000,000 as Unix seconds. Example: 1700000000000 is taken as
-                    // milliseconds, 1700000000 as seconds. Anything at or below 1,000,000,000,
-                    // including 0 and negatives, maps to DateTime.MinValue. A whole-number Apple
-                    // Core Data value therefore never reaches the Apple epoch branch.
+                    // milliseconds, 1700000000 as seconds. Positive integers at or below
+                    // 1,000,000,000 are read as Apple Core Data seconds. 0 and negatives map to
+                    // DateTime.MinValue.
                     if (numLong > 100_000_000_000L) return DateTimeOffset.FromUnixTimeMilliseconds(numLong).DateTime;
                     if (numLong > 1_000_000_000L) return DateTimeOffset.FromUnixTimeSeconds(numLong).DateTime;
+                    if (numLong > 0) return DateTimeOffset.FromUnixTimeSeconds(numLong + AppleEpochOffset).DateTime;
                     return DateTime.MinValue; // Ignora timestamps inválidos/sem sentido
                 }
                 
@@ -404,11 +405,12 @@ namespace NorsaRo.API.Controllers
                 if (reader.TryGetInt64(out var numLong))
                 {
                     // Zero is treated as "no date" here, unlike the non-nullable converter, which
-                    // returns MinValue. Other integer values from 1 to 1,000,000,000, and
-                    // negatives, also become null.
+                    // returns MinValue. Other integer values from 1 to 1,000,000,000 are read as
+                    // Apple Core Data seconds; negatives also become null.
                     if (numLong == 0) return null;
                     if (numLong > 100_000_000_000L) return DateTimeOffset.FromUnixTimeMilliseconds(numLong).DateTime;
                     if (numLong > 1_000_000_000L) return DateTimeOffset.FromUnixTimeSeconds(numLong).DateTime;
+                    if (numLong > 0) return DateTimeOffset.FromUnixTimeSeconds(numLong + AppleEpochOffset).DateTime;
                     return null; // Ignora timestamps inválidos/sem sentido
                 }
                 
