@@ -64,7 +64,7 @@ namespace NorsaRo.API.Controllers
                     ContaFaturaAtual = c.ContaFaturaAtual,
                     ContaSaldoAtual = c.ContaSaldoAtual,
                     ContaPluggyItemId = c.ContaPluggyItemId,
-                    ContaSenhadesbloqueioExtrato = c.ContaSenhadesbloqueioExtrato,
+                    ContaSenhadesbloqueioExtrato = c.UsuarioId == usuarioId ? c.ContaSenhadesbloqueioExtrato : null,
                     ContaVencimentoFatura = c.ContaVencimentoFatura,
                     ContaFechamentofatura = c.ContaFechamentofatura,
                     InvestimentoIndexador = c.InvestimentoIndexador,
