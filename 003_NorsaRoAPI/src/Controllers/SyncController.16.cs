@@ -32,7 +32,7 @@ public partial class SyncController : ControllerBase
         // Template Posicao='C' Guard
         // Auditoria + forca de 'A': template Despfixa vivo NAO deve ficar em "C". "C"
         // pertence a materializacao confirmada. Aceitar "C" do client envenena instancias futuras
-        if (dto.MovimentacaoDespfixa && string.Equals(dto.MovimentacaoPosicao, "C", StringComparison.Ordinal))
+        if (dto.MovimentacaoDespfixa && !(dto.MovimentacaoOrigemTemplateId is > 0) && string.Equals(dto.MovimentacaoPosicao, "C", StringComparison.Ordinal))
         {
             _logger.LogWarning("[SYNC GUARD] Template recebido com Posicao='C' do user {UserId} (SyncId={SyncId}, MovId={MovId}); forcando 'A'.",
                 usuarioId, dto.SyncId, dto.MovimentacaoId);
@@ -103,6 +103,17 @@ public partial class SyncController : ControllerBase
             {
                 mov.SyncId = dto.SyncId!.Value;
             }
+        }
+
+        // A shared write must also be allowed on the account the stored row belongs to.
+        if (sharedCollab && mov != null
+            && await _sharedResolver.ResolveRoleAsync(usuarioId, owner, mov.ContaId ?? 0) != AccessRole.Collaborator)
+        {
+            _logger.LogWarning("[SYNC PUSH] Shared write denied on stored row account: me={Me} owner={Owner} conta={Conta}",
+                usuarioId, owner, mov.ContaId);
+            // The SyncId adopted by the fallback above is not saved either.
+            _context.Entry(mov).State = EntityState.Unchanged;
+            return;
         }
 
         // A delete is a soft delete and only sets IsDeleted and UpdatedAt; a delete for a row the
