@@ -130,6 +130,8 @@ namespace NorsaRo.API.Controllers
             var dto = JsonSerializer.Deserialize<CategoriaSyncDTO>(change.Payload, _jsonOptions);
             if (dto == null) return;
 
+            bool syncIdVeioDoCliente = dto.SyncId.HasValue && dto.SyncId.Value != Guid.Empty;
+
             // Generate SyncId if not provided by client
             if (dto.SyncId == null || dto.SyncId == Guid.Empty)
             {
@@ -141,8 +143,8 @@ namespace NorsaRo.API.Controllers
             var existing = await _context.Categoria
                 .FirstOrDefaultAsync(c => c.SyncId == dto.SyncId && c.UsuarioId == usuarioId);
 
-            // If not found by SyncId, try by CategoriaId as fallback (for older entries)
-            if (existing == null && dto.CategoriaId > 0)
+            // If not found by SyncId, try by CategoriaId as fallback (for older entries that sent no SyncId)
+            if (existing == null && !syncIdVeioDoCliente && dto.CategoriaId > 0)
             {
                 existing = await _context.Categoria
                     .FirstOrDefaultAsync(c => c.UsuarioId == usuarioId && c.CategoriaId == dto.CategoriaId);
