@@ -77,14 +77,13 @@ public partial class SyncController : ControllerBase
 
 #if OUTRO_MODELO // ctrl2: escrito para outro modelo (CarneLeosDeducaoVinculos, _empresaContexto, TransacaoId/ParcelamentoId); a cópia do modelo atual é GetCarneLeoDeducaoVinculo em SyncController.8.cs
     /// <summary>
-    /// Unlike GetAll, soft-deleted links are filtered out, so clients never receive their deletion.
+    /// Like GetAll, soft-deleted links are included, so clients learn of their deletion.
     /// Links with no BancoSync are sent to every company. usuarioId is not used in the filter.
     /// </summary>
     public async Task<List<CarneLeoDeducaoVinculoSyncDTO>> GetCarneLeoDeducaoVinculosAsync(long lastSync, short usuarioId)
     {
         var entities = await _context.CarneLeosDeducaoVinculos
-            .Where(v => !v.IsDeleted
-                        && v.UpdatedAt > lastSync
+            .Where(v => v.UpdatedAt > lastSync
                         && (v.BancoSync == null || v.BancoSync.EmpresaId == _empresaContexto.EmpresaId))
             .ToListAsync();
 
