@@ -56,6 +56,11 @@ namespace NorsaRo.API.Controllers
             var user = await _context.Usuarios.FindAsync(usuarioId);
             if (user == null) return NotFound();
 
+            if (user.TwoFactorEnabled)
+            {
+                return BadRequest(new { message = "2FA já está ativado. Desative-o antes de configurar um novo autenticador." });
+            }
+
             // Se já tiver um segredo, usar o existente; senão gerar novo
             string secret = user.TwoFactorSecret;
             if (string.IsNullOrEmpty(secret))
