@@ -34,8 +34,8 @@ namespace NorsaRo.API.Helpers
 
             // Mascarar domínio (mantém primeira letra e a parte após o último ponto)
             var domainParts = domainPart.Split('.');
-            // An empty first label, as in "a@.com", makes [0] throw IndexOutOfRangeException.
-            var maskedDomain = domainParts.Length > 1
+            // An empty first label, as in "a@.com", gives "***".
+            var maskedDomain = domainParts.Length > 1 && domainParts[0].Length > 0
                 ? $"{domainParts[0][0]}***.{domainParts[domainParts.Length - 1]}"
                 : "***";
 
