@@ -57,7 +57,8 @@ public sealed class UserIdAllocator : IUserIdAllocator
             // da transação corrente. O LockTimeout de 15s evita pendurar o
             // pedido para sempre.
             await _context.Database.ExecuteSqlRawAsync(
-                "EXEC sp_getapplock @Resource = {0}, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 15000",
+                "DECLARE @r int; EXEC @r = sp_getapplock @Resource = {0}, @LockMode = 'Exclusive', @LockOwner = 'Transaction', @LockTimeout = 15000; " +
+                "IF @r < 0 THROW 50000, 'Não foi possível obter a trava de ids do usuário.', 1;",
                 [$"mz_ids_{recurso}_{usuarioId}"],
                 ct);
         }
