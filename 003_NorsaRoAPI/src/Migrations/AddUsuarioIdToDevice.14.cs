@@ -15,7 +15,7 @@ namespace NorsaRo.API.Migrations
             // Creates the table only; no Down is shown, so rolling this migration back has no
             // matching drop here.
             migrationBuilder.CreateTable(
-                name: "TurmaAluno",
+                name: "Aulaaluno",
                 columns: table => new
                 {
                     CursoId = table.Column<int>(type: "int", nullable: false),
