@@ -301,9 +301,9 @@ namespace NorsaRo.API.Migrations
             migrationBuilder.AddForeignKey(
                 name: "FK_UsuarioCategoriaPriv",
                 table: "UsuarioCategoriaPriv",
-                columns: new[] { "UsuarioId", "CategoriaID" },
+                columns: new[] { "UsuarioId", "CategoriaID", "PrivilegioID" },
                 principalTable: "UsuarioCategoria",
-                principalColumns: new[] { "UsuarioId", "CategoriaID" },
+                principalColumns: new[] { "UsuarioId", "CategoriaID", "PrivilegioID" },
                 onDelete: ReferentialAction.Cascade);
 
             migrationBuilder.AddForeignKey(
