@@ -13,16 +13,16 @@ namespace NorsaRo.API.Migrations
         /// <inheritdoc />
         private void UpParte7(MigrationBuilder migrationBuilder)
         {
-            // Creates the Aula table. A lesson must always reference a subject, while the course
-            // and class group columns are declared optional.
+            // Creates the Aula table. A lesson must always reference a subject, a course
+            // and a class group.
             migrationBuilder.CreateTable(
                 name: "Aula",
                 columns: table => new
                 {
                     AulaID = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                     MateriaId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    CursoId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
-                    TurmaID = table.Column<Guid>(type: "uniqueidentifier", nullable: true)
+                    CursoId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    TurmaID = table.Column<Guid>(type: "uniqueidentifier", nullable: false)
                 },
                 constraints: table =>
                 {
