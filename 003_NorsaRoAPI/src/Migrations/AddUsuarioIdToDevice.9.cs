@@ -11,7 +11,7 @@ namespace NorsaRo.API.Migrations
         private void UpParte9(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
-                name: "EmailEnviadoDestinatario",
+                name: "EmailEnviadoDestinatarioMensag",
                 columns: table => new
                 {
                     EmailEnviadoDestMensagemDAta = table.Column<string>(type: "nvarchar(50)", maxLength: 50, nullable: false),
