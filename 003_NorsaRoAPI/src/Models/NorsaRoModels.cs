@@ -189,6 +189,7 @@ public class Usuario
     public string?   AppleSub { get; set; }    // sub do ID token Apple
 
     // ── Validação adicional (PIN) ────────────────────────────────────────────
+    [JsonIgnore]
     public string?   ValidationPin { get; set; }
     public DateTime? ValidationPinExpiry { get; set; }
 
