@@ -285,16 +285,20 @@ public sealed class BillingConflictDetector : IBillingConflictDetector
 
             try
             {
-                await _alerta.CriarEEnviarAlertaAsync(userId, "success",
+                var mpCanceled = mp.LifecycleStatus == "CANCELED";
+                await _alerta.CriarEEnviarAlertaAsync(userId, mpCanceled ? "success" : "warning",
                     "Assinatura migrada",
-                    $"Sua assinatura {iapPlanName} via {storeName} esta ativa. Sua assinatura anterior no Mercado Pago foi cancelada automaticamente.",
+                    mpCanceled
+                        ? $"Sua assinatura {iapPlanName} via {storeName} esta ativa. Sua assinatura anterior no Mercado Pago foi cancelada automaticamente."
+                        : $"Sua assinatura {iapPlanName} via {storeName} esta ativa. Nao conseguimos cancelar automaticamente sua assinatura anterior no Mercado Pago — cancele la para nao ser cobrado em dobro.",
                     null);
             }
             catch (Exception ex) { _logger.LogError(ex, "[BillingConflict] alerta in-app falhou"); }
 
             try
             {
-                await _email.SendMpCanceledByIapAsync(usuario.UsuarioEmail, usuario.UsuarioNome ?? "", storeName, iapPlanName);
+                if (mp.LifecycleStatus == "CANCELED")
+                    await _email.SendMpCanceledByIapAsync(usuario.UsuarioEmail, usuario.UsuarioNome ?? "", storeName, iapPlanName);
             }
             catch (Exception ex) { _logger.LogError(ex, "[BillingConflict] email falhou"); }
 
