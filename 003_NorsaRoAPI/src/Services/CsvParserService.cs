@@ -231,6 +231,8 @@ public class CsvParserService : ICsvParserService
                         }
                     }
 
+                    isFirstLine = false;
+
                     // Parse Type (Débito/Crédito) - BEFORE Amount so we can use it for sign determination
                     if (idxType >= 0 && idxType < parts.Length)
                     {
@@ -369,7 +371,7 @@ public class CsvParserService : ICsvParserService
                         }
                     }
                     
-                    if (shouldInvert)
+                    if (shouldInvert && (amount > 0 || csvSignConvention == "POSITIVE_EXPENSE" || invertSign))
                     {
                         var original = amount;
                         amount *= -1;
