@@ -302,7 +302,7 @@ public static class DesktopDatabaseBootstrap
             cmd.CommandText = "select count(*) from sqlite_master where type='table' and name='Usuario'";
             return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
         }
-        catch
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB)
         {
             return false; // não é um sqlite válido → trata como sem schema
         }
