@@ -258,6 +258,23 @@ public sealed class DesktopOpenFinanceSync
             .Select(m => m.PluggyAccountMappingId).ToListAsync(ct);
         var mapaExistente = mapas.ToHashSet();
 
+        // Nada novo entra a partir do primeiro lançamento que ficou de fora, e um lançamento sem
+        // createdAt recebe o menor momento do lote, para o cursor não passar por cima de nenhum.
+        DateTime? corte = null;
+        DateTime? menor = null;
+        foreach (var t in lista.EnumerateArray())
+        {
+            if (Long(t, "pluggyTransactionId") is null) continue;
+            var criado = Data(t, "createdAt");
+            if (criado.HasValue && (menor is null || criado < menor)) menor = criado;
+            if (!mapaExistente.Contains(Int(t, "pluggyAccountMappingId") ?? 0))
+            {
+                var ate = criado ?? DateTime.MinValue;
+                if (corte is null || ate < corte) corte = ate;
+            }
+        }
+        var criadoPadrao = menor ?? await UltimoCursorAsync(usuarioId) ?? DateTime.UtcNow;
+
         foreach (var t in lista.EnumerateArray())
         {
             var id = Long(t, "pluggyTransactionId");
@@ -274,6 +291,9 @@ public sealed class DesktopOpenFinanceSync
 
             if (!jaTem.TryGetValue(id.Value, out var tx))
             {
+                var criadoEm = Data(t, "createdAt") ?? criadoPadrao;
+                // Fica para um próximo pull, junto com o que ficou de fora antes dele.
+                if (corte.HasValue && criadoEm >= corte.Value) continue;
                 tx = new PluggyTransaction
                 {
                     PluggyTransactionId = id.Value,
@@ -281,7 +301,7 @@ public sealed class DesktopOpenFinanceSync
                     PluggyExternalId = Texto(t, "pluggyExternalId") ?? $"espelho:{id}",
                     Description = Texto(t, "description") ?? "",
                     Type = Texto(t, "type") ?? "DEBIT",
-                    CreatedAt = Data(t, "createdAt") ?? DateTime.UtcNow
+                    CreatedAt = criadoEm
                 };
                 _db.PluggyTransactions.Add(tx);
             }
