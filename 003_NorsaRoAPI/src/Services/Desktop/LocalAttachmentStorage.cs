@@ -127,6 +127,8 @@ public sealed class LocalAttachmentStorage : IAttachmentStorage
         // error, so callers see a single failure mode.
         var chave = Canonizar(identificador) ?? throw new FileNotFoundException(erro);
 
+        try
+        {
         using (var conn = await AbrirAsync())
         using (var cmd = conn.CreateCommand())
         {
@@ -145,6 +147,11 @@ public sealed class LocalAttachmentStorage : IAttachmentStorage
                 return (new MemoryStream(bytes, writable: false),
                         string.IsNullOrWhiteSpace(ct) ? ContentTypeOf(chave) : ct!);
             }
+        }
+        }
+        catch (SqliteException ex) when (ex.Message.Contains("no such table"))
+        {
+            // Nenhum upload criou a tabela ainda; segue para o legado em disco.
         }
 
         // Migração suave: anexo gravado pela versão antiga em disco. Lê o arquivo,
