@@ -41,8 +41,16 @@ public sealed class ProfileRegistry : IProfileRegistry
     {
         string dir = dataDirectory ?? DesktopEnvironment.DataDirectory;
         _caminho = Path.Combine(dir, "profiles.json");
-        _dados = Ler();
-        _assinatura = AssinaturaAtual();
+        try
+        {
+            _dados = Ler();
+            _assinatura = AssinaturaAtual();
+        }
+        catch (IOException)
+        {
+            _dados = new Arquivo();
+            _assinatura = (-1, -1);
+        }
     }
 
     /// <summary>
@@ -73,9 +81,17 @@ public sealed class ProfileRegistry : IProfileRegistry
             return;
         }
 
-        // The signature is updated only after a reread, so a failed read that fell back to empty
-        // data is still not retried until the file changes again.
-        _dados = Ler();
+        // The signature is updated only after a successful reread, so a read that fails
+        // transiently keeps the previous data and is retried on the next call.
+        try
+        {
+            _dados = Ler();
+        }
+        catch (IOException)
+        {
+            return;
+        }
+
         _assinatura = atual;
     }
 
@@ -217,6 +233,10 @@ public sealed class ProfileRegistry : IProfileRegistry
                 // A file containing the JSON literal null also yields empty data.
                 return JsonSerializer.Deserialize<Arquivo>(File.ReadAllText(_caminho)) ?? new Arquivo();
             }
+        }
+        catch (IOException)
+        {
+            throw;
         }
         catch
         {
