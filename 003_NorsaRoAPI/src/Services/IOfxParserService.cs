@@ -273,7 +273,8 @@ public class OfxParserService : IOfxParserService
 
     /// <summary>
     /// Conversion rule: a tag followed by non-blank text is a leaf and closes immediately. A tag
-    /// followed only by whitespace is a container pushed on the stack. Unclosed containers are
+    /// followed only by whitespace is a container pushed on the stack when a matching close tag
+    /// appears later, otherwise an empty leaf. Unclosed containers are
     /// closed in reverse order at the end.
     /// </summary>
     private string ConvertOfxToXml(string ofxData)
@@ -350,11 +351,13 @@ public class OfxParserService : IOfxParserService
                 var textoCru = aberturaSeguinte < 0
                     ? ofxData.Substring(i)
                     : ofxData.Substring(i, aberturaSeguinte - i);
-                // Trimming makes a tag followed by whitespace-only text count as a container, not
-                // an empty leaf.
+                // Trimming makes a tag followed by whitespace-only text count as a container when
+                // a matching close tag appears later, or when it is the root; otherwise it is an
+                // empty leaf.
                 var textoFolha = textoCru.Trim();
 
-                if (textoFolha.Length > 0)
+                if (textoFolha.Length > 0
+                    || (fila.Count > 0 && ofxData.IndexOf("</" + nomeTag + ">", i, StringComparison.Ordinal) < 0))
                 {
                     // Tag folha: emite <TAG>texto</TAG> escapado. Não entra na fila.
                     sb.Append('<').Append(nomeTag).Append('>')
