@@ -57,11 +57,14 @@ public sealed class InvoicePaymentTransferHelper : IInvoicePaymentTransferHelper
             throw new System.InvalidOperationException(
                 "Conta pagadora e cartão não podem ser a mesma.");
 
-        // Ids are max + 1 and max + 2 per user. Two payments built before either is saved, or run
-        // at the same time, get the same ids.
-        var maxId = await _context.Movimentacaos
+        // Ids are max + 1 and max + 2 per user, counting rows already added but not yet saved.
+        var dbMaxId = await _context.Movimentacaos
             .Where(m => m.UsuarioId == input.UsuarioId)
             .MaxAsync(m => (decimal?)m.MovimentacaoId) ?? 0;
+        var localMaxId = _context.Movimentacaos.Local
+            .Where(m => m.UsuarioId == input.UsuarioId)
+            .Max(m => (decimal?)m.MovimentacaoId) ?? 0;
+        var maxId = System.Math.Max(dbMaxId, localMaxId);
 
         decimal idDebito  = maxId + 1m;
         decimal idCredito = maxId + 2m;
