@@ -182,10 +182,11 @@ namespace NorsaRo.API.Services
                 {
                     foreach (var t in transactions)
                     {
-                        // Rows whose Data fails to parse are dropped silently. TryParse uses the
-                        // current culture, so "21/12/2024" parses only where day-first order
-                        // applies.
-                        if (DateTime.TryParse(t.Data, out DateTime dt))
+                        // Rows whose Data fails to parse are dropped silently. dd/MM/yyyy is
+                        // tried first regardless of culture; other formats fall back to the
+                        // current culture.
+                        if (DateTime.TryParseExact(t.Data, "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime dt)
+                            || DateTime.TryParse(t.Data, out dt))
                         {
                             // Zero amounts are typed CREDIT, since only negative values become
                             // DEBIT.
