@@ -463,6 +463,8 @@ public sealed class PlanoImportacaoAnalyzer : IPlanoImportacaoAnalyzer
         }
         // descrição nunca é categoria e vice-versa
         if (col.Descricao != null && col.Descricao == col.Categoria) col.Categoria = null;
+        // conta e tipo também nunca são categoria
+        if (col.Categoria != null && (col.Categoria == col.Conta || col.Categoria == col.Tipo)) col.Categoria = null;
 
         // convergência: entre os papéis essenciais apontados tanto pelo cabeçalho quanto
         // pelo perfil do conteúdo, a fração em que ambos indicam a mesma coluna.
