@@ -70,8 +70,9 @@ public class PluggyAutoConfirmService
                     tx.MerchantCnpj))
                 .Where(s => 
                 {
-                    // An empty or null CategoriaTipo matches either direction, so raw Pluggy
-                    // suggestions (CategoriaId 0, no tipo) also pass this filter.
+                    // Raw Pluggy suggestions (CategoriaId 0, no tipo) name no local category, so
+                    // they are dropped. An empty or null CategoriaTipo matches either direction.
+                    if (s.CategoriaId == 0) return false;
                     var sCatTipo = (s.CategoriaTipo ?? "").Trim().ToUpper();
                     if (string.IsNullOrEmpty(sCatTipo)) return true;
                     // Both "E" and "R" count as income, matching the sign rules in
@@ -156,7 +157,7 @@ public class PluggyAutoConfirmService
                 }
 
                 // Auto-learn Pluggy category mapping
-                if (!string.IsNullOrEmpty(tx.PluggyCategoryId))
+                if (!string.IsNullOrEmpty(tx.PluggyCategoryId) && suggestionSource != "FALLBACK")
                 {
                     await UpsertPluggyCategoryMappingAsync(usuarioId, tx.PluggyCategoryId, tx.PluggyCategoryDesc ?? "", categoriaId, subcategoriaId);
                 }
@@ -187,21 +188,27 @@ public class PluggyAutoConfirmService
                 tx.SuggestionSource = suggestionSource;
                 tx.SuggestionConfidence = suggestionConfidence;
                 tx.ProcessedAt = DateTimeHelper.Now;
-                confirmed++;
 
-                // Batch save every 10 records
-                if (confirmed % 10 == 0)
-                {
-                    // Saves are batched every 10 confirmed transactions. The catch below only
-                    // counts and logs, so entities already added for a failing transaction stay
-                    // tracked and go out with the next save.
-                    await _context.SaveChangesAsync();
-                }
+                // Each transaction is saved on its own, so the catch below can discard the
+                // unsaved changes of a failing transaction without touching the others.
+                await _context.SaveChangesAsync();
+                confirmed++;
             }
             catch (Exception ex)
             {
                 // One failure skips that transaction and the loop continues with the rest.
                 failed++;
+                foreach (var entry in _context.ChangeTracker.Entries()
+                    .Where(e => e.State != EntityState.Unchanged && e.State != EntityState.Detached).ToList())
+                {
+                    if (entry.State == EntityState.Added)
+                        entry.State = EntityState.Detached;
+                    else
+                    {
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
+                        entry.State = EntityState.Unchanged;
+                    }
+                }
                 _logger.LogError(ex, "[PLUGGY AUTO-CONFIRM] Error processing transaction {TxId} for user {UserId}. Skipping.",
                     tx.PluggyTransactionId, usuarioId);
             }
