@@ -273,6 +273,7 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
                 {
                     _logger.LogError(ex, "[PLUGGY-HIST] erro ao importar transações de {AccountId} (mapping {MappingId})",
                         mapping.PluggyAccountId, mapping.PluggyAccountMappingId);
+                    throw;
                 }
             }
 
@@ -572,12 +573,13 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
             var mesAno = cursor.Year * 100 + cursor.Month;
             if (ccsPagasSet.Contains(mesAno)) continue;
 
-            // Both day settings are clamped to the length of the month. With a closing day of 31
-            // and a due day of 30, February 2025 (28 days) closes on the 28th and falls due on the
-            // 28th.
+            // Both day settings are clamped to the length of their month. A due day not after
+            // the closing day falls in the following month. With a closing day of 31 and a due day
+            // of 30, February 2025 (28 days) closes on the 28th and falls due on March 30th.
             var diasNoMes = DateTime.DaysInMonth(cursor.Year, cursor.Month);
-            var diaVenc = Math.Min(vencimento, diasNoMes);
-            var dataVencimento = new DateTime(cursor.Year, cursor.Month, diaVenc);
+            var mesVenc = vencimento <= fechamento ? cursor.AddMonths(1) : cursor;
+            var diaVenc = Math.Min(vencimento, DateTime.DaysInMonth(mesVenc.Year, mesVenc.Month));
+            var dataVencimento = new DateTime(mesVenc.Year, mesVenc.Month, diaVenc);
 
             // Only invoices whose due date is strictly before today count. An invoice due today is
             // not yet overdue, so it is never marked paid.
