@@ -210,6 +210,7 @@ public partial class PluggyWebhookProcessor : BackgroundService
         }
 
         int imported = 0;
+        bool fetchFailed = false;
         // 🔴 Deduplica merchants por CNPJ — várias txs do mesmo merchant no mesmo lote geravam INSERT duplicado
         var uniqueMerchants = new Dictionary<string, PluggyMerchantDTO>(StringComparer.OrdinalIgnoreCase);
 
@@ -283,13 +284,15 @@ public partial class PluggyWebhookProcessor : BackgroundService
             }
             catch (Exception ex)
             {
+                fetchFailed = true;
                 _logger.LogError(ex, "[PLUGGY WEBHOOK] Error importing transactions for account {AccountId}",
                     SecurityHelper.MaskToken(mapping.PluggyAccountId));
             }
         }
 
         // Update last sync
-        connection.LastSyncAt = DateTimeHelper.Now;
+        if (!fetchFailed)
+            connection.LastSyncAt = DateTimeHelper.Now;
         connection.UpdatedAt = DateTimeHelper.Now;
 
         // 🔴 Save with retry on duplicate-key violation (handles race conditions from concurrent webhooks)
@@ -452,6 +455,7 @@ public partial class PluggyWebhookProcessor : BackgroundService
         var from = connection.LastSyncAt?.AddDays(-1) ?? DateTimeHelper.Now.AddDays(-30);
         var to = DateTimeHelper.Now;
         int imported = 0;
+        bool fetchFailed = false;
         // 🔴 Deduplica merchants por CNPJ — mesmo motivo do HandleTransactionsCreatedAsync
         var uniqueMerchants = new Dictionary<string, PluggyMerchantDTO>(StringComparer.OrdinalIgnoreCase);
 
@@ -559,12 +563,14 @@ public partial class PluggyWebhookProcessor : BackgroundService
             }
             catch (Exception ex)
             {
+                fetchFailed = true;
                 _logger.LogError(ex, "[PLUGGY WEBHOOK] Error syncing transactions for account {AccountId}",
                     SecurityHelper.MaskToken(mapping.PluggyAccountId));
             }
         }
 
-        connection.LastSyncAt = DateTimeHelper.Now;
+        if (!fetchFailed)
+            connection.LastSyncAt = DateTimeHelper.Now;
         connection.UpdatedAt = DateTimeHelper.Now;
 
         // 🔴 Save with retry on duplicate-key violation (handles race conditions from concurrent webhooks)
