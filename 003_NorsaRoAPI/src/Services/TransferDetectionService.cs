@@ -48,7 +48,7 @@ public class TransferDetectionService : ITransferDetectionService
     // Padrões de descrição que sugerem transferência (regex case-insensitive).
     // Extraiba TRANSF, PIX, TED em qualquer case: "Transferência Recebida", "pix enviado", "TED out".
     private static readonly Regex RxTransferDesc = new(
-        @"(?i)\b(transf|pix|ted|doc|envio|enviado|recebido|deposito|dep[óo]sito)\b",
+        @"(?i)\b(transf\w*|pix|ted|doc|envio|enviad[oa]|recebid[oa]|deposito|dep[óo]sito)\b",
         RegexOptions.Compiled);
 
     public TransferDetectionService(AlvaVanContext context)
