@@ -291,6 +291,7 @@ namespace NorsaRo.Web.Controllers
         /// Marca um alerta como lido
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> MarcarLido(int id)
         {
             try
@@ -325,6 +326,7 @@ namespace NorsaRo.Web.Controllers
         /// Marca todos os alertas como lidos
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<IActionResult> MarcarTodosLidos()
         {
             try
