@@ -27,4 +27,17 @@ public class AlertasPagesTests
         Assert.Contains("value=\"321.5", pagina);
         Assert.Contains("value=\"7\"", pagina);
     }
+
+    [Fact]
+    public async Task Excluir_e_marcar_lido_pedem_o_token_da_pagina()
+    {
+        var c = await _web.UsuarioAsync();
+        foreach (var acao in new[] { "/Alertas/Excluir/1", "/Alertas/MarcarLido/1", "/Alertas/MarcarTodosLidos" })
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await c.PostAsync(acao, null)).StatusCode);
+
+        var req = new HttpRequestMessage(HttpMethod.Post, "/Alertas/MarcarTodosLidos");
+        req.Headers.Add("RequestVerificationToken", Token(await PaginaAsync(c, "/Alertas/Configuracoes")));
+        var marcado = await (await c.SendAsync(req)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        Assert.True(marcado.GetProperty("success").GetBoolean(), marcado.ToString());
+    }
 }
