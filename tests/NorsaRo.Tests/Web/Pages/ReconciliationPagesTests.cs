@@ -48,6 +48,25 @@ public class ReconciliationPagesTests
     }
 
     [Fact]
+    public async Task Extrato_importado_nao_fica_copiado_na_pasta_temporaria()
+    {
+        var c = await NovoUsuarioAsync(_web);
+        var conta = await CriarContaAsync(_web, c, Unico("Corrente"));
+        var memo = Unico("MERCADO");
+        var ofx = "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>BRL<BANKTRANLIST>" +
+                  $"<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>{DateTime.Today:yyyyMMdd}<TRNAMT>-9.90<FITID>{Guid.NewGuid():N}<MEMO>{memo}</STMTTRN>" +
+                  "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>";
+        var form = new MultipartFormDataContent { { new StringContent(Token(await PaginaAsync(c, "/Reconciliation"))), "__RequestVerificationToken" }, { new StringContent(conta.ToString()), "contaId" } };
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(ofx)), "file", "extrato.ofx");
+        var r = await c.PostAsync("/Reconciliation/Upload", form);
+
+        Assert.Contains("/Reconciliation/Review", r.Headers.Location!.ToString());
+        // Other runs may delete their own copies while this one reads the folder.
+        static bool Contem(string f, string texto) { try { return File.ReadAllText(f).Contains(texto); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; } }
+        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "*.ofx"), f => Contem(f, memo));
+    }
+
+    [Fact]
     public async Task Revisao_oferece_a_conciliacao_que_a_ia_sugere()
     {
         var modelo = new ModeloFalso { Responde = p => p.Contains("CANDIDATE RECORDS") ? "{\"match\": true, \"candidateIndex\": 1, \"confidence\": 85, \"reasoning\": \"mesma conta de luz\"}" : "" };
