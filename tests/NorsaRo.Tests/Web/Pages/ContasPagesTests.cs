@@ -27,6 +27,17 @@ public class ContasPagesTests
     }
 
     [Fact]
+    public async Task Cartao_com_erro_no_formulario_volta_como_cartao()
+    {
+        var c = await _web.UsuarioAsync();
+        var r = await EnviarAsync(c, "/Contas/Create", "/Contas/Create",
+            new() { ["ContaTipo"] = "R", ["ContaDes"] = "Cartão", ["BancoId"] = ApiFactory.BancoId.ToString(), ["ContaLimite"] = "cinco mil" });
+
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        Assert.Contains("<option selected=\"selected\" value=\"R\">", await r.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task Limite_de_contas_abre_o_upgrade_com_o_aviso_de_contas()
     {
         // Fora do teste grátis (no teste a página de upgrade leva ao painel).
