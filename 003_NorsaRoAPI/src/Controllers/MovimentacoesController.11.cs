@@ -114,7 +114,7 @@ namespace NorsaRo.API.Controllers
             try
             {
                 var debugMsg = $"[DEBUG {NorsaRo.API.Helpers.DateTimeHelper.Now}] User={usuarioId} DataInicio={filter.DataInicio?.ToString() ?? "NULL"} DataFim={filter.DataFim?.ToString() ?? "NULL"} Status={filter.Status?.ToString() ?? "NULL"}\n";
-                System.IO.File.AppendAllText(@"d:\projetos\norsaro\API_DEBUG_LOG.txt", debugMsg);
+                _logger.LogDebug("{DebugMsg}", debugMsg);
             }
             catch { }
 
