@@ -87,3 +87,27 @@ public class MovimentacoesBuscaApiTests : IClassFixture<ApiFactory>
         Assert.Equal("PADARIA BOM PAO", Assert.Single(achados.EnumerateArray()).GetProperty("movimentacaoDesc").GetString());
     }
 }
+
+/// <summary>In a class of its own: each API factory allows a few sign-ups and logins a minute.</summary>
+public class MovimentacoesTransferenciaFixaApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public MovimentacoesTransferenciaFixaApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Transferencia_fixa_cuja_entrada_falha_nao_deixa_a_saida_sozinha()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var corrente = await ApiData.CriarContaAsync(c, "Corrente");
+        // Cartão ainda sem dia de fechamento: a pata de entrada é recusada.
+        var cartao = await ApiData.CriarContaAsync(c, "Visa", tipo: "R");
+        var hoje = DateTimeHelper.Today;
+        var modelo = (await (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje, MovimentacaoDesc = "Pagto cartão", MovimentacaoValor = -300m,
+            ContaId = corrente, MovimentacaoDespfixa = true, MovimentacaoTag = "TRANSFERENCIA", MovimentacaoTrfContaOrigemId = cartao, MovimentacaoPosicao = "A" }))
+            .ReadJsonAsync()).GetProperty("movimentacaoId").GetDecimal();
+
+        var alvo = hoje.AddMonths(1);
+        Assert.False((await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = modelo, TargetDate = alvo })).IsSuccessStatusCode);
+        Assert.False(await _api.WithDbAsync(db => db.Movimentacaos.AnyAsync(m => m.MovimentacaoOrigemTemplateId == modelo && !m.IsDeleted)));
+    }
+}
