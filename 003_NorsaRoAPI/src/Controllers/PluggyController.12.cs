@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.DTOs;
@@ -13,6 +14,7 @@ public partial class PluggyController
     /// Em DryRun apenas lista as conexões elegíveis, sem alterar nada.
     /// </summary>
     [HttpPost("admin/cleanup-inactive")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> CleanupInactiveConnections(
         [FromBody] PluggyCleanupInactiveDTO request,
         [FromServices] IPluggyConnectionCleaner cleaner,
