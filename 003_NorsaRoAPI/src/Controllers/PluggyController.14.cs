@@ -20,6 +20,7 @@ namespace NorsaRo.API.Controllers
         /// Sem direito = com conexão mas sem licença nem trial.
         /// </summary>
         [HttpGet("admin/stats")]
+        [Authorize(Policy = "AdminOnly")]
         public async Task<IActionResult> GetPluggyAdminStats()
         {
             try
