@@ -13,6 +13,7 @@ namespace NorsaRo.API.Controllers;
 public partial class PluggyController : ControllerBase
 {
     [HttpGet("admin/bancos-mapping")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> GetAdminBancosForMapping()
     {
         try
