@@ -15,6 +15,7 @@ namespace NorsaRo.API.Controllers
     public partial class PluggyController : ControllerBase
     {
         [HttpGet("admin/verify-connections")]
+        [Authorize(Policy = "AdminOnly")]
         public async Task<IActionResult> AdminVerifyConnections()
         {
             try
