@@ -22,6 +22,7 @@ public partial class PluggyController : ControllerBase
     /// </summary>
 
     [HttpGet("admin/reveal-item-ids/{userId:int}")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<IActionResult> RevealPluggyItemIds(short userId)
     {
         var callerId = GetUsuarioId();
