@@ -47,6 +47,7 @@ public partial class PluggyController : ControllerBase
         // Counts only content-hash skips. Transactions skipped because their id is already stored
         // are not counted anywhere.
         var skippedByHash = 0;
+        bool fetchFailed = false;
 
         // Pre-load mappings for this connection.
         var mappings = await _context.PluggyAccountMappings
@@ -127,6 +128,7 @@ public partial class PluggyController : ControllerBase
             }
             catch (Exception txEx)
             {
+                fetchFailed = true;
                 _logger.LogError(txEx, "[PLUGGY] Error syncing transactions for account {AccountId}", mapping.PluggyAccountId);
             }
         }
@@ -136,9 +138,9 @@ public partial class PluggyController : ControllerBase
         // posts, so read account.balance straight from the source.
         await UpdateAccountBalancesAsync(connection);
 
-        // LastSyncAt is set even when some accounts failed. The next window then starts only one
-        // day before now, so older missed items come back only if they fall inside it.
-        connection.LastSyncAt = DateTimeHelper.Now;
+        // LastSyncAt stays put when an account failed, so the next window still covers what it missed.
+        if (!fetchFailed)
+            connection.LastSyncAt = DateTimeHelper.Now;
         connection.UpdatedAt = DateTimeHelper.Now;
 
         // Everything, the new transactions and the connection timestamps, is written in this
