@@ -19,7 +19,7 @@ public sealed class OfxTransferDetectionService : IOfxTransferDetectionService
 
     // Palavras-chave que reforçam que o lançamento é uma transferência
     private static readonly Regex RxTransferDesc = new(
-        @"(?i)\b(transf\w*|pix|ted|doc|envio|enviado|recebido|deposito|dep[óo]sito)\b",
+        @"(?i)\b(transf\w*|pix|ted|doc|envio|enviad[oa]|recebid[oa]|deposito|dep[óo]sito)\b",
         RegexOptions.Compiled);
 
     public async Task<List<OfxSuggestedTransferPair>> DetectAsync(
