@@ -100,6 +100,34 @@ public class PluggyApiTests : IClassFixture<PluggyApiTests.Fabrica>
         Assert.Equal((PluggyFalso.Conector, ApiFactory.BancoId), (salvo.PluggyConnectorId, salvo.BancoId));
     }
 
+    [Fact]
+    public async Task Usuario_comum_recebe_403_nas_rotas_admin()
+    {
+        var (c, uid) = await _api.UsuarioAsync();
+        var (conn, _) = await _api.ConexaoAsync(uid, ("y", "BANK", "CHECKING_ACCOUNT", null), conector: 0);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsync($"/api/pluggy/admin/backfill-connector/{conn}?userId={uid}", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync("/api/pluggy/admin/cleanup-expired", new { DryRun = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.GetAsync($"/api/pluggy/admin/reveal-item-ids/{uid}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Export_seguinte_traz_o_resto_dos_lancamentos_do_mesmo_instante()
+    {
+        var (c, uid) = await _api.UsuarioAsync();
+        var (_, m) = await _api.ConexaoAsync(uid, ("e", "BANK", "SAVINGS_ACCOUNT", null));
+        var ids = new[] { await _api.TransacaoAsync(uid, m[0], -1m, "A", "DEBIT"), await _api.TransacaoAsync(uid, m[0], -2m, "B", "DEBIT"), await _api.TransacaoAsync(uid, m[0], -3m, "C", "DEBIT") };
+        var instante = new DateTime(2026, 1, 5, 10, 0, 0);
+        await _api.WithDbAsync(db => db.PluggyTransactions.Where(t => t.PluggyTransactionId != ids[0] && ids.Contains(t.PluggyTransactionId)).ExecuteUpdateAsync(s => s.SetProperty(t => t.CreatedAt, instante)));
+        await _api.WithDbAsync(db => db.PluggyTransactions.Where(t => t.PluggyTransactionId == ids[0]).ExecuteUpdateAsync(s => s.SetProperty(t => t.CreatedAt, instante.AddMinutes(-1))));
+
+        var p1 = await (await c.GetAsync("/api/pluggy/export?limite=2")).ReadJsonAsync();
+        var desde = Uri.EscapeDataString(p1.GetProperty("mostRecentTs").GetDateTime().ToString("O"));
+        var p2 = await (await c.GetAsync($"/api/pluggy/export?limite=2&desde={desde}")).ReadJsonAsync();
+        var vistos = p1.GetProperty("lancamentos").EnumerateArray().Concat(p2.GetProperty("lancamentos").EnumerateArray())
+            .Select(t => t.GetProperty("pluggyTransactionId").GetInt64());
+        Assert.Equal(ids, vistos.Distinct().Order());
+    }
+
     /// <summary>
     /// The API with its Pluggy client answering from <see cref="PluggyFalso"/>, the credentials set as
     /// the README's environment gives them; each request has its own client IP (the sign-up and login
