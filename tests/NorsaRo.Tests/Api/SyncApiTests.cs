@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Models;
 
 namespace NorsaRo.Tests.Api;
 
@@ -28,5 +30,46 @@ public class SyncApiTests : IClassFixture<ApiFactory>
         Assert.True(pull.GetProperty("isFullSync").GetBoolean());
         Assert.Contains(pull.GetProperty("categorias").EnumerateArray(),
             cat => cat.GetProperty("syncId").GetGuid() == syncId && cat.GetProperty("categoriaDes").GetString() == "Pets");
+    }
+
+    [Fact]
+    public async Task Conta_compartilhada_nao_entrega_a_senha_do_dono_nem_abre_as_outras_contas_dele()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var me = _api.UltimoUsuarioId;
+        var movSyncId = Guid.NewGuid();
+        // The owner, with account 1 shared with me as collaborator and account 2 not shared.
+        var dono = await _api.WithDbAsync(async db =>
+        {
+            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
+            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
+            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
+            db.Usuarios.Add(u);
+            foreach (var (id, nome) in new[] { ((short)1, "Casa"), ((short)2, "Particular") })
+                db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = id, ContaDes = nome, ContaTipo = "C", BancoId = ApiFactory.BancoId,
+                    ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", ContaSenhadesbloqueioExtrato = "1234", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+            db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = 1, ContaId = 2, MovimentacaoDesc = "Particular",
+                MovimentacaoValor = -10m, MovimentacaoData = DateTime.Today, SyncId = movSyncId, UpdatedAt = 1 });
+            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
+                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+            return u.UsuarioId;
+        });
+
+        var contas = await (await c.GetAsync("/api/sync/contas?lastSync=0")).ReadJsonAsync();
+        var casa = Assert.Single(contas.EnumerateArray(), x => x.GetProperty("usuarioId").GetInt16() == dono);
+        Assert.Equal(JsonValueKind.Null, casa.GetProperty("contaSenhadesbloqueioExtrato").ValueKind);
+
+        // An update naming the shared account but the id of the row in the unshared one.
+        var payload = JsonSerializer.Serialize(new { MovimentacaoId = 1, SyncId = movSyncId, UsuarioId = dono, ContaId = 1, MovimentacaoValor = -10m,
+            DataMovimentacao = DateTime.Today, MovimentacaoDescricao = "Alterada" });
+        await (await c.PostAsJsonAsync("/api/Sync/push", new
+        {
+            UsuarioId = me,
+            ClientTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Changes = new[] { new { EntityType = "Movimentacao", EntityId = movSyncId.ToString(), Action = "UPDATE", Payload = payload, OwnerUsuarioId = dono } }
+        })).ReadJsonAsync();
+        var mov = await _api.WithDbAsync(db => db.Movimentacaos.AsNoTracking().FirstAsync(m => m.UsuarioId == dono && m.SyncId == movSyncId));
+        Assert.Equal(("Particular", (short?)2), (mov.MovimentacaoDesc, mov.ContaId));
     }
 }
