@@ -100,4 +100,19 @@ public class DesktopApiTests : IClassFixture<DesktopApiFactory>
         var lista = await (await c.GetAsync("/api/Desktop/profile/list")).ReadJsonAsync();
         Assert.Equal("Ana", lista.GetProperty("perfis").EnumerateArray().Single(p => p.GetProperty("usuarioId").GetInt16() == id).GetProperty("nome").GetString());
     }
+
+    [Fact]
+    public async Task Apagar_perfil_com_lancamentos_remove_todos_os_dados_dele()
+    {
+        var c = _api.CreateClient();
+        c.DefaultRequestHeaders.Add("X-MZ-Local", DesktopApiFactory.LocalToken);
+        var alvo = await (await c.PostAsJsonAsync("/api/Desktop/profile/create", new { Nome = "Alvo" })).ReadJsonAsync();
+        var id = alvo.GetProperty("usuarioId").GetInt16();
+        c.DefaultRequestHeaders.Authorization = new("Bearer", alvo.GetProperty("token").GetString());
+        await ApiData.LancarAsync(c, await ApiData.CriarContaAsync(c, "Corrente"), await ApiData.CriarCategoriaAsync(c, "Mercado"), -10m, DateTime.Today, "Pão");
+        (await c.PostAsJsonAsync("/api/Desktop/profile/create", new { Nome = "Outro" })).EnsureSuccessStatusCode();
+
+        var apagar = new HttpRequestMessage(HttpMethod.Delete, $"/api/Desktop/profile/{id}") { Content = JsonContent.Create(new { ConfirmarNome = "Alvo" }) };
+        Assert.Equal(3, (await (await c.SendAsync(apagar)).ReadJsonAsync()).GetProperty("linhasRemovidas").GetInt32());
+    }
 }
