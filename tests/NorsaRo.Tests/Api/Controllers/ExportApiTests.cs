@@ -29,4 +29,20 @@ public class ExportApiTests : IClassFixture<ApiFactory>
         Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
         Assert.Contains("Cinema", await csv.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task Relatorio_mensal_conta_lancamento_do_ultimo_dia_com_hora()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        (await c.PostAsJsonAsync("/api/Movimentacoes", new
+        {
+            MovimentacaoData = new DateTime(2024, 3, 31, 15, 30, 0), MovimentacaoDesc = "Mercado", MovimentacaoValor = -80m, ContaId = conta,
+            MovimentacaoPosicao = "C", MovimentacaoParcTot = (short)1, MovimentacaoParcatual = (short)1
+        })).EnsureSuccessStatusCode();
+
+        var relatorio = await (await c.GetAsync("/api/Export/monthly-report?ano=2024&mes=3")).ReadJsonAsync();
+        Assert.Equal(1, relatorio.GetProperty("totalTransacoes").GetInt32());
+        Assert.Equal(80m, relatorio.GetProperty("totalSaidas").GetDecimal());
+    }
 }
