@@ -165,6 +165,20 @@ public class AiApiTests : IClassFixture<IaApiFactory>
     }
 
     [Fact]
+    public async Task Extrato_colado_le_as_datas_dd_MM_yyyy_que_o_prompt_pede()
+    {
+        var c = await _api.ClienteAsync();
+        var conta = _api.Conta = _api.Conta != 0 ? _api.Conta : await ApiData.CriarContaAsync(c, "Corrente");
+        _api.Modelo.Responde = p => p.Contains("21/12 MERCADO")
+            ? """[{"Data":"21/12/2026","Descricao":"MERCADO","Valor":-80.00},{"Data":"05/12/2026","Descricao":"PADARIA","Valor":-15.90}]""" : "[]";
+
+        var r = await (await c.PostAsJsonAsync("/api/OFX/ParseAiText", new { ContaId = conta, TextContent = "21/12 MERCADO -80,00\n05/12 PADARIA -15,90" })).ReadJsonAsync();
+
+        Assert.Equal(new[] { new DateTime(2026, 12, 5), new DateTime(2026, 12, 21) },
+            r.GetProperty("transactions").EnumerateArray().Select(t => t.GetProperty("date").GetDateTime().Date));
+    }
+
+    [Fact]
     public async Task Extrato_colado_com_o_teste_terminado_nao_chega_ao_modelo()
     {
         var c = await _api.CreateUserClientAsync();

@@ -43,6 +43,21 @@ public class ImportParsersTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Ofx_com_tag_vazia_antes_do_nome_e_sem_fechar_OFX_traz_nome_e_memo()
+    {
+        const string ofx = "OFXHEADER:100\nDATA:OFXSGML\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><BANKTRANLIST>\n" +
+            "<STMTTRN>\n<TRNTYPE>DEBIT\n<DTPOSTED>20250105\n<TRNAMT>-10.00\n<FITID>A1\n<CHECKNUM>\n<NAME>PADARIA BOM PAO\n<MEMO>COMPRA CARTAO\n</STMTTRN>\n" +
+            "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1>\n";
+        using var scope = _api.Services.CreateScope();
+        var parser = scope.ServiceProvider.GetRequiredService<IOfxParserService>();
+
+        var compra = Assert.Single((await parser.ParseOfxStatement(Arquivo(ofx))).Transactions);
+
+        Assert.Equal("PADARIA BOM PAO", compra.Description);
+        Assert.Equal("COMPRA CARTAO", compra.Memo);
+    }
+
+    [Fact]
     public async Task Csv_com_layout_le_data_descricao_e_valor_brasileiros()
     {
         const string csv = "Data;Descricao;Valor\n05/01/2025;Supermercado;-150,25\n10/01/2025;Salario;3.000,00\n";
@@ -56,6 +71,30 @@ public class ImportParsersTests : IClassFixture<ApiFactory>
         Assert.Equal("Supermercado", lidos[0].Description);
         Assert.Equal(-150.25m, lidos[0].Amount);
         Assert.Equal(3000m, lidos[1].Amount);
+    }
+
+    [Fact]
+    public async Task Csv_sem_cabecalho_nao_descarta_linha_com_data_e_hora()
+    {
+        const string csv = "05/01/2025;Padaria;-10,00\n06/01/2025 10:30;Mercado;-20,00\n";
+        using var scope = _api.Services.CreateScope();
+        var parser = scope.ServiceProvider.GetRequiredService<ICsvParserService>();
+
+        var lidos = await parser.ParseCsvFile(Arquivo(csv), "Data;Descricao;Valor");
+
+        Assert.Equal(new[] { "Padaria", "Mercado" }, lidos.Select(l => l.Description));
+    }
+
+    [Fact]
+    public async Task Csv_com_coluna_de_tipo_debito_grava_despesa_negativa_ou_positiva_como_despesa()
+    {
+        const string csv = "Data;Descricao;Valor;Tipo\n05/01/2025;Padaria;-10,00;Débito\n06/01/2025;Mercado;20,00;Débito\n07/01/2025;Salario;100,00;Crédito\n";
+        using var scope = _api.Services.CreateScope();
+        var parser = scope.ServiceProvider.GetRequiredService<ICsvParserService>();
+
+        var lidos = await parser.ParseCsvFile(Arquivo(csv), "Data;Descricao;Valor;Tipo", csvSignConvention: "AUTO");
+
+        Assert.Equal(new[] { -10m, -20m, 100m }, lidos.Select(l => l.Amount));
     }
 
     [Fact]

@@ -21,6 +21,20 @@ public class MigracaoServicesTests : IClassFixture<ApiFactory>
         "sem data;Linha quebrada;10,00;Mercado;;Conta Principal\n";
 
     [Fact]
+    public void Coluna_de_conta_sem_coluna_de_categoria_nao_vira_categoria()
+    {
+        const string planilha = "Data;Descrição;Valor;Conta\n05/01/2025;Padaria;-15,00;Nubank\n06/01/2025;Mercado;-150,00;Itaú\n" +
+            "07/01/2025;Salário;3000,00;Nubank\n08/01/2025;Farmácia;-30,00;Itaú\n";
+        using var scope = _api.Services.CreateScope();
+        var abas = scope.ServiceProvider.GetRequiredService<ISpreadsheetReader>().LerAmostra(new MemoryStream(Encoding.UTF8.GetBytes(planilha)), ".csv");
+
+        var colunas = scope.ServiceProvider.GetRequiredService<IPlanoImportacaoAnalyzer>().Analisar(abas, "csv").Colunas;
+
+        Assert.Equal(3, colunas.Conta);
+        Assert.Null(colunas.Categoria);
+    }
+
+    [Fact]
     public async Task Planilha_estagiada_passa_no_dry_run_e_o_commit_grava_e_desfaz()
     {
         await _api.CreateUserClientAsync();
