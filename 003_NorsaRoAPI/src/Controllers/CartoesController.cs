@@ -159,7 +159,7 @@ public partial class CartoesController : ControllerBase
         return total;
     }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetAccessibleOwnersAsync, Conta.ContaFatAtual/IsSharedWith, CallerScope); a cópia do modelo atual é GetDashboard (CartoesController.8.cs), que também atende Resumo
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetAccessibleOwnersAsync, Conta.ContaFatAtual/IsSharedWith, CallerScope); a cópia do modelo atual é GetDashboard (CartoesController.Resumo.cs), que também atende Resumo
     [HttpGet("Resumo")]
     public async Task<ActionResult<List<CartaoResumoDTO>>> GetResumo()
     {
@@ -519,7 +519,7 @@ public partial class CartoesController : ControllerBase
         }
     }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoReferencia); a cópia do modelo atual é RevertPagamento (POST revertpagamento, CartoesController.10.cs)
+#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoReferencia); a cópia do modelo atual é RevertPagamento (POST revertpagamento, CartoesController.ReverterPagamento.cs)
     [HttpPost("{contaId}/Faturas/{mesAno}/Reverter")]
     public async Task<IActionResult> ReverterFatura(short contaId, int mesAno, [FromQuery] short? ownerUsuarioId = null)
     {
