@@ -1,7 +1,0 @@
-using Microsoft.AspNetCore.Mvc;
-
-namespace NorsaRo.API.Controllers;
-
-public partial class MovimentacoesController : ControllerBase
-{
-}
