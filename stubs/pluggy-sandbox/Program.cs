@@ -1,6 +1,6 @@
 // A stand-in for the Pluggy Open Finance API (a sandbox bank), for local runs and tries of the
 // API's Open Finance jobs. It answers only the calls the repo makes (003_NorsaRoAPI
-// Services/PluggyApiClient.cs and Controllers/PluggyController.3.cs), in the shapes they parse:
+// Services/PluggyApiClient.cs and Controllers/PluggyController.WebhooksAndConnectors.cs), in the shapes they parse:
 // POST /auth, POST /connect_token, GET /connectors, POST/GET/PATCH/DELETE /items, GET /accounts,
 // GET /transactions, POST/GET/DELETE /webhooks. Its clients, banks, accounts and transactions come
 // from sandbox-data.json; items, keys and webhooks live in memory until it stops. POST /items is

@@ -536,7 +536,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
-#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId); the suggested pairs stand in PluggyController.30 (transferencias/detectar)
+#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId); the suggested pairs stand in PluggyController.DetectTransfers (transferencias/detectar)
         /// <summary>
         /// Returns pending Pluggy transfer events with full details
         /// </summary>
