@@ -21,7 +21,7 @@ public partial class SyncController : ControllerBase
     private readonly AlvaVanContext _context;
     private readonly ILogger<SyncController> _logger;
     private readonly JsonSerializerOptions _jsonOptions;
-    // D3: observabilidade. Captura falhas de push/pull como AppLog → aparecem na tela Logs (BI).
+    // Observabilidade: captura falhas de push/pull como AppLog → aparecem na tela Logs (BI).
     private readonly IAppAuditLogger _audit;
     // Contas compartilhadas (v1.0.6): resolve quais ContaIds o usuario enxerga (owner+membros aceitos)
     // e filtra contas/lancamentos do PULL por essa lista.
@@ -175,7 +175,7 @@ public partial class SyncController : ControllerBase
         HttpContext.Items["SyncCatIdMap"] = new Dictionary<int, short>();
         HttpContext.Items["SyncDiscarded"] = new List<DiscardedEntity>();
 
-        // D3: captura falhas de cada item (exceção anterior não era logada em lugar nenhum).
+        // Captura falhas de cada item (exceção anterior não era logada em lugar nenhum).
         foreach (var change in orderedChanges)
         {
             try
@@ -185,8 +185,8 @@ public partial class SyncController : ControllerBase
                 // later one fails.
                 await ProcessChange(change, request.UsuarioId);
                 await _context.SaveChangesAsync();
-                // #125: sucesso POR item nao grava AppLog (a aba Logs mostra so autenticacao).
-                // So falha -> #142: envio continua, mas os pendentes aparecem no BI.
+                // Sucesso POR item nao grava AppLog (a aba Logs mostra so autenticacao).
+                // So falha -> envio continua, mas os pendentes aparecem no BI.
                 response.ProcessedCount++;
             }
             catch (Exception ex)
@@ -226,7 +226,7 @@ public partial class SyncController : ControllerBase
                 });
                 _logger.LogError(ex, "[SYNC PUSH] Error processing/saving " + change.EntityType + " ID=" + change.EntityId);
 
-                // #142: captura de stack/payload → aparece nos Logs do BI (antes
+                // Captura de stack/payload → aparece nos Logs do BI (antes
                 // so ia pro response do item).
                 if (_audit.IsEnabled)
                 {
@@ -249,7 +249,7 @@ public partial class SyncController : ControllerBase
 
         _logger.LogInformation($"[SYNC PUSH] Processed: {response.ProcessedCount}, Failed: {response.FailedCount}");
 
-        // D3: um sumário de 1 linha por batch (volume controlado): ok / total / tempo.
+        // Um sumário de 1 linha por batch (volume controlado): ok / total / tempo.
         pushStarted.Stop();
         if (_audit.IsEnabled)
         {
@@ -360,7 +360,7 @@ public partial class SyncController : ControllerBase
 
         _logger.LogInformation($"[SYNC PULL] Sending {response.Categorias?.Count ?? 0} categorias, {response.Movimentacoes?.Count ?? 0} movimentacoes, {response.Alertas?.Count ?? 0} alertas, {response.CategorizacaoRegras?.Count ?? 0} regras");
 
-        // D3: sumário de 1 linha do PULL — quanto foi enviado na resposta.
+        // Sumário de 1 linha do PULL — quanto foi enviado na resposta.
         pullStarted.Stop();
         if (_audit.IsEnabled)
         {
