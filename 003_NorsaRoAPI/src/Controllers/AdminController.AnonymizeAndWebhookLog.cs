@@ -136,7 +136,7 @@ public partial class AdminController : ControllerBase
 
     // ── Desktop client analytics ────────────────────────────────────────
 
-#if NR_LEFT_OUT // ctrl1: reads ClientInstallProfiles, a table of another data model; api/Admin/vinculos-desktop (AdminController.DesktopVinculos) reports the same DesktopVinculos
+#if NR_LEFT_OUT // reads ClientInstallProfiles, a table of another data model; api/Admin/vinculos-desktop (AdminController.DesktopVinculos) reports the same DesktopVinculos
     // Detecta máquinas compartilhadas entre perfis de usuários diferentes
     [HttpGet("desktop/vinculos")]
     public async Task<IActionResult> DesktopVinculos(CancellationToken ct = default)

@@ -159,7 +159,7 @@ public partial class CartoesController : ControllerBase
         return total;
     }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (GetAccessibleOwnersAsync, Conta.ContaFatAtual/IsSharedWith, CallerScope); a cópia do modelo atual é GetDashboard (CartoesController.Resumo.cs), que também atende Resumo
+#if OUTRO_MODELO // escrito para outro modelo (GetAccessibleOwnersAsync, Conta.ContaFatAtual/IsSharedWith, CallerScope); a cópia do modelo atual é GetDashboard (CartoesController.Resumo.cs), que também atende Resumo
     [HttpGet("Resumo")]
     public async Task<ActionResult<List<CartaoResumoDTO>>> GetResumo()
     {
@@ -519,7 +519,7 @@ public partial class CartoesController : ControllerBase
         }
     }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoReferencia); a cópia do modelo atual é RevertPagamento (POST revertpagamento, CartoesController.ReverterPagamento.cs)
+#if OUTRO_MODELO // escrito para outro modelo (MovimentacaoReferencia); a cópia do modelo atual é RevertPagamento (POST revertpagamento, CartoesController.ReverterPagamento.cs)
     [HttpPost("{contaId}/Faturas/{mesAno}/Reverter")]
     public async Task<IActionResult> ReverterFatura(short contaId, int mesAno, [FromQuery] short? ownerUsuarioId = null)
     {
@@ -583,7 +583,7 @@ public partial class CartoesController : ControllerBase
     }
 #endif
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (TenuraContas, ExpenseBillItems, MovimentacaoReferencia); a versão do modelo atual está em CartoesController.Virtuais.cs
+#if OUTRO_MODELO // escrito para outro modelo (TenuraContas, ExpenseBillItems, MovimentacaoReferencia); a versão do modelo atual está em CartoesController.Virtuais.cs
     private async Task<List<MovimentacaoResponseDTO>> GetVirtualFixedExpenses(
         short usuarioId, short contaId, int mesAno, int fechamento, DateTime dataIni, DateTime dataFim)
     {

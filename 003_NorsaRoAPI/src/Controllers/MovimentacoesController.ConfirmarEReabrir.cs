@@ -14,7 +14,7 @@ namespace NorsaRo.API.Controllers
     {
         // ============ DESPESAS FIXAS ============
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (MovimentacaoFixas, MovimentacaoSituacao/BaixadoPor/BaixadoEm, FixedExpenseProjectionService.TryDecodeVirtualId/ReProjectFromAsync); fica fora do build; a Web dá baixa por Confirmar
+#if OUTRO_MODELO // escrito para outro modelo (MovimentacaoFixas, MovimentacaoSituacao/BaixadoPor/BaixadoEm, FixedExpenseProjectionService.TryDecodeVirtualId/ReProjectFromAsync); fica fora do build; a Web dá baixa por Confirmar
         /// <summary>
         /// Dá baixa (Situacao = 2) em uma movimentação. Se o id for de uma despesa fixa
         /// virtual, materializa a despesa antes e dispara reprojeção das ocorrências seguintes.

@@ -14,7 +14,7 @@ namespace NorsaRo.API.Controllers
 {
     public partial class MovimentacoesController : ControllerBase
     {
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (Carteiras, MovimentacaoDataVencimento, StatusLancamento, ProcessarLinha/DynamicCsvWriter ausentes); fica fora do build
+#if OUTRO_MODELO // escrito para outro modelo (Carteiras, MovimentacaoDataVencimento, StatusLancamento, ProcessarLinha/DynamicCsvWriter ausentes); fica fora do build
         [HttpPost("exportar")]
         public async Task<IActionResult> Exportar([FromQuery] int ano)
         {

@@ -40,7 +40,7 @@ public partial class PluggyController : ControllerBase
         }
     }
 
-#if NR_LEFT_OUT // ctrl1: another data model (_pluggyService, EncryptionHelper, Usuario.UsuarioLogin, Contas, AdminOpenFinance*ItemDTO); the overview stands in PluggyController.AdminOpenFinanceOverview
+#if NR_LEFT_OUT // another data model (_pluggyService, EncryptionHelper, Usuario.UsuarioLogin, Contas, AdminOpenFinance*ItemDTO); the overview stands in PluggyController.AdminOpenFinanceOverview
     [HttpGet("admin/open-finance-overview")]
     public async Task<ActionResult<AdminOpenFinanceOverviewDTO>> GetAdminOpenFinanceOverview(
         [FromQuery] short userId)

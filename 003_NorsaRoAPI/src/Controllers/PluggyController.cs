@@ -262,7 +262,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
-#if NR_LEFT_OUT // ctrl1: another data model (StatusParaMigrar, PluggyTransaction.NeverClaims/MigratedToDesktopAt, ConnectionAccountMappings, UnprotectPluggyTransaction, PluggyTransaction.ToDTO)
+#if NR_LEFT_OUT // another data model (StatusParaMigrar, PluggyTransaction.NeverClaims/MigratedToDesktopAt, ConnectionAccountMappings, UnprotectPluggyTransaction, PluggyTransaction.ToDTO)
         /// <summary>
         /// FASE 3 do migrador: ponte usada pelo app desktop para buscar na nuvem os
         /// lancamentos que vieram do Pluggy e ainda estao abertos (PENDING/PREVIEW).
@@ -536,7 +536,7 @@ namespace NorsaRo.API.Controllers
             }
         }
 
-#if NR_LEFT_OUT // ctrl1: another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId); the suggested pairs stand in PluggyController.DetectTransfers (transferencias/detectar)
+#if NR_LEFT_OUT // another data model (PluggyTransaction.TransferenciaTipo/HasConta/VinculadaContaId); the suggested pairs stand in PluggyController.DetectTransfers (transferencias/detectar)
         /// <summary>
         /// Returns pending Pluggy transfer events with full details
         /// </summary>

@@ -75,7 +75,7 @@ public partial class SyncController : ControllerBase
         return bancos;
     }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo (CarneLeosDeducaoVinculos, _empresaContexto, TransacaoId/ParcelamentoId); a cópia do modelo atual é GetCarneLeoDeducaoVinculo em SyncController.PullCarneLeoDeducaoVinculos.cs
+#if OUTRO_MODELO // escrito para outro modelo (CarneLeosDeducaoVinculos, _empresaContexto, TransacaoId/ParcelamentoId); a cópia do modelo atual é GetCarneLeoDeducaoVinculo em SyncController.PullCarneLeoDeducaoVinculos.cs
     /// <summary>
     /// Like GetAll, soft-deleted links are included, so clients learn of their deletion.
     /// Links with no BancoSync are sent to every company. usuarioId is not used in the filter.

@@ -10,7 +10,7 @@ using System.Security.Claims;
 
 namespace NorsaRo.API.Controllers
 {
-#if OUTRO_MODELO // ctrl2: endpoints escritos para outro modelo (Moedas, TipoSituacaos, Salarios, Lancamentos, ItemContas...); ficam fora do build
+#if OUTRO_MODELO // endpoints escritos para outro modelo (Moedas, TipoSituacaos, Salarios, Lancamentos, ItemContas...); ficam fora do build
     [Authorize]
     [ApiController]
     [Route("api/[controller]")]
@@ -343,7 +343,7 @@ namespace NorsaRo.API.Controllers
             return data;
         }
 
-#if OUTRO_MODELO // ctrl2: outro modelo (CategorizacaoRegra.UpdatedAt/TipoTermo/TextoBusca); a cópia do modelo atual é GetCategorizacaoRegrasChanges (SyncController.PullQueries.cs)
+#if OUTRO_MODELO // outro modelo (CategorizacaoRegra.UpdatedAt/TipoTermo/TextoBusca); a cópia do modelo atual é GetCategorizacaoRegrasChanges (SyncController.PullQueries.cs)
         private async Task<List<CategorizacaoRegraSyncDTO>> GetCategorizacaoRegras(short usuarioId, long lastSync)
         {
             var query = _context.CategorizacaoRegras.Where(r => r.UsuarioId == usuarioId && r.UpdatedAt > lastSync);
@@ -368,7 +368,7 @@ namespace NorsaRo.API.Controllers
         }
 #endif
 
-#if OUTRO_MODELO // ctrl2: outro modelo (UsuarioIdSeray, ItemContas); a cópia do modelo atual é DownloadContaCompartilhamentosAsync (SyncController.PullContaCompartilhamentos.cs)
+#if OUTRO_MODELO // outro modelo (UsuarioIdSeray, ItemContas); a cópia do modelo atual é DownloadContaCompartilhamentosAsync (SyncController.PullContaCompartilhamentos.cs)
         private async Task<List<ContaCompartilhamentoSyncDTO>> GetContaCompartilhamentos(short usuarioId, long lastSync)
         {
             // Only shares where this user is UsuarioIdSeray are returned. Shares where the user

@@ -41,7 +41,7 @@ namespace NorsaRo.API.Controllers
             return subcategorias;
         }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
+#if OUTRO_MODELO // escrito para outro modelo; a cópia do modelo atual é GetMovimentacoesChanges em SyncController.PullMovimentacoes.cs
         // NOTE: Do NOT use a CancellationToken from the HTTP request here.
         // After a client timeout, ToListAsync() with the request token throws
         // "The query has been canceled" on every subsequent sync call.
@@ -115,7 +115,7 @@ namespace NorsaRo.API.Controllers
                 .ToListAsync();
         }
 
-        // ── B11: NOVAS ENTIDADES (V2) ──
+        // ── NOVAS ENTIDADES (V2) ──
 
         private async Task<List<ContaCompartilhamentoSyncDTO>> GetContaCompartilhamentosChanges(short usuarioId, long lastSync)
         {
@@ -516,8 +516,8 @@ namespace NorsaRo.API.Controllers
             }
         }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
-        // B4.2: GET /api/sync/bancos
+#if OUTRO_MODELO // escrito para outro modelo; a cópia do modelo atual está em SyncController.PullBancos.cs
+        // GET /api/sync/bancos
         private async Task<List<BancoSyncDTO>> GetBancosChanges(int usuarioId, long? lastSync)
         {
             // PostgreSQL: Banco é dado global de referência CACHEADO; modificação só da
@@ -650,7 +650,7 @@ namespace NorsaRo.API.Controllers
                 .ToListAsync();
         }
 
-#if OUTRO_MODELO // ctrl2: escrito para outro modelo; a cópia do modelo atual está em outra parte (ver notes-ctrl2)
+#if OUTRO_MODELO // escrito para outro modelo; a cópia do modelo atual está em SyncController.PullMetas.cs
         /// <summary>
         /// ContaSyncId is null when the goal has no linked Conta, so the client can match by GUID
         /// only when one exists.
