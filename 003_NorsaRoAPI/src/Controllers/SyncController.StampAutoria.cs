@@ -13,7 +13,7 @@ namespace NorsaRo.API.Controllers;
 public partial class SyncController : ControllerBase
 {
     /// <summary>
-    /// Sprint 20: Insert-or-touch em MovimentacaoAutoria pra dados que nao pertencem ao actor.
+    /// Insert-or-touch em MovimentacaoAutoria pra dados que nao pertencem ao actor.
     /// Se ja existe entrada pra (ownerUsuarioId, movimentacaoId), atualiza AtualizadoPor;
     /// caso contrario insere linha nova. Caller deve invocar SaveChangesAsync depois.
     /// </summary>

@@ -8,7 +8,7 @@ using NorsaRo.API.Models;
 namespace NorsaRo.API.Controllers;
 
 /// <summary>
-/// Sprint 28 (LGPD): terms acceptance tracking.
+/// (LGPD) Terms acceptance tracking.
 /// Versao do Termos/Politica eh constante unica em codigo —
 /// incrementa quando alinhar mudanca juridica.
 /// </summary>
