@@ -6,9 +6,8 @@ using NorsaRo.API.Models;
 namespace NorsaRo.API.Services
 {
     /// <summary>
-    /// Guard único de escrita em fatura de cartão paga (fase 1 de
-    /// faturas-pagas-bloqueio.md). As migrações gravam mesAno imutável em vez de
-    /// método (regra 1), por isso não migram sozinhas; o guard corre nos caminhos
+    /// Guard único de escrita em fatura de cartão paga. As migrações gravam mesAno
+    /// imutável em vez de método, por isso não migram sozinhas; o guard corre nos caminhos
     /// de escrita via SDK que carregam AMBAS as datas, e é o único detector.
     ///
     /// No WRITE nunca relança nem recalcula: ou o mesAno informado permite escrita
@@ -26,19 +25,18 @@ namespace NorsaRo.API.Services
         Task<int?> ResolverParaEscritaAsync(
             short usuarioId, Conta conta, DateTime data, int? escolhaDoUsuario = null, CancellationToken ct = default);
 
-        /// <summary>FATURA_PAGAMENTO paga = fatura selada (fase 2: editar/excluir bloqueados).</summary>
+        /// <summary>FATURA_PAGAMENTO paga = fatura selada (editar/excluir bloqueados).</summary>
         Task<bool> EstaPagaAsync(
             short usuarioId, short contaId, int mesAno, CancellationToken ct = default);
 
         /// <summary>
-        /// Sync (fase 3): cutoff É a pergunta do app — mesAno derivado (= o que o
+        /// Sync: cutoff É a pergunta do app — mesAno derivado (= o que o
         /// app computaria) sempre prevalece; o conflito é a BAIXA capturada
         /// (mesAno = carimbo, data &lt; cutoff) pousando numa fatura já paga: move pra
         /// aberta e NÃO quita de novo (fatura duradoura; regravar o mesmo já-paga
         /// cobra duplicata — pegadinha do Pluggy). App desatualizado (carimbo de um
-        /// ciclo já sem baixa) também é corrigido na origem. Contrato do recálculo:
-        /// <c>faturas-pagas-bloqueio.md</c> (Fase 3) e o de carimbo no servidor
-        /// (Fase 4) — este método É a pergunta do CLIENTE. Nunca lança.
+        /// ciclo já sem baixa) também é corrigido na origem. Não é o recálculo nem o
+        /// carimbo no servidor — este método É a pergunta do CLIENTE. Nunca lança.
         /// </summary>
         Task<int?> ResolverParaSyncAsync(
             short usuarioId, Conta conta, DateTime data, int? carimboDoApp, CancellationToken ct = default);
