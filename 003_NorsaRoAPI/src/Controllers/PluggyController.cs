@@ -264,7 +264,7 @@ namespace NorsaRo.API.Controllers
 
 #if NR_LEFT_OUT // another data model (StatusParaMigrar, PluggyTransaction.NeverClaims/MigratedToDesktopAt, ConnectionAccountMappings, UnprotectPluggyTransaction, PluggyTransaction.ToDTO)
         /// <summary>
-        /// FASE 3 do migrador: ponte usada pelo app desktop para buscar na nuvem os
+        /// Migrador: ponte usada pelo app desktop para buscar na nuvem os
         /// lancamentos que vieram do Pluggy e ainda estao abertos (PENDING/PREVIEW).
         /// So libera lancamentos que ainda NAO foram marcados como importados no desktop
         /// (idempotente: trocar de maquina nao duplica).
@@ -331,7 +331,7 @@ namespace NorsaRo.API.Controllers
 #endif
 
         /// <summary>
-        /// FASE 3: o DESKTOP confirma que migrou localmente estas transacoes. So aqui
+        /// O DESKTOP confirma que migrou localmente estas transacoes. So aqui
         /// arquivamos o espelho do Pluggy (DISCARDED com o motivo "importado no desktop").
         /// Enquanto isto nao acontece, o espelho fica PENDING/PREVIEW: se o usuario desconectar
         /// antes da migracao rodar, nada se perde e a migracao acontece no proximo sync.

@@ -520,7 +520,7 @@ public partial class PluggyWebhookProcessor : BackgroundService
                     }
                 }
 
-                // 🔸 Fase C: atualiza saldo operacional do mapping + Conta local
+                // 🔸 Atualiza saldo operacional do mapping + Conta local
                 if (mapping.ContaId is > 0)
                 {
                     try

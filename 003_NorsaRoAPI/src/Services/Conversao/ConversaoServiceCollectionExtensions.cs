@@ -11,10 +11,10 @@ public static class ConversaoServiceCollectionExtensions
         services.AddScoped<IEntitlementService, EntitlementService>();
         services.AddScoped<IPaywallResponses, PaywallResponses>();
 
-        // Fase 3 — guarda de cota Pluggy.
+        // Guarda de cota Pluggy.
         services.AddScoped<IPluggyQuotaGuard, PluggyQuotaGuard>();
 
-        // Fase 4 — trial.
+        // Trial.
         services.AddScoped<ITrialService, TrialService>();
         services.AddHostedService<TrialExpirationService>();
 
@@ -22,7 +22,7 @@ public static class ConversaoServiceCollectionExtensions
         services.AddScoped<ITrialNotificationService, TrialNotificationService>();
         services.AddHostedService<TrialNotificationBackgroundService>();
 
-        // Fase T&A L2 — step-up + pacote de exportação seguro.
+        // Step-up + pacote de exportação seguro.
         services.AddScoped<IStepUpVerifier, StepUpVerifier>();
         services.AddScoped<IExportSecurityService, ExportSecurityService>();
 

@@ -4,9 +4,9 @@ using System.Text;
 namespace NorsaRo.API.Services.Desktop.Backup;
 
 /// <summary>
-/// Codec do container criptografado de backup da área Desktop (Fase D2).
+/// Codec do container criptografado de backup da área Desktop.
 ///
-/// Formato de envelope (evolução planejada do .mzbackup da Fase A):
+/// Formato de envelope (evolução planejada do .mzbackup de formato antigo):
 ///   offset  0: magic "MZBK" (4 bytes ASCII)
 ///   offset  4: salt PBKDF2 (16 bytes)
 ///   offset 20: IV AES-256-CBC (16 bytes)
@@ -14,7 +14,7 @@ namespace NorsaRo.API.Services.Desktop.Backup;
 ///
 /// Deliberadamente compatível com o enc:v1 em nível de KDF+cifra (PBKDF2-SHA256,
 /// 100.000 iterações, AES-256-CBC/PKCS7) — o mesmo mecanismo comprovado em
-/// production, porém com extensão de chave dobrada (KeySize=256, contrato do D2).
+/// production, porém com extensão de chave dobrada (KeySize=256).
 /// Por usar um magic próprio, um .mzbackup de formato antigo é lido em linhagem
 /// separada (BackupRestoreHelper.Decrypt) sem ambiguidade: não há colisão de prefixo.
 ///
