@@ -622,7 +622,7 @@ public class Program
         var app = builder.Build();
         Console.WriteLine("[STARTUP] Phase 5: App built OK");
 
-        // [S2] Fail-fast em produção: webhook secrets obrigatórios não podem cair em empty.
+        // Fail-fast em produção: webhook secrets obrigatórios não podem cair em empty.
         if (app.Environment.IsProduction())
         {
             var requiredSecrets = new[]

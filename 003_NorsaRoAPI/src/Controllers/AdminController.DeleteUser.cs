@@ -283,7 +283,7 @@ namespace NorsaRo.API.Controllers
                     .Where(x => x.UserId == id).ToListAsync();
                 if (supportDbFiles.Any()) _context.SupportDatabaseFiles.RemoveRange(supportDbFiles);
 
-                // A3 — ProdutoUsuario / ServicoUsuario: ligados ao usuario, sem cascade
+                // ProdutoUsuario / ServicoUsuario: ligados ao usuario, sem cascade
                 var prodU = await _context.ProdutoUsuarios
                     .Where(x => x.UsuarioId == id).ToListAsync();
                 if (prodU.Any()) _context.ProdutoUsuarios.RemoveRange(prodU);
@@ -292,12 +292,12 @@ namespace NorsaRo.API.Controllers
                     .Where(x => x.UsuarioId == id).ToListAsync();
                 if (servU.Any()) _context.ServicoUsuarios.RemoveRange(servU);
 
-                // A3 — Venda1: itens de venda do PDV com NoAction para Rota/Usuario/Conta
+                // Venda1: itens de venda do PDV com NoAction para Rota/Usuario/Conta
                 var vendas = await _context.Venda1s
                     .Where(x => x.UsuarioId == id).ToListAsync();
                 if (vendas.Any()) _context.Venda1s.RemoveRange(vendas);
 
-                // A3 — Propriedade (gestão rural): custos, fotos e imóveis,
+                // Propriedade (gestão rural): custos, fotos e imóveis,
                 // todos com RESTRICT — precisa limpar filhos antes do pai
                 var propriedades = await _context.Propriedades
                     .Where(x => x.UsuarioId == id).ToListAsync();

@@ -85,7 +85,7 @@ namespace NorsaRo.API.Controllers
             if (usuarioId == 0) return Unauthorized();
             if (categoriaId != categoria.CategoriaId) return BadRequest();
 
-            // V-04: Valida duplicidade ANTES de carregar a entidade para modificação
+            // Valida duplicidade ANTES de carregar a entidade para modificação
             bool existsDuplicate = await _context.Categoria.AnyAsync(c =>
                 c.UsuarioId == usuarioId &&
                 c.CategoriaDes == categoria.CategoriaDes &&
@@ -95,11 +95,11 @@ namespace NorsaRo.API.Controllers
             if (existsDuplicate)
                 return BadRequest(new { message = "Já existe uma categoria com este nome." });
 
-            // V-05: Carrega apenas a entidade específica do usuário autenticado
+            // Carrega apenas a entidade específica do usuário autenticado
             var entity = await _context.Categoria.FindAsync(usuarioId, categoriaId);
             if (entity == null) return NotFound();
 
-            // V-05: Atualiza campos individualmente — nunca sobrescreve UsuarioId
+            // Atualiza campos individualmente — nunca sobrescreve UsuarioId
             entity.CategoriaDes         = categoria.CategoriaDes;
             entity.CategoriaTipo        = categoria.CategoriaTipo;
             entity.CategoriaIcoGxi      = categoria.CategoriaIcoGxi;
@@ -137,7 +137,7 @@ namespace NorsaRo.API.Controllers
                 return BadRequest(new { message = "Já existe uma categoria com este nome." });
             }
 
-            // V-06: Usa MAX() do banco em vez de carregar toda a coleção em memória
+            // Usa MAX() do banco em vez de carregar toda a coleção em memória
             short maxCategoriaId = await _context.Categoria
                 .Where(c => c.UsuarioId == usuarioId)
                 .MaxAsync(c => (short?)c.CategoriaId) ?? 0;
@@ -202,7 +202,7 @@ namespace NorsaRo.API.Controllers
 
             // Flips between active and inactive, so calling it twice restores the original state.
             categoria.IsDeleted = !categoria.IsDeleted;
-            // V-08: Timestamp em milissegundos
+            // Timestamp em milissegundos
             categoria.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             await _context.SaveChangesAsync();
 

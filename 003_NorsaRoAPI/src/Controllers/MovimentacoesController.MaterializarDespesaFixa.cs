@@ -48,7 +48,7 @@ namespace NorsaRo.API.Controllers
                 // refused.
                 if (ta != AccessRole.Collaborator || (isTransferTemplate && await _sharedResolver.ResolveRoleAsync(usuarioId, targetUsuarioId, (short)template.MovimentacaoTrfContaOrigemId!) != AccessRole.Collaborator))
                 {
-                    // [D02] Materialização em conta alheia: tentativa sem acesso vira anomalia consultável.
+                    // Materialização em conta alheia: tentativa sem acesso vira anomalia consultável.
                     if (_audit.IsEnabled)
                     {
                         // The details are built by hand as JSON text holding only numeric ids, so

@@ -37,7 +37,7 @@ namespace NorsaRo.API.Controllers
             // Fail-closed: never accept an open webhook in non-Development environments.
             // A blank secret in Staging/Production means misconfiguration (config drift) — a
             // forged event could drive reconciliation into settlement. Reject with a generic
-            // 503 (no config detail in the response, ADR-0012); the logger tag is safe.
+            // 503 (no config detail in the response); the logger tag is safe.
             var webhookSecret = _configuration["Pluggy:WebhookSecret"];
             if (string.IsNullOrEmpty(webhookSecret))
             {

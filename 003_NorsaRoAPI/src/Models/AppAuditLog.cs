@@ -1,6 +1,6 @@
 namespace NorsaRo.API.Models;
 
-// ── M2 logger-mobile ────────────────────────────────────────────────────────
+// ── logger-mobile ───────────────────────────────────────────────────────────
 // Log de operações do app para troubleshooting (sync, auth, perf).
 // Mapeado para a tabela "AppAuditLog".
 

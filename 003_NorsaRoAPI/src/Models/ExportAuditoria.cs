@@ -6,7 +6,7 @@ namespace NorsaRo.API.Models
 {
     /// <summary>
     /// Registro de todo download de relatorio em formato universal (CSV/XLSX).
-    /// Guarda o carimbo do step-up (MOBILE-43), nao a senha nem o CPF.
+    /// Guarda o carimbo do step-up, nao a senha nem o CPF.
     /// </summary>
     [Table("ExportAuditoria")]
     public class ExportAuditoria

@@ -863,14 +863,14 @@ namespace NorsaRo.API.Models
         /// <summary>Resolved identity name (merchant or counterparty)</summary>
         public string? ResolvedName { get; set; }
 
-        /// <summary>True quando o analyzer rejeitou a sugestão de transferência (Bug CFB-A2).
+        /// <summary>True quando o analyzer rejeitou a sugestão de transferência.
         /// Usado pela UI para mostrar a conta de origem como hint neutro, em vez do chip "Sugestão" verde.</summary>
         public bool NotTransferSuggestion { get; set; }
 
-        /// <summary>Bug CFB-A6: ID da fatura BILL no Pluggy (vincula transações de fatura de cartão a uma BILL específica)</summary>
+        /// <summary>ID da fatura BILL no Pluggy (vincula transações de fatura de cartão a uma BILL específica)</summary>
         public string? PluggyBillId { get; set; }
 
-        /// <summary>Bug CFB-A6: TRUE quando o analyzer rejeitou a sugestão de pagamento de fatura
+        /// <summary>TRUE quando o analyzer rejeitou a sugestão de pagamento de fatura
         /// (compra direta no cartão, ex: Uber/Amazon — não deve ser interpretada como pagamento de fatura)</summary>
         public bool NotBillPayment { get; set; }
 

@@ -749,7 +749,7 @@ public class DatabaseComparisonService
         if (val is int i) return i.ToString();
         if (val is short s) return s.ToString();
 
-        // RC-8: Normalize DateTime to consistent format.
+        // Normalize DateTime to consistent format.
         // Values on 1753-01-01 (SQL Server DATETIME minimum) are reported as date-only.
         if (val is DateTime dt)
         {
@@ -757,7 +757,7 @@ public class DatabaseComparisonService
                 return "1753-01-01";
 
             // If time component is midnight (date-only stored in datetime), return date-only
-            // RC-16: Android/Room stores dates as UTC → midnight BRT = 03:00 UTC.
+            // Android/Room stores dates as UTC → midnight BRT = 03:00 UTC.
             // Tolerate exactly 3 AM and any time within 10 minutes after midnight.
             if (dt.TimeOfDay == TimeSpan.Zero
                 || dt.TimeOfDay == TimeSpan.FromHours(3)
@@ -796,7 +796,7 @@ public class DatabaseComparisonService
             }
         }
 
-        // RC-9: Normalize trailing whitespace — CHAR(n) columns pad strings with spaces on SQL Server
+        // Normalize trailing whitespace — CHAR(n) columns pad strings with spaces on SQL Server
         return result.TrimEnd();
     }
 

@@ -98,7 +98,7 @@ public class CanIAffordRequestDTO
 }
 
 /// <summary>
-/// US05 — Despesa fixa acelerada. DTO enxuto para cadastro rápido com defaults sensatos.
+/// Despesa fixa acelerada. DTO enxuto para cadastro rápido com defaults sensatos.
 /// O POST /fixed-expenses wrappa este DTO em uma instância persistida.
 /// </summary>
 public class QuickFixedExpenseDTO

@@ -24,8 +24,8 @@ namespace NorsaRo.API.Services.Migracao;
 ///      <c>sintetizada=true</c>.
 ///
 /// Modo de operação:
-///   - Bypass total se <c>plano.Transferencias.Detectar=false</c> (RN-12).
-///   - Janela de ±<c>plano.Transferencias.JanelaDias</c> dias (clamp [0, 10] — RN-11).
+///   - Bypass total se <c>plano.Transferencias.Detectar=false</c>.
+///   - Janela de ±<c>plano.Transferencias.JanelaDias</c> dias (clamp [0, 10]).
 /// </summary>
 public sealed class MigracaoTransferDetector : IMigracaoTransferDetector
 {
@@ -63,7 +63,7 @@ public sealed class MigracaoTransferDetector : IMigracaoTransferDetector
         plano.Transferencias.ParesDetectados = 0;
         plano.Transferencias.PernasSintetizadas = 0;
 
-        // RN-12: bypass total — Detectar=false não toca em marcas de transferência.
+        // Bypass total — Detectar=false não toca em marcas de transferência.
         if (!plano.Transferencias.Detectar)
         {
             _logger.LogInformation(
