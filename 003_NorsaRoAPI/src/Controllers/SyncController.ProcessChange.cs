@@ -217,8 +217,8 @@ namespace NorsaRo.API.Controllers
                 // The icon string is cut to 50 characters, and null becomes "". For example, an
                 // input of 60 characters keeps its first 50.
                 existing.CategoriaIcoGxi = (dto.CategoriaIcoGxi ?? "").Length > 50 ? (dto.CategoriaIcoGxi ?? "").Substring(0, 50) : dto.CategoriaIcoGxi ?? "";
-                existing.IconId = dto.IconId;  // V4.5: Migração para ícones vetoriais
-                existing.PluggyCategoryId = dto.PluggyCategoryId;  // V5.5: Mapeamento Pluggy
+                existing.IconId = dto.IconId;  // Migração para ícones vetoriais
+                existing.PluggyCategoryId = dto.PluggyCategoryId;  // Mapeamento Pluggy
                 existing.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 // Updating a soft-deleted category brings it back.
                 existing.IsDeleted = false;
@@ -240,9 +240,9 @@ namespace NorsaRo.API.Controllers
                     CategoriaDes = dto.CategoriaDes,
                     CategoriaTipo = dto.CategoriaTipo,
                     CategoriaIcoGxi = (dto.CategoriaIcoGxi ?? "").Length > 50 ? (dto.CategoriaIcoGxi ?? "").Substring(0, 50) : dto.CategoriaIcoGxi ?? "",
-                    IconId = dto.IconId ?? 0,  // V4.5: Migração para ícones vetoriais
+                    IconId = dto.IconId ?? 0,  // Migração para ícones vetoriais
                     CategoriaIco = new byte[0], // Legacy support
-                    PluggyCategoryId = dto.PluggyCategoryId,  // V5.5: Mapeamento Pluggy
+                    PluggyCategoryId = dto.PluggyCategoryId,  // Mapeamento Pluggy
                     SyncId = dto.SyncId!.Value,
                     UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     IsDeleted = false
