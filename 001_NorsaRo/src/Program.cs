@@ -117,7 +117,7 @@ public class Program
             }
         });
 
-        // ── Versionamento D4: views em Views/<Dominio>/v2/<Acao>.cshtml ───────
+        // ── Versionamento: views em Views/<Dominio>/v2/<Acao>.cshtml ───────
         // Sem retrocompatibilidade: as antigas Views/<Dominio>/<Acao>.cshtml
         // foram movidas para Views/<Dominio>/v1/<Acao>.cshtml.
         builder.Services.Configure<RazorViewEngineOptions>(options =>

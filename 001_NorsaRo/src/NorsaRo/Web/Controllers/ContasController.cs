@@ -379,7 +379,7 @@ namespace NorsaRo.Web.Controllers
             if (response.IsSuccessStatusCode)
             {
                 TempData["SuccessMessage"] = "Conta criada com sucesso!";
-                // ISSUE-030 fix (2026-07-02): era RedirectToAction("Details", ...) mas o Web
+                // Era RedirectToAction("Details", ...) mas o Web
                 // não tem action Details no ContasController → 404. Index sempre existe.
                 return RedirectToAction(nameof(Index));
             }

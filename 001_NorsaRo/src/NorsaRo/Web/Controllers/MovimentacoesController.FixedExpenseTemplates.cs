@@ -19,7 +19,7 @@ public partial class MovimentacoesController : Controller
     public async Task<IActionResult> EditFixedExpenseTemplate(decimal id, MovimentacaoCreateViewModel viewModel,
         string returnUrl = null)
     {
-        // CR-03: Financial Validation
+        // Financial Validation
         if (!viewModel.MovimentacaoDespfixa)
         {
             // Each rule adds its error and moves on, so every failed check reaches the redisplayed
@@ -27,7 +27,7 @@ public partial class MovimentacoesController : Controller
             ModelState.AddModelError("", "Template deve ter a flag de despesa fixa marcada.");
         }
 
-        // CR-01: Template Integrity Assertions
+        // Template Integrity Assertions
         if (!viewModel.MovimentacaoDataFinalDespFixa.HasValue)
         {
             ModelState.AddModelError("MovimentacaoDataFinalDespFixa",

@@ -15,7 +15,7 @@ namespace NorsaRo.Web.Models.DTOs
         public int TotalTransactions { get; set; }
         public DateTime? LastSystemLogin { get; set; }
 
-        // Feed de atividades (Sprint 8 - A2.2)
+        // Feed de atividades
         public List<RecentLoginDTO> RecentLogins { get; set; } = new();
     }
 

@@ -1,7 +1,7 @@
 namespace NorsaRo.Web.Models.ViewModels;
 
 /// <summary>
-/// [B4.4] Estado "sem dados ainda" padronizado — pedagógico, nunca tela zerada silenciosa.
+/// Estado "sem dados ainda" padronizado — pedagógico, nunca tela zerada silenciosa.
 /// </summary>
 public sealed class SemDadosAindaModel
 {
@@ -14,7 +14,7 @@ public sealed class SemDadosAindaModel
     public string? AcaoUrl { get; set; } // nullable = sem botão de ação
     public string Icone { get; set; } = "bi-inbox";
     
-    // [A2.4] Ação secundária opcional
+    // Ação secundária opcional
     public string? SecundariaTexto { get; set; }
     public string? SecundariaUrl { get; set; }
 }
