@@ -31,14 +31,14 @@ namespace NorsaRo.API.Controllers
                 try
                 {
                     // Sanitiza e personaliza o corpo: encodea e escapa $ antes de expandir
-                    // (XSS — backlog S.11). Variáveis suportadas: {Nome}, {Email}.
+                    // (XSS). Variáveis suportadas: {Nome}, {Email}.
                     var safeName = System.Net.WebUtility.HtmlEncode(user.UsuarioNome ?? string.Empty);
                     var safeEmail = System.Net.WebUtility.HtmlEncode(user.UsuarioEmail ?? string.Empty);
                     var personalizedBody = model.BodyContent;
                     personalizedBody = Regex.Replace(personalizedBody, @"{+Nome}+", safeName, RegexOptions.IgnoreCase);
                     personalizedBody = Regex.Replace(personalizedBody, @"{+Email}+", safeEmail, RegexOptions.IgnoreCase);
 
-                    // URL absoluta fixa contra Host header injection (backlog S.12).
+                    // URL absoluta fixa contra Host header injection.
                     var unsubscribeUrl = "https://app.example/marketing/unsubscribe?email=" + System.Net.WebUtility.UrlEncode(user.UsuarioEmail);
                     var finalHtml = GetMarketingTemplate(model.TemplateType, model.Subject, personalizedBody, model.ActionUrl, model.ActionText, user.UsuarioNome, user.UsuarioEmail);
                     await _emailService.SendHtmlEmailAsync(user.UsuarioEmail, user.UsuarioNome, model.Subject, finalHtml, unsubscribeUrl);

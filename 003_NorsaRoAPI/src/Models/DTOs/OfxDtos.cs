@@ -65,13 +65,13 @@ public class OfxTransactionDTO
     /// </summary>
     public string? CategorySuggestions { get; set; }
     public string? PendingMatches { get; set; }
-    /// <summary>CHAMADA 2: lançamento que esta ofx provavelmente duplica (mesma data/valor/tipo).</summary>
+    /// <summary>Lançamento que esta ofx provavelmente duplica (mesma data/valor/tipo).</summary>
     [JsonConverter(typeof(Services.Json.IdentificadorDecimalJsonConverter))]
     public decimal? DuplicateMatchId { get; set; }
     public string? DuplicateReason { get; set; }
-    /// <summary>Chamada 3: sugestão vinda de cache ou resposta nova do Gemini para ofx sem match.</summary>
+    /// <summary>Sugestão vinda de cache ou resposta nova do Gemini para ofx sem match.</summary>
     public AIMatchResultDTO? AIMatchSuggestion { get; set; }
-    /// <summary>Issue 2 (2026-07-01): true se soma com outra ofx zera (transferência interna).</summary>
+    /// <summary>True se soma com outra ofx zera (transferência interna).</summary>
     public bool IsTransferCandidate { get; set; }
     /// <summary>
     /// Set only when IsTransferCandidate is true and a pair has been found.
