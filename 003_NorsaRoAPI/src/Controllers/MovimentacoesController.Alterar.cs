@@ -27,7 +27,7 @@ namespace NorsaRo.API.Controllers
             var callerUsuarioId = GetUsuarioId();
             if (callerUsuarioId == 0) return Unauthorized();
 
-            // CICLO 4 (P3): resolve o usuário escritor (OWNER).
+            // Resolve o usuário escritor (OWNER).
             var writerResult = await ResolveWriteOwnerAsync(callerUsuarioId, updateDto.OwnerUsuarioId, updateDto.ContaId);
             // A null result means the caller may not write for the requested owner. All lookups
             // below use this resolved owner id, not the caller's id.
@@ -337,7 +337,7 @@ namespace NorsaRo.API.Controllers
                 throw;
             }
 
-            // CICLO 5: autoria + atualização (audit trail PF/PJ).
+            // Autoria + atualização (audit trail PF/PJ).
             try { await StampAutoriaAsync(usuarioId, movimentacaoId, callerUsuarioId, isUpdate: true); }
             catch (Exception ex) { _logger.LogWarning(ex, "StampAutoria (update) falhou (não-fatal)."); }
 

@@ -199,7 +199,7 @@ namespace NorsaRo.API.Controllers
 
         private async Task<List<PlanejamentoCategoriaSyncDTO>> GetPlanejamentoCategoriasChanges(short usuarioId, long lastSync)
         {
-            // P1 FIX: Filtra apenas pelos planejamentos do próprio SyncId 
+            // Filtra apenas pelos planejamentos do próprio SyncId 
             // para evitar timeout em tabelas grandes com SyncId = '{}' que iteram infinitamente (ex: 200k rows na 1LB).
             return await _context.PlanejamentoCategorias
                 .Where(pc => _context.Planejamentos
@@ -226,7 +226,7 @@ namespace NorsaRo.API.Controllers
         /// </summary>
         private async Task<List<PlanejamentoSubCategoriaSyncDTO>> GetPlanejamentoSubCategoriasChanges(short usuarioId, long lastSync)
         {
-            // P1 FIX: Filtra exclusivamente por associações do usuário logado
+            // Filtra exclusivamente por associações do usuário logado
             // A tabela contém milhões de registros PROD com SyncId '{}'
             return await _context.PlanejamentoSubCategorias
                 .Where(ps => _context.PlanejamentoCategorias
