@@ -90,8 +90,7 @@ namespace NorsaRo.API.Controllers
         [HttpGet("marketing/segments")]
         public async Task<ActionResult<List<Models.DTOs.MarketingSegmentSummaryDTO>>> GetMarketingSegments()
         {
-            var result = await _segmentService.GetSegmentSummariesAsync();
-            return result;
+            return await _segmentService.GetSegmentSummariesAsync();
         }
 
         /// <summary>Retorna a lista de usuários de um segmento.</summary>
@@ -219,8 +218,7 @@ namespace NorsaRo.API.Controllers
         [HttpGet("marketing/campaigns")]
         public async Task<ActionResult<List<MarketingCampaignSummaryDTO>>> ListMarketingCampaigns()
         {
-            var list = await _dispatchService.ListCampaignsAsync(50);
-            return list;
+            return await _dispatchService.ListCampaignsAsync(50);
         }
 
         /// <summary>Estatísticas de uma campanha.</summary>
@@ -238,8 +236,7 @@ namespace NorsaRo.API.Controllers
         [HttpGet("marketing/analytics")]
         public async Task<ActionResult<MarketingAnalyticsDTO>> GetMarketingAnalytics()
         {
-            var stats = await _dispatchService.GetAnalyticsAsync(50);
-            return stats;
+            return await _dispatchService.GetAnalyticsAsync(50);
         }
 
         /// <summary>

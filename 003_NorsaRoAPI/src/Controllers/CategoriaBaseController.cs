@@ -27,8 +27,7 @@ namespace NorsaRo.API.Controllers
         {
             // Base categories are shared, so the list is not filtered by user and is sorted by
             // description.
-            var cats = await _context.CategoriaBases.OrderBy(c => c.CategoriaBaseDes).ToListAsync();
-            return cats;
+            return await _context.CategoriaBases.OrderBy(c => c.CategoriaBaseDes).ToListAsync();
         }
 
         [HttpGet("{id}")]

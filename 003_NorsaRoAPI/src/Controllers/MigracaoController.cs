@@ -829,8 +829,7 @@ namespace NorsaRo.API.Controllers
             var query = _context.MigracaoImportacoes
                 .Where(j => j.MigracaoImportacaoId == id && j.UsuarioId == usuarioId);
 
-            var job = await query.FirstOrDefaultAsync(ct);
-            return job;
+            return await query.FirstOrDefaultAsync(ct);
         }
 
         /// <summary>

@@ -24,23 +24,21 @@ public class SubcategoriaBaseController : ControllerBase
     {
         // The parent category is loaded for each item. The list is grouped by category, then
         // sorted by name.
-        var subcategorias = await _context.SubcategoriaBases
+        return await _context.SubcategoriaBases
             .Include(s => s.CategoriaBase)
             .OrderBy(s => s.CategoriaBaseId)
             .ThenBy(s => s.SubcategoriaBaseDes)
             .ToListAsync();
-        return subcategorias;
     }
 
     // GET: api/SubcategoriaBase/ByCategory/5
     [HttpGet("ByCategory/{categoriaBaseId}")]
     public async Task<ActionResult<IEnumerable<SubcategoriaBase>>> GetSubcategoriaBasesByCategory(short categoriaBaseId)
     {
-        var subcategorias = await _context.SubcategoriaBases
+        return await _context.SubcategoriaBases
             .Where(s => s.CategoriaBaseId == categoriaBaseId)
             .OrderBy(s => s.SubcategoriaBaseDes)
             .ToListAsync();
-        return subcategorias;
     }
 
     // GET: api/SubcategoriaBase/5/3

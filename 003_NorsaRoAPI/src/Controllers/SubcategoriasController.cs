@@ -43,8 +43,7 @@ namespace NorsaRo.API.Controllers
             var query = _context.Subcategoria
                 .Where(s => s.UsuarioId == usuarioId && !s.IsDeleted);
 
-            var subcategorias = await query.ToListAsync();
-            return subcategorias;
+            return await query.ToListAsync();
         }
 
         [HttpGet("ByCategoria/{categoriaId}")]

@@ -210,7 +210,7 @@ namespace NorsaRo.API.Controllers
         {
             // Reference data shared by all users, so it is filtered only by UpdatedAt; rows with
             // UpdatedAt equal to lastSync are not returned again.
-            var changes = await _context.InvestimentoProdutoRegras
+            return await _context.InvestimentoProdutoRegras
                 .Where(p => p.UpdatedAt > lastSync)
                 .Select(p => new InvestimentoProdutoRegraSyncDTO
                 {
@@ -246,14 +246,12 @@ namespace NorsaRo.API.Controllers
                     SyncId = p.SyncId
                 })
                 .ToListAsync();
-
-            return changes;
         }
 
         // ==================== GET INVESTIMENTO TAXAS REFERENCIA CHANGES ====================
         private async Task<List<InvestimentoTaxaReferenciaSyncDTO>> GetInvestimentoTaxasReferenciaChanges(long lastSync)
         {
-            var changes = await _context.InvestimentoTaxasReferencia
+            return await _context.InvestimentoTaxasReferencia
                 .Where(t => t.UpdatedAt > lastSync)
                 .Select(t => new InvestimentoTaxaReferenciaSyncDTO
                 {
@@ -269,15 +267,13 @@ namespace NorsaRo.API.Controllers
                     SyncId = t.SyncId
                 })
                 .ToListAsync();
-
-            return changes;
         }
 
         // ==================== GET IRPF TABELA PROGRESSIVA CHANGES ====================
         private async Task<List<IRPFTabelaProgressivaSyncDTO>> GetIRPFTabelaProgressivaChanges(long lastSync)
         {
             // Soft-deleted rows are included so clients can remove them locally.
-            var changes = await _context.IRPFTabelaProgressiva
+            return await _context.IRPFTabelaProgressiva
                 .Where(f => f.UpdatedAt > lastSync)
                 .Select(f => new IRPFTabelaProgressivaSyncDTO
                 {
@@ -293,15 +289,13 @@ namespace NorsaRo.API.Controllers
                     SyncId = f.SyncId
                 })
                 .ToListAsync();
-
-            return changes;
         }
 
         // ==================== GET CARNE LEÃO MENSÁL CHANGES ====================
         private async Task<List<CarneLeoMensalSyncDTO>> GetCarneLeoMensalChanges(short usuarioId, long lastSync)
         {
             // Filtered by user as well as time, because these records belong to one user.
-            var changes = await _context.CarneLeoMensal
+            return await _context.CarneLeoMensal
                 .Where(c => c.UsuarioId == usuarioId && c.UpdatedAt > lastSync)
                 .Select(c => new CarneLeoMensalSyncDTO
                 {
@@ -323,8 +317,6 @@ namespace NorsaRo.API.Controllers
                     SyncId = c.SyncId
                 })
                 .ToListAsync();
-
-            return changes;
         }
 
         // ==================== PROCESS CARNE LEÃO MENSAL CHANGE ====================

@@ -31,7 +31,7 @@ namespace NorsaRo.API.Controllers
 
             // A lastSync of 0 returns every row for these owners. The left join keeps rows whose
             // creator is null or has no user, with CriadoPorNome left null.
-            var list = await (
+            return await (
                 from a in _context.MovimentacaoAutorias
                 where (lastSync == 0 || a.UpdatedAt > lastSync) && ownerIds.Contains(a.OwnerUsuarioId)
                 join u in _context.Usuarios on a.CriadoPorUsuarioId equals (short?)u.UsuarioId into uj
@@ -48,8 +48,6 @@ namespace NorsaRo.API.Controllers
                     IsDeleted               = a.IsDeleted
                 })
                 .ToListAsync();
-
-            return list;
         }
     }
 }

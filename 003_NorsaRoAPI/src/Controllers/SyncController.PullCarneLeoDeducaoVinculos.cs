@@ -326,7 +326,7 @@ namespace NorsaRo.API.Controllers
             // Both category SyncIds are cast to Guid? before FirstOrDefault. A missing category
             // therefore comes out as null, unlike the other lookups, which yield the non-nullable
             // default.
-            var data = await query.Select(v => new CarneLeoDeducaoVinculoSyncDTO
+            return await query.Select(v => new CarneLeoDeducaoVinculoSyncDTO
             {
                 VinculoId = v.VinculoId,
                 UsuarioId = v.UsuarioId,
@@ -340,7 +340,6 @@ namespace NorsaRo.API.Controllers
                 IsDeleted = v.IsDeleted,
                 SyncId = v.SyncId
             }).ToListAsync();
-            return data;
         }
 
 #if OUTRO_MODELO // outro modelo (CategorizacaoRegra.UpdatedAt/TipoTermo/TextoBusca); a cópia do modelo atual é GetCategorizacaoRegrasChanges (SyncController.PullQueries.cs)

@@ -28,7 +28,7 @@ public partial class SyncController : ControllerBase
             (compartilhamento, owners) => new { compartilhamento, owners });
 
         // Everything up to ToListAsync stays a single query run by Entity Framework Core.
-        var result = await ownersJoin
+        return await ownersJoin
             .SelectMany(
                 joined => joined.owners.DefaultIfEmpty(),
                 (joined, owner) => new ContaCompartilhamentoSyncDTO
@@ -46,7 +46,5 @@ public partial class SyncController : ControllerBase
                     IsDeleted = joined.compartilhamento.IsDeleted
                 })
             .ToListAsync();
-
-        return result;
     }
 }

@@ -20,7 +20,7 @@ namespace NorsaRo.API.Controllers
         {
             // SubCategoriaStatus is always the inverse of IsDeleted. Both fields are sent so
             // either can be read by the client.
-            var subcategorias = await _context.Subcategoria
+            return await _context.Subcategoria
                 .Where(s => s.UsuarioId == usuarioId && s.UpdatedAt > lastSync)
                 .Select(s => new SubCategoriaSyncDTO
                 {
@@ -37,8 +37,6 @@ namespace NorsaRo.API.Controllers
                     SyncId = s.SyncId
                 })
                 .ToListAsync();
-
-            return subcategorias;
         }
 
 #if OUTRO_MODELO // escrito para outro modelo; a cópia do modelo atual é GetMovimentacoesChanges em SyncController.PullMovimentacoes.cs
@@ -282,7 +280,7 @@ namespace NorsaRo.API.Controllers
             // The change filter compares calendar dates, not instants. Only rules whose
             // DataAtualizacao falls on a later day than lastSync are returned. For example, with
             // lastSync at 10:00 on a day, a rule updated at 15:00 that same day is not included.
-            var regras = await _context.CategorizacaoRegras
+            return await _context.CategorizacaoRegras
                 .Include(r => r.Categoria)
                 .Where(r => r.UsuarioId == usuarioId && r.DataAtualizacao.Date > DateTime.UnixEpoch.AddMilliseconds(lastSync).Date)
                 .Select(r => new CategorizacaoRegraSyncDTO
@@ -308,8 +306,6 @@ namespace NorsaRo.API.Controllers
                         : (Guid?)null
                 })
                 .ToListAsync();
-
-            return regras;
         }
 
         // Process incoming CategorizacaoRegra changes from client
@@ -692,7 +688,7 @@ namespace NorsaRo.API.Controllers
         /// </summary>
         private async Task<List<MetaDepositoSyncDTO>> GetMetaDepositosChanges(short usuarioId, long lastSync)
         {
-            var depositos = await _context.MetaDepositos
+            return await _context.MetaDepositos
                 .Include(d => d.Meta)
                 .Where(d => d.UsuarioId == usuarioId && d.UpdatedAt > lastSync)
                 .Select(d => new MetaDepositoSyncDTO
@@ -709,8 +705,6 @@ namespace NorsaRo.API.Controllers
                     MetaSyncId = d.Meta.SyncId
                 })
                 .ToListAsync();
-
-            return depositos;
         }
     }
 }

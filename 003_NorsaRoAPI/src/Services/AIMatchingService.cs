@@ -61,8 +61,7 @@ namespace NorsaRo.API.Services
             // The candidate fetch, the model call and index resolution all happen in the delegate.
             // Any failure there is logged and comes back as null, so callers only ever see a
             // result or null.
-            var result = await TryAIMatchWithCandidatesAsync(ofxTrans, usuarioId, contaId);
-            return result;
+            return await TryAIMatchWithCandidatesAsync(ofxTrans, usuarioId, contaId);
         }
 
         /// <summary>

@@ -168,8 +168,7 @@ public class MarketingDispatchService : IMarketingDispatchService
             email_from_address = _cfg["Email:From"]
         };
 
-        var id = await PostAndExtractIdAsync(body, apiKey, $"email({emails.Count} dest)");
-        return id;
+        return await PostAndExtractIdAsync(body, apiKey, $"email({emails.Count} dest)");
     }
 
     private async Task<string?> SendPushBatchAsync(List<string> subscriptionIds, string title, string message, Dictionary<string, string>? data)
