@@ -118,11 +118,11 @@ public partial class CartoesController : ControllerBase
     private async Task<decimal> SumFaturaLiveAsync(short owner, short contaId, int mesAno, int fechamento, bool includeVirtuals)
     {
         var (dIni, dFim) = GetPeriodoFatura(mesAno, fechamento);
-        var rawSum = (decimal)(await _context.Movimentacaos
+        var rawSum = await _context.Movimentacaos
             .Where(m => m.UsuarioId == owner && !m.IsDeleted && m.ContaId == contaId)
             .Where(Services.FaturaRules.PertenceAFatura(mesAno, dIni, dFim))
             .Where(Services.FaturaRules.ComporFatura)
-            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m);
+            .SumAsync(m => (decimal?)m.MovimentacaoValor) ?? 0m;
         if (includeVirtuals)
         {
             var virtuals = await GetVirtualFixedExpenses(owner, contaId, mesAno, fechamento, dIni, dFim);

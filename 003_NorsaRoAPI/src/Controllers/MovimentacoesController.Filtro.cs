@@ -224,7 +224,7 @@ namespace NorsaRo.API.Controllers
 
             // These are the caller's card accounts; fixed expenses posted to them are skipped in
             // step 3 because they are already counted inside the projected invoice.
-            var allFilteredAccountIds = contasDoUsuario.Select(c => (short)c.ContaId).ToList();
+            var allFilteredAccountIds = contasDoUsuario.Select(c => c.ContaId).ToList();
 
             // 3. Fetch master Fixed Expenses
             IQueryable<Movimentacao> fixedQuery = _context.Movimentacaos

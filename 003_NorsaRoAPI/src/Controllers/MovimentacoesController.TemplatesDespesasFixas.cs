@@ -137,7 +137,7 @@ public partial class MovimentacoesController : ControllerBase
             // Occurrences are counted by the decimal origin id, so template 15 counts every
             // occurrence whose origin id is within 0.01 of 15, while the pending check above
             // matches on the template origin id instead.
-            var ocorrenciasGeradas = generatedOccurrences.Count(o => Math.Abs(o.OriginId - (decimal)template.MovimentacaoId) < 0.01m);
+            var ocorrenciasGeradas = generatedOccurrences.Count(o => Math.Abs(o.OriginId - template.MovimentacaoId) < 0.01m);
 
             result.Add(new FixedExpenseTemplateDTO
             {

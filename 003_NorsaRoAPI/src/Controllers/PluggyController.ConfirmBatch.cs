@@ -45,7 +45,7 @@ namespace NorsaRo.API.Controllers
                 // Ids are allocated locally from the user's current maximum, so the first
                 // confirmed transaction gets max + 1 (e.g. max 120 gives 121, then 122). With no
                 // rows the first id is 1.
-                decimal nextMovId = (decimal)(await maxIdQuery.MaxAsync(m => (decimal?)m.MovimentacaoId) ?? 0m);
+                decimal nextMovId = await maxIdQuery.MaxAsync(m => (decimal?)m.MovimentacaoId) ?? 0m;
 
                 // Loaded once into sets so each transaction's category check is an in-memory
                 // lookup rather than a query per transaction.

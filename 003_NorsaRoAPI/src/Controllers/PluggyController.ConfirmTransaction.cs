@@ -72,7 +72,7 @@ public partial class PluggyController : ControllerBase
 
             if (isParcelado)
             {
-                 movimentacao.MovimentacaoParcTot = (short)parcelas;
+                 movimentacao.MovimentacaoParcTot = parcelas;
                  movimentacao.MovimentacaoParcatual = 1;
                  // Descrição mostra "(1/N)" desde a primeira parcela.
                  var baseDesc = movimentacao.MovimentacaoDesc ?? "";
@@ -123,7 +123,7 @@ public partial class PluggyController : ControllerBase
 
                         OfxTransactionId = null,
                         
-                        MovimentacaoParcTot = (short)parcelas,
+                        MovimentacaoParcTot = parcelas,
                         MovimentacaoParcatual = (short)i,
                         MovimentacaoOrigemId = originalId,
                         

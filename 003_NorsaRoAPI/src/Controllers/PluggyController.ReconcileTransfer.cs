@@ -72,7 +72,7 @@ public partial class PluggyController : ControllerBase
             {
                 MovimentacaoId = maxId + 1,
                 UsuarioId = usuarioId,
-                ContaId = (short)request.SourceContaId,
+                ContaId = request.SourceContaId,
                 CategoriaId = categoriaId,
                 MovimentacaoDesc = description,
                 MovimentacaoDescOriginal = pluggyTrans.Description ?? "",
@@ -105,7 +105,7 @@ public partial class PluggyController : ControllerBase
             {
                 MovimentacaoId = maxId + 2,
                 UsuarioId = usuarioId,
-                ContaId = (short)request.DestContaId,
+                ContaId = request.DestContaId,
                 CategoriaId = categoriaId,
                 MovimentacaoDesc = description,
                 MovimentacaoDescOriginal = pluggyTrans.Description ?? "",

@@ -318,12 +318,12 @@ namespace NorsaRo.API.Controllers
                         try
                         {
                             // Deduplication: check if a real Movimentacao already exists with same hash
-                            var absHash = GenerateTransactionHash(t.Date, Math.Abs(t.Amount), t.Description ?? "", (short)t.ContaId);
+                            var absHash = GenerateTransactionHash(t.Date, Math.Abs(t.Amount), t.Description ?? "", t.ContaId);
                             // Two hashes are computed because a movement may have been stored with
                             // either the absolute or the signed amount. The signed amount here has
                             // already been through the credit-card inversion above, so this step
                             // must stay after it. ContaId 0 (unmapped) still produces a hash.
-                            var signedHash = GenerateTransactionHash(t.Date, t.Amount, t.Description ?? "", (short)t.ContaId);
+                            var signedHash = GenerateTransactionHash(t.Date, t.Amount, t.Description ?? "", t.ContaId);
                             // Primary: hash match (O(1) with index on TransactionHash)
                             var dupMovBase = await _context.Set<Movimentacao>()
                                 .FirstOrDefaultAsync(m =>

@@ -40,7 +40,7 @@ public partial class SyncController : ControllerBase
             {
                 await _audit.LogAnomalyAsync("SYNC", "TEMPLATE_POSICAO_C_GUARD",
                     $"{{\"SyncId\":\"{dto.SyncId}\",\"Despfixa\":true,\"PosicaoReceived\":\"C\",\"PosicaoForced\":\"A\",\"clientPayload\":{change.Payload}}}",
-                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: (long)dto.MovimentacaoId, correlationId: GetCorrelationId());
+                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: dto.MovimentacaoId, correlationId: GetCorrelationId());
             }
             dto.MovimentacaoPosicao = "A";
         }
@@ -139,7 +139,7 @@ public partial class SyncController : ControllerBase
             {
                 await _audit.LogAnomalyAsync("SYNC", "PUSH_ITEM",
                     $"Materializacao com Despfixa=true normalizada para false. Template={dto.MovimentacaoOrigemTemplateId} Mov={dto.MovimentacaoId}",
-                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: (long)dto.MovimentacaoId);
+                    usuarioId: usuarioId, entityType: "Movimentacao", entityId: dto.MovimentacaoId);
             }
         }
 
@@ -216,7 +216,7 @@ public partial class SyncController : ControllerBase
             if (!ehImportada)
             {
                 mov.MovimentacaoImpId = dto.MovimentacaoImpId ?? "";
-                mov.OfxTransactionId = (int)(dto.OfxTransactionId ?? 0);
+                mov.OfxTransactionId = dto.OfxTransactionId ?? 0;
                 mov.MovimentacaoDescOriginal = dto.MovimentacaoDescOriginal ?? "";
             }
 
@@ -318,7 +318,7 @@ public partial class SyncController : ControllerBase
                 MovimentacaoFaturaMesano = await _faturaGuard.ResolverParaSyncAsync(persistUser, await _context.Conta.FindAsync(new object[] { contaId, persistUser })!, dataAvulsa, dto.MovimentacaoFaturaMesano),
                 TransactionHash = dto.MovimentacaoHash,
                 MovimentacaoAnexo = dto.MovimentacaoAnexoGxi,
-                OfxTransactionId = (int)(dto.OfxTransactionId ?? 0),
+                OfxTransactionId = dto.OfxTransactionId ?? 0,
                 MovimentacaoControle = dto.MovimentacaoControle,
                 MovimentacaoOrigemTemplateId = dto.MovimentacaoOrigemTemplateId,
                 UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),

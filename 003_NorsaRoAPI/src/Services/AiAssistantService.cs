@@ -390,7 +390,7 @@ namespace NorsaRo.API.Services
 
         public async Task<object> SimulateScenarioAsync(short userId, string scenarioType, decimal amount, string? category = null)
         {
-            var atual = (UserFinancialContextDTO)await BuildUserContextAsync(userId);
+            var atual = await BuildUserContextAsync(userId);
             var resultadoMes = atual.MonthIncome - atual.MonthExpenses;
             var delta = scenarioType?.ToLowerInvariant() switch
             {
