@@ -233,7 +233,7 @@ public partial class PluggyController : ControllerBase
                         Source = "PLUGGY",
                         Operation = "CLEANUP_EXPIRED",
                         Status = result.FailedPluggyItemIds.Count > 0 ? "WARN" : "OK",
-                        UsuarioId = userId,
+                        UsuarioId = (short)userId,
                         ItemCount = result.DeletedPluggyItems,
                         DetailJson = System.Text.Json.JsonSerializer.Serialize(new
                         {

@@ -607,7 +607,7 @@ public class WebhookController : ControllerBase
                 // Configure crypto provider workaround for ECDSA
                 if (ecdsaKey != null)
                 {
-                    key.CryptoProviderFactory = new Microsoft.IdentityModel.Tokens.CryptoProviderFactory { CacheSignatureProviders = false };
+                    ((Microsoft.IdentityModel.Tokens.SecurityKey)key).CryptoProviderFactory = new Microsoft.IdentityModel.Tokens.CryptoProviderFactory { CacheSignatureProviders = false };
                 }
 
                 var tokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
