@@ -146,8 +146,8 @@ public class DesktopImportController : ControllerBase
                 CodigoUsuario = dados.UserCode,
                 UrlVerificacao = urlVerificacao,
                 UrlVerificacaoCompleta = urlCompleta,
-                IntervaloSegundos = dados.Interval > 0 ? dados.Interval : 5,
-                ExpiraEmSegundos = dados.ExpiresIn > 0 ? dados.ExpiresIn : 600
+                IntervaloSegundos = dados.Interval > 0 ? dados.Interval : DeviceCodeStore.IntervaloSegundos,
+                ExpiraEmSegundos = dados.ExpiresIn > 0 ? dados.ExpiresIn : DeviceCodeStore.ExpiraSegundos
             });
         }
         catch (Exception ex)

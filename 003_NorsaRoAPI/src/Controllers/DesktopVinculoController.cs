@@ -153,8 +153,8 @@ public class DesktopVinculoController : ControllerBase
                 CodigoUsuario = dados.UserCode,
                 UrlVerificacao = verificacao,
                 UrlVerificacaoCompleta = completa,
-                IntervaloSegundos = dados.Interval > 0 ? dados.Interval : 5,
-                ExpiraEmSegundos = dados.ExpiresIn > 0 ? dados.ExpiresIn : 600
+                IntervaloSegundos = dados.Interval > 0 ? dados.Interval : DeviceCodeStore.IntervaloSegundos,
+                ExpiraEmSegundos = dados.ExpiresIn > 0 ? dados.ExpiresIn : DeviceCodeStore.ExpiraSegundos
             });
         }
         catch (Exception erro)

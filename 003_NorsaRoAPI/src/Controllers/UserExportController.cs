@@ -95,8 +95,8 @@ public class UserExportController : ControllerBase
             UserCode = pedido.Linha.UserCode,
             VerificationUri = urlAprovacao,
             VerificationUriComplete = urlAprovacao + "?code=" + Uri.EscapeDataString(pedido.Linha.UserCode),
-            Interval = 5,
-            ExpiresIn = 600,
+            Interval = DeviceCodeStore.IntervaloSegundos,
+            ExpiresIn = DeviceCodeStore.ExpiraSegundos,
         });
     }
 
