@@ -244,7 +244,7 @@ namespace NorsaRo.API.Controllers
         /// <see cref="MigracaoImportacao"/>, para a tela de mapeamento.
         /// </summary>
         [HttpPost("upload")]
-        [RequestSizeLimit(15L * 1024 * 1024)]
+        [RequestSizeLimit(MaxBytes)]
         public async Task<ActionResult<MigracaoUploadResultDTO>> Upload(
             IFormFile file,
             [FromForm] string? perfilKey,
