@@ -11,7 +11,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte7(MigrationBuilder migrationBuilder)
+        private void UpAula(MigrationBuilder migrationBuilder)
         {
             // Creates the Aula table. A lesson must always reference a subject, a course
             // and a class group.

@@ -10,7 +10,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte18(MigrationBuilder migrationBuilder)
+        private void UpChecklistItemPorReserva(MigrationBuilder migrationBuilder)
         {
             // Up creates one table; Down drops it whole, so rolling back loses every checklist row
             // along with the schema.
@@ -68,7 +68,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte18(MigrationBuilder migrationBuilder)
+        private void DownChecklistItemPorReserva(MigrationBuilder migrationBuilder)
         {
             // Dropping the table also removes its key and the three foreign keys.
             migrationBuilder.DropTable(

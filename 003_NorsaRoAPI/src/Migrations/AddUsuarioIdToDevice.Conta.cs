@@ -10,7 +10,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte5(MigrationBuilder migrationBuilder)
+        private void UpConta(MigrationBuilder migrationBuilder)
         {
             // Creates only the Conta table; Usuario and Banco must already exist, since both
             // foreign keys below point at them and the create fails otherwise.
@@ -46,7 +46,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte5(MigrationBuilder migrationBuilder)
+        private void DownConta(MigrationBuilder migrationBuilder)
         {
             // Dropping Conta also removes its key and both foreign keys; Usuario and Banco stay
             // untouched.

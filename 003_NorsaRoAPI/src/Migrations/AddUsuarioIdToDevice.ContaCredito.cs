@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte10(MigrationBuilder migrationBuilder)
+        private void UpContaCredito(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "ContaCredito",

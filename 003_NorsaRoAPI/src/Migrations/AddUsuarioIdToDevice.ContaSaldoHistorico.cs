@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte15(MigrationBuilder migrationBuilder)
+        private void UpContaSaldoHistorico(MigrationBuilder migrationBuilder)
         {
             // Balances are stored as decimal(18,2), so values are kept to two decimal places.
             migrationBuilder.CreateTable(

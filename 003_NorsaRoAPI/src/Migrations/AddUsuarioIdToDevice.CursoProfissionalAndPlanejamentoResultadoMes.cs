@@ -11,7 +11,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte11(MigrationBuilder migrationBuilder)
+        private void UpCursoProfissionalAndPlanejamentoResultadoMes(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "CursoProfissional",
@@ -85,7 +85,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte11(MigrationBuilder migrationBuilder)
+        private void DownCursoProfissionalAndPlanejamentoResultadoMes(MigrationBuilder migrationBuilder)
         {
             // Dropping a table also drops its keys and references, so the link table goes without
             // separate constraint drops.

@@ -12,7 +12,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte3(MigrationBuilder migrationBuilder)
+        private void UpDevicePrimaryKeys(MigrationBuilder migrationBuilder)
         {
             // A table holds only one primary key, so each old key must be dropped before its
             // replacement is added. Between the drop and the add, these tables have no key and
@@ -48,7 +48,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte3(MigrationBuilder migrationBuilder)
+        private void DownDevicePrimaryKeys(MigrationBuilder migrationBuilder)
         {
             // Rollback drops the convention-named keys. Each must be gone before the original
             // names can be re-added on the same columns.

@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
 {
     public partial class AddUsuarioIdToDevice : Migration
     {
-        private void UpParte9(MigrationBuilder migrationBuilder)
+        private void UpEmailEnviadoDestinatario(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "EmailEnviadoDestinatarioMensag",

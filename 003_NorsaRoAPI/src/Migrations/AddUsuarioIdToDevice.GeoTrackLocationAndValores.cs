@@ -9,7 +9,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte4(MigrationBuilder migrationBuilder)
+        private void UpGeoTrackLocationAndValores(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "GeoTrackLocation",
@@ -90,7 +90,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte4(MigrationBuilder migrationBuilder)
+        private void DownGeoTrackLocationAndValores(MigrationBuilder migrationBuilder)
         {
             // Down drops exactly what Up created, so applying Up again after Down succeeds.
             migrationBuilder.DropTable(

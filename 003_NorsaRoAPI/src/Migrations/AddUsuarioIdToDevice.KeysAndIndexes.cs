@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte20(MigrationBuilder migrationBuilder)
+        private void UpKeysAndIndexes(MigrationBuilder migrationBuilder)
         {
             // Foreign keys go first. SQL Server will not drop a primary key that a foreign key
             // still references, and FK_UsuarioCategoriaPriv points at the UsuarioCategoria key
@@ -166,7 +166,7 @@ namespace NorsaRo.API.Migrations
         }
 
         /// <inheritdoc />
-        private void DownParte20(MigrationBuilder migrationBuilder)
+        private void DownKeysAndIndexes(MigrationBuilder migrationBuilder)
         {
             // Down reverses Up. Foreign keys are dropped before the keys they depend on.
             migrationBuilder.DropForeignKey(

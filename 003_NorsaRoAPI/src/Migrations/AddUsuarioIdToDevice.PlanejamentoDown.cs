@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void DownParte16(MigrationBuilder migrationBuilder)
+        private void DownPlanejamento(MigrationBuilder migrationBuilder)
         {
             // Creating this table in Down requires the Subcategoria and PlanejamentoCategoria
             // tables to exist already, since both foreign keys reference them.

@@ -7,7 +7,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte12(MigrationBuilder migrationBuilder)
+        private void UpProprietarioPropCustoKeys(MigrationBuilder migrationBuilder)
         {
             // The composite key lets one owner hold many properties and one property hold many
             // cost rows; every cost row must carry UsuarioId and PropriedadeId, so those columns

@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte19(MigrationBuilder migrationBuilder)
+        private void UpReservaCusto(MigrationBuilder migrationBuilder)
         {
             // Creates ReservaCusto. Every column is non-nullable, so each row must reference a
             // product and a service as well as the booking, and every foreign key below is always

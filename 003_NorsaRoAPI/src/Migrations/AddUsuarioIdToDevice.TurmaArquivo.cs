@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte8(MigrationBuilder migrationBuilder)
+        private void UpTurmaArquivo(MigrationBuilder migrationBuilder)
         {
             
             // Creates the link table tying a course's files to its classes. The file and the class

@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte17(MigrationBuilder migrationBuilder)
+        private void UpTurmaProfissional(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "TurmaProfissional",

@@ -13,32 +13,32 @@ namespace NorsaRo.API.Migrations
         {
             // Keys and indexes are replaced first, then the tables are created with referenced
             // tables ahead of the tables that point to them, and the added keys come last.
-            UpParte20(migrationBuilder);
-            UpParte3(migrationBuilder);
-            UpParte5(migrationBuilder);
-            UpParte10(migrationBuilder);
-            UpParte15(migrationBuilder);
-            UpParte4(migrationBuilder);
-            UpParte7(migrationBuilder);
-            UpParte8(migrationBuilder);
-            UpParte9(migrationBuilder);
-            UpParte11(migrationBuilder);
-            UpParte14(migrationBuilder);
-            UpParte17(migrationBuilder);
-            UpParte18(migrationBuilder);
-            UpParte19(migrationBuilder);
-            UpParte12(migrationBuilder);
+            UpKeysAndIndexes(migrationBuilder);
+            UpDevicePrimaryKeys(migrationBuilder);
+            UpConta(migrationBuilder);
+            UpContaCredito(migrationBuilder);
+            UpContaSaldoHistorico(migrationBuilder);
+            UpGeoTrackLocationAndValores(migrationBuilder);
+            UpAula(migrationBuilder);
+            UpTurmaArquivo(migrationBuilder);
+            UpEmailEnviadoDestinatario(migrationBuilder);
+            UpCursoProfissionalAndPlanejamentoResultadoMes(migrationBuilder);
+            UpAulaAluno(migrationBuilder);
+            UpTurmaProfissional(migrationBuilder);
+            UpChecklistItemPorReserva(migrationBuilder);
+            UpReservaCusto(migrationBuilder);
+            UpProprietarioPropCustoKeys(migrationBuilder);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            DownParte20(migrationBuilder);
-            DownParte18(migrationBuilder);
-            DownParte11(migrationBuilder);
-            DownParte4(migrationBuilder);
-            DownParte3(migrationBuilder);
-            DownParte5(migrationBuilder);
+            DownKeysAndIndexes(migrationBuilder);
+            DownChecklistItemPorReserva(migrationBuilder);
+            DownCursoProfissionalAndPlanejamentoResultadoMes(migrationBuilder);
+            DownGeoTrackLocationAndValores(migrationBuilder);
+            DownDevicePrimaryKeys(migrationBuilder);
+            DownConta(migrationBuilder);
 
             // Down undoes this migration by dropping every table it created. The order matters:
             // tables holding foreign keys go first, then the tables they point to, so no drop is
@@ -350,7 +350,7 @@ namespace NorsaRo.API.Migrations
             migrationBuilder.DropTable(
                 name: "Usuario");
 
-            DownParte16(migrationBuilder);
+            DownPlanejamento(migrationBuilder);
         }
     }
 }

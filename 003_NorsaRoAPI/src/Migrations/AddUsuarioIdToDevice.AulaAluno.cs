@@ -10,7 +10,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddUsuarioIdToDevice : Migration
     {
         /// <inheritdoc />
-        private void UpParte14(MigrationBuilder migrationBuilder)
+        private void UpAulaAluno(MigrationBuilder migrationBuilder)
         {
             // Creates the table only; no Down is shown, so rolling this migration back has no
             // matching drop here.
