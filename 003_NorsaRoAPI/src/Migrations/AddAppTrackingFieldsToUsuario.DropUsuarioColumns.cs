@@ -8,7 +8,7 @@ namespace NorsaRo.API.Migrations
     public partial class AddAppTrackingFieldsToUsuario : Migration
     {
         /// <inheritdoc />
-        private void DownParte1(MigrationBuilder migrationBuilder)
+        private void DropUsuarioColumns(MigrationBuilder migrationBuilder)
         {
             // Rolling back reverses this migration, so every column and table listed here is
             // deleted along with the data it holds; anything stored since the migration was

@@ -43,7 +43,7 @@ namespace NorsaRo.API.Migrations
                 name: "UltimaAtividade",
                 table: "Usuarios");
 
-            DownParte1(migrationBuilder);
+            DropUsuarioColumns(migrationBuilder);
         }
     }
 }
