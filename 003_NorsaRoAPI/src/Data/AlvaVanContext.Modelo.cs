@@ -12,6 +12,7 @@ public partial class AlvaVanContext
         modelBuilder.HasDefaultSchema("dbo");
 
         // Tabelas cujo nome difere do nome da classe (nomes como as migrações os criam).
+        modelBuilder.Entity<DespesaFixa>().ToTable("DespesaFiixa");
         modelBuilder.Entity<DeviceUsuario>().ToTable("deviceUsuario");
         modelBuilder.Entity<Estatistica>().ToTable("Estatisticas");
         modelBuilder.Entity<Filtro>().ToTable("filtro");
@@ -48,7 +49,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<ContaSaldoHistorico>().HasKey(e => new { e.UsuarioId, e.ContaSaldoContaId, e.ContaSaldoHistoricoData });
         modelBuilder.Entity<CursoArquivo>().HasKey(e => new { e.CursoId, e.ArquivoId });
         modelBuilder.Entity<CursoProfissional>().HasKey(e => new { e.CursoId, e.ProfissionalId });
-        modelBuilder.Entity<DespesaFiixa>().HasKey(e => new { e.UsuarioId, e.DespesaFixaId });
+        modelBuilder.Entity<DespesaFixa>().HasKey(e => new { e.UsuarioId, e.DespesaFixaId });
         modelBuilder.Entity<DeviceUsuario>().HasKey(e => new { e.DeviceId, e.DeviceType, e.UsuarioId });
         modelBuilder.Entity<EmailEnviadoAnexo>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoAnexoPath });
         modelBuilder.Entity<EmailEnviadoDestinatario>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail });
@@ -150,7 +151,7 @@ public partial class AlvaVanContext
             .HasForeignKey(d => new { d.UsuarioId, d.ContaSaldoContaId })
             .OnDelete(DeleteBehavior.ClientSetNull)
             .HasConstraintName("ICONTASALDOHISTORICO1");
-        modelBuilder.Entity<DespesaFiixa>().HasOne(d => d.Movimentacao).WithMany(p => p.DespesaFiixas)
+        modelBuilder.Entity<DespesaFixa>().HasOne(d => d.Movimentacao).WithMany(p => p.DespesaFiixas)
             .HasForeignKey(d => new { d.UsuarioId, d.MovimentacaoId })
             .OnDelete(DeleteBehavior.ClientSetNull);
         modelBuilder.Entity<MovimentacaoAutoria>().HasOne(d => d.Movimentacao).WithMany()

@@ -99,7 +99,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<CursoProfissional> CursoProfissionals { get; set; }
 
-    public virtual DbSet<DespesaFiixa> DespesaFiixas { get; set; }
+    public virtual DbSet<DespesaFixa> DespesaFiixas { get; set; }
 
     public virtual DbSet<Device> Devices { get; set; }
     public virtual DbSet<DeviceUsuario> DeviceUsuarios { get; set; }

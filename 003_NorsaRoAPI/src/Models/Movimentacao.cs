@@ -122,5 +122,5 @@ public class Movimentacao
     /// Soft delete flag used by sync in place of removing the row.
     /// </summary>
     public bool IsDeleted { get; set; }
-    public virtual ICollection<DespesaFiixa> DespesaFiixas { get; set; } = new List<DespesaFiixa>();
+    public virtual ICollection<DespesaFixa> DespesaFiixas { get; set; } = new List<DespesaFixa>();
 }

@@ -7,7 +7,7 @@ namespace NorsaRo.API.Models
     /// <summary>
     /// Links a user's fixed expense to one Movimentacao on a given date.
     /// </summary>
-    public class DespesaFiixa
+    public class DespesaFixa
     {
         public short UsuarioId { get; set; }
 
