@@ -21,7 +21,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Gxparameter>().ToTable("GXPARAMETERS");
         modelBuilder.Entity<Gxresultrow>().ToTable("GXRESULTROWS");
         modelBuilder.Entity<LogHandler>().ToTable("Log_Handler");
-        modelBuilder.Entity<Materium>().ToTable("Materia");
+        modelBuilder.Entity<Materia>().ToTable("Materia");
         modelBuilder.Entity<MovDuplicada>().ToTable("MovDuplicadas");
         modelBuilder.Entity<Notificacao>().ToTable("notificacao");
         modelBuilder.Entity<Parceiro>().ToTable("Parceiros");
@@ -64,7 +64,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<InvestimentoProdutoRegra>().HasKey(e => e.ProdutoRegraId);
         modelBuilder.Entity<InvestimentoSimulacao>().HasKey(e => e.SimulacaoId);
         modelBuilder.Entity<InvestimentoTaxaReferencia>().HasKey(e => e.TaxaId);
-        modelBuilder.Entity<Materium>().HasKey(e => e.MateriaId);
+        modelBuilder.Entity<Materia>().HasKey(e => e.MateriaId);
         modelBuilder.Entity<MovDuplicada>().HasKey(e => new { e.UsuarioId, e.MovDuplicadasId });
         modelBuilder.Entity<MovimentacaoAutoria>().HasKey(e => new { e.OwnerUsuarioId, e.MovimentacaoId });
         modelBuilder.Entity<Parceiro>().HasKey(e => e.ParceirosId);

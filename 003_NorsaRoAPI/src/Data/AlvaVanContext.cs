@@ -141,7 +141,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<LogHandler> LogHandlers { get; set; }
 
-    public virtual DbSet<Materium> Materia { get; set; }
+    public virtual DbSet<Materia> Materia { get; set; }
 
     public virtual DbSet<Mesano> Mesanos { get; set; }
 

@@ -34,7 +34,7 @@ public class Aula
 
     public virtual ICollection<Aulaaluno> Aulaalunos { get; set; } = new List<Aulaaluno>();
 
-    public virtual Materium Materia { get; set; } = null!;
+    public virtual Materia Materia { get; set; } = null!;
 
     // Compositional: an Aula references its Turma, which references its Curso.
     public virtual Turma Turma { get; set; } = null!;

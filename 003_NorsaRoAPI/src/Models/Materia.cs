@@ -5,7 +5,7 @@ namespace NorsaRo.API.Models;
 /// <summary>
 /// Subject with its lessons; the collection starts empty, never null.
 /// </summary>
-public class Materium
+public class Materia
 {
     public short MateriaId { get; set; }
 
