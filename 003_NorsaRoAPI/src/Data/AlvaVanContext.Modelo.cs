@@ -25,7 +25,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<MovDuplicada>().ToTable("MovDuplicadas");
         modelBuilder.Entity<Notificacao>().ToTable("notificacao");
         modelBuilder.Entity<Parceiro>().ToTable("Parceiros");
-        modelBuilder.Entity<PlanejamentoResultadoMe>().ToTable("PlanejamentoResultadoMes");
+        modelBuilder.Entity<PlanejamentoResultadoMes>().ToTable("PlanejamentoResultadoMes");
         modelBuilder.Entity<SolicitacaoProfissionai>().ToTable("SolicitacaoProfissionais");
         modelBuilder.Entity<UserCustomization>().ToTable("UserCustomizations");
 
@@ -68,7 +68,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<MovDuplicada>().HasKey(e => new { e.UsuarioId, e.MovDuplicadasId });
         modelBuilder.Entity<MovimentacaoAutoria>().HasKey(e => new { e.OwnerUsuarioId, e.MovimentacaoId });
         modelBuilder.Entity<Parceiro>().HasKey(e => e.ParceirosId);
-        modelBuilder.Entity<PlanejamentoResultadoMe>().HasKey(e => new { e.UsuarioId, e.PlanejamentoId, e.PlanejamentoMesano });
+        modelBuilder.Entity<PlanejamentoResultadoMes>().HasKey(e => new { e.UsuarioId, e.PlanejamentoId, e.PlanejamentoMesano });
         modelBuilder.Entity<ProdutoUsuario>().HasKey(e => new { e.UsuarioId, e.ProdutoId });
         modelBuilder.Entity<ProdutoValor>().HasKey(e => new { e.ProdutoId, e.ProdutoValorData });
         modelBuilder.Entity<ProfissionalEspecialidade>().HasKey(e => new { e.ProfissionalId, e.EspecialidadeId });

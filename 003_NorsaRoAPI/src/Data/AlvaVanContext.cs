@@ -175,7 +175,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<PlanejamentoCategoria> PlanejamentoCategoria { get; set; }
 
-    public virtual DbSet<PlanejamentoResultadoMe> PlanejamentoResultadoMes { get; set; }
+    public virtual DbSet<PlanejamentoResultadoMes> PlanejamentoResultadoMes { get; set; }
 
     public virtual DbSet<PlanejamentoSubCategoria> PlanejamentoSubCategoria { get; set; }
 

@@ -47,5 +47,5 @@ public class Planejamento
     /// <summary>
     /// Per-month totals across the budget period, keyed by PlanejamentoMesano.
     /// </summary>
-    public virtual ICollection<PlanejamentoResultadoMe> PlanejamentoResultadoMes { get; set; } = new List<PlanejamentoResultadoMe>();
+    public virtual ICollection<PlanejamentoResultadoMes> PlanejamentoResultadoMes { get; set; } = new List<PlanejamentoResultadoMes>();
 }

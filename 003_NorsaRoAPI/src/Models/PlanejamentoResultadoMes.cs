@@ -3,7 +3,7 @@ namespace NorsaRo.API.Models;
 /// <summary>
 /// Total spent in one month of a budget.
 /// </summary>
-public class PlanejamentoResultadoMe
+public class PlanejamentoResultadoMes
 {
     public short UsuarioId { get; set; }
 
