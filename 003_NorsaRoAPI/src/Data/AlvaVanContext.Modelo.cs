@@ -26,7 +26,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Notificacao>().ToTable("notificacao");
         modelBuilder.Entity<Parceiro>().ToTable("Parceiros");
         modelBuilder.Entity<PlanejamentoResultadoMes>().ToTable("PlanejamentoResultadoMes");
-        modelBuilder.Entity<SolicitacaoProfissionai>().ToTable("SolicitacaoProfissionais");
+        modelBuilder.Entity<SolicitacaoProfissional>().ToTable("SolicitacaoProfissionais");
         modelBuilder.Entity<UserCustomization>().ToTable("UserCustomizations");
 
         // Colunas que o SQL escrito à mão em DevicesController usa com estes nomes.
@@ -75,7 +75,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<ServicoUsuario>().HasKey(e => new { e.UsuarioId, e.ServicoId });
         modelBuilder.Entity<ServicoValor>().HasKey(e => new { e.ServicoId, e.ServicoValorData });
         modelBuilder.Entity<SolicitacaoArquivo>().HasKey(e => new { e.SolicitacaoId, e.ArquivoId });
-        modelBuilder.Entity<SolicitacaoProfissionai>().HasKey(e => new { e.SolicitacaoId, e.ProfissionalId });
+        modelBuilder.Entity<SolicitacaoProfissional>().HasKey(e => new { e.SolicitacaoId, e.ProfissionalId });
         modelBuilder.Entity<TurmaAluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AlunoId });
         modelBuilder.Entity<TurmaArquivo>().HasKey(e => new { e.CursoId, e.TurmaId, e.ArquivoId });
         modelBuilder.Entity<TurmaProfissional>().HasKey(e => new { e.TurmaId, e.CursoId, e.ProfissionalId });

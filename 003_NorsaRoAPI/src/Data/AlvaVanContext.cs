@@ -208,7 +208,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<SolicitacaoArquivo> SolicitacaoArquivos { get; set; }
 
-    public virtual DbSet<SolicitacaoProfissionai> SolicitacaoProfissionais { get; set; }
+    public virtual DbSet<SolicitacaoProfissional> SolicitacaoProfissionais { get; set; }
 
     public virtual DbSet<SubCategoria> Subcategoria { get; set; }
 

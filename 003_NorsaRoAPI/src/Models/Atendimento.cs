@@ -24,5 +24,5 @@ public class Atendimento
     /// <summary>
     /// Its key is made up of SolicitacaoId and ProfissionalId.
     /// </summary>
-    public virtual SolicitacaoProfissionai SolicitacaoProfissionai { get; set; } = null!;
+    public virtual SolicitacaoProfissional SolicitacaoProfissionai { get; set; } = null!;
 }

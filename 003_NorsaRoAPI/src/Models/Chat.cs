@@ -20,6 +20,6 @@ public class Chat
     public short? AlunoId { get; set; }
 
     public virtual Aluno Aluno { get; set; }
-    public virtual SolicitacaoProfissionai SolicitacaoProfissionai { get; set; }
+    public virtual SolicitacaoProfissional SolicitacaoProfissionai { get; set; }
     public virtual ICollection<ChatMensagem> ChatMensagems { get; set; } = new List<ChatMensagem>();
 }

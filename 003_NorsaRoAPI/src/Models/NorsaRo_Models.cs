@@ -119,7 +119,7 @@ namespace NorsaRo.API.Models
 
         public virtual ICollection<ProfissionalEspecialidade> ProfissionalEspecialidades { get; set; } = new List<ProfissionalEspecialidade>();
 
-        public virtual ICollection<SolicitacaoProfissionai> SolicitacaoProfissionais { get; set; } = new List<SolicitacaoProfissionai>();
+        public virtual ICollection<SolicitacaoProfissional> SolicitacaoProfissionais { get; set; } = new List<SolicitacaoProfissional>();
     }
 
     public class ProfissionalEspecialidade
@@ -435,7 +435,7 @@ namespace NorsaRo.API.Models
 
         public virtual ICollection<SolicitacaoArquivo> SolicitacaoArquivos { get; set; } = new List<SolicitacaoArquivo>();
 
-        public virtual ICollection<SolicitacaoProfissionai> SolicitacaoProfissionais { get; set; } = new List<SolicitacaoProfissionai>();
+        public virtual ICollection<SolicitacaoProfissional> SolicitacaoProfissionais { get; set; } = new List<SolicitacaoProfissional>();
     }
 
     public class SolicitacaoArquivo
@@ -453,7 +453,7 @@ namespace NorsaRo.API.Models
         public virtual Solicitacao Solicitacao { get; set; } = null!;
     }
 
-    public class SolicitacaoProfissionai
+    public class SolicitacaoProfissional
     {
         public short SolicitacaoId { get; set; }
 
