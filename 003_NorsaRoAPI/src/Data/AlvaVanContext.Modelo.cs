@@ -14,6 +14,7 @@ public partial class AlvaVanContext
         // Tabelas cujo nome difere do nome da classe (nomes como as migrações os criam).
         modelBuilder.Entity<DespesaFixa>().ToTable("DespesaFiixa");
         modelBuilder.Entity<DeviceUsuario>().ToTable("deviceUsuario");
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().ToTable("EmailEnviadoDestinatarioMensag");
         modelBuilder.Entity<Estatistica>().ToTable("Estatisticas");
         modelBuilder.Entity<Filtro>().ToTable("filtro");
         modelBuilder.Entity<Gxa0002>().ToTable("GXA0002");
@@ -53,7 +54,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<DeviceUsuario>().HasKey(e => new { e.DeviceId, e.DeviceType, e.UsuarioId });
         modelBuilder.Entity<EmailEnviadoAnexo>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoAnexoPath });
         modelBuilder.Entity<EmailEnviadoDestinatario>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail });
-        modelBuilder.Entity<EmailEnviadoDestinatarioMensag>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail, e.EmailEnviadoDestMensagemData });
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail, e.EmailEnviadoDestMensagemData });
         modelBuilder.Entity<Estatistica>().HasKey(e => new { e.UsuarioId, e.EstatisticasTipo, e.EstatisticasChave });
         modelBuilder.Entity<Gxa0002>().HasKey(e => e.UsuarioId);
         modelBuilder.Entity<Gxdeviceresult>().HasKey(e => new { e.Gxapplicationid, e.Gxqueryid, e.Gxresultset, e.Gxdeviceid });
@@ -157,7 +158,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<MovimentacaoAutoria>().HasOne(d => d.Movimentacao).WithMany()
             .HasForeignKey(d => new { d.OwnerUsuarioId, d.MovimentacaoId })
             .OnDelete(DeleteBehavior.Cascade);
-        modelBuilder.Entity<EmailEnviadoDestinatarioMensag>().HasOne(d => d.EmailEnviadoDestinatario).WithMany(p => p.EmailEnviadoDestinatarioMensags)
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().HasOne(d => d.EmailEnviadoDestinatario).WithMany(p => p.EmailEnviadoDestinatarioMensags)
             .HasForeignKey(d => new { d.EmailEnviadoId, d.EmailEnviadoDestinatarioEmail })
             .OnDelete(DeleteBehavior.ClientSetNull)
             .HasConstraintName("IEMAILENVIADODESTINATARIOMENS1");

@@ -110,7 +110,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<EmailEnviadoDestinatario> EmailEnviadoDestinatarios { get; set; }
 
-    public virtual DbSet<EmailEnviadoDestinatarioMensag> EmailEnviadoDestinatarioMensags { get; set; }
+    public virtual DbSet<EmailEnviadoDestinatarioMensagem> EmailEnviadoDestinatarioMensags { get; set; }
 
     public virtual DbSet<Especialidade> Especialidades { get; set; }
 

@@ -20,6 +20,6 @@ namespace NorsaRo.API.Models
         /// <summary>
         /// Starts empty, so a recipient can have no messages.
         /// </summary>
-        public virtual ICollection<EmailEnviadoDestinatarioMensag> EmailEnviadoDestinatarioMensags { get; set; } = new List<EmailEnviadoDestinatarioMensag>();
+        public virtual ICollection<EmailEnviadoDestinatarioMensagem> EmailEnviadoDestinatarioMensags { get; set; } = new List<EmailEnviadoDestinatarioMensagem>();
     }
 }

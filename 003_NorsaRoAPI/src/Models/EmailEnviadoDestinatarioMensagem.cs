@@ -5,7 +5,7 @@ namespace NorsaRo.API.Models
     /// <summary>
     /// A timestamped message for one recipient, keyed by the e-mail id and the recipient's address.
     /// </summary>
-    public class EmailEnviadoDestinatarioMensag
+    public class EmailEnviadoDestinatarioMensagem
     {
         public int EmailEnviadoId { get; set; }
 
