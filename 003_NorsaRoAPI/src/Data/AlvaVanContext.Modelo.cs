@@ -12,6 +12,7 @@ public partial class AlvaVanContext
         modelBuilder.HasDefaultSchema("dbo");
 
         // Tabelas cujo nome difere do nome da classe (nomes como as migrações os criam).
+        modelBuilder.Entity<AulaAluno>().ToTable("Aulaaluno");
         modelBuilder.Entity<DespesaFixa>().ToTable("DespesaFiixa");
         modelBuilder.Entity<DeviceUsuario>().ToTable("deviceUsuario");
         modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().ToTable("EmailEnviadoDestinatarioMensag");
@@ -39,7 +40,7 @@ public partial class AlvaVanContext
 
         modelBuilder.Entity<AulaAulaSala>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AulaSalaGuid });
         modelBuilder.Entity<AulaProfissional>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.ProfissionalId });
-        modelBuilder.Entity<Aulaaluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AlunoId });
+        modelBuilder.Entity<AulaAluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AlunoId });
         modelBuilder.Entity<Autenticacao>().HasKey(e => e.AutenticacaoToken);
         modelBuilder.Entity<BillValor>().HasKey(e => new { e.BillId, e.BillValorData });
         modelBuilder.Entity<CarneLeoDeducaoVinculo>().HasKey(e => e.VinculoId);

@@ -34,7 +34,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<AulaProfissional> AulaProfissionals { get; set; }
 
-    public virtual DbSet<Aulaaluno> Aulaalunos { get; set; }
+    public virtual DbSet<AulaAluno> Aulaalunos { get; set; }
 
     public virtual DbSet<Autenticacao> Autenticacaos { get; set; }
 

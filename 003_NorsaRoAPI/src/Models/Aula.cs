@@ -32,7 +32,7 @@ public class Aula
 
     public virtual ICollection<AulaProfissional> AulaProfissionals { get; set; } = new List<AulaProfissional>();
 
-    public virtual ICollection<Aulaaluno> Aulaalunos { get; set; } = new List<Aulaaluno>();
+    public virtual ICollection<AulaAluno> Aulaalunos { get; set; } = new List<AulaAluno>();
 
     public virtual Materia Materia { get; set; } = null!;
 

@@ -54,7 +54,7 @@ public class TurmaAluno
     public short?            TurmaAlunoPorcentagem { get; set; }
 
     public virtual Aluno                         Aluno                  { get; set; } = null!;
-    public virtual ICollection<Aulaaluno>        Aulaalunos             { get; set; } = new List<Aulaaluno>();
+    public virtual ICollection<AulaAluno>        Aulaalunos             { get; set; } = new List<AulaAluno>();
     public virtual Turma                         Turma                  { get; set; } = null!;
     public virtual ICollection<TurmaAlunoComentario> TurmaAlunoComentarios { get; set; } = new List<TurmaAlunoComentario>();
 }

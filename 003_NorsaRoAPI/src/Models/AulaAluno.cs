@@ -3,7 +3,7 @@ namespace NorsaRo.API.Models;
 /// <summary>
 /// Attendance of a student at a lesson, keyed by lesson plus AlunoId.
 /// </summary>
-public class Aulaaluno
+public class AulaAluno
 {
     public short CursoId { get; set; }
 
