@@ -24,6 +24,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Gxresultrow>().ToTable("GXRESULTROWS");
         modelBuilder.Entity<LogHandler>().ToTable("Log_Handler");
         modelBuilder.Entity<Materia>().ToTable("Materia");
+        modelBuilder.Entity<MesAno>().ToTable("Mesano");
         modelBuilder.Entity<MovDuplicada>().ToTable("MovDuplicadas");
         modelBuilder.Entity<Notificacao>().ToTable("notificacao");
         modelBuilder.Entity<Parceiro>().ToTable("Parceiros");

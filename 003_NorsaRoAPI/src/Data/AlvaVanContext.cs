@@ -143,7 +143,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<Materia> Materia { get; set; }
 
-    public virtual DbSet<Mesano> Mesanos { get; set; }
+    public virtual DbSet<MesAno> Mesanos { get; set; }
 
     public virtual DbSet<MovDuplicada> MovDuplicadas { get; set; }
 

@@ -3,7 +3,7 @@ namespace NorsaRo.API.Models;
 /// <summary>
 /// Month-year lookup row; MesanoOrdem gives the sort order.
 /// </summary>
-public class Mesano
+public class MesAno
 {
     public int MesanoId { get; set; }
 
