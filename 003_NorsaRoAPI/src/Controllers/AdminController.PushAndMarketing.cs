@@ -44,7 +44,7 @@ namespace NorsaRo.API.Controllers
             };
             _context.Notificacaos.Add(nova);
 
-            var userNotif = new Models.Usuarionotificacao
+            var userNotif = new Models.UsuarioNotificacao
             {
                 UsuarioId = id,
                 NotificacaoId = notifId,

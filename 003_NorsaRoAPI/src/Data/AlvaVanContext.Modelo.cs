@@ -31,6 +31,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<PlanejamentoResultadoMes>().ToTable("PlanejamentoResultadoMes");
         modelBuilder.Entity<SolicitacaoProfissional>().ToTable("SolicitacaoProfissionais");
         modelBuilder.Entity<UserCustomization>().ToTable("UserCustomizations");
+        modelBuilder.Entity<UsuarioNotificacao>().ToTable("Usuarionotificacao");
 
         // Colunas que o SQL escrito à mão em DevicesController usa com estes nomes.
         modelBuilder.Entity<DeviceUsuario>(entity =>
@@ -85,7 +86,7 @@ public partial class AlvaVanContext
         modelBuilder.Entity<UserCustomization>().HasKey(e => new { e.UserCustomizationsId, e.UserCustomizationsKey });
         modelBuilder.Entity<UsuarioConsentimento>().HasKey(e => e.ConsentimentoId);
         modelBuilder.Entity<UsuarioExclusaoLog>().HasKey(e => e.ExclusaoLogId);
-        modelBuilder.Entity<Usuarionotificacao>().HasKey(e => new { e.UsuarioId, e.NotificacaoId });
+        modelBuilder.Entity<UsuarioNotificacao>().HasKey(e => new { e.UsuarioId, e.NotificacaoId });
         modelBuilder.Entity<Venda1>().HasKey(e => e.VendaId);
         modelBuilder.Entity<VendaParcela>().HasKey(e => new { e.VendaId, e.ParcelaId });
         modelBuilder.Entity<WebhookRecebido>().HasKey(e => e.WebhookId);

@@ -231,7 +231,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<UsuarioLog> UsuarioLogs { get; set; }
 
-    public virtual DbSet<Usuarionotificacao> Usuarionotificacaos { get; set; }
+    public virtual DbSet<UsuarioNotificacao> Usuarionotificacaos { get; set; }
 
     public virtual DbSet<Venda1> Venda1s { get; set; }
 

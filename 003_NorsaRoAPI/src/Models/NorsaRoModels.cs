@@ -248,7 +248,7 @@ public class Usuario
     public virtual ICollection<Propriedade> Propriedades { get; set; } = new List<Propriedade>();
     public virtual ICollection<ServicoUsuario> ServicoUsuarios { get; set; } = new List<ServicoUsuario>();
     public virtual ICollection<UsuarioLog> UsuarioLogs { get; set; } = new List<UsuarioLog>();
-    public virtual ICollection<Usuarionotificacao> Usuarionotificacaos { get; set; } = new List<Usuarionotificacao>();
+    public virtual ICollection<UsuarioNotificacao> Usuarionotificacaos { get; set; } = new List<UsuarioNotificacao>();
     public virtual ICollection<Venda1> Venda1s { get; set; } = new List<Venda1>();
     public virtual ICollection<UsuarioExclusaoLog> UsuarioExclusaoLogs { get; set; } = new List<UsuarioExclusaoLog>();
     public virtual ICollection<NovidadeVisualizacao> NovidadeVisualizacoes { get; set; } = new List<NovidadeVisualizacao>();
@@ -309,9 +309,9 @@ public class UsuarioLog
     public virtual Usuario Usuario { get; set; } = null!;
 }
 
-public class Usuarionotificacao
+public class UsuarioNotificacao
 {
-    public Usuarionotificacao() { }
+    public UsuarioNotificacao() { }
     public short UsuarioId { get; set; }
     /// <summary>
     /// The notification key is a string, unlike the short user key.

@@ -11,5 +11,5 @@ public class Notificacao
 
     public string NotificacaoDes { get; set; }
 
-    public virtual ICollection<Usuarionotificacao> Usuarionotificacaos { get; set; } = new List<Usuarionotificacao>();
+    public virtual ICollection<UsuarioNotificacao> Usuarionotificacaos { get; set; } = new List<UsuarioNotificacao>();
 }
