@@ -12,7 +12,10 @@ public partial class AlvaVanContext
         modelBuilder.HasDefaultSchema("dbo");
 
         // Tabelas cujo nome difere do nome da classe (nomes como as migrações os criam).
+        modelBuilder.Entity<AulaAluno>().ToTable("Aulaaluno");
+        modelBuilder.Entity<DespesaFixa>().ToTable("DespesaFiixa");
         modelBuilder.Entity<DeviceUsuario>().ToTable("deviceUsuario");
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().ToTable("EmailEnviadoDestinatarioMensag");
         modelBuilder.Entity<Estatistica>().ToTable("Estatisticas");
         modelBuilder.Entity<Filtro>().ToTable("filtro");
         modelBuilder.Entity<Gxa0002>().ToTable("GXA0002");
@@ -20,13 +23,15 @@ public partial class AlvaVanContext
         modelBuilder.Entity<Gxparameter>().ToTable("GXPARAMETERS");
         modelBuilder.Entity<Gxresultrow>().ToTable("GXRESULTROWS");
         modelBuilder.Entity<LogHandler>().ToTable("Log_Handler");
-        modelBuilder.Entity<Materium>().ToTable("Materia");
+        modelBuilder.Entity<Materia>().ToTable("Materia");
+        modelBuilder.Entity<MesAno>().ToTable("Mesano");
         modelBuilder.Entity<MovDuplicada>().ToTable("MovDuplicadas");
         modelBuilder.Entity<Notificacao>().ToTable("notificacao");
         modelBuilder.Entity<Parceiro>().ToTable("Parceiros");
-        modelBuilder.Entity<PlanejamentoResultadoMe>().ToTable("PlanejamentoResultadoMes");
-        modelBuilder.Entity<SolicitacaoProfissionai>().ToTable("SolicitacaoProfissionais");
+        modelBuilder.Entity<PlanejamentoResultadoMes>().ToTable("PlanejamentoResultadoMes");
+        modelBuilder.Entity<SolicitacaoProfissional>().ToTable("SolicitacaoProfissionais");
         modelBuilder.Entity<UserCustomization>().ToTable("UserCustomizations");
+        modelBuilder.Entity<UsuarioNotificacao>().ToTable("Usuarionotificacao");
 
         // Colunas que o SQL escrito à mão em DevicesController usa com estes nomes.
         modelBuilder.Entity<DeviceUsuario>(entity =>
@@ -37,7 +42,7 @@ public partial class AlvaVanContext
 
         modelBuilder.Entity<AulaAulaSala>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AulaSalaGuid });
         modelBuilder.Entity<AulaProfissional>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.ProfissionalId });
-        modelBuilder.Entity<Aulaaluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AlunoId });
+        modelBuilder.Entity<AulaAluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AulaId, e.AlunoId });
         modelBuilder.Entity<Autenticacao>().HasKey(e => e.AutenticacaoToken);
         modelBuilder.Entity<BillValor>().HasKey(e => new { e.BillId, e.BillValorData });
         modelBuilder.Entity<CarneLeoDeducaoVinculo>().HasKey(e => e.VinculoId);
@@ -48,11 +53,11 @@ public partial class AlvaVanContext
         modelBuilder.Entity<ContaSaldoHistorico>().HasKey(e => new { e.UsuarioId, e.ContaSaldoContaId, e.ContaSaldoHistoricoData });
         modelBuilder.Entity<CursoArquivo>().HasKey(e => new { e.CursoId, e.ArquivoId });
         modelBuilder.Entity<CursoProfissional>().HasKey(e => new { e.CursoId, e.ProfissionalId });
-        modelBuilder.Entity<DespesaFiixa>().HasKey(e => new { e.UsuarioId, e.DespesaFixaId });
+        modelBuilder.Entity<DespesaFixa>().HasKey(e => new { e.UsuarioId, e.DespesaFixaId });
         modelBuilder.Entity<DeviceUsuario>().HasKey(e => new { e.DeviceId, e.DeviceType, e.UsuarioId });
         modelBuilder.Entity<EmailEnviadoAnexo>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoAnexoPath });
         modelBuilder.Entity<EmailEnviadoDestinatario>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail });
-        modelBuilder.Entity<EmailEnviadoDestinatarioMensag>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail, e.EmailEnviadoDestMensagemData });
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().HasKey(e => new { e.EmailEnviadoId, e.EmailEnviadoDestinatarioEmail, e.EmailEnviadoDestMensagemData });
         modelBuilder.Entity<Estatistica>().HasKey(e => new { e.UsuarioId, e.EstatisticasTipo, e.EstatisticasChave });
         modelBuilder.Entity<Gxa0002>().HasKey(e => e.UsuarioId);
         modelBuilder.Entity<Gxdeviceresult>().HasKey(e => new { e.Gxapplicationid, e.Gxqueryid, e.Gxresultset, e.Gxdeviceid });
@@ -63,25 +68,25 @@ public partial class AlvaVanContext
         modelBuilder.Entity<InvestimentoProdutoRegra>().HasKey(e => e.ProdutoRegraId);
         modelBuilder.Entity<InvestimentoSimulacao>().HasKey(e => e.SimulacaoId);
         modelBuilder.Entity<InvestimentoTaxaReferencia>().HasKey(e => e.TaxaId);
-        modelBuilder.Entity<Materium>().HasKey(e => e.MateriaId);
+        modelBuilder.Entity<Materia>().HasKey(e => e.MateriaId);
         modelBuilder.Entity<MovDuplicada>().HasKey(e => new { e.UsuarioId, e.MovDuplicadasId });
         modelBuilder.Entity<MovimentacaoAutoria>().HasKey(e => new { e.OwnerUsuarioId, e.MovimentacaoId });
         modelBuilder.Entity<Parceiro>().HasKey(e => e.ParceirosId);
-        modelBuilder.Entity<PlanejamentoResultadoMe>().HasKey(e => new { e.UsuarioId, e.PlanejamentoId, e.PlanejamentoMesano });
+        modelBuilder.Entity<PlanejamentoResultadoMes>().HasKey(e => new { e.UsuarioId, e.PlanejamentoId, e.PlanejamentoMesano });
         modelBuilder.Entity<ProdutoUsuario>().HasKey(e => new { e.UsuarioId, e.ProdutoId });
         modelBuilder.Entity<ProdutoValor>().HasKey(e => new { e.ProdutoId, e.ProdutoValorData });
         modelBuilder.Entity<ProfissionalEspecialidade>().HasKey(e => new { e.ProfissionalId, e.EspecialidadeId });
         modelBuilder.Entity<ServicoUsuario>().HasKey(e => new { e.UsuarioId, e.ServicoId });
         modelBuilder.Entity<ServicoValor>().HasKey(e => new { e.ServicoId, e.ServicoValorData });
         modelBuilder.Entity<SolicitacaoArquivo>().HasKey(e => new { e.SolicitacaoId, e.ArquivoId });
-        modelBuilder.Entity<SolicitacaoProfissionai>().HasKey(e => new { e.SolicitacaoId, e.ProfissionalId });
+        modelBuilder.Entity<SolicitacaoProfissional>().HasKey(e => new { e.SolicitacaoId, e.ProfissionalId });
         modelBuilder.Entity<TurmaAluno>().HasKey(e => new { e.CursoId, e.TurmaId, e.AlunoId });
         modelBuilder.Entity<TurmaArquivo>().HasKey(e => new { e.CursoId, e.TurmaId, e.ArquivoId });
         modelBuilder.Entity<TurmaProfissional>().HasKey(e => new { e.TurmaId, e.CursoId, e.ProfissionalId });
         modelBuilder.Entity<UserCustomization>().HasKey(e => new { e.UserCustomizationsId, e.UserCustomizationsKey });
         modelBuilder.Entity<UsuarioConsentimento>().HasKey(e => e.ConsentimentoId);
         modelBuilder.Entity<UsuarioExclusaoLog>().HasKey(e => e.ExclusaoLogId);
-        modelBuilder.Entity<Usuarionotificacao>().HasKey(e => new { e.UsuarioId, e.NotificacaoId });
+        modelBuilder.Entity<UsuarioNotificacao>().HasKey(e => new { e.UsuarioId, e.NotificacaoId });
         modelBuilder.Entity<Venda1>().HasKey(e => e.VendaId);
         modelBuilder.Entity<VendaParcela>().HasKey(e => new { e.VendaId, e.ParcelaId });
         modelBuilder.Entity<WebhookRecebido>().HasKey(e => e.WebhookId);
@@ -150,13 +155,13 @@ public partial class AlvaVanContext
             .HasForeignKey(d => new { d.UsuarioId, d.ContaSaldoContaId })
             .OnDelete(DeleteBehavior.ClientSetNull)
             .HasConstraintName("ICONTASALDOHISTORICO1");
-        modelBuilder.Entity<DespesaFiixa>().HasOne(d => d.Movimentacao).WithMany(p => p.DespesaFiixas)
+        modelBuilder.Entity<DespesaFixa>().HasOne(d => d.Movimentacao).WithMany(p => p.DespesaFiixas)
             .HasForeignKey(d => new { d.UsuarioId, d.MovimentacaoId })
             .OnDelete(DeleteBehavior.ClientSetNull);
         modelBuilder.Entity<MovimentacaoAutoria>().HasOne(d => d.Movimentacao).WithMany()
             .HasForeignKey(d => new { d.OwnerUsuarioId, d.MovimentacaoId })
             .OnDelete(DeleteBehavior.Cascade);
-        modelBuilder.Entity<EmailEnviadoDestinatarioMensag>().HasOne(d => d.EmailEnviadoDestinatario).WithMany(p => p.EmailEnviadoDestinatarioMensags)
+        modelBuilder.Entity<EmailEnviadoDestinatarioMensagem>().HasOne(d => d.EmailEnviadoDestinatario).WithMany(p => p.EmailEnviadoDestinatarioMensags)
             .HasForeignKey(d => new { d.EmailEnviadoId, d.EmailEnviadoDestinatarioEmail })
             .OnDelete(DeleteBehavior.ClientSetNull)
             .HasConstraintName("IEMAILENVIADODESTINATARIOMENS1");

@@ -34,7 +34,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<AulaProfissional> AulaProfissionals { get; set; }
 
-    public virtual DbSet<Aulaaluno> Aulaalunos { get; set; }
+    public virtual DbSet<AulaAluno> Aulaalunos { get; set; }
 
     public virtual DbSet<Autenticacao> Autenticacaos { get; set; }
 
@@ -99,7 +99,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<CursoProfissional> CursoProfissionals { get; set; }
 
-    public virtual DbSet<DespesaFiixa> DespesaFiixas { get; set; }
+    public virtual DbSet<DespesaFixa> DespesaFiixas { get; set; }
 
     public virtual DbSet<Device> Devices { get; set; }
     public virtual DbSet<DeviceUsuario> DeviceUsuarios { get; set; }
@@ -110,7 +110,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<EmailEnviadoDestinatario> EmailEnviadoDestinatarios { get; set; }
 
-    public virtual DbSet<EmailEnviadoDestinatarioMensag> EmailEnviadoDestinatarioMensags { get; set; }
+    public virtual DbSet<EmailEnviadoDestinatarioMensagem> EmailEnviadoDestinatarioMensags { get; set; }
 
     public virtual DbSet<Especialidade> Especialidades { get; set; }
 
@@ -141,9 +141,9 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<LogHandler> LogHandlers { get; set; }
 
-    public virtual DbSet<Materium> Materia { get; set; }
+    public virtual DbSet<Materia> Materia { get; set; }
 
-    public virtual DbSet<Mesano> Mesanos { get; set; }
+    public virtual DbSet<MesAno> Mesanos { get; set; }
 
     public virtual DbSet<MovDuplicada> MovDuplicadas { get; set; }
 
@@ -175,7 +175,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<PlanejamentoCategoria> PlanejamentoCategoria { get; set; }
 
-    public virtual DbSet<PlanejamentoResultadoMe> PlanejamentoResultadoMes { get; set; }
+    public virtual DbSet<PlanejamentoResultadoMes> PlanejamentoResultadoMes { get; set; }
 
     public virtual DbSet<PlanejamentoSubCategoria> PlanejamentoSubCategoria { get; set; }
 
@@ -208,7 +208,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<SolicitacaoArquivo> SolicitacaoArquivos { get; set; }
 
-    public virtual DbSet<SolicitacaoProfissionai> SolicitacaoProfissionais { get; set; }
+    public virtual DbSet<SolicitacaoProfissional> SolicitacaoProfissionais { get; set; }
 
     public virtual DbSet<SubCategoria> Subcategoria { get; set; }
 
@@ -231,7 +231,7 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<UsuarioLog> UsuarioLogs { get; set; }
 
-    public virtual DbSet<Usuarionotificacao> Usuarionotificacaos { get; set; }
+    public virtual DbSet<UsuarioNotificacao> Usuarionotificacaos { get; set; }
 
     public virtual DbSet<Venda1> Venda1s { get; set; }
 

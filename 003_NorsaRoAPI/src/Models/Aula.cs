@@ -32,9 +32,9 @@ public class Aula
 
     public virtual ICollection<AulaProfissional> AulaProfissionals { get; set; } = new List<AulaProfissional>();
 
-    public virtual ICollection<Aulaaluno> Aulaalunos { get; set; } = new List<Aulaaluno>();
+    public virtual ICollection<AulaAluno> Aulaalunos { get; set; } = new List<AulaAluno>();
 
-    public virtual Materium Materia { get; set; } = null!;
+    public virtual Materia Materia { get; set; } = null!;
 
     // Compositional: an Aula references its Turma, which references its Curso.
     public virtual Turma Turma { get; set; } = null!;
