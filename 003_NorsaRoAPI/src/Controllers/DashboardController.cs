@@ -165,14 +165,14 @@ public class DashboardController : ControllerBase
         dto.DisponivelReal = dto.ReceitasMes - dto.DespesasMes - dto.InvestidoMes;
 
         var ptBr = new CultureInfo("pt-BR");
-        for (var m0 = ini6; m0 <= ini; m0 = m0.AddMonths(1))
+        for (var mesFluxo = ini6; mesFluxo <= ini; mesFluxo = mesFluxo.AddMonths(1))
         {
-            var doMes0 = movs.Where(m => m.MovimentacaoData.Year == m0.Year && m.MovimentacaoData.Month == m0.Month && !EhTransferencia(m)).ToList();
+            var doMesFluxo = movs.Where(m => m.MovimentacaoData.Year == mesFluxo.Year && m.MovimentacaoData.Month == mesFluxo.Month && !EhTransferencia(m)).ToList();
             dto.FluxoCaixaSixMonths.Add(new ChartDataPoint
             {
-                Label = m0.ToString("MMM/yy", ptBr),
-                Value = doMes0.Where(m => m.MovimentacaoValor > 0).Sum(m => m.MovimentacaoValor),
-                Value2 = -doMes0.Where(m => m.MovimentacaoValor < 0).Sum(m => m.MovimentacaoValor),
+                Label = mesFluxo.ToString("MMM/yy", ptBr),
+                Value = doMesFluxo.Where(m => m.MovimentacaoValor > 0).Sum(m => m.MovimentacaoValor),
+                Value2 = -doMesFluxo.Where(m => m.MovimentacaoValor < 0).Sum(m => m.MovimentacaoValor),
             });
         }
         dto.DespesasPorCategoriaTop5 = doMes.Where(m => m.MovimentacaoValor < 0)
