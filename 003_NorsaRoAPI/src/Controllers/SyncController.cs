@@ -71,8 +71,8 @@ public partial class SyncController : ControllerBase
         string? platform = null;
         // X-App-Platform takes precedence. X-Platform is read only when the first header is
         // absent.
-        if (Request.Headers.TryGetValue("X-App-Platform", out var p)) platform = p.ToString();
-        else if (Request.Headers.TryGetValue("X-Platform", out var p2)) platform = p2.ToString();
+        if (Request.Headers.TryGetValue("X-App-Platform", out var appPlatformHeader)) platform = appPlatformHeader.ToString();
+        else if (Request.Headers.TryGetValue("X-Platform", out var platformHeader)) platform = platformHeader.ToString();
         string? clientVersion = Request.Headers.TryGetValue("X-App-Version", out var v) ? v.ToString() : null;
         return (platform, clientVersion);
     }
@@ -232,9 +232,9 @@ public partial class SyncController : ControllerBase
                 {
                     // EntityId is a string. Ids that don't parse as long are logged with a null
                     // entity id instead of failing the audit call.
-                    long? logEntityId2 = long.TryParse(change.EntityId, out var leid2) ? leid2 : null;
+                    long? logEntityId = long.TryParse(change.EntityId, out var parsedEntityId) ? parsedEntityId : null;
                     await _audit.LogErrorAsync("SYNC", "PUSH_ITEM", ex, request.UsuarioId,
-                        change.EntityType, logEntityId2,
+                        change.EntityType, logEntityId,
                         change.Action, change.Payload, GetCorrelationId());
                 }
             }
@@ -407,8 +407,8 @@ public partial class SyncController : ControllerBase
                 _logger.LogInformation($"[TELEMETRY] Updated user {usuario.UsuarioId} version to {version}");
             }
 
-            var platform = Request.Headers.TryGetValue("X-App-Platform", out var p) ? p.ToString()
-                : Request.Headers.TryGetValue("X-Platform", out var p2) ? p2.ToString()
+            var platform = Request.Headers.TryGetValue("X-App-Platform", out var appPlatformHeader) ? appPlatformHeader.ToString()
+                : Request.Headers.TryGetValue("X-Platform", out var platformHeader) ? platformHeader.ToString()
                 : "Android"; // legado: clients antigos não enviavam platform
 
             if (usuario.Platform != platform)
