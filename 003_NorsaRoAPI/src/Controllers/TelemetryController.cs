@@ -62,10 +62,10 @@ public class TelemetryController : ControllerBase
             var platform = "Android";
             // X-App-Platform wins over X-Platform; with neither header the platform stays
             // "Android".
-            if (Request.Headers.TryGetValue("X-App-Platform", out var platformHeader))
+            if (Request.Headers.TryGetValue("X-App-Platform", out var appPlatformHeader))
+                platform = appPlatformHeader.ToString();
+            else if (Request.Headers.TryGetValue("X-Platform", out var platformHeader))
                 platform = platformHeader.ToString();
-            else if (Request.Headers.TryGetValue("X-Platform", out var platformHeader2))
-                platform = platformHeader2.ToString();
 
             string? appVersion = null;
             if (Request.Headers.TryGetValue("X-App-Version", out var versionHeader))
@@ -135,10 +135,10 @@ public class TelemetryController : ControllerBase
                 return Unauthorized();
 
             var platform = "Android";
-            if (Request.Headers.TryGetValue("X-App-Platform", out var platformHeader))
+            if (Request.Headers.TryGetValue("X-App-Platform", out var appPlatformHeader))
+                platform = appPlatformHeader.ToString();
+            else if (Request.Headers.TryGetValue("X-Platform", out var platformHeader))
                 platform = platformHeader.ToString();
-            else if (Request.Headers.TryGetValue("X-Platform", out var platformHeader2))
-                platform = platformHeader2.ToString();
 
             string? appVersion = null;
             if (Request.Headers.TryGetValue("X-App-Version", out var versionHeader))
