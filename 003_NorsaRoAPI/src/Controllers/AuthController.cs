@@ -779,9 +779,9 @@ public class AuthController : ControllerBase
              }
         }
 
-        var pwMsg2 = ValidatePasswordStrength(model.NewPassword);
-        if (pwMsg2 != null)
-            return BadRequest(new { message = pwMsg2 });
+        var pwMsg = ValidatePasswordStrength(model.NewPassword);
+        if (pwMsg != null)
+            return BadRequest(new { message = pwMsg });
 
         // Atualizar senha
         user.SenhaHash = BCrypt.Net.BCrypt.HashPassword(model.NewPassword);
@@ -1071,9 +1071,9 @@ public class AuthController : ControllerBase
              return BadRequest(new { message = "PIN inválido." });
         }
 
-        var pwMsg3 = ValidatePasswordStrength(model.NewPassword);
-        if (pwMsg3 != null)
-            return BadRequest(new { message = pwMsg3 });
+        var pwMsg = ValidatePasswordStrength(model.NewPassword);
+        if (pwMsg != null)
+            return BadRequest(new { message = pwMsg });
 
         user.SenhaHash = BCrypt.Net.BCrypt.HashPassword(model.NewPassword);
         user.PasswordResetToken = null;
@@ -1098,9 +1098,9 @@ public class AuthController : ControllerBase
             return BadRequest(new { message = "Token inválido ou expirado. Por favor, solicite a recuperação novamente." });
         }
 
-        var pwMsg4 = ValidatePasswordStrength(model.NewPassword);
-        if (pwMsg4 != null)
-            return BadRequest(new { message = pwMsg4 });
+        var pwMsg = ValidatePasswordStrength(model.NewPassword);
+        if (pwMsg != null)
+            return BadRequest(new { message = pwMsg });
 
         user.SenhaHash = BCrypt.Net.BCrypt.HashPassword(model.NewPassword);
         user.PasswordResetToken = null;
