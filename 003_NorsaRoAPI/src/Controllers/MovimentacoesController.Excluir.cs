@@ -20,10 +20,10 @@ public partial class MovimentacoesController : ControllerBase
     {
         var usuarioId = GetUsuarioId();
         if (usuarioId == 0) return Unauthorized();
-        var usuarioId2 = usuarioId;
+        var ownerId = usuarioId;
 
         // v10.4: autorização Collaborator (403 se viewer readonly)
-        if (ownerUsuarioId.HasValue && ownerUsuarioId.Value != 0 && ownerUsuarioId.Value != usuarioId2)
+        if (ownerUsuarioId.HasValue && ownerUsuarioId.Value != 0 && ownerUsuarioId.Value != ownerId)
         {
             // The row is read under the owner's key only to learn its account. The role is
             // resolved per account, so rights can differ between accounts of the same owner.
@@ -42,10 +42,10 @@ public partial class MovimentacoesController : ControllerBase
                 return Forbid();
             }
             // From here on, every lookup and update uses the owner's key, not the caller's.
-            usuarioId2 = ownerUsuarioId.Value;
+            ownerId = ownerUsuarioId.Value;
         }
 
-        var movimentacao = await _context.Movimentacaos.FindAsync(usuarioId2, movimentacaoId);
+        var movimentacao = await _context.Movimentacaos.FindAsync(ownerId, movimentacaoId);
         if (movimentacao == null)
         {
             return NotFound();
@@ -82,13 +82,13 @@ public partial class MovimentacoesController : ControllerBase
                 ".");
 
 
-            var movImpIdTrim2 = movimentacao.MovimentacaoImpId?.Trim() ?? "";
+            var movImpIdTrim = movimentacao.MovimentacaoImpId?.Trim() ?? "";
             // "OFX" and "OFX_PARC" are shared markers, not pair keys. Matching on them would pick
             // an unrelated imported movement.
-            if (!string.IsNullOrEmpty(movImpIdTrim2) && movImpIdTrim2 != "OFX" && movImpIdTrim2 != "OFX_PARC")
+            if (!string.IsNullOrEmpty(movImpIdTrim) && movImpIdTrim != "OFX" && movImpIdTrim != "OFX_PARC")
             {
                 otherMovimentacao = await _context.Movimentacaos.FirstOrDefaultAsync(m =>
-                    m.UsuarioId == usuarioId2 &&
+                    m.UsuarioId == ownerId &&
                     !m.IsDeleted &&
                     m.MovimentacaoId != movimentacaoId &&
                     m.MovimentacaoImpId == movimentacao.MovimentacaoImpId);
@@ -99,13 +99,13 @@ public partial class MovimentacoesController : ControllerBase
             // from it.
             if (otherMovimentacao == null && movimentacao.MovimentacaoOrigemId > 0)
             {
-                otherMovimentacao = await _context.Movimentacaos.FindAsync(usuarioId2, movimentacao.MovimentacaoOrigemId);
+                otherMovimentacao = await _context.Movimentacaos.FindAsync(ownerId, movimentacao.MovimentacaoOrigemId);
             }
             else if (otherMovimentacao == null)
             {
                 // Busca a outra parte da transfer que foi criada como origem desta
                 otherMovimentacao = await _context.Movimentacaos.FirstOrDefaultAsync(m =>
-                    m.UsuarioId == usuarioId2 &&
+                    m.UsuarioId == ownerId &&
                     !m.IsDeleted &&
                     m.MovimentacaoOrigemId == movimentacaoId);
             }
@@ -118,7 +118,7 @@ public partial class MovimentacoesController : ControllerBase
             {
                 var valorAbs = Math.Abs(movimentacao.MovimentacaoValor);
                 otherMovimentacao = await _context.Movimentacaos.FirstOrDefaultAsync(m =>
-                    m.UsuarioId == usuarioId2 &&
+                    m.UsuarioId == ownerId &&
                     !m.IsDeleted &&
                     m.MovimentacaoId != movimentacaoId &&
                     m.MovimentacaoData.Date == movimentacao.MovimentacaoData.Date &&
@@ -143,7 +143,7 @@ public partial class MovimentacoesController : ControllerBase
 
         // Reset any reconciled PluggyTransactions that pointed to the now-deleted movimentacao
         var reconciledTxs = await _context.PluggyTransactions
-            .Where(pt => pt.UsuarioId == usuarioId2 && pt.MovimentacaoId == movimentacaoId
+            .Where(pt => pt.UsuarioId == ownerId && pt.MovimentacaoId == movimentacaoId
                          && (pt.Status == "ACCEPTED" || pt.Status == "LINKED"))
             .ToListAsync();
         // Linked bank transactions go back to PENDING and drop their link, processing time and
@@ -171,7 +171,7 @@ public partial class MovimentacoesController : ControllerBase
                 : (movimentacao.MovimentacaoOrigemId > 0
                 ? movimentacao.MovimentacaoOrigemId
                 : await _context.Movimentacaos
-                    .Where(m => m.UsuarioId == usuarioId2
+                    .Where(m => m.UsuarioId == ownerId
                         && !m.IsDeleted
                         && m.MovimentacaoOrigemId == movimentacaoId)
                     .Select(m => m.MovimentacaoId)
@@ -179,7 +179,7 @@ public partial class MovimentacoesController : ControllerBase
             if (counterpartId > 0)
             {
                 var counterpartTxs = await _context.PluggyTransactions
-                    .Where(pt => pt.UsuarioId == usuarioId2
+                    .Where(pt => pt.UsuarioId == ownerId
                         && pt.MovimentacaoId == counterpartId
                         && (pt.Status == "ACCEPTED" || pt.Status == "LINKED"))
                     .ToListAsync();
