@@ -71,7 +71,7 @@ namespace NorsaRo.API.Controllers
                 // window; the monthly series below filters this list in memory instead of running
                 // a query per month. Thirteen months back safely covers the oldest month start
                 // used in the loop, which is 11 months before the first of the current month.
-                var bu13 = await _context.BillUsuarios
+                var assinaturasNaJanela = await _context.BillUsuarios
                     .Where(bu => bu.ExpirationDate == null || bu.ExpirationDate >= inicioJanela)
                     .Select(bu => new
                     {
@@ -86,13 +86,13 @@ namespace NorsaRo.API.Controllers
                 // Current recurring revenue counts only active, unexpired rows. Each one is
                 // converted by PrecoMensalLiquido from its plan id and value, so it is not the raw
                 // charged amount.
-                var receitaMensal = bu13
+                var receitaMensal = assinaturasNaJanela
                     .Where(bu => bu.BillUsuarioStatus && (bu.ExpirationDate == null || bu.ExpirationDate > now))
                     .Sum(bu => MonthlyValue(bu.BillId, bu.BillUsuarioValor));
                 // Cash received in the last 30 days, by creation date. It uses the raw
                 // BillUsuarioValor without monthly conversion, and only rows that are present in
-                // bu13.
-                var receitaUltimos30d = bu13
+                // assinaturasNaJanela.
+                var receitaUltimos30d = assinaturasNaJanela
                     .Where(bu => bu.CreatedAt >= cutoff30d && bu.BillUsuarioStatus)
                     .Sum(bu => bu.BillUsuarioValor);
                 // The cast to a nullable decimal makes SumAsync return null on an empty table, and
@@ -117,17 +117,17 @@ namespace NorsaRo.API.Controllers
                     // A row counts toward a month when its lifetimes overlap: it was created on or
                     // before the month's end and had no expiry or expired after the month began.
                     // The status flag is not checked here, unlike the current-revenue figure.
-                    var mrrMes = bu13
+                    var mrrMes = assinaturasNaJanela
                         .Where(bu => bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart))
                         .Sum(bu => MonthlyValue(bu.BillId, bu.BillUsuarioValor));
 
                     // Subscribers are counted separately for BillId 1 and BillId 2, using the same
                     // overlap rule. Rows with any other BillId appear in Mrr but in neither count.
-                    var assinantesMensaisMes = bu13.Count(bu => bu.BillId == 1 && bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart));
-                    var assinantesAnuaisMes  = bu13.Count(bu => bu.BillId == 2 && bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart));
+                    var assinantesMensaisMes = assinaturasNaJanela.Count(bu => bu.BillId == 1 && bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart));
+                    var assinantesAnuaisMes  = assinaturasNaJanela.Count(bu => bu.BillId == 2 && bu.CreatedAt <= monthEnd && (bu.ExpirationDate == null || bu.ExpirationDate > monthStart));
 
                     // Assinantes novos no mês
-                    var novosAssinantes = bu13
+                    var novosAssinantes = assinaturasNaJanela
                         .Where(bu => bu.CreatedAt >= monthStart && bu.CreatedAt <= monthEnd)
                         .ToList();
                     // Cash counted in the month the row was created, at its full value; an annual
