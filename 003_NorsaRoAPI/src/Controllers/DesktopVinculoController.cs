@@ -242,10 +242,10 @@ public class DesktopVinculoController : ControllerBase
                 var cliente = _http.CreateClient();
                 cliente.Timeout = TimeSpan.FromMinutes(2);
 
-                var req2 = new HttpRequestMessage(HttpMethod.Get, _nuvem.ApiUrl + "/api/Export/conta-completa");
-                req2.Headers.Add("X-MG-Export-Token", dados.ExportToken);
+                var exportRequest = new HttpRequestMessage(HttpMethod.Get, _nuvem.ApiUrl + "/api/Export/conta-completa");
+                exportRequest.Headers.Add("X-MG-Export-Token", dados.ExportToken);
 
-                var resp = await cliente.SendAsync(req2);
+                var resp = await cliente.SendAsync(exportRequest);
                 if (!resp.IsSuccessStatusCode)
                 {
                     return Ok(new { status = "erro",
