@@ -85,21 +85,21 @@ namespace NorsaRo.Web.Controllers
             FixedExpenseTemplateDTO? templateDto = null;
             try
             {
-                var cTask2 = client.GetAsync("api/Contas?activeOnly=true");
-                var allTask2 = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
+                var contasTask = client.GetAsync("api/Contas?activeOnly=true");
+                var templatesTask = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
                 // Both lists are fetched concurrently, and each result is used only when its own
                 // status is successful.
-                await Task.WhenAll(cTask2, allTask2);
+                await Task.WhenAll(contasTask, templatesTask);
 
-                if (cTask2.Result.IsSuccessStatusCode)
+                if (contasTask.Result.IsSuccessStatusCode)
                 {
-                    var v = await cTask2.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
-                    contas = v ?? new List<ContaDTO>();
+                    var list = await contasTask.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
+                    contas = list ?? new List<ContaDTO>();
                 }
 
-                if (allTask2.Result.IsSuccessStatusCode)
+                if (templatesTask.Result.IsSuccessStatusCode)
                 {
-                    var all = await allTask2.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? new();
+                    var all = await templatesTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? new();
                     // The template is looked up by id in the full list; if it is absent or the
                     // call failed, an empty DTO is filled from the posted fields instead.
                     templateDto = all.FirstOrDefault(t => t.MovimentacaoId == id);

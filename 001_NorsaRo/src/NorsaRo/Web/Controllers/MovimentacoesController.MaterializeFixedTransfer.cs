@@ -20,21 +20,21 @@ public partial class MovimentacoesController : Controller
 
         try
         {
-            var allTask = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
-            var cTask = client.GetAsync("api/Contas?activeOnly=true");
-            await Task.WhenAll(allTask, cTask);
+            var templatesTask = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
+            var contasTask = client.GetAsync("api/Contas?activeOnly=true");
+            await Task.WhenAll(templatesTask, contasTask);
 
             FixedExpenseTemplateDTO? template = null;
-            if (allTask.Result.IsSuccessStatusCode)
+            if (templatesTask.Result.IsSuccessStatusCode)
             {
-                var all = await allTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? [];
+                var all = await templatesTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? [];
                 template = all.FirstOrDefault(t => t.MovimentacaoId == templateId);
             }
 
             var contas = new List<ContaDTO>();
-            if (cTask.Result.IsSuccessStatusCode)
+            if (contasTask.Result.IsSuccessStatusCode)
             {
-                var list = await cTask.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
+                var list = await contasTask.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
                 contas = list ?? [];
             }
 
@@ -167,19 +167,19 @@ public partial class MovimentacoesController : Controller
 
         try
         {
-            var allTask = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
-            var cTask = client.GetAsync("api/Contas?activeOnly=true");
-            await Task.WhenAll(allTask, cTask);
+            var templatesTask = client.GetAsync("api/Movimentacoes/FixedTransferTemplates");
+            var contasTask = client.GetAsync("api/Contas?activeOnly=true");
+            await Task.WhenAll(templatesTask, contasTask);
 
-            if (allTask.Result.IsSuccessStatusCode)
+            if (templatesTask.Result.IsSuccessStatusCode)
             {
-                var all = await allTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? [];
+                var all = await templatesTask.Result.Content.ReadFromJsonAsync<List<FixedExpenseTemplateDTO>>() ?? [];
                 template = all.FirstOrDefault(t => t.MovimentacaoId == id);
             }
 
-            if (cTask.Result.IsSuccessStatusCode)
+            if (contasTask.Result.IsSuccessStatusCode)
             {
-                var list = await cTask.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
+                var list = await contasTask.Result.Content.ReadFromJsonAsync<List<ContaDTO>>();
                 contas = list ?? [];
             }
         }
