@@ -258,9 +258,9 @@ public class BancosController : Controller
             });
         }
 
-        var response2 = await client.PutAsJsonAsync($"api/Bancos/{id}", bancoDto);
+        var updateResponse = await client.PutAsJsonAsync($"api/Bancos/{id}", bancoDto);
 
-        if (response2.IsSuccessStatusCode)
+        if (updateResponse.IsSuccessStatusCode)
         {
             TempData["SuccessMessage"] = "Banco atualizado com sucesso!";
             return RedirectToAction(nameof(Index));
@@ -268,9 +268,9 @@ public class BancosController : Controller
         
         // The API's error body is logged and also shown to the admin, so whatever text the API
         // returns ends up on the page.
-        var errorContent = await response2.Content.ReadAsStringAsync();
-        _logger.LogError($"Erro ao atualizar banco: Status {response2.StatusCode}. Detalhes: {errorContent}");
-        ModelState.AddModelError("", $"Erro na API: {response2.StatusCode} - {errorContent}");
+        var errorContent = await updateResponse.Content.ReadAsStringAsync();
+        _logger.LogError($"Erro ao atualizar banco: Status {updateResponse.StatusCode}. Detalhes: {errorContent}");
+        ModelState.AddModelError("", $"Erro na API: {updateResponse.StatusCode} - {errorContent}");
         return View(viewModel);
     }
 }
