@@ -43,13 +43,13 @@ public class AdminController : Controller
         var vm = new LlmUsageViewModel { StartDate = startDate, EndDate = endDate, Provider = provider, UserEmail = userEmail, Recurso = recurso };
 
         // Painel agregado por recurso (resumo / como os usuários estão usando)
-        var pb = new List<string>();
+        var painelParams = new List<string>();
         // The panel endpoint takes Portuguese parameter names (de, ate, recurso) and date-only
         // values, unlike the list endpoint below, so the two query strings are built separately.
-        if (startDate.HasValue) pb.Add($"de={startDate.Value:yyyy-MM-dd}");
-        if (endDate.HasValue) pb.Add($"ate={endDate.Value:yyyy-MM-dd}");
-        if (!string.IsNullOrEmpty(recurso)) pb.Add($"recurso={Uri.EscapeDataString(recurso)}");
-        var painelResponse = await client.GetAsync("api/Admin/llm-usage/painel" + (pb.Any() ? "?" + string.Join("&", pb) : ""));
+        if (startDate.HasValue) painelParams.Add($"de={startDate.Value:yyyy-MM-dd}");
+        if (endDate.HasValue) painelParams.Add($"ate={endDate.Value:yyyy-MM-dd}");
+        if (!string.IsNullOrEmpty(recurso)) painelParams.Add($"recurso={Uri.EscapeDataString(recurso)}");
+        var painelResponse = await client.GetAsync("api/Admin/llm-usage/painel" + (painelParams.Any() ? "?" + string.Join("&", painelParams) : ""));
         if (painelResponse.IsSuccessStatusCode)
         {
             vm.Painel = await painelResponse.Content.ReadFromJsonAsync<AdminLlmPainelDTO>();

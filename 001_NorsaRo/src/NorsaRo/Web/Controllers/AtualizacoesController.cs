@@ -36,8 +36,8 @@ namespace NorsaRo.Web.Controllers
             if (!_edition.IsLocal) return NotFound();
             // The API body is passed through verbatim as JSON; the upstream status code is not
             // checked, so an error body from the API reaches the browser with status 200.
-            var r = await _http.CreateClient("API").GetAsync("api/Desktop/update/estado");
-            var corpo = await r.Content.ReadAsStringAsync();
+            var resposta = await _http.CreateClient("API").GetAsync("api/Desktop/update/estado");
+            var corpo = await resposta.Content.ReadAsStringAsync();
             return Content(corpo, "application/json");
         }
     }

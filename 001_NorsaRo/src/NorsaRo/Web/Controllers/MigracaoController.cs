@@ -30,15 +30,15 @@ namespace NorsaRo.Web.Controllers
         {
             // The session is read first. A token found only in the claims is copied into the
             // session, so later calls in this session read it from there.
-            var t = HttpContext.Session.GetString("AccessToken");
-            if (string.IsNullOrEmpty(t))
+            var token = HttpContext.Session.GetString("AccessToken");
+            if (string.IsNullOrEmpty(token))
             {
-                t = User.Claims.FirstOrDefault(c => c.Type == "AccessToken")?.Value;
-                if (!string.IsNullOrEmpty(t))
-                    HttpContext.Session.SetString("AccessToken", t);
+                token = User.Claims.FirstOrDefault(c => c.Type == "AccessToken")?.Value;
+                if (!string.IsNullOrEmpty(token))
+                    HttpContext.Session.SetString("AccessToken", token);
             }
 
-            return t;
+            return token;
         }
 
         private void SetAuthHeader()

@@ -48,9 +48,9 @@ public class TermosController : Controller
             ModelState.AddModelError("", "É necessário aceitar ambos os documentos para continuar.");
             ViewBag.HideMenu = true;
             ViewBag.ReturnUrl = string.IsNullOrEmpty(returnUrl) ? "/" : returnUrl;
-            var sv = await FetchStatus();
-            ViewBag.VersaoAtual = sv?.VersaoAtual ?? "atual";
-            ViewBag.PrimeiroAceite = string.IsNullOrEmpty(sv?.VersaoAceita);
+            var status = await FetchStatus();
+            ViewBag.VersaoAtual = status?.VersaoAtual ?? "atual";
+            ViewBag.PrimeiroAceite = string.IsNullOrEmpty(status?.VersaoAceita);
             return View();
         }
 
