@@ -84,9 +84,9 @@ public partial class MovimentacoesController : Controller
                 MovimentacaoData = skipDate,
                 MovimentacaoDesc = "(Mês Pulado) " + template.MovimentacaoDesc,
                 MovimentacaoValor = 0.00m, // Zero
-                ContaId = (short?)template.ContaId,
+                ContaId = template.ContaId,
                 MovimentacaoConta = template.MovimentacaoConta ?? "",
-                CategoriaId = (short?)template.CategoriaId,
+                CategoriaId = template.CategoriaId,
                 MovimentacaoCategoria = template.MovimentacaoCategoria ?? "",
                 SubcategoriaId = (short?)null,
                 MovimentacaoSubcategoria = "",
@@ -165,11 +165,11 @@ public partial class MovimentacoesController : Controller
                 MovimentacaoData = date,
                 MovimentacaoDesc = template.MovimentacaoDesc,
                 MovimentacaoValor = template.MovimentacaoValor, // Same value as template
-                ContaId = (short?)template.ContaId,
+                ContaId = template.ContaId,
                 MovimentacaoConta = template.MovimentacaoConta ?? "",
-                CategoriaId = (short?)template.CategoriaId,
+                CategoriaId = template.CategoriaId,
                 MovimentacaoCategoria = template.MovimentacaoCategoria ?? "",
-                SubcategoriaId = (short?)template.SubcategoriaId,
+                SubcategoriaId = template.SubcategoriaId,
                 MovimentacaoSubcategoria = template.MovimentacaoSubcategoria ?? "",
                 MovimentacaoObs = template.MovimentacaoObs ?? "",
                 MovimentacaoPosicao = "C", // Confirmed

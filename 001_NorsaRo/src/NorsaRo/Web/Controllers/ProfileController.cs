@@ -258,7 +258,7 @@ public class ProfileController : Controller
              if (errorObj != null)
              {
                  try {
-                     errorMsg = (string)errorObj.GetProperty("message").GetString();
+                     errorMsg = errorObj.GetProperty("message").GetString();
                  } catch { }
              }
         } catch {
