@@ -199,7 +199,7 @@ class Program
         }
 
         Exception falha = null;
-        var t = new Thread(() =>
+        var thread = new Thread(() =>
         {
             try { acao(); }
             catch (Exception ex) { falha = ex; }
@@ -207,9 +207,9 @@ class Program
         { IsBackground = false, Name = "mz-ui-sta" };
         // The apartment state has to be set before Start; once the thread is running it can no
         // longer be changed.
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
         // An exception caught on the UI thread is raised again on the caller's thread, so Main
         // sees the failure instead of it being lost.
         if (falha != null) throw new InvalidOperationException("Falha na thread de UI.", falha);

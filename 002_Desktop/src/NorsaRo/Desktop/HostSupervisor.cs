@@ -90,20 +90,20 @@ public sealed class HostSupervisor : IDisposable
         foreach (var (chave, valor) in ajustes) psi.Environment[chave] = valor;
         psi.Environment["ASPNETCORE_URLS"] = url;
 
-        var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
-        p.Exited += (_, _) =>
+        var processo = new Process { StartInfo = psi, EnableRaisingEvents = true };
+        processo.Exited += (_, _) =>
         {
             if (_parando) return;
-            Console.WriteLine($"[HOST] {nome} saiu com codigo {p.ExitCode}");
+            Console.WriteLine($"[HOST] {nome} saiu com codigo {processo.ExitCode}");
             DeadHost ??= nome;
         };
         lock (_processos)
         {
             if (_parando) return;
-            p.Start();
-            _processos.Add(p);
+            processo.Start();
+            _processos.Add(processo);
         }
-        Console.WriteLine($"[HOST] {nome} pid={p.Id} em {url}");
+        Console.WriteLine($"[HOST] {nome} pid={processo.Id} em {url}");
     }
 
     /// <summary>
@@ -155,10 +155,10 @@ public sealed class HostSupervisor : IDisposable
 
     private static int PortaLivre()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var porta = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         return porta;
     }
 
