@@ -50,13 +50,13 @@ namespace NorsaRo.Web.Controllers
             // Dates are parsed with pt-BR culture, so "05/03/2024" is 5 March, not 3 May. An empty
             // or unparseable string leaves the value null and falls back to the defaults below
             // without any error.
-            if (!string.IsNullOrEmpty(dataInicio) && DateTime.TryParse(dataInicio, new System.Globalization.CultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out var parsed1))
+            if (!string.IsNullOrEmpty(dataInicio) && DateTime.TryParse(dataInicio, new System.Globalization.CultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out var parsedInicio))
             {
-                dataInicioParsed = parsed1;
+                dataInicioParsed = parsedInicio;
             }
-            if (!string.IsNullOrEmpty(dataFim) && DateTime.TryParse(dataFim, new System.Globalization.CultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out var parsed2))
+            if (!string.IsNullOrEmpty(dataFim) && DateTime.TryParse(dataFim, new System.Globalization.CultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out var parsedFim))
             {
-                dataFimParsed = parsed2;
+                dataFimParsed = parsedFim;
             }
             
             _logger.LogInformation($"[RELATORIOS] Datas parseadas - dataInicio: {dataInicioParsed?.ToString("yyyy-MM-dd")}, dataFim: {dataFimParsed?.ToString("yyyy-MM-dd")}");
