@@ -75,7 +75,7 @@ public partial class MovimentacoesController : Controller
                 var accessToken = User.Claims.FirstOrDefault(c => c.Type == "AccessToken");
                 if (accessToken != null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken.Value);
 
-                var ownerUsuarioId = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId")?.Value ?? "0";
+                var currentUserIdValue = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId")?.Value ?? "0";
 
                 // Fetch the base transaction
                 var response = await client.GetFromJsonAsync<NorsaRo.Web.Models.DTOs.MovimentacaoDTO>($"api/Movimentacoes/{baseId}");
@@ -97,7 +97,7 @@ public partial class MovimentacoesController : Controller
                     // here. A negative base value becomes "S", and zero or positive becomes "E".
                     viewModel.TipoMovimentacao = response.MovimentacaoValor < 0 ? "S" : "E";
                     // Admin logic: if the owner is different from current user, enforce sharing settings
-                    var currentUserId = short.TryParse(ownerUsuarioId, out short u) ? u : (short)0;
+                    var currentUserId = short.TryParse(currentUserIdValue, out short u) ? u : (short)0;
                     // OwnerUsuarioId stays 0 when the base entry belongs to the current user or
                     // has no owner. It is non-zero only when the entry belongs to someone else,
                     // and that switches the category fields to read-only below.
