@@ -42,8 +42,8 @@ public class MarketingTemplatesController : Controller
         var client = CreateClient();
         // GetFromJsonAsync throws on a non-success status, so an API error surfaces as an
         // unhandled exception here.
-        var response = await client.GetFromJsonAsync<List<MarketingTemplateDTO>>("api/MarketingTemplates");
-        return View(response);
+        var templates = await client.GetFromJsonAsync<List<MarketingTemplateDTO>>("api/MarketingTemplates");
+        return View(templates);
     }
 
     public IActionResult Create()

@@ -78,15 +78,15 @@ public partial class MovimentacoesController : Controller
                 var currentUserIdValue = User.Claims.FirstOrDefault(c => c.Type == "UsuarioId")?.Value ?? "0";
 
                 // Fetch the base transaction
-                var response = await client.GetFromJsonAsync<NorsaRo.Web.Models.DTOs.MovimentacaoDTO>($"api/Movimentacoes/{baseId}");
-                if (response != null)
+                var baseMovimentacao = await client.GetFromJsonAsync<NorsaRo.Web.Models.DTOs.MovimentacaoDTO>($"api/Movimentacoes/{baseId}");
+                if (baseMovimentacao != null)
                 {
-                    viewModel.MovimentacaoDesc = response.MovimentacaoDesc;
-                    viewModel.MovimentacaoValor = Math.Abs(response.MovimentacaoValor);
-                    viewModel.ContaId = response.ContaId ?? response.Conta?.ContaId ?? 0;
-                    viewModel.CategoriaId = response.CategoriaId ?? response.Categoria?.CategoriaId ?? 0;
-                    viewModel.SubcategoriaId = response.SubcategoriaId;
-                    viewModel.MovimentacaoObs = response.MovimentacaoObs; // Direct copy for instances
+                    viewModel.MovimentacaoDesc = baseMovimentacao.MovimentacaoDesc;
+                    viewModel.MovimentacaoValor = Math.Abs(baseMovimentacao.MovimentacaoValor);
+                    viewModel.ContaId = baseMovimentacao.ContaId ?? baseMovimentacao.Conta?.ContaId ?? 0;
+                    viewModel.CategoriaId = baseMovimentacao.CategoriaId ?? baseMovimentacao.Categoria?.CategoriaId ?? 0;
+                    viewModel.SubcategoriaId = baseMovimentacao.SubcategoriaId;
+                    viewModel.MovimentacaoObs = baseMovimentacao.MovimentacaoObs; // Direct copy for instances
                     viewModel.MovimentacaoOrigemId = 0;
                    // A new instance is linked to its recurring template through
                    // MovimentacaoOrigemTemplateId, not MovimentacaoOrigemId. It is never itself a
@@ -95,21 +95,21 @@ public partial class MovimentacoesController : Controller
                     viewModel.MovimentacaoDespfixa = false; // It is the instance
                     // The stored value is made positive a few lines up, so the sign survives only
                     // here. A negative base value becomes "S", and zero or positive becomes "E".
-                    viewModel.TipoMovimentacao = response.MovimentacaoValor < 0 ? "S" : "E";
+                    viewModel.TipoMovimentacao = baseMovimentacao.MovimentacaoValor < 0 ? "S" : "E";
                     // Admin logic: if the owner is different from current user, enforce sharing settings
                     var currentUserId = short.TryParse(currentUserIdValue, out short u) ? u : (short)0;
                     // OwnerUsuarioId stays 0 when the base entry belongs to the current user or
                     // has no owner. It is non-zero only when the entry belongs to someone else,
                     // and that switches the category fields to read-only below.
-                    viewModel.OwnerUsuarioId = (response.UsuarioId != 0 && response.UsuarioId != currentUserId) 
-                        ? response.UsuarioId 
+                    viewModel.OwnerUsuarioId = (baseMovimentacao.UsuarioId != 0 && baseMovimentacao.UsuarioId != currentUserId) 
+                        ? baseMovimentacao.UsuarioId 
                         : (short)0;
 
                     if (viewModel.OwnerUsuarioId > 0)
                     {
                         ViewBag.SharedCatReadonly = true;
-                        ViewBag.CatNomeRO = response.MovimentacaoCategoria?.Trim() ?? "";
-                        ViewBag.SubNomeRO = response.MovimentacaoSubcategoria?.Trim() ?? "";
+                        ViewBag.CatNomeRO = baseMovimentacao.MovimentacaoCategoria?.Trim() ?? "";
+                        ViewBag.SubNomeRO = baseMovimentacao.MovimentacaoSubcategoria?.Trim() ?? "";
                     }
                 }
             }
