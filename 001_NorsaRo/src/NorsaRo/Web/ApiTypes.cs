@@ -16,4 +16,4 @@ global using ReconciliacaoRequest = NorsaRo.API.Models.DTOs.ReconciliacaoRequest
 global using UserExportScope = NorsaRo.API.Services.Desktop.UserExportScope;
 global using CarneLeoConfigDTO = NorsaRo.API.Services.CarneLeoConfigDTO;
 global using AdminPushNotificationDTO = NorsaRo.API.Models.DTOs.AdminPushNotificationDTO;
-global using ExternalAuthDTO = NorsaRo.API.Models.DTOs.ExternalAuthRequest;
+global using ExternalAuthRequest = NorsaRo.API.Models.DTOs.ExternalAuthRequest;

@@ -193,7 +193,7 @@ public class AccountController : Controller
                 emailClaim.Value, HttpContext.Session.Id != null);
         }
 
-        var externalDto = new ExternalAuthDTO
+        var externalDto = new ExternalAuthRequest
         {
             Email = emailClaim.Value,
             Name = nameClaim?.Value ?? "",
@@ -389,7 +389,7 @@ public class AccountController : Controller
             return View("Login");
         }
 
-        var externalDto = new ExternalAuthDTO
+        var externalDto = new ExternalAuthRequest
         {
             Email = email,
             Name = appleName ?? "",
