@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace NorsaRo.API.Services.Desktop.Backup;
 
-/// <summary>O backup completo (.mzbkp) do DESKTOP.</summary>
+/// <summary>O backup completo (.mzbackup) do DESKTOP.</summary>
 public sealed class FullBackupV2
 {
     public const int CurrentSchemaVersion = 2;
@@ -23,7 +23,7 @@ public sealed class FullBackupV2
         ("anexos", b => b.Anexos == null)
     ];
 
-    /// <summary>Coleções que um .mzbkp anterior ao schema 2 <i>não tem</i>.</summary>
+    /// <summary>Coleções que um .mzbackup anterior ao schema 2 <i>não tem</i>.</summary>
     public List<string> ColecoesAusentes() => NovasNaV2.Where(c => c.ausente(this)).Select(c => c.colecao).ToList();
 
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class FullBackupV2
         ["anexos"] = Anexos?.Count ?? 0
     };
 
-    /// <summary>Um .mzbkp de schema 1 — antes das coleções novas.</summary>
+    /// <summary>Um .mzbackup de schema 1 — antes das coleções novas.</summary>
     public bool IsLegacyV1 => SchemaVersion < 2;
 }
 
