@@ -3,8 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
-using ModelsGxparameter = NorsaRo.API.Models.Gxparameter;
-using ModelsGxresultrow = NorsaRo.API.Models.Gxresultrow;
 using NorsaRo.API.Services.Security;
 
 namespace NorsaRo.API.Data;
@@ -127,13 +125,9 @@ public partial class AlvaVanContext : DbContext
 
     public virtual DbSet<Gxdeviceresult> Gxdeviceresults { get; set; }
 
-    /// <summary>
-    /// These use the alias to the Models type, which removes ambiguity with another type of the
-    /// same name.
-    /// </summary>
-    public virtual DbSet<ModelsGxparameter> Gxparameters { get; set; }
+    public virtual DbSet<Gxparameter> Gxparameters { get; set; }
 
-    public virtual DbSet<ModelsGxresultrow> Gxresultrows { get; set; }
+    public virtual DbSet<Gxresultrow> Gxresultrows { get; set; }
 
     public virtual DbSet<Icon> Icons { get; set; }
 
