@@ -828,7 +828,7 @@ public class DatabaseComparisonService
         if (val == null || val is DBNull) return "";
         // Any DateTime keeps only its date here, with no 03:00 tolerance. A UTC-shifted value that
         // crosses midnight can therefore show as a date mismatch.
-        if (val is DateTime dt2) return dt2.ToString("yyyy-MM-dd");
+        if (val is DateTime dt) return dt.ToString("yyyy-MM-dd");
 
         var str = val.ToString()?.Trim() ?? "";
         if (string.IsNullOrEmpty(str)) return "";
