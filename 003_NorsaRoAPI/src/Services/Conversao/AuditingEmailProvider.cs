@@ -77,11 +77,11 @@ public class AuditingEmailProvider : IEmailProvider
                 StackTrace = ex?.StackTrace,
             });
         }
-        catch (Exception ex2)
+        catch (Exception auditEx)
         {
             // Audit failures are logged and swallowed so they never change the send result or
             // replace the original exception.
-            _logger.LogWarning(ex2, "[EMAIL] Falha ao auditar envio (não-fatal).");
+            _logger.LogWarning(auditEx, "[EMAIL] Falha ao auditar envio (não-fatal).");
         }
     }
 
