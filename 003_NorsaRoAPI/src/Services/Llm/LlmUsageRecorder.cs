@@ -47,11 +47,11 @@ public sealed class LlmUsageRecorder : ILlmUsageRecorder
             // O escopo próprio garante que o AlvaVanContext não é o do request; ele é descartado
             // ao sair do try, mesmo em falha.
             using var scope = _scopeFactory.CreateScope();
-            var context_ = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
+            var db = scope.ServiceProvider.GetRequiredService<AlvaVanContext>();
 
             // O custo é calculado com os tokens originais, antes do clamp; tokens negativos gravam
             // contagem 0 mas custo negativo.
-            context_.LlmUsageLogs.Add(new LlmUsageLog
+            db.LlmUsageLogs.Add(new LlmUsageLog
             {
                 UsuarioId = usuarioId,
                 Provider = provider,
@@ -64,7 +64,7 @@ public sealed class LlmUsageRecorder : ILlmUsageRecorder
             });
 
             // Cancelamento também cai no catch e vira log de erro, sem propagar para quem chamou.
-            await context_.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
         }
         catch (Exception ex)
         {
