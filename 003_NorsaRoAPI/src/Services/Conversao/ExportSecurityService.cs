@@ -196,7 +196,7 @@ public class ExportSecurityService : IExportSecurityService
     {
         // Uses DateTimeHelper.Now rather than UtcDb.Now, giving a display time formatted like
         // "05/03/2025 às 14:30".
-        var quando = DateTimeHelperLocal();
+        var quando = AgoraFormatado();
         var titulo = "Seus dados foram exportados";
         var mensagem = $"Um export {escopo.ToLowerInvariant()} foi gerado em {quando}. " +
                        "Se não foi você, troque sua senha agora.";
@@ -281,6 +281,6 @@ public class ExportSecurityService : IExportSecurityService
     private static string? Truncar(string? s, int max) =>
         string.IsNullOrEmpty(s) || s.Length <= max ? s : s[..max];
 
-    private static string DateTimeHelperLocal() =>
+    private static string AgoraFormatado() =>
         DateTimeHelper.Now.ToString("dd/MM/yyyy 'às' HH:mm");
 }
