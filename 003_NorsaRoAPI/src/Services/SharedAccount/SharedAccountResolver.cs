@@ -99,7 +99,7 @@ public sealed class SharedAccountResolver : ISharedAccountResolver
         // The join on both account id and owner rejects grants whose owner no longer matches the
         // account's UsuarioId.
         var permissao = await _ctx.ContaCompartilhamentos
-            .Where(g => g.ConvidadoUsuarioId == (int)me
+            .Where(g => g.ConvidadoUsuarioId == me
                      && g.OwnerUsuarioId == ownerUsuarioId
                      && g.ContaId == contaId
                      && g.Status == "ACEITO"
