@@ -28,14 +28,15 @@ namespace NorsaRo.API.Services
             var month = mesAno % 100;
             
             var startDate = new DateTime(year, month, 1);
-            // endDate is midnight of the month's last day, for example 2024-03-31 00:00 for March.
-            var endDate = startDate.AddMonths(1).AddDays(-1);
+            // endDate is midnight of the next month's first day, for example 2024-04-01 00:00 for March,
+            // so every time on the month's last day falls before it.
+            var endDate = startDate.AddMonths(1);
 
             //  1. Buscar Receitas Tributáveis
             var receitasTributaveis = await _context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId 
                          && m.MovimentacaoData >= startDate 
-                         && m.MovimentacaoData <= endDate
+                         && m.MovimentacaoData < endDate
                          && m.Categoria.CategoriaTipo == "E" 
                          && m.IsDeleted == false
                          && m.SubCategoria.TributavelPF == true)
@@ -69,7 +70,7 @@ namespace NorsaRo.API.Services
             var despesas = await _context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId 
                          && m.MovimentacaoData >= startDate 
-                         && m.MovimentacaoData <= endDate
+                         && m.MovimentacaoData < endDate
                          && m.Categoria.CategoriaTipo == "S" 
                          && m.IsDeleted == false
                          && (catIds.Contains(m.CategoriaId ?? 0)
