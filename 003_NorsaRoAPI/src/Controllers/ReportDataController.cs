@@ -64,7 +64,7 @@ public class ReportDataController : ControllerBase
         // compared inclusively against the stored values, so a dataFim that carries a time of day
         // limits that last day.
         var start = dataInicio ?? new DateTime(now.Year, now.Month, 1);
-        var end = dataFim ?? new DateTime(now.Year, now.Month, DateTime.DaysInMonth(now.Year, now.Month));
+        var end = dataFim ?? new DateTime(now.Year, now.Month, 1).AddMonths(1).AddTicks(-1);
 
         _logger.LogInformation("[REPORT-DATA] Query: User={UserId}, Period={Start}-{End}", usuarioId, start.ToString("yyyy-MM-dd"), end.ToString("yyyy-MM-dd"));
 
