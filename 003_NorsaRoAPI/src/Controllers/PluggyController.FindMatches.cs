@@ -54,9 +54,9 @@ namespace NorsaRo.API.Controllers
 
             // 2) Fixed expenses (Despesa Fixa) — client materializes occurrences from suggestion
             var transactionMonth = new DateTime(date.Year, date.Month, 1);
-            // Last calendar day of the transaction's month, at midnight. Templates are active if
-            // they start by then and their end date, if any, is on or after the first day.
-            var transactionMonthEnd = transactionMonth.AddMonths(1).AddDays(-1);
+            // Last tick of the transaction's month. Templates are active if they start by then and
+            // their end date, if any, is on or after the first day.
+            var transactionMonthEnd = transactionMonth.AddMonths(1).AddTicks(-1);
 
             // Fixed expenses use a tighter band, 5% or R$5 minimum. For R$200 the window is 190 to
             // 210, against 170 to 230 for regular movements.
