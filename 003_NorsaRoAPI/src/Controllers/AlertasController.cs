@@ -451,8 +451,7 @@ public class AlertasController : ControllerBase
         }
         catch (Exception ex)
         {
-            // Unlike the other actions, this response also includes the stack trace.
-            return StatusCode(500, new { message = "Erro no diagnóstico", detalhes = ex.Message, stackTrace = ex.StackTrace });
+            return StatusCode(500, new { message = "Erro no diagnóstico", detalhes = ex.Message });
         }
     }
 }
