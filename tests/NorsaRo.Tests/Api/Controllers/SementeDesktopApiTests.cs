@@ -92,6 +92,19 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     }
 
     [Fact]
+    public async Task Carne_Leao_deduz_a_despesa_do_ultimo_dia_do_mes_com_hora()
+    {
+        var c = await PerfilAsync();
+        var conta = await ApiData.CriarContaAsync(c, "Conta Fim de Mes");
+        var dentista = await ApiData.CriarCategoriaAsync(c, "Dentista PF", "S");
+        (await c.PostAsync($"/api/CarneLeo/AddVinculo?catRec={dentista}&catDed={dentista}", null)).EnsureSuccessStatusCode();
+        await ApiData.LancarAsync(c, conta, dentista, -250m, new DateTime(2020, 1, 31, 15, 30, 0), "Dentista");
+
+        var mes = await (await c.GetAsync("/api/CarneLeo/Summary?mesAno=202001")).ReadJsonAsync();
+        Assert.Equal(250m, mes.GetProperty("deducaoTotal").GetDecimal());
+    }
+
+    [Fact]
     public async Task IRPF_abate_o_resgate_do_saldo_em_31_12()
     {
         var c = await PerfilAsync();
