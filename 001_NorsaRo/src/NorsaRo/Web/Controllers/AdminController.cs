@@ -394,9 +394,10 @@ public class AdminController : Controller
     {
         var client = CreateClient();
         var response = await client.GetAsync("api/Admin/marketing/segments");
-        // The segment endpoints relay the backend body and always answer 200 with a JSON content
-        // type, whatever status the backend returned.
+        // The segment endpoints relay the backend body as JSON, and an error status is passed back
+        // with its body.
         var json = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) return StatusCode((int)response.StatusCode, json);
         return Content(json, "application/json");
     }
 
@@ -408,6 +409,7 @@ public class AdminController : Controller
         // yields "True" or "False".
         var response = await client.GetAsync($"api/Admin/marketing/segments/{Uri.EscapeDataString(key ?? "")}?hasPush={hasPush.ToString().ToLower()}");
         var json = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) return StatusCode((int)response.StatusCode, json);
         return Content(json, "application/json");
     }
 
@@ -518,6 +520,7 @@ public class AdminController : Controller
         var client = CreateClient();
         var response = await client.GetAsync("api/Admin/marketing/analytics");
         var json = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) return StatusCode((int)response.StatusCode, json);
         return Content(json, "application/json");
     }
 
@@ -918,9 +921,10 @@ public class AdminController : Controller
     {
         var client = CreateClient();
         var response = await client.GetAsync($"api/pluggy/admin/user/{id}/open-finance");
-        // The overview body is relayed with status 200 even when the backend failed, so the page
-        // script must inspect the content itself.
+        // The overview body is relayed as JSON, and a backend failure is passed back with its
+        // status and body.
         var content = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) return StatusCode((int)response.StatusCode, content);
         return Content(content, "application/json", System.Text.Encoding.UTF8);
     }
 
@@ -990,9 +994,10 @@ public class AdminController : Controller
             default:
                 return BadRequest(new { message = "op desconhecida: " + op });
         }
-        // Like the overview, the action result is relayed with status 200 whatever the backend
-        // answered.
+        // Like the overview, the action result is relayed as JSON, and a backend failure is passed
+        // back with its status and body.
         var content = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode) return StatusCode((int)response.StatusCode, content);
         return Content(content, "application/json", System.Text.Encoding.UTF8);
     }
 
