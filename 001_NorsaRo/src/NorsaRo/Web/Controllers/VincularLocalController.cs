@@ -95,9 +95,9 @@ public class VincularLocalController : Controller
         // A null body is sent as "{}" rather than "null" so the API always receives a JSON object.
         var resposta = await client.PostAsJsonAsync(rota, corpo ?? new { });
         var conteudo = await resposta.Content.ReadAsStringAsync();
-        // The upstream status code is dropped: errors reach the desktop as 200 with the API's
-        // body, so callers must inspect the JSON. Exceptions from the HTTP call are not caught
-        // here.
+        // An upstream error is passed back with its status and body, so the page sees a server
+        // error as one. Exceptions from the HTTP call are not caught here.
+        if (!resposta.IsSuccessStatusCode) return StatusCode((int)resposta.StatusCode, conteudo);
         return Content(conteudo, "application/json");
     }
 }
