@@ -90,6 +90,14 @@ public class AdminListasPagesTests
     }
 
     [Fact]
+    public async Task Open_Finance_de_usuario_inexistente_responde_o_status_da_API()
+    {
+        // The page shows its error toast only when the answer is not ok.
+        var r = await (await _web.AdminAsync()).GetAsync("/Admin/UserOpenFinance/-1/data");
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, r.StatusCode);
+    }
+
+    [Fact]
     public async Task Sincronizar_do_Open_Finance_envia_a_conexao_que_a_API_pede()
     {
         var (email, uid) = await UsuarioAsync();
