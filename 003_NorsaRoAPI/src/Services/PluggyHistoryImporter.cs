@@ -577,9 +577,7 @@ public sealed class PluggyHistoryImporter : IPluggyHistoryImporter
             // the closing day falls in the following month. With a closing day of 31 and a due day
             // of 30, February 2025 (28 days) closes on the 28th and falls due on March 30th.
             var diasNoMes = DateTime.DaysInMonth(cursor.Year, cursor.Month);
-            var mesVenc = vencimento <= fechamento ? cursor.AddMonths(1) : cursor;
-            var diaVenc = Math.Min(vencimento, DateTime.DaysInMonth(mesVenc.Year, mesVenc.Month));
-            var dataVencimento = new DateTime(mesVenc.Year, mesVenc.Month, diaVenc);
+            var dataVencimento = FaturaRules.CalcularPrevisaoVencimento(mesAno, vencimento, fechamento);
 
             // Only invoices whose due date is strictly before today count. An invoice due today is
             // not yet overdue, so it is never marked paid.
