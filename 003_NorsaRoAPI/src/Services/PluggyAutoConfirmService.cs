@@ -198,17 +198,8 @@ public class PluggyAutoConfirmService
             {
                 // One failure skips that transaction and the loop continues with the rest.
                 failed++;
-                foreach (var entry in _context.ChangeTracker.Entries()
-                    .Where(e => e.State != EntityState.Unchanged && e.State != EntityState.Detached).ToList())
-                {
-                    if (entry.State == EntityState.Added)
-                        entry.State = EntityState.Detached;
-                    else
-                    {
-                        entry.CurrentValues.SetValues(entry.OriginalValues);
-                        entry.State = EntityState.Unchanged;
-                    }
-                }
+                foreach (var e in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added || e.State == EntityState.Modified).ToList())
+                    e.State = EntityState.Detached;
                 _logger.LogError(ex, "[PLUGGY AUTO-CONFIRM] Error processing transaction {TxId} for user {UserId}. Skipping.",
                     tx.PluggyTransactionId, usuarioId);
             }
