@@ -31,7 +31,7 @@ namespace NorsaRo.API.Controllers
                 // 1. Validar OFX
                 var ofxTrans = await _context.OfxTransactions
                     .Include(t => t.OfxImport)
-                    .FirstOrDefaultAsync(t => t.OfxTransactionId == request.OfxTransactionId);
+                    .FirstOrDefaultAsync(t => t.OfxTransactionId == request.OfxTransactionId && t.OfxImport.UsuarioId == usuarioId);
 
                 if (ofxTrans == null) return NotFound("Transação OFX não encontrada");
                 if (ofxTrans.Conciliado) return BadRequest("Transação OFX já conciliada");

@@ -81,6 +81,28 @@ public class PluggyApiTests : IClassFixture<PluggyApiTests.Fabrica>
     }
 
     [Fact]
+    public async Task Pagar_fatura_com_extrato_de_outro_usuario_nao_acha_a_transacao()
+    {
+        var (c, _) = await _api.UsuarioAsync();
+        await ApiData.CriarContaAsync(c, "Corrente");
+        var cartao = await ApiData.CriarContaAsync(c, "Cartao", "R", 5, 12);
+        var (outro, outroId) = await _api.UsuarioAsync();
+        var contaOutro = await ApiData.CriarContaAsync(outro, "Corrente");
+        var ofx = await _api.WithDbAsync(async db =>
+        {
+            var imp = new OfxImport { UsuarioId = outroId, ContaId = contaOutro, DataImportacao = DateTime.Now, NomeArquivo = "extrato.ofx", TotalTransacoes = 1 };
+            imp.Transactions.Add(new OfxTransaction { TransactionId = "1", Data = DateTimeHelper.Today, Valor = -320.40m, Descricao = "PAGTO FATURA", Memo = "", DiscardReason = "", Tipo = "D" });
+            db.OfxImports.Add(imp);
+            await db.SaveChangesAsync();
+            return imp.Transactions.Single().OfxTransactionId;
+        });
+
+        var r = await c.PostAsJsonAsync($"/api/Cartoes/{cartao}/Faturas/202612/PagarComOFX", new { ContaCartaoId = cartao, MesAno = 202612, OfxTransactionId = ofx });
+        Assert.Equal(HttpStatusCode.NotFound, r.StatusCode);
+        Assert.False(await _api.WithDbAsync(db => db.OfxTransactions.Where(t => t.OfxTransactionId == ofx).Select(t => t.Conciliado).SingleAsync()));
+    }
+
+    [Fact]
     public async Task Admin_ve_conexoes_do_usuario_e_itens_orfaos_e_preenche_o_conector()
     {
         var (c, uid) = await _api.UsuarioAsync();
