@@ -58,6 +58,7 @@ namespace NorsaRo.API.Controllers
                 // reached or passed it; int.MaxValue marks unlimited. For example, a cap of 3 with
                 // 3 live accounts requires a swap.
                 var deveSwap = !ilimitado && usados >= cap;
+                using var transaction = await _context.Database.BeginTransactionAsync();
                 if (deveSwap)
                 {
                     // Both a chosen account and explicit confirmation are required because the
@@ -94,9 +95,9 @@ namespace NorsaRo.API.Controllers
                     // soft-deleted so recipients lose access along with the archive.
                     foreach (var g in gifts) { g.Status = "REVOGADO"; g.IsDeleted = true; g.DataResposta = DateTime.UtcNow; }
 
-                    // The archive is saved before the new account is created, so if creation below
-                    // fails the chosen account stays archived, its mappings unlinked and its
-                    // shares revoked; the error response reports it under swapped.
+                    // The archive is saved before the new account is created, inside the transaction,
+                    // so if creation below fails it is rolled back: the chosen account, its mappings
+                    // and its shares stay as they were.
                     await _context.SaveChangesAsync();
                 }
 
@@ -109,8 +110,9 @@ namespace NorsaRo.API.Controllers
                     // the log text says the failure came after archiving.
                     var bloqueio = DescreverBloqueio(mapping, error, planoAtual);
                     _logger.LogError("[PLUGGY] Troca de vaga falhou DEPOIS de arquivar: user {UserId}, mapping {MappingId}, erro {Error}.", usuarioId, mapping.PluggyAccountMappingId, error);
-                    return BadRequest(new { code = error ?? "ERRO", message = bloqueio.MotivoTexto, swapped = arquivada == null ? null : new { contaId = arquivada.ContaId, nome = arquivada.ContaDes.Trim() } });
+                    return BadRequest(new { code = error ?? "ERRO", message = bloqueio.MotivoTexto });
                 }
+                await transaction.CommitAsync();
 
                 await LogUsageAsync(usuarioId, "REPLACE_ACCOUNT", $"Vaga de {(isCC ? "cartão" : "conta")}: entrou '{banco.ContaDes.Trim()}' (#{banco.ContaId}), " +
                     $"arquivada '{arquivada?.ContaDes.Trim() ?? "-"}' (#{arquivada?.ContaId.ToString() ?? "-"}, {lancamentos} lançamentos), " +

@@ -81,6 +81,23 @@ public class PluggyApiTests : IClassFixture<PluggyApiTests.Fabrica>
     }
 
     [Fact]
+    public async Task Troca_de_vaga_que_nao_cria_a_conta_nova_deixa_a_escolhida_como_estava()
+    {
+        var (c, uid) = await _api.UsuarioAsync();
+        var a = await ApiData.CriarContaAsync(c, "Corrente A");
+        var b = await ApiData.CriarContaAsync(c, "Corrente B");
+        var (_, m) = await _api.ConexaoAsync(uid, ("a", "BANK", "CHECKING_ACCOUNT", a), ("b", "BANK", "CHECKING_ACCOUNT", b), ("nova", "BANK", "SAVINGS_ACCOUNT", null));
+        // The admin's Open Finance quota of one linked bank account on the free and trial plans refuses the new one.
+        await _api.WithDbAsync(db => { db.Parametros.Add(new Parametro { ParametroId = "PLUGGY_LMT_BK_FREE", ParametroValor = "1" }); return db.SaveChangesAsync(); });
+        var r = await c.PostAsJsonAsync("/api/pluggy/replace-account", new { PluggyAccountMappingId = m[2], ContaIdParaArquivar = a, Confirmar = true });
+        await _api.WithDbAsync(db => db.Parametros.Where(p => p.ParametroId == "PLUGGY_LMT_BK_FREE").ExecuteDeleteAsync());
+
+        Assert.Equal(HttpStatusCode.BadRequest, r.StatusCode);
+        Assert.False(await _api.WithDbAsync(db => db.Conta.Where(x => x.UsuarioId == uid && x.ContaId == a).Select(x => x.IsDeleted).SingleAsync()));
+        Assert.Equal(a, await _api.WithDbAsync(db => db.PluggyAccountMappings.Where(x => x.PluggyAccountMappingId == m[0]).Select(x => x.ContaId).SingleAsync()));
+    }
+
+    [Fact]
     public async Task Pagar_fatura_com_extrato_de_outro_usuario_nao_acha_a_transacao()
     {
         var (c, _) = await _api.UsuarioAsync();
