@@ -42,6 +42,7 @@ public partial class PluggyController : ControllerBase
 
 #if NR_LEFT_OUT // another data model (_pluggyService, EncryptionHelper, Usuario.UsuarioLogin, Contas, AdminOpenFinance*ItemDTO); the overview stands in PluggyController.AdminOpenFinanceOverview
     [HttpGet("admin/open-finance-overview")]
+    [Authorize(Policy = "AdminOnly")]
     public async Task<ActionResult<AdminOpenFinanceOverviewDTO>> GetAdminOpenFinanceOverview(
         [FromQuery] short userId)
     {
