@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
@@ -53,15 +54,17 @@ namespace NorsaRo.API.Helpers
             var safeDay = Math.Min(diaConfigurado, DateTime.DaysInMonth(dt.Year, dt.Month));
             var templateData = new DateTime(dt.Year, dt.Month, safeDay);
 
-            // The tag is matched with Contains, so "META-1" also matches an Obs of "META-12".
-            // Either template may be returned.
-            var existing = await context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.UsuarioId == usuarioId
+            // The tag is matched as a whole token: "META-1" matches an Obs of "META-1" but not
+            // one of "META-12". Contains narrows the rows and the pattern checks the token.
+            var existing = (await context.Movimentacaos
+                .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoDespfixa == true
                     && m.MovimentacaoTag == "TRANSFERENCIA"
                     && m.MovimentacaoObs != null
                     && m.MovimentacaoObs.Contains(tag)
-                    && !m.IsDeleted);
+                    && !m.IsDeleted)
+                .ToListAsync())
+                .FirstOrDefault(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"));
 
             if (existing != null)
             {

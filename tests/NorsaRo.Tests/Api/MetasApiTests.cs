@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 
 namespace NorsaRo.Tests.Api;
 
@@ -34,5 +35,31 @@ public class MetasApiTests : IClassFixture<ApiFactory>
         await (await c.PostAsJsonAsync($"/api/Metas/{id}/retirar", new { Valor = 500m })).ReadJsonAsync();
         var depois = await (await c.PostAsJsonAsync($"/api/Metas/{id}/depositar", new { Valor = 100m })).ReadJsonAsync();
         Assert.Equal(100m, depois.GetProperty("metaValorAtual").GetDecimal());
+    }
+}
+
+/// <summary>In a class of its own: each API factory allows a few sign-ups and logins a minute.</summary>
+public class MetasAporteApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public MetasAporteApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Aporte_de_uma_meta_nao_toca_o_da_meta_cujo_numero_comeca_igual()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var origem = await ApiData.CriarContaAsync(c, "Corrente");
+        var destino = await ApiData.CriarContaAsync(c, "Poupança");
+        var criar = async () => (await (await c.PostAsJsonAsync("/api/Metas", new { MetaNome = "Meta", MetaValorAlvo = 1000m })).ReadJsonAsync()).GetProperty("metaId").GetInt32();
+        var a = await criar();
+        int b;
+        do b = await criar(); while (!$"{b}".StartsWith($"{a}")); // meta 1 e meta 10, por exemplo
+        (await c.PutAsJsonAsync($"/api/Metas/{b}", new { MetaContaOrigemId = origem, MetaContaDestinoId = destino, MetaValorMensal = 100m })).EnsureSuccessStatusCode();
+        (await c.PutAsJsonAsync($"/api/Metas/{a}", new { MetaContaOrigemId = origem, MetaContaDestinoId = destino, MetaValorMensal = 30m })).EnsureSuccessStatusCode();
+        (await c.DeleteAsync($"/api/Metas/{a}")).EnsureSuccessStatusCode();
+
+        var aporteB = await _api.WithDbAsync(db => db.Movimentacaos
+            .Where(m => m.MovimentacaoObs == $"META-{b}" && !m.IsDeleted).Select(m => m.MovimentacaoValor).ToListAsync());
+        Assert.Equal(new[] { -100m }, aporteB);
     }
 }
