@@ -151,14 +151,17 @@ namespace NorsaRo.API.Helpers
         {
             var tag = $"META-{metaId}";
 
-            var templates = await context.Movimentacaos
+            // Same whole-token match as above, so "META-1" leaves the template of "META-12" alone.
+            var templates = (await context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoDespfixa == true
                     && m.MovimentacaoTag == "TRANSFERENCIA"
                     && m.MovimentacaoObs != null
                     && m.MovimentacaoObs.Contains(tag)
                     && !m.IsDeleted)
-                .ToListAsync();
+                .ToListAsync())
+                .Where(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"))
+                .ToList();
 
             foreach (var t in templates)
             {
