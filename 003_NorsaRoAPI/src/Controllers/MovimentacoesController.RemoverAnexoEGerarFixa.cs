@@ -56,10 +56,11 @@ namespace NorsaRo.API.Controllers
             movimentacao.IsDeleted = true;
             movimentacao.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            // Tombstone children that reference this template
+            // Tombstone children that reference this template, by origin id (older rows) or by
+            // template id (materializations and conversions, whose origin id is zero)
             var children = await _context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId && !m.IsDeleted
-                    && m.MovimentacaoOrigemId == (short)movimentacaoId)
+                    && (m.MovimentacaoOrigemId == movimentacaoId || m.MovimentacaoOrigemTemplateId == movimentacaoId))
                 .ToListAsync();
             // Only children not already deleted are loaded, so earlier tombstones keep their
             // original UpdatedAt.

@@ -46,6 +46,10 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         Assert.False(inst.GetProperty("movimentacaoDespfixa").GetBoolean());
         var repetida = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(inst.GetProperty("movimentacaoId").GetDecimal(), repetida.GetProperty("movimentacaoId").GetDecimal());
+        // Removing the template tombstones its instance, which carries the link in the template id alone.
+        (await c.DeleteAsync($"/api/Movimentacoes/{templateId}/gerar-fixa")).EnsureSuccessStatusCode();
+        var instId = inst.GetProperty("movimentacaoId").GetDecimal();
+        Assert.True(await _api.WithDbAsync(db => db.Movimentacaos.AnyAsync(m => m.MovimentacaoId == instId && m.MovimentacaoOrigemTemplateId == templateId && m.IsDeleted)));
     }
 
     [Fact]
