@@ -134,10 +134,10 @@ public partial class MovimentacoesController : ControllerBase
                 ativaProximoMes = template.MovimentacaoDataFinalDespFixa.Value >= dataProxima;
             }
 
-            // Occurrences are counted by the decimal origin id, so template 15 counts every
-            // occurrence whose origin id is within 0.01 of 15, while the pending check above
-            // matches on the template origin id instead.
-            var ocorrenciasGeradas = generatedOccurrences.Count(o => Math.Abs(o.OriginId - template.MovimentacaoId) < 0.01m);
+            // Occurrences are counted by the template origin id, or, on older rows without one, by
+            // the decimal origin id, so template 15 counts those whose origin id is within 0.01 of 15.
+            var ocorrenciasGeradas = generatedOccurrences.Count(o => o.OriginTemplateId == template.MovimentacaoId
+                || (o.OriginTemplateId == null && Math.Abs(o.OriginId - template.MovimentacaoId) < 0.01m));
 
             result.Add(new FixedExpenseTemplateDTO
             {

@@ -46,6 +46,8 @@ public class MovimentacoesApiTests : IClassFixture<ApiFactory>
         Assert.False(inst.GetProperty("movimentacaoDespfixa").GetBoolean());
         var repetida = await (await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = templateId, TargetDate = alvo })).ReadJsonAsync();
         Assert.Equal(inst.GetProperty("movimentacaoId").GetDecimal(), repetida.GetProperty("movimentacaoId").GetDecimal());
+        var depois = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();
+        Assert.Equal(1, depois.EnumerateArray().Single(t => t.GetProperty("movimentacaoId").GetDecimal() == templateId).GetProperty("ocorrenciasGeradas").GetInt32());
         // Removing the template tombstones its instance, which carries the link in the template id alone.
         (await c.DeleteAsync($"/api/Movimentacoes/{templateId}/gerar-fixa")).EnsureSuccessStatusCode();
         var instId = inst.GetProperty("movimentacaoId").GetDecimal();
