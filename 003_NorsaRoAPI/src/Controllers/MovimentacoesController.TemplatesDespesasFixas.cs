@@ -46,7 +46,7 @@ public partial class MovimentacoesController : ControllerBase
                     || (hasSharedFx && sharedOwnerIdsFx.Contains(m.UsuarioId)))
                 && !m.IsDeleted
                 && (m.MovimentacaoOrigemId != 0 || m.MovimentacaoOrigemTemplateId != null))
-            .Select(m => new { OriginId = m.MovimentacaoOrigemId, OriginTemplateId = m.MovimentacaoOrigemTemplateId, m.MovimentacaoData, m.MovimentacaoPosicao })
+            .Select(m => new { m.UsuarioId, OriginId = m.MovimentacaoOrigemId, OriginTemplateId = m.MovimentacaoOrigemTemplateId, m.MovimentacaoData, m.MovimentacaoPosicao })
             .ToListAsync();
 
         var result = new List<FixedExpenseTemplateDTO>();
@@ -78,8 +78,9 @@ public partial class MovimentacoesController : ControllerBase
                 var thisMonthDay = Math.Min(diaVencimento, daysThisMonth);
                 var thisMonthDate = new DateTime(today.Year, today.Month, thisMonthDay);
 
-                var existingOccurrence = generatedOccurrences.FirstOrDefault(o =>
-                    o.OriginTemplateId == template.MovimentacaoId && o.MovimentacaoData.Year == today.Year && o.MovimentacaoData.Month == today.Month);
+                // Ids are per user, so an occurrence belongs to the template only under its owner.
+                var existingOccurrence = generatedOccurrences.FirstOrDefault(o => o.UsuarioId == template.UsuarioId
+                    && o.OriginTemplateId == template.MovimentacaoId && o.MovimentacaoData.Year == today.Year && o.MovimentacaoData.Month == today.Month);
 
                 if (existingOccurrence != null)
                 {
@@ -136,8 +137,8 @@ public partial class MovimentacoesController : ControllerBase
 
             // Occurrences are counted by the template origin id, or, on older rows without one, by
             // the decimal origin id, so template 15 counts those whose origin id is within 0.01 of 15.
-            var ocorrenciasGeradas = generatedOccurrences.Count(o => o.OriginTemplateId == template.MovimentacaoId
-                || (o.OriginTemplateId == null && Math.Abs(o.OriginId - template.MovimentacaoId) < 0.01m));
+            var ocorrenciasGeradas = generatedOccurrences.Count(o => o.UsuarioId == template.UsuarioId && (o.OriginTemplateId == template.MovimentacaoId
+                || (o.OriginTemplateId == null && Math.Abs(o.OriginId - template.MovimentacaoId) < 0.01m)));
 
             result.Add(new FixedExpenseTemplateDTO
             {

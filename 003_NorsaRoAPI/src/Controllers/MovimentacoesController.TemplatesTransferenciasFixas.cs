@@ -70,7 +70,8 @@ namespace NorsaRo.API.Controllers
                 : new Dictionary<short, string>();
 
             // Loads every generated occurrence of the caller and of every sharing owner once, so
-            // each template is matched in memory rather than with a query per template.
+            // each template is matched in memory rather than with a query per template; ids are
+            // per user, so a template matches only its owner's occurrences.
             var movimentacoes = await _context.Movimentacaos
                 .Where(m => (
                     m.UsuarioId == usuarioId ||
@@ -81,6 +82,7 @@ namespace NorsaRo.API.Controllers
                     || m.MovimentacaoOrigemTemplateId != null))
                 .Select(m => new
                 {
+                    m.UsuarioId,
                     m.MovimentacaoOrigemId,
                     m.MovimentacaoOrigemTemplateId,
                     m.MovimentacaoData,
@@ -111,6 +113,7 @@ namespace NorsaRo.API.Controllers
                     var isActiveForNextMonth = endDate == null || endDate.Value >= nextReferenceDate.AddMonths(1);
 
                     var transferencesCount = movimentacoes.Count(m =>
+                        m.UsuarioId == template.UsuarioId &&
                         m.MovimentacaoOrigemTemplateId == template.MovimentacaoId &&
                         m.MovimentacaoData >= template.MovimentacaoData);
 
@@ -152,7 +155,8 @@ namespace NorsaRo.API.Controllers
                     // Matching uses the clamped day, so in a month shorter than the template's
                     // day the occurrence generated on the clamped date is still found.
                     var pagamentoPendente = movimentacoes
-                        .Where(m => m.MovimentacaoOrigemTemplateId == template.MovimentacaoId &&
+                        .Where(m => m.UsuarioId == template.UsuarioId &&
+                                    m.MovimentacaoOrigemTemplateId == template.MovimentacaoId &&
                                     m.MovimentacaoData.Day == safeDay &&
                                     m.MovimentacaoData.Month == today.Month &&
                                     m.MovimentacaoData.Year == today.Year)
@@ -195,6 +199,7 @@ namespace NorsaRo.API.Controllers
                     // Counts only occurrences on or after the template's own date, so
                     // earlier-dated entries linked to it are left out.
                     var transferencesCount = movimentacoes.Count(m =>
+                        m.UsuarioId == template.UsuarioId &&
                         m.MovimentacaoOrigemTemplateId == template.MovimentacaoId &&
                         m.MovimentacaoData >= template.MovimentacaoData);
 

@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Models;
 
 namespace NorsaRo.Tests.Api;
 
@@ -40,5 +42,50 @@ public class DespesaFixaVencimentoApiTests : IClassFixture<ApiFactory>
         // A fatura anterior (em aberto) tem só a compra: a despesa fixa começa hoje, na fatura atual.
         var conta = (await (await c.GetAsync("/api/Contas")).ReadJsonAsync()).EnumerateArray().Single(x => x.GetProperty("contaId").GetInt16() == cartao);
         Assert.Equal(-89.90m, conta.GetProperty("saldoAtual").GetDecimal());
+    }
+}
+
+/// <summary>In a class of its own: each API factory allows a few sign-ups and logins a minute.</summary>
+public class DespesaFixaCompartilhadaApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public DespesaFixaCompartilhadaApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Mes_pago_de_outro_dono_nao_quita_o_meu_modelo_de_mesmo_numero()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var me = _api.UltimoUsuarioId;
+        var hoje = DateTimeHelper.Today;
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var modelo = (await ApiData.LancarAsync(c, conta, null, -100m, hoje, "Internet", fixa: true)).GetProperty("movimentacaoId").GetDecimal();
+        var transferencia = (await (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje, MovimentacaoDesc = "Reserva", MovimentacaoValor = -50m,
+            ContaId = conta, MovimentacaoDespfixa = true, MovimentacaoTag = "TRANSFERENCIA", MovimentacaoTrfContaOrigemId = conta, MovimentacaoPosicao = "A" })).ReadJsonAsync())
+            .GetProperty("movimentacaoId").GetDecimal();
+        // Um dono que compartilha uma conta comigo pagou este mês os modelos dele de mesmo número.
+        await _api.WithDbAsync(async db =>
+        {
+            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
+            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
+            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
+            db.Usuarios.Add(u);
+            db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = 1, ContaDes = "Casa", ContaTipo = "C", BancoId = ApiFactory.BancoId,
+                ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+            foreach (var (id, origem) in new[] { (7m, modelo), (8m, transferencia) })
+                db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = id, ContaId = 1, MovimentacaoDesc = "Luz", MovimentacaoValor = -10m,
+                    MovimentacaoData = hoje, MovimentacaoPosicao = "C", MovimentacaoOrigemTemplateId = origem, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
+                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
+            return await db.SaveChangesAsync();
+        });
+
+        var modelos = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();
+        var internet = modelos.EnumerateArray().Single(t => t.GetProperty("movimentacaoId").GetDecimal() == modelo);
+        Assert.True(internet.GetProperty("temPagamentoPendente").GetBoolean());
+        Assert.Equal(0, internet.GetProperty("ocorrenciasGeradas").GetInt32());
+        var reserva = (await (await c.GetAsync("/api/Movimentacoes/FixedTransferTemplates")).ReadJsonAsync()).EnumerateArray()
+            .Single(t => t.GetProperty("movimentacaoId").GetDecimal() == transferencia);
+        Assert.True(reserva.GetProperty("temPagamentoPendente").GetBoolean());
+        Assert.Equal(0, reserva.GetProperty("ocorrenciasGeradas").GetInt32());
     }
 }
