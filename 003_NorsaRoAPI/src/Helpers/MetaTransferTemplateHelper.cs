@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Data;
@@ -53,15 +54,17 @@ namespace NorsaRo.API.Helpers
             var safeDay = Math.Min(diaConfigurado, DateTime.DaysInMonth(dt.Year, dt.Month));
             var templateData = new DateTime(dt.Year, dt.Month, safeDay);
 
-            // The tag is matched with Contains, so "META-1" also matches an Obs of "META-12".
-            // Either template may be returned.
-            var existing = await context.Movimentacaos
-                .FirstOrDefaultAsync(m => m.UsuarioId == usuarioId
+            // The tag is matched as a whole token: "META-1" matches an Obs of "META-1" but not
+            // one of "META-12". Contains narrows the rows and the pattern checks the token.
+            var existing = (await context.Movimentacaos
+                .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoDespfixa == true
                     && m.MovimentacaoTag == "TRANSFERENCIA"
                     && m.MovimentacaoObs != null
                     && m.MovimentacaoObs.Contains(tag)
-                    && !m.IsDeleted);
+                    && !m.IsDeleted)
+                .ToListAsync())
+                .FirstOrDefault(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"));
 
             if (existing != null)
             {
@@ -148,14 +151,17 @@ namespace NorsaRo.API.Helpers
         {
             var tag = $"META-{metaId}";
 
-            var templates = await context.Movimentacaos
+            // Same whole-token match as above, so "META-1" leaves the template of "META-12" alone.
+            var templates = (await context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoDespfixa == true
                     && m.MovimentacaoTag == "TRANSFERENCIA"
                     && m.MovimentacaoObs != null
                     && m.MovimentacaoObs.Contains(tag)
                     && !m.IsDeleted)
-                .ToListAsync();
+                .ToListAsync())
+                .Where(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"))
+                .ToList();
 
             foreach (var t in templates)
             {
