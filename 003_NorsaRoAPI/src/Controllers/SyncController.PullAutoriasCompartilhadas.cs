@@ -22,8 +22,8 @@ namespace NorsaRo.API.Controllers
                 return new List<MovimentacaoAutoriaSyncDTO>();
 
             // Each shared key packs the owner id above the last five digits, so dividing by 100000
-            // yields the owner; key 1200045 gives owner 12. Only owners are kept, so rows are
-            // filtered by owner, not by movement.
+            // yields the owner; key 1200045 gives owner 12. Rows are then kept only when their
+            // movement is in one of the shared accounts, as in the movements pull.
             var ownerIds = sharedKeys
                 .Select(k => (short)(k / 100000L))
                 .Distinct()
@@ -34,6 +34,7 @@ namespace NorsaRo.API.Controllers
             return await (
                 from a in _context.MovimentacaoAutorias
                 where (lastSync == 0 || a.UpdatedAt > lastSync) && ownerIds.Contains(a.OwnerUsuarioId)
+                    && a.Movimentacao.ContaId != null && sharedKeys.Contains((long)a.OwnerUsuarioId * 100000L + (long)a.Movimentacao.ContaId.Value)
                 join u in _context.Usuarios on a.CriadoPorUsuarioId equals (short?)u.UsuarioId into uj
                 from u in uj.DefaultIfEmpty()
                 select new MovimentacaoAutoriaSyncDTO

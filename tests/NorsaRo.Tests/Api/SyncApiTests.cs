@@ -73,3 +73,46 @@ public class SyncApiTests : IClassFixture<ApiFactory>
         Assert.Equal(("Particular", (short?)2), (mov.MovimentacaoDesc, mov.ContaId));
     }
 }
+
+/// <summary>Own API host: SyncApiTests already makes the two users a class may sign up.</summary>
+public class SyncPullApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public SyncPullApiTests(ApiFactory api) => _api = api;
+
+    private static async Task<JsonElement> PullAsync(HttpClient c, short me) =>
+        await (await c.PostAsJsonAsync("/api/Sync/pull", new { UsuarioId = me, LastSyncTimestamp = 0L, SupportsSharedAccounts = true })).ReadJsonAsync();
+
+    [Fact]
+    public async Task Pull_de_conta_compartilhada_traz_so_a_autoria_das_movimentacoes_dela()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var me = _api.UltimoUsuarioId;
+        // The owner, with account 1 shared with me and account 2 not shared, an entry in each with its authorship.
+        var dono = await _api.WithDbAsync(async db =>
+        {
+            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
+            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
+            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
+            db.Usuarios.Add(u);
+            foreach (var id in new short[] { 1, 2 })
+            {
+                db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = id, ContaDes = id == 1 ? "Casa" : "Particular", ContaTipo = "C", BancoId = ApiFactory.BancoId,
+                    ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+                db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = id, ContaId = id, MovimentacaoDesc = "Compra",
+                    MovimentacaoValor = -10m, MovimentacaoData = DateTime.Today, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+                db.MovimentacaoAutorias.Add(new MovimentacaoAutoria { OwnerUsuarioId = u.UsuarioId, MovimentacaoId = id, CriadoPorUsuarioId = u.UsuarioId,
+                    DataCriacao = DateTime.UtcNow, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+            }
+            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
+                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+            return u.UsuarioId;
+        });
+
+        var autorias = (await PullAsync(c, me)).GetProperty("movimentacaoAutorias").EnumerateArray()
+            .Where(a => a.GetProperty("ownerUsuarioId").GetInt16() == dono).Select(a => a.GetProperty("movimentacaoId").GetInt64());
+        Assert.Equal(new[] { 1L }, autorias);
+    }
+
+}
