@@ -42,7 +42,7 @@ public partial class SyncController : ControllerBase
                 CategoriaId = m.CategoriaId,
                 SubCategoriaId = m.SubcategoriaId,
                 MovimentacaoObservacao = m.MovimentacaoObs,
-                MovimentacaoPago = !m.IsDeleted,
+                MovimentacaoPago = m.MovimentacaoPosicao == "C" || m.MovimentacaoPosicao == "M",
                 UpdatedAt = m.UpdatedAt,
                 IsDeleted = m.IsDeleted,
                 SyncId = m.SyncId,

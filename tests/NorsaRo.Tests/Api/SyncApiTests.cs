@@ -115,4 +115,18 @@ public class SyncPullApiTests : IClassFixture<ApiFactory>
         Assert.Equal(new[] { 1L }, autorias);
     }
 
+    [Fact]
+    public async Task Pull_marca_como_pago_so_o_lancamento_confirmado()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var me = _api.UltimoUsuarioId;
+        var conta = await ApiData.CriarContaAsync(c, "Corrente");
+        var aberto = (await ApiData.LancarAsync(c, conta, null, -30m, DateTimeHelper.Today, "Luz")).GetProperty("movimentacaoId").GetInt64();
+        var pago = (await ApiData.LancarAsync(c, conta, null, -20m, DateTimeHelper.Today, "Água")).GetProperty("movimentacaoId").GetInt64();
+        (await c.PostAsync($"/api/Movimentacoes/Confirmar/{pago}", null)).EnsureSuccessStatusCode();
+
+        var movs = (await PullAsync(c, me)).GetProperty("movimentacoes").EnumerateArray()
+            .ToDictionary(m => m.GetProperty("movimentacaoId").GetInt64(), m => m.GetProperty("movimentacaoPago").GetBoolean());
+        Assert.Equal((false, true), (movs[aberto], movs[pago]));
+    }
 }
