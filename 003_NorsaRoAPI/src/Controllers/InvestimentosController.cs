@@ -476,7 +476,7 @@ namespace NorsaRo.API.Controllers
 
                 var contas = await _context.Conta
                     .Include(c => c.Banco)
-                    .Where(c => c.UsuarioId == usuarioId && c.ContaTipo == "I")
+                    .Where(c => c.UsuarioId == usuarioId && c.ContaTipo == "I" && !c.IsDeleted)
                     .OrderBy(c => c.ContaId)
                     .ToListAsync();
 
