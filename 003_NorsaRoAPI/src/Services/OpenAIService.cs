@@ -329,15 +329,15 @@ public class OpenAIService : IAIService
             {
                 var raw = reader.GetString();
                 if (string.IsNullOrWhiteSpace(raw)) return DateTime.MinValue;
-                // Invariant-culture TryParse runs before the exact formats, so day/month order for
-                // ambiguous slash dates depends on that first parse. The exact list only catches
-                // what TryParse rejects.
-                if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AssumeLocal, out var parsed))
-                    return parsed;
+                // The exact formats run before the invariant-culture TryParse, so an ambiguous
+                // slash date is read day first (dd/MM/yyyy comes before MM/dd/yyyy). TryParse only
+                // catches what the exact list rejects.
                 if (DateTime.TryParseExact(raw, Formats, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out var exact))
                     return exact;
+                if (DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AssumeLocal, out var parsed))
+                    return parsed;
                 return DateTime.MinValue;
             }
 

@@ -179,6 +179,17 @@ public class AiApiTests : IClassFixture<IaApiFactory>
     }
 
     [Fact]
+    public async Task Extrato_lido_pela_OpenAI_le_a_data_com_o_dia_primeiro()
+    {
+        _api.Modelo.Responde = _ => """{"Transactions":[{"Date":"05/12/2026","Amount":-15.90,"Description":"PADARIA","Type":"DEBIT"}]}""";
+        using var scope = _api.Services.CreateScope();
+
+        var linhas = await scope.ServiceProvider.GetRequiredService<NorsaRo.API.Services.OpenAIService>().ParseStatementTextAsync("05/12 PADARIA -15,90");
+
+        Assert.Equal(new DateTime(2026, 12, 5), Assert.Single(linhas).Date);
+    }
+
+    [Fact]
     public async Task Extrato_colado_com_o_teste_terminado_nao_chega_ao_modelo()
     {
         var c = await _api.CreateUserClientAsync();
