@@ -474,6 +474,7 @@ namespace NorsaRo.API.Controllers
                             // occurrences raise 60 to 75, and repeated runs over the same period
                             // keep raising it up to 100.
                             existingRule.Confianca = Math.Min(100, existingRule.Confianca + (grupo.Count * 5));
+                            existingRule.TotalAplicacoes = Math.Max(existingRule.TotalAplicacoes, grupo.Count);
                             existingRule.DataAtualizacao = DateTimeHelper.Now;
                             result.RegrasAtualizadas++;
                         }
@@ -496,6 +497,7 @@ namespace NorsaRo.API.Controllers
                                 CategoriaId = grupo.CategoriaId.Value,
                                 SubcategoriaId = grupo.SubcategoriaId,
                                 Confianca = Math.Min(100, grupo.Count * 10),
+                                TotalAplicacoes = grupo.Count,
                                 Ativo = true,
                                 Prioridade = 0,
                                 DataCriacao = DateTimeHelper.Now,
