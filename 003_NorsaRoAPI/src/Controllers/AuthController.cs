@@ -1091,7 +1091,8 @@ public class AuthController : ControllerBase
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
     public async Task<IActionResult> ResetPassword([FromBody] ResetPasswordRequest model)
     {
-        var user = await _context.Usuarios.FirstOrDefaultAsync(u => u.PasswordResetToken == model.Token);
+        // Só o token do link (um Guid): o PIN do app mora no mesmo campo e é conferido, com tentativas contadas, em reset-password-mobile.
+        var user = Guid.TryParse(model.Token, out _) ? await _context.Usuarios.FirstOrDefaultAsync(u => u.PasswordResetToken == model.Token) : null;
         if (user == null || string.IsNullOrEmpty(model.Token) || user.PasswordResetTokenExpiry < DateTime.UtcNow)
         {
             _logger.LogWarning("[AUTH_EVENT] password_reset.completed outcome=invalid_or_expired channel=web-link");
