@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Models;
 
 namespace NorsaRo.Tests.Api;
 
@@ -20,5 +22,28 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
 
         var login = await _api.CreateClient().PostAsJsonAsync("/api/Auth/login", new { Email = email, Password = "Nova1234abc" });
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+    }
+
+    /// <summary>A confirmed user with the password Senha123abc, written straight to the database (no sign-up).</summary>
+    private Task<int> GravarUsuarioAsync(string email, Action<Usuario>? ajuste = null) => _api.WithDbAsync(db =>
+    {
+        var u = new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "", UsuarioEmail = email, UsuarioStatus = true, EmailVerificado = true,
+            SenhaHash = BCrypt.Net.BCrypt.HashPassword("Senha123abc") };
+        ajuste?.Invoke(u);
+        db.Usuarios.Add(u);
+        return db.SaveChangesAsync();
+    });
+
+    [Fact]
+    public async Task Redefinir_pelo_link_nao_aceita_o_PIN_pedido_pelo_app()
+    {
+        var email = $"p{Guid.NewGuid():N}@teste.com.br";
+        await GravarUsuarioAsync(email);
+        var c = _api.CreateClient();
+        (await c.PostAsJsonAsync("/api/Auth/forgot-password-mobile", new { Email = email })).EnsureSuccessStatusCode();
+        var pin = await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.PasswordResetToken).FirstAsync());
+
+        // The app's PIN goes to reset-password-mobile, which counts the tries; the Web's link carries a Guid.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/Auth/reset-password", new { Token = pin, NewPassword = "Nova1234abc" })).StatusCode);
     }
 }
