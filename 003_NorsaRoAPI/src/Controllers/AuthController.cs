@@ -1001,7 +1001,9 @@ public class AuthController : ControllerBase
         var pin = GenerateSecurePin();
         user.PasswordResetToken = pin;
         user.PasswordResetTokenExpiry = DateTime.UtcNow.AddMinutes(15); // PIN valid for 15 minutes
-        user.PasswordResetAttempts = 0;
+        // The counter also counts the sign-up PIN's tries (validate-pin): a live one keeps it.
+        if (user.ValidationPinExpiry == null || user.ValidationPinExpiry < DateTime.UtcNow)
+            user.PasswordResetAttempts = 0;
         await _context.SaveChangesAsync();
 
         await _emailService.SendPasswordResetPinAsync(user.UsuarioEmail, user.UsuarioNome, pin);
@@ -1122,8 +1124,24 @@ public class AuthController : ControllerBase
         if (user == null)
             return NotFound(new { message = "Usuário não encontrado." });
 
-        if (string.IsNullOrEmpty(user.ValidationPin) || user.ValidationPin != request.Pin)
+        if (string.IsNullOrEmpty(user.ValidationPin))
             return BadRequest(new { message = "Código PIN inválido." });
+
+        // Tentativas contadas no mesmo contador do PIN de recuperação: no limite o PIN cai e é preciso pedir outro.
+        if (user.ValidationPin != request.Pin)
+        {
+            user.PasswordResetAttempts++;
+            if (user.PasswordResetAttempts >= MaxPinResetAttempts)
+            {
+                user.ValidationPin = null;
+                user.ValidationPinExpiry = null;
+                await _context.SaveChangesAsync();
+                return BadRequest(new { message = "Limite de tentativas atingido. Solicite um novo código." });
+            }
+
+            await _context.SaveChangesAsync();
+            return BadRequest(new { message = "Código PIN inválido." });
+        }
 
         if (user.ValidationPinExpiry < DateTime.UtcNow)
              return BadRequest(new { message = "Código PIN expirado. Solicite um novo." });
@@ -1175,6 +1193,9 @@ public class AuthController : ControllerBase
         var pin = GenerateSecurePin();
         user.ValidationPin = pin;
         user.ValidationPinExpiry = DateTime.UtcNow.AddMinutes(15);
+        // Um PIN novo zera as tentativas, salvo com um PIN de recuperação ainda válido (o contador é dele também).
+        if (user.PasswordResetTokenExpiry == null || user.PasswordResetTokenExpiry < DateTime.UtcNow)
+            user.PasswordResetAttempts = 0;
         await _context.SaveChangesAsync();
 
         await _emailService.SendPinValidation(user.UsuarioEmail, pin);
