@@ -295,7 +295,7 @@ public class AuthController : ControllerBase
 
 
 
-    /// <summary>Reativa uma conta encerrada com email + senha e loga de uma vez, devolvendo o token como o login normal.</summary>
+    /// <summary>Reativa uma conta encerrada com email + senha e loga de uma vez, devolvendo o token (ou <c>Requires2FA=true</c>) como o login normal.</summary>
     [HttpPost("reactivate")]
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
     public async Task<IActionResult> ReactivateAccount([FromBody] LoginModel model)
@@ -316,6 +316,10 @@ public class AuthController : ControllerBase
         if (!valid)
             return Unauthorized(new { message = "Senha incorreta." });
 
+        // Como no login: o e-mail precisa estar confirmado.
+        if (!user.EmailVerificado)
+            return Unauthorized(new { message = "Por favor, verifique seu email antes de fazer login. Verifique sua caixa de entrada e spam." });
+
         // Reativar a conta
         user.UsuarioStatus = true;
 
@@ -334,6 +338,10 @@ public class AuthController : ControllerBase
             UsuarioLogValorNum = 1
         });
         await _context.SaveChangesAsync();
+
+        // Com 2FA, como no login: o token só sai em login-2fa, com o código.
+        if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
+            return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
 
         var token = GenerateToken(user);
 

@@ -46,4 +46,15 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
         // The app's PIN goes to reset-password-mobile, which counts the tries; the Web's link carries a Guid.
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/Auth/reset-password", new { Token = pin, NewPassword = "Nova1234abc" })).StatusCode);
     }
+
+    [Fact]
+    public async Task Reativar_conta_com_2FA_pede_o_codigo_como_o_login()
+    {
+        var email = $"r{Guid.NewGuid():N}@teste.com.br";
+        await GravarUsuarioAsync(email, u => { u.UsuarioStatus = false; u.TwoFactorEnabled = true; u.TwoFactorSecret = OtpNet.Base32Encoding.ToString(OtpNet.KeyGeneration.GenerateRandomKey(20)); });
+
+        var r = await (await _api.CreateClient().PostAsJsonAsync("/api/Auth/reactivate", new { Email = email, Password = "Senha123abc" })).ReadJsonAsync();
+        Assert.True(r.GetProperty("requires2FA").GetBoolean());
+        Assert.False(r.TryGetProperty("token", out _));
+    }
 }
