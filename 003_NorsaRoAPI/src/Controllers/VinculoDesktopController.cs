@@ -401,7 +401,8 @@ namespace NorsaRo.API.Controllers
                 issuer: _config["Jwt:Issuer"] ?? "auth.example",
                 audience: _config["Jwt:Audience"] ?? "norsaro-users",
                 claims: claims,
-                expires: NorsaRo.API.Helpers.DateTimeHelper.Now.AddDays(30),
+                // Curto: revogar o vínculo só corta o acesso quando este token vence; o app renova pelo refresh token ao receber 401.
+                expires: DateTime.UtcNow.AddHours(1),
                 signingCredentials: creds);
 
             return new JwtSecurityTokenHandler().WriteToken(token);
