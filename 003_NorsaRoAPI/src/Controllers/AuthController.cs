@@ -295,7 +295,7 @@ public class AuthController : ControllerBase
 
 
 
-    /// <summary>Reativa uma conta encerrada com email + senha e loga de uma vez, devolvendo o token como o login normal.</summary>
+    /// <summary>Reativa uma conta encerrada com email + senha e loga de uma vez, devolvendo o token (ou <c>Requires2FA=true</c>) como o login normal.</summary>
     [HttpPost("reactivate")]
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
     public async Task<IActionResult> ReactivateAccount([FromBody] LoginModel model)
@@ -316,6 +316,10 @@ public class AuthController : ControllerBase
         if (!valid)
             return Unauthorized(new { message = "Senha incorreta." });
 
+        // Como no login: o e-mail precisa estar confirmado.
+        if (!user.EmailVerificado)
+            return Unauthorized(new { message = "Por favor, verifique seu email antes de fazer login. Verifique sua caixa de entrada e spam." });
+
         // Reativar a conta
         user.UsuarioStatus = true;
 
@@ -334,6 +338,10 @@ public class AuthController : ControllerBase
             UsuarioLogValorNum = 1
         });
         await _context.SaveChangesAsync();
+
+        // Com 2FA, como no login: o token só sai em login-2fa, com o código.
+        if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
+            return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
 
         var token = GenerateToken(user);
 
@@ -1001,7 +1009,9 @@ public class AuthController : ControllerBase
         var pin = GenerateSecurePin();
         user.PasswordResetToken = pin;
         user.PasswordResetTokenExpiry = DateTime.UtcNow.AddMinutes(15); // PIN valid for 15 minutes
-        user.PasswordResetAttempts = 0;
+        // The counter also counts the sign-up PIN's tries (validate-pin): a live one keeps it.
+        if (user.ValidationPinExpiry == null || user.ValidationPinExpiry < DateTime.UtcNow)
+            user.PasswordResetAttempts = 0;
         await _context.SaveChangesAsync();
 
         await _emailService.SendPasswordResetPinAsync(user.UsuarioEmail, user.UsuarioNome, pin);
@@ -1091,7 +1101,8 @@ public class AuthController : ControllerBase
     [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("auth")]
     public async Task<IActionResult> ResetPassword([FromBody] ResetPasswordRequest model)
     {
-        var user = await _context.Usuarios.FirstOrDefaultAsync(u => u.PasswordResetToken == model.Token);
+        // Só o token do link (um Guid): o PIN do app mora no mesmo campo e é conferido, com tentativas contadas, em reset-password-mobile.
+        var user = Guid.TryParse(model.Token, out _) ? await _context.Usuarios.FirstOrDefaultAsync(u => u.PasswordResetToken == model.Token) : null;
         if (user == null || string.IsNullOrEmpty(model.Token) || user.PasswordResetTokenExpiry < DateTime.UtcNow)
         {
             _logger.LogWarning("[AUTH_EVENT] password_reset.completed outcome=invalid_or_expired channel=web-link");
@@ -1121,8 +1132,24 @@ public class AuthController : ControllerBase
         if (user == null)
             return NotFound(new { message = "Usuário não encontrado." });
 
-        if (string.IsNullOrEmpty(user.ValidationPin) || user.ValidationPin != request.Pin)
+        if (string.IsNullOrEmpty(user.ValidationPin))
             return BadRequest(new { message = "Código PIN inválido." });
+
+        // Tentativas contadas no mesmo contador do PIN de recuperação: no limite o PIN cai e é preciso pedir outro.
+        if (user.ValidationPin != request.Pin)
+        {
+            user.PasswordResetAttempts++;
+            if (user.PasswordResetAttempts >= MaxPinResetAttempts)
+            {
+                user.ValidationPin = null;
+                user.ValidationPinExpiry = null;
+                await _context.SaveChangesAsync();
+                return BadRequest(new { message = "Limite de tentativas atingido. Solicite um novo código." });
+            }
+
+            await _context.SaveChangesAsync();
+            return BadRequest(new { message = "Código PIN inválido." });
+        }
 
         if (user.ValidationPinExpiry < DateTime.UtcNow)
              return BadRequest(new { message = "Código PIN expirado. Solicite um novo." });
@@ -1174,6 +1201,9 @@ public class AuthController : ControllerBase
         var pin = GenerateSecurePin();
         user.ValidationPin = pin;
         user.ValidationPinExpiry = DateTime.UtcNow.AddMinutes(15);
+        // Um PIN novo zera as tentativas, salvo com um PIN de recuperação ainda válido (o contador é dele também).
+        if (user.PasswordResetTokenExpiry == null || user.PasswordResetTokenExpiry < DateTime.UtcNow)
+            user.PasswordResetAttempts = 0;
         await _context.SaveChangesAsync();
 
         await _emailService.SendPinValidation(user.UsuarioEmail, pin);
