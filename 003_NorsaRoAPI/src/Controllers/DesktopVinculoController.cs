@@ -419,7 +419,7 @@ public class DesktopVinculoController : ControllerBase
             RefreshToken = dados.RefreshToken,
             TokenAtualizadoEm = DateTime.UtcNow,
             AccessToken = dados.AccessToken,
-            AccessTokenAte = !string.IsNullOrWhiteSpace(dados.AccessToken) ? DateTime.UtcNow.AddDays(30) : (DateTime?)null
+            AccessTokenAte = !string.IsNullOrWhiteSpace(dados.AccessToken) ? DateTime.UtcNow.AddHours(1) : (DateTime?)null
         };
         _contas.Gravar(usuarioIdLocal, contaLocal);
 

@@ -75,7 +75,7 @@ public sealed class ContaNuvemClient(IHttpClientFactory http, IContaNuvemStore c
         }
 
         conta.AccessToken = raiz?.GetProperty("token").GetString();
-        conta.AccessTokenAte = DateTime.UtcNow.AddDays(30);
+        conta.AccessTokenAte = DateTime.UtcNow.AddHours(1);
         if (raiz?.TryGetProperty("refreshToken", out var novo) == true && !string.IsNullOrWhiteSpace(novo.GetString()))
             conta.RefreshToken = novo.GetString();
         conta.TokenAtualizadoEm = DateTime.UtcNow;
