@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NorsaRo.API.Data;
@@ -241,8 +242,9 @@ public class AuthController : ControllerBase
         // Check for 2FA
         if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
         {
-             // Return a temp token or just UserId if we trust the client flow state
-             // For security, ideally we return a partial token, but for this MVP accessing the 2FA endpoint with UserId is the flow
+             // The client sends back the UserId with the code; login-2fa accepts it only within
+             // 10 minutes of this password step, remembered here.
+             HttpContext.RequestServices.GetRequiredService<IMemoryCache>().Set($"login-2fa:{user.UsuarioId}", true, TimeSpan.FromMinutes(10));
              return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
         }
 
@@ -341,7 +343,10 @@ public class AuthController : ControllerBase
 
         // Com 2FA, como no login: o token só sai em login-2fa, com o código.
         if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
+        {
+            HttpContext.RequestServices.GetRequiredService<IMemoryCache>().Set($"login-2fa:{user.UsuarioId}", true, TimeSpan.FromMinutes(10));
             return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
+        }
 
         var token = GenerateToken(user);
 
@@ -412,6 +417,11 @@ public class AuthController : ControllerBase
              return Unauthorized(new { message = "Configuração de 2FA inválida." });
         }
 
+        // Only after the password step (login or reactivate) of the last 10 minutes.
+        var passos = HttpContext.RequestServices.GetRequiredService<IMemoryCache>();
+        if (!passos.TryGetValue($"login-2fa:{user.UsuarioId}", out _))
+            return Unauthorized(new { message = "Entre com email e senha antes do código 2FA." });
+
         var secretKey = OtpNet.Base32Encoding.ToBytes(user.TwoFactorSecret);
         var totp = new OtpNet.Totp(secretKey);
         
@@ -420,6 +430,7 @@ public class AuthController : ControllerBase
         if (isValid)
         {
              _logger.LogInformation("2FA Login Success for user {UserId}.", user.UsuarioId);
+             passos.Remove($"login-2fa:{user.UsuarioId}");
              
              var token = GenerateToken(user);
              var hasAccounts = await _context.Conta.AnyAsync(c => c.UsuarioId == user.UsuarioId && !c.IsDeleted);

@@ -58,3 +58,33 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
         Assert.False(r.TryGetProperty("token", out _));
     }
 }
+
+/// <summary>Login with 2FA (a class of its own: the "auth" rate limit allows 5 calls a minute).</summary>
+public class AuthDoisFatoresApiTests : IClassFixture<ApiFactory>
+{
+    private readonly ApiFactory _api;
+    public AuthDoisFatoresApiTests(ApiFactory api) => _api = api;
+
+    [Fact]
+    public async Task Codigo_2FA_so_vale_depois_da_senha()
+    {
+        var email = $"f{Guid.NewGuid():N}@teste.com.br";
+        var segredo = OtpNet.KeyGeneration.GenerateRandomKey(20);
+        await _api.WithDbAsync(db =>
+        {
+            db.Usuarios.Add(new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "", UsuarioEmail = email, UsuarioStatus = true, EmailVerificado = true,
+                SenhaHash = BCrypt.Net.BCrypt.HashPassword("Senha123abc"), TwoFactorEnabled = true, TwoFactorSecret = OtpNet.Base32Encoding.ToString(segredo) });
+            return db.SaveChangesAsync();
+        });
+        var id = await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.UsuarioId).FirstAsync());
+        var c = _api.CreateClient();
+        object Codigo() => new { UserId = id, Code = new OtpNet.Totp(segredo).ComputeTotp() };
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await c.PostAsJsonAsync("/api/Auth/login-2fa", Codigo())).StatusCode);
+
+        var login = await (await c.PostAsJsonAsync("/api/Auth/login", new { Email = email, Password = "Senha123abc" })).ReadJsonAsync();
+        Assert.True(login.GetProperty("requires2FA").GetBoolean());
+        var r = await (await c.PostAsJsonAsync("/api/Auth/login-2fa", Codigo())).ReadJsonAsync();
+        Assert.False(string.IsNullOrEmpty(r.GetProperty("token").GetString()));
+    }
+}
