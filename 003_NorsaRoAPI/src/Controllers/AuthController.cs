@@ -242,10 +242,7 @@ public class AuthController : ControllerBase
         // Check for 2FA
         if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
         {
-             // The client sends back the UserId with the code; login-2fa accepts it only within
-             // 10 minutes of this password step, remembered here.
-             HttpContext.RequestServices.GetRequiredService<IMemoryCache>().Set($"login-2fa:{user.UsuarioId}", true, TimeSpan.FromMinutes(10));
-             return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
+             return PedirCodigo2FA(user);
         }
 
         // Determine if user needs onboarding
@@ -343,10 +340,7 @@ public class AuthController : ControllerBase
 
         // Com 2FA, como no login: o token só sai em login-2fa, com o código.
         if (user.TwoFactorEnabled && !string.IsNullOrEmpty(user.TwoFactorSecret))
-        {
-            HttpContext.RequestServices.GetRequiredService<IMemoryCache>().Set($"login-2fa:{user.UsuarioId}", true, TimeSpan.FromMinutes(10));
-            return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
-        }
+            return PedirCodigo2FA(user);
 
         var token = GenerateToken(user);
 
@@ -419,7 +413,7 @@ public class AuthController : ControllerBase
 
         // Only after the password step (login or reactivate) of the last 10 minutes.
         var passos = HttpContext.RequestServices.GetRequiredService<IMemoryCache>();
-        if (!passos.TryGetValue($"login-2fa:{user.UsuarioId}", out _))
+        if (!passos.TryGetValue(Chave2FA(user.UsuarioId), out _))
             return Unauthorized(new { message = "Entre com email e senha antes do código 2FA." });
 
         var secretKey = OtpNet.Base32Encoding.ToBytes(user.TwoFactorSecret);
@@ -430,7 +424,7 @@ public class AuthController : ControllerBase
         if (isValid)
         {
              _logger.LogInformation("2FA Login Success for user {UserId}.", user.UsuarioId);
-             passos.Remove($"login-2fa:{user.UsuarioId}");
+             passos.Remove(Chave2FA(user.UsuarioId));
              
              var token = GenerateToken(user);
              var hasAccounts = await _context.Conta.AnyAsync(c => c.UsuarioId == user.UsuarioId && !c.IsDeleted);
@@ -888,6 +882,18 @@ public class AuthController : ControllerBase
     }
 
     /// <summary>Gera o JWT do usuário (expiração 30 dias) com os claims de identidade, role e onboarding.</summary>
+    /// <summary>
+    /// The password step passed for a 2FA user: the client sends back the UserId with the code,
+    /// and login-2fa accepts it only within the next 10 minutes.
+    /// </summary>
+    private IActionResult PedirCodigo2FA(Models.Usuario user)
+    {
+        HttpContext.RequestServices.GetRequiredService<IMemoryCache>().Set(Chave2FA(user.UsuarioId), true, TimeSpan.FromMinutes(10));
+        return Ok(new { Requires2FA = true, UserId = user.UsuarioId });
+    }
+
+    private static string Chave2FA(short usuarioId) => $"login-2fa:{usuarioId}";
+
     private string GenerateToken(Models.Usuario user)
     {
         GarantirIpAutorizadoParaAdmin(user);
