@@ -1,5 +1,8 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using NorsaRo.API.Data;
+using NorsaRo.API.Models;
 
 namespace NorsaRo.Tests.Api;
 
@@ -39,4 +42,25 @@ public static class ApiData
             MovimentacaoData = data, MovimentacaoDesc = desc, MovimentacaoValor = valor, ContaId = contaId, CategoriaId = categoriaId,
             MovimentacaoDespfixa = fixa, MovimentacaoPosicao = "A", MovimentacaoParcTot = (short)1, MovimentacaoParcatual = (short)1
         })).ReadJsonAsync();
+
+    /// <summary>
+    /// Another owner, written straight to the database (a copy of <paramref name="me"/> under a new id), with account 1
+    /// "Casa" shared with me as collaborator and account 2 "Particular" not shared (both with an unlock password);
+    /// <paramref name="linhas"/> adds the owner's rows before the save. Returns the owner's id.
+    /// </summary>
+    public static Task<short> DonoQueCompartilhaAsync(ApiFactory api, short me, Action<AlvaVanContext, short>? linhas = null) => api.WithDbAsync(async db =>
+    {
+        var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
+        u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
+        u.UsuarioEmail = "dono-" + u.UsuarioEmail;
+        db.Usuarios.Add(u);
+        foreach (var (id, nome) in new[] { ((short)1, "Casa"), ((short)2, "Particular") })
+            db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = id, ContaDes = nome, ContaTipo = "C", BancoId = ApiFactory.BancoId,
+                ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", ContaSenhadesbloqueioExtrato = "1234", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
+        db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
+            ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
+        linhas?.Invoke(db, u.UsuarioId);
+        await db.SaveChangesAsync();
+        return u.UsuarioId;
+    });
 }

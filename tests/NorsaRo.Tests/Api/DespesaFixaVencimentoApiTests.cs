@@ -63,20 +63,11 @@ public class DespesaFixaCompartilhadaApiTests : IClassFixture<ApiFactory>
             ContaId = conta, MovimentacaoDespfixa = true, MovimentacaoTag = "TRANSFERENCIA", MovimentacaoTrfContaOrigemId = conta, MovimentacaoPosicao = "A" })).ReadJsonAsync())
             .GetProperty("movimentacaoId").GetDecimal();
         // Um dono que compartilha uma conta comigo pagou este mês os modelos dele de mesmo número.
-        await _api.WithDbAsync(async db =>
+        await ApiData.DonoQueCompartilhaAsync(_api, me, (db, dono) =>
         {
-            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
-            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
-            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
-            db.Usuarios.Add(u);
-            db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = 1, ContaDes = "Casa", ContaTipo = "C", BancoId = ApiFactory.BancoId,
-                ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
             foreach (var (id, origem) in new[] { (7m, modelo), (8m, transferencia) })
-                db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = id, ContaId = 1, MovimentacaoDesc = "Luz", MovimentacaoValor = -10m,
+                db.Movimentacaos.Add(new Movimentacao { UsuarioId = dono, MovimentacaoId = id, ContaId = 1, MovimentacaoDesc = "Luz", MovimentacaoValor = -10m,
                     MovimentacaoData = hoje, MovimentacaoPosicao = "C", MovimentacaoOrigemTemplateId = origem, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
-            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
-                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
-            return await db.SaveChangesAsync();
         });
 
         var modelos = await (await c.GetAsync("/api/Movimentacoes/FixedExpenseTemplates")).ReadJsonAsync();

@@ -39,22 +39,9 @@ public class SyncApiTests : IClassFixture<ApiFactory>
         var me = _api.UltimoUsuarioId;
         var movSyncId = Guid.NewGuid();
         // The owner, with account 1 shared with me as collaborator and account 2 not shared.
-        var dono = await _api.WithDbAsync(async db =>
-        {
-            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
-            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
-            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
-            db.Usuarios.Add(u);
-            foreach (var (id, nome) in new[] { ((short)1, "Casa"), ((short)2, "Particular") })
-                db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = id, ContaDes = nome, ContaTipo = "C", BancoId = ApiFactory.BancoId,
-                    ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", ContaSenhadesbloqueioExtrato = "1234", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
-            db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = 1, ContaId = 2, MovimentacaoDesc = "Particular",
-                MovimentacaoValor = -10m, MovimentacaoData = DateTime.Today, SyncId = movSyncId, UpdatedAt = 1 });
-            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
-                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
-            await db.SaveChangesAsync();
-            return u.UsuarioId;
-        });
+        var dono = await ApiData.DonoQueCompartilhaAsync(_api, me, (db, dono) =>
+            db.Movimentacaos.Add(new Movimentacao { UsuarioId = dono, MovimentacaoId = 1, ContaId = 2, MovimentacaoDesc = "Particular",
+                MovimentacaoValor = -10m, MovimentacaoData = DateTime.Today, SyncId = movSyncId, UpdatedAt = 1 }));
 
         var contas = await (await c.GetAsync("/api/sync/contas?lastSync=0")).ReadJsonAsync();
         var casa = Assert.Single(contas.EnumerateArray(), x => x.GetProperty("usuarioId").GetInt16() == dono);
@@ -89,25 +76,15 @@ public class SyncPullApiTests : IClassFixture<ApiFactory>
         var c = await _api.CreateUserClientAsync();
         var me = _api.UltimoUsuarioId;
         // The owner, with account 1 shared with me and account 2 not shared, an entry in each with its authorship.
-        var dono = await _api.WithDbAsync(async db =>
+        var dono = await ApiData.DonoQueCompartilhaAsync(_api, me, (db, dono) =>
         {
-            var u = await db.Usuarios.AsNoTracking().FirstAsync(x => x.UsuarioId == me);
-            u.UsuarioId = (short)(await db.Usuarios.MaxAsync(x => x.UsuarioId) + 1);
-            u.UsuarioEmail = "dono-" + u.UsuarioEmail;
-            db.Usuarios.Add(u);
             foreach (var id in new short[] { 1, 2 })
             {
-                db.Conta.Add(new Conta { UsuarioId = u.UsuarioId, ContaId = id, ContaDes = id == 1 ? "Casa" : "Particular", ContaTipo = "C", BancoId = ApiFactory.BancoId,
-                    ContaAg = "", ContaNum = "", ContaCartaoFinalnum = "", SyncId = Guid.NewGuid(), UpdatedAt = 1 });
-                db.Movimentacaos.Add(new Movimentacao { UsuarioId = u.UsuarioId, MovimentacaoId = id, ContaId = id, MovimentacaoDesc = "Compra",
+                db.Movimentacaos.Add(new Movimentacao { UsuarioId = dono, MovimentacaoId = id, ContaId = id, MovimentacaoDesc = "Compra",
                     MovimentacaoValor = -10m, MovimentacaoData = DateTime.Today, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
-                db.MovimentacaoAutorias.Add(new MovimentacaoAutoria { OwnerUsuarioId = u.UsuarioId, MovimentacaoId = id, CriadoPorUsuarioId = u.UsuarioId,
+                db.MovimentacaoAutorias.Add(new MovimentacaoAutoria { OwnerUsuarioId = dono, MovimentacaoId = id, CriadoPorUsuarioId = dono,
                     DataCriacao = DateTime.UtcNow, SyncId = Guid.NewGuid(), UpdatedAt = 1 });
             }
-            db.ContaCompartilhamentos.Add(new ContaCompartilhamento { OwnerUsuarioId = u.UsuarioId, ContaId = 1, ConvidadoEmail = "",
-                ConvidadoUsuarioId = me, Permissao = "COLABORADOR", Status = "ACEITO", DataConvite = DateTime.UtcNow });
-            await db.SaveChangesAsync();
-            return u.UsuarioId;
         });
 
         var autorias = (await PullAsync(c, me)).GetProperty("movimentacaoAutorias").EnumerateArray()

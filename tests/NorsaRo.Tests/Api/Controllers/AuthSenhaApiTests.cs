@@ -25,7 +25,7 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
     }
 
     /// <summary>A confirmed user with the password Senha123abc, written straight to the database (no sign-up).</summary>
-    private Task<int> GravarUsuarioAsync(string email, Action<Usuario>? ajuste = null) => _api.WithDbAsync(db =>
+    internal static Task<int> GravarUsuarioAsync(ApiFactory api, string email, Action<Usuario>? ajuste = null) => api.WithDbAsync(db =>
     {
         var u = new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "", UsuarioEmail = email, UsuarioStatus = true, EmailVerificado = true,
             SenhaHash = BCrypt.Net.BCrypt.HashPassword("Senha123abc") };
@@ -38,7 +38,7 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
     public async Task Redefinir_pelo_link_nao_aceita_o_PIN_pedido_pelo_app()
     {
         var email = $"p{Guid.NewGuid():N}@teste.com.br";
-        await GravarUsuarioAsync(email);
+        await GravarUsuarioAsync(_api, email);
         var c = _api.CreateClient();
         (await c.PostAsJsonAsync("/api/Auth/forgot-password-mobile", new { Email = email })).EnsureSuccessStatusCode();
         var pin = await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.PasswordResetToken).FirstAsync());
@@ -51,7 +51,7 @@ public class AuthSenhaApiTests : IClassFixture<ApiFactory>
     public async Task Reativar_conta_com_2FA_pede_o_codigo_como_o_login()
     {
         var email = $"r{Guid.NewGuid():N}@teste.com.br";
-        await GravarUsuarioAsync(email, u => { u.UsuarioStatus = false; u.TwoFactorEnabled = true; u.TwoFactorSecret = OtpNet.Base32Encoding.ToString(OtpNet.KeyGeneration.GenerateRandomKey(20)); });
+        await GravarUsuarioAsync(_api, email, u => { u.UsuarioStatus = false; u.TwoFactorEnabled = true; u.TwoFactorSecret = OtpNet.Base32Encoding.ToString(OtpNet.KeyGeneration.GenerateRandomKey(20)); });
 
         var r = await (await _api.CreateClient().PostAsJsonAsync("/api/Auth/reactivate", new { Email = email, Password = "Senha123abc" })).ReadJsonAsync();
         Assert.True(r.GetProperty("requires2FA").GetBoolean());
@@ -70,12 +70,7 @@ public class AuthDoisFatoresApiTests : IClassFixture<ApiFactory>
     {
         var email = $"f{Guid.NewGuid():N}@teste.com.br";
         var segredo = OtpNet.KeyGeneration.GenerateRandomKey(20);
-        await _api.WithDbAsync(db =>
-        {
-            db.Usuarios.Add(new Usuario { UsuarioNome = "Ana", UsuarioSobrenome = "", UsuarioEmail = email, UsuarioStatus = true, EmailVerificado = true,
-                SenhaHash = BCrypt.Net.BCrypt.HashPassword("Senha123abc"), TwoFactorEnabled = true, TwoFactorSecret = OtpNet.Base32Encoding.ToString(segredo) });
-            return db.SaveChangesAsync();
-        });
+        await AuthSenhaApiTests.GravarUsuarioAsync(_api, email, u => { u.TwoFactorEnabled = true; u.TwoFactorSecret = OtpNet.Base32Encoding.ToString(segredo); });
         var id = await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email).Select(u => u.UsuarioId).FirstAsync());
         var c = _api.CreateClient();
         object Codigo() => new { UserId = id, Code = new OtpNet.Totp(segredo).ComputeTotp() };

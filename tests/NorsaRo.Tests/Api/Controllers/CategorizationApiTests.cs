@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using NorsaRo.API.Models;
@@ -13,12 +12,7 @@ public class CategorizationApiTests : IClassFixture<ApiFactory>
     [Fact]
     public async Task Regra_do_treinamento_vira_sugestao()
     {
-        var email = $"adm{Guid.NewGuid():N}@teste.com.br";
-        var c = await _api.CreateUserClientAsync(email, "Senha123abc");
-        await _api.WithDbAsync(db => db.Usuarios.Where(u => u.UsuarioEmail == email)
-            .ExecuteUpdateAsync(s => s.SetProperty(u => u.UsuarioRole, "Admin")));
-        var login = await (await c.PostAsJsonAsync("/api/Auth/login", new { Email = email, Password = "Senha123abc" })).ReadJsonAsync();
-        c.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
+        var c = await _api.CreateAdminClientAsync();
         var me = _api.UltimoUsuarioId;
         var conta = await ApiData.CriarContaAsync(c, "Corrente");
         var mercado = await ApiData.CriarCategoriaAsync(c, "Mercado");
