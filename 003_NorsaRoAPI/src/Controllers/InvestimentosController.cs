@@ -506,7 +506,7 @@ namespace NorsaRo.API.Controllers
                         aportes.Add((conta.InvestimentoDataInicio ?? dataFim, conta.ContaSaldoInicial));
                     if (movsByAccount.TryGetValue(conta.ContaId, out var movList))
                         foreach (var m in movList)
-                            if (m.MovimentacaoValor > 0)
+                            if (!m.MovimentacaoControle && m.MovimentacaoValor > 0)
                                 aportes.Add((m.MovimentacaoData, m.MovimentacaoValor));
                     // Saídas (resgates) até a data abatem o saldo, como no resumo da carteira.
                     decimal ResgatesAte(DateTime data) =>
