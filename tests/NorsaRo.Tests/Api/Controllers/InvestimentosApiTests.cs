@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+
 namespace NorsaRo.Tests.Api;
 
 public class InvestimentosApiTests : IClassFixture<ApiFactory>
@@ -17,5 +19,20 @@ public class InvestimentosApiTests : IClassFixture<ApiFactory>
 
         var bem = Assert.Single(informe.GetProperty("bensEDireitos").EnumerateArray());
         Assert.EndsWith("- CDB Banco", bem.GetProperty("descriminacao").GetString());
+    }
+
+    [Fact]
+    public async Task Informe_do_IRPF_nao_conta_o_lancamento_de_controle_como_aporte()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var ano = DateTimeHelper.Today.Year - 1;
+        var cdb = (await (await c.PostAsJsonAsync("/api/Contas", new { ContaDes = "CDB Espelho", ContaTipo = "I", ContaSaldoInicial = 1000m, BancoId = ApiFactory.BancoId,
+            InvestimentoProduto = "CDB", InvestimentoIndexador = "CDI", InvestimentoTaxaPct = 100m, InvestimentoDataInicio = new DateTime(ano, 1, 2) })).ReadJsonAsync()).GetProperty("contaId").GetInt16();
+        async Task<decimal> Saldo() => Assert.Single((await (await c.GetAsync($"/api/Investimentos/IRPFReport?ano={ano}")).ReadJsonAsync())
+            .GetProperty("bensEDireitos").EnumerateArray()).GetProperty("saldoAnoCalendario").GetDecimal();
+        var antes = await Saldo();
+        (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = new DateTime(ano, 6, 1), MovimentacaoDesc = "Espelho", MovimentacaoValor = 500m, ContaId = cdb,
+            MovimentacaoStatus = true, MovimentacaoPosicao = "C", MovimentacaoControle = true })).EnsureSuccessStatusCode();
+        Assert.Equal(antes, await Saldo());
     }
 }
