@@ -91,6 +91,15 @@ namespace NorsaRo.API.Controllers
                             if (!m.MovimentacaoControle && m.MovimentacaoValor > 0)
                                 aportes.Add((m.MovimentacaoData, m.MovimentacaoValor));
 
+                    // Saídas reais (saque/resgate/transferência): consomem os aportes mais antigos primeiro,
+                    // como no detalhe do ativo; só o que resta de cada aporte rende.
+                    // Controle = lançamento que espelha a contraparte → não conta.
+                    decimal totalSaidas = 0;
+                    if (movsByAccount.TryGetValue(conta.ContaId, out var movList2))
+                        totalSaidas = movList2
+                            .Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle)
+                            .Sum(m => m.MovimentacaoValor);
+
                     decimal totalPrincipal = 0;
                     decimal totalGrossYield = 0;
                     decimal totalIR = 0;
@@ -99,9 +108,12 @@ namespace NorsaRo.API.Controllers
                     int maxDays = 0;
                     var aporteDetails = new List<AporteDetalheDTO>();
 
-                    foreach (var (aporteDate, aporteAmount) in aportes)
+                    foreach (var (aporteDate, aporteOriginal) in aportes.OrderBy(a => a.Data))
                     {
-                        if (aporteDate > today) continue; // aportes futuros não entram no saldo atual
+                        var resgatado = Math.Min(aporteOriginal, -totalSaidas);
+                        totalSaidas += resgatado;
+                        var aporteAmount = aporteOriginal - resgatado;
+                        if (aporteDate > today || aporteAmount <= 0) continue; // aportes futuros ou já resgatados não entram no saldo atual
 
                         var yieldResult = await _yieldCalculator.CalculateYieldAsync(
                             aporteDate, today, aporteAmount,
@@ -127,16 +139,6 @@ namespace NorsaRo.API.Controllers
                             SaldoLiquido = yieldResult.NetAmount
                         });
                     }
-
-                    // Saídas reais (saque/resgate/transferência): abate do principal.
-                    // Controle = lançamento que espelha a contraparte → não conta.
-                    decimal totalSaidas = 0;
-                    if (movsByAccount.TryGetValue(conta.ContaId, out var movList2))
-                        totalSaidas = movList2
-                            .Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle)
-                            .Sum(m => m.MovimentacaoValor);
-
-                    totalPrincipal += totalSaidas;
 
                     items.Add(new InvestmentItemDTO
                     {
