@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+
 namespace NorsaRo.Tests.Api;
 
 public class InvestimentosApiTests : IClassFixture<ApiFactory>
@@ -17,5 +19,22 @@ public class InvestimentosApiTests : IClassFixture<ApiFactory>
 
         var bem = Assert.Single(informe.GetProperty("bensEDireitos").EnumerateArray());
         Assert.EndsWith("- CDB Banco", bem.GetProperty("descriminacao").GetString());
+    }
+
+    [Fact]
+    public async Task Resumo_rende_so_o_que_resta_do_aporte_apos_o_resgate_como_o_detalhe_do_ativo()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var cdb = await ApiData.CriarContaAsync(c, "CDB Resgate", "I");
+        var hoje = DateTimeHelper.Today;
+        foreach (var (valor, data) in new[] { (1000m, hoje.AddMonths(-6)), (-400m, hoje.AddMonths(-2)) })
+            await (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = data, MovimentacaoDesc = "CDB", MovimentacaoValor = valor, ContaId = cdb,
+                MovimentacaoPosicao = "C", MovimentacaoParcTot = (short)1, MovimentacaoParcatual = (short)1 })).ReadJsonAsync();
+
+        var item = (await (await c.GetAsync("/api/Investimentos/Summary")).ReadJsonAsync()).GetProperty("items").EnumerateArray().Single(i => i.GetProperty("contaId").GetInt16() == cdb);
+        var detalhe = await (await c.GetAsync($"/api/Investimentos/Asset/{cdb}")).ReadJsonAsync();
+
+        foreach (var campo in new[] { "saldoPrincipal", "rendimentoBruto", "saldoLiquido" })
+            Assert.Equal(detalhe.GetProperty(campo).GetDecimal(), item.GetProperty(campo).GetDecimal());
     }
 }
