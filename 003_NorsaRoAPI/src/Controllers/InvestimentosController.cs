@@ -510,7 +510,7 @@ namespace NorsaRo.API.Controllers
                         foreach (var m in movList)
                             if (!m.MovimentacaoControle && m.MovimentacaoValor > 0)
                                 aportes.Add((m.MovimentacaoData, m.MovimentacaoValor));
-                    // Saídas (resgates) até a data abatem o saldo, como no resumo da carteira.
+                    // Saídas (resgates) até a data consomem os aportes mais antigos primeiro, como no resumo da carteira.
                     decimal ResgatesAte(DateTime data) =>
                         movList?.Where(m => m.MovimentacaoValor < 0 && !m.MovimentacaoControle && m.MovimentacaoData <= data).Sum(m => m.MovimentacaoValor) ?? 0;
 
@@ -518,32 +518,36 @@ namespace NorsaRo.API.Controllers
                     decimal saldo3112 = 0;
                     if (!(conta.InvestimentoDataInicio > dataFim)) // sem data de início: o saldo inicial conta em 31/12 (acima)
                     {
-                        foreach (var aporte in aportes)
+                        var aResgatar = -ResgatesAte(dataFim);
+                        foreach (var aporte in aportes.OrderBy(a => a.Data))
                         {
                             var aporteData = aporte.Data;
-                            var aporteValor = aporte.Valor;
-                            if (aporteData > dataFim) continue;
+                            var resgatado = Math.Min(aporte.Valor, aResgatar);
+                            aResgatar -= resgatado;
+                            var aporteValor = aporte.Valor - resgatado;
+                            if (aporteData > dataFim || aporteValor <= 0) continue;
                             
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFim, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112 += yieldResult.NetAmount;
                         }
-                        saldo3112 += ResgatesAte(dataFim);
                     }
 
                     // 2. Cálculo em 31/12 do Ano Anterior
                     decimal saldo3112Ant = 0;
                     if (!(conta.InvestimentoDataInicio > dataFimAnterior))
                     {
-                        foreach (var aporte in aportes)
+                        var aResgatar = -ResgatesAte(dataFimAnterior);
+                        foreach (var aporte in aportes.OrderBy(a => a.Data))
                         {
                             var aporteData = aporte.Data;
-                            var aporteValor = aporte.Valor;
-                            if (aporteData > dataFimAnterior) continue;
+                            var resgatado = Math.Min(aporte.Valor, aResgatar);
+                            aResgatar -= resgatado;
+                            var aporteValor = aporte.Valor - resgatado;
+                            if (aporteData > dataFimAnterior || aporteValor <= 0) continue;
                             
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFimAnterior, aporteValor, productCode, indexer, ratePct, ratePre);
                             saldo3112Ant += yieldResult.NetAmount;
                         }
-                        saldo3112Ant += ResgatesAte(dataFimAnterior);
                     }
 
                     // Adiciona o ativo ao relatório IRPF (Bem e Direito - Cód 06)

@@ -109,13 +109,15 @@ public class SementeDesktopApiTests : IClassFixture<DesktopApiFactory>
     {
         var c = await PerfilAsync();
         var ano = DateTimeHelper.Today.Year - 1;
-        var cdb = (await (await c.PostAsJsonAsync("/api/Contas", new { ContaDes = "CDB IRPF", ContaTipo = "I", ContaSaldoInicial = 1000m, BancoId = ApiFactory.BancoId,
+        async Task<short> Cdb(string nome, decimal valor) => (await (await c.PostAsJsonAsync("/api/Contas", new { ContaDes = nome, ContaTipo = "I", ContaSaldoInicial = valor, BancoId = ApiFactory.BancoId,
             InvestimentoProduto = "CDB", InvestimentoIndexador = "CDI", InvestimentoTaxaPct = 100m, InvestimentoDataInicio = new DateTime(ano, 1, 2) })).ReadJsonAsync()).GetProperty("contaId").GetInt16();
-        async Task<decimal> Saldo() => (await (await c.GetAsync($"/api/Investimentos/IRPFReport?ano={ano}")).ReadJsonAsync())
-            .GetProperty("bensEDireitos").EnumerateArray().Single(b => b.GetProperty("descriminacao").GetString()!.EndsWith("CDB IRPF")).GetProperty("saldoAnoCalendario").GetDecimal();
-        var antes = await Saldo();
+        async Task<decimal> Saldo(string nome) => (await (await c.GetAsync($"/api/Investimentos/IRPFReport?ano={ano}")).ReadJsonAsync())
+            .GetProperty("bensEDireitos").EnumerateArray().Single(b => b.GetProperty("descriminacao").GetString()!.EndsWith(nome)).GetProperty("saldoAnoCalendario").GetDecimal();
+        var cdb = await Cdb("CDB IRPF", 1000m);
+        await Cdb("CDB IRPF 800", 800m);
         await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = new DateTime(ano, 6, 1), MovimentacaoDesc = "Resgate", MovimentacaoValor = -200m, ContaId = cdb, MovimentacaoStatus = true, MovimentacaoPosicao = "C" });
-        Assert.Equal(antes - 200m, await Saldo());
+        // O resgate sai do aporte mais antigo: o que resta rende como se só ele tivesse sido aplicado.
+        Assert.Equal(await Saldo("CDB IRPF 800"), await Saldo("CDB IRPF"));
     }
 
     [Fact]
