@@ -250,38 +250,54 @@ namespace NorsaRo.API.Controllers
                 
                 decimal saldoAtual = inicial;
                 DateTime dataReferencia = DateTime.Today;
+                // IR e IOF só saem no resgate, e cada aporte paga pelo prazo em que ficou aplicado (o
+                // inicial desde o início, cada mensal desde o fim do seu mês). fatores[j] é o
+                // crescimento bruto do início ao fim do mês j; impostos[j], a fração do rendimento que
+                // um resgate após j meses paga de IR e de IOF.
+                var fatores = new List<decimal> { 1m };
+                var impostos = new List<(decimal IR, decimal IOF)> { (0m, 0m) };
                 
                 for (int mes = 1; mes <= meses; mes++)
                 {
-                    // Calcular rendimento do mês com o saldo atual
+                    // Rendimento de 1 real aplicado no início e resgatado no fim do mês (meses de
+                    // calendário, como em Comparar)
                     var yieldResult = await _yieldCalculator.CalculateYieldAsync(
                         dataReferencia, 
-                        dataReferencia.AddDays(30), 
-                        saldoAtual, 
+                        dataReferencia.AddMonths(mes), 
+                        1m, 
                         produto, 
                         indexador, 
                         taxa, 
                         taxaPre);
+                    fatores.Add(1m + yieldResult.GrossYield);
+                    impostos.Add(yieldResult.GrossYield != 0m ? (yieldResult.IRValue / yieldResult.GrossYield, yieldResult.IOFValue / yieldResult.GrossYield) : (0m, 0m));
+
+                    // IR e IOF de um resgate no fim deste mês, aporte a aporte
+                    decimal ir = 0m, iof = 0m;
+                    for (int k = 0; k < mes; k++)
+                    {
+                        decimal rendimento = (k == 0 ? inicial : mensal) * (fatores[mes] / fatores[k] - 1m);
+                        ir += rendimento * impostos[mes - k].IR;
+                        iof += rendimento * impostos[mes - k].IOF;
+                    }
+                    decimal rendimentoBruto = saldoAtual * (fatores[mes] / fatores[mes - 1] - 1m);
                         
                     var monthData = new SimulationMonthDTO
                     {
                         Mes = mes,
                         SaldoInicial = saldoAtual,
                         Aporte = mensal,
-                        RendimentoBruto = yieldResult.GrossYield,
-                        SaldoBruto = yieldResult.InitialAmount + yieldResult.GrossYield + mensal,
-                        IR = yieldResult.IRValue,
-                        IOF = yieldResult.IOFValue,
-                        SaldoLiquido = yieldResult.InitialAmount + yieldResult.NetYield + mensal
+                        RendimentoBruto = rendimentoBruto,
+                        SaldoBruto = saldoAtual + rendimentoBruto + mensal,
+                        IR = ir,
+                        IOF = iof,
+                        SaldoLiquido = saldoAtual + rendimentoBruto + mensal - ir - iof
                     };
                     
                     result.Meses.Add(monthData);
                     
-                    // Preparar saldo para o próximo mês (líquido + aporte)
-                    saldoAtual = monthData.SaldoLiquido;
-                    
-                    // Avançar 30 dias para o próximo mês
-                    dataReferencia = dataReferencia.AddDays(30);
+                    // Preparar saldo para o próximo mês (bruto + aporte)
+                    saldoAtual = monthData.SaldoBruto;
                 }
                 
                 var last = result.Meses.Last();
@@ -289,8 +305,9 @@ namespace NorsaRo.API.Controllers
                 result.ValorFinalLiquido = last.SaldoLiquido;
                 result.TotalInvestido = inicial + (mensal * meses);
                 result.TotalRendimentoBruto = result.Meses.Sum(m => m.RendimentoBruto);
-                result.TotalIR = result.Meses.Sum(m => m.IR);
-                result.TotalIOF = result.Meses.Sum(m => m.IOF);
+                // O IR e o IOF de cada mês já são os de um resgate nele
+                result.TotalIR = last.IR;
+                result.TotalIOF = last.IOF;
                 result.TotalRendimentoLiquido = result.ValorFinalLiquido - result.TotalInvestido;
                 
                 return Ok(result);
