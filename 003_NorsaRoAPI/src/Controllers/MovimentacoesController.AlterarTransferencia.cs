@@ -78,6 +78,7 @@ namespace NorsaRo.API.Controllers
                             m.MovimentacaoParcTot == parcTot);
 
             // Identificar o grupo parcelado pelo ImpId
+            string? baseDesc = null;
             if (!string.IsNullOrEmpty(targetMov.MovimentacaoImpId))
             {
                 query = query.Where(m => m.MovimentacaoImpId == targetMov.MovimentacaoImpId);
@@ -85,7 +86,7 @@ namespace NorsaRo.API.Controllers
             else
             {
                 // Fallback: Extrai a base da descrição (ex: "Transferência de X - Description (Parcela 1/2)" -> "Description")
-                string baseDesc = targetMov.MovimentacaoDesc ?? "";
+                baseDesc = targetMov.MovimentacaoDesc ?? "";
                 // Removes a trailing "(Parcela n/m)" and anything after it. For example,
                 // "Transferência de X - Aluguel (Parcela 1/2)" becomes "Transferência de X -
                 // Aluguel".
@@ -96,11 +97,14 @@ namespace NorsaRo.API.Controllers
                 baseDesc = baseDesc.Trim();
                 if (!string.IsNullOrEmpty(baseDesc))
                 {
-                    // When there is no ImpId, the group is matched by description substring. If
-                    // the stripped text is empty, no description filter is applied, and only the
-                    // owner, tag/transfer link and ParcTot constrain the match.
+                    // When there is no ImpId, the description substring only narrows what is read;
+                    // the legs kept are those whose own base is exactly this one (below).
                     query = query.Where(m => (m.MovimentacaoDesc ?? "").Contains(baseDesc));
                 }
+                // Only the legs between the same two accounts: the other leg has them swapped.
+                if (targetMov.MovimentacaoTrfContaOrigemId != 0)
+                    query = query.Where(m => (m.ContaId == targetMov.ContaId && m.MovimentacaoTrfContaOrigemId == targetMov.MovimentacaoTrfContaOrigemId)
+                        || (m.ContaId == (short)targetMov.MovimentacaoTrfContaOrigemId && m.MovimentacaoTrfContaOrigemId == targetMov.ContaId));
             }
 
             // Filtro de abrangência (apenas parcelas futuras ou apenas a atual)
@@ -116,9 +120,17 @@ namespace NorsaRo.API.Controllers
             }
 
             var allMovs = await query.ToListAsync();
+            // Without ImpId, a transfer whose description merely contains the base ("Aluguel garagem"
+            // for "Aluguel") is another one: only legs whose description strips to the same base stay.
+            if (baseDesc != null)
+                allMovs.RemoveAll(m => System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(m.MovimentacaoDesc ?? "",
+                    @"\s*\(Parcela \d+/\d+\).*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase),
+                    @"\s*Transferência (de|para) .*? - ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim() != baseDesc);
 
-            // Pares origem/destino por parcela: valor negativo é a origem, positivo o destino
+            // Pares origem/destino por parcela: valor negativo é a origem, positivo o destino. Na parcela
+            // do alvo, o próprio alvo e depois a perna da mesma data vêm antes de outra transferência igual.
             var pares = allMovs
+                .OrderBy(m => m.MovimentacaoId == id ? 0 : m.MovimentacaoData.Date == targetMov.MovimentacaoData.Date ? 1 : 2)
                 .GroupBy(m => m.MovimentacaoParcatual)
                 .OrderBy(g => g.Key)
                 .Select(g => (origem: g.FirstOrDefault(m => m.MovimentacaoValor < 0),
