@@ -116,4 +116,25 @@ public class MovimentacoesTransferenciaFixaApiTests : IClassFixture<ApiFactory>
         Assert.False((await c.PostAsJsonAsync("/api/Movimentacoes/materialize-fixed", new { TemplateId = modelo, TargetDate = alvo })).IsSuccessStatusCode);
         Assert.False(await _api.WithDbAsync(db => db.Movimentacaos.AnyAsync(m => m.MovimentacaoOrigemTemplateId == modelo && !m.IsDeleted)));
     }
+
+    [Fact]
+    public async Task Editar_transferencia_sem_ImpId_nao_altera_outra_cuja_descricao_contem_a_mesma()
+    {
+        var c = await _api.CreateUserClientAsync();
+        var usuario = _api.UltimoUsuarioId;
+        var corrente = await ApiData.CriarContaAsync(c, "Corrente");
+        var poupanca = await ApiData.CriarContaAsync(c, "Poupança");
+        var hoje = DateTimeHelper.Today;
+        // Pernas lançadas uma a uma, sem ImpId, como chegam do app.
+        var perna = async (string desc, decimal valor, short conta, short outra) => (await (await c.PostAsJsonAsync("/api/Movimentacoes", new { MovimentacaoData = hoje,
+            MovimentacaoDesc = desc, MovimentacaoValor = valor, ContaId = conta, MovimentacaoTag = "TRANSFERENCIA", MovimentacaoTrfContaOrigemId = outra, MovimentacaoPosicao = "A" }))
+            .ReadJsonAsync()).GetProperty("movimentacaoId").GetDecimal();
+        var garagem = new[] { await perna("Transferência para Poupança - Aluguel garagem", -50m, corrente, poupanca), await perna("Transferência de Corrente - Aluguel garagem", 50m, poupanca, corrente) };
+        var aluguel = new[] { await perna("Transferência para Poupança - Aluguel", -900m, corrente, poupanca), await perna("Transferência de Corrente - Aluguel", 900m, poupanca, corrente) };
+
+        (await c.PutAsJsonAsync($"/api/Movimentacoes/Transferencia/{aluguel[0]}", new { DataTransferencia = hoje, Valor = 950m, ContaOrigemId = corrente, ContaDestinoId = poupanca,
+            Descricao = "Aluguel", UpdateFuture = true, NumeroParcelas = 1 })).EnsureSuccessStatusCode();
+        var valores = await _api.WithDbAsync(db => db.Movimentacaos.Where(m => m.UsuarioId == usuario && (garagem.Contains(m.MovimentacaoId) || aluguel.Contains(m.MovimentacaoId))).ToDictionaryAsync(m => m.MovimentacaoId, m => m.MovimentacaoValor));
+        Assert.Equal(new[] { -950m, 950m, -50m, 50m }, new[] { valores[aluguel[0]], valores[aluguel[1]], valores[garagem[0]], valores[garagem[1]] });
+    }
 }
