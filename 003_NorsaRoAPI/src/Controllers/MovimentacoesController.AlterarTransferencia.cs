@@ -77,6 +77,19 @@ namespace NorsaRo.API.Controllers
                             (m.MovimentacaoTag == "TRANSFERENCIA" || m.MovimentacaoTrfContaOrigemId != 0) &&
                             m.MovimentacaoParcTot == parcTot);
 
+            // Base da descrição de uma perna (ex: "Transferência de X - Description (Parcela 1/2)" -> "Description")
+            static string BaseDaDescricao(string? desc)
+            {
+                // Removes a trailing "(Parcela n/m)" and anything after it. For example,
+                // "Transferência de X - Aluguel (Parcela 1/2)" becomes "Transferência de X -
+                // Aluguel".
+                desc = System.Text.RegularExpressions.Regex.Replace(desc ?? "", @"\s*\(Parcela \d+/\d+\).*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Removes the "Transferência de/para <account> - " prefix, leaving "Aluguel" from
+                // the example above. The lazy match stops at the first " - ".
+                desc = System.Text.RegularExpressions.Regex.Replace(desc, @"\s*Transferência (de|para) .*? - ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                return desc.Trim();
+            }
+
             // Identificar o grupo parcelado pelo ImpId
             string? baseDesc = null;
             if (!string.IsNullOrEmpty(targetMov.MovimentacaoImpId))
@@ -85,16 +98,8 @@ namespace NorsaRo.API.Controllers
             }
             else
             {
-                // Fallback: Extrai a base da descrição (ex: "Transferência de X - Description (Parcela 1/2)" -> "Description")
-                baseDesc = targetMov.MovimentacaoDesc ?? "";
-                // Removes a trailing "(Parcela n/m)" and anything after it. For example,
-                // "Transferência de X - Aluguel (Parcela 1/2)" becomes "Transferência de X -
-                // Aluguel".
-                baseDesc = System.Text.RegularExpressions.Regex.Replace(baseDesc, @"\s*\(Parcela \d+/\d+\).*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                // Removes the "Transferência de/para <account> - " prefix, leaving "Aluguel" from
-                // the example above. The lazy match stops at the first " - ".
-                baseDesc = System.Text.RegularExpressions.Regex.Replace(baseDesc, @"\s*Transferência (de|para) .*? - ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                baseDesc = baseDesc.Trim();
+                // Fallback: Extrai a base da descrição
+                baseDesc = BaseDaDescricao(targetMov.MovimentacaoDesc);
                 if (!string.IsNullOrEmpty(baseDesc))
                 {
                     // When there is no ImpId, the description substring only narrows what is read;
@@ -123,9 +128,7 @@ namespace NorsaRo.API.Controllers
             // Without ImpId, a transfer whose description merely contains the base ("Aluguel garagem"
             // for "Aluguel") is another one: only legs whose description strips to the same base stay.
             if (baseDesc != null)
-                allMovs.RemoveAll(m => System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(m.MovimentacaoDesc ?? "",
-                    @"\s*\(Parcela \d+/\d+\).*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase),
-                    @"\s*Transferência (de|para) .*? - ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim() != baseDesc);
+                allMovs.RemoveAll(m => BaseDaDescricao(m.MovimentacaoDesc) != baseDesc);
 
             // Pares origem/destino por parcela: valor negativo é a origem, positivo o destino. Na parcela
             // do alvo, o próprio alvo e depois a perna da mesma data vêm antes de outra transferência igual.
