@@ -39,6 +39,20 @@ namespace NorsaRo.API.Controllers
         }
 
         /// <summary>
+        /// Os aportes, do mais antigo ao mais novo, com o que resta de cada um depois que as saídas
+        /// (valor positivo) consomem os mais antigos primeiro.
+        /// </summary>
+        private static IEnumerable<(DateTime Data, decimal Valor)> AportesRestantes(IEnumerable<(DateTime Data, decimal Valor)> aportes, decimal saidas)
+        {
+            foreach (var aporte in aportes.OrderBy(a => a.Data))
+            {
+                var resgatado = Math.Min(aporte.Valor, saidas);
+                saidas -= resgatado;
+                yield return (aporte.Data, aporte.Valor - resgatado);
+            }
+        }
+
+        /// <summary>
         /// Gets a summary of all investments (Patrimônio Bruto and Líquido)
         /// </summary>
         [HttpGet("Summary")]
@@ -108,11 +122,8 @@ namespace NorsaRo.API.Controllers
                     int maxDays = 0;
                     var aporteDetails = new List<AporteDetalheDTO>();
 
-                    foreach (var (aporteDate, aporteOriginal) in aportes.OrderBy(a => a.Data))
+                    foreach (var (aporteDate, aporteAmount) in AportesRestantes(aportes, -totalSaidas))
                     {
-                        var resgatado = Math.Min(aporteOriginal, -totalSaidas);
-                        totalSaidas += resgatado;
-                        var aporteAmount = aporteOriginal - resgatado;
                         if (aporteDate > today || aporteAmount <= 0) continue; // aportes futuros ou já resgatados não entram no saldo atual
 
                         var yieldResult = await _yieldCalculator.CalculateYieldAsync(
@@ -535,13 +546,10 @@ namespace NorsaRo.API.Controllers
                     decimal saldo3112 = 0;
                     if (!(conta.InvestimentoDataInicio > dataFim)) // sem data de início: o saldo inicial conta em 31/12 (acima)
                     {
-                        var aResgatar = -ResgatesAte(dataFim);
-                        foreach (var aporte in aportes.OrderBy(a => a.Data))
+                        foreach (var aporte in AportesRestantes(aportes, -ResgatesAte(dataFim)))
                         {
                             var aporteData = aporte.Data;
-                            var resgatado = Math.Min(aporte.Valor, aResgatar);
-                            aResgatar -= resgatado;
-                            var aporteValor = aporte.Valor - resgatado;
+                            var aporteValor = aporte.Valor;
                             if (aporteData > dataFim || aporteValor <= 0) continue;
                             
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFim, aporteValor, productCode, indexer, ratePct, ratePre);
@@ -553,13 +561,10 @@ namespace NorsaRo.API.Controllers
                     decimal saldo3112Ant = 0;
                     if (!(conta.InvestimentoDataInicio > dataFimAnterior))
                     {
-                        var aResgatar = -ResgatesAte(dataFimAnterior);
-                        foreach (var aporte in aportes.OrderBy(a => a.Data))
+                        foreach (var aporte in AportesRestantes(aportes, -ResgatesAte(dataFimAnterior)))
                         {
                             var aporteData = aporte.Data;
-                            var resgatado = Math.Min(aporte.Valor, aResgatar);
-                            aResgatar -= resgatado;
-                            var aporteValor = aporte.Valor - resgatado;
+                            var aporteValor = aporte.Valor;
                             if (aporteData > dataFimAnterior || aporteValor <= 0) continue;
                             
                             var yieldResult = await _yieldCalculator.CalculateYieldAsync(aporteData, dataFimAnterior, aporteValor, productCode, indexer, ratePct, ratePre);
