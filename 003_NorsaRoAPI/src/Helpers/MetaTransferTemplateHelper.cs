@@ -21,6 +21,9 @@ namespace NorsaRo.API.Helpers
     /// </remarks>
     public static class MetaTransferTemplateHelper
     {
+        // "META-1" as a whole token: it matches an Obs of "META-1" but not one of "META-12".
+        private static bool TemMarcaDaMeta(string obs, string tag) => Regex.IsMatch(obs, tag + @"(?!\d)");
+
         /// <summary>
         /// Cria ou atualiza template de transferência mensal para meta.
         /// Implementação: template MovimentacaoDespfixa=true + Tag TRANSFERENCIA + ContaId=origem.
@@ -54,8 +57,7 @@ namespace NorsaRo.API.Helpers
             var safeDay = Math.Min(diaConfigurado, DateTime.DaysInMonth(dt.Year, dt.Month));
             var templateData = new DateTime(dt.Year, dt.Month, safeDay);
 
-            // The tag is matched as a whole token: "META-1" matches an Obs of "META-1" but not
-            // one of "META-12". Contains narrows the rows and the pattern checks the token.
+            // The tag is matched as a whole token (TemMarcaDaMeta); Contains narrows the rows.
             var existing = (await context.Movimentacaos
                 .Where(m => m.UsuarioId == usuarioId
                     && m.MovimentacaoDespfixa == true
@@ -64,7 +66,7 @@ namespace NorsaRo.API.Helpers
                     && m.MovimentacaoObs.Contains(tag)
                     && !m.IsDeleted)
                 .ToListAsync())
-                .FirstOrDefault(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"));
+                .FirstOrDefault(m => TemMarcaDaMeta(m.MovimentacaoObs!, tag));
 
             if (existing != null)
             {
@@ -160,7 +162,7 @@ namespace NorsaRo.API.Helpers
                     && m.MovimentacaoObs.Contains(tag)
                     && !m.IsDeleted)
                 .ToListAsync())
-                .Where(m => Regex.IsMatch(m.MovimentacaoObs!, tag + @"(?!\d)"))
+                .Where(m => TemMarcaDaMeta(m.MovimentacaoObs!, tag))
                 .ToList();
 
             foreach (var t in templates)
