@@ -881,7 +881,6 @@ public class AuthController : ControllerBase
         throw new AdminLoginIpNegadoException(r.Ip?.ToString() ?? "(indeterminado)");
     }
 
-    /// <summary>Gera o JWT do usuário (expiração 30 dias) com os claims de identidade, role e onboarding.</summary>
     /// <summary>
     /// The password step passed for a 2FA user: the client sends back the UserId with the code,
     /// and login-2fa accepts it only within the next 10 minutes.
@@ -894,6 +893,7 @@ public class AuthController : ControllerBase
 
     private static string Chave2FA(short usuarioId) => $"login-2fa:{usuarioId}";
 
+    /// <summary>Gera o JWT do usuário (expiração 30 dias) com os claims de identidade, role e onboarding.</summary>
     private string GenerateToken(Models.Usuario user)
     {
         GarantirIpAutorizadoParaAdmin(user);
